@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Elvitia.Mail.Host;
+
+/// <summary>
+/// Source-generated <see cref="JsonSerializerContext"/> for Elvitia.Mail.Host.
+/// PropertyNamingPolicy CamelCase matches the wire format on every endpoint in this app.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(HealthResponse))]
+[JsonSerializable(typeof(ProblemPayload))]
+
+// Admin endpoints
+[JsonSerializable(typeof(CreateUserRequest))]
+[JsonSerializable(typeof(PatchMailboxRequest))]
+[JsonSerializable(typeof(IssuedTokenDto))]
+[JsonSerializable(typeof(MailTokenListItemDto))]
+[JsonSerializable(typeof(MailTokenListResponse))]
+[JsonSerializable(typeof(MemberDto))]
+[JsonSerializable(typeof(MailboxSwitchDto))]
+[JsonSerializable(typeof(MailboxListResponse))]
+[JsonSerializable(typeof(UserListResponse))]
+[JsonSerializable(typeof(MailboxDetail))]
+[JsonSerializable(typeof(MailboxProfile))]
+[JsonSerializable(typeof(IReadOnlyList<MemberDto>))]
+
+// Admin aliases / allowlist / mailbox-requests
+[JsonSerializable(typeof(AllowlistResponse))]
+[JsonSerializable(typeof(AllowlistPutRequest))]
+[JsonSerializable(typeof(AliasesResponse))]
+[JsonSerializable(typeof(AliasesPutRequest))]
+[JsonSerializable(typeof(MailboxRequestDto))]
+[JsonSerializable(typeof(MailboxRequestListResponse))]
+
+// Self-service endpoints
+[JsonSerializable(typeof(FolderDto))]
+[JsonSerializable(typeof(FolderListResponse))]
+[JsonSerializable(typeof(RecipientDto))]
+[JsonSerializable(typeof(MessageDto))]
+[JsonSerializable(typeof(MessageListResponse))]
+[JsonSerializable(typeof(ComposeMessageDto))]
+[JsonSerializable(typeof(PatchMessageRequest))]
+[JsonSerializable(typeof(MoveMessageRequest))]
+[JsonSerializable(typeof(SendMailRequest))]
+[JsonSerializable(typeof(SendMailResponse))]
+[JsonSerializable(typeof(BodyResponse))]
+[JsonSerializable(typeof(DeltaItemDto))]
+[JsonSerializable(typeof(DeltaResponse))]
+[JsonSerializable(typeof(CalendarEventDto))]
+[JsonSerializable(typeof(EventListResponse))]
+[JsonSerializable(typeof(AttachmentDto))]
+[JsonSerializable(typeof(AttachmentListResponse))]
+[JsonSerializable(typeof(AddAttachmentRequest))]
+[JsonSerializable(typeof(WellKnownMail))]
+[JsonSerializable(typeof(CalendarAttendeeDto))]
+[JsonSerializable(typeof(CreateEventRequest))]
+[JsonSerializable(typeof(PatchEventRequest))]
+[JsonSerializable(typeof(FolderCreateRequest))]
+[JsonSerializable(typeof(FolderPatchRequest))]
+
+// Mail domains (admin)
+[JsonSerializable(typeof(MailDomainDto))]
+[JsonSerializable(typeof(MailDomainListResponse))]
+[JsonSerializable(typeof(PutMailDomainRequest))]
+
+// Mailbox requests (self-service)
+[JsonSerializable(typeof(CreateMailboxRequestBody))]
+
+// Diagnostics
+[JsonSerializable(typeof(OutboundStatusResponse))]
+[JsonSerializable(typeof(OutboundProbeRequest))]
+[JsonSerializable(typeof(OutboundProbeResponse))]
+internal sealed partial class MailJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,6 @@
+namespace Zaltaria.Host;
+
+/// <summary>
+/// Describes a Session Host executable by its path.
+/// </summary>
+internal sealed record SessionHostExe(string Path);

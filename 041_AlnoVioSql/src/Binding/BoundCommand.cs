@@ -1,0 +1,33 @@
+using AlnoVio.Sql.Catalog;
+using AlnoVio.Sql.Syntax;
+
+namespace AlnoVio.Sql.Binding;
+
+/// <summary>
+/// Rows holds one bound expression list per inserted row, next to an optional Query source.
+/// </summary>
+public sealed record BoundInsert(
+    SourceSpan Span,
+    CatalogTable Target,
+    IReadOnlyList<CatalogColumn> Columns,
+    IReadOnlyList<IReadOnlyList<BoundExpression>> Rows,
+    BoundSelect? Query,
+    IReadOnlyList<CatalogColumn>? Returning = null)
+    : BoundCommand(Span);
+
+/// <summary>
+/// The rows to change are picked by a bound select, not a separate predicate.
+/// </summary>
+public sealed record BoundUpdate(
+    SourceSpan Span,
+    CatalogTable Target,
+    BoundSelect Rows,
+    IReadOnlyList<BoundAssignment> Assignments,
+    IReadOnlyList<CatalogColumn>? Returning = null)
+    : BoundCommand(Span);
+
+public sealed record BoundDelete(
+    SourceSpan Span,
+    CatalogTable Target,
+    BoundSelect Rows)
+    : BoundCommand(Span);

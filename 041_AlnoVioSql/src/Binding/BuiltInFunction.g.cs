@@ -1,0 +1,60 @@
+namespace AlnoVio.Sql.Binding
+{
+    /// <summary>The semantic kind of a built-in function.</summary>
+    public enum BuiltInFunction
+    {
+        Unknown = 0,
+        Count = 1,
+        Sum = 2,
+        Min = 3,
+        Max = 4,
+        Avg = 5,
+        JsonValue = 6,
+        JsonQuery = 7,
+        ExistsPath = 8,
+        TypeOf = 9,
+        Coalesce = 10,
+        Len = 11,
+        Lower = 12,
+        Upper = 13,
+        Abs = 14,
+        Substring = 15,
+        Left = 16,
+        Right = 17,
+        Trim = 18,
+        LTrim = 19,
+        RTrim = 20,
+        Replace = 21,
+        CharIndex = 22,
+        Concat = 23,
+        Ceiling = 24,
+        Floor = 25,
+        Round = 26,
+        Sign = 27,
+        NullIf = 28,
+        Iif = 29,
+        NewId = 30,
+        CurrentTimestamp = 31,
+        Year = 32,
+        Month = 33,
+        Day = 34,
+        Hour = 35,
+        Minute = 36,
+        Second = 37,
+        DayOfYear = 38,
+        DayOfWeek = 39,
+        DatePart = 40,
+        DateAdd = 41,
+        ScopeIdentity = 42,
+        RowNumber = 43,
+        Rank = 44,
+        DenseRank = 45,
+    }
+    /// <summary>The form of a subquery expression: scalar, `EXISTS`, or `IN`.</summary>
+    public enum SubqueryKind
+    {
+        Scalar = 0,
+        Exists = 1,
+        In = 2,
+    }
+}
