@@ -14,7 +14,7 @@ namespace Brabevex.Shared.Dto;
 /// <param name="Subject">The subject that was brainstormed.</param>
 /// <param name="Panel">The panel preset used.</param>
 /// <param name="Perspectives">The counter-views, in panel order.</param>
-public sealed record BrainstormBriefingDto(
+public sealed record BrainstormPanelBriefingDto(
     string Subject,
     string Panel,
     IReadOnlyList<BrainstormPerspectiveDto> Perspectives)
@@ -32,7 +32,7 @@ public sealed record BrainstormBriefingDto(
     public IReadOnlyList<BrainstormPerspectiveDto> Perspectives { get; init; } = Perspectives;
 }
 
-/// <summary>One acceptant's view inside a <see cref="BrainstormBriefingDto"/>.</summary>
+/// <summary>One acceptant's view inside a <see cref="BrainstormPanelBriefingDto"/>.</summary>
 /// <param name="Label">The panel member's name, e.g. "contrarian".</param>
 /// <param name="Points">The calibrated points — bare surface forms the caller reasons about.</param>
 /// <param name="Sources">Provenance per point, aligned index-to-index: the point's strongest
