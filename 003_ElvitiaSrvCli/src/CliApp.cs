@@ -864,7 +864,7 @@ public static class CliApp
         using var client = Connect();
         // The window defaults to the last 7 days and 100 entries.
         var entries = await client.Observability.AuditAsync(
-            since: DateTimeOffset.UtcNow.AddDays(-args.Int("days", 7)),
+            from: DateTimeOffset.UtcNow.AddDays(-args.Int("days", 7)),
             limit: args.Int("limit", 100));
 
         if (entries.Count == 0)
@@ -934,12 +934,12 @@ public static class CliApp
                 }
 
                 // --days of 0, which is the default, or a negative number gives no expiry (null).
-                // A positive count expires that many days from now. --agent makes a Machine token;
-                // otherwise the token is Human.
+                // A positive count expires that many days from now. --agent makes an Agent token;
+                // otherwise the token is Automation.
                 var created = await client.Access.CreateTokenAsync(new CreateTokenRequest
                 {
                     Name = name,
-                    Kind = args.Has("agent") ? TokenKind.Machine : TokenKind.Human,
+                    Kind = args.Has("agent") ? TokenKind.Agent : TokenKind.Automation,
                     RoleId = roleId,
                     SiteId = siteId,
                     ExpiresUtc = args.Int("days", 0) is > 0 and var days

@@ -26,7 +26,7 @@ public sealed class LocalOnlyFileGateway : IRemoteFileGateway
     /// </summary>
     public Task<IReadOnlyList<RemoteFileAreaInfo>> AreasAsync(string hostId, CancellationToken ct = default) => Task.FromException<IReadOnlyList<RemoteFileAreaInfo>>(Remote(hostId));
     public Task<IReadOnlyList<FileListEntry>> ListAsync(string hostId, string areaId, string path, CancellationToken ct = default) => Task.FromException<IReadOnlyList<FileListEntry>>(Remote(hostId));
-    public Task<(long Size, DateTimeOffset Modified)> StatAsync(string hostId, string areaId, string path, CancellationToken ct = default) => Task.FromException<(long Size, DateTimeOffset Modified)>(Remote(hostId));
+    public Task<(long Size, DateTimeOffset ModifiedUtc)> StatAsync(string hostId, string areaId, string path, CancellationToken ct = default) => Task.FromException<(long Size, DateTimeOffset ModifiedUtc)>(Remote(hostId));
     public Task<byte[]> ReadAsync(string hostId, string areaId, string path, long offset, int length, CancellationToken ct = default) => Task.FromException<byte[]>(Remote(hostId));
     public Task WriteAsync(string hostId, string areaId, string path, byte[] body, string actor, CancellationToken ct = default) => Task.FromException(Remote(hostId));
     public Task DeleteAsync(string hostId, string areaId, string path, string actor, CancellationToken ct = default) => Task.FromException(Remote(hostId));

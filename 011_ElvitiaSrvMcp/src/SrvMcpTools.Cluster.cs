@@ -19,7 +19,7 @@ public sealed partial class SrvMcpTools
         "Use this when asked whether the cluster is healthy or why requests are slow.")]
     public async Task<IReadOnlyList<NodeSummary>> ListNodesAsync(CancellationToken cancellationToken = default)
     {
-        await guard.RequireClusterAsync(Permission.NodeHealth, cancellationToken).ConfigureAwait(false);
+        await guard.RequireClusterAsync(Permission.ViewNodes, cancellationToken).ConfigureAwait(false);
         var nodes = await store.Nodes.ListAsync(cancellationToken).ConfigureAwait(false);
         return [.. nodes.Select(NodeSummary.From)];
     }
@@ -30,7 +30,7 @@ public sealed partial class SrvMcpTools
         "(enabled, server, repository, check interval; never the token). Read-only.")]
     public async Task<ComponentVersions> VersionsAsync(IServiceProvider services, CancellationToken cancellationToken = default)
     {
-        await guard.RequireClusterAsync(Permission.NodeHealth, cancellationToken).ConfigureAwait(false);
+        await guard.RequireClusterAsync(Permission.ViewNodes, cancellationToken).ConfigureAwait(false);
         if (services.GetService(typeof(IComponentVersionsView)) is IComponentVersionsView view)
         {
             return await view.GetAsync(cancellationToken).ConfigureAwait(false);
@@ -51,7 +51,7 @@ public sealed partial class SrvMcpTools
     public async Task<IReadOnlyList<CertificateSummary>> ListCertificatesAsync(
         CancellationToken cancellationToken = default)
     {
-        await guard.RequireClusterAsync(Permission.SitesView, cancellationToken).ConfigureAwait(false);
+        await guard.RequireClusterAsync(Permission.ViewSites, cancellationToken).ConfigureAwait(false);
         var certificates = await store.Certificates.ListAsync(cancellationToken).ConfigureAwait(false);
         return [.. certificates.Select(CertificateSummary.From)];
     }
@@ -71,7 +71,7 @@ public sealed partial class SrvMcpTools
         RevocationReason reason = RevocationReason.Unspecified,
         CancellationToken cancellationToken = default)
     {
-        await guard.RequireClusterAsync(Permission.CaManage, cancellationToken).ConfigureAwait(false);
+        await guard.RequireClusterAsync(Permission.ManageCertificates, cancellationToken).ConfigureAwait(false);
         var result = await revoker.RevokeAsync(certificateId, reason, cancellationToken).ConfigureAwait(false);
         if (!result.Revoked)
         {
@@ -95,7 +95,7 @@ public sealed partial class SrvMcpTools
         string granularity = "hour",
         CancellationToken cancellationToken = default)
     {
-        var siteId = await SiteOrClusterAsync(site, Permission.AnalyticsView, cancellationToken).ConfigureAwait(false);
+        var siteId = await SiteOrClusterAsync(site, Permission.ViewAnalytics, cancellationToken).ConfigureAwait(false);
         if (!Enum.TryParse<RollupGranularity>(granularity, ignoreCase: true, out var grain))
         {
             throw new McpException($"Unknown granularity '{granularity}'. Use 'minute', 'hour' or 'day'.");
@@ -149,7 +149,7 @@ public sealed partial class SrvMcpTools
         int followSeconds = 0,
         CancellationToken cancellationToken = default)
     {
-        var siteId = await SiteOrClusterAsync(site, Permission.LogsRead, cancellationToken).ConfigureAwait(false);
+        var siteId = await SiteOrClusterAsync(site, Permission.ViewLogs, cancellationToken).ConfigureAwait(false);
         if (!Enum.TryParse<LogLevel>(minLevel, ignoreCase: true, out var level))
         {
             throw new McpException($"Unknown log level '{minLevel}'.");
@@ -265,14 +265,14 @@ public sealed partial class SrvMcpTools
         Principal principal;
         if (!string.IsNullOrWhiteSpace(site))
         {
-            var (s, p) = await ResolveForAsync(site, Permission.LogsRead, cancellationToken).ConfigureAwait(false);
+            var (s, p) = await ResolveForAsync(site, Permission.ViewLogs, cancellationToken).ConfigureAwait(false);
             siteId = s.Id;
             slug = s.Slug;
             principal = p;
         }
         else
         {
-            principal = await guard.RequireClusterAsync(Permission.LogsRead, cancellationToken).ConfigureAwait(false);
+            principal = await guard.RequireClusterAsync(Permission.ViewLogs, cancellationToken).ConfigureAwait(false);
         }
 
         var cleared = await store.Logs.ClearAsync(siteId, cancellationToken).ConfigureAwait(false);
@@ -291,10 +291,10 @@ public sealed partial class SrvMcpTools
         [Description("Maximum entries. Defaults to 100.")] int limit = 100,
         CancellationToken cancellationToken = default)
     {
-        await guard.RequireClusterAsync(Permission.Audit, cancellationToken).ConfigureAwait(false);
+        await guard.RequireClusterAsync(Permission.ViewAudit, cancellationToken).ConfigureAwait(false);
         return await store.Audit.QueryAsync(
-            from: DateTimeOffset.UtcNow.AddDays(-Math.Max(1, days)),
-            to: DateTimeOffset.UtcNow,
+            fromUtc: DateTimeOffset.UtcNow.AddDays(-Math.Max(1, days)),
+            toUtc: DateTimeOffset.UtcNow,
             cancellationToken: cancellationToken,
             limit: Math.Clamp(limit, 1, 1000)).ConfigureAwait(false);
     }

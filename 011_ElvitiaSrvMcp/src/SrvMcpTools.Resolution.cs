@@ -12,7 +12,7 @@ public sealed partial class SrvMcpTools
 
     private async Task<SiteSummary> SetStateAsync(string site, string verb, string action, CancellationToken cancellationToken)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.SitesSupervise, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.ControlSites, cancellationToken).ConfigureAwait(false);
         var next = SiteLifecycle.Apply(resolved, verb);
         if (MailSiteRules.RefuseRunning(next) is { } mailReason)
         {
@@ -62,7 +62,7 @@ public sealed partial class SrvMcpTools
     {
         var nodes = await store.Nodes.ListAsync(cancellationToken).ConfigureAwait(false);
         string? problem = null;
-        return SitePin.ResolveNode(nodes, idOrName, ref problem) ?? throw new McpException(problem);
+        return SitePin.ResolveNode(nodes, idOrName, out problem) ?? throw new McpException(problem);
     }
 
     private async Task<string?> FirstReadyNodeIdAsync(CancellationToken cancellationToken)

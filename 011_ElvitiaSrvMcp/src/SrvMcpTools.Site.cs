@@ -23,7 +23,7 @@ public sealed partial class SrvMcpTools
         [Description("Value to store. Never echoed back.")] string value,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, p) = await ResolveForAsync(site, Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var (resolved, p) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         if (resolved.Workload is not ManagedAppWorkload app)
         {
             // Refusing plainly beats silently writing a field the other kinds never read.
@@ -51,7 +51,7 @@ public sealed partial class SrvMcpTools
         [Description("Variable name to remove.")] string name,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, p) = await ResolveForAsync(site, Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var (resolved, p) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         if (resolved.Workload is not ManagedAppWorkload app)
         {
             throw new McpException(
@@ -90,7 +90,7 @@ public sealed partial class SrvMcpTools
         string? notes = null,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.BundlesDeploy, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.DeploySites, cancellationToken).ConfigureAwait(false);
         if (resolved.Workload is ProxyWorkload)
         {
             throw new McpException($"'{resolved.Slug}' is a proxy site: it forwards to origins you already run, so there is nothing to deploy to it.");
@@ -120,7 +120,7 @@ public sealed partial class SrvMcpTools
         [Description("The site's slug or id.")] string site,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, _) = await ResolveForAsync(site, Permission.SitesView, cancellationToken).ConfigureAwait(false);
+        var (resolved, _) = await ResolveForAsync(site, Permission.ViewSites, cancellationToken).ConfigureAwait(false);
         var bundles = await store.Bundles.ListAsync(resolved.Id, cancellationToken).ConfigureAwait(false);
         var list = new List<BundleSummary>(bundles.Count);
         foreach (var bundle in bundles)
@@ -141,7 +141,7 @@ public sealed partial class SrvMcpTools
         string? bundleId = null,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.BundlesDeploy, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.DeploySites, cancellationToken).ConfigureAwait(false);
         var bundles = await store.Bundles.ListAsync(resolved.Id, cancellationToken).ConfigureAwait(false);
 
         DeploymentBundle? target = null;

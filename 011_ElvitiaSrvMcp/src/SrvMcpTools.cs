@@ -48,7 +48,7 @@ public sealed partial class SrvMcpTools
         "things are.")]
     public async Task<ClusterStatus> StatusAsync(CancellationToken cancellationToken = default)
     {
-        await guard.RequireClusterAsync(Permission.SitesView, cancellationToken).ConfigureAwait(false);
+        await guard.RequireClusterAsync(Permission.ViewSites, cancellationToken).ConfigureAwait(false);
         var sites = await store.Sites.ListAsync(cancellationToken).ConfigureAwait(false);
         var nodes = await store.Nodes.ListAsync(cancellationToken).ConfigureAwait(false);
         return new ClusterStatus
@@ -66,7 +66,7 @@ public sealed partial class SrvMcpTools
         "name, whether it is running, its workload kind and its bindings.")]
     public async Task<IReadOnlyList<SiteSummary>> ListSitesAsync(CancellationToken cancellationToken = default)
     {
-        var principal = await guard.RequireAsync(Permission.SitesView, cancellationToken).ConfigureAwait(false);
+        var principal = await guard.RequireAsync(Permission.ViewSites, cancellationToken).ConfigureAwait(false);
         var sites = await store.Sites.ListAsync(cancellationToken).ConfigureAwait(false);
         var visible = AgentGuard.VisibleSites(principal, sites);
         return [.. visible.Select(SiteSummary.From)];
@@ -79,7 +79,7 @@ public sealed partial class SrvMcpTools
         [Description("The site's slug (preferred) or its id.")] string site,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, _) = await ResolveForAsync(site, Permission.SitesView, cancellationToken).ConfigureAwait(false);
+        var (resolved, _) = await ResolveForAsync(site, Permission.ViewSites, cancellationToken).ConfigureAwait(false);
         return SiteEnvironment.Redact(resolved);
     }
 
@@ -125,7 +125,7 @@ public sealed partial class SrvMcpTools
         string? dboToken = null,
         CancellationToken cancellationToken = default)
     {
-        var principal = await guard.RequireAsync(Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var principal = await guard.RequireAsync(Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         // elvitiaMail has exactly one possible binding, so an empty host list defaults to the catch-all.
         if (string.Equals(kind, "elvitiaMail", StringComparison.OrdinalIgnoreCase))
         {
@@ -146,7 +146,7 @@ public sealed partial class SrvMcpTools
             "proxy" => new ProxyWorkload { Upstreams = upstreams is { Length: > 0 } ? upstreams : throw new McpException("A proxy site needs at least one upstream.") },
             "managedapp" => new ManagedAppWorkload { BundleId = bundleId ?? "", BundleHash = "unverified", Entrypoint = entrypoint ?? "" },
             "alnovio" => new AlnoVioWorkload { DatabasePath = bundleId ?? "", TokensPath = entrypoint ?? "" },
-            "daisimail" => new ElvitiaMailWorkload { MailDomain = mailDomain ?? "", Hostname = hostname ?? "" },
+            "elvitiamail" => new ElvitiaMailWorkload { MailDomain = mailDomain ?? "", Hostname = hostname ?? "" },
             _ => throw new McpException($"Unknown workload kind '{kind}'. Use 'static', 'proxy', 'managedApp', 'alnoVio' or 'elvitiaMail'."),
         };
         if (await store.Sites.IsSlugAvailableAsync(slug, cancellationToken).ConfigureAwait(false) is false)
@@ -240,8 +240,8 @@ public sealed partial class SrvMcpTools
         string database,
         CancellationToken cancellationToken = default)
     {
-        var (app, _) = await ResolveForAsync(site, Permission.SitesView, cancellationToken).ConfigureAwait(false);
-        var (db, _) = await ResolveForAsync(database, Permission.SitesView, cancellationToken).ConfigureAwait(false);
+        var (app, _) = await ResolveForAsync(site, Permission.ViewSites, cancellationToken).ConfigureAwait(false);
+        var (db, _) = await ResolveForAsync(database, Permission.ViewSites, cancellationToken).ConfigureAwait(false);
         if (db.Workload.Kind != WorkloadKind.AlnoVio)
         {
             throw new McpException($"'{db.Slug}' is not a AlnoVio site.");
@@ -259,7 +259,7 @@ public sealed partial class SrvMcpTools
         var pin = db.Policy.PinnedNodeId;
         foreach (var n in nodes)
         {
-            if (n.Health == NodeHealth.Offline)
+            if (n.Health == NodeHealth.Departed)
             {
                 continue;
             }
@@ -302,12 +302,12 @@ public sealed partial class SrvMcpTools
         [Description("The site's slug or id.")] string site,
         CancellationToken cancellationToken = default)
     {
-        var (site1, principal) = await ResolveForAsync(site, Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var (site1, principal) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         Site updated;
         try
         {
             updated = await alnoVioTokens.RefreshBootstrapTokenAsync(
-                    site1, principal.DisplayName, dboToken: null, cancellationToken)
+                    site1, principal.DisplayName, requestedToken: null, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (InvalidOperationException ex)
@@ -331,7 +331,7 @@ public sealed partial class SrvMcpTools
         string confirmSlug,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         if (!string.Equals(confirmSlug, resolved.Slug, StringComparison.Ordinal))
         {
             throw new McpException(
@@ -366,7 +366,7 @@ public sealed partial class SrvMcpTools
         [Description("The site's slug or id.")] string site,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.SitesSupervise, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.ControlSites, cancellationToken).ConfigureAwait(false);
         await store.Sites.UpdateAsync(SiteLifecycle.Apply(resolved, "restart"), cancellationToken).ConfigureAwait(false);
         await publisher.PublishAsync(cancellationToken).ConfigureAwait(false);
         await guard.AuditAsync(principal, "site.restart", "site", resolved.Id, null, true, cancellationToken).ConfigureAwait(false);
@@ -379,7 +379,7 @@ public sealed partial class SrvMcpTools
         "are tried again. Use only after fixing why the node failed. Nodes are still updated one at a time.")]
     public async Task<string> RetryRolloutAsync(CancellationToken cancellationToken = default)
     {
-        var principal = await guard.RequireClusterAsync(Permission.ClusterManage, cancellationToken).ConfigureAwait(false);
+        var principal = await guard.RequireClusterAsync(Permission.ManageCluster, cancellationToken).ConfigureAwait(false);
         var generation = await RolloutRetry.BumpAsync(store, cancellationToken).ConfigureAwait(false);
         var version = await publisher.PublishAsync(cancellationToken).ConfigureAwait(false);
         await guard.AuditAsync(
@@ -407,7 +407,7 @@ public sealed partial class SrvMcpTools
         [Description("Node id or name, e.g. 'EDGE-HOST-6'. Stored as the id.")] string node,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         var target = await ResolveNodeAsync(node, cancellationToken).ConfigureAwait(false);
         var updated = await store.Sites.UpdateAsync(SitePin.With(resolved, target.Id), cancellationToken).ConfigureAwait(false);
         await publisher.PublishAsync(cancellationToken).ConfigureAwait(false);
@@ -423,7 +423,7 @@ public sealed partial class SrvMcpTools
         [Description("The site's slug or id.")] string site,
         CancellationToken cancellationToken = default)
     {
-        var (resolved, principal) = await ResolveForAsync(site, Permission.SitesManage, cancellationToken).ConfigureAwait(false);
+        var (resolved, principal) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
         if (SitePin.RefuseUnpin(resolved) is { } reason)
         {
             throw new McpException(reason);

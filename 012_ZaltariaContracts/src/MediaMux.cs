@@ -34,7 +34,7 @@ public static class MediaMux
         }
 
         var outList = new List<ZaltariaMediaMessage>(4);
-        // With both layout and rects, the layout goes out as its own Unspecified-kind message
+        // With both layout and rects, the layout goes out as its own Layout-kind message
         // ahead of the media, and the media message loses its layout. A layout message still too
         // large after trimming is dropped.
         if (pb.Layout is not null && pb.Rects.Count > 0)
@@ -42,7 +42,7 @@ public static class MediaMux
             var framePart = pb.Clone();
             framePart.Rects.Clear();
             framePart.Cursor = null;
-            framePart.Kind = ZaltariaMediaMessage.Types.Kind.Unspecified;
+            framePart.Kind = ZaltariaMediaMessage.Types.Kind.Layout;
             TrimLayout(framePart);
             if (framePart.CalculateSize() <= MaxWsMessageBytes)
                 outList.Add(framePart);

@@ -18,7 +18,7 @@ public static class MediaProtoMapper
             ScreenId = msg.ScreenId ?? "",
             LayoutGeneration = msg.LayoutGeneration,
             Seq = msg.Seq,
-            Kind = msg.Kind,
+            Kind = (Elvitia.Zaltaria.V1.ZaltariaMediaMessage.Types.Kind)msg.Kind,
             IsProtected = msg.Protected,
             Codec = msg.Codec == DesktopCodec.H264Annex
                 ? Elvitia.Zaltaria.V1.ZaltariaMediaMessage.Types.Codec.H264
@@ -118,7 +118,7 @@ public static class MediaProtoMapper
         Seq: pb.Seq,
         LayoutGeneration: pb.LayoutGeneration,
         ScreenId: pb.ScreenId,
-        Type: pb.Type,
+        Type: (DesktopInputType)pb.Type,
         ImageX: pb.ImageX,
         ImageY: pb.ImageY,
         PhysX: pb.HasPhysX ? pb.PhysX : null,
@@ -140,7 +140,7 @@ public static class MediaProtoMapper
             Seq = input.Seq,
             LayoutGeneration = input.LayoutGeneration,
             ScreenId = input.ScreenId ?? "",
-            Type = input.Type,
+            Type = (Elvitia.Zaltaria.V1.ZaltariaInput.Types.Type)input.Type,
             ImageX = input.ImageX,
             ImageY = input.ImageY,
             CanvasScaleX = input.CanvasScaleX,

@@ -15,7 +15,7 @@ public readonly struct AnalyticsApi
     /// </summary>
     public async Task<AnalyticsResponse> QueryAsync(
         string? siteId = null,
-        RollupGranularity granularity = RollupGranularity.Hourly,
+        RollupGranularity granularity = RollupGranularity.Hour,
         DateTimeOffset? from = null,
         DateTimeOffset? to = null,
         CancellationToken cancellationToken = default)

@@ -1,4 +1,4 @@
-using Elvitia.Zaltaria.V1.ZaltariaDesktop;
+using static Elvitia.Zaltaria.V1.ZaltariaDesktop;
 using Elvitia.SDK.Interfaces.Authentication;
 using Elvitia.SDK.Models;
 using Grpc.Core;

@@ -2,7 +2,6 @@ using System.Globalization;
 
 using Elvitia.Srv.Abstractions.Analytics;
 using Elvitia.Srv.Abstractions.Control;
-using Elvitia.Srv.Abstractions.Data;
 using Elvitia.Srv.Core.Analytics;
 
 using Microsoft.Data.Sqlite;
@@ -92,7 +91,7 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
             var time = DateTimeOffset.UnixEpoch.AddTicks(e.TimestampUnixMicros * 10L);
             foreach (var granularity in AllGranularities)
             {
-                var key = new BucketKey(e.SiteId, granularity, Truncate(time, granularity));
+                var key = new BucketKey(e.SiteRuntimeId, granularity, Truncate(time, granularity));
                 if (!buckets.TryGetValue(key, out var accumulator))
                 {
                     accumulator = new Accumulator();
@@ -545,7 +544,7 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
             Histogram.Record(e.DurationMicros);
 
             // Each event counts as at most one error. 400–499 is a client error and 500 and above
-            // a server error. Otherwise an Exception, TimedOut or BadGateway outcome counts as a
+            // a server error. Otherwise an UpstreamError or TimedOut outcome counts as a
             // server error even with a status below 400, such as 200 or 0.
             var status = e.StatusCode;
             if (status >= 400 && status < 500)
@@ -556,7 +555,7 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
             {
                 ServerErrors++;
             }
-            else if (e.Outcome is RequestOutcome.Exception or RequestOutcome.TimedOut or RequestOutcome.BadGateway)
+            else if (e.Outcome is RequestOutcome.UpstreamError or RequestOutcome.TimedOut)
             {
                 ServerErrors++;
             }

@@ -12,9 +12,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 
 using Elvitia.Srv.Abstractions;
-using Elvitia.Srv.Abstractions.Policy;
 using Elvitia.Srv.Core;
-using Elvitia.Srv.Data.Sites;
 
 using Microsoft.Data.Sqlite;
 
@@ -171,7 +169,7 @@ internal sealed class SqliteLogStore : ILogStore
         var results = new List<LogEntry>();
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            // Rows with a NULL kind are read back as LogKind.Event.
+            // Rows with a NULL kind are read back as LogKind.Platform.
             results.Add(new LogEntry
             {
                 TimestampUtc = DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(0)),
@@ -180,7 +178,7 @@ internal sealed class SqliteLogStore : ILogStore
                 NodeId = SqliteHelpers.NullableText(reader, 3),
                 Source = SqliteHelpers.NullableText(reader, 4),
                 Message = SqliteHelpers.Text(reader, 5),
-                Kind = reader.IsDBNull(6) ? LogKind.Event : (LogKind)reader.GetInt64(6)
+                Kind = reader.IsDBNull(6) ? LogKind.Platform : (LogKind)reader.GetInt64(6)
             });
         }
         return results;

@@ -343,7 +343,7 @@ public sealed class UpdateOperator : QueryOperator
         {
             // No new snapshot: the input already scanned the query's slice, and the rids here were
             // discovered under it.
-            var members = RecordShape.Existing(_update.Target, row);
+            var members = RecordShape.Existing(_update.Target, row, offset: 0);
             foreach (var assignment in _update.Assignments)
                 RecordShape.Set(members, assignment.Path, _evaluator.Evaluate(assignment.Value, row));
             RecordShape.Validate(_update.Target, members);
@@ -365,7 +365,7 @@ public sealed class UpdateOperator : QueryOperator
             }
             else _references?.EnforceChild(_update.Target, members, _transaction);
             var record = RecordShape.Build(
-                members, _transaction, _heap, oldBytes: oldBytes ?? []);
+                members, _transaction, _heap, previousRecord: oldBytes ?? []);
             // Memory is reserved for each materialised row before it is held in the pending list.
             Budget?.Reserve(record.Length + 24);
             pending.Add((row.Rid, record, members));

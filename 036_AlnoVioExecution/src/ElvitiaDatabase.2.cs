@@ -245,7 +245,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                 8192,
                 16777216L,
                 1024,
-                DurabilityLevel.Fsync,
+                DurabilityLevel.Full,
                 "dbo",
                 null,
                 null,
@@ -309,7 +309,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
         // The permission is demanded before the name is looked up, so a caller who may not create
         // learns nothing about which names are taken.
-        DemandCreate(schema, statement.Name.Name.Value, PrivilegeFlags.Create);
+        DemandCreate(schema, statement.Name.Name.Value, PrivilegeFlags.Alter);
         var declared = statement.Name.Name.Value;
 
         // The match is case-insensitive and on the bare name, across every object whatever its
@@ -415,7 +415,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         DemandReachable(asOfSettled);
 
         var targetSchema = statement.Target.Schema?.Value ?? Catalog.DefaultSchema;
-        DemandCreate(targetSchema, target, PrivilegeFlags.Create | PrivilegeFlags.Insert);
+        DemandCreate(targetSchema, target, PrivilegeFlags.Alter | PrivilegeFlags.Insert);
 
         // The live SELECT right is demanded only when the source still resolves now. A source
         // dropped since then has no live object to check against.
@@ -442,11 +442,11 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
         // A fresh id means the restored table never shares storage roots with the table it was
         // copied from.
-        source.Id = new ObjectId(_nextObjectId++);
-        source.Name = target;
+        source = source with { Id = new ObjectId(_nextObjectId++) };
+        source = source with { Name = target };
 
         // Under the target name's own schema, not the source's
-        source.Schema = statement.Target.Schema?.Value ?? Catalog.DefaultSchema;
+        source = source with { Schema = statement.Target.Schema?.Value ?? Catalog.DefaultSchema };
 
         Catalog.Add(source);
         BuildStorageFor(source);

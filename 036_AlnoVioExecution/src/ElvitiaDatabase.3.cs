@@ -32,13 +32,13 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                 return false;
             }
             Engine.Identities.TryDropSequence(key);
-            DropObject(resolved, schema: false);
+            DropObject(resolved, releasePermissions: false);
             return true;
         }
 
         // Only the kinds this gate knows how to drop get past here.
         if (statement.Kind is not (ObjectKind.Table or ObjectKind.View or ObjectKind.Function
-            or ObjectKind.Procedure or ObjectKind.Synonym))
+            or ObjectKind.Procedure /* or ObjectKind.Synonym: no such kind in this version */))
         {
             throw new InvalidOperationException(
                 $"DROP {statement.Kind} is parsed and not implemented: this engine has no " +
@@ -70,7 +70,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         // Rights are demanded only once a droppable object has resolved, so IF EXISTS on a missing
         // name returns false without any rights check.
         DemandAlter(catalogObject);
-        DropObject(catalogObject, schema: true);
+        DropObject(catalogObject, releasePermissions: true);
         return true;
     }
 
@@ -98,7 +98,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
             view,
             PageId.None,
             new Dictionary<string, PageId>(),
-            Xid: default));
+            DroppedBy: default));
         transaction.Commit();
         // The catalog root is recorded only after the entry has committed.
         RecordCatalogRoot();
@@ -123,7 +123,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         Catalog.Add(function);
 
         using var transaction = Transactions.BeginTransaction();
-        Persist(transaction, new CatalogEntry(function, PageId.None, new Dictionary<string, PageId>(), Xid: default));
+        Persist(transaction, new CatalogEntry(function, PageId.None, new Dictionary<string, PageId>(), DroppedBy: default));
         transaction.Commit();
         RecordCatalogRoot();
         return function;
@@ -144,7 +144,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         Catalog.Add(procedure);
         using var transaction = Transactions.BeginTransaction();
         Persist(transaction, new CatalogEntry(procedure, PageId.None, new Dictionary<string, PageId>(),
-            Xid: default));
+            DroppedBy: default));
         transaction.Commit();
         RecordCatalogRoot();
         return procedure;
@@ -164,7 +164,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         if (statement.IsInlineTableValued)
         {
             string sql = SqlWriter.Write(statement.TableBody!);
-            var inlineBinder = new Binder(Catalog, sql, parameterTypes: parameterTypes);
+            var inlineBinder = new Binder(Catalog, sql, declaredParameters: parameterTypes);
             var inlineTable = new SelectStatement(default, statement.TableBody!, null, null, null);
             inlineBinder.BindSelect(inlineTable);
             if (inlineBinder.Diagnostics.Count > 0)
@@ -180,7 +180,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         var returnType = TypeSystem.Resolve(statement.ReturnType!);
         string bodySql = SqlWriter.Write(new SqlScript(default, statement.Body));
         var binder = new Binder(Catalog, bodySql);
-        binder.BindRoutineBody(statement.Body, parameters, returnType, allowChecked: true);
+        binder.BindRoutineBody(statement.Body, parameters, returnType, requireReturnValue: true);
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(
                 $"the body of function '{statement.Name}' is not valid: {binder.Diagnostics[0].Message}",
@@ -325,7 +325,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         ExpressionEvaluator evaluator,
         IReadOnlyDictionary<string, SqlType>? types)
     {
-        var binder = new Binder(Catalog, SqlWriter.Write(expression), parameterTypes: types);
+        var binder = new Binder(Catalog, SqlWriter.Write(expression), declaredParameters: types);
         var bound = binder.BindExpressionPublic(expression);
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(
@@ -334,7 +334,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
         var value = evaluator.Evaluate(bound, Row.Empty);
         // Only string values are accepted. Numbers and other types are not converted to text.
-        if (value.IsNullLike || value.TypeCode != ElvitiaTypeCode.String)
+        if (value.IsNullLike || value.TypeCode != ElvitiaTypeCode.Utf8)
             throw new InvalidOperationException(
                 "EXECUTE of an expression needs a non-null string — the dynamic SQL text");
         string text = value.AsString;
@@ -360,7 +360,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         foreach (var (name, value) in parameters)
             evaluator.Parameters[name] = value;
         var flow = RunProcedureStatements(procedure, procedure.Body, parameters, types, evaluator, transaction,
-            ref finalResult, ref rowsAffected, evaluateTopCatch: false);
+            ref finalResult, ref rowsAffected, insideLoop: false);
         // A BREAK or CONTINUE that reaches the top of the body was not inside any WHILE.
         if (flow is ProcedureFlow.Break or ProcedureFlow.Continue)
             throw new InvalidOperationException(

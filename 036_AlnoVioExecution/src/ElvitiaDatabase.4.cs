@@ -10,8 +10,6 @@ using AlnoVio.Sql;
 using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Binding;
 using AlnoVio.Sql.Catalog;
-using AlnoVio.Sql.Catalog.Metadata;
-using AlnoVio.Sql.Checking;
 using AlnoVio.Sql.Syntax;
 using AlnoVio.Sql.Types;
 using AlnoVio.Transactions;
@@ -167,7 +165,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
     private BoundExpression BindExecuteCondition(Expression expression, IReadOnlyDictionary<string, SqlType> types)
     {
-        var binder = new Binder(Catalog, SqlWriter.Write(expression), typeArguments: null, parameterTypes: types);
+        var binder = new Binder(Catalog, SqlWriter.Write(expression), autoParameters: null, declaredParameters: types);
         var bound = binder.BindExpressionPublic(expression);
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(binder.Diagnostics[0].Message, binder.Diagnostics);
@@ -219,17 +217,17 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
     private BoundExpression BindExecuteValue(Expression expression, SqlType target)
     {
-        var binder = new Binder(Catalog, SqlWriter.Write(expression), typeArguments: null);
+        var binder = new Binder(Catalog, SqlWriter.Write(expression), autoParameters: null);
         var bound = binder.BindExpressionPublic(expression);
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(binder.Diagnostics[0].Message, binder.Diagnostics);
-        if (TypeSystem.Coerce(bound.Type, target) == CoercionResult.Incompatible)
+        if (TypeSystem.Coerce(bound.Type, target) == CoercionResult.Impossible)
             throw new InvalidOperationException($"{bound.Type} cannot be passed as {target}");
         // An identical type is returned unchanged. A compatible one is wrapped in an implicit
         // conversion to the target.
-        return TypeSystem.Coerce(bound.Type, target) == CoercionResult.Identical
+        return TypeSystem.Coerce(bound.Type, target) == CoercionResult.Identity
             ? bound
-            : new BoundConversion(bound.Span, target, bound, isImplicit: true);
+            : new BoundConversion(bound.Span, target, bound, IsImplicit: true, IsTry: false);
     }
 
     private void DemandExecute(AlnoVio.Sql.Catalog.CatalogObject target, SourceSpan span)
@@ -317,7 +315,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                 throw new InvalidOperationException($"'{table.QualifiedName}' has no column called '{node.Value}' to drop");
 
             RefuseUndroppable(table, column);
-            columns.RemoveAll(c => c.Id == column.Id);
+            columns.RemoveAll(c => c.Name == column.Name);
             retired.Add(column);
         }
         // A table with a document column may be left with no ordinary columns.

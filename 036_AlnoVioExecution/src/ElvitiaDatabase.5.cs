@@ -148,7 +148,7 @@ private IReadOnlyList<(string Name, long Bits, bool Denied)> RulesAbout(CatalogO
         .Where(rule => rule.Scope == SecurityScope.Object
             && string.Equals(rule.Target, about.QualifiedName, StringComparison.OrdinalIgnoreCase))
         .Select(rule => (
-            rule.Subject.ToString(), (long)rule.Privileges, rule.Denied))
+            rule.Principal.ToString(), (long)rule.Privileges, rule.IsDeny))
         .ToList();
 
 /// <summary>

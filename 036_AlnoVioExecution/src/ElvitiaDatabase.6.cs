@@ -50,7 +50,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
         // The replacement is an empty copy of the definition under a new id.
         var clean = table with { Id = new ObjectId(_nextObjectId++) };
-        DropObject(table, markDirty: false);
+        DropObject(table, releasePermissions: false);
         Catalog.Add(clean);
         BuildStorageFor(clean);
 
@@ -286,7 +286,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
             return false;
         ElvitiaValue value = result[0, 0];
         // Only a non-zero Int counts as true. No row, or a value of any other type, is false.
-        return value.TypeCode == ElvitiaTypeCode.Int && value.AsInt64 != 0;
+        return value.TypeCode == ElvitiaTypeCode.Int64 && value.AsInt64 != 0;
     }
     private void CreateSequenceUnderGate(AlnoVio.Sql.Ast.CreateSequenceStatement sequence)
     {

@@ -493,7 +493,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         await _log.FlushThroughAsync(_log.FilledThrough, true).ConfigureAwait(false);
         await _pool.FlushAllAsync().ConfigureAwait(false);
 
-        await CheckpointAsync().ConfigureAwait(false);
+        await FinalCheckpointAsync(CancellationToken.None).ConfigureAwait(false);
 
         await _pool.DisposeAsync().ConfigureAwait(false);
         await _log.DisposeAsync().ConfigureAwait(false);

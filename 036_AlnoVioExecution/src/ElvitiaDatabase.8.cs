@@ -41,9 +41,9 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
             // list.
             Persist(transaction, new CatalogEntry(
                 Object: definition,
-                HeapRoot: heap.FirstPage,
+                FirstPage: heap.FirstPage,
                 IndexRoots: RootsOf(indexes),
-                Owner: default,
+                DroppedBy: default,
                 DroppedIndexes: null));
             transaction.Commit();
             // Runs only after the commit, so the recorded root reflects the rewritten entry.
@@ -51,6 +51,9 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         }
     }
 
+// Repeats of members built elsewhere: HeapFor/IndexesFor in ElvitiaDatabase.7.cs, Parts in
+// ElvitiaDatabase.cs. Kept out of the build.
+#if ALNOVIO_REPEATED_MEMBERS
     /// <summary>The live <see cref="HeapFile"/> for a table.</summary>
     private HeapFile HeapFor(CatalogTable table) => _heaps[table.Id.Value];
 
@@ -60,6 +63,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
     private readonly record struct Parts(
         BufferPool Pool, PageMutator Mutator, PageAllocator Allocator,
         TransactionMaps Maps, TransactionManager Transactions);
+#endif
 
     private async ValueTask FinalCheckpointAsync(CancellationToken cancellationToken)
     {

@@ -37,7 +37,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
 
         IStorageDevice device = await source.OpenAsync(
             name,
-            StorageOpenMode.Open,
+            StorageOpenMode.OpenExisting,
             cancellationToken).ConfigureAwait(false);
 
         await using var reader = new TableExport.Reader(device);
@@ -150,11 +150,11 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
             var page = new PageId(number);
             try
             {
-                using PageRef at = _pool.Fix(page, PageLatchMode.Shared, BufferAccessStrategy.Scan);
+                using PageRef at = _pool.Fix(page, PageLatchMode.Read, BufferAccessStrategy.BulkRead);
                 count++;
 
                 var header = new PageHeader(at.Bytes);
-                if (header.PageType == PageType.Unallocated)
+                if (header.PageType == PageType.Uninitialised)
                 {
                     uninitialized++;
                     continue;
@@ -166,7 +166,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                     continue;
                 }
 
-                if (header.PageType == PageType.Data && !new SlottedPage(at.Bytes).Validate(out reason))
+                if (header.PageType == PageType.Heap && !new SlottedPage(at.Bytes).Validate(out reason))
                 {
                     problems.Add($"page {number}: {reason}");
                 }

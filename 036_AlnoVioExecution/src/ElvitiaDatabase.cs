@@ -126,7 +126,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         {
             Indexes = table => _indexes[table.Id.Value],
             Statistics = SampledStatistics,
-            CatalogAsOf = transaction => HistoricalCatalog(transaction, creating: true),
+            CatalogAsOf = transaction => HistoricalCatalog(transaction, includeLive: true),
             DemandReachable = DemandReachable,
             Authorizer = new CatalogAuthorizer(Catalog, Engine?.Principal ?? "dbo"),
             MemoryLimit = options.MemoryLimit,
@@ -134,7 +134,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         _reaper = new DroppedObjectReaper(
             Transactions, Retention, _allocator,
             // An object id names the object whatever it is; the registry is what knows which it is.
-            lookup: id =>
+            storage: id =>
             {
                 // A null heap and an empty tree list both mean "nothing of that kind to give
                 // back". They are not an error.
@@ -158,9 +158,9 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                 RecordCatalogRoot();
             },
             // The index's tree, over exactly the pages it drops.
-            treeFor: (table, root) => new BTree(_pool, _mutator, _allocator, table, root),
+            tree: (table, root) => new BTree(_pool, _mutator, _allocator, table, root),
             // The reaper's own settlements, which name a table and an index root.
-            settleIndex: (DroppedIndexPages settled) =>
+            forgetIndex: (DroppedIndexPages settled) =>
             {
                 ObjectId table = settled.Table;
 
@@ -335,7 +335,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         if (_inPagePruning)
             heap.Pruning = _ => new PruningContext(PruningHorizon(), Transactions.CommitLog);
         Vacuum vacuum = new(heap, Transactions, "vacuum(" + table.QualifiedName + ")",
-            horizon: Retention, visibility: _visibility);
+            retention: Retention, visibility: _visibility);
         _vacuums.Add(vacuum);
         Maintenance.Add(vacuum);
     }
@@ -379,7 +379,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
     /// </summary>
     public static ValueTask<ElvitiaDatabase> CreateInMemoryAsync(
         IStorageEnvironment environment, IStorageDevice dataDevice, ElvitiaDatabaseOptions options = default, CancellationToken cancellationToken = default) =>
-        CreateAsync(environment, dataDevice, Normalise(options), ownsEnvironment: false, databaseLock: null, cancellationToken);
+        CreateCoreAsync(environment, dataDevice, Normalise(options), cancellationToken, ownsEnvironment: false, databaseLock: null);
 
     /// <summary>
     /// Begins a fresh database in <paramref name="directoryPath"/>.
@@ -390,10 +390,10 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         DatabaseLock held = DatabaseLock.Acquire(directoryPath);        // no database begins beside a running one
         try
         {
-            FileStorageEnvironment environment = new(directoryPath, pageSize: 4096);
+            FileStorageEnvironment environment = new(directoryPath, sectorSize: 4096);
             IStorageDevice dataDevice = await environment.OpenAsync("data.ddb", StorageOpenMode.CreateNew, cancellationToken)
                 .ConfigureAwait(false);
-            return await CreateAsync(environment, dataDevice, Normalise(options), ownsEnvironment: true, held, cancellationToken).ConfigureAwait(false);
+            return await CreateCoreAsync(environment, dataDevice, Normalise(options), cancellationToken, ownsEnvironment: true, held).ConfigureAwait(false);
         }
         catch { held.Dispose(); throw; }
     }
@@ -428,9 +428,9 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         // fails.
         try
         {
-            FileStorageEnvironment environment = new(directoryPath, pageSize: 4096);
+            FileStorageEnvironment environment = new(directoryPath, sectorSize: 4096);
             IStorageDevice dataDevice = await environment.OpenAsync(
-                "data.ddb", StorageOpenMode.Open, cancellationToken).ConfigureAwait(false);
+                "data.ddb", StorageOpenMode.OpenExisting, cancellationToken).ConfigureAwait(false);
             return await OpenAsync(environment, dataDevice, Normalise(options), ownsEnvironment: true, held, cancellationToken, target).ConfigureAwait(false);
         }
         catch { held.Dispose(); throw; }

@@ -233,7 +233,7 @@ public sealed class ExpressionEvaluator
         return unary.Operator switch
         {
             UnaryOperator.Negate => Negate(operand),
-            UnaryOperator.Plus => operand,
+            UnaryOperator.Identity => operand,
             _ => ElvitiaValue.FromInt64(~operand.AsInt64),
         };
     }
@@ -410,7 +410,7 @@ public sealed class ExpressionEvaluator
         // A pinned access resolved to a slot: read it straight out of the row
         // (ADR 0015 §2.2). The scan already did the decode, so the value is
         // simply where the row says it is.
-        if (access.Mode == JsonAccessMode.Strict && access.PinnedPath is { } pinned &&
+        if (access.Mode == JsonAccessMode.Scalar && access.PinnedPath is { } pinned &&
             access.Source is BoundColumn pinnedColumn &&
             PathLayout.TryGetValue((pinnedColumn.SourceIndex, pinned), out var slot) && slot < row.Length)
         {
@@ -421,7 +421,7 @@ public sealed class ExpressionEvaluator
         var pathValue = Evaluate(access.Path, row);
         // A non-text path yields Undefined, not Null, so the result reads as a missing value, the
         // same as a path that resolves to nothing.
-        if (source.IsNullLike || pathValue.TypeCode != ElvitiaTypeCode.String)
+        if (source.IsNullLike || pathValue.TypeCode != ElvitiaTypeCode.Utf8)
         {
             return ElvitiaValue.Undefined;
         }
@@ -429,7 +429,7 @@ public sealed class ExpressionEvaluator
         var value = JsonPath.Extract(_paths, source, pathValue.AsString);
 
         // In this mode an array or object result reads undefined rather than being returned.
-        if (access.Mode == JsonAccessMode.Strict &&
+        if (access.Mode == JsonAccessMode.Scalar &&
             value.TypeCode is ElvitiaTypeCode.Array or ElvitiaTypeCode.Object)
         {
             return ElvitiaValue.Undefined;
@@ -450,7 +450,7 @@ public sealed class ExpressionEvaluator
         return predicate.Predicate switch
         {
             // Existence: the path resolves to a value - a hole reads undefined.
-            JsonPredicate.Exists => right.TypeCode != ElvitiaTypeCode.String
+            JsonPredicate.PathExists => right.TypeCode != ElvitiaTypeCode.Utf8
                 ? ElvitiaValue.Null
                 : ElvitiaValue.FromBoolean(!JsonPath.Extract(_paths, left, right.AsString).IsUndefined),
             // Containment: every property and element of the needle is in the haystack.
@@ -649,11 +649,11 @@ public sealed class ExpressionEvaluator
     {
         switch (call.Function)
         {
-            case BuiltInFunction.JsonExists:
+            case BuiltInFunction.ExistsPath:
                 {
                     var source = Evaluate(call.Arguments[0], row);
                     var path = Evaluate(call.Arguments[1], row);
-                    if (source.IsNullLike || path.TypeCode != ElvitiaTypeCode.String)
+                    if (source.IsNullLike || path.TypeCode != ElvitiaTypeCode.Utf8)
                     {
                         // Unlike the JSON existence predicate, which gives null-like for a null
                         // source, this function gives FALSE for a null source or a non-text path.
@@ -663,7 +663,7 @@ public sealed class ExpressionEvaluator
                     var found = JsonPath.Extract(_paths, source, path.AsString);
                     return ElvitiaValue.FromBoolean(!found.IsUndefined);
                 }
-            case BuiltInFunction.Typeof:
+            case BuiltInFunction.TypeOf:
                 {
                     var value = Evaluate(call.Arguments[0], row);
                     // Null and Undefined report different names. All three numeric storage types
@@ -674,7 +674,7 @@ public sealed class ExpressionEvaluator
                         ElvitiaTypeCode.Null => "null",
                         ElvitiaTypeCode.Boolean => "boolean",
                         ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Double or ElvitiaTypeCode.Decimal => "number",
-                        ElvitiaTypeCode.String => "string",
+                        ElvitiaTypeCode.Utf8 => "string",
                         ElvitiaTypeCode.Array => "array",
                         ElvitiaTypeCode.Object => "object",
                         ElvitiaTypeCode.Guid => "guid",
@@ -705,7 +705,7 @@ public sealed class ExpressionEvaluator
                     // This counts UTF-16 code units of the string as stored, trailing spaces
                     // included. A non-text argument gives null.
                     var value = Evaluate(call.Arguments[0], row);
-                    if (value.TypeCode != ElvitiaTypeCode.String)
+                    if (value.TypeCode != ElvitiaTypeCode.Utf8)
                     {
                         return ElvitiaValue.Null;
                     }
@@ -717,7 +717,7 @@ public sealed class ExpressionEvaluator
             case BuiltInFunction.Upper:
                 {
                     var value = Evaluate(call.Arguments[0], row);
-                    if (value.TypeCode != ElvitiaTypeCode.String)
+                    if (value.TypeCode != ElvitiaTypeCode.Utf8)
                     {
                         return ElvitiaValue.Null;
                     }
@@ -774,8 +774,8 @@ public sealed class ExpressionEvaluator
                     return ElvitiaValue.FromString(call.Function == BuiltInFunction.Left
                         ? text[..take] : text[^take..]);
                 }
-            case BuiltInFunction.Ltrim:
-            case BuiltInFunction.Rtrim:
+            case BuiltInFunction.LTrim:
+            case BuiltInFunction.RTrim:
             case BuiltInFunction.Trim:
                 {
                     var text = Text(call.Arguments[0], row);
@@ -784,7 +784,7 @@ public sealed class ExpressionEvaluator
                         : ElvitiaValue.FromString(call.Function switch
                         {
                             BuiltInFunction.Trim => text.Trim(),
-                            BuiltInFunction.Ltrim => text.TrimStart(),
+                            BuiltInFunction.LTrim => text.TrimStart(),
                             _ => text.TrimEnd(),
                         });
                 }
@@ -798,7 +798,7 @@ public sealed class ExpressionEvaluator
                         : ElvitiaValue.FromString(from.Length == 0 ? text
                             : text.Replace(from, to, StringComparison.Ordinal));
                 }
-            case BuiltInFunction.Charindex:
+            case BuiltInFunction.CharIndex:
                 {
                     var sought = Text(call.Arguments[0], row);
                     var text = Text(call.Arguments[1], row);
@@ -924,10 +924,10 @@ public sealed class ExpressionEvaluator
                 return IsTrue(Evaluate(call.Arguments[0], row))
                     ? Evaluate(call.Arguments[1], row)
                     : Evaluate(call.Arguments[2], row);
-            case BuiltInFunction.NewGuid:
+            case BuiltInFunction.NewId:
                 // A random GUID.
                 return ElvitiaValue.FromGuid(Guid.NewGuid());
-            case BuiltInFunction.Now:
+            case BuiltInFunction.CurrentTimestamp:
                 // This is read afresh on each evaluation, so rows within one statement can see
                 // different instants.
                 return ElvitiaValue.FromDateTimeOffset(DateTimeOffset.UtcNow);
@@ -938,7 +938,7 @@ public sealed class ExpressionEvaluator
             case BuiltInFunction.Minute:
             case BuiltInFunction.Second:
             case BuiltInFunction.DayOfYear:
-            case BuiltInFunction.Weekday:
+            case BuiltInFunction.DayOfWeek:
                 {
                     var value = Evaluate(call.Arguments[0], row);
                     if (value.IsNullLike || value.TypeCode != ElvitiaTypeCode.DateTimeOffset)
@@ -959,7 +959,7 @@ public sealed class ExpressionEvaluator
                         BuiltInFunction.Minute => utc.Minute,
                         BuiltInFunction.Second => utc.Second,
                         BuiltInFunction.DayOfYear => utc.DayOfYear,
-                        BuiltInFunction.Weekday => (int)utc.DayOfWeek,
+                        BuiltInFunction.DayOfWeek => (int)utc.DayOfWeek,
                         _ => 0,
                     };
                     return ElvitiaValue.FromInt64(part);
@@ -971,7 +971,7 @@ public sealed class ExpressionEvaluator
                 return Identities?.ScopeIdentity is { } scope
                     ? ElvitiaValue.FromInt64(scope)
                     : ElvitiaValue.Null;
-            case BuiltInFunction.Dateadd:
+            case BuiltInFunction.DateAdd:
                 {
                     var part = Evaluate(call.Arguments[0], row);
                     var number = Evaluate(call.Arguments[1], row);
@@ -981,7 +981,7 @@ public sealed class ExpressionEvaluator
                         return ElvitiaValue.Null;
                     }
 
-                    if (part.TypeCode != ElvitiaTypeCode.String ||
+                    if (part.TypeCode != ElvitiaTypeCode.Utf8 ||
                         value.TypeCode != ElvitiaTypeCode.DateTimeOffset)
                     {
                         return ElvitiaValue.Null;
@@ -1050,7 +1050,7 @@ public sealed class ExpressionEvaluator
     private string? Text(BoundExpression expression, Row row)
     {
         var value = Evaluate(expression, row);
-        return value.TypeCode == ElvitiaTypeCode.String ? value.AsString : null;
+        return value.TypeCode == ElvitiaTypeCode.Utf8 ? value.AsString : null;
     }
 
     /// <summary>An integer argument, or null when the argument is null-like or not an integer.</summary>
@@ -1063,7 +1063,7 @@ public sealed class ExpressionEvaluator
     /// <summary>The text CONCAT renders of a value — invariant, so it does not vary with culture.</summary>
     private static string AsText(ElvitiaValue value) => value.TypeCode switch
     {
-        ElvitiaTypeCode.String => value.AsString,
+        ElvitiaTypeCode.Utf8 => value.AsString,
         ElvitiaTypeCode.Int64 => value.AsInt64.ToString(CultureInfo.InvariantCulture),
         ElvitiaTypeCode.Decimal => value.AsDecimal.ToString(CultureInfo.InvariantCulture),
         ElvitiaTypeCode.Double => value.AsDouble.ToString(CultureInfo.InvariantCulture),
@@ -1118,7 +1118,7 @@ public sealed class ExpressionEvaluator
                 {
                     // A JSON target parses text into a document (ADR 0022); any
                     // other value is kept as it is.
-                    if (value.TypeCode != ElvitiaTypeCode.String)
+                    if (value.TypeCode != ElvitiaTypeCode.Utf8)
                     {
                         return value;
                     }
@@ -1143,21 +1143,21 @@ public sealed class ExpressionEvaluator
                     ElvitiaTypeCode.Int64 => ElvitiaValue.FromBoolean(value.AsInt64 != 0),
                     ElvitiaTypeCode.Decimal => ElvitiaValue.FromBoolean(value.AsDecimal != 0m),
                     ElvitiaTypeCode.Double => ElvitiaValue.FromBoolean(value.AsDouble != 0 && !double.IsNaN(value.AsDouble)),
-                    _ when value.TypeCode == ElvitiaTypeCode.String && TryParseBooleanText(value.AsString, out var flag)
+                    _ when value.TypeCode == ElvitiaTypeCode.Utf8 && TryParseBooleanText(value.AsString, out var flag)
                         => ElvitiaValue.FromBoolean(flag),
                     _ => null,
                 };
 
             // Decimal and double inputs truncate toward zero: 2.9 becomes 2, and -2.9 becomes -2.
             // Text must be an invariant-culture integer, so "2.5" does not convert.
-            case SqlTypeKind.BigInt:
+            case SqlTypeKind.Integer:
                 return value.TypeCode switch
                 {
                     ElvitiaTypeCode.Int64 => value,
                     ElvitiaTypeCode.Boolean => ElvitiaValue.FromInt64(value.AsBoolean ? 1 : 0),
                     ElvitiaTypeCode.Decimal => ElvitiaValue.FromInt64((long)value.AsDecimal),
                     ElvitiaTypeCode.Double => ElvitiaValue.FromInt64((long)value.AsDouble),
-                    ElvitiaTypeCode.String when long.TryParse(
+                    ElvitiaTypeCode.Utf8 when long.TryParse(
                         value.AsString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i)
                         => ElvitiaValue.FromInt64(i),
                     _ => null,
@@ -1170,20 +1170,20 @@ public sealed class ExpressionEvaluator
                     ElvitiaTypeCode.Int64 => ElvitiaValue.FromDecimal(value.AsInt64),
                     ElvitiaTypeCode.Boolean => ElvitiaValue.FromDecimal(value.AsBoolean ? 1 : 0),
                     ElvitiaTypeCode.Double => ElvitiaValue.FromDecimal((decimal)value.AsDouble),
-                    ElvitiaTypeCode.String when decimal.TryParse(
+                    ElvitiaTypeCode.Utf8 when decimal.TryParse(
                         value.AsString, NumberStyles.Float, CultureInfo.InvariantCulture, out var m)
                         => ElvitiaValue.FromDecimal(m),
                     _ => null,
                 };
 
-            case SqlTypeKind.Double:
+            case SqlTypeKind.Float:
                 return value.TypeCode switch
                 {
                     ElvitiaTypeCode.Double => value,
                     ElvitiaTypeCode.Int64 => ElvitiaValue.FromDouble(value.AsInt64),
                     ElvitiaTypeCode.Boolean => ElvitiaValue.FromDouble(value.AsBoolean ? 1 : 0),
                     ElvitiaTypeCode.Decimal => ElvitiaValue.FromDouble((double)value.AsDecimal),
-                    ElvitiaTypeCode.String when double.TryParse(
+                    ElvitiaTypeCode.Utf8 when double.TryParse(
                         value.AsString, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)
                         => ElvitiaValue.FromDouble(d),
                     _ => null,
@@ -1193,7 +1193,7 @@ public sealed class ExpressionEvaluator
                 return value.TypeCode switch
                 {
                     ElvitiaTypeCode.DateTimeOffset => value,
-                    ElvitiaTypeCode.String when TryParseTemporalText(value.AsString) is { } parsed =>
+                    ElvitiaTypeCode.Utf8 when TryParseTemporalText(value.AsString) is { } parsed =>
                         ElvitiaValue.FromDateTimeOffset(parsed),
                     _ => null,
                 };
@@ -1202,7 +1202,7 @@ public sealed class ExpressionEvaluator
                 return value.TypeCode switch
                 {
                     ElvitiaTypeCode.Guid => value,
-                    ElvitiaTypeCode.String when Guid.TryParse(value.AsString, out var guid)
+                    ElvitiaTypeCode.Utf8 when Guid.TryParse(value.AsString, out var guid)
                         => ElvitiaValue.FromGuid(guid),
                     _ => null,
                 };
@@ -1222,7 +1222,7 @@ public sealed class ExpressionEvaluator
     private static string Stringify(ElvitiaValue value) => value.TypeCode switch
     {
         ElvitiaTypeCode.Boolean => value.AsBoolean ? "1" : "0",
-        ElvitiaTypeCode.String => value.AsString,
+        ElvitiaTypeCode.Utf8 => value.AsString,
         _ => value.ToString(),
     };
 
@@ -1387,10 +1387,10 @@ public sealed class ExpressionEvaluator
         {
             BinaryOperator.Equal => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) == 0),
             BinaryOperator.NotEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) != 0),
-            BinaryOperator.LessThan => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) < 0),
-            BinaryOperator.LessThanOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) <= 0),
-            BinaryOperator.GreaterThan => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) > 0),
-            BinaryOperator.GreaterThanOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) >= 0),
+            BinaryOperator.Less => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) < 0),
+            BinaryOperator.LessOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) <= 0),
+            BinaryOperator.Greater => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) > 0),
+            BinaryOperator.GreaterOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) >= 0),
             _ => Arithmetic(binary.Operator, leftValue, rightValue),
         };
     }
@@ -1421,7 +1421,7 @@ public sealed class ExpressionEvaluator
     {
         // String concatenation is checked before the numeric family test. This means 'a' + 'b' is
         // 'ab', while 'a' + 1 is null-like.
-        if (op == BinaryOperator.Add && a.TypeCode == ElvitiaTypeCode.String && b.TypeCode == ElvitiaTypeCode.String)
+        if (op == BinaryOperator.Add && a.TypeCode == ElvitiaTypeCode.Utf8 && b.TypeCode == ElvitiaTypeCode.Utf8)
         {
             return ElvitiaValue.FromString(a.AsString + b.AsString);
         }
@@ -1456,9 +1456,9 @@ public sealed class ExpressionEvaluator
         BinaryOperator.Multiply => ElvitiaValue.FromInt64(a * b),
         BinaryOperator.Divide => b == 0 ? ElvitiaValue.Null : ElvitiaValue.FromInt64(a / b),
         BinaryOperator.Modulo => b == 0 ? ElvitiaValue.Null : ElvitiaValue.FromInt64(a % b),
-        BinaryOperator.BitAnd => ElvitiaValue.FromInt64(a & b),
-        BinaryOperator.BitOr => ElvitiaValue.FromInt64(a | b),
-        BinaryOperator.BitXor => ElvitiaValue.FromInt64(a ^ b),
+        BinaryOperator.BitwiseAnd => ElvitiaValue.FromInt64(a & b),
+        BinaryOperator.BitwiseOr => ElvitiaValue.FromInt64(a | b),
+        BinaryOperator.BitwiseXor => ElvitiaValue.FromInt64(a ^ b),
         _ => ElvitiaValue.Null,
     };
 
@@ -1544,7 +1544,7 @@ public sealed class ExpressionEvaluator
         var operand = Evaluate(like.Operand, row);
         var pattern = Evaluate(like.Pattern, row);
         if (operand.IsNullLike || pattern.IsNullLike ||
-            operand.TypeCode != ElvitiaTypeCode.String || pattern.TypeCode != ElvitiaTypeCode.String)
+            operand.TypeCode != ElvitiaTypeCode.Utf8 || pattern.TypeCode != ElvitiaTypeCode.Utf8)
         {
             return ElvitiaValue.Null;
         }
@@ -1559,7 +1559,7 @@ public sealed class ExpressionEvaluator
             // An ESCAPE value must be a single-character string. Anything else falls back to the
             // same '\0' that is used when there is no ESCAPE clause.
             var escaped = Evaluate(like.Escape, row);
-            escape = escaped.TypeCode == ElvitiaTypeCode.String && escaped.AsString.Length == 1
+            escape = escaped.TypeCode == ElvitiaTypeCode.Utf8 && escaped.AsString.Length == 1
                 ? escaped.AsString[0]
                 : '\0';
         }
@@ -1576,7 +1576,7 @@ public sealed class ExpressionEvaluator
         ElvitiaTypeCode.Undefined or ElvitiaTypeCode.Null => ValueFamily.Null,
         ElvitiaTypeCode.Boolean => ValueFamily.Boolean,
         ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Double or ElvitiaTypeCode.Decimal => ValueFamily.Number,
-        ElvitiaTypeCode.String => ValueFamily.Text,
+        ElvitiaTypeCode.Utf8 => ValueFamily.Text,
         ElvitiaTypeCode.Binary => ValueFamily.Binary,
         ElvitiaTypeCode.Guid => ValueFamily.Guid,
         ElvitiaTypeCode.DateTimeOffset => ValueFamily.Timestamp,

@@ -299,7 +299,7 @@ public sealed class ForeignKeys
             }
 
             // A row this snapshot cannot see is left alone.
-            if (!heap.TryReadVisible(System, rid, transaction.Snapshot, _commitLog, ref buffer))
+            if (!heap.TryReadVisible(System, rid, transaction.Snapshot, _commitLog, out buffer))
             {
                 continue;
             }
@@ -379,7 +379,7 @@ public sealed class ForeignKeys
 
             // The row's own dependents are enforced where the row can
             // still be read; the row is deleted either way.
-            if (heap.TryReadVisible(System, rid, transaction.Snapshot, _commitLog, ref buffer))
+            if (heap.TryReadVisible(System, rid, transaction.Snapshot, _commitLog, out buffer))
             {
                 EnforceParent(child, buffer, transaction, rid, visited: visited);
             }
@@ -497,7 +497,7 @@ public sealed class ForeignKeys
     {
         VersionPresence presence = heap.Probe(System, rid, transaction.Snapshot, _commitLog);
         // Every presence other than Absent and HardDelete counts as a row being there.
-        return presence is not (VersionPresence.Absent or VersionPresence.HardDelete);
+        return presence is not (VersionPresence.Missing or VersionPresence.HardDelete);
     }
 
     private static string Describe(IReadOnlyList<ElvitiaValue> key) =>

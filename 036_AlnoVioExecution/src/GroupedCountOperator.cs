@@ -77,7 +77,7 @@ public sealed class GroupedCountOperator : QueryOperator
         {
             RowsSeen = _heap.CountInt64ColumnDense(
                 _token, _transaction.Snapshot, _commitLog, slot,
-                _dense, _denseSeen, _denseOrder, _counts, _order, ref _nullCount,
+                _dense, _denseSeen, _denseOrder, _counts, _order, out _nullCount,
                 _transaction.Interrupt);
             _hasNull = _nullCount > 0;
         }
@@ -90,8 +90,8 @@ public sealed class GroupedCountOperator : QueryOperator
             RowsSeen++;
             // A missing value, a null-like value and a non-BIGINT value all count toward the
             // single NULL group.
-            if (!RecordAccessor.TryGetValue(record, schema!, _groupColumn.Path, ref value) ||
-                value.IsNullLike || value.TypeCode != ElvitiaTypeCode.BigInt)
+            if (!RecordAccessor.TryGetValue(record, schema!, _groupColumn.Path, out value) ||
+                value.IsNullLike || value.TypeCode != ElvitiaTypeCode.Int64)
             { _hasNull = true; _nullCount++; return true; }
             AddKey(value.AsInt64);
             return true;

@@ -84,7 +84,7 @@ public sealed class HeapScanOperator : QueryOperator
 
         SqlTypeKind kind = _table.Columns[slot].Type.Kind;
         // Only the Int kind counts; other numeric kinds return false.
-        return kind == SqlTypeKind.Int;
+        return kind == SqlTypeKind.Integer;
     }
 
     /// <summary>
@@ -329,7 +329,7 @@ public sealed class HeapScanOperator : QueryOperator
             {
                 key = ReadSortSlot(record, schema, keySlot, spilled);
                 // A non-string key still goes into the projected row; only its text entry is null.
-                text = key.TypeCode == Values.ElvitiaTypeCode.String ? key.AsString : null;
+                text = key.TypeCode == Values.ElvitiaTypeCode.Utf8 ? key.AsString : null;
             }
             collectedTexts[count] = text;
             var row = new ElvitiaValue[projectWidth];
@@ -411,7 +411,7 @@ public sealed class HeapScanOperator : QueryOperator
             else
             {
                 ElvitiaValue strValue = ReadSortSlot(record, schema, stringSlot, null);
-                text = strValue.TypeCode == ElvitiaTypeCode.String ? strValue.AsString : null;
+                text = strValue.TypeCode == ElvitiaTypeCode.Utf8 ? strValue.AsString : null;
             }
 
             collectedIds[count] = id;
@@ -480,7 +480,7 @@ public sealed class HeapScanOperator : QueryOperator
             else
             {
                 ElvitiaValue key = ReadSortSlot(record, schema, keySlot, spilled);
-                if (key.TypeCode == ElvitiaTypeCode.String)
+                if (key.TypeCode == ElvitiaTypeCode.Utf8)
                 {
                     arena.AddString(key.AsString);
                 }

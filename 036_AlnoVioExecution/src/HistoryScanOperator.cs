@@ -84,7 +84,7 @@ public sealed class HistoryScanOperator : QueryOperator
     {
         HistorySlice.All => "ALL",
         HistorySlice.ContainedIn => $"CONTAINED IN ({Instant(_fromTicks)}, {Instant(_toTicks)})",
-        HistorySlice.BetweenAnd => $"BETWEEN {Instant(_fromTicks)} AND {Instant(_toTicks)}",
+        HistorySlice.Between => $"BETWEEN {Instant(_fromTicks)} AND {Instant(_toTicks)}",
         _ => $"FROM {Instant(_fromTicks)} TO {Instant(_toTicks)}",
     };
     /// <summary>

@@ -84,7 +84,7 @@ public static class IndexBuilder
             // The copy gets a fresh Indexes list, so the original table keeps its old list if
             // anything below throws.
             CatalogTable updated = table with { };
-            updated.Indexes = [.. table.Indexes, definition];
+            updated = updated with { Indexes = [.. table.Indexes, definition] };
 
             // The write lock spans both the check and the publication, so no write can slip in
             // between them.
@@ -202,7 +202,7 @@ public static class IndexBuilder
     private static void Backfill(PathIndex index, CatalogTable table, HeapFile heap)
     {
         // The token grants access to this table only.
-        AccessToken token = AccessToken.Grant([table.Id]);
+        AccessToken token = AccessToken.Grant([table.Id], [table.Id]);
 
         List<ElvitiaValue[]> keys = new(1024);
         List<Rid> rids = new(1024);
@@ -251,7 +251,7 @@ public static class IndexBuilder
         HashSet<byte[]> seen = new(KeyBytes.Instance);
         // This scan is snapshot-bound, unlike the backfill, so only rows visible to the building
         // transaction are compared.
-        AccessToken token = AccessToken.Grant([table.Id]);
+        AccessToken token = AccessToken.Grant([table.Id], [table.Id]);
         heap.Scan(ref token, transaction.Snapshot, commitLog, (_, record) =>
         {
             ElvitiaValue[] key = KeyOf(record, paths, heap.Schema);
@@ -279,7 +279,7 @@ public static class IndexBuilder
         IReadOnlyList<PathId> paths, PathIndex index, HeapFile heap, TransactionManager transactions)
     {
         using ElvitiaTransaction transaction = transactions.BeginTransaction(ElvitiaIsolationLevel.ReadCommitted, true);
-        AccessToken token = AccessToken.Grant([table.Id]);
+        AccessToken token = AccessToken.Grant([table.Id], [table.Id]);
         CommitLog commitLog = transactions.CommitLog;
         byte[]? current = null;
         Rid firstSeen = Rid.None;
@@ -294,7 +294,7 @@ public static class IndexBuilder
             }
             // The probe uses a snapshot taken under the write lock, so it also sees rows committed
             // during the backfill.
-            if (heap.Probe(in token, rid, transaction.Snapshot, commitLog) is VersionPresence.Absent or VersionPresence.Dead)
+            if (heap.Probe(in token, rid, transaction.Snapshot, commitLog) is VersionPresence.Missing or VersionPresence.Dead)
             {
                 continue;
             }

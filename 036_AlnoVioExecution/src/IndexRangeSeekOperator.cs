@@ -384,13 +384,13 @@ public sealed class IndexRangeSeekOperator : QueryOperator
                         // Only a leading UTF-8 string or Int64 key decodes in place. Any other
                         // key, or a failed decode, sends the whole row to the heap build.
                         if (single && index == 0
-                            && KeyEncoder.TryDecodeLeadingUtf8(key, ref strKey, ref consumed))
+                            && KeyEncoder.TryDecodeLeadingUtf8(key, out strKey, out consumed))
                         {
                             keyValue = ElvitiaValue.FromTrustedString(strKey!);
                             haveKey = true;
                         }
                         else if (single && index == 0
-                            && KeyEncoder.TryDecodeLeadingInt64(key, ref longKey, ref consumed))
+                            && KeyEncoder.TryDecodeLeadingInt64(key, out longKey, out consumed))
                         {
                             keyValue = ElvitiaValue.FromInt64(longKey);
                             haveKey = true;
@@ -404,7 +404,7 @@ public sealed class IndexRangeSeekOperator : QueryOperator
 
                     values[s] = keyValue;
                 }
-                else if (!CoveringCodec.TryReadAt(cells, index, ref values[s]))
+                else if (!CoveringCodec.TryReadAt(cells, index, out values[s]))
                 {
                     // An unreadable covering cell also abandons the in-place row, and the heap
                     // build replaces any slots already filled.

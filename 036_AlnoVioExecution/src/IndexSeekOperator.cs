@@ -1,4 +1,3 @@
-using AlnoVio.Errors;
 using AlnoVio.Heap;
 using AlnoVio.Indexing;
 using AlnoVio.Primitives;

@@ -1,4 +1,3 @@
-using AlnoVio.Core.Diagnostics;
 using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Binding;
 namespace AlnoVio.Execution;
@@ -63,8 +62,8 @@ public sealed class NestedLoopJoinOperator : QueryOperator
         // RowCost(_rightWidth).
         Budget?.Reserve(buffered.Count * MemoryBudget.RowCost(_rightWidth));
         var rightPadding = Row.Padding(_rightWidth);
-        var keepsLeft = _kind == JoinKind.LeftOuter || _kind == JoinKind.FullOuter;
-        var keepsRight = _kind == JoinKind.RightOuter || _kind == JoinKind.FullOuter;
+        var keepsLeft = _kind == JoinKind.Left || _kind == JoinKind.Full;
+        var keepsRight = _kind == JoinKind.Right || _kind == JoinKind.Full;
         // Match flags are indexed like buffered. They are needed only when unmatched right rows
         // must be emitted at the end.
         var rightMatched = keepsRight ? new bool[buffered.Count] : Array.Empty<bool>();

@@ -168,8 +168,8 @@ public sealed class OpenJsonOperator : QueryOperator
     private static long TypeCodeOf(ElvitiaValue value) => value.TypeCode switch
     {
         ElvitiaTypeCode.Null => 0,
-        ElvitiaTypeCode.Int32 or ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Decimal or ElvitiaTypeCode.Double => 1,
-        ElvitiaTypeCode.String or ElvitiaTypeCode.WeakString or ElvitiaTypeCode.BoundedString => 2,
+        ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Decimal or ElvitiaTypeCode.Double => 1,
+        ElvitiaTypeCode.Utf8 or ElvitiaTypeCode.Utf8 or ElvitiaTypeCode.Utf8 => 2,
         ElvitiaTypeCode.Boolean => 3,
         ElvitiaTypeCode.Array => 4,
         ElvitiaTypeCode.Object => 5,

@@ -1,4 +1,3 @@
-using AlnoVio.Core.Diagnostics;
 using AlnoVio.Sql.Binding;
 using AlnoVio.Values;
 namespace AlnoVio.Execution;

@@ -88,7 +88,7 @@ public sealed class PathIndexRebuilder : IMaintenanceTask
 
         Stopwatch clock = Stopwatch.StartNew();
         // The token grants access to this collection only.
-        AccessToken token = AccessToken.Grant([pending.Table.Id]);
+        AccessToken token = AccessToken.Grant([pending.Table.Id], [pending.Table.Id]);
         PageId page = pending.Page;
         int scanned = 0;
         Xid max = pending.MaxXmin;

@@ -5,7 +5,6 @@ using AlnoVio.Records;
 using AlnoVio.Security;
 using AlnoVio.Sql.Binding;
 using AlnoVio.Sql.Catalog;
-using AlnoVio.Sql.ElvitiaPath;
 using AlnoVio.Transactions;
 using AlnoVio.Values;
 

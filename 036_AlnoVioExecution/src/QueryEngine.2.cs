@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
-using AlnoVio.Core;
 using AlnoVio.Heap;
 using AlnoVio.Primitives;
 using AlnoVio.Security;
@@ -209,7 +208,7 @@ public sealed partial class QueryEngine
 
     private static DateTimeOffset? InstantIn(TableReference reference) => reference switch
     {
-        NamedTableReference { Temporal: { Kind: TemporalKind.SystemTime, Start: LiteralExpression start } } =>
+        NamedTableReference { Temporal: { Kind: TemporalKind.AsOf, Start: LiteralExpression start } } =>
             InstantOf(start),
         JoinTableReference join => InstantIn(join.Left) ?? InstantIn(join.Right),
         ApplyTableReference apply => InstantIn(apply.Left) ?? InstantIn(apply.Right),
@@ -262,7 +261,7 @@ public sealed partial class QueryEngine
     private static Dictionary<int, string> Aliases(BoundCommand? command)
     {
         var aliases = new Dictionary<int, string>();
-        Collect(command, aliases);
+        CollectAliases(command, aliases);
         return aliases;
     }
 
@@ -294,8 +293,8 @@ public sealed partial class QueryEngine
         for (int i = 0; i < required.Count; i++)
         {
             RequiredPrivilege r = required[i];
-            if ((r.Privileges & ObjectPrivilege.Select) != 0) reads[readCount++] = r.Object.Id;
-            if ((r.Privileges & (ObjectPrivilege.Insert | ObjectPrivilege.Update | ObjectPrivilege.Delete)) != 0)
+            if ((r.Privileges & PrivilegeFlags.Select) != 0) reads[readCount++] = r.Object.Id;
+            if ((r.Privileges & (PrivilegeFlags.Insert | PrivilegeFlags.Update | PrivilegeFlags.Delete)) != 0)
                 writes[writeCount++] = r.Object.Id;
         }
         return AccessToken.Grant(reads[..readCount], writes[..writeCount]);

@@ -131,7 +131,7 @@ public sealed partial class QueryEngine
 		}
 
 		return new HistoryScanOperator(
-			_heaps(table), table, transaction, _transactions.CommitLog, token,
+			_heaps(table), table, transaction, _transactions.CommitLog, token ?? AccessToken.None,
 			slice, start, end);
 	}
 
@@ -144,7 +144,7 @@ public sealed partial class QueryEngine
 		}
 		// Strings are parsed with the invariant culture and round-trip kind, so the same text
 		// gives the same instant whatever the machine's culture is.
-		if (value.TypeCode == ElvitiaTypeCode.String &&
+		if (value.TypeCode == ElvitiaTypeCode.Utf8 &&
 			DateTimeOffset.TryParse(value.AsString, System.Globalization.CultureInfo.InvariantCulture,
 				System.Globalization.DateTimeStyles.RoundtripKind, out DateTimeOffset parsed))
 		{
@@ -417,7 +417,7 @@ public sealed partial class QueryEngine
 				// This applies only while the plan is still a bare heap scan, so a seek or ordered
 				// scan chosen below rules the shortcut out.
 				plan = new CountVisibleOperator(_heaps(analyticsTable), analyticsTable,
-					transaction, _transactions.CommitLog, token, width);
+					transaction, _transactions.CommitLog, token ?? AccessToken.None, width);
 			}
 			// And GROUP BY one column of it: the common companion query, from
 			// no content at all, answered from an index on the column when one
@@ -428,7 +428,7 @@ public sealed partial class QueryEngine
 				plan is HeapScanOperator &&
 				IsBareCountStar(rewriter.Aggregates) &&
 				select.GroupBy is [BoundColumn { SourceIndex: var sourceIndex,
-					Column: { Type.Kind: SqlTypeKind.Path } } by] &&
+					Column: { Type.Kind: SqlTypeKind.Integer } } by] &&
 				sourceIndex == select.Sources[0].Index)
 			{
 				// A plain grouped count orders its groups by key. With an ORDER
@@ -440,13 +440,13 @@ public sealed partial class QueryEngine
 				{
 					plan = new IndexGroupedCountOperator(
 						_heaps(groupTable), analyticsIndex, groupTable, by.Column, transaction,
-						_transactions.CommitLog, token, width, keyOrder);
+						_transactions.CommitLog, token ?? AccessToken.None, width, keyOrder);
 				}
 				else
 				{
 					plan = new GroupedCountOperator(
 						_heaps(groupTable), groupTable, by.Column, transaction,
-						_transactions.CommitLog, token, width, keyOrder);
+						_transactions.CommitLog, token ?? AccessToken.None, width, keyOrder);
 				}
 			}
 			else
@@ -505,7 +505,7 @@ public sealed partial class QueryEngine
 				if (value is not null)
 				{
 					BoundSortKey key = rewritten[i];
-					key.Value = rewriter.Visit(value);
+					key = key with { Value = rewriter.Visit(value) };
 					rewritten[i] = key;
 				}
 			}
@@ -657,7 +657,7 @@ public sealed partial class QueryEngine
 
 		QueryOperator plan = select.From is null
 			? new SingleRowOperator()
-			: BuildFrom(select.From, transaction, evaluator, token,
+			: BuildFrom(select.From, transaction, evaluator, token ?? AccessToken.None,
 				pushdown.ToSource, placement.AtJoin, pushdown.BeforeRebase, placement.BeforeRebase,
 				maskColumns ? facts.DocumentSources : null,
 				maskColumns ? facts.ReadColumns : null);

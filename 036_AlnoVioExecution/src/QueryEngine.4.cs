@@ -70,7 +70,7 @@ public sealed partial class QueryEngine
                 number = value.AsInt64;
                 return true;
 
-            case ElvitiaTypeCode.Float64:
+            case ElvitiaTypeCode.Double:
                 number = value.AsDouble;
                 return true;
 
@@ -141,10 +141,10 @@ public sealed partial class QueryEngine
 
         if (predicate is not BoundBinary
             {
-                Operator: BinaryOperator.LessThan or
-                BinaryOperator.LessThanOrEqual or
-                BinaryOperator.GreaterThan or
-                BinaryOperator.GreaterThanOrEqual
+                Operator: BinaryOperator.Less or
+                BinaryOperator.LessOrEqual or
+                BinaryOperator.Greater or
+                BinaryOperator.GreaterOrEqual
             } binary)
         {
             yield break;
@@ -179,10 +179,10 @@ public sealed partial class QueryEngine
     /// </summary>
     private static BinaryOperator Flip(BinaryOperator comparison) => comparison switch
     {
-        BinaryOperator.LessThan => BinaryOperator.GreaterThan,
-        BinaryOperator.LessThanOrEqual => BinaryOperator.GreaterThanOrEqual,
-        BinaryOperator.GreaterThan => BinaryOperator.LessThan,
-        BinaryOperator.GreaterThanOrEqual => BinaryOperator.LessThanOrEqual,
+        BinaryOperator.Less => BinaryOperator.Greater,
+        BinaryOperator.LessOrEqual => BinaryOperator.GreaterOrEqual,
+        BinaryOperator.Greater => BinaryOperator.Less,
+        BinaryOperator.GreaterOrEqual => BinaryOperator.LessOrEqual,
         _ => comparison
     };
 
@@ -397,7 +397,7 @@ public sealed partial class QueryEngine
         }
 
         BoundExpression? kept = null;
-        foreach (var conjunct in EquijoinKeys.Conjuncts(residual))
+        foreach (var conjunct in Optimization.EquijoinKeys.Conjuncts(residual))
         {
             if (!IsSafeTypedSeekEquality(conjunct, covered, table, evaluator))
             {
@@ -455,7 +455,7 @@ public sealed partial class QueryEngine
         switch (seek.Type.Kind)
         {
             case SqlTypeKind.String:
-            case SqlTypeKind.Enum:
+            // case SqlTypeKind.Enum: (another version's kind; none of the current kinds is an enum)
                 return false;
         }
 
@@ -639,7 +639,7 @@ public sealed partial class QueryEngine
 
     /// <summary>
     /// The sources whose document column a select reads other than as the source of a pinned
-    /// extraction in <see cref="JsonAccessMode.Xml"/> mode, or null when the select holds a subquery.
+    /// extraction in <see cref="JsonAccessMode.Scalar"/> mode, or null when the select holds a subquery.
     /// </summary>
     private static HashSet<int>? DocumentSources(
         BoundSelect select,
@@ -667,7 +667,7 @@ public sealed partial class QueryEngine
                     case BoundSubquery:
                         return null;
 
-                    case BoundJsonAccess { Mode: JsonAccessMode.Xml, PinnedPath: { } path } access
+                    case BoundJsonAccess { Mode: JsonAccessMode.Scalar, PinnedPath: { } path } access
                         when access.Source is BoundColumn { SourceIndex: var source } &&
                              reachableByIndex.TryGetValue(source, out var sourceTable) &&
                              Pinning(sourceTable, path) is not null:

@@ -23,7 +23,7 @@ public sealed partial class QueryEngine
         // A top-level OPENJSON has no left input. It shreds once over a single empty row and is
         // never outer.
         if (item is BoundFromSource { Source.Shred: { } shred }) {
-            return new OpenJsonOperator(new SingleRowOperator(), shred, evaluator, _catalog.Paths, outer: false);
+            return new OpenJsonOperator(new SingleRowOperator(), shred, evaluator, _catalog.Paths, keepsUnmatched: false);
         }
 
         if (item is BoundFromSource scan) {
@@ -31,7 +31,7 @@ public sealed partial class QueryEngine
             QueryOperator op;
             switch (source) {
             case { MultiStatementTvf: { } multiStatementTvf }: {
-                op = new MultiStatementTvfOperator(multiStatementTvf, evaluator, parameters => RunMultiStatementTvf(multiStatementTvf, parameters, transaction));
+                op = new MultiStatementTvfOperator(multiStatementTvf, evaluator, parameters => RunMultiStatementTvf(multiStatementTvf.Function, parameters, transaction));
                 break;
             }
             case { ExternalTvf: { } externalTvf }: {
@@ -49,11 +49,12 @@ public sealed partial class QueryEngine
                 break;
             }
             case { Query: { } derived }: {
-                op = PlanQuery(derived, outer: null, transaction, evaluator, token);
+                op = PlanQuery(derived, null, transaction, evaluator, token, 0);
                 break;
             }
-            // A temporal clause of kind Current falls through to the plain heap scan.
-            case { Temporal: { Kind: not TemporalKind.Current } temporal }: {
+            // Any temporal clause reads history; without one the source falls through to the plain
+            // heap scan.
+            case { Temporal: { } temporal }: {
                 op = HistoryScan(source.Table, temporal, transaction, token);
                 break;
             }
@@ -61,7 +62,7 @@ public sealed partial class QueryEngine
                 // When documentSources is null, every heap scan materialises the document.
                 op = new HeapScanOperator(_heaps(source.Table), source.Table, transaction, _transactions.CommitLog,
                     token,
-                    materialisesDocument: documentSources is null || documentSources.Contains(source.Index),
+                    materialiseDocument: documentSources is null || documentSources.Contains(source.Index),
                     columnMask: MaskFor(source.Table, source.Index, readColumns));
                 break;
             }
@@ -121,9 +122,9 @@ public sealed partial class QueryEngine
                     : new FilterOperator(lookup, ConjoinResiduals(equijoin.Residuals), evaluator);
             }
 
-            // buildRight is true under the same condition as streamsRight.
+            // The right side is built (buildLeft false) under the same condition as streamsRight.
             var hash = new HashJoinOperator(left, right, equijoin.Pairs, leftWidth, rightWidth,
-                buildRight: onFirst > 0 && onSecond > 0 && onFirst < onSecond);
+                buildLeft: !(onFirst > 0 && onSecond > 0 && onFirst < onSecond));
             return equijoin.Residuals.Count == 0
                 ? hash
                 : new FilterOperator(hash, ConjoinResiduals(equijoin.Residuals), evaluator);
@@ -191,14 +192,14 @@ public sealed partial class QueryEngine
             // The right plan operator is dropped here; only its table, column mask and document
             // flag are reused. The left plan streams and probes the index once per row.
             return new IndexLookupJoinOperator(leftPlan, _heaps(scan.Table), scan.Table, index, slots,
-                equijoin.Pairs, lookupsAreRight: true, transaction, _transactions.CommitLog,
-                token, materialisesDocument: scan.MaterialisesDocument, scan.ColumnMask);
+                equijoin.Pairs, lookupIsRight: true, transaction, _transactions.CommitLog,
+                token, materialiseDocument: scan.MaterialisesDocument, scan.ColumnMask);
         }
 
         if (lookupLeft is (var leftScan, var leftIndex, var leftSlots)) {
             return new IndexLookupJoinOperator(rightPlan, _heaps(leftScan.Table), leftScan.Table, leftIndex,
-                leftSlots, equijoin.Pairs, lookupsAreRight: false, transaction, _transactions.CommitLog,
-                token, materialisesDocument: leftScan.MaterialisesDocument, leftScan.ColumnMask);
+                leftSlots, equijoin.Pairs, lookupIsRight: false, transaction, _transactions.CommitLog,
+                token, materialiseDocument: leftScan.MaterialisesDocument, leftScan.ColumnMask);
         }
         return null;
     }
@@ -414,8 +415,8 @@ public sealed partial class QueryEngine
         => PredicatePushdown.Plan(select).BeforeRebase;
 
     private JoinOrder.Model OrderingModel(IReadOnlyDictionary<int, BoundExpression> filters) => new(
-        rowsOf: source => RowsOf(source, filters),
-        distinctValuesOf: (source, column) => DistinctOf(source, column));
+        RowsOf: source => RowsOf(source, filters),
+        DistinctOf: (source, column) => DistinctOf(source, column));
 
     /// <summary>
     /// The rows a table-valued function returns for one binding of its arguments (<c>CROSS APPLY fn(...)</c>,
@@ -444,7 +445,7 @@ public sealed partial class QueryEngine
             evaluator.Parameters[name] = value;
         }
 
-        RunMultiStatementTvfStatements(function, function.Body, table, output, rows, functionParameters, declarations, evaluator, transaction);
+        RunMultiStatementTvfStatements(function, function.Body, table, output, rows, functionParameters, declarations, evaluator, transaction, insideLoop: false);
         return rows;
     }
 }

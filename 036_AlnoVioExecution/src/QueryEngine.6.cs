@@ -1,5 +1,4 @@
 using AlnoVio.Primitives;
-using AlnoVio.Exceptions;
 using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Binding;
 using AlnoVio.Sql.Catalog;
@@ -256,16 +255,16 @@ public sealed partial class QueryEngine
         SqlType target,
         IReadOnlyDictionary<string, SqlType> types)
     {
-        var binder = new Binder(_catalog, SqlWriter.Write(expression), variableTypes: types);
+        var binder = new Binder(_catalog, SqlWriter.Write(expression), declaredParameters: types);
         var bound = binder.BindExpressionPublic(expression);
         // The first diagnostic supplies the exception message, and all diagnostics travel with it.
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(binder.Diagnostics[0].Message, binder.Diagnostics);
-        if (TypeSystem.Coerce(bound.Type, target) == CoercionResult.Invalid)
+        if (TypeSystem.Coerce(bound.Type, target) == CoercionResult.Impossible)
             throw new InvalidOperationException($"{bound.Type} cannot be stored as {target}");
         // An exact coercion keeps the bound expression as is; any other valid coercion wraps it in
         // a conversion to the target type.
-        return TypeSystem.Coerce(bound.Type, target) == CoercionResult.Exact
+        return TypeSystem.Coerce(bound.Type, target) == CoercionResult.Identity
             ? bound
             : new BoundConversion(bound.Span, target, bound, true, false);
     }
@@ -275,7 +274,7 @@ public sealed partial class QueryEngine
         IReadOnlyDictionary<string, SqlType> types)
     {
         // Conditions are bound without coercion to a target type.
-        var binder = new Binder(_catalog, SqlWriter.Write(expression), variableTypes: types);
+        var binder = new Binder(_catalog, SqlWriter.Write(expression), declaredParameters: types);
         var bound = binder.BindExpressionPublic(expression);
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(binder.Diagnostics[0].Message, binder.Diagnostics);
@@ -303,7 +302,7 @@ public sealed partial class QueryEngine
         // A unique index on exactly this one column (name matched case-insensitively) makes every
         // row distinct. So the row count, at least 1, is used instead of the column statistics.
         if (!table.Indexes.Any(index => index.IsUnique && index.Columns.Count == 1 &&
-            string.Equals(index.Columns[0].Name, column.Column.Name, StringComparison.OrdinalIgnoreCase)))
+            string.Equals(index.Columns[0].Column, column.Column.Name, StringComparison.OrdinalIgnoreCase)))
             return stats.DistinctOf(column.Column.Path);
         return Math.Max(1, stats.EstimatedRows);
     }
@@ -327,7 +326,7 @@ public sealed partial class QueryEngine
         if (source?.Table is not { } table || Statistics is null) return null;
         var stats = Statistics(table);
         if (!table.Indexes.Any(index => index.IsUnique && index.Columns.Count == 1 &&
-            string.Equals(index.Columns[0].Name, column.Column.Name, StringComparison.OrdinalIgnoreCase)))
+            string.Equals(index.Columns[0].Column, column.Column.Name, StringComparison.OrdinalIgnoreCase)))
             return stats.DistinctOf(column.Column.Path);
         return Math.Max(1, stats.EstimatedRows);
     }
@@ -380,14 +379,14 @@ public sealed partial class QueryEngine
     /// </summary>
     private long Constant(BoundExpression expression) => expression switch
     {
-        BoundLiteral { Value: { TypeCode: ElvitiaTypeCode.Integer } literal } => literal.AsInt64,
+        BoundLiteral { Value: { TypeCode: ElvitiaTypeCode.Int64 } literal } => literal.AsInt64,
         BoundParameter parameter when TryIntegralParameter(parameter.Name, out var value) => value,
         _ => throw new ElvitiaQueryException("TOP must be a whole number")
     };
 
     private long ConstantFromSyntax(Expression expression) => expression switch
     {
-        LiteralExpression { Value.TypeCode: ElvitiaTypeCode.Integer, Value: var literal } => literal.AsInt64,
+        LiteralExpression { Value.TypeCode: ElvitiaTypeCode.Int64, Value: var literal } => literal.AsInt64,
         ParameterExpression parameter when TryIntegralParameter(parameter.Name, out var value) => value,
         _ => throw new ElvitiaQueryException("OFFSET and FETCH must be whole numbers")
     };
@@ -399,14 +398,14 @@ public sealed partial class QueryEngine
         if (!TryGetParameter(_scopedParameters ?? Parameters, name, out var parameter)) return false;
         // A NULL parameter is not a whole number, so Constant and ConstantFromSyntax throw.
         if (parameter.TypeCode == ElvitiaTypeCode.Null) return false;
-        if (parameter.TypeCode == ElvitiaTypeCode.Integer)
+        if (parameter.TypeCode == ElvitiaTypeCode.Int64)
         {
             value = parameter.AsInt64;
             return true;
         }
         // A real parameter counts only if it is a whole number in long range. For example, 5.0
         // gives 5, while 5.5 is rejected.
-        if (parameter.TypeCode == ElvitiaTypeCode.Real)
+        if (parameter.TypeCode == ElvitiaTypeCode.Double)
         {
             var real = parameter.AsDouble;
             if (real is >= long.MinValue and <= long.MaxValue && Math.Truncate(real) == real)

@@ -12,7 +12,6 @@ using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Binding;
 using AlnoVio.Sql.Catalog;
 using AlnoVio.Sql.Syntax;
-using AlnoVio.Sql.Temporal;
 using AlnoVio.Sql.Types;
 using AlnoVio.Transactions;
 using AlnoVio.Values;
@@ -159,7 +158,7 @@ public sealed partial class QueryEngine
             throw new ElvitiaQueryException("cannot bulk-insert in a read-only transaction");
 
         // The whole table name is one name part; it is not split into schema and table.
-        if (!_catalog.TryResolve(new ObjectName(default, [new NamePart(tableName)]), out CatalogObject? obj)
+        if (!_catalog.TryResolve(new ObjectName(default, [new NamePart(tableName, IsDelimited: false)]), out CatalogObject? obj)
             || obj is not CatalogTable table)
             throw new ElvitiaQueryException($"table '{tableName}' was not found");
 
@@ -265,7 +264,7 @@ public sealed partial class QueryEngine
         {
             Rid[] headRids = indexes.InsertEncodedBatch(
                 access, heap, transaction, encodedRows, keys, coverings, pageImageBulk: pageImageBulk,
-                assumeUniqueKeys: true);
+                deferIndexes: true);
             // With deferIndexes set, heap rows are written and entries staged, but nothing is
             // filed into the indexes. The caller must finish them once after its last batch.
             if (!deferIndexes)

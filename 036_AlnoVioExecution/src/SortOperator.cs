@@ -128,7 +128,7 @@ public sealed class SortOperator : QueryOperator
         bool descending,
         Types.SqlType keyType)
     {
-        if (keyType.Kind == Types.SqlTypeKind.Utf8String)
+        if (keyType.Kind == Types.SqlTypeKind.String)
             return ExecuteSingleKeyStringBySlot(sink, keySlot, projectionSlots, descending);
 
         // Heap scans collect the projected values and keys directly.
@@ -230,7 +230,7 @@ public sealed class SortOperator : QueryOperator
             var key = row[keySlot];
             // Keys that are not strings are stored as null texts, so they sort with the nulls:
             // first when ascending, last when descending.
-            textsGrow[count] = key.TypeCode == ElvitiaTypeCode.Utf8String ? key.AsString : null;
+            textsGrow[count] = key.TypeCode == ElvitiaTypeCode.Utf8 ? key.AsString : null;
             projected[count] = ProjectBySlots(row, key, keySlot, projectionSlots, projectWidth).Values;
             count++;
             return true;
@@ -466,7 +466,7 @@ public sealed class SortOperator : QueryOperator
             Budget?.Reserve(count * MemoryBudget.RowCost(rows[0].Length));
             // A string-typed key uses UTF-8 order between string values; any other pairing falls
             // back to value comparison.
-            IComparer<ElvitiaValue> comparer = keyType.Kind == Types.SqlTypeKind.Utf8String
+            IComparer<ElvitiaValue> comparer = keyType.Kind == Types.SqlTypeKind.String
                 ? (descending ? Utf8KeyDescendingComparer.Instance : Utf8KeyAscendingComparer.Instance)
                 : (descending ? ElvitiaValueDescendingComparer.Instance : ElvitiaValueAscendingComparer.Instance);
             Array.Sort(sortKeys, rows, 0, count, comparer);
@@ -492,7 +492,7 @@ public sealed class SortOperator : QueryOperator
         if (count > 0)
         {
             Budget?.Reserve(count * MemoryBudget.RowCost(projected[0].Length));
-            IComparer<ElvitiaValue> comparer = keyType.Kind == Types.SqlTypeKind.Utf8String
+            IComparer<ElvitiaValue> comparer = keyType.Kind == Types.SqlTypeKind.String
                 ? (descending ? Utf8KeyDescendingComparer.Instance : Utf8KeyAscendingComparer.Instance)
                 : (descending ? ElvitiaValueDescendingComparer.Instance : ElvitiaValueAscendingComparer.Instance);
             Array.Sort(sortKeys, projected, 0, count, comparer);
@@ -803,7 +803,7 @@ public sealed class SortOperator : QueryOperator
         {
             // Only two string values use UTF-8 order; mixed or non-string pairs use
             // ElvitiaValue.CompareTo.
-            if (x.TypeCode == ElvitiaTypeCode.Utf8String && y.TypeCode == ElvitiaTypeCode.Utf8String)
+            if (x.TypeCode == ElvitiaTypeCode.Utf8 && y.TypeCode == ElvitiaTypeCode.Utf8)
                 return ElvitiaValue.CompareUtf8(x.AsString, y.AsString);
             return x.CompareTo(y);
         }
@@ -816,7 +816,7 @@ public sealed class SortOperator : QueryOperator
 
         public int Compare(ElvitiaValue x, ElvitiaValue y)
         {
-            if (x.TypeCode == ElvitiaTypeCode.Utf8String && y.TypeCode == ElvitiaTypeCode.Utf8String)
+            if (x.TypeCode == ElvitiaTypeCode.Utf8 && y.TypeCode == ElvitiaTypeCode.Utf8)
                 return ElvitiaValue.CompareUtf8(y.AsString, x.AsString);
             return y.CompareTo(x);
         }

@@ -8,9 +8,9 @@ namespace AlnoVio.Execution;
 public readonly record struct TableExportHeader(
     string Table,
     string Schema,
-    IReadOnlyList<(string, string)> Columns,
+    IReadOnlyList<(string Name, string Type)> Columns,
     long Rows,
     long TakenAtTicks,
     IReadOnlyList<string> Paths,
     IReadOnlyList<string> Ddl,
-    IReadOnlyList<(string, long, bool)>? Permissions = null);
+    IReadOnlyList<(string Principal, long Privileges, bool IsDeny)>? Permissions = null);

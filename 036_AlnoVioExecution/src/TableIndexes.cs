@@ -2,8 +2,6 @@ using System.Buffers.Binary;
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Threading;
-using AlnoVio.Core;
-using AlnoVio.Core.Errors;
 using AlnoVio.Heap;
 using AlnoVio.Indexing;
 using AlnoVio.Primitives;
@@ -895,8 +893,8 @@ public sealed partial class TableIndexes
         // with its own old row.
         if (rid == replacing) return;
         VersionPresence presence = heap.Probe(in token, rid, transaction.Snapshot, commitLog);
-        // Free and dead versions hold nothing, so they never block the key.
-        if (presence is VersionPresence.Free or VersionPresence.Dead) return;
+        // Missing and dead versions hold nothing, so they never block the key.
+        if (presence is VersionPresence.Missing or VersionPresence.Dead) return;
         if (presence == VersionPresence.Visible)
         {
             // A visible holder of the value is a duplicate; a visible version that cannot be
@@ -914,10 +912,10 @@ public sealed partial class TableIndexes
         // committed after this snapshot began, is a conflict the caller may retry.
         string message = presence switch
         {
-            VersionPresence.Uncommitted =>
+            VersionPresence.InFlight =>
                 $"'{definition.Name}' on '{_table!.QualifiedName}' is unique, and another " +
                 $"transaction is writing this value ({Describe(key)}); retry",
-            VersionPresence.InSnapshot =>
+            VersionPresence.Invisible =>
                 $"'{definition.Name}' on '{_table!.QualifiedName}' is unique, and another " +
                 $"transaction took this value ({Describe(key)}) after this one began; retry",
             _ =>

@@ -35,14 +35,14 @@ public static class TableRecordSchema
 
     private static ElvitiaTypeCode? TypeCodeOf(SqlTypeKind kind) => kind switch
     {
-        SqlTypeKind.Bool => ElvitiaTypeCode.Bool,
-        SqlTypeKind.Int32 => ElvitiaTypeCode.Int32,
-        SqlTypeKind.Int64 => ElvitiaTypeCode.Int64,
-        SqlTypeKind.Float64 => ElvitiaTypeCode.Float64,
+        SqlTypeKind.Boolean => ElvitiaTypeCode.Boolean,
+        SqlTypeKind.Guid => ElvitiaTypeCode.Guid,
+        SqlTypeKind.Integer => ElvitiaTypeCode.Int64,
+        SqlTypeKind.Float => ElvitiaTypeCode.Double,
         SqlTypeKind.Decimal => ElvitiaTypeCode.Decimal,
-        SqlTypeKind.Date => ElvitiaTypeCode.Date,
-        SqlTypeKind.Timestamp => ElvitiaTypeCode.Timestamp,
-        SqlTypeKind.String => ElvitiaTypeCode.String,
+        SqlTypeKind.DateTimeOffset => ElvitiaTypeCode.DateTimeOffset,
+        SqlTypeKind.Binary => ElvitiaTypeCode.Binary,
+        SqlTypeKind.String => ElvitiaTypeCode.Utf8,
         _ => null,
     };
 }

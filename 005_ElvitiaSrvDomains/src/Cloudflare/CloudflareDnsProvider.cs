@@ -108,7 +108,7 @@ public sealed class CloudflareDnsProvider : IDnsProvider
             Content = record.Value,
             Ttl = record.TtlSeconds <= 0 ? 300 : record.TtlSeconds,
             Proxied = record.Proxied,
-            Priority = record.Type == DnsRecordType.Mx ? record.Priority ?? 10 : record.Priority,
+            Priority = record.Type == DnsRecordType.MX ? record.Priority ?? 10 : record.Priority,
         };
 
         // Find the record this should reconcile: same name AND same type. A name can
@@ -225,7 +225,7 @@ public sealed class CloudflareDnsProvider : IDnsProvider
     {
         // Only a TXT value with a recognised policy prefix uses prefix matching; everything else
         // falls through.
-        if (record.Type == DnsRecordType.Txt && TryTxtPolicyPrefix(record.Value, out var prefix))
+        if (record.Type == DnsRecordType.TXT && TryTxtPolicyPrefix(record.Value, out var prefix))
         {
             foreach (var candidate in existing)
             {
@@ -270,7 +270,7 @@ public sealed class CloudflareDnsProvider : IDnsProvider
     {
         Id = record.Id,
         Name = record.Name ?? string.Empty,
-        Type = Enum.TryParse<DnsRecordType>(record.Type, ignoreCase: true, out var type) ? type : DnsRecordType.Txt,
+        Type = Enum.TryParse<DnsRecordType>(record.Type, ignoreCase: true, out var type) ? type : DnsRecordType.TXT,
         Value = record.Content ?? string.Empty,
         TtlSeconds = record.Ttl,
         Proxied = record.Proxied,

@@ -141,7 +141,7 @@ public sealed class GoDaddyRegistrar : IDomainRegistrar
             Id = Guid.NewGuid().ToString("n"),
             Name = normalized,
             RegistrarProvider = ProviderKey,
-            Status = DomainStatus.Pending,
+            Status = DomainStatus.Registering,
             AutoRenew = registration.AutoRenew,
             Nameservers = registration.Nameservers,
             CreatedUtc = DateTimeOffset.UtcNow
@@ -342,7 +342,7 @@ public sealed class GoDaddyRegistrar : IDomainRegistrar
         return status?.ToUpperInvariant() switch
         {
             "ACTIVE" => DomainStatus.Active,
-            "PENDING" or "AWAITING_PAYMENT" or "PENDING_REGISTRATION" => DomainStatus.Pending,
+            "PENDING" or "AWAITING_PAYMENT" or "PENDING_REGISTRATION" => DomainStatus.Registering,
             "EXPIRED" => DomainStatus.Expired,
             _ => DomainStatus.Unknown
         };

@@ -35,7 +35,8 @@ public enum DesktopInputType
 public enum DesktopCodec
 {
     Jpeg,
-    Webp
+    Webp,
+    H264Annex
 }
 
 public enum DesktopEncodePreset

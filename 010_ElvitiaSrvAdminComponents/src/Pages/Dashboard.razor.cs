@@ -48,11 +48,11 @@ public class Dashboard : ComponentBase
             // A node whose health is none of Ready, Degraded or Offline appears only in the node
             // total, neither as ready nor here.
             _unhealthy = _nodes
-                .Where(n => n.Health is NodeHealth.Degraded or NodeHealth.Offline)
+                .Where(n => n.Health is NodeHealth.Degraded or NodeHealth.Departed)
                 .ToList();
 
             var analytics = await Gateway.AnalyticsAsync(
-                hours: 24, granularity: RollupGranularity.Hour);
+                siteId: "", hours: 24, granularity: RollupGranularity.Hour);
             _summary = analytics.Summary;
         }
         catch (SrvApiException ex)

@@ -594,14 +594,14 @@ public class DomainDetail : ComponentBase
     }
 
     /// <summary>
-    /// Attached maps to ok, Pending to warn, and Error and Detached to bad. Any other value gives
+    /// Active maps to ok, Registering to warn, and Misconfigured and Expired to bad. Any other value gives
     /// an empty modifier.
     /// </summary>
     private static string Badge(DomainStatus status) => status switch
     {
-        DomainStatus.Attached => "ok",
-        DomainStatus.Pending => "warn",
-        DomainStatus.Error or DomainStatus.Detached => "bad",
+        DomainStatus.Active => "ok",
+        DomainStatus.Registering => "warn",
+        DomainStatus.Misconfigured or DomainStatus.Expired => "bad",
         _ => string.Empty
     };
 }

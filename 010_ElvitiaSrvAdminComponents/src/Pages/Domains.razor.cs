@@ -61,8 +61,8 @@ public partial class Domains
     private static string Badge(DomainStatus status) => status switch
     {
         DomainStatus.Active => "ok",
-        DomainStatus.Pending => "warn",
-        DomainStatus.Expired or DomainStatus.Failed => "bad",
+        DomainStatus.Registering => "warn",
+        DomainStatus.Expired or DomainStatus.Misconfigured => "bad",
         _ => string.Empty,
     };
 

@@ -141,7 +141,7 @@ public partial class NewSite : ComponentBase
                 Slug = _slug,
                 DesiredState = _kind == "elvitiaMail" || !_startNow
                     ? SiteState.Stopped
-                    : SiteState.Active,
+                    : SiteState.Running,
                 Bindings = bindings,
                 Workload = workload,
                 Policy = _kind switch

@@ -53,9 +53,9 @@ public partial class Nodes : ComponentBase
 
             // Computed before the enrollment filters because IsLive reads _live; moving these
             // lines below them would leave no enrollment ever counted as live.
-            _live = _nodes.Where(n => n.Health != NodeHealth.Unknown).ToArray();
+            _live = _nodes.Where(n => n.Health != NodeHealth.Joining).ToArray();
             // Unknown health is the only thing that marks a roster entry as gone.
-            _gone = _nodes.Where(n => n.Health == NodeHealth.Unknown).ToArray();
+            _gone = _nodes.Where(n => n.Health == NodeHealth.Joining).ToArray();
 
             _pending = enrollments
                 .Where(e => e.Status == Elvitia.Srv.Abstractions.Control.NodeEnrollmentStatus.Pending && !IsLive(e))

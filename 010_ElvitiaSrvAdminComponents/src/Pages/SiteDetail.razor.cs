@@ -402,11 +402,11 @@ public partial class SiteDetail
     /// tokens lists are filtered separately.
     /// </summary>
     private IReadOnlyList<DeploymentBundle> DatabasePackages =>
-        _releases?.Where(r => AlnoVioPackageRoles.IsDatabase(r.Notes)).ToList()
+        _releases?.Where(r => AlnoVioPackageRoles.IsDatabase(r.Notes)).ToArray()
         ?? Array.Empty<DeploymentBundle>();
 
     private IReadOnlyList<DeploymentBundle> TokensPackages =>
-        _releases?.Where(r => AlnoVioPackageRoles.IsTokens(r.Notes)).ToList()
+        _releases?.Where(r => AlnoVioPackageRoles.IsTokens(r.Notes)).ToArray()
         ?? Array.Empty<DeploymentBundle>();
 
     /// <summary>
@@ -583,7 +583,7 @@ public partial class SiteDetail
             }
             var analytics = await Gateway.AnalyticsAsync(
                 _site.Id,
-                RollupGranularity.Hourly,
+                RollupGranularity.Hour,
                 hours: 24);
             _traffic = analytics.Summary;
             if (_site.Workload is not ProxyWorkload)
@@ -656,7 +656,7 @@ public partial class SiteDetail
         // Removed nodes are left out, Ready nodes sort first, then by name ignoring case. A node
         // id seen twice is offered only once.
         foreach (var node in _nodes
-            .Where(n => n.Health != NodeHealth.Removed)
+            .Where(n => n.Health != NodeHealth.Departed)
             .OrderBy(n => n.Health != NodeHealth.Ready)
             .ThenBy(n => n.Name, StringComparer.OrdinalIgnoreCase))
         {
@@ -677,7 +677,7 @@ public partial class SiteDetail
                 Id = pin,
                 Name = pin,
                 Endpoint = new Uri("http://127.0.0.1/"),
-                Health = NodeHealth.Removed,
+                Health = NodeHealth.Departed,
             };
         }
     }
@@ -687,10 +687,10 @@ public partial class SiteDetail
         var state = node.Health switch
         {
             NodeHealth.Ready => "Ready",
-            NodeHealth.Unavailable => "Unhealthy",
+            NodeHealth.Unhealthy => "Unhealthy",
             NodeHealth.Draining => "Draining",
-            NodeHealth.Empty => "Joining",
-            NodeHealth.Removed => "not in roster",
+            NodeHealth.Joining => "Joining",
+            NodeHealth.Departed => "not in roster",
             _ => node.Health.ToString(),
         };
         return $"{node.Name} ({state})";
@@ -731,6 +731,46 @@ public partial class SiteDetail
             _notice = pin.Length == 0
                 ? "Pin cleared. Every Ready node will run this site."
                 : "Pin saved. Other nodes stop this site; the pinned node picks it up on the next poll.";
+            await LoadAsync();
+        }
+        catch (Exception ex) when (ex is SrvApiException or HttpRequestException)
+        {
+            _actionError = ex.Message;
+        }
+        finally
+        {
+            _busy = false;
+        }
+    }
+
+    private async Task SaveProxyWorkloadAsync()
+    {
+        if (_site?.Workload is not ProxyWorkload proxy)
+        {
+            return;
+        }
+        var upstreams = _editUpstreams
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .ToList();
+        if (upstreams.Count == 0)
+        {
+            _actionError = "A proxy site needs at least one upstream.";
+            return;
+        }
+        _busy = true;
+        _actionError = null;
+        try
+        {
+            await Gateway.UpdateSiteAsync(_site.Id, new SiteWriteRequest
+            {
+                Name = _site.Name,
+                Slug = _site.Slug,
+                DesiredState = _site.DesiredState,
+                Bindings = _site.Bindings,
+                Workload = proxy with { Upstreams = upstreams, PreserveHostHeader = _editPreserveHost },
+                Policy = _site.Policy,
+            });
+            _notice = "Workload saved. Nodes forward to the new upstreams on the next poll.";
             await LoadAsync();
         }
         catch (Exception ex) when (ex is SrvApiException or HttpRequestException)

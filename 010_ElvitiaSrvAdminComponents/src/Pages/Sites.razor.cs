@@ -27,7 +27,7 @@ public class Sites : ComponentBase
     private string? _selectedAccount;
 
     // Which deployment target the list below shows.
-    private WorkloadKind _kind = WorkloadKind.StaticFiles;
+    private WorkloadKind _kind = WorkloadKind.Static;
 
     /// <summary>
     /// Array order is the tab order. A site whose kind is missing here cannot be reached through
@@ -35,9 +35,9 @@ public class Sites : ComponentBase
     /// </summary>
     private static readonly (WorkloadKind Kind, string Label)[] KindTabs =
     {
-        (WorkloadKind.StaticFiles, "Static"),
+        (WorkloadKind.Static, "Static"),
         (WorkloadKind.ManagedApp, "Managed app"),
-        (WorkloadKind.ReverseProxy, "Proxy"),
+        (WorkloadKind.Proxy, "Proxy"),
         (WorkloadKind.ElvitiaMail, "Elvitia Mail"),
         (WorkloadKind.AlnoVio, "Elvitia DB"),
     };
@@ -54,8 +54,8 @@ public class Sites : ComponentBase
     /// </summary>
     private static string KindLabel(WorkloadKind kind) => kind switch
     {
-        WorkloadKind.StaticFiles => "static",
-        WorkloadKind.ReverseProxy => "proxy",
+        WorkloadKind.Static => "static",
+        WorkloadKind.Proxy => "proxy",
         WorkloadKind.ManagedApp => "managed app",
         WorkloadKind.AlnoVio => "Elvitia DB",
         WorkloadKind.ElvitiaMail => "Elvitia Mail",

@@ -153,7 +153,7 @@ public partial class Tokens : ComponentBase
                 Name = _name.Trim(),
                 RoleId = _roleId,
                 SiteId = string.IsNullOrWhiteSpace(_siteId) ? null : _siteId,
-                Kind = _isAgent ? TokenKind.Agent : TokenKind.Service,
+                Kind = _isAgent ? TokenKind.Agent : TokenKind.Automation,
                 ExpiresUtc = days > 0 ? DateTimeOffset.UtcNow.AddDays(days) : null,
             });
             _minted = created.Token;

@@ -1,4 +1,5 @@
 using AlnoVio.Paging;
+using AlnoVio.Primitives;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 

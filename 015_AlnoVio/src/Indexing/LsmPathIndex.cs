@@ -737,6 +737,9 @@ public sealed class LsmPathIndex
         MarkCoveredThrough(objectId, CompleteHorizon);
     }
 
+    /// <summary>Whether the object is covered: it has a coverage horizon.</summary>
+    public bool Covers(ObjectId objectId) => CoverageHorizon(objectId) is not null;
+
     /// <summary>
     /// The coverage horizon, or null when the object is uncovered
     /// (absent or suppressed by an unreadable run). A horizon is cached

@@ -78,7 +78,7 @@ public sealed class LsmRunStore
     byte[] firstKey = null;
     byte[] lastKey = null;
 
-    var block = new LsmBlockWriter(body, valueLength: 9);
+    var block = new LsmBlockWriter(body, payloadSize: 9);
 
     foreach (var (key, entry) in run.ScanAll())
     {
@@ -95,7 +95,7 @@ public sealed class LsmRunStore
         dataPages.Add(WriteBlockPage(writer, body, reservation));
 
         body.AsSpan().Clear();   // the base of the next block
-        block = new LsmBlockWriter(body, valueLength: 9);
+        block = new LsmBlockWriter(body, payloadSize: 9);
 
         // The retry goes into a freshly cleared block, so it fails only for a key too large for a
         // whole block.
@@ -249,7 +249,7 @@ public sealed class LsmRunStore
     var payload = new byte[4];
 
     body.AsSpan().Clear();   // the base, for the same reason as the data blocks
-    var level = new LsmBlockWriter(body, valueLength: 4);
+    var level = new LsmBlockWriter(body, payloadSize: 4);
 
     for (var i = 0; i < blockKeys.Count; i++)
     {
@@ -263,7 +263,7 @@ public sealed class LsmRunStore
         pages.Add(WriteBlockPage(writer, body, reservation));
 
         body.AsSpan().Clear();
-        level = new LsmBlockWriter(body, valueLength: 4);
+        level = new LsmBlockWriter(body, payloadSize: 4);
 
         if (!level.TryAdd(blockKeys[i], payload))
           throw new InvalidOperationException(

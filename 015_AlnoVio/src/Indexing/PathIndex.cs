@@ -801,7 +801,7 @@ public sealed class PathIndex
         byte[]? from = null, to = null;
         if (low.HasValue)
         {
-            byte[] start = KeyEncoder.EncodeComposite((ReadOnlySpan<ElvitiaValue>)[low.Value], Directions);
+            byte[] start = KeyEncoder.EncodeComposite([low.Value], Directions);
             // An exclusive low bound starts past every entry whose leading value encodes equal to
             // low, whatever its later paths and rid.
             from = lowInclusive ? start : UpperBound(start);
@@ -809,7 +809,7 @@ public sealed class PathIndex
 
         if (high.HasValue)
         {
-            byte[] end = KeyEncoder.EncodeComposite((ReadOnlySpan<ElvitiaValue>)[high.Value], Directions);
+            byte[] end = KeyEncoder.EncodeComposite([high.Value], Directions);
             // An inclusive high bound ends past every entry that starts with high's encoding. An
             // exclusive one stops before the first such entry.
             to = highInclusive ? UpperBound(end) : end;
@@ -945,13 +945,13 @@ public sealed class PathIndex
         to = null;
         if (low.HasValue)
         {
-            byte[] start = KeyEncoder.EncodeComposite((ReadOnlySpan<ElvitiaValue>)[low.Value], Directions);
+            byte[] start = KeyEncoder.EncodeComposite([low.Value], Directions);
             from = lowInclusive ? start : UpperBound(start);
         }
 
         if (high.HasValue)
         {
-            byte[] end = KeyEncoder.EncodeComposite((ReadOnlySpan<ElvitiaValue>)[high.Value], Directions);
+            byte[] end = KeyEncoder.EncodeComposite([high.Value], Directions);
             to = highInclusive ? UpperBound(end) : end;
         }
     }

@@ -206,7 +206,7 @@ public sealed partial class PageAllocator : IPageAllocator
     /// </summary>
     private readonly System.Threading.Lock _gate = new();
 
-    public PageAllocator(BufferPool pool, PageMutator mutator, PageId basePage, int pageSize, Xid writer)
+    public PageAllocator(BufferPool pool, PageMutator mutator, PageId basePage, int pageSize, Xid writer = default)
     {
         ArgumentNullException.ThrowIfNull(pool);
         ArgumentNullException.ThrowIfNull(mutator);

@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Hashing;
 using AlnoVio.Primitives;
 using AlnoVio.Storage;
-using AlnoVio.Transactions.TransactionMaps;
+using static AlnoVio.Transactions.TransactionMaps;
 
 namespace AlnoVio.Paging;
 

@@ -41,7 +41,7 @@ public readonly struct Rid : IEquatable<Rid>, IComparable<Rid>
     }
 
     /// <summary>Creates a <see cref="Rid"/> from its three components.</summary>
-    public Rid(PageId page, ushort slot, ushort tag)
+    public Rid(PageId page, ushort slot, ushort tag = 0)
     {
         // For example, page 2, slot 5, tag 7 packs to 0x0000_0002_0005_0007.
         Value = ((ulong)page.Value << PageShift) | ((ulong)slot << SlotShift) | (ulong)tag;

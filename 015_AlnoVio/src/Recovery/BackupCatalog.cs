@@ -45,7 +45,7 @@ public sealed class BackupCatalog
         BackupManifest manifest = await BackupManager.BackupToAsync(
             dataDevice, walEnvironment, _environment, segmentSize,
             databaseId, timelineId, pageSizeInBytes,
-            cancellationToken, destinationPrefix: prefix, takenAtTicks: takenAt).ConfigureAwait(false);
+            cancellationToken, prefix: prefix, takenAtTicks: takenAt).ConfigureAwait(false);
         return new BackupEntry(prefix, manifest);
     }
 
@@ -63,7 +63,7 @@ public sealed class BackupCatalog
         BackupManifest manifest = await BackupManager.BackupChangesAsync(
             dataDevice, walEnvironment, _environment, pageLsns, baseBackup.Manifest, segmentSize,
             databaseId, timelineId, pageSizeInBytes, cancellationToken,
-            destinationPrefix: prefix, takenAtTicks: takenAt).ConfigureAwait(false);
+            prefix: prefix, takenAtTicks: takenAt).ConfigureAwait(false);
         return new BackupEntry(prefix, manifest);
     }
 

@@ -170,7 +170,11 @@ public sealed class RecoveryManager
 
         // Recovery runs before the buffer pool opens, so the pool's guard does not: the page is
         // read straight off the device and checked against the open database's own geometry.
-        var geometry = new DatabaseGeometry { DatabaseId = superblock.DatabaseId };
+        var geometry = new DatabaseGeometry
+        {
+            DatabaseId = superblock.DatabaseId, PageSize = superblock.PageSize,
+            Timeline = superblock.Timeline, MapLayout = superblock.MapLayout,
+        };
         geometry.EnsureBelongsTo(databaseId);
         return superblock.LastCheckpointLsn;
     }
@@ -300,7 +304,7 @@ public sealed class RecoveryManager
         // A stop at the target replaces the scan's own end, so redo uses the same cut-off as the
         // outcome pass.
         if (!stopBeforeLsn.IsInvalid)
-            result.EndOfLog = stopBeforeLsn;
+            result = result with { EndOfLog = stopBeforeLsn };
 
         transactions.CommitLog.RestoreCommitWatermark(lastCommitTicks);
 

@@ -78,7 +78,7 @@ public static class WalLogReader
 
             // Damage ends the whole scan, so later segments are never read and the caller sees the
             // stop reason.
-            if (result.StopReason is WalScanStopReason.CrcMismatch or WalScanStopReason.TornWrite)
+            if (result.StopReason is WalScanStopReason.ChecksumMismatch)
                 break;
 
             segment++;

@@ -17,7 +17,7 @@ public class Routes : ComponentBase
         {
             childBuilder.OpenComponent<Router>(2);
             // Routes are discovered in this assembly; pages elsewhere are not found.
-            childBuilder.AddComponentParameter(3, "AppAssembly", typeof(MauiProgram).Assembly);
+            childBuilder.AddComponentParameter(3, "AppAssembly", typeof(Routes).Assembly);
             childBuilder.AddComponentParameter(4, "NotFoundPage", typeof(Pages.NotFound));
             childBuilder.AddAttribute(5, "Found", (RenderFragment<RouteData>)(routeData => routeBuilder =>
             {

@@ -86,23 +86,23 @@ public sealed class MarkdownLinkMapService
                 return new LinkMapNode(
                     Id: "anchor:" + (resolved.Anchor ?? href),
                     Label: "#" + resolved.Anchor,
-                    Path: null,
+                    FullPath: null,
                     ExternalUri: null,
-                    Href: href,
+                    HrefDisplay: href,
                     Status: LinkMapStatus.Valid,
                     Direction: LinkMapDirection.Outbound,
-                    Fragment: resolved.Anchor);
+                    Anchor: resolved.Anchor);
 
             case MarkdownLinkResolver.Kind.External:
                 return new LinkMapNode(
                     Id: "ext:" + (resolved.ExternalUri ?? href),
                     Label: TruncateLabel(resolved.ExternalUri ?? href),
-                    Path: null,
+                    FullPath: null,
                     ExternalUri: resolved.ExternalUri ?? href,
-                    Href: href,
+                    HrefDisplay: href,
                     Status: LinkMapStatus.External,
                     Direction: LinkMapDirection.Outbound,
-                    Fragment: null);
+                    Anchor: null);
 
             case MarkdownLinkResolver.Kind.LocalFile:
                 // LocalFile results always carry a path from the resolver, hence the non-null
@@ -121,23 +121,23 @@ public sealed class MarkdownLinkMapService
                 return new LinkMapNode(
                     Id: (isDir ? "dir:" : "file:") + path,
                     Label: isDir ? (name.EndsWith('/') || name.EndsWith('\\') ? name : name + "/") : name,
-                    Path: path,
+                    FullPath: path,
                     ExternalUri: null,
-                    Href: href,
+                    HrefDisplay: href,
                     Status: isFile || isDir ? LinkMapStatus.Valid : LinkMapStatus.Missing,
                     Direction: LinkMapDirection.Outbound,
-                    Fragment: resolved.Anchor);
+                    Anchor: resolved.Anchor);
 
             default:
                 return new LinkMapNode(
                     Id: "broken:" + href,
                     Label: TruncateLabel(href),
-                    Path: null,
+                    FullPath: null,
                     ExternalUri: null,
-                    Href: href,
+                    HrefDisplay: href,
                     Status: LinkMapStatus.Broken,
                     Direction: LinkMapDirection.Outbound,
-                    Fragment: null);
+                    Anchor: null);
         }
     }
 
@@ -186,12 +186,12 @@ public sealed class MarkdownLinkMapService
                     found.Add(new LinkMapNode(
                         Id: "in:" + full,
                         Label: Path.GetFileName(full),
-                        Path: full,
+                        FullPath: full,
                         ExternalUri: null,
-                        Href: full,
+                        HrefDisplay: full,
                         Status: LinkMapStatus.Valid,
                         Direction: LinkMapDirection.Inbound,
-                        Fragment: null));
+                        Anchor: null));
                 }
             }
         }

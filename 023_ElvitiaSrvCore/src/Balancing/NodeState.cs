@@ -98,7 +98,7 @@ public sealed class NodeState
     public bool IsStaleFor(string siteId) => StaleSites is { } stale && stale.Contains(siteId);
 
     /// <summary>The cheapest question routing asks; rewritten cold, only by heartbeats and drains.</summary>
-    public bool CanAccept => Health == NodeHealth.Healthy && (MaxConcurrency <= 0 || InFlight < MaxConcurrency);
+    public bool CanAccept => Health == NodeHealth.Ready && (MaxConcurrency <= 0 || InFlight < MaxConcurrency);
 
     /// <summary>
     /// Whether this node is worth sending <i>new</i> work for a given site. New work is routed past a

@@ -271,7 +271,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
         entry.MissedHeartbeats = 0;
 
         // A (re)joining node starts out unknown; its first heartbeat on the current config makes it healthy.
-        entry.State.Health = NodeHealth.Unknown;
+        entry.State.Health = NodeHealth.Joining;
         // Zero or less means unbounded to CanAccept.
         entry.State.MaxConcurrency = request.Capacity.MaxConcurrency;
 
@@ -336,11 +336,11 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
         // threshold can.
         if (entry.State.Health != NodeHealth.Draining)
         {
-            var wasUsable = entry.State.Health == NodeHealth.Healthy;
+            var wasUsable = entry.State.Health == NodeHealth.Ready;
             var healthy = heartbeat.ConfigVersion >= configVersion || heartbeat.ConfigVersion > 0;
             // A qualifying heartbeat also lifts a Degraded or Unhealthy node straight back to
             // Healthy.
-            entry.State.Health = healthy ? NodeHealth.Healthy : NodeHealth.Unknown;
+            entry.State.Health = healthy ? NodeHealth.Ready : NodeHealth.Joining;
             // Only a move into or out of Healthy republishes. Degraded to Unknown leaves the
             // snapshot unchanged.
             if (wasUsable != healthy) Publish();
@@ -350,7 +350,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
         // PushConfig is added before the queued commands, so it always comes first in the
         // response.
         if (heartbeat.ConfigVersion < configVersion)
-            commands.Add(new NodeCommand { Kind = NodeCommandKind.PushConfig });
+            commands.Add(new NodeCommand { Kind = NodeCommandKind.RefreshConfig });
         // Drains the whole queue. A command enqueued concurrently lands in this response or the
         // next one.
         while (entry.Pending.TryDequeue(out var pending))
@@ -417,7 +417,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
                 }
             }
             else if (missed >= _settings.HeartbeatMissesBeforeUnhealthy
-                && entry.State.Health is NodeHealth.Unknown or NodeHealth.Healthy)
+                && entry.State.Health is NodeHealth.Joining or NodeHealth.Ready)
             {
                 // Draining and already Degraded nodes are not touched here. A draining node
                 // therefore stays published until the unhealthy threshold.
@@ -457,7 +457,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
 
         // Back to Unknown, not Healthy, so the node returns to routing only after its next
         // heartbeat.
-        entry.State.Health = NodeHealth.Unknown;
+        entry.State.Health = NodeHealth.Joining;
         Publish();
         return true;
     }
@@ -489,7 +489,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
                 RuntimeId = entry.State.RuntimeId,
                 Name = entry.Name ?? entry.State.Id,
                 Endpoint = entry.State.Endpoint,
-                Role = NodeRole.Peer,
+                Role = NodeRole.Node,
                 Health = entry.State.Health,
                 Capacity = entry.Capacity,
                 Load = entry.Load,
@@ -533,7 +533,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
             else result[0] = result[0] with
             {
                 LastError = overlay.LastError,
-                Phase = result[0].Phase == WorkloadPhase.Canarying ? WorkloadPhase.Faulted : result[0].Phase,
+                Phase = result[0].Phase == WorkloadPhase.Canarying ? WorkloadPhase.Failed : result[0].Phase,
             };
         }
 
@@ -628,7 +628,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
                 var health = entry.State.Health;
                 // Healthy and draining nodes are published; CanAccept is what keeps new work off a
                 // draining one.
-                if (health is NodeHealth.Healthy or NodeHealth.Draining)
+                if (health is NodeHealth.Ready or NodeHealth.Draining)
                     list.Add(entry.State);
             }
             // Always a new array. Readers holding the previous one keep a consistent view.

@@ -25,9 +25,9 @@ public sealed record ApiToken
     public string? SiteId { get; init; }
 
     /// <summary>
-    /// Defaults to Bearer when the creator does not set a kind.
+    /// Defaults to Automation when the creator does not set a kind.
     /// </summary>
-    public TokenKind Kind { get; init; } = TokenKind.Bearer;
+    public TokenKind Kind { get; init; } = TokenKind.Automation;
 
     public DateTimeOffset CreatedUtc { get; init; }
 

@@ -37,15 +37,4 @@ public sealed record AuditEntry
     public string? Detail { get; init; }
 }
 
-/// <summary>The kind of principal that triggered an audit event.</summary>
-public enum PrincipalKind
-{
-    /// <summary>Portal user (typically a site owner).</summary>
-    User = 0,
-
-    /// <summary>Fleet administrator.</summary>
-    Admin = 1,
-
-    /// <summary>Orchestrator-initiated action.</summary>
-    System = 2,
-}
+// PrincipalKind: built copy in Principal.2.cs (members of both copies joined there).

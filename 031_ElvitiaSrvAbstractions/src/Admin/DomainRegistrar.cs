@@ -13,6 +13,8 @@ public enum DomainStatus
     Misconfigured,
     /// <summary>The registration has lapsed.</summary>
     Expired,
+    /// <summary>The registrar reported a state this build does not know.</summary>
+    Unknown,
 }
 
 /// <summary>The seam between the cluster and a domain registrar.</summary>

@@ -57,4 +57,8 @@ public enum PrincipalKind
     Token,
     /// <summary>A cluster-internal identity.</summary>
     System,
+    /// <summary>Fleet administrator.</summary>
+    Admin,
+    /// <summary>An agent acting through an agent token.</summary>
+    Agent,
 }

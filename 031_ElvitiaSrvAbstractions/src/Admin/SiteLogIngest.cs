@@ -1,5 +1,16 @@
 namespace Elvitia.Srv.Abstractions.Admin;
 
+/// <summary>Where a served site posts its own log lines on its node.</summary>
+public static class SiteLogIngest
+{
+    /// <summary>The ingest path a site posts a <see cref="SiteLogIngestRequest"/> to.</summary>
+    public const string Path = "/_srv/logs";
+
+    /// <summary>True when <paramref name="path"/> is the ingest path (case-insensitive, trailing slash allowed).</summary>
+    public static bool IsPath(string? path) =>
+        path is not null && string.Equals(path.TrimEnd('/'), Path, StringComparison.OrdinalIgnoreCase);
+}
+
 /// <summary>A batch of log lines a site sends for storage.</summary>
 public sealed record SiteLogIngestRequest
 {

@@ -33,15 +33,4 @@ public sealed record CertificateRevocationRecord
     public RevocationReason Reason { get; init; } = RevocationReason.Unspecified;
 }
 
-/// <summary>Why a cert was added to the CRL.</summary>
-public enum RevocationReason
-{
-    /// <summary>The operator did not state a reason.</summary>
-    Unspecified = 0,
-
-    /// <summary>The cert was deleted from the catalog — automatic side-effect of DELETE so its serial can't be reused.</summary>
-    Removed,
-
-    /// <summary>The cert was manually revoked via the CRL endpoint.</summary>
-    ManualRevocation,
-}
+// RevocationReason: built copy in RevocationReason.cs.

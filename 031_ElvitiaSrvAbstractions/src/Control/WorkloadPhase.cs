@@ -15,4 +15,6 @@ public enum WorkloadPhase
     Degraded,
     /// <summary>Failed.</summary>
     Failed,
+    /// <summary>Serving as the canary of a new release.</summary>
+    Canarying,
 }

@@ -13,4 +13,8 @@ public enum NodeHealth
     Draining,
     /// <summary>Gone from the cluster.</summary>
     Departed,
+    /// <summary>Missed heartbeats; kept out of new work until it reports again.</summary>
+    Degraded,
+    /// <summary>At its concurrency limit; a pinned request may still reach it below the limit.</summary>
+    Busy,
 }

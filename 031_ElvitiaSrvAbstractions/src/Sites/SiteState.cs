@@ -36,6 +36,8 @@ public enum SessionAffinity
     /// site with a first request has a learnable connection.
     /// </summary>
     LatestUsed,
+    /// <summary>Bind a session by the client's IP.</summary>
+    ClientIp,
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Zaltaria.Core.Auth;
 using Zaltaria.Core.Config;
 using Zaltaria.Core.Policy;
 using Microsoft.Extensions.Logging;
@@ -6,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace Zaltaria.Core.Bootstrap;
 
 /// <summary>
-/// On first start, this creates the folder layout, default host settings and an empty policy. On
+/// On first start, this creates the folder layout, default host settings, the admin token and an empty policy. On
 /// later starts it reloads the existing policy.
 /// </summary>
 public sealed class HostBootstrap : IHostBootstrap
@@ -46,12 +47,25 @@ public sealed class HostBootstrap : IHostBootstrap
         {
             var defaults = new
             {
-                Listen = "http://127.0.0.1:17322",
+                ListenUrl = "http://127.0.0.1:17322",
                 CompanionAutorun = false
             };
             File.WriteAllText(
                 _paths.HostSettingsPath,
                 JsonSerializer.Serialize(defaults, HostSettingsJson));
+        }
+
+        // The admin token is generated once; its plaintext is handed back only on that run.
+        if (!File.Exists(_paths.AdminTokenPath))
+        {
+            var token = TokenHasher.GenerateAdminToken();
+            File.WriteAllText(_paths.AdminTokenPath, token);
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(_paths.AdminTokenPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
+
+            AdminTokenPlaintextForFirstRun = token;
         }
 
         if (!File.Exists(_paths.PolicyPath))

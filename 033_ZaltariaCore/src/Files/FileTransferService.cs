@@ -336,9 +336,9 @@ public sealed class FileTransferService
                 ["method"] = method,
                 ["bps"] = (long)bps
             },
-            allowed: true,
-            reason: null,
+            success: true,
+            errorCode: null,
             durationMs: 0,
-            ok: true);
+            redactTypedText: false);
     }
 }

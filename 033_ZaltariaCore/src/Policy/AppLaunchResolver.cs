@@ -154,7 +154,7 @@ public static class AppLaunchResolver
         // The last segment of either separator becomes the executable name, e.g. "/usr/bin/foo"
         // gives "foo".
         var exe = path.Split(['\\', '/']).LastOrDefault();
-        var identity = new ProcessIdentity(0, path, exe, null, null, desktopId);
+        var identity = new ProcessIdentity(0, path, exe, null, null, desktopId, null);
         // The general policy match must pass first; the platform checks below can only narrow it
         // further.
         if (!PolicyEngine.TryMatchForPlatform(app, identity, platform, out _)) return false;

@@ -104,14 +104,15 @@ public sealed class ElvitiaCommand : DbCommand
     {
         ElvitiaTypeCode.Boolean => value.AsBoolean,
         ElvitiaTypeCode.Int64 => value.AsInt64,
-        ElvitiaTypeCode.Float64 => value.AsDouble,
-        ElvitiaTypeCode.Decimal64 => value.AsDecimal,
-        ElvitiaTypeCode.String => value.AsString,
+        ElvitiaTypeCode.Double => value.AsDouble,
+        ElvitiaTypeCode.Decimal => value.AsDecimal,
+        ElvitiaTypeCode.Utf8 => value.AsString,
         ElvitiaTypeCode.Guid => value.AsGuid,
         ElvitiaTypeCode.DateTimeOffset => value.AsDateTimeOffset,
         ElvitiaTypeCode.Binary => value.AsBinary.ToArray(),
-        // A date and a time are returned as their own values rather than as integers.
-        ElvitiaTypeCode.Date or ElvitiaTypeCode.Time => value,
+        // Dates and times are DateTimeOffset values, handled above; the version with separate
+        // Date and Time codes returned them here as their own values.
+        // ElvitiaTypeCode.Date or ElvitiaTypeCode.Time => value,
         _ => DBNull.Value,
     };
 
@@ -159,7 +160,7 @@ public sealed class ElvitiaCommand : DbCommand
             var controlled = connection.LocalTransaction;
             if (controlled is not null)
             {
-                TransactionControlApplier.Apply(controlled.Inner, control);
+                ElvitiaTransactionControl.Apply(controlled.Inner, control);
                 // Applying control to the open transaction returns an empty result that reports 0
                 // rows.
                 return new QueryResult(Array.Empty<string>(), Array.Empty<Row>(), 0L, null);

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Data.Common;
-using AlnoVio.Options;
 using AlnoVio.Transactions;
 using AlnoVio.Wal;
 
@@ -85,7 +84,7 @@ public sealed class ElvitiaConnection : DbConnection
                 8192,
                 16L * 1024 * 1024,
                 1024,
-                DurabilityLevel.Balanced,
+                DurabilityLevel.Batch,
                 "dbo",
                 null,
                 null,

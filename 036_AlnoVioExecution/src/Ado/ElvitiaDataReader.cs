@@ -157,12 +157,12 @@ public sealed class ElvitiaDataReader : DbDataReader, IDbColumnSchemaGenerator
       ElvitiaTypeCode.Int64 => value.AsInt64,
       ElvitiaTypeCode.Double => value.AsDouble,
       ElvitiaTypeCode.Decimal => value.AsDecimal,
-      ElvitiaTypeCode.String => value.AsString,
+      ElvitiaTypeCode.Utf8 => value.AsString,
       ElvitiaTypeCode.Guid => value.AsGuid,
       ElvitiaTypeCode.DateTimeOffset => value.AsDateTimeOffset,
       ElvitiaTypeCode.Binary => value.AsBinary.ToArray(),
       // A cell that settled on no single type reads as itself.
-      ElvitiaTypeCode.Variant or ElvitiaTypeCode.Optional => value,
+      ElvitiaTypeCode.Array or ElvitiaTypeCode.Object => value,
       _ => DBNull.Value,  // null-like and undefined surface as DBNull
     };
   }
@@ -378,9 +378,9 @@ public sealed class ElvitiaDataReader : DbDataReader, IDbColumnSchemaGenerator
   /// <summary>The binding's declared SQL type for a column, when one is bound.</summary>
   private SqlType? Declared(int ordinal)
   {
-    // `ColumnTypes` may be shorter than `Columns`. A `Void` entry counts as unbound.
+    // `ColumnTypes` may be shorter than `Columns`. A `Variant` entry counts as unbound.
     var declared = _result.ColumnTypes;
-    return ordinal < declared.Count && declared[ordinal].Kind != SqlTypeKind.Void
+    return ordinal < declared.Count && declared[ordinal].Kind != SqlTypeKind.Variant
       ? declared[ordinal]
       : null;
   }
@@ -395,10 +395,10 @@ public sealed class ElvitiaDataReader : DbDataReader, IDbColumnSchemaGenerator
   private static Type ClrTypeOf(SqlType type) => type.Kind switch
   {
     SqlTypeKind.Boolean => typeof(bool),
-    SqlTypeKind.Int64 => typeof(long),
-    SqlTypeKind.Double => typeof(double),
+    SqlTypeKind.Integer => typeof(long),
+    SqlTypeKind.Float => typeof(double),
     SqlTypeKind.Decimal => typeof(decimal),
-    SqlTypeKind.Text => typeof(string),
+    SqlTypeKind.String => typeof(string),
     SqlTypeKind.Guid => typeof(Guid),
     SqlTypeKind.DateTimeOffset => typeof(DateTimeOffset),
     SqlTypeKind.Binary => typeof(byte[]),
@@ -417,7 +417,7 @@ public sealed class ElvitiaDataReader : DbDataReader, IDbColumnSchemaGenerator
     ElvitiaTypeCode.Int64 => typeof(long),
     ElvitiaTypeCode.Double => typeof(double),
     ElvitiaTypeCode.Decimal => typeof(decimal),
-    ElvitiaTypeCode.String => typeof(string),
+    ElvitiaTypeCode.Utf8 => typeof(string),
     ElvitiaTypeCode.Guid => typeof(Guid),
     ElvitiaTypeCode.DateTimeOffset => typeof(DateTimeOffset),
     ElvitiaTypeCode.Binary => typeof(byte[]),

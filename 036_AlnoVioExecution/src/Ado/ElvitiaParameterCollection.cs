@@ -135,13 +135,13 @@ public sealed class ElvitiaParameterCollection : DbParameterCollection
     private static SqlType? TypeOf(DbType type) => type switch
     {
         DbType.Boolean => new SqlType(SqlTypeKind.Boolean),
-        DbType.Byte or DbType.Int16 or DbType.Int32 or DbType.Int64 or DbType.SByte or DbType.UInt16 or DbType.UInt32 or DbType.UInt64 => new SqlType(SqlTypeKind.Int32),
+        DbType.Byte or DbType.Int16 or DbType.Int32 or DbType.Int64 or DbType.SByte or DbType.UInt16 or DbType.UInt32 or DbType.UInt64 => new SqlType(SqlTypeKind.Integer),
         DbType.Currency or DbType.Decimal or DbType.VarNumeric => new SqlType(SqlTypeKind.Decimal),
         DbType.Double or DbType.Single => new SqlType(SqlTypeKind.Float),
-        DbType.AnsiString or DbType.String or DbType.AnsiStringFixedLength or DbType.StringFixedLength or DbType.Xml => new SqlType(SqlTypeKind.NVarChar),
-        DbType.Binary => new SqlType(SqlTypeKind.VarBinary),
-        DbType.Guid => new SqlType(SqlTypeKind.UniqueIdentifier),
-        DbType.Date or DbType.DateTime or DbType.Time or DbType.DateTime2 or DbType.DateTimeOffset => new SqlType(SqlTypeKind.DateTime2),
+        DbType.AnsiString or DbType.String or DbType.AnsiStringFixedLength or DbType.StringFixedLength or DbType.Xml => new SqlType(SqlTypeKind.String),
+        DbType.Binary => new SqlType(SqlTypeKind.Binary),
+        DbType.Guid => new SqlType(SqlTypeKind.Guid),
+        DbType.Date or DbType.DateTime or DbType.Time or DbType.DateTime2 or DbType.DateTimeOffset => new SqlType(SqlTypeKind.DateTimeOffset),
         _ => null,
     };
 

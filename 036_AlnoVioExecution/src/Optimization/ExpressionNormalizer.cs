@@ -122,10 +122,10 @@ internal sealed class ExpressionNormalizer : BoundTreeRewriter
         // NOT (x = y) and x != y are the same value in every case.
         BinaryOperator.Equal => BinaryOperator.NotEqual,
         BinaryOperator.NotEqual => BinaryOperator.Equal,
-        BinaryOperator.LessThan => BinaryOperator.GreaterThanOrEqual,
-        BinaryOperator.LessThanOrEqual => BinaryOperator.GreaterThan,
-        BinaryOperator.GreaterThan => BinaryOperator.LessThanOrEqual,
-        BinaryOperator.GreaterThanOrEqual => BinaryOperator.LessThan,
+        BinaryOperator.Less => BinaryOperator.GreaterOrEqual,
+        BinaryOperator.LessOrEqual => BinaryOperator.Greater,
+        BinaryOperator.Greater => BinaryOperator.LessOrEqual,
+        BinaryOperator.GreaterOrEqual => BinaryOperator.Less,
         _ => null,
     };
 
@@ -253,14 +253,14 @@ internal sealed class ExpressionNormalizer : BoundTreeRewriter
     private static bool IsFoldable(BuiltInFunction function) => function switch
     {
         BuiltInFunction.Lower or BuiltInFunction.Upper or BuiltInFunction.Trim
-            or BuiltInFunction.LTrim or BuiltInFunction.RTrim or BuiltInFunction.Length
+            or BuiltInFunction.LTrim or BuiltInFunction.RTrim or BuiltInFunction.Len
             => true,
         BuiltInFunction.Abs or BuiltInFunction.Round or BuiltInFunction.Floor
-            or BuiltInFunction.Ceiling or BuiltInFunction.Power or BuiltInFunction.Sqrt
-            or BuiltInFunction.Mod or BuiltInFunction.Sign
+            or BuiltInFunction.Ceiling /* Power, Sqrt, Mod: not built-ins in this version */
+            or BuiltInFunction.Sign
             => true,
         BuiltInFunction.Substring or BuiltInFunction.Replace or BuiltInFunction.Concat
-            or BuiltInFunction.Position
+            or BuiltInFunction.CharIndex
             => true,
         BuiltInFunction.Coalesce or BuiltInFunction.NullIf => true,
         _ => false,

@@ -83,8 +83,8 @@ public static class Selectivity
                 {
                     // Ranges always take the fixed fraction; statistics are never consulted for
                     // them.
-                    Operator: BinaryOperator.GreaterThan or BinaryOperator.GreaterThanOrEqual or
-                        BinaryOperator.LessThan or BinaryOperator.LessThanOrEqual
+                    Operator: BinaryOperator.Greater or BinaryOperator.GreaterOrEqual or
+                        BinaryOperator.Less or BinaryOperator.LessOrEqual
                 } => Range,
 
             BoundIsNull isNull => isNull.IsNegated ? 1 - Null : Null,
@@ -195,7 +195,7 @@ public static class Selectivity
         // of its columns alone need not be unique.
         return table.Indexes.Any(index => index.IsUnique
             && index.Columns.Count == 1
-            && string.Equals(index.Columns[0].Name, column, StringComparison.OrdinalIgnoreCase));
+            && string.Equals(index.Columns[0].Column, column, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

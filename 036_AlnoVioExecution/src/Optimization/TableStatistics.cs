@@ -140,7 +140,7 @@ public sealed record TableStatistics(
             // Every page in the chain is visited and counted, including pages past the sample
             // limit. Only the decoding is bounded, not the walk itself.
             pages++;
-            using var page = pool.Fix(pageId, AlnoVio.Buffers.PageLatchMode.Shared);
+            using var page = pool.Fix(pageId, AlnoVio.Buffers.PageLatchMode.Read);
             var sp = new AlnoVio.Paging.SlottedPage(page.Bytes);
             if (sampled < sampleLimit)
             {

@@ -189,7 +189,7 @@ internal sealed class BinaryUdfHost : IDisposable
                 id, schema, udf.Name, parameters,
                 UdfTypeMapper.ToSqlType(scalar.ReturnType),
                 Array.Empty<Statement>(),
-                udf: scalar);
+                External: scalar);
         }
 
         if (udf is IElvitiaTableValuedUdf tvf)
@@ -214,8 +214,8 @@ internal sealed class BinaryUdfHost : IDisposable
 
                 columns.Add(new CatalogColumn(
                     column.Name, default, UdfTypeMapper.ToSqlType(column.Type), i,
-                    null, generated: false, identity: null, hasIdentity: false,
-                    seed: 1, increment: 1));
+                    null, IsPersisted: false, Default: null, IsIdentity: false,
+                    IdentitySeed: 1, IdentityIncrement: 1));
             }
 
             // A table-valued UDF has a null return type. Its result shape is carried only by the
@@ -223,8 +223,8 @@ internal sealed class BinaryUdfHost : IDisposable
             return new CatalogFunction(
                 id, schema, udf.Name, parameters, null,
                 Array.Empty<Statement>(),
-                columns: columns,
-                udf: tvf);
+                ReturnTableColumns: columns,
+                External: tvf);
         }
 
         // The marker alone grants nothing — a binary plugin must be one of

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using AlnoVio.Interrupts;
 using AlnoVio.Primitives;
 using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Binding;

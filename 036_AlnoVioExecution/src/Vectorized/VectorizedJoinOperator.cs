@@ -1,4 +1,3 @@
-using AlnoVio.Interrupts;
 using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Binding;
 using AlnoVio.Values;

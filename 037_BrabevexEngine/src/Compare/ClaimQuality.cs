@@ -14,7 +14,7 @@ public static class ClaimQuality
     /// modifiers, scores 50 + 12 + 5 = 67.
     /// </summary>
     public static int RecordObjQuality(Record r, Vocab.Vocab vocab, ILanguage lang,
-                                       HashSet<string> genericHasHeads)
+                                       HashSet<string>? genericHasHeads = null)
     {
         if (r.Obj is null) return -1;
         string obj = r.Obj.Surface.Trim();

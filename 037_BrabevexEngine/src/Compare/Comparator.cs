@@ -4,6 +4,7 @@ using Brabevex.Engine.Tokens;
 using static Brabevex.Engine.Compare.ComparatorHelpers;
 using SubjectGathering = Brabevex.Engine.Compare.SubjectGather;
 using VocabularyDatabase = Brabevex.Engine.Vocab.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compare;
 
@@ -485,7 +486,7 @@ public static class Comparator
         if (vocab.TryGetId(head, out uint id))
         {
             OpClass c = vocab.Class(id);
-            if (c is OpClass.Noun or OpClass.Adj) return true;
+            if (c is OpClass.CommonNoun or OpClass.Adjective) return true;
         }
 
         return false;

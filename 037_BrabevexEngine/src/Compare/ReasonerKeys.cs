@@ -1,3 +1,5 @@
+using Brabevex.Engine.Tokens;
+
 namespace Brabevex.Engine.Compare;
 
 /// <summary>
@@ -533,8 +535,8 @@ public static class ReasonerKeys
                     // Words missing from the vocabulary don't break allNames, so compounds of
                     // unknown words count as names.
                     if (vocab.TryGetId(w.ToLowerInvariant(), out uint wc)
-                        && vocab.Class(wc) is >= Brabevex.Engine.Tokens.OpClass.Determiner
-                            and <= Brabevex.Engine.Tokens.OpClass.Conjunction)
+                        && vocab.Class(wc) is >= Brabevex.Engine.Tokens.OpClass.Det
+                            and <= Brabevex.Engine.Tokens.OpClass.Conj)
                     {
                         allNames = false;
                         break;

@@ -44,7 +44,7 @@ public static class SubjectGather
         var seenRows = new HashSet<RecordKey>();
         foreach (var key in candidates)
         {
-            foreach (var r in ctx.Store.Query(key, subjStr: null))
+            foreach (var r in ctx.Store.Query(key, verbFilter: null))
             {
                 var rKey = new RecordKey(
                     r.ArticleId, r.SentenceIdx,
@@ -109,7 +109,7 @@ public static class SubjectGather
         var isaSupport = new Dictionary<string, HashSet<(uint, uint)>>();
         foreach (var r in rows)
         {
-            if (r.Relation != TripleRelation.Isa) continue;
+            if (r.Relation != TripleRelation.IsA) continue;
             var head = ComparatorHelpers.ObjHeadKey(r);
             if (head.Length == 0) continue;
             if (!isaSupport.TryGetValue(head, out var set))
@@ -132,7 +132,7 @@ public static class SubjectGather
 
         rows = rows.Where(r =>
         {
-            if (r.Relation != TripleRelation.Isa) return true;
+            if (r.Relation != TripleRelation.IsA) return true;
             var head = ComparatorHelpers.ObjHeadKey(r);
             if (head.Length == 0) return true;
             if (localHas.Contains(head)) return false;                         // honest IS answer

@@ -59,7 +59,7 @@ public static class CategoryQuality
         // compared twice, which cannot change a maximum.
         foreach (var rec in ctx.Store.Query(subjHead).Concat(ctx.Store.QueryBySurface(subjHead)))
         {
-            if (rec.Relation != GrammarRelation.IsA || rec.Obj is null) continue;
+            if (rec.Relation != TripleRelation.IsA || rec.Obj is null) continue;
             var oh = ctx.Language.HeadWordOf(rec.Obj.Surface).Trim().ToLowerInvariant();
             // The subject's own head is skipped so a self-IsA cannot become the reference and
             // inflate the floor.
@@ -130,7 +130,7 @@ public static class CategoryQuality
         var distinct = new HashSet<string>(StringComparer.Ordinal);
         foreach (var rec in ctx.Store.QueryReverse(head))
         {
-            if (rec.Relation != GrammarRelation.IsA) continue;
+            if (rec.Relation != TripleRelation.IsA) continue;
             if (IsRelationalUse(ctx, rec)) continue; // 'is a master of disguise' is a relation, not a kind
             // A subject identical to the head is not counted, so "X is an X" lends no
             // corroboration; the set collapses repeat assertions by the same subject.
@@ -238,7 +238,7 @@ public static class CategoryQuality
         foreach (var toke in SubjectKeys(ctx, lower))
             foreach (var rec in ctx.Store.Query(toke))
             {
-                if (rec.Relation != GrammarRelation.IsA || rec.Obj is null) continue;
+                if (rec.Relation != TripleRelation.IsA || rec.Obj is null) continue;
                 var oh = ctx.Language.HeadWordOf(rec.Obj.Surface).Trim().ToLowerInvariant();
                 // An object that is itself a kind anchor counts three times a kind reached only
                 // through CategoryKind, so one direct statement outweighs two indirect ones.

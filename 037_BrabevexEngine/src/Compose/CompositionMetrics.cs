@@ -120,7 +120,7 @@ public static class CompositionMetrics
         // No engine-set coref / window here: a scoring pass stands on the record's
         // own evidence, exactly the path the runtime trash-bin re-check takes when
         // it re-queries a STORED edge.
-        var grader = new CategoryQuality.Context(ctx.Store, ctx.Vocab, ctx.Language, Cooccurrence: null);
+        var grader = new CategoryQuality.Context(ctx.Store, ctx.Vocab, ctx.Language, Windowed: null);
 
         // Scan EVERY head the key resolves to — the entity gets stored under its
         // own id; its plain surface the fallback — so a label retagged by a later
@@ -131,7 +131,7 @@ public static class CompositionMetrics
         {
             foreach (Record r in ctx.Store.Query(key))
             {
-                if (r.Relation != RelationType.is_subsystem || r.Obj is null) continue;
+                if (r.Relation != TripleRelation.IsA || r.Obj is null) continue;
                 var sig = CategoryQuality.Score(grader, r);
                 // A signal with an empty head cannot be keyed for deduplication, so it is dropped
                 // and counts neither as a category nor as valid.
@@ -205,7 +205,7 @@ public static class CompositionMetrics
         // The grader's own export path: store + vocab + language + NO window
         // bound — exactly the no-alternation Bucket-A path CategoryQuality's
         // own tests drive a stored edge through.
-        var grader = new CategoryQuality.Context(compose.Store, compose.Vocab, compose.Language, Cooccurrence: null);
+        var grader = new CategoryQuality.Context(compose.Store, compose.Vocab, compose.Language, Windowed: null);
 
         var signals = new List<InsightSignals>(state.Claims.Count);
         int a = 0, c = 0, clean = 0;
@@ -440,7 +440,7 @@ public static class CompositionMetrics
     }
 
     private static bool IsContentClass(OpClass cls) => cls is
-        >= OpClass.Noun and <= OpClass.Adverb or OpClass.CommonNoun;
+        >= OpClass.CommonNoun and <= OpClass.Adverb or OpClass.CommonNoun;
 
     private static List<string> WordsOf(string text) =>
         text.Split([' ', '\t', '\n', '\r', '|'], StringSplitOptions.RemoveEmptyEntries)

@@ -53,7 +53,7 @@ public static class ConceptOverlay
     }
 
     /// <summary>
-    /// Gather all <see cref="Brabevex.Engine.Substrate.Metadata.Relation.IsA"/> facts visible from
+    /// Gather all <see cref="Brabevex.Engine.Substrate.TripleRelation.IsA"/> facts visible from
     /// any surface or language binding of the concept key.
     /// </summary>
     public static bool TryGatherIsA(IConceptMap map,
@@ -86,7 +86,7 @@ public static class ConceptOverlay
         {
             foreach (var rec in store.QueryAllBySurface(key))
             {
-                if (rec.Relation != Brabevex.Engine.Substrate.Metadata.Relation.IsA) continue;
+                if (rec.Relation != Brabevex.Engine.Substrate.TripleRelation.IsA) continue;
                 // A missing object is hashed as empty.
                 var fp = HashCode.Combine(rec.Subj.Key(), rec.Verb, rec.Obj?.Key() ?? string.Empty,
                                           rec.ArticleId, rec.SentenceIdx);

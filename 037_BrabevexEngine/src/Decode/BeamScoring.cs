@@ -2,6 +2,7 @@ using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Decode;
 

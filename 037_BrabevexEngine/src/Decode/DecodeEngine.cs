@@ -1,13 +1,12 @@
 using System.Diagnostics;
-using Brabevex.Clean;
 using Brabevex.Engine.Compose;
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Reason;
-using Brabevex.Engine.Reason.Binders;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Decode;
 
@@ -289,11 +288,11 @@ public static class DecodeEngine
         // An unparsed prompt reports nothing as parsed and no relation parts at all.
         if (question == null)
             return new PromptDiagnostic(
-                ParsedQuestion: false,
-                ParsedSubject: string.Empty,
+                Parsed: false,
+                ShapeSubjectSurface: string.Empty,
                 ResolvedSubject: null,
-                ResolvedRelationParts: Array.Empty<string>(),
-                UnresolvedRelationParts: Array.Empty<string>());
+                RelationTermsKept: Array.Empty<string>(),
+                RelationTermsFilteredOut: Array.Empty<string>());
 
         var resolved = SubjectResolver.ResolveSubjectSurfaceWithRetry(
             question.SubjectSurface, ctx.Vocab, ctx.Compounds, ctx.Articles, ctx.NgramOracle);
@@ -345,11 +344,11 @@ public static class DecodeEngine
         }
 
         return new PromptDiagnostic(
-            ParsedQuestion: true,
-            ParsedSubject: question.SubjectSurface,
+            Parsed: true,
+            ShapeSubjectSurface: question.SubjectSurface,
             ResolvedSubject: resolved?.Item2,
-            ResolvedRelationParts: resolvedParts,
-            UnresolvedRelationParts: unresolvedParts);
+            RelationTermsKept: resolvedParts,
+            RelationTermsFilteredOut: unresolvedParts);
     }
 
     /// <summary>

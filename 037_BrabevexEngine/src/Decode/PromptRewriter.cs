@@ -97,8 +97,8 @@ public static class PromptRewriter
                 {
                     // TrimEnd on before and Trim on after let the interpolations below insert
                     // exactly one space on each side.
-                    var before = prompt[..sp.Off].TrimEnd();
-                    var after = prompt[(sp.Off + sp.Len)..].Trim();
+                    var before = prompt[..sp.Index].TrimEnd();
+                    var after = prompt[(sp.Index + sp.Length)..].Trim();
                     // Example: subject "it cat" with focus "python" gives "python cat"; a
                     // single-word subject gives just "python".
                     var subjectWordCount = shape.SubjectSurface.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;

@@ -13,7 +13,7 @@ public static class SeedBuilder
 {
     /// <summary>
     /// Unified seed-builder: dispatch on <paramref name="strategy"/>.
-    /// <see cref="SeedStrategy.Plain"/> returns just <c>[subject]</c>;
+    /// <see cref="SeedStrategy.SubjectOnly"/> returns just <c>[subject]</c>;
     /// any other strategy appends verb + optional determiner.
     /// Returns <c>null</c> when the subject does not resolve.
     /// </summary>
@@ -40,8 +40,8 @@ public static class SeedBuilder
         var (subjectId, _) = subjResolved.Value;
 
         var seed = new List<TokenId> { subjectId };
-        // Plain stops after the subject, so verb and determiner are never interned for it.
-        if (strategy == SeedStrategy.Plain) return seed;
+        // SubjectOnly stops after the subject, so verb and determiner are never interned for it.
+        if (strategy == SeedStrategy.SubjectOnly) return seed;
 
         // Non-plain strategies: append verb, then determiner if present.
         var verbId = vocab.Intern(shape.Verb);

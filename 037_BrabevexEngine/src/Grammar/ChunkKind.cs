@@ -32,6 +32,8 @@ public enum ChunkKind
 
     /// <summary>Unclassified — drawn when no rule fits.</summary>
     Other = 9,
+    Junk = 10,
+    Unknown = Other,
 }
 
 /// <summary>Short-tag helpers for <see cref="ChunkKind"/>.</summary>

@@ -13,7 +13,7 @@ public sealed record SubordClause(Chunk Introducer, ClauseTree Body, SubordPosit
     {
         ArgumentNullException.ThrowIfNull(resolve);
         // Any position other than Lead renders as "trail".
-        var posMark = Position == SubordPosition.Lead ? "lead" : "trail";
+        var posMark = Position == SubordPosition.Leading ? "lead" : "trail";
         return $"SUB.{posMark}[{Introducer.Render(resolve)} {Body.Render(resolve)}]";
     }
 }

@@ -347,7 +347,7 @@ public static partial class Coref
                 // suffix match is refused. So "two cats" and "cats" stay apart, as do "Paris
                 // Hilton" and "hilton", though this is decided only when start > 0.
                 bool matchesProper = start > 0 && vocab.TryGetId(longer[0], out var id)
-                    && vocab.Class(id) is OpClass.ProperNoun or OpClass.PreDet or OpClass.Num;
+                    && vocab.Class(id) is OpClass.ProperNoun or OpClass.Det or OpClass.Number;
                 if (!matchesProper && Array.IndexOf(shorter, headWord) >= 0) return i;
             }
         }

@@ -33,9 +33,9 @@ public sealed record CorefCluster(
     List<CorefMention> Mentions)
 {
     /// <summary>
-    /// Set only through an initializer; when left unset it holds the enum's default value.
+    /// When left unset it holds the enum's default value.
     /// </summary>
-    public EntityType Type { get; init; }
+    public EntityType Type { get; set; }
 }
 
 /// <summary>
@@ -49,7 +49,7 @@ public sealed record CorefMention(
     string NameSurface,
     MentionRole Role,
     MentionKind Kind,
-    TokenId? HeadToken)
+    TokenId? HeadToken = null)
 {
     /// <summary>
     /// Defaults to the empty string rather than null, so readers can compare or concatenate without

@@ -45,7 +45,7 @@ public static class GrammarValidator
                 {
                     Chunk trail = c.Connectors[^1];
                     defects.Add(new Defect(
-                        DefectKind.UnclosedCompound,
+                        DefectKind.DanglingConj,
                         "compound has trailing connector with no clause after",
                         [trail]));
                 }
@@ -70,7 +70,7 @@ public static class GrammarValidator
                 ? vocab.Surface(sub.Introducer.Tokens[0].SurfaceId)
                 : "?";
             defects.Add(new Defect(
-                DefectKind.SubordinateMissingBody,
+                DefectKind.SubordWithoutVerb,
                 $"subordinate clause introduced by `{intro}` has no verb",
                 [sub.Introducer]));
         }
@@ -108,7 +108,7 @@ public static class GrammarValidator
                 _ => [],
             };
             defects.Add(new Defect(
-                DefectKind.ClauseMissingSubject,
+                DefectKind.MissingSubject,
                 "clause has no subject",
                 verbChunks));
         }
@@ -117,7 +117,7 @@ public static class GrammarValidator
         {
             IReadOnlyList<Chunk> subjChunks = SubjectChunks(subject);
             defects.Add(new Defect(
-                DefectKind.ClauseMissingVerb,
+                DefectKind.MissingVerb,
                 "clause has no verb",
                 subjChunks));
             // With no predicate there are no slots to check, so the copula and role checks are
@@ -154,7 +154,7 @@ public static class GrammarValidator
             && slot.Modifiers.Count == 0)
         {
             defects.Add(new Defect(
-                DefectKind.CopulaMissingComplement,
+                DefectKind.CopulaWithoutComplement,
                 $"copula `{verbSurface}` has no complement or object",
                 [verb]));
         }
@@ -169,7 +169,7 @@ public static class GrammarValidator
                     ? vocab.Surface(cc.Tokens[0].SurfaceId)
                     : "?";
                 defects.Add(new Defect(
-                    DefectKind.UnclassifiedRole,
+                    DefectKind.UnclassifiedToken,
                     $"unclassified token `{first}`",
                     [cc]));
             }

@@ -164,7 +164,7 @@ public abstract record ParsedClause
     private static string RenderSubord(ParsedSubord s, Func<TokenId, string> resolve)
     {
         // Any position other than LeadingPosition renders as "trail".
-        var pos = s.Position == SubordPosition.LeadingPosition ? "lead" : "trail";
+        var pos = s.Position == SubordPosition.Leading ? "lead" : "trail";
         return $"SUB.{pos}[{s.Introducer.Render(resolve)} {s.Body.Render(resolve)}]";
     }
 }

@@ -115,7 +115,7 @@ public sealed class TripleExtractor
             }
         }
 
-        TripleEntity subjectEntity = new(subjectChunk.Surface, CompoundId: null, EntityId: null, TypeTag: 0);
+        TripleEntity subjectEntity = new(subjectChunk.Surface, EntityId: null);
 
         // Copula sentences never reach the Did/DidIntrans branches: "X is Y" becomes a class or
         // attribute fact, not an action.

@@ -6,8 +6,8 @@ namespace Brabevex.Engine.Ingest;
 
 /// <summary>
 /// <see cref="ISourceClassifier"/> that uses a <see cref="PublicDomainAllowlist"/> (A.SOURCE.1, T.INGEST.3).
-/// https hosts matching the allowlist resolve to <see cref="SourceClass.PublicDomain"/>;
-/// all other non-empty identifiers resolve to <see cref="SourceClass.LocalDoc"/>;
+/// https hosts matching the allowlist resolve to <see cref="SourceClass.Public"/>;
+/// all other non-empty identifiers resolve to <see cref="SourceClass.Private"/>;
 /// empty identifiers resolve to <see cref="SourceTag.Unknown"/>.
 /// Per A.SOURCE.5: classification is provenance, not trust.
 /// </summary>
@@ -51,23 +51,23 @@ public sealed class AllowlistSourceClassifier : ISourceClassifier
         // Relative paths and other strings that do not parse as absolute URIs are treated as local
         // documents.
         if (!Uri.TryCreate(identifier, UriKind.Absolute, out var uri))
-            return new SourceTag(SourceClass.LocalDoc, identifier);
+            return new SourceTag(SourceClass.Private, identifier);
 
         var scheme = uri.Scheme;
         if (scheme is "file" or "ftp" or "mailto")
-            return new SourceTag(SourceClass.LocalDoc, identifier);
+            return new SourceTag(SourceClass.Private, identifier);
         // Only https can ever be public; plain http on an allowlisted host still classifies as
         // LocalDoc.
         if (scheme != "https")
-            return new SourceTag(SourceClass.LocalDoc, identifier);
+            return new SourceTag(SourceClass.Private, identifier);
 
         var host = uri.Host.ToLowerInvariant();
-        if (host.Length == 0) return new SourceTag(SourceClass.LocalDoc, identifier);
+        if (host.Length == 0) return new SourceTag(SourceClass.Private, identifier);
 
         if (IsPublicHost(host))
-            return new SourceTag(SourceClass.PublicDomain, identifier);
+            return new SourceTag(SourceClass.Public, identifier);
 
-        return new SourceTag(SourceClass.LocalDoc, identifier);
+        return new SourceTag(SourceClass.Private, identifier);
     }
 
     /// <inheritdoc />

@@ -9,6 +9,7 @@ using Brabevex.Engine.Reason.Quantities;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Ingest;
 
@@ -348,7 +349,7 @@ public static class ArticleIngester
         if (extractedSentenceIdx > 0)
         {
             var parses = ctx.OnConstituentGrammar is not null
-                ? new List<DependencyParser.DependencyParse>()
+                ? new List<Grammar.DependencyParser.DependencyParse>()
                 : null;
             IReadOnlyList<Triple> triples = SentenceExtraction
                 .Extract(new ExtractionRequest(
@@ -430,7 +431,7 @@ public static class ArticleIngester
                 if (introducer is not null
                     && ctx.Language.ClassifySubordinator(introducer) == SubordKind.Conditional)
                     continue;
-                if (t.Relation is TripleRelation.Has or TripleRelation.Does or TripleRelation.Causes
+                if (t.Relation is TripleRelation.Has or TripleRelation.DidIntrans or TripleRelation.Causes
                     && RecordQuality.IsGerundObject(t.Object?.Surface, ctx.Language))
                     continue;
                 if (t.Relation == TripleRelation.IsA && IsNonCategoryIsaObject(t.Object, ctx.Vocab, ctx.Language))
@@ -1116,7 +1117,7 @@ public static class ArticleIngester
         return SentenceExtraction.Extract(new ExtractionRequest(
             text, vocab, compounds, entities, oracle, lang, subject, drops,
             typePrepositions, typeTemporal, null, false),
-            ExtractionBackend.Regex);
+            ExtractionBackend.Dependency);
     }
 
     private static List<TokenId> ResolveTokenStream(Context ctx, IReadOnlyList<string> words)
@@ -1267,9 +1268,9 @@ public static class ArticleIngester
         foreach (var ch in word)
             if (!char.IsLetter(ch) && ch != '-') return false;
         var cls = ctx.Language.Classify(word.ToLowerInvariant());
-        // Relies on the OpClass order: every class from Det through Particle is treated as a
+        // Relies on the OpClass order: every class from Det through Poss is treated as a
         // function class.
-        return cls is not (>= OpClass.Det and <= OpClass.Particle);
+        return cls is not (>= OpClass.Det and <= OpClass.Poss);
     }
 
     private static uint InsertCompound(Vocab.Vocab vocab, CompoundStore compounds, string display, CompoundSource source)

@@ -25,7 +25,7 @@ internal static class CuratedPrimerSeed
         ArgumentException.ThrowIfNullOrEmpty(subject);
 
         // Primer kind distinguishes curated facts from researched ones under the same pipeline.
-        var source = new Source(SourceKind.Primer, sourceUrl, fetchedAt);
+        var source = new Source(SourceKind.Curated, sourceUrl, fetchedAt);
         var result = ArticleIngester.IngestResearchMarkdown(
             ctx, corpus, sourceUrl, subject, source, ExtractionBackend.Dependency);
 

@@ -27,7 +27,7 @@ public static class DeceptionSignatures
         if (HasAnonymousAuthority(words, language))
             tells.Add(DeceptionTell.AnonymousAuthority);
         if (HasMarker(lower, words, language.CertaintyMarkers))
-            tells.Add(DeceptionTell.ManufacturedCertainty);
+            tells.Add(DeceptionTell.CertaintyWithoutEvidence);
         if (HasMarker(lower, words, language.ViralFramingMarkers))
             tells.Add(DeceptionTell.ViralFraming);
 

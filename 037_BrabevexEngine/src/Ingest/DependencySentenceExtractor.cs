@@ -137,7 +137,7 @@ internal sealed class DependencySentenceExtractor : ISentenceTripleExtractor
             // first display form seen is kept.
             if (r.Compounds.TryLookup(key).HasValue) continue;
             var id = r.Vocab.InternWithDisplay(key, span);
-            r.Compounds.Add(new CompoundEntry(span, CompoundSource.Ingested, id));
+            r.Compounds.Add(new CompoundEntry(span, CompoundSource.CorpusMined, id));
         }
     }
 
@@ -210,7 +210,7 @@ internal sealed class DependencySentenceExtractor : ISentenceTripleExtractor
                 if (!r.Compounds.TryLookup(key).HasValue)
                 {
                     var id = r.Vocab.InternWithDisplay(key, display);
-                    r.Compounds.Add(new CompoundEntry(display, CompoundSource.Ingested, id));
+                    r.Compounds.Add(new CompoundEntry(display, CompoundSource.CorpusMined, id));
                 }
             }
 

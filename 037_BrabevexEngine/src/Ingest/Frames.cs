@@ -110,12 +110,8 @@ public static class Frames
 
         string lower = w.ToLowerInvariant();
         OpClass cls = language.Classify(lower);
-        return cls is OpClass.Content
-            or OpClass.ConceptDef
-            or OpClass.InlineDef
-            or OpClass.NegInlineDef
-            or OpClass.Grouping
-            or OpClass.Unknown;
+        return cls is OpClass.Unknown
+            or (>= OpClass.CommonNoun and <= OpClass.Adverb);
     }
 
     private static bool IsPronounOnly(string surface, ILanguage language)
@@ -125,8 +121,8 @@ public static class Frames
             string lower = part.ToLowerInvariant();
             OpClass cls = language.Classify(lower);
 
-            // Only Memory and Drift classes count as pronouns here.
-            bool isPronoun = cls is OpClass.Memory or OpClass.Drift;
+            // Only the Pron class counts as pronouns here.
+            bool isPronoun = cls is OpClass.Pron or OpClass.Pron;
 
             if (!isPronoun)
                 return false;

@@ -78,7 +78,7 @@ public static class JsonStructure
         ArgumentNullException.ThrowIfNull(content);
         // Only input the sniffer classifies as a single JSON document is parsed. JSONL and prose
         // return empty here without any parse attempt.
-        if (FormatSniffer.Detect(content) != SourceFormat.Json)
+        if (FormatSniffer.Detect(content) != IngestContentFormat.Json)
             return [];
 
         // Comments and trailing commas are rejected. Malformed JSON gives an empty list rather

@@ -498,10 +498,10 @@ public sealed class JsonlIngest
         EntityId obj2 = InternEntity(valSurface);
         Triple triple = new()
         {
-            Subject = new TripleEntity(subjSurface) { Id = subj },
+            Subject = new TripleEntity(subjSurface) { EntityId = subj },
             Relation = relation,
             Verb = verb,
-            Object = new TripleEntity(valSurface) { Id = obj2 },
+            Object = new TripleEntity(valSurface) { EntityId = obj2 },
             SentenceIndex = sentenceIndex,
         };
         host.Triples.Add(triple);

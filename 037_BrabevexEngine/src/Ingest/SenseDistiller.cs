@@ -53,9 +53,7 @@ public static class SenseDistiller
             // Only sense category 0 of each surface form is induced here; other categories keep
             // whatever senses they already have.
             var head = TokenId.From(surfaceId, 0);   // headword = primary POS category
-            // maxPool: 2 keeps the pairwise clustering cost of very frequent words bounded
-            // while small words cluster unchanged.
-            var (_, sds) = SenseDiscovery.DiscoverSenses(head, articles, vocab, maxPool: 2);
+            var (_, sds) = SenseDiscovery.DiscoverSenses(head, articles, vocab);
             // No clusters means nothing to store; the word still counts toward Candidates but not
             // toward Stored.
             if (sds.Length == 0) continue;

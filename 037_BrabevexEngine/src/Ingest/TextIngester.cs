@@ -97,10 +97,10 @@ public sealed class TextIngester
                 uint id = tier2.Vocab.InternWithDisplay(word, words[i]);
                 // A word class already set is never overwritten, so an earlier classification wins
                 // over this language's guess.
-                if (tier2.Vocab.Class(id) == OpClass.None)
+                if (tier2.Vocab.Class(id) == OpClass.Unknown)
                 {
                     OpClass cls = _language.Classify(word);
-                    if (cls != OpClass.None)
+                    if (cls != OpClass.Unknown)
                         tier2.Vocab.SetClass(id, cls);
                 }
 
@@ -121,7 +121,7 @@ public sealed class TextIngester
 
         // Extraction works on the full raw text, not the split sentences, and uses a fresh empty
         // N-gram oracle, so no stored collocation counts shape the result.
-        foreach (ArticleIngester.SentenceTriples sentenceTriples in SentenceExtraction.Extract(new ExtractionRequest(text, tier2.Vocab, tier2.Compounds, tier2.Entities, new NgramOracle(), _language, slug, null, true, true, null, true), ExtractionBackend.StanzaCheckpoint))
+        foreach (ArticleIngester.SentenceTriples sentenceTriples in SentenceExtraction.Extract(new ExtractionRequest(text, tier2.Vocab, tier2.Compounds, tier2.Entities, new NgramOracle(), _language, slug, null, true, true, null, true), ExtractionBackend.Dependency))
         {
             foreach (Triple triple in sentenceTriples.Triples)
             {

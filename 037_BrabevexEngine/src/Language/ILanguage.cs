@@ -7,10 +7,7 @@ using Brabevex.Engine.Reason.Quantities;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Compose.Bank;
 using Brabevex.Engine.Reason.Pipeline;
-using Brabevex.Engine.Retrieval;
 using Brabevex.Engine.Compose.Plan;
-using Brabevex.Engine.Compose.Locus;
-using Brabevex.Engine.Compose.Realization;
 
 namespace Brabevex.Engine.Language;
 
@@ -282,7 +279,7 @@ public interface ILanguage
 
     string TravelAssumptionSuffix(string gerund, string verb, string goalPhrase) => string.Empty;
 
-    string RenderQuantitativeAnswer(System.Collections.Generic.IReadOnlyList<(string Surface, string Response)> steps, string mathLabel, string operands, string result, string suffix) => string.Empty;
+    string RenderQuantitativeAnswer(System.Collections.Generic.IReadOnlyList<(string Question, string Answer)> steps, string mathLabel, string operands, string result, string suffix) => string.Empty;
 
     string RenderQuantitativeGap(string haveQuestion, string haveAnswer, string missing) => string.Empty;
     string RenderQuantitativeAssumption(string assumption, string gerund, string goalPhrase, string result) => string.Empty;
@@ -301,7 +298,7 @@ public interface ILanguage
     bool IsQuestionAuxiliary(string word) => false;
     bool IsRemainderCue(string word) => false;
     bool MentionsRemainderCue(string lowerText) => false;
-    (int, int, string?) LastQuantityInterrogative(string lowerText) => (-1, 0, null);
+    (int Index, int Length, string? Hint) LastQuantityInterrogative(string lowerText) => (-1, 0, null);
     bool IsHourUnit(string word) => false;
     bool IsAdditiveDeterminer(string word) => false;
     bool IsRatePreposition(string word) => false;
@@ -315,7 +312,7 @@ public interface ILanguage
     string? DaypartPeriodOf(string word) => null;
     bool IsDimensionSeparator(string word) => false;
     double CollectiveNumeralCount(string word) => 0d;
-    (string, string)? RateAbbreviation(string word) => null;
+    (string Numerator, string Denominator)? RateAbbreviation(string word) => null;
     bool IsSpanSourcePreposition(string word) => false;
     bool IsSpanGoalPreposition(string word) => false;
     double ClockHourOfDay(string surface, string meridiem) => -1d;
@@ -521,7 +518,7 @@ public interface ILanguage
     /// The plural flag is ignored by the default; both branches derive from the lemma "be", which
     /// with the identity tense defaults returns "be" itself.
     /// </summary>
-    string CopulaFor(bool past, bool plural) => past ? PastTense("be") : PresentTenseThirdPerson("be");
+    string CopulaFor(bool past, bool plural = false) => past ? PastTense("be") : PresentTenseThirdPerson("be");
     string EpistemicHedgeWord => "";
     string BareCopula => "";
     bool IsSimpleCoordinator(string word) => false;
@@ -736,7 +733,7 @@ public interface ILanguage
     IReadOnlyList<string> LensQueryTemplates(string lensId) => Array.Empty<string>();
     string CounterfactualGapTemplate => string.Empty;
     bool IsCapabilityQuery(string prompt) => false;
-    string CapabilityReport(IReadOnlyList<(string, int)> gaps) => string.Empty;
+    string CapabilityReport(IReadOnlyList<(string Kind, int Count)> gaps) => string.Empty;
     string CapabilityGapAcknowledgedSuffix => string.Empty;
     string CapabilityGapGenericDecline => string.Empty;
     string AnalogyGapDecline => string.Empty;
@@ -760,9 +757,9 @@ public interface ILanguage
     string ToolDeleteBuiltInDeclineTemplate => string.Empty;
     string ToolDeactivateBuiltInSuffix => string.Empty;
     string ToolLifecycleUnknownTemplate => string.Empty;
-    (string, string, string)? ParseProportionalAnalogy(string prompt) => null;
+    (string A, string B, string C)? ParseProportionalAnalogy(string prompt) => null;
     string? ParsePlanGoal(string prompt) => null;
-    (string, string)? ParseIntervention(string prompt) => null;
+    (string Cause, string? Effect)? ParseIntervention(string prompt) => null;
     string? ParseCounterfactual(string prompt) => null;
     bool IsCodeStructureQuery(string prompt) => false;
     CodeStructureQuery? ParseCodeStructureQuery(string prompt) => null;

@@ -18,6 +18,7 @@ public sealed record QuantitativeShape(
     string DegreePhrase = "",
     IReadOnlyList<string>? GivenPhrases = null);
 
+#if BRABEVEX_REPEAT_COPY // older enum QuantFrame; the built copy (the members callers use) is Language/TravelModel.cs
 /// <summary>
 /// The frames in the quantitative modality.
 /// </summary>
@@ -45,3 +46,4 @@ public enum QuantFrame
     /// </summary>
     QuantifiedTravel,
 }
+#endif

@@ -60,15 +60,15 @@ public sealed class Entry
     /// </summary>
     public OpClass? OpClass() => Pos switch {
         "verb" => Brabevex.Engine.Tokens.OpClass.Verb,
-        "noun" => Brabevex.Engine.Tokens.OpClass.Noun,
+        "noun" => Brabevex.Engine.Tokens.OpClass.CommonNoun,
         "proper_noun" => Brabevex.Engine.Tokens.OpClass.ProperNoun,
-        "adj" or "adjective" => Brabevex.Engine.Tokens.OpClass.Adj,
-        "adv" or "adverb" => Brabevex.Engine.Tokens.OpClass.Adv,
+        "adj" or "adjective" => Brabevex.Engine.Tokens.OpClass.Adjective,
+        "adv" or "adverb" => Brabevex.Engine.Tokens.OpClass.Adverb,
         "det" or "determiner" => Brabevex.Engine.Tokens.OpClass.Det,
         "prep" or "preposition" => Brabevex.Engine.Tokens.OpClass.Prep,
         "aux" or "auxiliary" => Brabevex.Engine.Tokens.OpClass.Aux,
         "conj" or "conjunction" => Brabevex.Engine.Tokens.OpClass.Conj,
-        "subord_conj" or "subord" or "subordinating" or "subordinating_conjunction" => Brabevex.Engine.Tokens.OpClass.Subord,
+        "subord_conj" or "subord" or "subordinating" or "subordinating_conjunction" => Brabevex.Engine.Tokens.OpClass.SubordConj,
         "pron" or "pronoun" => Brabevex.Engine.Tokens.OpClass.Pron,
         "poss" or "possessive" => Brabevex.Engine.Tokens.OpClass.Poss,
         _ => null

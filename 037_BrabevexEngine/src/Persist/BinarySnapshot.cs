@@ -644,9 +644,9 @@ public static class BinarySnapshot
         w.Write(oracle.Unigrams.Count);
         foreach (var (tid, c) in oracle.Unigrams) { w.Write(tid); w.Write(c); }
         w.Write(oracle.Bigrams.Count);
-        foreach (var (k, c) in oracle.Bigrams) { w.Write(k.W1); w.Write(k.W2); w.Write(c); }
+        foreach (var (k, c) in oracle.Bigrams) { w.Write(k.First); w.Write(k.Next); w.Write(c); }
         w.Write(oracle.Trigrams.Count);
-        foreach (var (k, c) in oracle.Trigrams) { w.Write(k.W1); w.Write(k.W2); w.Write(k.W3); w.Write(c); }
+        foreach (var (k, c) in oracle.Trigrams) { w.Write(k.A); w.Write(k.B); w.Write(k.C); w.Write(c); }
     }
 
     private static NgramOracle ReadNgrams(BinaryReader r)
@@ -692,9 +692,9 @@ public static class BinarySnapshot
         w.Write(oracle.PublicUnigrams.Count);
         foreach (var (tid, c) in oracle.PublicUnigrams) { w.Write(tid); w.Write(c); }
         w.Write(oracle.PublicBigrams.Count);
-        foreach (var (k, c) in oracle.PublicBigrams) { w.Write(k.W1); w.Write(k.W2); w.Write(c); }
+        foreach (var (k, c) in oracle.PublicBigrams) { w.Write(k.First); w.Write(k.Next); w.Write(c); }
         w.Write(oracle.PublicTrigrams.Count);
-        foreach (var (k, c) in oracle.PublicTrigrams) { w.Write(k.W1); w.Write(k.W2); w.Write(k.W3); w.Write(c); }
+        foreach (var (k, c) in oracle.PublicTrigrams) { w.Write(k.A); w.Write(k.B); w.Write(k.C); w.Write(c); }
     }
 
     private static void ReadPublicNgrams(BinaryReader r, NgramOracle oracle)
@@ -1168,7 +1168,7 @@ public static class BinarySnapshot
             var relByte = r.ReadByte();
             // Relation bytes above the highest known TripleRelation are rejected rather than cast
             // to an undefined enum value.
-            if (relByte > (byte)TripleRelation.Assertion)
+            if (relByte > (byte)TripleRelation.HonorStructure)
                 throw new InvalidDataException($"Bad grammar triple relation byte {relByte}.");
             var rel = (TripleRelation)relByte;
             var verb = ReadStr(r, strings);
@@ -1220,7 +1220,7 @@ public static class BinarySnapshot
             {
                 var tenseByte = r.ReadByte();
                 // Values above Habitual are out of range for FactTense and are rejected.
-                if (tenseByte > (byte)Brabevex.Engine.Substrate.FactTense.Habitual)
+                if (tenseByte > (byte)Brabevex.Engine.Substrate.FactTense.NonPast)
                     throw new InvalidDataException($"Bad grammar triple tense byte {tenseByte}.");
                 tense = (Brabevex.Engine.Substrate.FactTense)tenseByte;
             }
@@ -1236,7 +1236,7 @@ public static class BinarySnapshot
             {
                 var lvlByte = r.ReadByte();
                 // Values above Habitual lie outside GeneralizationLevel and are rejected.
-                if (lvlByte > (byte)Brabevex.Engine.Substrate.GeneralizationLevel.Habitual)
+                if (lvlByte > (byte)Brabevex.Engine.Substrate.GeneralizationLevel.Universal)
                     throw new InvalidDataException($"Bad grammar triple generalization-level byte {lvlByte}.");
                 genLevel = (Brabevex.Engine.Substrate.GeneralizationLevel)lvlByte;
                 // The retract condition is read only with the level byte, keeping the v24 pair
@@ -1251,7 +1251,7 @@ public static class BinarySnapshot
             {
                 var voiceByte = r.ReadByte();
                 // Values above FirstPerson lie outside ClauseVoice and are rejected.
-                if (voiceByte > (byte)Brabevex.Engine.Substrate.ClauseVoice.FirstPerson)
+                if (voiceByte > (byte)Brabevex.Engine.Substrate.ClauseVoice.Passive)
                     throw new InvalidDataException($"Bad grammar triple cue-voice byte {voiceByte}.");
                 cueVoice = (Brabevex.Engine.Substrate.ClauseVoice)voiceByte;
             }
@@ -1401,13 +1401,13 @@ public static class BinarySnapshot
             w.Write(g.Unigrams.Count);
             foreach (var (tid, c) in g.Unigrams) { w.Write(tid.Raw); w.Write(c); }
             w.Write(g.Bigrams.Count);
-            foreach (var (b, c) in g.Bigrams) { w.Write(b.W1.Raw); w.Write(b.W2.Raw); w.Write(c); }
+            foreach (var (b, c) in g.Bigrams) { w.Write(b.Item1.Raw); w.Write(b.Item2.Raw); w.Write(c); }
             w.Write(g.Trigrams.Count);
-            foreach (var (tri, c) in g.Trigrams) { w.Write(tri.W1.Raw); w.Write(tri.W2.Raw); w.Write(tri.W3.Raw); w.Write(c); }
+            foreach (var (tri, c) in g.Trigrams) { w.Write(tri.Item1.Raw); w.Write(tri.Item2.Raw); w.Write(tri.Item3.Raw); w.Write(c); }
             w.Write(g.FourGrams.Count);
-            foreach (var (q, c) in g.FourGrams) { w.Write(q.W1.Raw); w.Write(q.W2.Raw); w.Write(q.W3.Raw); w.Write(q.W4.Raw); w.Write(c); }
+            foreach (var (q, c) in g.FourGrams) { w.Write(q.Item1.Raw); w.Write(q.Item2.Raw); w.Write(q.Item3.Raw); w.Write(q.Item4.Raw); w.Write(c); }
             w.Write(g.FiveGrams.Count);
-            foreach (var (q5, c) in g.FiveGrams) { w.Write(q5.W1.Raw); w.Write(q5.W2.Raw); w.Write(q5.W3.Raw); w.Write(q5.W4.Raw); w.Write(q5.W5.Raw); w.Write(c); }
+            foreach (var (q5, c) in g.FiveGrams) { w.Write(q5.Item1.Raw); w.Write(q5.Item2.Raw); w.Write(q5.Item3.Raw); w.Write(q5.Item4.Raw); w.Write(q5.Item5.Raw); w.Write(c); }
             w.Write(g.SentenceInitial.Count);
             foreach (var (tid, c) in g.SentenceInitial) { w.Write(tid.Raw); w.Write(c); }
 

@@ -81,12 +81,12 @@ public sealed class PrimerEngine
             var step = primer.Steps[i];
             progress?.Report((i, primer.Steps.Count, Describe(step)));
 
-            // A cached step is reported as CachedHit but does not count as Passed, so a cached
+            // A cached step is reported as SkippedIdempotent but does not count as Passed, so a cached
             // TestQuery lowers the pass ratio.
             if (alreadyExecutedStepHashes.Contains(step.StepHash))
             {
                 outcomes.Add(new PrimerStepOutcome(
-                    step, PrimerStepStatus.CachedHit, Error: null));
+                    step, PrimerStepStatus.SkippedIdempotent, Detail: null));
                 continue;
             }
 
@@ -95,7 +95,7 @@ public sealed class PrimerEngine
                 // The id is consumed even when the step fails or is not an ingest step, so ids can
                 // skip numbers.
                 var status = await RunStepAsync(step, tier2, nextArticleId++, ct).ConfigureAwait(false);
-                outcomes.Add(new PrimerStepOutcome(step, status, Error: null));
+                outcomes.Add(new PrimerStepOutcome(step, status, Detail: null));
             }
             catch (OperationCanceledException)
             {
@@ -219,7 +219,7 @@ public sealed class PrimerEngine
                 EmptyRawSentences.Instance,
                 null, null, null, null, null, null, null, null, null, null,
                 null,
-                ReasonAudience.General,
+                ReasonAudience.User,
                 null, null, null, null, null, null,
                 ResolveGrammar(),
                 null, null, null, null, null, null, null, null, null, null),

@@ -23,9 +23,9 @@ public static class AffectReciprocity
 
         session.TurnAffect = affect;
         session.LastAffect = affect;
-        // Only an unset register is downgraded to Simple; a register the user already chose is
+        // Only an unset (default Standard) register is downgraded to Simple; a register the user already chose is
         // left alone.
-        if (affect is UserAffect.Urgent or UserAffect.Frustrated && session.Register == Register.Unknown)
+        if (affect is UserAffect.Urgent or UserAffect.Frustrated && session.Register == Register.Standard)
         {
             session.Register = Register.Simple;
         }

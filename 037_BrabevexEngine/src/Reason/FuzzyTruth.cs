@@ -43,10 +43,10 @@ public static class FuzzyTruth
     };
 
     /// <summary>Wrap a graded fact as an <see cref="InferenceRecord"/> (mode
-    /// <see cref="ReasoningMode.FuzzyHedge"/>) citing the claim and the strength + corroboration basis,
+    /// <see cref="ReasoningMode.Fuzzy"/>) citing the claim and the strength + corroboration basis,
     /// with a reply carrying the hedge + degree.</summary>
     public static InferenceRecord ToInference(string claim, double degree, Band band, double strength, int sources)
-        => new(ReasoningMode.FuzzyHedge,
+        => new(ReasoningMode.Fuzzy,
                new[] { claim },
                new[] { $"strength {strength:F2}, {sources} corroborating source{(sources == 1 ? "" : "s")}" },
                $"{Hedge(band)} — {claim} (degree {degree:P0}, {band})",

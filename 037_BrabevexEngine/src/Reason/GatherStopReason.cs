@@ -5,8 +5,6 @@ using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
-using Brabevex.Engine.Reason.Orientation;
-using Brabevex.Engine.Reason.Orientation.Witness;
 using ComposedParagraphSynth = Compose.Paragraph.ComposeSubstrate;
 using ParagraphResult = Compose.Paragraph.SubjectParagraph;
 

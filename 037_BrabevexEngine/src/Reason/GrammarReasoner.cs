@@ -474,8 +474,8 @@ public static class GrammarReasoner
                 continue;
 
             var rec = store.Records[(int)ri];
-            // Only DoesTo and HasProp records count as actions.
-            if (rec.Relation is not (TripleRelation.DoesTo or TripleRelation.HasProp))
+            // Only Did and Attr records count as actions.
+            if (rec.Relation is not (TripleRelation.Did or TripleRelation.Attr))
                 continue;
 
             if (subjKey is not null && !string.Equals(rec.Subj.Key(), subjKey, StringComparison.OrdinalIgnoreCase))
@@ -593,9 +593,7 @@ public static class GrammarReasoner
         // Targets that are grammatical words, such as prepositions, auxiliaries or copulas, are
         // not kinds and are skipped.
         if (vocab.TryGetId(lemBase, out uint wid)
-            && vocab.Class(wid) is OpClass.FUNCTION or OpClass.RELATION or OpClass.OPERATOR
-                or OpClass.HELPER_COPULA or OpClass.AUX_VERB or OpClass.PREPOSITION
-                or OpClass.LOGICAL_OP or OpClass.TEMPORAL_FORM or OpClass.SPATIAL_PREP)
+            && vocab.Class(wid).IsFunction())
             return true;
         return false;
     }

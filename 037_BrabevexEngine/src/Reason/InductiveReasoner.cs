@@ -2,6 +2,7 @@ using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason;
 
@@ -132,10 +133,10 @@ public static class InductiveReasoner
         // must supply the members this generalization was computed over.
         return new InferenceRecord(
             ReasoningMode.Inductive,
-            members: members,
-            justification: new[] { $"{g.Support}/{g.Total} observed members share this property" },
-            conclusion: g.Describe(ctx.Language),
-            note: "generalization from instances — confidence is the share of observed members exhibiting the property (defeasible)");
+            Premises: members,
+            PremiseCitations: new[] { $"{g.Support}/{g.Total} observed members share this property" },
+            Conclusion: g.Describe(ctx.Language),
+            RuleLabel: "generalization from instances — confidence is the share of observed members exhibiting the property (defeasible)");
     }
 
     /// <summary>
@@ -268,7 +269,7 @@ public static class InductiveReasoner
     /// <summary>A property relation: a fact that describes the member (has / attr / verb).</summary>
     private static bool IsProperty(TripleRelation r) =>
         r == TripleRelation.Has || r == TripleRelation.Attr
-        || r == TripleRelation.DidIntrans || r == TripleRelation.DidTrans;
+        || r == TripleRelation.DidIntrans || r == TripleRelation.Did;
 
     /// <summary>The lemma of a verb-bearing fact, lowercased; empty when the fact has no verb.</summary>
     private static string VerbLemma(Context ctx, GrammarTriples.Record rec)

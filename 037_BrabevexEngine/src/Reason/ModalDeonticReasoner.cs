@@ -6,6 +6,7 @@ using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason;
 
@@ -162,7 +163,7 @@ public static class ModalDeonticReasoner
 
     /// <summary>ModalDeontic inference: the level behind the modality licensed the answer.</summary>
     public static InferenceRecord ToInference(ModalAnswer a) => new(
-        ReasoningMode.ModalDeontic,
+        ReasoningMode.Deontic,
         [$"{a.Fact} ({a.Level})"],
         [$"generalization level: {a.Level}"],
         a.Text,
@@ -189,7 +190,7 @@ public static class ModalDeonticReasoner
             // that is harmless because only the maximum level is kept.
             foreach (GrammarTriples.Record r in ctx.Grammar.Query(key).Concat(ctx.Grammar.QueryBySurface(key)))
             {
-                if (r.Relation is not (TripleRelation.Is or TripleRelation.Has)) continue;
+                if (r.Relation is not (TripleRelation.IsA or TripleRelation.Has)) continue;
                 if (r.Obj is not { } obj) continue;
                 if (!string.Equals(ctx.Language.HeadWordOf(obj.Surface).Trim().ToLowerInvariant(), goalHead, StringComparison.Ordinal))
                     continue;

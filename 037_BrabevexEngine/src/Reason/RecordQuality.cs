@@ -164,7 +164,7 @@ public static class RecordQuality
         if (vocab.TryGetId(core, out var vid))
         {
             var opc = vocab.Class(vid);
-            if (opc is OpClass.Pronoun or OpClass.Determiner or OpClass.Conjunction or OpClass.Preposition or OpClass.Aux)
+            if (opc is OpClass.Pron or OpClass.Det or OpClass.Conj or OpClass.Prep or OpClass.Aux)
             {
                 return false;
             }

@@ -22,7 +22,7 @@ public sealed record BrainIdentity(
     /// Stale only when triples exist and were ingested under an older epoch. An empty grammar store
     /// never reports stale, whatever its epoch.
     /// </summary>
-    public bool IsStale => GrammarTripleCount > 0 && IngestEpoch < GrammarTripleStore.CurrentIngestEpoch;
+    public bool IsStale => GrammarTripleCount > 0 && IngestEpoch < EncryptedTier2Store.CurrentIngestEpoch;
     public static BrainIdentity Describe(
         string hostLabel, BrainSource source, BrainSourceResolution resolution, string location,
         string tier1Version, bool ephemeral, ITier2Store tier2)
@@ -56,7 +56,7 @@ public sealed record BrainIdentity(
             Ephemeral ? "yes" : "no",
             SnapshotFormatVersion,
             IngestEpoch,
-            IsStale ? $" STALE(<{GrammarTripleStore.CurrentIngestEpoch};rebuild-from-cache)" : string.Empty,
+            IsStale ? $" STALE(<{EncryptedTier2Store.CurrentIngestEpoch};rebuild-from-cache)" : string.Empty,
             VocabCount,
             ArticleCount,
             GrammarTripleCount,

@@ -18,7 +18,7 @@ namespace Brabevex.Engine.Substrate
         /// Stamped into new stores and by MarkIngestEpochCurrent; a loaded snapshot keeps whatever
         /// epoch it was written with, so callers can compare LoadedIngestEpoch against this value.
         /// </summary>
-        private const int CurrentIngestEpoch = 2;
+        public const int CurrentIngestEpoch = 2;
 
         private readonly string _path;
         private readonly byte[] _key;

@@ -39,8 +39,8 @@ public static class InternalConsistency
         for (int i = 0; i < triples.Count; i++)
         {
             var t = triples[i];
-            // Only Be edges with an object are checked for contraries.
-            if (t.Relation != TripleRelation.Be || t.Object is null) continue;
+            // Only IsA edges with an object are checked for contraries.
+            if (t.Relation != TripleRelation.IsA || t.Object is null) continue;
             var falsifier = FactFalsifier.StructuralOf(
                 language, t.Subject.Surface, t.Relation, t.Object.Surface, FunctionalContradiction.PredicateCue(t));
             if (falsifier.Kind == FalsifierKind.ContraryEdge
@@ -49,7 +49,7 @@ public static class InternalConsistency
             {
                 reported.Add(falsifier.Pattern);
                 findings.Add(new ConsistencyFinding(
-                    ConsistencyFindingKind.ContraryEdge, keys[i], falsifier.Pattern,
+                    ConsistencyFindingKind.ContraryPair, keys[i], falsifier.Pattern,
                     triples[i].SentenceIndex, firstSentence[falsifier.Pattern]));
             }
         }
@@ -71,7 +71,7 @@ public static class InternalConsistency
             else if (!string.Equals(first.Key, keys[i], StringComparison.Ordinal)
                      && seenPairs.Add(slot + "→" + keys[i]))
                 findings.Add(new ConsistencyFinding(
-                    ConsistencyFindingKind.FunctionalConflict, first.Key, keys[i], first.Sentence, t.SentenceIndex));
+                    ConsistencyFindingKind.FunctionalSlotConflict, first.Key, keys[i], first.Sentence, t.SentenceIndex));
         }
         return findings;
     }

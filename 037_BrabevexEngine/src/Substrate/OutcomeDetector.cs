@@ -1,5 +1,4 @@
 using Brabevex.Engine.Substrate.GrammarTriples;
-using Brabevex.Engine.Time;
 
 namespace Brabevex.Engine.Substrate;
 
@@ -115,15 +114,15 @@ public static class OutcomeDetector
                     winner.Tag());
 
                 var change = new MindChange(
-                    Subject: subject,
+                    Subj: subject,
                     Verb: verb,
-                    Before: exObjSurface.Length == 0 ? null : exObjSurface,
-                    After: newObjSurface.Length == 0 ? null : newObjSurface,
-                    PrevSource: exProvenance,
+                    OldObj: exObjSurface.Length == 0 ? null : exObjSurface,
+                    NewObj: newObjSurface.Length == 0 ? null : newObjSurface,
+                    OldSource: exProvenance,
                     NewSource: provNew,
                     Winner: winner,
-                    Reason: reason,
-                    UnixSeconds: 0);
+                    Reasoning: reason,
+                    At: 0);
 
                 switch (winner)
                 {

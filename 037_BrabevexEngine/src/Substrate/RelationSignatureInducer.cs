@@ -125,7 +125,7 @@ public static class RelationSignatureInducer {
     /// <summary>The relation's signature key: isA is one key whatever surface carried it, a verbless record keys by its relation kind, and every other verb by its lowercased lemma.</summary>
     internal static string RelationKey(EntityTyper.Context ctx, GrammarTriples.Record rec)
     {
-        if (rec.Relation == GrammarTriples.RelKind.Isa) return "isA";
+        if (rec.Relation == TripleRelation.IsA) return "isA";
         if (rec.Verb.Length == 0) return rec.Relation.ToString();
         // The lemmatizer is given a vocabulary test; when it returns null the raw verb is used, so
         // the key is never null.

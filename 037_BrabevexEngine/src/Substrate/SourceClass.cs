@@ -9,4 +9,5 @@ public enum SourceClass : byte
     Unknown = 0,
     Public = 1,
     Private = 2,
+    HumanAuthored = 3,
 }

@@ -26,6 +26,12 @@ public enum SourceKind : byte
     Web = 7,
     /// <summary>Code and project hosts — github.com, gitlab.com.</summary>
     Code = 8,
+    InferredDerived = 9,
+    /// <summary>Research tiers named by the auto-research escalation order (021 AutoResearch.TierOrder).</summary>
+    PerformingArtsWikipedia = 10,
+    MilitaryWikipediaKnowledgeBase = 11,
+    NarcWikipediaKnowledgeBase = 12,
+    WikipediaKnowledgeBase = 13,
 }
 
 /// <summary>

@@ -43,7 +43,7 @@ public static class SubstrateMerge
             idMap[i] = mapped;
             // Class, gender, verb form and lemma travel together, so a token that already has a
             // class keeps all four from the target.
-            if (vocab.Class(mapped) == PosClass.Unknown)
+            if (vocab.Class(mapped) == OpClass.Unknown)
             {
                 // Class known wins: a token with no class adopts the source's.
                 vocab.SetClass(mapped, sourceVocab.Class(i));

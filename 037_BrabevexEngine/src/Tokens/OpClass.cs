@@ -49,4 +49,15 @@ public enum OpClass : byte
     /// differently.
     /// </summary>
     PunctHard    = 14,   // . ? !
+
+    // Finer classes
+    Number       = 15,
+    Quantifier   = 16,
+    Temporal     = 17,
+    Locative     = 18,
+    Modifier     = 19,
+    Comparison   = 20,
+    ScaffoldNoun = 21,
+    VerbOrNoun   = 22,
+    Particle     = 23,
 }

@@ -47,4 +47,6 @@ public enum ReasoningMode : byte
 
     /// <summary>Intuitionistic-logic reasoning (W22.9.4).</summary>
     Intuitionistic = 12,
+    Experiential = 13,
+    Polar = 14,
 }

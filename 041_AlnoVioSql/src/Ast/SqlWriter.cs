@@ -876,12 +876,12 @@ public sealed class SqlWriter
     private static string FormatLiteral(Values.ElvitiaValue value) => value.TypeCode switch
     {
         Values.ElvitiaTypeCode.Null => "NULL",
-        Values.ElvitiaTypeCode.NativeRecord => "NULL",
+        Values.ElvitiaTypeCode.Undefined => "NULL",
         Values.ElvitiaTypeCode.Boolean => value.AsBoolean ? "TRUE" : "FALSE",
         Values.ElvitiaTypeCode.Int64 => value.AsInt64.ToString(CultureInfo.InvariantCulture),
         Values.ElvitiaTypeCode.Decimal => FormatDecimal(value.AsDecimal),
-        Values.ElvitiaTypeCode.Float64 => FormatDouble(value.AsDouble),
-        Values.ElvitiaTypeCode.String => QuoteString(value.AsString),
+        Values.ElvitiaTypeCode.Double => FormatDouble(value.AsDouble),
+        Values.ElvitiaTypeCode.Utf8 => QuoteString(value.AsString),
         Values.ElvitiaTypeCode.Binary => "0x" + Convert.ToHexString(value.AsBinary),
         _ => throw new NotSupportedException($"{value.TypeCode} has no literal form")
     };

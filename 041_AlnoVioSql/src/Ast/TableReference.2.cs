@@ -4,7 +4,7 @@ using AlnoVio.Sql.Syntax;
 namespace AlnoVio.Sql.Ast;
 
 /// <summary>A FROM-clause table expression.</summary>
-public abstract record TableReference(SourceSpan Span) : SqlNode(Span);
+public abstract partial record TableReference(SourceSpan Span) : SqlNode(Span);
 
 /// <summary>
 /// With stays null when no column definitions follow the call, which differs from an empty list;

@@ -3,7 +3,7 @@ using AlnoVio.Sql.Syntax;
 
 namespace AlnoVio.Sql.Ast;
 
-public abstract record TableReference(SourceSpan Span) : SqlNode(Span);
+public abstract partial record TableReference;
 
 public sealed record NamedTableReference(
     SourceSpan Span,

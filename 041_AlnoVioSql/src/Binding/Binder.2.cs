@@ -190,7 +190,7 @@ public sealed partial class Binder
       // JSON_VALUE and JSON_QUERY bind as the same JSON access the operator syntax produces.
       if (signature.Function is BuiltInFunction.JsonValue or BuiltInFunction.JsonQuery)
          return BindJsonAccess(new JsonAccessExpression(call.Span, call.Arguments[0], call.Arguments[1],
-             signature.Function is BuiltInFunction.JsonValue ? JsonAccessMode.Value : JsonAccessMode.Query));
+             signature.Function is BuiltInFunction.JsonValue ? JsonAccessMode.Scalar : JsonAccessMode.Json));
 
       // DATEPART and DATEADD take the datepart NAME as a bare, unresolved identifier. Pull it out
       // before binding, map it to a concrete date/time built-in, and bind the number and the date as ordinary arguments around it.
@@ -290,7 +290,7 @@ public sealed partial class Binder
    {
       // A string literal supplies its text directly, so DATEPART('day', d) equals DATEPART(day,
       // d).
-      if (expression is LiteralExpression { Value.TypeCode: ElvitiaTypeCode.String } lit)
+      if (expression is LiteralExpression { Value.TypeCode: ElvitiaTypeCode.Utf8 } lit)
          return lit.Value.AsString;
       // Only a one-part, schema-less column reference counts. A qualified name such as t.year is
       // rejected.

@@ -1,7 +1,3 @@
-using AlnoVio.Catalog;
-using AlnoVio.Execution;
-using AlnoVio.Paths;
-using AlnoVio.Physical;
 using AlnoVio.Primitives;
 using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Catalog;

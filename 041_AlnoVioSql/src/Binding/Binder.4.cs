@@ -327,7 +327,7 @@ public sealed partial class Binder
         // query yields no row.
         var resultType = kind == SubqueryKind.Scalar
             ? bound.Outputs.Count == 1 ? bound.Outputs[0].Value.Type.WithNullability(true) : SqlType.Variant
-            : new SqlType(SqlTypeKind.Boolean, isNullable: true);
+            : new SqlType(SqlTypeKind.Boolean, IsNullable: true);
 
         // The operand is converted to the type it shares with the subquery's column, so the
         // comparison is between equal types. Without a common type, the operand is left as it is

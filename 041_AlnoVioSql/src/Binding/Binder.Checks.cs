@@ -35,11 +35,11 @@ public sealed partial class Binder
             Array.Empty<BoundOutputColumn>(),
             Array.Empty<BoundExpression>(),
             predicate,
-            groupBy: null,
-            having: null,
-            isDistinct: false,
-            top: null,
-            from: new BoundFromSource(source)));
+            GroupBy: null,
+            Having: null,
+            IsDistinct: false,
+            Top: null,
+            From: new BoundFromSource(source)));
     }
 
     /// <summary>
@@ -68,11 +68,11 @@ public sealed partial class Binder
             [.. CurrentSources],
             new[] { new BoundOutputColumn(column.Name, bound) },
             Array.Empty<BoundExpression>(),
-            where: null,
-            groupBy: null,
-            having: null,
-            isDistinct: false,
-            top: null,
-            from: new BoundFromSource(source)));
+            Where: null,
+            GroupBy: null,
+            Having: null,
+            IsDistinct: false,
+            Top: null,
+            From: new BoundFromSource(source)));
     }
 }

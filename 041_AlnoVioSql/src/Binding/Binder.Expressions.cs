@@ -179,7 +179,7 @@ public sealed partial class Binder
         }
         PathId? pathId = null;
         // Only a string literal path is interned while binding. Any other path leaves pathId null.
-        if (path is BoundLiteral { Value.TypeCode: ElvitiaTypeCode.String } literal)
+        if (path is BoundLiteral { Value.TypeCode: ElvitiaTypeCode.Utf8 } literal)
         {
             pathId = _catalog.Paths.Intern(literal.Value.AsString);
         }
@@ -194,7 +194,7 @@ public sealed partial class Binder
         // NOT keeps the operand's nullability. A sign keeps the operand's type and accepts Variant
         // and Null as well as numbers.
         var type = unary.Operator == UnaryOperator.Not ? new SqlType(SqlTypeKind.Boolean, operand.Type.IsNullable) : operand.Type;
-        if (unary.Operator is UnaryOperator.Plus or UnaryOperator.Negate && !operand.Type.IsNumeric && !operand.Type.IsVariant && operand.Type.Kind != SqlTypeKind.Null)
+        if (unary.Operator is UnaryOperator.Identity or UnaryOperator.Negate && !operand.Type.IsNumeric && !operand.Type.IsVariant && operand.Type.Kind != SqlTypeKind.Null)
         {
             Report(SqlErrorCode.TypeMismatch, unary.Span, $"a sign needs a number, and this is {operand.Type}");
         }
@@ -284,7 +284,7 @@ public sealed partial class Binder
         {
             Types.CoercionResult.Identity => expression,
             Types.CoercionResult.Implicit or Types.CoercionResult.RuntimeChecked =>
-                new BoundConversion(expression.Span, target, expression, implicitly: true, isTry: false),
+                new BoundConversion(expression.Span, target, expression, IsImplicit: true, IsTry: false),
             _ => expression,
         };
 
@@ -305,7 +305,7 @@ public sealed partial class Binder
         SqlType target = kind switch
         {
             SqlTypeKind.Decimal => new SqlType(kind, true, Precision: arguments.Count > 0 ? arguments[0] : 18, Scale: arguments.Count > 1 ? arguments[1] : 0),
-            SqlTypeKind.String or SqlTypeKind.Binary => new SqlType(kind, true, Length: arguments.Count > 0 ? arguments[0] : -1),
+            SqlTypeKind.String or SqlTypeKind.Binary => new SqlType(kind, true, MaxLength: arguments.Count > 0 ? arguments[0] : -1),
             SqlTypeKind.Vector => new SqlType(kind, true, Dimensions: arguments.Count > 0 ? arguments[0] : 0),
             _ => new SqlType(kind, true),
         };
@@ -317,7 +317,7 @@ public sealed partial class Binder
         }
         // Unlike Convert, a written cast always produces a conversion node, even when the types
         // already match.
-        return new BoundConversion(cast.Span, target, operand, implicitly: false, isTry: cast.IsTry);
+        return new BoundConversion(cast.Span, target, operand, IsImplicit: false, IsTry: cast.IsTry);
     }
 
     private BoundExpression BindCase(CaseExpression @case)

@@ -28,11 +28,11 @@ public sealed partial class Binder
         // In both cases null comes back with no error reported.
         if (reference.Name.Parts.Count > 1
             || !_ctes.TryGetValue(reference.Name.Name.Value, out var entry)
-            || entry.order >= _cteHorizon)
+            || entry.Number >= _cteHorizon)
         {
             return null;
         }
-        var cte = entry.cte;
+        var cte = entry.Definition;
 
         if (reference.Temporal is not null)
         {
@@ -51,8 +51,8 @@ public sealed partial class Binder
             var recIndex = _nextSourceIndex++;
             var recName = reference.Alias?.Value ?? cte.Name.Value;
             var recSource = new BoundSource(
-                recIndex, recName, table: null, outputColumns: workingColumns, temporal: null,
-                query: null, shred: null, recursiveBinding: true);
+                recIndex, recName, Table: null, Columns: workingColumns, Temporal: null,
+                Query: null, Shred: null, IsRecursiveWorkingTable: true);
             CurrentSources.Add(recSource);
             return new BoundFromSource(recSource);
         }
@@ -63,7 +63,7 @@ public sealed partial class Binder
         // and falls through unchanged.
         if (_withIsRecursive && QueryReferencesCte(cte.Body, cte.Name.Value))
         {
-            return BindRecursiveCte(cte, entry.order, reference);
+            return BindRecursiveCte(cte, entry.Number, reference);
         }
 
         // The enclosing scope and horizon are restored in the finally, so an exception in the body
@@ -74,7 +74,7 @@ public sealed partial class Binder
         // The body sees only CTEs whose order is below its own. The CTE itself is excluded, so
         // under a plain WITH a self-reference does not resolve to it. For example, the third CTE
         // (order 2) sees orders 0 and 1.
-        _cteHorizon = entry.order;
+        _cteHorizon = entry.Number;
         BoundQuery body;
         try
         {
@@ -105,7 +105,7 @@ public sealed partial class Binder
         // A CTE's rows are the body's result, computed afresh at the FROM. There
         // is nothing to reference into and nothing to write through: the rows
         // are the base tables the body names.
-        var cteSource = new BoundSource(index, name, table: null, columns, temporal: null, query: body);
+        var cteSource = new BoundSource(index, name, Table: null, columns, Temporal: null, Query: body);
         CurrentSources.Add(cteSource);
         return new BoundFromSource(cteSource);
     }
@@ -235,8 +235,8 @@ public sealed partial class Binder
         var index = _nextSourceIndex++;
         var name = reference.Alias?.Value ?? cte.Name.Value;
         var source = new BoundSource(
-            index, name, table: null, outputColumns: columns, temporal: null,
-            query: null, recursive: recursiveCte);
+            index, name, Table: null, Columns: columns, Temporal: null,
+            Query: null, RecursiveCte: recursiveCte);
         CurrentSources.Add(source);
         return new BoundFromSource(source);
     }
@@ -268,7 +268,7 @@ public sealed partial class Binder
             }
             // Positions are zero-based, following the body's output order.
             columns.Add(new CatalogColumn(name, AlnoVio.Primitives.PathId.None,
-                body.Outputs[i].Value.Type, position: i));
+                body.Outputs[i].Value.Type, Ordinal: i));
         }
         return columns;
     }
@@ -347,7 +347,7 @@ public sealed partial class Binder
 
         if (query is SetOperationQuery setOp)
         {
-            if (setOp.Operator != SetOperatorKind.Union)
+            if (setOp.Operator != SetOperator.Union)
             {
                 error = $"a recursive CTE may only combine arms with UNION or UNION ALL, "
                     + $"not {setOp.Operator.ToString().ToUpperInvariant()}";
@@ -544,7 +544,7 @@ public sealed partial class Binder
         // A view has no base row of its own to reference into, and no rows to
         // write through: its rows are what its definition computes.
 
-        var source = new BoundSource(index, name, table: null, columns, reference.Temporal, query: body);
+        var source = new BoundSource(index, name, Table: null, columns, reference.Temporal, Query: body);
         CurrentSources.Add(source);
         return new BoundFromSource(source);
     }

@@ -229,7 +229,7 @@ public sealed partial class Binder
         // Only an INT literal counts as a position, and it is 1-based: ORDER BY 2 gives ordinal 1.
         // Zero or a number past the output count gives -1, so the caller does not treat it as a
         // position.
-        if (value is Ast.LiteralExpression { Value.TypeCode: ElvitiaTypeCode.Int32 } position)
+        if (value is Ast.LiteralExpression { Value.TypeCode: ElvitiaTypeCode.Int64 } position)
         {
             var ordinal = (int)position.Value.AsInt64 - 1;
             return ordinal < 0 || ordinal >= query.Outputs.Count ? -1 : ordinal;
@@ -405,7 +405,7 @@ public sealed partial class Binder
                 var kind = apply.IsOuter ? JoinKind.Left : JoinKind.Cross;
                 // A lateral right side: it is evaluated once per surviving
                 // left row, and OUTER APPLY null-extends it like a LEFT JOIN.
-                var join = new BoundJoin(kind, left, right, null, IsLateral: true);
+                var join = new BoundJoin(kind, left, right, null, IsApply: true);
                 MarkNullExtended(kind, left, right);
                 return join;
             }

@@ -47,7 +47,7 @@ public sealed partial class Binder
             _viewObject = viewTarget;
             // The same privileges are required on the base table, flagged as reached through the
             // view.
-            _required.Add(new RequiredPrivilege(table, privileges, name.Span, ViaView: true));
+            _required.Add(new RequiredPrivilege(table, privileges, name.Span, ThroughView: true));
             return true;
         }
         if (resolved is not CatalogTable target)
@@ -89,7 +89,7 @@ public sealed partial class Binder
         // Source index 0 stands for the write target here; a statement that never reads it needs
         // no SELECT.
         if (_readSources.Contains(0))
-            _required.Add(new RequiredPrivilege(target, PrivilegeFlags.Select, _writeTargetSpan, ViaView: _viewColumns is not null));
+            _required.Add(new RequiredPrivilege(target, PrivilegeFlags.Select, _writeTargetSpan, ThroughView: _viewColumns is not null));
     }
 
     private BoundExpression Coerce(BoundExpression value, CatalogColumn column, SourceSpan span)
@@ -147,7 +147,7 @@ public sealed partial class Binder
         string? path = null;
         if (function.Call.Arguments.Count == 2)
         {
-            if (function.Call.Arguments[1] is not LiteralExpression { Value.TypeCode: ElvitiaTypeCode.String } literal)
+            if (function.Call.Arguments[1] is not LiteralExpression { Value.TypeCode: ElvitiaTypeCode.Utf8 } literal)
             {
                 Report(SqlErrorCode.UnsupportedSyntax, function.Call.Arguments[1].Span,
                     "OPENJSON's path has to be written as a string literal, because it decides what the rows " +
@@ -177,7 +177,7 @@ public sealed partial class Binder
         // The index is taken only after every check passes, so a failed binding consumes no source
         // index.
         var arguments = _nextSourceIndex++;
-        var source = new BoundSource(arguments, alias.Value, TargetTable: null, columns, Shred: new BoundShred(document, path));
+        var source = new BoundSource(arguments, alias.Value, Table: null, columns, Shred: new BoundShred(document, path));
         CurrentSources.Add(source);
         return new BoundFromSource(source);
     }
@@ -204,7 +204,7 @@ public sealed partial class Binder
             columns.Add(new CatalogColumn(column.Name.Value, default, type, i));
             shret.Add(new BoundShredColumn(column.Name.Value, columnPath, type));
         }
-        var source = new BoundSource(_nextSourceIndex++, alias.Value, TargetTable: null, columns,
+        var source = new BoundSource(_nextSourceIndex++, alias.Value, Table: null, columns,
             Shred: new BoundShred(document, path, shret));
         CurrentSources.Add(source);
         return new BoundFromSource(source);
@@ -230,8 +230,8 @@ public sealed partial class Binder
             var columns = ApplyColumnAliases(function.ReturnTableColumns, reference, function.QualifiedName);
             if (columns is null)
                 return null!;
-            var source = new BoundSource(_nextSourceIndex++, filedAs, TargetTable: null, columns,
-                External: new BoundExternalTvf(function, arguments));
+            var source = new BoundSource(_nextSourceIndex++, filedAs, Table: null, columns,
+                ExternalTvf: new BoundExternalTvf(function, arguments));
             CurrentSources.Add(source);
             return new BoundFromSource(source);
         }
@@ -243,8 +243,8 @@ public sealed partial class Binder
             var columns = ApplyColumnAliases(function.ReturnTableColumns, reference, function.QualifiedName);
             if (columns is null)
                 return null!;
-            var source = new BoundSource(_nextSourceIndex++, filedAs, TargetTable: null, columns,
-                MultiTvf: new BoundMultiStatementTvf(function, arguments));
+            var source = new BoundSource(_nextSourceIndex++, filedAs, Table: null, columns,
+                MultiStatementTvf: new BoundMultiStatementTvf(function, arguments));
             CurrentSources.Add(source);
             return new BoundFromSource(source);
         }
@@ -283,7 +283,7 @@ public sealed partial class Binder
             return null!;
         // The index is taken after the body is bound, so sources inside the body are numbered
         // before this one.
-        var inlined = new BoundSource(_nextSourceIndex++, filedAs, TargetTable: null, columns2, Inlined: body);
+        var inlined = new BoundSource(_nextSourceIndex++, filedAs, Table: null, columns2, Query: body);
         CurrentSources.Add(inlined);
         return new BoundFromSource(inlined);
     }
@@ -358,7 +358,7 @@ public sealed partial class Binder
             }
             // An Identical coercion gets no Convert wrapper; any other possible coercion is
             // converted to the declared type.
-            if (TypeSystem.Coerce(value.Type, parameter.Type) is not CoercionResult.Identical)
+            if (TypeSystem.Coerce(value.Type, parameter.Type) is not CoercionResult.Identity)
                 value = Convert(value, parameter.Type);
             bound[parameter.Name] = value;
         }

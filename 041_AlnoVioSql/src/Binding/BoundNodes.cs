@@ -22,7 +22,7 @@ public sealed record BoundJoin(
     BoundFromItem Left,
     BoundFromItem Right,
     BoundExpression Condition,
-    bool IsApply) : BoundFromItem(Left.Sources.Concat(Right.Sources).ToArray());
+    bool IsApply = false) : BoundFromItem(Left.Sources.Concat(Right.Sources).ToArray());
 
 public readonly record struct BoundSortKey(int OutputOrdinal, BoundExpression Value, bool Descending);
 

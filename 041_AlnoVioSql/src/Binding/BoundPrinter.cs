@@ -268,7 +268,7 @@ public sealed class BoundPrinter
         }
         // Only strings are quoted, e.g. abc prints as 'abc'. Every other type uses the value's own
         // ToString.
-        return value.TypeCode == ElvitiaTypeCode.String
+        return value.TypeCode == ElvitiaTypeCode.Utf8
             ? "'" + value.AsString + "'"
             : value.ToString();
     }

@@ -13,7 +13,7 @@ public sealed record BoundSource(
     string? Alias,
     CatalogTable Table,
     IReadOnlyList<CatalogColumn> Columns,
-    TemporalClause? Temporal,
+    TemporalClause? Temporal = null,
     BoundQuery? Query = null,
     BoundShred? Shred = null,
     BoundMultiStatementTvf? MultiStatementTvf = null,

@@ -157,7 +157,7 @@ public static class MergeRewriter
     }
 
     private static DeleteStatement Delete(MergeStatement merge, MergeClause clause, bool negated, Expression? filter)
-        => new(clause.Span, merge.Target, merge.TargetAlias, Where: Matching(merge, negated, filter));
+        => new(clause.Span, merge.Target, merge.TargetAlias, From: null, Where: Matching(merge, negated, filter));
 
     /// <summary>
     /// SELECT 1 FROM source WHERE ON [AND filter] is correlated to the outer target row only
@@ -165,9 +165,9 @@ public static class MergeRewriter
     /// </summary>
     private static ExistsExpression Matching(MergeStatement merge, bool negated, Expression? filter = null)
         => new(merge.Span,
-            new SelectQuery(merge.Span, [new SelectElement(merge.Span, new LiteralExpression(merge.Span, ElvitiaValue.FromInt64(1)))],
-                IsDistinct: false, Top: null, [merge.Source], And(merge.Condition, filter)),
-            Negated: negated);
+            new SelectQuery(merge.Span, [new SelectElement(merge.Span, new LiteralExpression(merge.Span, ElvitiaValue.FromInt64(1)), Alias: null)],
+                IsDistinct: false, Top: null, [merge.Source], And(merge.Condition, filter), GroupBy: null, Having: null),
+            IsNegated: negated);
 
     /// <summary>
     /// INSERT INTO [t] (cols) SELECT vals FROM [s] WHERE NOT EXISTS (SELECT 1 FROM [t] WHERE on) — i.e. the WHEN NOT
@@ -178,18 +178,18 @@ public static class MergeRewriter
         // Correlated to the outer source row through ON, and false for every source row that still
         // has a target match.
         var targetExists = new SelectQuery(merge.Span,
-            [new SelectElement(merge.Span, new LiteralExpression(merge.Span, ElvitiaValue.FromInt64(1)))],
-            IsDistinct: false, Top: null, [Target(merge)], merge.Condition);
+            [new SelectElement(merge.Span, new LiteralExpression(merge.Span, ElvitiaValue.FromInt64(1)), Alias: null)],
+            IsDistinct: false, Top: null, [Target(merge)], merge.Condition, GroupBy: null, Having: null);
         // The insert clause's own AND stays outside the NOT EXISTS, because it filters source
         // rows.
-        Expression noMatch = And(new ExistsExpression(merge.Span, targetExists, Negated: true), clause.AndPredicate);
+        Expression noMatch = And(new ExistsExpression(merge.Span, targetExists, IsNegated: true), clause.AndPredicate);
         var query = new SelectQuery(merge.Span,
-            new List<SelectElement>(from value in clause.Values select new SelectElement(merge.Span, value)),
-            IsDistinct: false, Top: null, [merge.Source], noMatch);
+            new List<SelectElement>(from value in clause.Values select new SelectElement(merge.Span, value, Alias: null)),
+            IsDistinct: false, Top: null, [merge.Source], noMatch, GroupBy: null, Having: null);
         return new(clause.Span, merge.Target, clause.Columns, new QueryInsertSource(merge.Span, query));
     }
 
-    private static NamedTableReference Target(MergeStatement merge) => new(merge.Span, merge.Target, merge.TargetAlias);
+    private static NamedTableReference Target(MergeStatement merge) => new(merge.Span, merge.Target, merge.TargetAlias, Temporal: null);
 
     /// <summary>
     /// True when a MERGE has the shape the classifying interpretation serves:

@@ -19,4 +19,7 @@ public readonly record struct AccessDenial(CatalogObject Object, PrivilegeFlags 
     /// an unreadable object is real.
     /// </summary>
     public string Message => $"the principal does not have {Missing} permission on '{Object.QualifiedName}', or it does not exist";
+
+    /// <summary>The denial as a diagnostic at <see cref="Span"/>.</summary>
+    public SqlDiagnostic Diagnostic => new(SqlErrorCode.PermissionDenied, Span, Message);
 }

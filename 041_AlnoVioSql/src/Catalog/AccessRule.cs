@@ -1,6 +1,5 @@
 using System;
 using AlnoVio.Primitives;
-using AlnoVio.Sql.Execution;
 using AlnoVio.Sql.Syntax;
 
 namespace AlnoVio.Sql.Catalog;
@@ -22,4 +21,4 @@ public readonly record struct AccessRule(
 /// <remarks>
 /// <see cref="ThroughView" /> marks a requirement that is reached through a view.
 /// </remarks>
-public readonly record struct RequiredPrivilege(CatalogObject Object, PrivilegeFlags Privileges, SourceSpan Span, bool ThroughView = false);
+public readonly record struct RequiredPrivilege(CatalogObject Object, PrivilegeFlags Privileges, SourceSpan Span = default, bool ThroughView = false);

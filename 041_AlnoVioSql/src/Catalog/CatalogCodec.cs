@@ -4,6 +4,7 @@ using AlnoVio.Sql.Ast;
 using AlnoVio.Sql.Syntax;
 using AlnoVio.Sql.Types;
 using AlnoVio.Values;
+using SortDirection = AlnoVio.Sql.Ast.SortDirection;
 
 namespace AlnoVio.Sql.Catalog;
 
@@ -104,7 +105,7 @@ public static class CatalogCodec
         // Xid.Invalid.
         if (entry.IsDropped)
         {
-            members.Add(Member(DroppedBy, entry.DroppedBy.Value));
+            members.Add(Member(DroppedBy, (long)entry.DroppedBy.Value));
         }
 
         switch (entry.Object)
@@ -276,8 +277,8 @@ public static class CatalogCodec
                     // RETURNS @var TABLE (...), and the flattened body.
                     function = new CatalogFunction(
                         id, schema, name, functionParameters, null, ParseProcedureBody(functionBody),
-                        returnTableVariable: tableVariable.AsString,
-                        returnTableColumns: DecodeColumns(Required(document, ReturnTableColumns)));
+                        ReturnTableVariable: tableVariable.AsString,
+                        ReturnTableColumns: DecodeColumns(Required(document, ReturnTableColumns)));
                 }
                 else
                 {
@@ -340,6 +341,15 @@ public static class CatalogCodec
         paths.AddRange(Required(document, Paths).AsArray.Select(path => path.AsString));
         return paths;
     }
+
+    /// <summary>Whether a catalog record is the path snapshot.</summary>
+    public static bool IsPathSnapshot(ElvitiaValue document) => Optional(document, Paths) is not null;
+
+    /// <summary>Whether a catalog record holds the permission rules.</summary>
+    public static bool IsPermissions(ElvitiaValue document) => Optional(document, Permissions) is not null;
+
+    /// <summary>Whether a catalog record holds the schema names.</summary>
+    public static bool IsSchemas(ElvitiaValue document) => Optional(document, Schemas) is not null;
 
     /// <summary>
     /// Where permissions are cataloged.
@@ -536,7 +546,7 @@ public static class CatalogCodec
     {
         var columns = new List<ElvitiaValue>();
         columns.AddRange(index.Columns.Select(column => ElvitiaValue.FromObject([
-            Member(Name, column.Name),
+            Member(Name, column.Column),
             Member(Direction, (long)column.Direction),
         ])));
 
@@ -586,7 +596,7 @@ public static class CatalogCodec
         elements.AddRange(debts.Select(debt => ElvitiaValue.FromObject([
             Member(Name, debt.Name),
             Member(Root, debt.Root.Value),
-            Member(DroppedBy, debt.DroppedBy.Value),
+            Member(DroppedBy, (long)debt.DroppedBy.Value),
         ])));
 
         return ElvitiaValue.FromArray(elements);

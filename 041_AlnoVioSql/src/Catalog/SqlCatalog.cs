@@ -8,6 +8,7 @@ using AlnoVio.Sql.Syntax;
 using AlnoVio.Values;
 using ObjectId = AlnoVio.Primitives.ObjectId;
 using PathId = AlnoVio.Primitives.PathId;
+using SortDirection = AlnoVio.Sql.Ast.SortDirection;
 using System.Collections.Concurrent;
 namespace AlnoVio.Sql.Catalog;
 /// <summary>
@@ -194,7 +195,7 @@ public sealed class SqlCatalog
                     if (column.Check is not null) checks.Add(new CatalogCheck($"CK_{name}_{column.Name.Value}", column.Check));
                     // UNIQUE is a constraint like any other - the engine enforces it with an index.
                     if (column.IsUnique)
-                        indexes.Add(new CatalogIndex($"UQ_{name}_{column.Name.Value}", [(column.Name.Value, SortDirection.Ascending)], Unique: true));
+                        indexes.Add(new CatalogIndex($"UQ_{name}_{column.Name.Value}", [(column.Name.Value, SortDirection.Ascending)], IsUnique: true, IsPrimaryKey: false));
                     break;
                 case DocumentColumnDefinition documentColumn:
                     // A document table has no columns of its own to name, so it gets one
@@ -231,7 +232,7 @@ public sealed class SqlCatalog
                             {
                                 string indexName = constraint.Name?.Value ?? $"UQ_{name}_{indexes.Count}";
                                 var uc = constraint;
-                                indexes.Add(new CatalogIndex(indexName, [.. uc.Columns.Select(c => (c.Name.Value, c.Direction))], Unique: true));
+                                indexes.Add(new CatalogIndex(indexName, [.. uc.Columns.Select(c => (c.Name.Value, c.Direction))], IsUnique: true, IsPrimaryKey: false));
                             }
                             break;
                     }
@@ -242,7 +243,7 @@ public sealed class SqlCatalog
         // because its columns can come from column flags and a table constraint alike, in the
         // order written. Unique indexes named from indexes.Count therefore never count it:
         // UNIQUE(a) written first is UQ_T_0 even when a primary key exists.
-        if (key.Count > 0) indexes.Insert(0, new CatalogIndex($"PK_{name}", key, Unique: true, Primary: true));
+        if (key.Count > 0) indexes.Insert(0, new CatalogIndex($"PK_{name}", key, IsUnique: true, IsPrimaryKey: true));
         // References are resolved only here, after the key is complete, so a self-reference with
         // no columns named can mean this table's primary key.
         foreach (var deferred in pending)
@@ -296,7 +297,7 @@ public sealed class SqlCatalog
             ? written.Columns.Select(c => c.Value).ToList()
             : self
                 ? key.Select(k => k.Name).ToList()
-                : referenced!.PrimaryKey?.Columns.Select(c => c.Name).ToList();
+                : referenced!.PrimaryKey?.Columns.Select(c => c.Column).ToList();
         if (named is null || named.Count == 0)
             throw new NotSupportedException(
                 $"'{schema}.{table}' references '{referencedName}' without naming columns, and " +
@@ -380,7 +381,7 @@ public sealed class SqlCatalog
         {
             // Text is null unless the value is a string literal. INCLUDE PATH or EXCLUDE PATH
             // written with any other value falls through to the default case and throws.
-            string? text = (setting.Value as LiteralExpression)?.Value.TypeCode == ElvitiaTypeCode.String ? ((LiteralExpression)setting.Value!).Value.AsString : null;
+            string? text = (setting.Value as LiteralExpression)?.Value.TypeCode == ElvitiaTypeCode.Utf8 ? ((LiteralExpression)setting.Value!).Value.AsString : null;
             switch (setting.Key.ToUpperInvariant())
             {
                 // MODE has to be written as a bare name, which parses as a column reference. A
@@ -401,7 +402,7 @@ public sealed class SqlCatalog
             }
         }
         // Empty path lists are passed as null, not as empty lists.
-        return new IndexingPolicy(mode, includePaths: includes.Count > 0 ? includes : null, excludePaths: excludes.Count > 0 ? excludes : null);
+        return new IndexingPolicy(mode, includedPaths: includes.Count > 0 ? includes : null, excludedPaths: excludes.Count > 0 ? excludes : null);
     }
     public CatalogView DefineView(ObjectId id, CreateViewStatement statement)
     {
@@ -426,7 +427,7 @@ public sealed class SqlCatalog
             return new CatalogFunction(
                 id, schema, statement.Name.Name.Value,
                 DefineParameters(statement.Parameters),
-                returnType: null, body: [], tableBody: statement.TableBody);
+                ReturnType: null, Body: [], TableBody: statement.TableBody);
         if (statement.IsMultiStatementTableValued)
         {
             // The declared columns of the returned table variable, in order.
@@ -441,8 +442,8 @@ public sealed class SqlCatalog
             return new CatalogFunction(
                 id, schema, statement.Name.Name.Value,
                 DefineParameters(statement.Parameters),
-                returnType: null, body: statement.Body,
-                tableReturnVariable: statement.ReturnTableVariable, dynamicTableColumns: dynamicColumns);
+                ReturnType: null, Body: statement.Body,
+                ReturnTableVariable: statement.ReturnTableVariable, ReturnTableColumns: dynamicColumns);
         }
         return new CatalogFunction(
             id,
@@ -477,7 +478,7 @@ public sealed class SqlCatalog
         // "$.Total".
         if (column.ComputedAs is JsonAccessExpression access
             && access.Path is LiteralExpression literal
-            && literal.Value.TypeCode == ElvitiaTypeCode.String)
+            && literal.Value.TypeCode == ElvitiaTypeCode.Utf8)
             return Paths.Intern(literal.Value.AsString);
         return Paths.Intern("$." + column.Name.Value);
     }

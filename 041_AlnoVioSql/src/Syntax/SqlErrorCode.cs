@@ -32,6 +32,9 @@ public enum SqlErrorCode
     ExpectedName = 2005,
     DerivedTableNeedsAlias = 2006,
     JoinNeedsCondition = 2007,
+    CaseNeedsWhen = 2008,
+    IdentityIncrementZero = 2009,
+    SequenceIncrementZero = 2010,
 
     UnknownObject = 3001,
     UnknownColumn = 3002,
@@ -43,4 +46,7 @@ public enum SqlErrorCode
     PermissionDenied = 3008,
     AggregateNotAllowed = 3009,
     ColumnNotGrouped = 3010,
+    WriteTargetAliasAmbiguous = 3011,
+    AmbiguousOverload = 3012,
+    UnnamedExpression = 3013,
 }

@@ -1004,7 +1004,7 @@ public sealed class SqlParser
                 ? constant.Value.TypeCode switch
                 {
                     ElvitiaTypeCode.Int64 => constant.Value.AsInt64.ToString(CultureInfo.InvariantCulture),
-                    ElvitiaTypeCode.String => constant.Value.AsString,
+                    ElvitiaTypeCode.Utf8 => constant.Value.AsString,
                     _ => constant.Value.ToString()
                 }
                 : null;
@@ -1259,7 +1259,7 @@ public sealed class SqlParser
     private Expression ParseJsonAccess(Expression source, int precedence)
     {
         // ArrowText selects the value mode and Arrow the JSON mode.
-        var mode = Current.Kind == TokenKind.ArrowText ? JsonAccessMode.Value : JsonAccessMode.Json;
+        var mode = Current.Kind == TokenKind.ArrowText ? JsonAccessMode.Scalar : JsonAccessMode.Json;
         Advance();
         // The path is parsed one level tighter, so a chain of accesses groups to the left, each
         // applied to the result of the one before.

@@ -730,12 +730,12 @@ public sealed class StatementShape : IReadOnlyList<AlnoVio.Values.ElvitiaValue>
 
     private static bool IsComparison(TokenKind kind)
     {
-        return kind is TokenKind.Equals
-            or TokenKind.NotEquals
-            or TokenKind.LessThan
-            or TokenKind.GreaterThan
-            or TokenKind.LessThanOrEqual
-            or TokenKind.GreaterThanOrEqual;
+        return kind is TokenKind.Equal
+            or TokenKind.NotEqual
+            or TokenKind.Less
+            or TokenKind.Greater
+            or TokenKind.LessOrEqual
+            or TokenKind.GreaterOrEqual;
     }
 
     /// <summary>The names of the first 32 lifted values.</summary>

@@ -43,7 +43,7 @@ public readonly struct Token
         {
             // Only a String-typed value has text. Any other token throws instead of returning
             // null.
-            if (Value.TypeCode != ElvitiaTypeCode.String)
+            if (Value.TypeCode != ElvitiaTypeCode.Utf8)
             {
                 throw new InvalidOperationException($"a {Kind} token carries no text");
             }

@@ -9,17 +9,17 @@ public static class TokenKindInfo
     {
         // Every keyword kind must be declared between the two markers. The markers themselves are
         // excluded.
-        return kind > TokenKind.KeywordStart && kind < TokenKind.KeywordEnd;
+        return kind > TokenKind.FirstKeyword && kind < TokenKind.LastKeyword;
     }
 
     /// <summary>Whether the kind is a punctuation mark or an operator.</summary>
     /// <param name="kind">The token's kind.</param>
     public static bool IsPunctuation(this TokenKind kind)
     {
-        // A new operator must be declared after Unknown and before PunctuationEnd. Otherwise it is
-        // not punctuation, and statement shaping would treat a literal followed by it as
+        // A new operator must be declared between FirstPunctuation and LastPunctuation. Otherwise it
+        // is not punctuation, and statement shaping would treat a literal followed by it as
         // standalone.
-        return kind > TokenKind.Unknown && kind < TokenKind.PunctuationEnd;
+        return kind > TokenKind.FirstPunctuation && kind < TokenKind.LastPunctuation;
     }
 
     /// <summary>Whether the kind is a literal, <c>TRUE</c>, <c>FALSE</c> and <c>NULL</c> included.</summary>

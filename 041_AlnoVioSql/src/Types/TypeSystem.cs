@@ -103,7 +103,7 @@ public static class TypeSystem
             default,
             new ObjectName(
                 default,
-                [new NamePart(CanonicalName(type.Kind), Delimited: false)]),
+                [new NamePart(CanonicalName(type.Kind), IsDelimited: false)]),
             arguments);
     }
 

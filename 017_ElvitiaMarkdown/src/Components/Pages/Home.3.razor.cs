@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using Elvitia.Markdown.Services;
-using Elvitia.Markdown.Theming;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;

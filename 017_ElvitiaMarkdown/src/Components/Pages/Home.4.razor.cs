@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Elvitia.Markdown;
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 
 namespace Elvitia.Markdown.Components.Pages;
@@ -110,7 +109,7 @@ public partial class Home
             if (_boundTabId != Doc.ActiveId || _draft != Doc.Content)
                 ShowActiveDocument();
             if (_detailsOpen)
-                RebuildLinkMapAsync(preserveSelection: true);
+                RebuildLinkMapAsync(showLoading: true);
             StateHasChanged();
         });
     }
@@ -402,7 +401,7 @@ public partial class Home
     {
         Doc.SetContent(_draft);
         if (_detailsOpen)
-            RebuildLinkMapAsync(preserveSelection: false);
+            RebuildLinkMapAsync(showLoading: false);
     }
 
     private void SyncDraftToDoc()
@@ -584,7 +583,7 @@ public partial class Home
             }
         }
 
-        if (_toolbarMenuNeedsPlace && _toolbarMenu != ToolbarMenu.None)
+        if (_toolbarMenuNeedsPlace && _toolbarMenu != ToolbarMenuKind.None)
         {
             try
             {

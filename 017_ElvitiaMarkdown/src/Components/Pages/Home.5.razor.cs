@@ -646,6 +646,7 @@ public partial class Home
         Folders,
         Recent,
         Git,
+        Split,
     }
 
     private enum ToolbarMenuKind

@@ -55,12 +55,12 @@ public static class BankRender
 		}
 
 		// Cleanup runs before the emptiness test so a sentence made only of empty slots and spaces
-		// collapses to "" or "." and is skipped as Incomplete.
+		// collapses to "" or "." and is skipped as Empty.
 		var sentence = Cleanup(sb.ToString(), lang);
 		var trimmed = sentence.Trim();
 		if (trimmed.Length == 0 || trimmed == ".")
 		{
-			return new RenderResult.Skip(SkipReason.Incomplete);
+			return new RenderResult.Skip(SkipReason.Empty);
 		}
 
 		return new RenderResult.Ok(sentence);

@@ -460,6 +460,6 @@ public static class VerseComposer
 
     /// <summary>True for operator classes that carve a line's meaning (vs. connective tissue).</summary>
     private static bool IsContentClass(OpClass cls) =>
-        cls is OpClass.Noun or OpClass.Verb or OpClass.Modifier or OpClass.Quantifier
+        cls is OpClass.CommonNoun or OpClass.Verb or OpClass.Modifier or OpClass.Quantifier
             or OpClass.Temporal or OpClass.Locative;
 }

@@ -1,6 +1,7 @@
 using Brabevex.Engine.Compare;
 using Brabevex.Engine.Reason;
 using Brabevex.Engine.Substrate;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Paragraph;
 
@@ -25,7 +26,7 @@ public static class AbductionComposer
         HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
         foreach (string k in cands)
             foreach (GrammarTriples.Record r in ctx.Store.Query(k, null))
-                if (r.Relation == TripleRelation.Isa && r.Obj is not null)
+                if (r.Relation == TripleRelation.IsA && r.Obj is not null)
                 {
                     string p = ReasonerKeys.PrettyKey(r.Obj.Key(), ctx.Vocab, ctx.Compounds, ctx.Entities);
                     if (p.Length > 0 && seen.Add(p)) parents.Add(p);

@@ -1,5 +1,6 @@
 using Brabevex.Engine.Compare;
 using Brabevex.Engine.Substrate;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Paragraph;
 

@@ -2,6 +2,7 @@ using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Paragraph;
 
@@ -116,7 +117,7 @@ public static class ArticleAdder
         string firstLower = words[0].ToLowerInvariant();
         OpClass? firstC = ClassOrNull(vocab, firstLower);
         // Phrases already opening with a determiner or pronoun keep their own.
-        if (firstC is OpClass.Det or OpClass.PersonalPronoun or OpClass.DemonstrativePronoun)
+        if (firstC is OpClass.Det or OpClass.Pron or OpClass.Pron)
             return trim;
 
         string lastSurf = words[^1];
@@ -199,9 +200,9 @@ public static class ArticleAdder
         var cls = vocab.Class(nounTokId);
         // These closed or non-noun classes never take an indefinite article here.
         if (cls is OpClass.ProperNoun or OpClass.Adverb or OpClass.Adjective
-            or OpClass.Det or OpClass.Preposition or OpClass.Conjunction
-            or OpClass.Numeral or OpClass.Particle
-            or OpClass.PersonalPronoun or OpClass.DemonstrativePronoun)
+            or OpClass.Det or OpClass.Prep or OpClass.Conj
+            or OpClass.Number or OpClass.Particle
+            or OpClass.Pron or OpClass.Pron)
             return trim;
         if (lang.IsLikelyPluralNoun(forms, s => vocab.TryGetId(s, out _)))
             return trim;
@@ -235,7 +236,7 @@ public static class ArticleAdder
         if (ResolveProperCompound(trim, lang, vocab, oracle) is { } compRes) return compRes;
         string firstLower = words[0].ToLowerInvariant();
         OpClass? firstC = ClassOrNull(vocab, firstLower);
-        if (firstC is OpClass.Det or OpClass.PersonalPronoun or OpClass.DemonstrativePronoun)
+        if (firstC is OpClass.Det or OpClass.Pron or OpClass.Pron)
             return trim;
         string lastSurf = words[^1];
         string lastLower = lastSurf.ToLowerInvariant();

@@ -147,7 +147,7 @@ public static class ArticleResolver
         // a different compound.
         bool IsLinker(string w) =>
             ctx.Vocab.TryGetId(w, out uint lid)
-            && ctx.Vocab.Class(lid) is OpClass.Linkage or OpClass.Comparison or OpClass.Determiner or OpClass.Preposition;
+            && ctx.Vocab.Class(lid) is OpClass.Conj or OpClass.Comparison or OpClass.Det or OpClass.Prep;
         ArgumentNullException.ThrowIfNull(ctx);
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(subjectLower);

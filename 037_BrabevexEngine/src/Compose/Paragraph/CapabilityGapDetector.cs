@@ -1,5 +1,6 @@
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tracing;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Paragraph;
 
@@ -123,7 +124,7 @@ public static class CapabilityGapDetector
         var seen = new HashSet<(uint, uint, string, string)>();
         foreach (var key in candidates)
         {
-            foreach (var r in ctx.Store.Query(key, verb: null))
+            foreach (var r in ctx.Store.Query(key, verbFilter: null))
             {
                 if (Fresh(seen, r))
                 {
@@ -133,7 +134,7 @@ public static class CapabilityGapDetector
 
             // Reverse lookup finds records where the subject is the object, so a noun only ever
             // mentioned as an object still counts as known.
-            foreach (var r in ctx.Store.QueryReverse(key, verb: null))
+            foreach (var r in ctx.Store.QueryReverse(key, verbFilter: null))
             {
                 if (Fresh(seen, r))
                 {

@@ -228,8 +228,8 @@ public static class CausalReasoner
             foreach (var key in candidateKeys)
             {
                 var triples = backward
-                    ? Reason.GrammarReasoner.QueryAction(ctx.Store, ctx.Vocab, ctx.Language, verbFilter: verb, subjectFilter: null, objectFilter: key)
-                    : Reason.GrammarReasoner.QueryAction(ctx.Store, ctx.Vocab, ctx.Language, verbFilter: verb, subjectFilter: key, objectFilter: null);
+                    ? Reason.GrammarReasoner.QueryAction(ctx.Store, ctx.Vocab, ctx.Language, subjKey: null, verbLemma: verb, objKey: key)
+                    : Reason.GrammarReasoner.QueryAction(ctx.Store, ctx.Vocab, ctx.Language, subjKey: key, verbLemma: verb, objKey: null);
                 foreach (var t in triples)
                 {
                     // Edges need both ends. Subject-only action triples carry no effect and are

@@ -9,7 +9,6 @@ using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
-using ArticleEntry = Brabevex.Engine.Substrate.ArticleRecord;
 
 /// <summary>
 /// Shared compose-side helpers; the nested Context record carries the stores a compose pass reads
@@ -51,10 +50,10 @@ public static class ComposeSubstrate
         internal SubstrateSubjectQuery.Context AsComposerContext()
             => new(
                 Store, Vocab, Compounds, Entities, Articles, NgramOracle, Language,
-                LmOracle: null,
+                VerifyOracle: null,
                 // Bridging + fact-rank path: the windowed co-occurrence boost
                 // sharpens the fact re-rank (W2-D2). Null is the bit-exact back-compat.
-                Judge: Judge,
+                JudgeOracle: Judge,
                 FactStrengths: FactStrengths,
                 Windowed: Windowed);
     }

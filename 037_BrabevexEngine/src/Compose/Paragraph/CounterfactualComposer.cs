@@ -129,11 +129,11 @@ public static class CounterfactualComposer
         // L3 counterfactual is a distinct reasoning regime — own entry kind,
         // never rides Did (Pearl-depth #35 / subject-axis #305).
         tracer.RecordInference(new Tracing.InferenceRecord(
-            Mode: Tracing.ReasoningMode.Counterfactual,
+            Mode: Tracing.ReasoningMode.CausalCounterfactual,
             Premises: premises,
-            GroundingStatements: groundingStatements,
+            PremiseCitations: groundingStatements,
             Conclusion: conclusion,
-            Method: "Pearl L3 counterfactual — world without X via DirectEffects; hedged, not a certain world (F2 #205)"
+            RuleLabel: "Pearl L3 counterfactual — world without X via DirectEffects; hedged, not a certain world (F2 #205)"
         ));
     }
 }

@@ -117,7 +117,7 @@ public static class EventNarrativeComposer
     /// <summary>An event step: an action relation carrying a verb.</summary>
     private static bool IsEvent(Substrate.GrammarTriples.Record r)
     {
-        var isAction = r.Relation is Substrate.TripleRelation.Action or Substrate.TripleRelation.Event;
+        var isAction = r.Relation is Substrate.TripleRelation.Did or Substrate.TripleRelation.DidIntrans;
         // Verbless action or event rows are excluded because they cannot render as a clause.
         return isAction && r.Verb.Length > 0;
     }

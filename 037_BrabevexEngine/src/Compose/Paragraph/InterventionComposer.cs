@@ -114,7 +114,7 @@ public static class InterventionComposer
         if (otherCause is not null)
             premises.Add(string.Format(CultureInfo.InvariantCulture, "also Did({0}, cause, {1})", otherCause.CauseDisplay, otherCause.EffectDisplay));
         var trace = new List<string> { string.Format(CultureInfo.InvariantCulture, "EffectClosure({0}) support={1}", cause, edge.Support) };
-        tracer.RecordInference(new Brabevex.Engine.Tracing.InferenceRecord(Brabevex.Engine.Tracing.ReasoningMode.Intervention, premises, trace,
+        tracer.RecordInference(new Brabevex.Engine.Tracing.InferenceRecord(Brabevex.Engine.Tracing.ReasoningMode.CausalIntervention, premises, trace,
             conclusion, "Pearl L2 intervention — EffectClosure under do(prevent X); hedged, not a certain world (F2 #204)"));
     }
 

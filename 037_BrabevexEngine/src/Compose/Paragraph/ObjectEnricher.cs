@@ -1,5 +1,6 @@
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Paragraph;
 

@@ -27,7 +27,7 @@ public static class RecordPredicates {
         // personal pronouns are checked separately for modifiers.
         bool IsPronClass(string ir)
             => ctx.Vocab.TryGetId(ir, out uint ix)
-               && ctx.Vocab.Class(ix) is OpClass.DemonstrativePron or OpClass.IndefinitePron;
+               && ctx.Vocab.Class(ix) is OpClass.Pron or OpClass.Pron;
         bool IsPersonalPron(string op)
             => ctx.Vocab.TryGetId(op, out uint ox)
                && ctx.Vocab.Class(ox) is OpClass.Pron;
@@ -113,16 +113,16 @@ public static class RecordPredicates {
             string headW0 = objWords[0].ToLowerInvariant();
             if (IsDemonstrative(headW0)) return false;
             if (ctx.Vocab.TryGetId(headW0, out uint hw0x)
-                && ctx.Vocab.Class(hw0x) is OpClass.Pron or OpClass.ReflexivePron
-                    or OpClass.PossessivePron or OpClass.RelPron)
+                && ctx.Vocab.Class(hw0x) is OpClass.Pron or OpClass.Pron
+                    or OpClass.Poss or OpClass.Pron)
                 return false;
 
             // Reject any object whose final token is a determiner or a
             // pronoun-like closed-class word.
             string lastW = objWords[^1].ToLowerInvariant();
             if (ctx.Vocab.TryGetId(lastW, out uint lwx)
-                && ctx.Vocab.Class(lwx) is OpClass.Det or OpClass.DemonstrativePron
-                    or OpClass.IndefinitePron)
+                && ctx.Vocab.Class(lwx) is OpClass.Det or OpClass.Pron
+                    or OpClass.Pron)
                 return false;
         }
 

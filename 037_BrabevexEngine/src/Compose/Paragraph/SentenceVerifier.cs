@@ -5,6 +5,7 @@ using Brabevex.Engine.Ingest;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Paragraph;
 
@@ -154,9 +155,9 @@ public static class SentenceVerifier
             string objWord = words.Length > 0 ? words[^1] : string.Empty;
 
             // The PRIMARY edge is (subject, relation, verb); the verb check is RELAXED for
-            // `IsA` and `HasProperty` edges.
+            // `IsA` and `Attr` edges.
             bool verbRelaxed = triple.Relation == TripleRelation.IsA
-                || triple.Relation == TripleRelation.HasProperty;
+                || triple.Relation == TripleRelation.Attr;
             // Rows are the union across every subject key and may repeat; a duplicate row only
             // costs a second comparison, since the first match breaks out.
             foreach (GrammarTriples.Record row in rows)
@@ -241,18 +242,14 @@ public static class SentenceVerifier
         // The extractor anchors its subject on the first subject key (the bounty's key).
         string subjectBase = subjectKeys.Count > 0 ? subjectKeys[0] : string.Empty;
         var units = Brabevex.Engine.Ingest.SentenceExtraction.Extract(new Brabevex.Engine.Ingest.ExtractionRequest(
-            TargetSentence: targetSentence,
+            Text: targetSentence,
             Vocab: ctx.Vocab,
             Compounds: ctx.Compounds,
             Entities: ctx.Entities,
             Oracle: ctx.NgramOracle,
-            Language: ctx.Language,
-            SubjectBase: subjectBase,
-            DropLog: null,
-            DropIfMissing: true,
-            HardenedMode: true,
-            LearnedRules: null,
-            NgramAnchor: true), default);
+            Lang: ctx.Language,
+            Subject: subjectBase,
+            Drops: null));
 
         // The skip reason is always null here, so the caller's Drift-on-skip branch is never taken
         // through this path.

@@ -1,5 +1,6 @@
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Plan;
 
@@ -22,7 +23,7 @@ public sealed class ContrastMove : IInsightMove, ICompositionMove
         HashSet<string> seen = new(StringComparer.Ordinal);
         foreach (Record r in InsightHelpers.SubjectRecords(ctx))
         {
-            if (r.Relation != TripleRelation.Isa || r.Obj is null)
+            if (r.Relation != TripleRelation.IsA || r.Obj is null)
             {
                 continue;
             }

@@ -1,4 +1,5 @@
 using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Plan;
 

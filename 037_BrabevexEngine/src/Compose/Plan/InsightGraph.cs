@@ -1,5 +1,6 @@
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Plan;
 
@@ -14,7 +15,7 @@ internal static class InsightGraph
     internal static IEnumerable<string> Heads(Store store, string key, TripleRelation relation, ILanguage lang)
     {
         // Queries every relation and filters here, so one store call serves any relation.
-        foreach (Record r in store.Query(key, relation: null))
+        foreach (Record r in store.Query(key, verbFilter: null))
         {
             if (r.Relation == relation && r.Obj is not null)
             {
@@ -106,7 +107,7 @@ internal static class InsightGraph
     {
         foreach (Record r in records)
         {
-            if (r.Relation == TripleRelation.Isa || r.Obj is null)
+            if (r.Relation == TripleRelation.IsA || r.Obj is null)
             {
                 continue;
             }

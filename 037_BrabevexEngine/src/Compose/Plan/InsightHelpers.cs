@@ -2,6 +2,7 @@ using Brabevex.Engine.Compose.Paragraph;
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Plan;
 
@@ -120,7 +121,7 @@ internal static class InsightHelpers
         }
 
         return !ctx.Compose.Vocab.TryGetId(word, out uint id) ||
-               ctx.Compose.Vocab.Class(id) is not (OpClass.Number or OpClass.Preposition);
+               ctx.Compose.Vocab.Class(id) is not (OpClass.Number or OpClass.Prep);
     }
 
     /// <summary>

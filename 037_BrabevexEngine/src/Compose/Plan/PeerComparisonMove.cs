@@ -1,5 +1,6 @@
 using Brabevex.Engine.Compose.Paragraph;
 using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Plan;
 
@@ -39,7 +40,7 @@ public sealed class PeerComparisonMove : IInsightMove, ICompositionMove
         (string Category, EntityRef Object)[] subjectCategories =
         [
             .. InsightHelpers.SubjectRecords(ctx)
-                .Where(r => r.Relation == TripleRelation.Isa && r.Obj is not null)
+                .Where(r => r.Relation == TripleRelation.IsA && r.Obj is not null)
                 .Select(r =>
                 {
                     string head = InsightHelpers.HeadWord(r.Obj!.Surface, ctx.Compose.Language);
@@ -59,9 +60,9 @@ public sealed class PeerComparisonMove : IInsightMove, ICompositionMove
         Dictionary<string, EntityRef> peerEntity = new(StringComparer.Ordinal);
         foreach ((string cat, EntityRef catObj) in subjectCategories)
         {
-            foreach (Record rec in ctx.Compose.Store.QueryReverse(catObj.Key(), relation: null))
+            foreach (Record rec in ctx.Compose.Store.QueryReverse(catObj.Key(), verbFilter: null))
             {
-                if (rec.Relation != TripleRelation.Isa)
+                if (rec.Relation != TripleRelation.IsA)
                 {
                     continue;
                 }

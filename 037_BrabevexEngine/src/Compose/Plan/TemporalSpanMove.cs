@@ -1,6 +1,7 @@
 using System.Globalization;
 using Brabevex.Engine.Compose.Paragraph;
 using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Compose.Plan;
 
@@ -30,7 +31,7 @@ public sealed class TemporalSpanMove : IInsightMove, ICompositionMove
         SortedSet<uint> years = [];
         foreach (Record r in InsightHelpers.SubjectRecords(ctx))
         {
-            if (r.Relation is TripleRelation.Event or TripleRelation.Action)
+            if (r.Relation is TripleRelation.DidIntrans or TripleRelation.Did)
             {
                 uint y = ParagraphHelpers.RecordYearKey(r);
                 // Keeps only plausible calendar years; any other key value (for instance zero from

@@ -319,11 +319,11 @@ public static partial class DependencyClauseExtractor
                 }
                 if (obj is null)
                 {
-                    // When there is no object, a Does triple is emitted only for clause-level
+                    // When there is no object, a DidIntrans triple is emitted only for clause-level
                     // intransitive uses and never for passives or copulas.
                     if (IsIntransitiveAction(tree, v, relation, lang))
                         foreach (int actor in actors)
-                            outTriples.Add(new DepTriple(RelOrNounPhrase(tree, actor, antecedent, lang), TripleRelation.Does, relation, null, null, false, false, null,
+                            outTriples.Add(new DepTriple(RelOrNounPhrase(tree, actor, antecedent, lang), TripleRelation.DidIntrans, relation, null, null, false, false, null,
                                 verbTense, verbIntroducer, null, false, default, false, verbHedged));
                 }
                 else
@@ -418,7 +418,7 @@ public static partial class DependencyClauseExtractor
                 string subject = tree.Phrase(span[0]);
                 if (subject.Length == 0) return;
                 bool hedged = ClauseHedged(tree, root, lang);
-                outTriples.Add(new DepTriple(subject, TripleRelation.Does, tree.Surface(root), null, null, false, false, null,
+                outTriples.Add(new DepTriple(subject, TripleRelation.DidIntrans, tree.Surface(root), null, null, false, false, null,
                     FactTense.Unknown, null, null, false, default, false, hedged));
                 string lemma = lang.CausalEdgeVerbLemma;
                 if (lemma.Length > 0)
@@ -456,7 +456,7 @@ public static partial class DependencyClauseExtractor
         string merged = tree.Phrase(nominalSubject);
         string actor = tree.Phrase(compound);
         if (actor.Length == 0) return;
-        outTriples.Add(new DepTriple(actor, TripleRelation.Does, tree.Surface(nominalSubject), null, null, false, false, null,
+        outTriples.Add(new DepTriple(actor, TripleRelation.DidIntrans, tree.Surface(nominalSubject), null, null, false, false, null,
             FactTense.NonPast, null, null, false, default, false, false));
         // Every existing triple whose subject was the merged noun phrase is rewritten to the
         // actor, so the earlier facts follow the repaired reading.

@@ -1,4 +1,3 @@
-using Brabevex.Engine.Coref;
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;

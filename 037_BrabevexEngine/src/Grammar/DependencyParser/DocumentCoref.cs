@@ -60,15 +60,15 @@ internal static class DocumentCoref
             if (IsTopicCluster(c, topicSurface, lang)) { if (topicGender == Gender.Unknown) topicGender = c.Gender; continue; }
             foreach (var m in c.Mentions)
             {
-                if (m.Kind != MentionKind.Name || m.Surface.Length == 0) continue;
+                if (m.Kind != MentionKind.Nominal || m.Surface.Length == 0) continue;
                 var name = m.Surface.ToLowerInvariant();
                 var nameParts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (nameParts.Length < 2 || nameParts[^1] != topicLast) continue;
                 // A name that canonicalizes to the topic (same first and last part) is the topic
                 // itself, not another family member.
                 if (CanonicalizeName(name, topicSurface, lang) != name) continue;
-                var gender = c.Gender is Gender.Male or Gender.Female ? c.Gender : Lexicon.Lexicon.Bundled.GenderOf(nameParts[0]);
-                if (gender is not (Gender.Male or Gender.Female)) continue;
+                var gender = c.Gender is Gender.Masculine or Gender.Feminine ? c.Gender : Lexicon.Lexicon.Bundled.GenderOf(nameParts[0]);
+                if (gender is not (Gender.Masculine or Gender.Feminine)) continue;
                 // Each cluster contributes at most one candidate, its first qualifying name
                 // mention; a repeated name is not added twice.
                 if (personCandidates.Any(p => p.Name == name)) break;
@@ -80,23 +80,23 @@ internal static class DocumentCoref
 
         // Falls back to the lexicon gender of the topic's first name when no topic cluster carried
         // a gender.
-        if (topicGender is not (Gender.Male or Gender.Female)) topicGender = Lexicon.Lexicon.Bundled.GenderOf(topicParts[0]);
-        if (topicGender is not (Gender.Male or Gender.Female)) return null;
+        if (topicGender is not (Gender.Masculine or Gender.Feminine)) topicGender = Lexicon.Lexicon.Bundled.GenderOf(topicParts[0]);
+        if (topicGender is not (Gender.Masculine or Gender.Feminine)) return null;
 
         // sentences carrying any name that is NOT a surname-only mention can't be decided here.
         var nameSentences = new HashSet<(int Sent, Gender Gender)>();
         foreach (var c in clusters)
             foreach (var m in c.Mentions)
             {
-                if (m.Kind != MentionKind.Name || m.Surface.Length == 0) continue;
+                if (m.Kind != MentionKind.Nominal || m.Surface.Length == 0) continue;
                 var ns = m.Surface.ToLowerInvariant();
                 // A bare surname mention does not block the sentence; that is exactly the mention
                 // the divert is meant to settle.
                 if (ns == topicLast) continue;
                 // Gender for the first word of the name, e.g. "mary smith" uses "mary", when the
                 // cluster itself has none.
-                var nsg = c.Gender is Gender.Male or Gender.Female ? c.Gender : Lexicon.Lexicon.Bundled.GenderOf(ns.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]);
-                if (nsg is Gender.Male or Gender.Female) nameSentences.Add((m.SentenceIdx, nsg));
+                var nsg = c.Gender is Gender.Masculine or Gender.Feminine ? c.Gender : Lexicon.Lexicon.Bundled.GenderOf(ns.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]);
+                if (nsg is Gender.Masculine or Gender.Feminine) nameSentences.Add((m.SentenceIdx, nsg));
             }
 
         var result = new string?[sentences.Count];
@@ -107,7 +107,7 @@ internal static class DocumentCoref
             foreach (var tok in sentences[i].Parse.Tokens)
             {
                 var g = lang.PronounGenderOf(tok);
-                if (g is not (Gender.Male or Gender.Female)) continue;
+                if (g is not (Gender.Masculine or Gender.Feminine)) continue;
                 if (pronounGender == Gender.Unknown) pronounGender = g;
                 else if (pronounGender != g) { conflict = true; break; }
             }
@@ -146,7 +146,7 @@ internal static class DocumentCoref
             {
                 // Requires a non-empty NameSurface but keys on Surface, so a mention counts only
                 // when both are set.
-                if (m.Kind != MentionKind.Name || string.IsNullOrEmpty(m.NameSurface)) continue;
+                if (m.Kind != MentionKind.Nominal || string.IsNullOrEmpty(m.NameSurface)) continue;
                 var v = m.Surface.ToLowerInvariant();
                 if (v.Length > 0 && !variants.Contains(v)) variants.Add(v);
             }
@@ -176,7 +176,7 @@ internal static class DocumentCoref
         var topic = topicSurface.Trim().ToLowerInvariant();
         if (topic.Length == 0) return false;
         foreach (var m in cluster.Mentions)
-            if (m.Kind == MentionKind.Name && m.Surface.Length != 0)
+            if (m.Kind == MentionKind.Nominal && m.Surface.Length != 0)
             {
                 var s = m.Surface.ToLowerInvariant();
                 // Also true for a partial form like "ada lovelace" against topic "ada king
@@ -198,7 +198,7 @@ internal static class DocumentCoref
             foreach (var m in c.Mentions)
                 if (m.Kind == MentionKind.Pronominal)
                 {
-                    var objectPos = m.Role is MentionRole.Object or MentionRole.ObjectPosition;
+                    var objectPos = m.Role is MentionRole.Object or MentionRole.Object;
                     // Later clusters overwrite an earlier entry for the same sentence, form and
                     // position; the last one wins.
                     table[new Key(m.SentenceIdx, m.Surface.ToLowerInvariant(), objectPos)] = names;
@@ -211,7 +211,7 @@ internal static class DocumentCoref
     {
         string? name = null;
         foreach (var m in cluster.Mentions)
-            if (m.Kind == MentionKind.Name && m.Surface.Length > 0) { name = m.Surface.ToLowerInvariant(); break; }
+            if (m.Kind == MentionKind.Nominal && m.Surface.Length > 0) { name = m.Surface.ToLowerInvariant(); break; }
         if (name is null) return Array.Empty<string>();
         // "tom and jerry" gives ["tom", "jerry"], so one pronoun yields a triple per referent.
         var parts = name.Split(" and ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

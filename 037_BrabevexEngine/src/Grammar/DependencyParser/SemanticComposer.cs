@@ -184,7 +184,7 @@ internal static class SemanticComposer
 
     /// <summary>The preposition a prepositional dependent carries, if it does.</summary>
     private static string? CaseOf(DependencyTree tree, int d) =>
-        tree.FirstChild(idx: d, Case) is { } c ? tree.Surface(idx: c) : null;
+        tree.FirstChild(head: d, Case) is { } c ? tree.Surface(idx: c) : null;
 
     /// <summary>"acl" from relation "acl:relcl": the colon names a subtype.</summary>
     private static string Base(string rel)

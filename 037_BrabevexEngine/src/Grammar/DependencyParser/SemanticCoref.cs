@@ -31,13 +31,13 @@ internal static class SemanticCoref
         foreach (var d in deps)
         {
             // An object that is a relative or anaphoric pronoun names nothing resolvable.
-            if (d.Object is { } obj && (lang.IsRelativePronoun(text: obj) || lang.IsAnaphoricThirdPersonPron(text: obj)))
+            if (d.Object is { } obj && (lang.IsRelativePronoun(word: obj) || lang.IsAnaphoricThirdPersonPron(word: obj)))
             {
                 continue;
             }
 
             // A plural pronoun subject stands for each of the recent proper nouns: one edge per subject.
-            if (ctx.RecentEntities.Count >= 2 && lang.IsThirdPersonPluralPron(text: d.Subject))
+            if (ctx.RecentEntities.Count >= 2 && lang.IsThirdPersonPluralPron(word: d.Subject))
             {
                 foreach (var subject in ctx.RecentEntities)
                 {
@@ -46,12 +46,12 @@ internal static class SemanticCoref
             }
             else
             {
-                var subject = antecedent is not null && lang.IsAnaphoricThirdPersonPron(text: d.Subject)
+                var subject = antecedent is not null && lang.IsAnaphoricThirdPersonPron(word: d.Subject)
                     ? antecedent
                     : d.Subject;
                 // Checked after substitution. A pronoun left with no antecedent, or a relative
                 // pronoun, drops the triple instead of storing a pronoun as a subject.
-                if (lang.IsRelativePronoun(text: subject) || lang.IsAnaphoricThirdPersonPron(text: subject))
+                if (lang.IsRelativePronoun(word: subject) || lang.IsAnaphoricThirdPersonPron(word: subject))
                 {
                     continue;
                 }

@@ -58,7 +58,7 @@ internal static class SemanticReader
 
         // The antecedent phrase lets Subj/SubjNP replace a relative pronoun such as "who" with the
         // noun the clause modifies.
-        var antecedent = ev.Antecedent is { } a ? tree.Phrase(idx: a) : null;
+        var antecedent = ev.Antecedent is { } a ? tree.Phrase(head: a) : null;
 
         // A copula's verb carries no dictionary form to be an edge relation — the facts it
         // yields are the predicate it completes.
@@ -70,7 +70,7 @@ internal static class SemanticReader
                 {
                     // "fish is beside the river": a spatial complement is a fact to
                     // read, not a predicate to equate with the subject.
-                    var loc = tree.AttributiveHead(d: c);
+                    var loc = tree.AttributiveHead(head: c);
                     if (DependencyClauseExtractor.TypedRelation(prep, loc, lang, locativeNouns: ctx.LocativeNouns) is { } typed)
                     {
                         foreach (var s in ev.Subjects)
@@ -84,7 +84,7 @@ internal static class SemanticReader
                     continue;
                 }
 
-                var cp = tree.Phrase(idx: c);
+                var cp = tree.Phrase(head: c);
                 // An adjective complement ascribes a quality; any other complement classifies the subject.
                 var rel = tree.Upos(c) == "ADJ" ? TripleRelation.Attr : TripleRelation.IsA;
                 // Only IsA is filtered. An adjective complement is kept even when it looks
@@ -107,7 +107,7 @@ internal static class SemanticReader
 
         foreach (var o in ev.Objects)
         {
-            if (DependencyClauseExtractor.ObjectRelation(tree, lang, verb: ev.Verb, idx: o) is not { } rel)
+            if (DependencyClauseExtractor.ObjectRelation(tree, lang, verb: ev.Verb, objectHead: o) is not { } rel)
             {
                 continue;
             }
@@ -132,13 +132,13 @@ internal static class SemanticReader
                 continue;
             }
 
-            var loc = tree.AttributiveHead(d: o);
+            var loc = tree.AttributiveHead(head: o);
 
             if (DependencyClauseExtractor.TypedRelation(prep, loc, lang, ctx.LocativeNouns) is { } typed)
             {
                 foreach (var s in ev.Subjects)
                 {
-                    outTriples.Add(item: new DepTriple(tree.Phrase(idx: s), typed, "", Object: loc));
+                    outTriples.Add(item: new DepTriple(tree.Phrase(head: s), typed, "", Object: loc));
                 }
             }
             else if (IsParticle(ev.Verb, prep, ctx))
@@ -154,7 +154,7 @@ internal static class SemanticReader
     private static void ReadEntity(EntityFrame en, DependencyTree tree, ILanguage lang, bool salient,
         List<DepTriple> outTriples, IReadOnlySet<string>? locativeNouns = null)
     {
-        var head = tree.Phrase(idx: en.Head);
+        var head = tree.Phrase(head: en.Head);
         foreach (var (d, prep) in en.Nmods)
         {
             // Ownership is read whether or not the entity is salient. Only the prepositional
@@ -162,11 +162,11 @@ internal static class SemanticReader
             if (IsPossessive(tree, d: d) || tree.Upos(d) == "PRON")
             {
                 // "engine (of car)" / "fish (his mouth)": ownership, whatever the noun is.
-                outTriples.Add(item: new DepTriple(tree.Phrase(idx: d), TripleRelation.Has, "", Object: head));
+                outTriples.Add(item: new DepTriple(tree.Phrase(head: d), TripleRelation.Has, "", Object: head));
             }
             else if (salient && prep is not null)
             {
-                var loc = tree.AttributiveHead(d: d);
+                var loc = tree.AttributiveHead(head: d);
                 if (DependencyClauseExtractor.TypedRelation(prep, loc, lang, locativeNouns: locativeNouns) is { } relation)
                 {
                     outTriples.Add(item: new DepTriple(head, relation, "", Object: loc));
@@ -188,7 +188,7 @@ internal static class SemanticReader
         // An appositive noun classifies the entity it stands beside.
         foreach (var a in en.Appositions)
         {
-            var text = tree.Phrase(idx: a);
+            var text = tree.Phrase(head: a);
             if (tree.Upos(a) == "NOUN" && !lang.IsNumericOrTemporalSurface(text))
             {
                 outTriples.Add(item: new DepTriple(head, TripleRelation.IsA, "", Object: text));
@@ -206,10 +206,10 @@ internal static class SemanticReader
         DependencyClauseExtractor.RelOrNounPhrase(tree, idx: idx, antecedent, lang);
 
     private static bool IsPossessive(DependencyTree tree, int d) =>
-        tree.ChildrenWith(head: d, relation: "case").Any(predicate: c => tree.Upos(idx: c) == "PART");
+        tree.ChildrenWith(head: d, rel: "case").Any(predicate: c => tree.Upos(idx: c) == "PART");
 
     private static string? CaseOf(DependencyTree tree, int d) =>
-        tree.FirstChild(idx: d, "case") is { } c ? tree.Surface(idx: c) : null;
+        tree.FirstChild(head: d, "case") is { } c ? tree.Surface(idx: c) : null;
 
     /// <summary>
     /// Whether the verb and the preposition after it co-occur often enough in the word-pair

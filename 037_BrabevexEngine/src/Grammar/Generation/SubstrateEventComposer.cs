@@ -915,7 +915,7 @@ public static class SubstrateEventComposer
     internal static string DefinitionSentence(string subject, string apposition, ILanguage lang, Vocab.Vocab? vocab = null, INgramOracle? oracle = null)
     {
         string subj = subject.Trim();
-        string copula = lang.CopulaFor(negated: false);
+        string copula = lang.CopulaFor(past: false);
         // A missing copula falls back to the English "be".
         if (string.IsNullOrEmpty(copula)) copula = "be";
         // With an empty subject, the sentence starts at the copula.
@@ -967,7 +967,7 @@ public static class SubstrateEventComposer
     private static bool DefinedWithIndefiniteLead(string bare, ILanguage lang, Vocab.Vocab? vocab, INgramOracle? oracle)
     {
         if (vocab is null || oracle is null) return false;
-        string copula = lang.CopulaFor(negated: false);
+        string copula = lang.CopulaFor(past: false);
         if (string.IsNullOrEmpty(copula)) return false;
         if (!vocab.TryGetId(bare.ToLowerInvariant(), out uint bareId)) return false;
         if (!vocab.TryGetId(copula.ToLowerInvariant(), out uint copulaId)) return false;
@@ -1083,8 +1083,8 @@ public static class SubstrateEventComposer
         int added = 0;
         // The copula agrees with the reference, for example plural for "they". A language with no
         // plural form falls back to the default copula.
-        string copula = lang.CopulaFor(negated: false, plural: lang.TakesPluralAgreement(subjectRef));
-        if (string.IsNullOrEmpty(copula)) copula = lang.CopulaFor(negated: false);
+        string copula = lang.CopulaFor(past: false, plural: lang.TakesPluralAgreement(subjectRef));
+        if (string.IsNullOrEmpty(copula)) copula = lang.CopulaFor(past: false);
         // cross-record evidence: an attribute the corpus asserts in many records is
         // a stronger claim about the subject than one it mentions once (evidence-count tie-break).
         var attrEvidence = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -1231,7 +1231,7 @@ public static class SubstrateEventComposer
             // kinds as already said.
             if (head.Length > 0) alreadyUsed.Add(head);
         }
-        string copulaUsed = lang.CopulaFor(negated: false, plural: lang.TakesPluralAgreement(subjectRef));
+        string copulaUsed = lang.CopulaFor(past: false, plural: lang.TakesPluralAgreement(subjectRef));
         // Without a copula no kind sentence can be built, yet the heads were already marked as
         // used above.
         if (string.IsNullOrEmpty(copulaUsed)) return 0;
@@ -1550,7 +1550,7 @@ public static class SubstrateEventComposer
         if (tokens.Length == 2 && lang.IsFunctionWord(tokens[1]) && tokens[1].Length < 4)
             return true;
         if (tokens.Length == 2 && !lang.IsFunctionWord(tokens[1]) && tokens[1].Length <= 5
-            && lang.Classify(tokens[1].ToLowerInvariant()) is not (Tokens.OpClass.Noun or Tokens.OpClass.Verb))
+            && lang.Classify(tokens[1].ToLowerInvariant()) is not (Tokens.OpClass.CommonNoun or Tokens.OpClass.Verb))
             return true;
         // A short predicate of up to four tokens, with a short first word and "in" or "on", is
         // dropped as a bare locative.
@@ -2602,10 +2602,10 @@ public static class SubstrateEventComposer
             if (string.IsNullOrWhiteSpace(attr) || lang.IsLinkingCopula(attr)) return null;
             // The first non-active voice in the group decides. An all-active group (or one whose
             // FirstOrDefault default compares equal to Active) prints the modifiers directly after
-            // the reference; otherwise the negated copula is inserted.
+            // the reference; otherwise the past copula is inserted.
             statement = group.Select(r => r.CueVoice).FirstOrDefault(v => v != ClauseVoice.Active) == ClauseVoice.Active
                 ? $"{reference} {attr}"
-                : $"{reference} {lang.CopulaFor(negated: true)} {attr}";
+                : $"{reference} {lang.CopulaFor(past: true)} {attr}";
         }
         // The carried builder starts as the lower-cased statement, so an adjunct whose content the
         // clause already names is never attached.

@@ -55,7 +55,7 @@ public static class SubstrateSubjectComposer
         var epithet = SelectEpithet(store, records, display, lang, vocab);
         return SubstrateEventComposer.ComposeDocument(
             grammar, display, records, lang, vocabContains, relative,
-            topSentences: 5, subjectReference: pronoun, epithet: epithet, vocab: vocab,
+            sentencesPerParagraph: 5, subjectPronoun: pronoun, epithet: epithet, vocab: vocab,
             oracle: oracle, store: store);
     }
 
@@ -814,7 +814,7 @@ public static class SubstrateSubjectComposer
             .OrderByDescending(g => g.Count(r => r.Relation is TripleRelation.IsA
                                                  && (IsExactSubjectSurfaceLoose(r.Subj.Surface, head)
                                                      || IsTitleCaseProperNameHeaded(r.Subj.Surface, head))))
-            .ThenByDescending(g => g.Count(r => r.Relation is TripleRelation.IsNot or TripleRelation.DefinedAs
+            .ThenByDescending(g => g.Count(r => r.Relation is TripleRelation.NotIsA or TripleRelation.DefinedAs
                                                 && r.Obj is not null
                                                 && r.Obj.Surface.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 2))
             .ThenByDescending(g => g.Count())

@@ -133,7 +133,7 @@ public static class DependencyConstituentInducer
                 Relation:  best.Rel,
                 ChildType: best.ChildType,
                 Offset:    RepresentativeOffset(offsets, best.Sign),
-                Frequency: applied));
+                Occurrences: applied));
         }
 
         // The cost of the grammar itself is added, so a rule that saves little can still raise the

@@ -215,7 +215,7 @@ public sealed partial class English : ILanguage
         var oc = Classify(w);
         // An unclassified word is treated as noun-like, which keeps unknown words out of the
         // adjective path.
-        if (oc == OpClass.Unknown || oc == OpClass.Noun) return true;
+        if (oc == OpClass.Unknown || oc == OpClass.CommonNoun) return true;
         // The four-letter minimum keeps short words such as "for" from matching the "or" suffix.
         if (w.Length >= 4 && (
             w.EndsWith("or", StringComparison.Ordinal) ||

@@ -1,5 +1,4 @@
 using System.Text;
-using Brabevex.Engine.Reasoning;
 using Brabevex.Engine.Tokens;
 
 namespace Brabevex.Engine.Language.English;
@@ -117,7 +116,7 @@ public sealed partial class English : ILanguage
             // A verb, adjective or other non-auxiliary second token is the predicate head
             // ("Why they hate A"). The rest of the sentence is the object.
             var secondOp = Classify(second);
-            if (secondOp == OpClass.Verb || secondOp == OpClass.Other || secondOp == OpClass.Adjective)
+            if (secondOp == OpClass.Verb || secondOp == OpClass.Unknown || secondOp == OpClass.Adjective)
             {
                 // No bounds guard here: tokens.Length >= 3 means a third token exists, so the
                 // offset is always inside the string when single spaces separate tokens.
@@ -437,7 +436,7 @@ public sealed partial class English : ILanguage
         // Skips a second motion verb ("to get to the park"): the first part is dropped when the
         // next word is "to" or the first part classifies as a verb.
         if (parts.Length >= 2
-            && Classify(parts[0]) is var opc && (opc == OpClass.Verb || opc == OpClass.Other)
+            && Classify(parts[0]) is var opc && (opc == OpClass.Verb || opc == OpClass.Unknown)
             && (parts[1] == "to" || Classify(parts[0]) == OpClass.Verb))
         {
             span = string.Join(' ', parts[1..]);

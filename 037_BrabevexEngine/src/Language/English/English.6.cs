@@ -467,9 +467,9 @@ public sealed partial class English : ILanguage
         if (word.EndsWith("thing", StringComparison.Ordinal))
             return false;
         var c = Classify(word);
-        // This range excludes closed-class words and "Missing" alike, unlike
-        // IsClosedClassFormHead, which stops below "Missing".
-        if (c is >= OpClass.Function and <= OpClass.Missing)
+        // This excludes closed-class words and unclassified ("Unknown") words alike, unlike
+        // IsClosedClassFormHead, which takes closed-class words only.
+        if (c is (>= OpClass.Det and <= OpClass.Poss) or OpClass.Unknown)
             return false;
         if (IsTopicPreposition(word) || IsTemporalPreposition(word))
             return false;
@@ -491,9 +491,8 @@ public sealed partial class English : ILanguage
         if (words.Length != 1)
             return false;
         var c = Classify(words[0]);
-        // The upper bound is exclusive: a "Missing" class does not count as a closed-class form
-        // head.
-        return c is >= OpClass.Function and < OpClass.Missing;
+        // An unclassified ("Unknown") word does not count as a closed-class form head.
+        return c is >= OpClass.Det and <= OpClass.Poss;
     }
 
     /// <summary>

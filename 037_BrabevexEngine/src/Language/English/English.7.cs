@@ -433,16 +433,16 @@ public sealed partial class English : ILanguage
     };
 
     /// <summary>
-    /// Fixed words used to build a comparison sentence. CopulaVerb is past tense "were", so the
+    /// Fixed words used to build a comparison sentence. SharedCopulaPast is past tense "were", so the
     /// generated text is always in the past tense.
     /// </summary>
     public ComparisonConnectives ComparisonConnectives { get; } = new(
-        BothLead: "Both",
-        CopulaVerb: "were",
-        SharedClauseJoiner: "while",
-        SharedConnector: "also",
-        Contrastive: "In contrast,",
-        Separator: ";");
+        Both: "Both",
+        SharedCopulaPast: "were",
+        While: "while",
+        Also: "also",
+        InContrast: "In contrast,",
+        ClauseSeparator: ";");
 
     /// <summary>
     /// Standalone single-letter words a single-question reading drops as orthographic

@@ -675,7 +675,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.PP,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Prep], Brabevex.Engine.Grammar.Quantifier.ExactlyOne),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Prep], Brabevex.Engine.Grammar.Quantifier.One),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.First.Instance,
@@ -686,10 +686,10 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.VP,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Aux], Brabevex.Engine.Grammar.Quantifier.ZeroOrMore),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.ZeroOrMore),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Verb], Brabevex.Engine.Grammar.Quantifier.ZeroOrOne),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.ZeroOrMore),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Aux], Brabevex.Engine.Grammar.Quantifier.Star),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.Star),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Verb], Brabevex.Engine.Grammar.Quantifier.Optional),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.Star),
                 ],
                 MinTokens = 1,
                 Head = new Brabevex.Engine.Grammar.HeadSelector.LastOfClass([Brabevex.Engine.Tokens.OpClass.Verb, Brabevex.Engine.Tokens.OpClass.Aux]),
@@ -699,10 +699,10 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.NP,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Det], Brabevex.Engine.Grammar.Quantifier.ZeroOrOne),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Poss], Brabevex.Engine.Grammar.Quantifier.ZeroOrOne),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb, Brabevex.Engine.Tokens.OpClass.Adjective], Brabevex.Engine.Grammar.Quantifier.ZeroOrMore),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.CommonNoun, Brabevex.Engine.Tokens.OpClass.ProperNoun], Brabevex.Engine.Grammar.Quantifier.OneOrMore),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Det], Brabevex.Engine.Grammar.Quantifier.Optional),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Poss], Brabevex.Engine.Grammar.Quantifier.Optional),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb, Brabevex.Engine.Tokens.OpClass.Adjective], Brabevex.Engine.Grammar.Quantifier.Star),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.CommonNoun, Brabevex.Engine.Tokens.OpClass.ProperNoun], Brabevex.Engine.Grammar.Quantifier.Plus),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.Last.Instance,
@@ -714,7 +714,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.NP,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Pron], Brabevex.Engine.Grammar.Quantifier.ExactlyOne),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Pron], Brabevex.Engine.Grammar.Quantifier.One),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.First.Instance,
@@ -724,8 +724,8 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.AP,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.ZeroOrMore),
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adjective], Brabevex.Engine.Grammar.Quantifier.OneOrMore),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.Star),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adjective], Brabevex.Engine.Grammar.Quantifier.Plus),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.Last.Instance,
@@ -738,7 +738,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.AdvP,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.OneOrMore),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Adverb], Brabevex.Engine.Grammar.Quantifier.Plus),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.Last.Instance,
@@ -749,7 +749,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.SubordConj,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.SubordConj], Brabevex.Engine.Grammar.Quantifier.ExactlyOne),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.SubordConj], Brabevex.Engine.Grammar.Quantifier.One),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.First.Instance,
@@ -759,7 +759,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.Conj,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Conj], Brabevex.Engine.Grammar.Quantifier.ExactlyOne),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.Conj], Brabevex.Engine.Grammar.Quantifier.One),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.First.Instance,
@@ -769,7 +769,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.Punct,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.PunctHard], Brabevex.Engine.Grammar.Quantifier.ExactlyOne),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.PunctHard], Brabevex.Engine.Grammar.Quantifier.One),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.First.Instance,
@@ -779,7 +779,7 @@ public sealed partial class English : ILanguage
                 Kind = Brabevex.Engine.Grammar.ChunkKind.PunctSoft,
                 Steps =
                 [
-                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.PunctSoft], Brabevex.Engine.Grammar.Quantifier.ExactlyOne),
+                    new Brabevex.Engine.Grammar.PatternStep([Brabevex.Engine.Tokens.OpClass.PunctSoft], Brabevex.Engine.Grammar.Quantifier.One),
                 ],
                 MinTokens = 1,
                 Head = Brabevex.Engine.Grammar.HeadSelector.First.Instance,

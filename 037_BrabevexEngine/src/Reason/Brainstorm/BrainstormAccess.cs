@@ -4,6 +4,7 @@ using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Brainstorm;
 

@@ -3,6 +3,7 @@ using System.Globalization;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tokens;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Brainstorm;
 
@@ -136,15 +137,15 @@ public static class BrainstormDiagnostics
         // top-scoring one.
         if (matches.Count < 2) return null;
 
-        var topScore = matches[0].Score;
+        var topScore = matches[0].HitCount;
         // A top score of zero or below makes the 50% threshold meaningless, so no note is
         // produced.
         if (topScore <= 0) return null;
 
         // Secondary homonyms must be within 50% of the top score to be meaningful.
         var homonyms = matches.Skip(1)
-            .Where(m => m.Score >= topScore * 0.5)
-            .Select(m => m.Key)
+            .Where(m => m.HitCount >= topScore * 0.5)
+            .Select(m => m.Surface)
             .Take(3)
             .ToList();
 
@@ -152,7 +153,7 @@ public static class BrainstormDiagnostics
         // of them, and the top key itself is never listed as a homonym.
         return homonyms.Count == 0
             ? null
-            : (matches[0].Key, homonyms);
+            : (matches[0].Surface, homonyms);
     }
 
     /// <summary>Build the ambiguity + sense note prepended to brainstorm output.

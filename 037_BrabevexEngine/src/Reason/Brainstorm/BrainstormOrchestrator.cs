@@ -127,7 +127,7 @@ public static class BrainstormCompose
             ctx.Language,
             null,
             "who",
-            Brabevex.Engine.Language.Verbs.VerbTense.Present,
+            5,
             null,
             null,
             ctx.Vocab,
@@ -155,7 +155,7 @@ public static class BrainstormCompose
     /// `X AT?`) too elliptical to read as a sentence or to answer from.
     /// </summary>
     private static bool IsBareFragment(Brabevex.Engine.Substrate.GrammarTriples.Record r)
-        => r.Relation is TripleRelation.Regarding or TripleRelation.AtMoment
+        => r.Relation is TripleRelation.About or TripleRelation.When
         && string.IsNullOrWhiteSpace(r.Obj?.Surface)
         && string.IsNullOrWhiteSpace(r.ModifiersJoined);
 }

@@ -50,8 +50,8 @@ public static class LensLibrary
         Id: "academic", Label: "Academic", SelectionPredicate: s =>
             (!s.Negated
             && (s.Relation is TripleRelation.AuthoredBy or TripleRelation.ArtworkAuthor
-                      || s.FactClass is FactClass.Attribute or FactClass.Identity))
-                ? s.Strength + s.Reliability / 100.0 + (s.FactClass is FactClass.Attribute or FactClass.Identity ? 1.0 : 0.0)
+                      || s.FactClass is FactClass.EntityStructural or FactClass.KindStructural))
+                ? s.Strength + s.Reliability / 100.0 + (s.FactClass is FactClass.EntityStructural or FactClass.KindStructural ? 1.0 : 0.0)
                   + (s.Relation == TripleRelation.AuthoredBy ? 0.5 : 0.0)
                   + (s.ObjQuality > 0 ? s.ObjQuality / 200.0 : 0.0)
                   + CorroborationBonus(s.SourceDiversity)
@@ -60,7 +60,7 @@ public static class LensLibrary
     /// <summary>Trade / operations. Attends to what something DOES and is used for ("how is X used").</summary>
     public static readonly Lens Practitioner = new(
         Id: "practitioner", Label: "Practitioner", SelectionPredicate: s =>
-            s.Relation is TripleRelation.IsUsedFor or TripleRelation.IsCapableOf or TripleRelation.DidTrans
+            s.Relation is TripleRelation.IsUsedFor or TripleRelation.IsCapableOf or TripleRelation.Did
                           && !s.VerbCausal
                 ? 1.0 + Math.Max(0, s.ObjQuality) / 100.0
                       + (s.SourceClass == SourceClass.Public ? 0.1 : 0.0)

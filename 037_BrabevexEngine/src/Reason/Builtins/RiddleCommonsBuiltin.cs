@@ -279,7 +279,7 @@ public sealed class RiddleCommonsBuiltin : IHostBuiltinTool
             // Inputs are whole numbers, so the tolerance only guards against rounding in large
             // double values.
             const double epsilon = 1e-9;
-            var answer = Math.Abs(value - target) < epsilon ? Language.HostBuiltinAnswer.Yes : Language.HostBuiltinAnswer.No;
+            var answer = Math.Abs(value - target) < epsilon ? Language.HostBuiltinAnswer.PolarYes : Language.HostBuiltinAnswer.PolarNo;
             match.Set("op", "text");
             match.Set("text", Lang.FormatHostBuiltinAnswer(answer));
             return true;

@@ -5,7 +5,6 @@ using Brabevex.Engine.Reason.IntentIr;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tokens;
-using Brabevex.Engine.Types;
 using Brabevex.Engine.Vocab;
 
 namespace Brabevex.Engine.Reason.Chat;

@@ -51,7 +51,7 @@ public static class ChatLayer
         tracer.StageHit("intake");
 
         // 2) Identity channel: a script, not retrieval or generation.
-        if (ctx.Audience == Audience.ForUser)
+        if (ctx.Audience == ReasonAudience.User)
         {
             string? identityAnswer = IdentityResponder.TryAnswer(prompt);
             if (identityAnswer is not null)
@@ -95,7 +95,7 @@ public static class ChatLayer
             // Read-time concept annotation, only for the user-facing answer: mark
             // which of its words warrant a gloss and, for those grounded in the
             // substrate, whose anchor the turn's resolved subject owns.
-            if (ctx.Audience == Audience.ForUser && !string.IsNullOrWhiteSpace(text))
+            if (ctx.Audience == ReasonAudience.User && !string.IsNullOrWhiteSpace(text))
                 turn.Concepts = Concepts.ConceptAnnotator.Annotate(
                     ctx.Language, text, session.LastResolvedSubject);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Brabevex.Engine.Language;
 using Brabevex.Engine.Substrate;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Chat;
 

@@ -13,13 +13,13 @@ public static class AccountAuthCommands
     /// without it the handler returns a friendly unavailable message.
     /// </summary>
     public static ChatCommand Login() => new(
-        Name: "login",
+        Slash: "login",
         Title: "Sign in",
         Description: "Sign in to FenviNor with an email verification code.",
         ArgHint: "<email> | verify <code>",
-        WriteGateExempt: false,
+        Mutating: false,
         Handler: static (ctx, arg) => HandleLogin(ctx, arg),
-        Match: static (language, prompt) =>
+        IntentMatcher: static (language, prompt) =>
         {
             // The four lead phrases are checked in lowercase, but the argument is cut from the
             // original trimmed prompt so the email keeps its case.
@@ -43,11 +43,11 @@ public static class AccountAuthCommands
     /// <c>/whoami</c> / natural — report bound account or signed-out.
     /// </summary>
     public static ChatCommand WhoAmI() => new(
-        Name: "whoami",
+        Slash: "whoami",
         Title: "Who am I",
         Description: "Show whether this session is signed in.",
         ArgHint: string.Empty,
-        WriteGateExempt: false,
+        Mutating: false,
         Handler: static (ctx, _) =>
         {
             if (!string.IsNullOrWhiteSpace(ctx.Session.AccountId))
@@ -58,7 +58,7 @@ public static class AccountAuthCommands
             return CommandOutcome.OfAnswer(
                 "Not signed in. Use /login <email> to bind a FenviNor account.");
         },
-        Match: static (language, prompt) =>
+        IntentMatcher: static (language, prompt) =>
         {
             var lower = language.TrimSentenceTerminators(prompt.Trim()).Trim().ToLowerInvariant();
             return lower is "who am i" or "whoami" or "am i signed in" or "am i logged in" ? string.Empty : null;
@@ -68,11 +68,11 @@ public static class AccountAuthCommands
     /// <c>/logout</c> — clears binding through the host adapter when available.
     /// </summary>
     public static ChatCommand Logout() => new(
-        Name: "logout",
+        Slash: "logout",
         Title: "Sign out",
         Description: "Clear the FenviNor account binding for this session.",
         ArgHint: string.Empty,
-        WriteGateExempt: false,
+        Mutating: false,
         Handler: static (ctx, _) =>
         {
             var key = SessionKey(ctx.Session);
@@ -83,7 +83,7 @@ public static class AccountAuthCommands
             ctx.Session.PendingLoginEmail = null;
             return CommandOutcome.OfAnswer("Signed out.");
         },
-        Match: static (language, prompt) =>
+        IntentMatcher: static (language, prompt) =>
         {
             var lower = language.TrimSentenceTerminators(prompt.Trim()).Trim().ToLowerInvariant();
             return lower is "sign out" or "log out" or "logout" ? string.Empty : null;

@@ -15,13 +15,13 @@ public static class BrainstormCommand
 
     /// <summary>The registered <c>/brainstorm</c> command.</summary>
     public static ChatCommand Command() => new(
-        Name: "brainstorm",
+        Slash: "brainstorm",
         Title: "Brainstorm",
         Description: "Think a subject through from several perspectives at once.",
         ArgHint: "<subject> [--panel generalist|investment|critical|scientific]",
-        WriteGateExempt: false,
+        Mutating: false,
         Handler: Handle,
-        Match: Match);
+        IntentMatcher: Match);
 
     /// <summary>
     /// Handler. An empty subject resolves the active thread's subject off the
@@ -50,8 +50,8 @@ public static class BrainstormCommand
         var selection = ctx.Researcher is { } researcher
             ? BrainstormOrchestrator.SelectWithResearch(
                 bstCtx, subject, braintrust, researcher, ctx.Maintenance, tracer,
-                maxPerPerson: 6, maxResearchRounds: 3)
-            : BrainstormOrchestrator.Select(bstCtx, subject, braintrust, maxPerPerson: 6, tracer);
+                perLensLimit: 6)
+            : BrainstormOrchestrator.Select(bstCtx, subject, braintrust, perLensLimit: 6, tracer);
         // With zero facts, no panel output is built and LastBrainstorm keeps its previous value.
         if (selection.FactsConsidered == 0)
             return CommandOutcome.OfAnswer(string.Format(
@@ -59,12 +59,12 @@ public static class BrainstormCommand
                 Fallback(ctx.Language.CommandBrainstormEmpty, "I don't know enough about {0} yet to convene a panel."),
                 subject));
 
-        var briefing = BrainstormMerge.Merge(bstCtx, selection, maxItems: 6, maxPerPerson: 4);
+        var briefing = BrainstormMerge.Merge(bstCtx, selection, maxAgreements: 6, maxContradictions: 4);
         // The breakdown is stored with a per-person limit of 4, while the composed answer allows
         // up to 6 items per person.
         ctx.Session.LastBrainstorm = BrainstormBreakdownBuilder.Build(
-            bstCtx, selection, briefing, maxPerPerson: 4);
-        var answer = BrainstormCompose.Compose(bstCtx, briefing, maxItemsPerPerson: 6);
+            bstCtx, selection, briefing, perspectiveLimit: 4);
+        var answer = BrainstormCompose.Compose(bstCtx, briefing, agreementLimit: 6);
         var ambiguityNote = BrainstormDiagnostics.AmbiguityNote(bstCtx, subject);
         // The ambiguity note is placed on its own line before the answer.
         if (ambiguityNote is { Length: > 0 })

@@ -14,9 +14,9 @@ using Brabevex.Engine.Substrate.GrammarTriples;
 public static class ForgetCommand
 {
     public static ChatCommand Command() => new(
-        Id: "forget",
+        Slash: "forget",
         Title: "Forget a subject",
-        Help: "Remove what I know about a subject (administrators only).",
+        Description: "Remove what I know about a subject (administrators only).",
         ArgHint: "<subject>",
         Mutating: true,
         Handler: Handle,

@@ -23,12 +23,12 @@ public static class HowKnownCommand
     private const int MaxSources = 3;
 
     public static ChatCommand Command() => new(
-        Name: "howknown",
-        DisplayName: "How I know",
-        OneLineUsage: "Trace how I know a claim: source, corroboration, confidence, and what would change my mind.",
-        ArgumentHint: "[claim]",
-        IsStochastic: false,
-        Handle: Handle, Match: Match);
+        Slash: "howknown",
+        Title: "How I know",
+        Description: "Trace how I know a claim: source, corroboration, confidence, and what would change my mind.",
+        ArgHint: "[claim]",
+        Mutating: false,
+        Handler: Handle, IntentMatcher: Match);
 
     private static CommandOutcome Handle(CommandContext ctx, string arg)
     {

@@ -13,12 +13,12 @@ namespace Brabevex.Engine.Reason.Commands;
 public static class RememberCommand
 {
     public static ChatCommand Command() => new(
-        Name: "remember",
-        DisplayName: "Remember a fact",
-        OneLineUsage: "Keep something you tell me in mind for later.",
-        ArgumentHint: "<fact>",
-        IsStochastic: false,
-        Handle: Handle, Match: Match);
+        Slash: "remember",
+        Title: "Remember a fact",
+        Description: "Keep something you tell me in mind for later.",
+        ArgHint: "<fact>",
+        Mutating: false,
+        Handler: Handle, IntentMatcher: Match);
 
     private static CommandOutcome Handle(CommandContext ctx, string arg)
     {

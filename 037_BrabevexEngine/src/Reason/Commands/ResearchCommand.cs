@@ -21,12 +21,13 @@ public static class ResearchCommand
     /// the same argument field serves both forms.
     /// </summary>
     public static ChatCommand Command() => new(
-        Name: "research",
+        Slash: "research",
         Title: "Look it up",
         Description: "Go find current information on a subject — or read a link.",
-        ParameterHint: "<subject or URL>",
-        Handle: Handle,
-        Match: Match);
+        ArgHint: "<subject or URL>",
+        Mutating: false,
+        Handler: Handle,
+        IntentMatcher: Match);
 
     private static CommandOutcome Handle(CommandContext ctx, string arg)
     {

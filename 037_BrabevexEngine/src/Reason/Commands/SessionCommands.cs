@@ -14,11 +14,12 @@ namespace Brabevex.Engine.Reason.Commands;
 public static class SessionCommands
 {
     public static ChatCommand NewChat() => new(
-        Name: "new",
+        Slash: "new",
         Title: "New chat",
         Description: "Start a fresh conversation.",
-        ParameterHint: string.Empty,
-        Handle: (ctx, _) =>
+        ArgHint: string.Empty,
+        Mutating: false,
+        Handler: (ctx, _) =>
         {
             // Reset happens before the acknowledgement is built; the reply text does not depend on
             // the session.
@@ -26,15 +27,16 @@ public static class SessionCommands
             string ack = ctx.Language.CommandNewChatAck;
             return CommandOutcome.OfAnswer(ack.Length > 0 ? ack : "Started a fresh chat.");
         },
-        Match: (language, prompt) =>
+        IntentMatcher: (language, prompt) =>
             WholePromptMatch(language, prompt, language.NewChatPhrases) ? string.Empty : null);
 
     public static ChatCommand Topic() => new(
-        Name: "topic",
+        Slash: "topic",
         Title: "Set topic",
         Description: "Focus the conversation on a subject.",
-        ParameterHint: "<subject>",
-        Handle: (ctx, arg) =>
+        ArgHint: "<subject>",
+        Mutating: false,
+        Handler: (ctx, arg) =>
         {
             string subject = arg.Trim();
             if (subject.Length == 0)
@@ -49,14 +51,15 @@ public static class SessionCommands
                 ? string.Format(CultureInfo.InvariantCulture, ack, subject)
                 : "Okay — let's focus on " + subject + ".");
         },
-        Match: (language, prompt) => LeadRemainder(language, prompt, language.SetTopicLeads));
+        IntentMatcher: (language, prompt) => LeadRemainder(language, prompt, language.SetTopicLeads));
 
     public static ChatCommand Topics() => new(
-        Name: "topics",
+        Slash: "topics",
         Title: "Topics so far",
         Description: "List what we've talked about.",
-        ParameterHint: string.Empty,
-        Handle: (ctx, _) =>
+        ArgHint: string.Empty,
+        Mutating: false,
+        Handler: (ctx, _) =>
         {
             var topics = ctx.Session.RecentTopics;
             if (topics.Count == 0)
@@ -72,24 +75,27 @@ public static class SessionCommands
                 ? string.Format(CultureInfo.InvariantCulture, lead, list)
                 : "So far we've touched on: " + list + ".");
         },
-        Match: (language, prompt) => WholePromptMatch(
+        IntentMatcher: (language, prompt) => WholePromptMatch(
             language, prompt, language.RecentTopicsPhrases) ? string.Empty : null);
 
     public static ChatCommand Gaps() => new(
-        Name: "gaps",
+        Slash: "gaps",
         Title: "What I struggle with",
         Description: "See what I've had trouble answering.",
-        ParameterHint: string.Empty,
+        ArgHint: string.Empty,
+        Mutating: false,
         // These are the engine's own knowledge gaps, so hand them to the grounded query
         // rather than reflecting from a raw session list.
-        Handle: (_, _) => CommandOutcome.OfRewrite("what can't you do"));
+        Handler: (_, _) => CommandOutcome.OfRewrite("what can't you do"),
+        IntentMatcher: null);
 
     public static ChatCommand Summary() => new(
-        Name: "summary",
+        Slash: "summary",
         Title: "Recap",
         Description: "Summarize what we've talked about.",
-        ParameterHint: string.Empty,
-        Handle: (ctx, _) =>
+        ArgHint: string.Empty,
+        Mutating: false,
+        Handler: (ctx, _) =>
         {
             var topics = ctx.Session.RecentTopics;
             // Only turns that produced a response are counted, so unanswered prompts don't inflate
@@ -109,7 +115,7 @@ public static class SessionCommands
                 ? string.Format(CultureInfo.InvariantCulture, lead, turns, list)
                 : $"In {turns} exchange(s) we've covered: {list}.");
         },
-        Match: (language, prompt) => WholePromptMatch(
+        IntentMatcher: (language, prompt) => WholePromptMatch(
             language, prompt, language.SummaryPhrases) ? string.Empty : null);
 
     /// <summary>True when the prompt, sentence terminator stripped and case folded, is one

@@ -19,12 +19,13 @@ public static class SourcesCommand
     private const int MaxSources = 6;
 
     public static ChatCommand Command() => new(
-        Name: "sources",
+        Slash: "sources",
         Title: "Sources",
         Description: "Show where what I know about a subject comes from.",
-        ParameterHint: "[subject]",
-        Handle: Handle,
-        Match: Match);
+        ArgHint: "[subject]",
+        Mutating: false,
+        Handler: Handle,
+        IntentMatcher: Match);
 
     private static CommandOutcome Handle(CommandContext ctx, string arg)
     {

@@ -13,17 +13,18 @@ namespace Brabevex.Engine.Reason.Commands;
 public static class WhatDoYouKnow
 {
     public static ChatCommand Command() => new(
-        Name: "whatdoyouknow",
+        Slash: "whatdoyouknow",
         Title: "What I know",
         Description: "Share what I know about a subject — or how two are related.",
-        ParameterHint: "<subjects…>",
-        Handle: Handle,
-        Match: Match);
+        ArgHint: "<subjects…>",
+        Mutating: false,
+        Handler: Handle,
+        IntentMatcher: Match);
 
     private static CommandOutcome Handle(CommandContext ctx, string arg)
     {
         // At most four entities are extracted.
-        IReadOnlyList<string> entities = EntityListExtractor.Extract(ctx.Language, arg, maxEntities: 4);
+        IReadOnlyList<string> entities = EntityListExtractor.Extract(ctx.Language, arg).Take(4).ToList();
         switch (entities.Count)
         {
             case 0: return CommandOutcome.OfAnswer(Fallback(ctx.Language.CommandWhatDoYouKnowEmpty,

@@ -2,6 +2,7 @@ using Brabevex.Engine.Reason.Understanding;
 
 namespace Brabevex.Engine.Reason.IntentIr;
 
+#if BRABEVEX_REPEAT_COPY // older IntentIr/TaskIr (SpeechAct, Mood, ModalityOperator, SemanticNeed exist nowhere); the built IntentIr is Reason/IntentIr/IntentIr.cs
 /// <summary>
 /// Single-producer Layer 0 intent analysis for one user prompt. Speech-act force,
 /// mood, and modality are the three independent discourse dimensions; predicate
@@ -54,6 +55,7 @@ public sealed record TaskIr(
 		return new QueryPlan { Needs = needs, MultiNeed = needs.Count > 1 || needs[0].Topic is not null };
 	}
 }
+#endif
 
 /// <summary>One registry need inside a conjunction.</summary>
 public sealed record IntentNeed(string Key, string? Prose)

@@ -95,8 +95,8 @@ public static class PromptRead
         // A fresh NgramOracle is built here rather than reusing ctx.NgramOracle, so extraction
         // runs even when repair was bypassed for lack of an oracle.
         IReadOnlyList<ArticleIngester.SentenceTriples> triplesPerSentence = SentenceExtraction.Extract(
-            new ExtractionRequest(text, ctx.Vocab, compounds, entities, new NgramOracle(), ctx.Language),
-            ExtractionBackend.Auto);
+            new ExtractionRequest(text, ctx.Vocab, compounds, entities, new NgramOracle(), ctx.Language, string.Empty),
+            ExtractionBackend.Dependency);
         if (triplesPerSentence.Count == 0)
         {
             return Array.Empty<Triple>();

@@ -12,6 +12,7 @@ using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Pipeline;
 
@@ -335,7 +336,7 @@ public static class ActionStage
                         IReadOnlyList<GrammarTriples.Record> rawPolarHits = GrammarReasoner.QueryAction(
                             ctx.GrammarTriples, ctx.Vocab, ctx.Language, subjCandKey, polar.Verb, objProbe);
                         IReadOnlyList<GrammarTriples.Record> polarHits = ReasonerKeys.ExcludeCompetingSenses(
-                            rawPolarHits, polar.Subject, ctx.Compounds, ctx.Articles);
+                            rawPolarHits.ToList(), polar.Subject, ctx.Compounds, ctx.Articles);
                         if (polarHits.Count > 0)
                         {
                             string polarCitation = LocationStage.ActionCitation(
@@ -356,11 +357,11 @@ public static class ActionStage
                             {
                                 string causeSurf = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", polar.Subject, polar.Verb, polarObjPretty).Trim();
                                 tracer.RecordInference(new InferenceRecord(
-                                    mode: ReasoningMode.PearlL1Association,
-                                    premises: new[] { string.Format(CultureInfo.InvariantCulture, "Did({0}, {1}, {2})", polar.Subject, polar.Verb, polarObjPretty) },
-                                    evidence: new[] { polarCitation },
-                                    conclusion: causeSurf,
-                                    note: "Pearl L1 association — stored causal Did edge; no intervention (F2 #203)"));
+                                    Mode: ReasoningMode.CausalAssociation,
+                                    Premises: new[] { string.Format(CultureInfo.InvariantCulture, "Did({0}, {1}, {2})", polar.Subject, polar.Verb, polarObjPretty) },
+                                    PremiseCitations: new[] { polarCitation },
+                                    Conclusion: causeSurf,
+                                    RuleLabel: "Pearl L1 association — stored causal Did edge; no intervention (F2 #203)"));
                             }
                             return polarAnswer;
                         }
@@ -704,11 +705,11 @@ public static class ActionStage
         if (tracer is not null)
         {
             tracer.RecordInference(new InferenceRecord(
-                mode: ReasoningMode.PearlL1Association,
-                premises: facts,
-                evidence: evidence,
-                conclusion: cause,
-                note: "Pearl L1 multi-hop association — transitive causal Did chain (depth ≤ " + MaxCausalChainEdges + "); each stored hop is a premise; no intervention (F2 #206)"));
+                Mode: ReasoningMode.CausalAssociation,
+                Premises: facts,
+                PremiseCitations: evidence,
+                Conclusion: cause,
+                RuleLabel: "Pearl L1 multi-hop association — transitive causal Did chain (depth ≤ " + MaxCausalChainEdges + "); each stored hop is a premise; no intervention (F2 #206)"));
         }
 
         if (ownsScratch)

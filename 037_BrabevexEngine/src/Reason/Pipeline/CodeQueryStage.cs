@@ -105,7 +105,7 @@ public static class CodeQueryStage
         {
             // Every resolved key contributes, so an ambiguous short name such as "Run" can list
             // several definitions.
-            facts.AddRange(ctx.Code.Query(k, CodeRelation.DefinedAt));
+            facts.AddRange(ctx.Code.Query(k, CodeRelation.DefinesIn));
         }
 
         if (facts.Count == 0)

@@ -115,7 +115,7 @@ public static class FuzzyStage
         return new Query(subject, string.Join(' ', goal));
     }
 
-    /// <summary>The first claim surface edge (<see cref="TripleRelation.Is"/>/<see cref="TripleRelation.Attr"/> <c>Earth is round</c>) found under a candidate key, by key or by surface, whose Obj (goal) head matches the asked goal head.</summary>
+    /// <summary>The first claim surface edge (<see cref="TripleRelation.IsA"/>/<see cref="TripleRelation.Attr"/> <c>Earth is round</c>) found under a candidate key, by key or by surface, whose Obj (goal) head matches the asked goal head.</summary>
     private static Record? FindClaim(Context ctx, IReadOnlyList<string> subjectKeys, string goal)
     {
         // Only head words are compared, so "a black bird" asked against a stored "bird" still
@@ -129,7 +129,7 @@ public static class FuzzyStage
             foreach (Record? rec in ctx.GrammarTriples.Query(key)
                                        .Concat(ctx.GrammarTriples.QueryBySurface(key)))
             {
-                if (rec.Relation is TripleRelation.Is or TripleRelation.Attr
+                if (rec.Relation is TripleRelation.IsA or TripleRelation.Attr
                     && rec.Obj is { } obj
                     && string.Equals(ctx.Language.HeadWordOf(obj.Surface).Trim().ToLowerInvariant(), goalHead, StringComparison.Ordinal))
                     return rec;

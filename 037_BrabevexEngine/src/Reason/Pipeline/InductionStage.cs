@@ -36,7 +36,7 @@ public static class InductionStage
         var inductive = new InductiveReasoner.Context(ctx.GrammarTriples, ctx.Vocab, ctx.Language);
         // A category with fewer than three members yields no generalization, and 0.6 is passed as
         // the remaining threshold, so sparse or weakly shared categories return null here.
-        IReadOnlyList<InductiveReasoner.Generalization> gens = InductiveReasoner.Generalize(inductive, QQ.Category, minMembers: 3, 0.6);
+        IReadOnlyList<InductiveReasoner.Generalization> gens = InductiveReasoner.Generalize(inductive, QQ.Category, minInstances: 3, 0.6);
         if (gens.Count == 0) return null;
 
         InductiveReasoner.Generalization? match = FindMatch(ctx, gens, QQ);
@@ -96,9 +96,9 @@ public static class InductionStage
         string obj = words.Length > 1 ? ctx.Language.HeadWordOf(string.Join(' ', words, 1, words.Length - 1)).Trim().ToLowerInvariant() : string.Empty;
         foreach (InductiveReasoner.Generalization g in gens)
         {
-            // Both Actn and Per relations count as actions here; Attr generalizations are never
+            // Both Did and DidIntrans relations count as actions here; Attr generalizations are never
             // returned on the non-copula path.
-            if (g.Relation is not (TripleRelation.Actn or TripleRelation.Per)) continue;
+            if (g.Relation is not (TripleRelation.Did or TripleRelation.DidIntrans)) continue;
             if (!string.Equals(g.Verb, verb, StringComparison.Ordinal)) continue;
             if (obj.Length == 0 || string.Equals(g.Property, obj, StringComparison.Ordinal)) return g;
         }

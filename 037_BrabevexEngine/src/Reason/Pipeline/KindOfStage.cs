@@ -6,6 +6,7 @@ using Brabevex.Engine.Reason.WorkingMemory;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Pipeline;
 

@@ -48,12 +48,12 @@ public static class LocationStage
         }
 
         tracer.Record(
-            TraceKind.Decomposition,
+            TraceKind.Decompose,
             $"stage 2a: location query parsed: {locQ.GetType().Name}");
         string? locStage = LocationStage.TryLocationQuery(ctx, locQ, tracer);
         if (locStage is not null)
         {
-            tracer.Record(TraceKind.Decomposition, "stage 2a hit");
+            tracer.Record(TraceKind.Decompose, "stage 2a hit");
         }
 
         return locStage;
@@ -611,7 +611,7 @@ public static class LocationStage
     {
         // A scratch from the context is bound and left filled for later stages; a locally made one
         // is cleared after use.
-        WorkingMemoryScratch scratch = ctx.Scratch ?? new WorkingMemoryScratch(capacity: 7);
+        WorkingMemoryScratch scratch = ctx.Scratch ?? new WorkingMemoryScratch(cap: 7);
         bool ownedScratch = ctx.Scratch is null;
         BindAtLocChain(scratch, ctx, polar.Subject, polar.Object, chain);
 

@@ -1,3 +1,5 @@
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
+
 namespace Brabevex.Engine.Reason.Pipeline;
 
 using System;
@@ -86,7 +88,7 @@ public static class ModalStage
         if (subject.Length == 0 || rest.Length == 0) return null;
         // Deontic subjects take this branch only when the fronting aux has deontic force;
         // otherwise they fall through to the modal reading.
-        if (language.IsDeonticSubject(subject) && language.DeonticForceOf(m0) != ModalForce.None)
+        if (language.IsDeonticSubject(subject) && language.DeonticForceOf(m0) != DeonticForce.None)
         {
             // A leading "to" is stripped only when words follow it, so "should a guard to" keeps
             // "to" as the predicate rather than leaving it empty.
@@ -145,6 +147,6 @@ public static class ModalStage
     }
 
     private static bool IsEvaluativeOrNormMarker(ILanguage language, string word) =>
-        language.DeonticForceOf(word) != ModalForce.None ||
+        language.DeonticForceOf(word) != DeonticForce.None ||
         language.IsEvaluativeDeonticPredicate(word);
 }

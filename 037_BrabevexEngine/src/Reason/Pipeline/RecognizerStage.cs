@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Brabevex.Engine.Compose;
 using Brabevex.Engine.Compose.Paragraph;
-using Brabevex.Engine.Compose.Synthesis;
 using Brabevex.Engine.Research;
 using Brabevex.Engine.Grammar.Induction;
 using Brabevex.Engine.Language;
@@ -16,7 +15,7 @@ using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
 using Brabevex.Engine.Substrate;
-using static Brabevex.Engine.Substrate.GrammarTriples;
+using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Pipeline;
 
@@ -63,7 +62,7 @@ public static class RecognizerStage
             // evaluator and location stage rather than while the prompt is read.
             intent = IntentIrBuilder.Build(
                 new IntentIrBuilder.Context(ctx.Language, ctx.Vocab, ctx.Compounds,
-                    EntityStore: null, Oracle: ctx.Oracle),
+                    Entities: null, NgramOracle: ctx.Oracle),
                 prompt,
                 w => ctx.Vocab.TryGetId(w, out _));
             // Lowering can yield no plan even for a well-formed IR; the IR itself is still kept,
@@ -107,7 +106,7 @@ public static class RecognizerStage
                         intent!.Describe(),
                         head.Prose,
                         head.Prose,
-                        Understood: false);
+                        SuppressLadder: false);
                 }
             }
 
@@ -277,7 +276,7 @@ public static class RecognizerStage
                     researcher,
                     multi,
                     tracer,
-                    StopWhenAnswerable: () =>
+                    isGapAnswerable: () =>
                     {
                         // Both stores are rebuilt before re-evaluation so the newly landed records
                         // are visible to the evaluator and the location stage.
@@ -734,7 +733,7 @@ public static class RecognizerStage
                 ctx.GrammarTriples,
                 ngram,
                 ctx.Language,
-                WorkingMemory: null),
+                Scratch: null),
             prompt,
             tracer);
     }
@@ -805,7 +804,7 @@ public static class RecognizerStage
             var evidenceNote = verdict.Sentence is null
                 ? string.Empty
                 : $" — evidence: \"{verdict.Sentence}\" ({verdict.Source})";
-            var qualification = ctx.SourceQualification?.SuggestApproach(topNeed.Prose, relation: null);
+            var qualification = ctx.SourceQualification?.SuggestApproach(topNeed.Prose);
             var qualificationNote = qualification is null ? string.Empty : " — approach: " + qualification;
             tracer.Record(TraceKind.RegionWalk, "miss classified: " + gapLabel + evidenceNote + qualificationNote);
             ctx.CapabilityGaps?.Record(
@@ -823,7 +822,7 @@ public static class RecognizerStage
                 plan.Describe(),
                 topic,
                 topNeed.Prose,
-                Understood: OwnsAnswer(plan));
+                SuppressLadder: OwnsAnswer(plan));
         }
     }
 
@@ -1074,7 +1073,7 @@ public static class RecognizerStage
             : ctx.Language.PolarDenyLead + string.Format(System.Globalization.CultureInfo.InvariantCulture, notAllTemplate, subj, prop)
                 + " " + observedExample + ".";
         tracer.RecordInference(new InferenceRecord(
-            ReasoningMode.ModalContextual,
+            ReasoningMode.Modal,
             cex.Select(static h => h.Member + " is " + h.Observed).Take(5).ToArray(),
             new[] { $"{cex.Count} counterexample(s) among instances of {plan.Subject}" },
             deny,
@@ -1272,7 +1271,7 @@ public static class RecognizerStage
                     : surfaces[0] + ".";
             // This arm has to come before the general count arm, or stated counts would be printed
             // as hedged enumerations.
-            case PlanEvaluator.CountResult count when count.Provenance == PlanEvaluator.Completeness.StatedCount:
+            case PlanEvaluator.CountResult count when count.Provenance == PlanEvaluator.Completeness.Stated:
                 return Capitalize(count.StatedFact!) + ".";
             case PlanEvaluator.CountResult count:
             {
@@ -1429,7 +1428,7 @@ public static class RecognizerStage
             // The subtraction is left minus right, so the left cued time is the death year; for
             // example 1955 minus 1879 prints 76 years, born 1879, died 1955.
             case PlanEvaluator.ScalarResult s when plan is ArithmeticPlan ap
-                && ap.Op == MathOp.Subtract
+                && ap.Op == ArithmeticOp.Subtract
                 && ap.Left is ProjectPlan { Via: ProjectVia.CuedTime }
                 && ap.Right is ProjectPlan { Via: ProjectVia.CuedTime }:
                 // Derived age at death: the algebra subtracted two cued time reads (death minus birth).
@@ -1440,7 +1439,7 @@ public static class RecognizerStage
             // Today's year minus the birth year gives the current age, for example 2024 minus 1990
             // is 34; the "0" format rounds rather than truncates a fractional value.
             case PlanEvaluator.ScalarResult s when plan is ArithmeticPlan ap
-                && ap.Op == MathOp.Subtract
+                && ap.Op == ArithmeticOp.Subtract
                 && ap.Left is EnvironmentPlan left && left.Input == EnvironmentInput.TodayYear
                 && ap.Right is ProjectPlan { Via: ProjectVia.CuedTime }:
                 // #92 current age: today's year minus the birth year composes a sentence with its basis.
@@ -1626,7 +1625,7 @@ public static class RecognizerStage
             }
 
             var cls = ctx.Vocab.Class(id);
-            if (cls is OpClass.Number or OpClass.Common or OpClass.Unknown)
+            if (cls is OpClass.Number or OpClass.CommonNoun or OpClass.Unknown)
             {
                 return false; // a Number/NOUN/GARBAGE member is never a name (DEV-226)
             }

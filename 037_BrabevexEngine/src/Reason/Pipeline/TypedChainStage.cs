@@ -88,7 +88,7 @@ public static class TypedChainStage
         // At least a 3-hop budget: induction surfaces admission chains
         // (the born→capital→location corpus row is 3 edges), and the depth
         // cap alone — not rule sparsity — must decide how far a chain goes.
-        var inducedRules = RelationSignatureInducer.Induce(typer, minHops: 3);
+        var inducedRules = RelationSignatureInducer.Induce(typer);
         if (inducedRules.Count == 0)
         {
             return null; // the corpus declares no chain shapes
@@ -112,9 +112,9 @@ public static class TypedChainStage
         tracer.RecordInference(new InferenceRecord(
             Mode: ReasoningMode.Abductive,
             Premises: solution.Chain.Select(rel => $"{subject} —{rel}→ …").ToList(),
-            Bridges: new[] { "every hop verified against a stored fact" },
+            PremiseCitations: new[] { "every hop verified against a stored fact" },
             Conclusion: $"{subject} reaches {solution.Answer}",
-            Rule: "type-directed backward chaining with per-hop verification — " +
+            RuleLabel: "type-directed backward chaining with per-hop verification — " +
                   "a confirmed chain yields a necessary answer"));
         return Compose(solution.Answer);
     }

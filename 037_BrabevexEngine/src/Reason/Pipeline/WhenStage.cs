@@ -1,24 +1,12 @@
 using Brabevex.Engine.Compose.Bank;
-using Brabevex.Engine.Compose.Bank.Sense;
 using Brabevex.Engine.Compose.Paragraph;
-using Brabevex.Engine.Compose.Pronoun;
 using Brabevex.Engine.Language;
-using Brabevex.Engine.Ordinal;
 using Brabevex.Engine.Compare;
-using Brabevex.Engine.Reason.Counterfactual;
-using Brabevex.Engine.Reason.Distinguish;
-using Brabevex.Engine.Reason.Disposition;
-using Brabevex.Engine.Reason.Holographic;
-using Brabevex.Engine.Reason.Information;
-using Brabevex.Engine.Reason.Letter;
-using Brabevex.Engine.Reason.Structure;
-using Brabevex.Engine.Reason.Theorem;
-using Brabevex.Engine.Reason.Transform;
-using Brabevex.Engine.Reason.Typed;
 using Brabevex.Engine.Reason.WorkingMemory;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Pipeline;
 
@@ -60,10 +48,10 @@ public static class WhenStage
             foreach (string verbForm in verbForms)
             {
                 IReadOnlyList<GrammarTriples.Record> rawHits = GrammarReasoner.QueryAction(
-                    ctx.GrammarTriples, ctx.Vocab, ctx.Language, subjKey, verbForm, act: null);
+                    ctx.GrammarTriples, ctx.Vocab, ctx.Language, subjKey, verbForm, objKey: null);
                 // Competing senses of the same surface are filtered out so a date from an
                 // unrelated entity sharing the name is not cited.
-                IReadOnlyList<GrammarTriples.Record> hits = ReasonerKeys.ExcludeCompetingSenses(rawHits, query.Subject, ctx.Compounds, ctx.Articles);
+                IReadOnlyList<GrammarTriples.Record> hits = ReasonerKeys.ExcludeCompetingSenses(rawHits.ToList(), query.Subject, ctx.Compounds, ctx.Articles);
 
                 foreach (GrammarTriples.Record rec in hits)
                 {
@@ -87,8 +75,8 @@ public static class WhenStage
             List<GrammarTriples.Record> typedHits = new();
             // Both key lookup and surface lookup are merged; a record found by both appears twice,
             // which is harmless because the first accepted one returns.
-            typedHits.AddRange(ctx.GrammarTriples.Query(subjKey, act: null));
-            typedHits.AddRange(ctx.GrammarTriples.QueryBySurface(subjKey, act: null));
+            typedHits.AddRange(ctx.GrammarTriples.Query(subjKey, verbFilter: null));
+            typedHits.AddRange(ctx.GrammarTriples.QueryBySurface(subjKey, verbFilter: null));
             IReadOnlyList<GrammarTriples.Record> typedFiltered = ReasonerKeys.ExcludeCompetingSenses(
                 typedHits.Where(r => r.Relation == TripleRelation.When).ToList(), query.Subject, ctx.Compounds, ctx.Articles);
             foreach (GrammarTriples.Record rec in typedFiltered)
@@ -219,11 +207,11 @@ public static class WhenStage
         {
             // Any record at all for a candidate key makes the subject known, whatever its verb or
             // relation.
-            if (ctx.GrammarTriples.QueryCount(key, act: null) > 0)
+            if (ctx.GrammarTriples.QueryCount(key, verbFilter: null) > 0)
                 return true;
         }
         // The raw subject surface is a fallback for subjects that no candidate key covers.
-        return ctx.GrammarTriples.QueryBySurface(subject.ToLowerInvariant(), act: null).Count > 0;
+        return ctx.GrammarTriples.QueryBySurface(subject.ToLowerInvariant(), verbFilter: null).Count > 0;
     }
 
     public static string? ExtractDatePhrase(string modifiersJoined, ILanguage language)

@@ -12,6 +12,7 @@ using Brabevex.Engine.Tokens;
 using Brabevex.Engine.Tracing;
 using Brabevex.Engine.Vocab;
 using Article = Brabevex.Engine.Substrate.Article;
+using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Pipeline;
 
@@ -46,7 +47,7 @@ public static class WriteStage
 
         internal SubstrateSubjectQuery.Context AsComposerContext()
             => new(
-                Triples: GrammarTriples,
+                Store: GrammarTriples,
                 Vocab: Vocab,
                 Compounds: Compounds,
                 Entities: Entities,
@@ -759,8 +760,8 @@ public static class WriteStage
                 {
                     if (!ctx.Vocab.TryGetId(kw, out var wid)) continue;
                     var lexGender = ctx.Vocab.GenderOf(wid);
-                    if (lexGender is Tokens.Gender.Male or
-                        Tokens.Gender.Female)
+                    if (lexGender is Tokens.Gender.Masculine or
+                        Tokens.Gender.Feminine)
                     {
                         gender = lexGender;
                         break;
@@ -769,7 +770,7 @@ public static class WriteStage
             }
             // Person kind is returned when gender is known from the compound or from any topic
             // word.
-            if (gender is Tokens.Gender.Male or Tokens.Gender.Female)
+            if (gender is Tokens.Gender.Masculine or Tokens.Gender.Feminine)
                 return ctx.Language.PersonKind;
         }
 
@@ -1520,7 +1521,7 @@ public static class WriteStage
         }
 
         var verify = new SentenceVerifier.Context(
-            Triples: ctx.GrammarTriples,
+            Store: ctx.GrammarTriples,
             Vocab: ctx.Vocab,
             Compounds: ctx.Compounds,
             Entities: ctx.Entities,
@@ -1843,7 +1844,7 @@ public static class WriteStage
             // if an inner word is a scaffold noun, a verb or all digits. The first and last words
             // are not checked.
             bool shortNominalEnd = words.Length <= 5
-                && language.Classify(tail) is OpClass.Noun or OpClass.Verb;
+                && language.Classify(tail) is OpClass.CommonNoun or OpClass.Verb;
             if (shortNominalEnd)
             {
                 bool midClaimSubstance = false;
@@ -1973,7 +1974,7 @@ public static class WriteStage
         // The claim is bare when everything after the topic is nouns or verbs of at most twelve
         // letters, with no numbers.
         return content.All(c =>
-            c.Cls is OpClass.Noun or OpClass.Verb &&
+            c.Cls is OpClass.CommonNoun or OpClass.Verb &&
             c.Word.Length <= 12 &&
             !c.Word.All(char.IsDigit));
     }

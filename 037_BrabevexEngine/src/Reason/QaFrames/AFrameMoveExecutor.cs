@@ -242,7 +242,7 @@ public static class AFrameMoveExecutor
 
         // The pieces are joined in a fixed order no matter where each move sat in the skeleton.
         var joined = JoinExecution(clarifyText, prose, steps, caveat, howKnown, planStepGapNote, nextMove);
-        tracer?.Record(TraceKind.Verification,
+        tracer?.Record(TraceKind.Verify,
             $"a-frame moves: filled={filled} omitted={omitted} moves={moves.Count} planSubNeeds={planSubNeeds.Count}");
 
         return new AFramePlanExecution(moves, results, joined, filled, omitted, planSubNeeds);

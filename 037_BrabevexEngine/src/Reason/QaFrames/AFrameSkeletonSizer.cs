@@ -49,7 +49,7 @@ public static class AFrameSkeletonSizer
             return plan;
 
         plan.ExpectedPlanSteps = steps;
-        tracer.Record(TraceKind.Planning,
+        tracer.Record(TraceKind.Plan,
             $"a-frame skeleton sized plan: steps={plan.ExpectedPlanSteps} " +
             $"subqs={plan.SubQuestions.Count} frame=\"{frame.Id}\"");
 

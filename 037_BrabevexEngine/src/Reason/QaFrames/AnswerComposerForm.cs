@@ -1,6 +1,5 @@
 namespace Brabevex.Engine.Reason.QaFrames;
 
-using Brabevex.Engine.Repack;
 
 /// <summary>
 /// AnswerComposerForm — the four sentence-shapes the slot-movement grammar

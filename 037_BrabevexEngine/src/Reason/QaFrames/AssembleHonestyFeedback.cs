@@ -50,9 +50,9 @@ public static class AssembleHonestyFeedback
         // omission purely from which content-slot indices received grounded text.
         EmptySlotHonestyResult honesty = EmptySlotHonestyGate.Evaluate(
             frame,
-            slotFills: null,
-            slotSurfaceFills: slotFills,
-            amount: null,
+            filledByKind: null,
+            filledByIndex: slotFills,
+            emptySlotLimitFragment: null,
             qType: qType,
             aFrameId: afId);
 

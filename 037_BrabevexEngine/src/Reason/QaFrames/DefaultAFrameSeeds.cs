@@ -2,7 +2,7 @@ namespace Brabevex.Engine.Reason.QaFrames;
 
 /// <summary>
 /// C9.8 — <b>thin</b> valid seed <see cref="AFrameType"/> entries (<c>seed/</c> id prefix,
-/// <see cref="AFrameSourceClass.Bootstrap"/>) for pre-eval / starter-pack load into a substrate, merged
+/// <see cref="AFrameSourceClass.Seed"/>) for pre-eval / starter-pack load into a substrate, merged
 /// with induced types before C9.7 honesty demotion. Slot vocabulary is content-first
 /// (<see cref="AnswerSlotKind"/>); PE still fluffs explanation — engine slots are not prose templates.
 /// </summary>
@@ -128,7 +128,7 @@ public static class DefaultAFrameSeeds
 
     /// <summary>
     /// True when <paramref name="types"/> is null, empty or every non-null frame is
-    /// <see cref="AFrameSourceClass.Bootstrap"/> — truly empty substrate, not an exhausted learner that had states.
+    /// <see cref="AFrameSourceClass.Seed"/> — truly empty substrate, not an exhausted learner that had states.
     /// </summary>
     public static bool CatalogIsThin(IEnumerable<AFrameType>? types)
     {
@@ -141,7 +141,7 @@ public static class DefaultAFrameSeeds
 
         foreach (AFrameType frame in types)
         {
-            if (frame is not null && frame.SourceClass != AFrameSourceClass.Bootstrap)
+            if (frame is not null && frame.SourceClass != AFrameSourceClass.Seed)
             {
                 return false;
             }
@@ -199,8 +199,8 @@ public static class DefaultAFrameSeeds
         new(
             id,
             skeleton,
-            evidenceClass: 0,
-            scopeDomain: false,
-            displayName: displayName,
-            sourceClass: AFrameSourceClass.Bootstrap);
+            Occurrences: 0,
+            UsesMdlNonterminal: false,
+            DisplayName: displayName,
+            SourceClass: AFrameSourceClass.Seed);
 }

@@ -72,9 +72,9 @@ public static class EmptySlotHonestyGate
             // "all-content-slots-empty" with count 3.
             var allEmpty = filled.Count == 0;
             demotion = new EmptySlotDemotionSignal(
-                Reason: allEmpty ? ReasonAllContentSlotsEmpty : ReasonEmptyContentSlotsOmitted,
-                EmptyContentSlotCount: omitted.Count,
-                AllContentSlotsEmpty: allEmpty,
+                ReasonCode: allEmpty ? ReasonAllContentSlotsEmpty : ReasonEmptyContentSlotsOmitted,
+                OmittedContentSlotCount: omitted.Count,
+                Suggested: allEmpty,
                 QType: qType,
                 AFrameId: aFrameId ?? frame.Id);
         }

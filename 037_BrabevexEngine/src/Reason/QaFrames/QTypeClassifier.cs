@@ -122,7 +122,7 @@ public static class QTypeClassifier
         if (LooksLikeDefine(language, userPrompt, lower, words))
             discourse = discourse.Union(new DiscourseFlags(Define: true));
 
-        return (QTypeFeatureExtractor.Extract(plan, discourse: discourse), plan);
+        return (QTypeFeatureExtractor.Extract(plan, discourseCues: discourse), plan);
     }
 
     /// <summary>

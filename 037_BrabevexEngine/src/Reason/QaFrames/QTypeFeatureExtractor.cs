@@ -155,7 +155,7 @@ public static class QTypeFeatureExtractor
             if (frame.Kind == QuestionKind.WhatIs) define = true;
             how = how || frame.Kind is QuestionKind.How or QuestionKind.HowMany or QuestionKind.HowLarge
                 or QuestionKind.HowSmall or QuestionKind.HowTall
-                || (frame.Kind is QuestionKind.Count && !string.IsNullOrEmpty(frame.Degree));
+                || (frame.Kind is QuestionKind.HowMany && !string.IsNullOrEmpty(frame.Degree));
         }
 
         // Why and Plan are never derived here; they can come only from the caller's cues.

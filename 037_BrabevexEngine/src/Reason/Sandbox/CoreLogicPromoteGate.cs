@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Brabevex.Contracts.Reason;
 
 namespace Brabevex.Engine.Reason.Sandbox;
 

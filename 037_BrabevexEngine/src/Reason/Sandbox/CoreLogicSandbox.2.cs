@@ -10,6 +10,7 @@ public enum CoreLogicCandidateKind
     InProcessHook = 2,
 }
 
+#if BRABEVEX_REPEAT_COPY // repeat of enum CoreLogicVerdict; the built copy is Reason/Sandbox/CoreLogicScore.cs
 /// <summary>
 /// Error is kept apart from Rejected so a failure to evaluate is not counted as a losing score.
 /// </summary>
@@ -19,6 +20,7 @@ public enum CoreLogicVerdict
     Rejected = 1,
     Error = 2,
 }
+#endif
 
 /// <summary>Loads a core-logic candidate from its spec.</summary>
 public interface ICoreLogicCandidateLoader

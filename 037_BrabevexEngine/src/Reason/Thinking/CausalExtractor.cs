@@ -435,7 +435,7 @@ public static class CausalExtractor
         OpClass cls = vocab.Class(id);
         // Nouns, verbs, adjectives, adverbs and any other class count as content. Only these
         // closed classes are skipped.
-        return cls is OpClass.Determiner or OpClass.Pronoun or OpClass.Auxiliary or OpClass.Preposition or OpClass.Conjunction or OpClass.Particle or OpClass.WhWord;
+        return cls is OpClass.Det or OpClass.Pron or OpClass.Aux or OpClass.Prep or OpClass.Conj or OpClass.Particle or OpClass.Pron;
     }
 
     /// <summary>
@@ -482,7 +482,7 @@ public static class CausalExtractor
             }
 
             OpClass cls = vocab.Class(id);
-            if (cls is not (OpClass.Noun or OpClass.Adverb or OpClass.Adjective))
+            if (cls is not (OpClass.CommonNoun or OpClass.Adverb or OpClass.Adjective))
             {
                 return false;
             }

@@ -47,7 +47,7 @@ public static class ComputeStepExecutor
                 return new Result(false, Error: err);
             }
             string answerStr = FormatAnswer(exprResult.Value);
-            tracer.Record(TraceKind.Decide, "act: compute expr → " + answerStr);
+            tracer.Record(TraceKind.Decision, "act: compute expr → " + answerStr);
             return new Result(true, Answer: answerStr);
         }
 
@@ -98,7 +98,7 @@ public static class ComputeStepExecutor
         }
 
         string answer = FormatAnswer(raw.Value);
-        tracer.Record(TraceKind.Decide, "act: compute " + op + " → " + answer);
+        tracer.Record(TraceKind.Decision, "act: compute " + op + " → " + answer);
         return new Result(true, Answer: answer);
     }
 

@@ -177,13 +177,13 @@ public static class CounterfactualExtractor {
     private static bool IsFunctionWord(Vocab.Vocab vocab, string token) {
         if (!vocab.TryGetId(token, out var id)) return false;
         var cls = vocab.Class(id);
-        return cls is OpClass.Preposition
-            or OpClass.Determiner
-            or OpClass.Copula
-            or OpClass.Conjunction
-            or OpClass.Pronoun
+        return cls is OpClass.Prep
+            or OpClass.Det
+            or OpClass.Aux
+            or OpClass.Conj
+            or OpClass.Pron
             or OpClass.Adverb
-            or OpClass.Modal;
+            or OpClass.Aux;
     }
 
     private static bool IsProperNoun(Vocab.Vocab vocab, string token) {
@@ -199,7 +199,7 @@ public static class CounterfactualExtractor {
             var lowered = w.ToLowerInvariant();
             if (!vocab.TryGetId(lowered, out var id)) continue;
             var c = vocab.Class(id);
-            if (c is OpClass.Noun or OpClass.ProperNoun or OpClass.Adjective) continue;
+            if (c is OpClass.CommonNoun or OpClass.ProperNoun or OpClass.Adjective) continue;
             return false;
         }
         return true;

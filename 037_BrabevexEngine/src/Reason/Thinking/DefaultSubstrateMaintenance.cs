@@ -30,13 +30,13 @@ public sealed class DefaultSubstrateMaintenance : ISubstrateMaintenance {
     /// </summary>
     public int RebuildEntityStore() => _entities.Count;
 
-    public (uint Uni, uint Bi, uint Tri) RebuildNgramOracle() {
+    public (uint Unigram, uint Bigram, uint Trigram) RebuildNgramOracle() {
         // Folds article data into the existing n-gram tables, then reports their sizes.
         _oracle.FoldNew(_articles);
         return ((uint)_oracle.Unigrams.Count, (uint)_oracle.Bigrams.Count, (uint)_oracle.Trigrams.Count);
     }
 
-    public (int Candidates, int Stored, int MultiSense) DistillSenses() {
+    public (int Candidates, int Stored, int Splits) DistillSenses() {
         // Four is passed to the distiller as a fixed setting.
         var report = SenseDistiller.Distill(_vocab, _articles, 4);
         return (report.Candidates, report.Stored, report.MultiSense);

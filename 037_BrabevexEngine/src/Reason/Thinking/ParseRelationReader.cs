@@ -142,7 +142,7 @@ internal static class ParseRelationReader
                 if (metas[g].TemporalParty) RemoveGroup(g);
 
         // A single reading still waiting for its reference takes it from the one other party when exactly two
-        // parties are named and one other group's first reading of kind Greater anchors that party; otherwise
+        // parties are named and one other group's first reading of kind Leaf anchors that party; otherwise
         // it is dropped with the other pending readings.
         List<int> pendingRefIdx = [];
         for (int i = 0; i < groups.Count; i++)
@@ -158,13 +158,13 @@ internal static class ParseRelationReader
                 parties.Add(groups[g][0].Subject);
                 foreach (SituationRelation r in groups[g])
                     if (r.RefParty is { } rp) parties.Add(rp);
-                if (g != idx && groups[g][0].Kind == RelationKind.Greater)
+                if (g != idx && groups[g][0].Kind == RelationKind.Leaf)
                 {
                     anchorParty = groups[g][0].Subject;
                     anchors++;
                 }
             }
-            // Example: "A has 3 more than B" anchors A as Greater, and a pending group with
+            // Example: "A has 3 more than B" anchors A as Leaf, and a pending group with
             // subject B takes A as its reference. That needs exactly the two parties A and B and a
             // single anchoring group.
             if (parties.Count == 2 && anchors == 1 && anchorParty is not null
@@ -446,9 +446,9 @@ internal static class ParseRelationReader
             if (!RefOk()) return default;
             // A bare scale factor reads alone; a single role carrier adds its direction.
             if (roleCarriers.Count == 0)
-                readings.Add(new(subject!, RelationKind.Ratio, -1, refParty, valueLocal, -1, 0, commonMeasure));
+                readings.Add(new(subject!, RelationKind.Affine, -1, refParty, valueLocal, -1, 0, commonMeasure));
             else if (roleCarriers.Count == 1 && DirectionOf(language, tree, clauseHead, roleCarriers[0].Tok) is var dirA && dirA != 0)
-                readings.Add(new(subject!, RelationKind.Ratio, -1, refParty, valueLocal, roleCarriers[0].Q, dirA, commonMeasure));
+                readings.Add(new(subject!, RelationKind.Affine, -1, refParty, valueLocal, roleCarriers[0].Q, dirA, commonMeasure));
             else
                 return default;
             return new(readings, TemporalParty: temporalParty);
@@ -464,20 +464,20 @@ internal static class ParseRelationReader
                     return default;
                 // A direction without a reference is kept, flagged as pending, so that Extract can
                 // resolve it from the single anchoring party.
-                return new([new(subject!, RelationKind.Ratio, -1, null, -1, roleCarriers[0].Q, dir, commonMeasure)], PendingRef: true, TemporalParty: temporalParty);
+                return new([new(subject!, RelationKind.Affine, -1, null, -1, roleCarriers[0].Q, dir, commonMeasure)], PendingRef: true, TemporalParty: temporalParty);
             }
-            readings.Add(new(subject!, RelationKind.Ratio, -1, refParty, -1, roleCarriers[0].Q, dir, commonMeasure));
+            readings.Add(new(subject!, RelationKind.Affine, -1, refParty, -1, roleCarriers[0].Q, dir, commonMeasure));
             // The measure share adds a second alternative to the same group and does not replace
             // the plain directional reading.
             if (measureLocal >= 0)
-                readings.Add(new(subject!, RelationKind.Ratio, -1, refParty, measureLocal, roleCarriers[0].Q, dir, commonMeasure));
+                readings.Add(new(subject!, RelationKind.Affine, -1, refParty, measureLocal, roleCarriers[0].Q, dir, commonMeasure));
             return new(readings, TemporalParty: temporalParty);
         }
 
         if (roleCarriers.Count == 1)
         {
             // A lone role carrier with no direction is the subject's own value.
-            readings.Add(new(subject!, RelationKind.Greater, roleCarriers[0].Q, null, -1, -1, 0, commonMeasure));
+            readings.Add(new(subject!, RelationKind.Leaf, roleCarriers[0].Q, null, -1, -1, 0, commonMeasure));
             return new(readings, TemporalParty: temporalParty);
         }
 
@@ -487,7 +487,7 @@ internal static class ParseRelationReader
             string? otherParty = refParty ?? SoleNonSubjectParty(language, tree, subjectTok, subject!);
             // A measure share compared with its own subject is not a comparison.
             if (otherParty is null || string.Equals(otherParty, subject, StringComparison.OrdinalIgnoreCase)) return default;
-            readings.Add(new(subject!, RelationKind.Ratio, -1, otherParty, measureLocal, -1, 0, MathMeasureKind.Count));
+            readings.Add(new(subject!, RelationKind.Affine, -1, otherParty, measureLocal, -1, 0, MathMeasureKind.Count));
             return new(readings, TemporalParty: temporalParty);
         }
 
@@ -614,7 +614,7 @@ internal static class ParseRelationReader
         if (holder <= 0 || tree.Upos(holder) != "NOUN") return default;
         int? propertyTok = SoleCompoundOf(language, tree, holder);
         if (propertyTok is not { } prop) return default;
-        return new([new(PartySurface(tree, prop), RelationKind.Greater, valueLocal, null, -1, -1, 0, MeasureOf(model.Quantities[valueLocal]))],
+        return new([new(PartySurface(tree, prop), RelationKind.Leaf, valueLocal, null, -1, -1, 0, MeasureOf(model.Quantities[valueLocal]))],
             MaterialAnchor: true);
     }
 
@@ -763,8 +763,8 @@ internal static class ParseRelationReader
                 if (bound.Count == 1 && direction == 0) return null;
                 conjoined = true;
                 readings.Add(bound.Count == 1
-                    ? [new(nameOf[party], RelationKind.Ratio, -1, refParty, valueQ, bound[0], direction, measure)]
-                    : [new(nameOf[party], RelationKind.Ratio, -1, refParty, valueQ, -1, 0, measure)]);
+                    ? [new(nameOf[party], RelationKind.Affine, -1, refParty, valueQ, bound[0], direction, measure)]
+                    : [new(nameOf[party], RelationKind.Affine, -1, refParty, valueQ, -1, 0, measure)]);
             }
             else if (direction != 0)
             {
@@ -772,13 +772,13 @@ internal static class ParseRelationReader
                 conjoined = true;
                 // With no scale, direction requires bound, which holds exactly one entry because
                 // of the empty and multiple checks above.
-                readings.Add([new(nameOf[party], RelationKind.Ratio, -1, refParty, -1, bound[0], direction, measure)]);
+                readings.Add([new(nameOf[party], RelationKind.Affine, -1, refParty, -1, bound[0], direction, measure)]);
             }
             else
             {
                 // With neither scale nor direction the member holds its own count and names no reference.
                 if (refParty is not null) return null;
-                readings.Add([new(nameOf[party], RelationKind.Greater, bound[0], null, -1, -1, 0, measure)]);
+                readings.Add([new(nameOf[party], RelationKind.Leaf, bound[0], null, -1, -1, 0, measure)]);
             }
         }
         // At least one member must be comparative, and at least two groups must come out. Plain

@@ -1,9 +1,7 @@
 using Brabevex.Engine.Compose;
 using Brabevex.Engine.Decode;
 using Brabevex.Engine.Language;
-using Brabevex.Engine.Qa;
 using Brabevex.Engine.Reason.Bridge;
-using Brabevex.Engine.Reason.Qa;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.Bridge;
 using Brabevex.Engine.Tracing;
@@ -39,7 +37,7 @@ public static class PlanController
 
         // Subjects evidence is passed as null here, so only substrate kind evidence informs the
         // situation model.
-        SituationModel situation = PremiseGate.Assess(ctx.Language, prompt, subjectsEvidence: null,
+        SituationModel situation = PremiseGate.Assess(ctx.Language, prompt,
             kindEvidence: new SubstrateKindEvidence(ctx.GrammarTriples, ctx.Vocab, ctx.Language));
         // The amend hook runs before the trace and the honest-stop check, so changes it makes to
         // the situation affect whether the prompt stops.

@@ -1,8 +1,6 @@
 using Brabevex.Engine.Compose;
 using Brabevex.Engine.Compose.Paragraph;
 using Brabevex.Engine.Language;
-using Brabevex.Engine.Morphology;
-using Brabevex.Engine.Qa;
 using Brabevex.Engine.Reason.Bridge;
 using Brabevex.Engine.Reason.Understanding;
 using Brabevex.Engine.Substrate;
@@ -82,7 +80,7 @@ public static class PlanDecomposer
                     Array.Empty<string>(),
                     Array.Empty<string>(),
                     BridgeResolver.AnnotateRationale(ctx.Bridge, clause, "compound-question split"),
-                    PlanStepKind.Standard));
+                    PlanStepKind.Compose));
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
                 $"compound-question split → {plan.SubQuestions.Count} sub-questions");
@@ -105,7 +103,7 @@ public static class PlanDecomposer
                     coSeeds,
                     Array.Empty<string>(),
                     "wh-coordinator split",
-                    PlanStepKind.Standard));
+                    PlanStepKind.Compose));
             }
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
@@ -136,7 +134,7 @@ public static class PlanDecomposer
                 subjects.ToList(),
                 contrastQualifiers,
                 "comparison via comparator (axis=\"" + (comparativeQualifier ?? string.Empty) + "\")",
-                PlanStepKind.Standard));
+                PlanStepKind.Compose));
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
                 $"comparative → comparator (subjects=[{string.Join(",", subjects)}], " +
@@ -169,7 +167,7 @@ public static class PlanDecomposer
             plan.SubQuestions.Add(new SubQuestion(prompt, new[] { ra.SubjectA, ra.SubjectB },
                 tokens,
                 "relational-attribute (axis=\"" + axis + "\")",
-                PlanStepKind.Standard));
+                PlanStepKind.Compose));
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
                 $"relational-attribute → subjects=[{ra.SubjectA}, {ra.SubjectB}], axis=\"{axis}\"");
@@ -194,7 +192,7 @@ public static class PlanDecomposer
                 qSeeds,
                 qTokens,
                 $"quantitative (frame={qq.Frame})",
-                PlanStepKind.Standard));
+                PlanStepKind.Compose));
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
                 $"quantitative → frame={qq.Frame}, " +
@@ -226,7 +224,7 @@ public static class PlanDecomposer
                     new[] { entity }, qualifierTokens,
                     $"counterfactual (subject=\"{entity}\", " +
                     $"candidates=[{string.Join(",", seeds)}])",
-                    PlanStepKind.Standard));
+                    PlanStepKind.Compose));
             }
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
@@ -259,7 +257,7 @@ public static class PlanDecomposer
                     new[] { c }, causalQualifiers,
                     $"causal/why (subject=\"{c}\", " +
                     $"candidates=[{string.Join(",", candidates)}])",
-                    PlanStepKind.Standard));
+                    PlanStepKind.Compose));
             }
             plan.ExplicitDecomposition = true;
             tracer.Record(TraceKind.Decompose,
@@ -274,7 +272,7 @@ public static class PlanDecomposer
             Array.Empty<string>(),
             Array.Empty<string>(),
             "pass-through (no decomposition)",
-            PlanStepKind.Standard));
+            PlanStepKind.Compose));
         tracer.Record(TraceKind.Decompose, "pass-through (no decomposition applicable)");
         return plan;
     }

@@ -36,8 +36,8 @@ public static partial class PlanExecutor
             // subject's tokens, at most 2 topics, with the floor reliability.
             var section = CausalPassageComposer.ComposeCausalPassagesWithMinReliability(
                     ctx.AsCausalContext(), subj, objectToks, attrToks,
-                    2, minReliability: ReliabilityFloor,
-                    requiredTokens: objectToks, requireAnySubject: true);
+                    2, minSourceReliability: ReliabilityFloor,
+                    groundingTokens: objectToks, strictRequiredTokens: true);
             if (section.Sentences.Count == 0) continue;
             tracer.Record(TraceKind.PlanStep,
                 $"relational-attribute hit: subject=\"{subj}\" " +
@@ -115,7 +115,7 @@ public static partial class PlanExecutor
             ctx.AsGateContext(), subq.Subjects, subq.Prompt, tracer);
         var comparisonIntent = ThinkingHelpers.ComparisonIntentForPrompt(ctx.Language, subq.Prompt);
         tracer.Record(TraceKind.QaBankMatch, $"intent={comparisonIntent}",
-            stage: "4-compare");
+            stage: "4-compare", userMessage: null);
         var subjectProjectionContext = ctx.AsSubjectGatherContext();
         var cmp = Comparator.CompareSubjects(subjectProjectionContext, ctx.Language, subq.Subjects,
             subq.Qualifier, comparisonIntent);
@@ -137,7 +137,7 @@ public static partial class PlanExecutor
                 var describe = CausalPassageComposer.ComposeCausalPassagesWithMinReliability(
                     ctx.AsCausalContext(), subj,
                     Array.Empty<string>(), Array.Empty<string>(),
-                    4, minReliability: ReliabilityFloor);
+                    4, minSourceReliability: ReliabilityFloor);
                 foreach (var s in describe.Sentences)
                 {
                     // A describing sentence already present anywhere in the comparison text,
@@ -217,8 +217,8 @@ public static partial class PlanExecutor
         // Structured answer from the causal graph first: the counterfactual
         // composer for "what if" questions, the causal chain otherwise.
         var structured = isCounterfactual
-            ? CounterfactualComposer.Compose(chainCtx, primarySubject, topics: chainTopics, tracer: tracer)
-            : CausalChainComposer.Compose(chainCtx, primarySubject, topics: chainTopics);
+            ? CounterfactualComposer.Compose(chainCtx, primarySubject, limit: chainTopics, tracer: tracer)
+            : CausalChainComposer.Compose(chainCtx, primarySubject, limit: chainTopics);
         if (structured.Sentences.Count > 0)
         {
             tracer.Record(TraceKind.EvalPartition,
@@ -239,7 +239,7 @@ public static partial class PlanExecutor
         if (!isCounterfactual)
         {
             var abduction = AbductionComposer.Compose(
-                chainCtx, primarySubject, topics: chainTopics);
+                chainCtx, primarySubject, limit: chainTopics);
             if (abduction.Sentences.Count > 0)
             {
                 tracer.Record(TraceKind.EvalPartition,
@@ -252,7 +252,7 @@ public static partial class PlanExecutor
         if (!isCounterfactual)
         {
             var narrative = EventNarrativeComposer.Compose(
-                chainCtx, primarySubject, topics: chainTopics);
+                chainCtx, primarySubject, limit: chainTopics);
             if (narrative.Sentences.Count > 0)
             {
                 tracer.Record(TraceKind.EvalPartition,
@@ -278,7 +278,7 @@ public static partial class PlanExecutor
                 ctx.Maintenance?.RebuildNgramOracle();
 
                 var regenerated = CounterfactualComposer.Compose(
-                    chainCtx, primarySubject, topics: chainTopics, tracer: tracer);
+                    chainCtx, primarySubject, limit: chainTopics, tracer: tracer);
                 if (regenerated.Sentences.Count > 0)
                 {
                     tracer.Record(TraceKind.EvalPartition,
@@ -289,7 +289,7 @@ public static partial class PlanExecutor
             ctx.CapabilityGaps?.Record(
                 kind: "counterfactual",
                 subject: primarySubject,
-                attempted: "known causal subject but no counterfactual simulation even after targeted research",
+                detail: "known causal subject but no counterfactual simulation even after targeted research",
                 provenance: SubjectProvenance(ctx, primarySubject));
             tracer.Record(TraceKind.EvalPartition,
                 $"capability gap recorded: counterfactual for \"{primarySubject}\"");
@@ -301,7 +301,7 @@ public static partial class PlanExecutor
                 var stated = string.Format(
                     CultureInfo.InvariantCulture, cfGapTemplate, primarySubject);
                 stated = ConsciousVoice.AppendGapAcknowledgment(
-                    ctx.Language, stated, primaryKnown: true);
+                    ctx.Language, stated, gapRecorded: true);
                 // The gap has been acknowledged in the answer itself, so the flag set just above
                 // is cleared again.
                 session.CapabilityGapRecordedThisTurn = false; // counterfactual acknowledged
@@ -319,7 +319,7 @@ public static partial class PlanExecutor
             CapabilityGapDetector.RecordIfKnown(
                 ctx.CapabilityGaps, chainCtx,
                 kind: "causal", subject: primarySubject,
-                attempted: "subject known but no causal explanation could be derived, quoted, or abduced",
+                detail: "subject known but no causal explanation could be derived, quoted, or abduced",
                 tracer: tracer,
                 toolSpecs: ctx.ToolSpecs,
                 code: ctx.Code,
@@ -516,7 +516,7 @@ public static partial class PlanExecutor
             if (subjectSet.Contains(word)) continue;
             if (!ctx.Vocab.TryGetId(word, out var w)) continue;
             var cls = ctx.Vocab.Class(w);
-            if (cls is not (OpClass.Noun or OpClass.Verb)
+            if (cls is not (OpClass.CommonNoun or OpClass.Verb)
                 && !ctx.Vocab.IsVerbForm(w))
                 continue;
 
@@ -728,7 +728,7 @@ public static partial class PlanExecutor
         var isCF = subq.Rationale.StartsWith("counterfactual", StringComparison.Ordinal);
         var para = CausalPassageComposer.ComposeCausalPassagesWithMinReliability(
             ctx.AsCausalContext(), primary, values, roles,
-            perSubqLimit, minReliability: isCF ? ReliabilityFloor : (byte)0);
+            perSubqLimit, minSourceReliability: isCF ? ReliabilityFloor : (byte)0);
         if (para.Sentences.Count == 0) return false;
         answer = string.Join(' ', para.Sentences);
         return true;

@@ -7,6 +7,7 @@ using Brabevex.Engine.Vocab;
 
 namespace Brabevex.Engine.Reason.Thinking;
 
+#if BRABEVEX_REPEAT_COPY // repeat of enum PremiseStatus; the built copy is Reason/Thinking/PremiseStatus.cs
 /// <summary>
 /// Provenance tags for planner/decomposition facts and situation premises
 /// (engine-foundation / world-model.md §4.7.9–.10). Design-time metadata only —
@@ -21,6 +22,7 @@ public enum PremiseStatus
     Inferred = 1,
     Missing = 2,
 }
+#endif
 
 /// <summary>
 /// One premise in a <see cref="SituationModel"/>, tagged for missing-premise

@@ -1,4 +1,3 @@
-using Brabevex.Engine.Formalize.Situations;
 
 namespace Brabevex.Engine.Reason.Thinking;
 

@@ -12,4 +12,5 @@ public enum RelationKind : byte
     /// <summary>A monomial product of variable roles plus symbolic own-dim edges and
     /// an optional per-item calibration literal that never enters the shape.</summary>
     Affine = 1,
+    Leaf = 2,
 }

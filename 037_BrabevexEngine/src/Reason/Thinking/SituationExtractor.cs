@@ -15,7 +15,7 @@ namespace Brabevex.Engine.Reason.Thinking;
 /// whose number language the recognizer does not cover parses to an empty situation
 /// rather than a guess.
 /// </summary>
-public static class SituationExtractor
+public static partial class SituationExtractor
 {
     /// <summary>
     /// Builds a <see cref="SituationModel"/> from <paramref name="prompt"/> using

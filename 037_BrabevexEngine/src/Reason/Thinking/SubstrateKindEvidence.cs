@@ -1,5 +1,4 @@
 using Brabevex.Engine.Language;
-using Brabevex.Engine.Reason.Thinking.Reasoners;
 using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Vocab;
 

@@ -82,11 +82,10 @@ public sealed class ThinkingPlan
         {
             foreach (var o in Observes)
             {
-                // Only these three outcomes count as failed or empty. Any other outcome never
+                // Only these two outcomes count as failed or empty. Any other outcome never
                 // triggers a replan through this property.
-                if (o.Outcome is StepOutcomeKind.EmptySubjectPool
-                              or StepOutcomeKind.KnownEmptySubject
-                              or StepOutcomeKind.NoActionableEvidence) return true;
+                if (o.Outcome is StepOutcomeKind.Empty
+                              or StepOutcomeKind.Failed) return true;
             }
             return false;
         }

@@ -145,7 +145,7 @@ public static class WordMathConstraintSolver
                 return null;
             last = v;
             scratch.Bind(PlanExecutor.StepSlotName(i + 1), ts,
-                ScratchBindingKind.Quantity, step: i + 1, provenance: RationalePrefix);
+                ScratchBindingKind.Quantity, hopIndex: i + 1, provenance: RationalePrefix);
         }
         // Null for an empty plan. Otherwise this is the value of the final step.
         return last;
@@ -179,12 +179,12 @@ public static class WordMathConstraintSolver
             Situation = model
         };
         plan.SubQuestions.Add(new SubQuestion(
-            description: "compute: " + expr,
-            antecedents: Array.Empty<string>(),
-            checkClaims: Array.Empty<string>(),
-            rationale: RationalePrefix + "/" + strategy + ": " + expr,
-            kind: PlanStepKind.Compute,
-            compute: ComputeSpec.FromExpression(expr)));
+            Prompt: "compute: " + expr,
+            Subjects: Array.Empty<string>(),
+            Qualifier: Array.Empty<string>(),
+            Rationale: RationalePrefix + "/" + strategy + ": " + expr,
+            Kind: PlanStepKind.Compute,
+            Compute: ComputeSpec.FromExpression(expr)));
 
         tracer.Record(TraceKind.Note,
             $"constraint-solver plan [{strategy}]: {expr} → {Fmt(value)}");

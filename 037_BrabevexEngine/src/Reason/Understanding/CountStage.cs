@@ -273,7 +273,7 @@ public static class CountStage
         var items = new List<QItem>();
         foreach (var f in session.Facts)
         {
-            if (f.Intent != FactIntent.Statement || f.Object is null) continue;
+            if (f.Intent != Intent.Fact || f.Object is null) continue;
             if (!VerbMatchesInventory(f.Verb, verb)) continue;
             var noun = f.Object;
             double? count = null;

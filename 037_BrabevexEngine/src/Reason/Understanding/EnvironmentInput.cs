@@ -6,5 +6,6 @@ namespace Brabevex.Engine.Reason.Understanding;
 public enum EnvironmentInput : byte
 {
     /// <summary>Bounded calendar year, 1500..2500 inclusive.</summary>
-    TodayYear
+    TodayYear,
+    RecentHistory,
 }

@@ -150,10 +150,10 @@ public static class PlanEvaluator
                 plan.Display.Length > 0 ? plan.Display : plan.Subject,
                 ctx.Language,
                 w => ctx.Vocab.TryGetId(w, out _),
-                interrogative: "which",
+                relativePronoun: "which",
                 vocab: ctx.Vocab,
                 compounds: ctx.Compounds,
-                allowWhenBoundary: plan.Display.Contains(' ', StringComparison.Ordinal)
+                animateHint: plan.Display.Contains(' ', StringComparison.Ordinal)
                                    || plan.Subject.Contains(' ', StringComparison.Ordinal) ? true : null,
                 articles: ctx.Articles,
                 oracle: ctx.Oracle);
@@ -172,7 +172,7 @@ public static class PlanEvaluator
                     continue;
                 if (!RecordAdmissible(ctx, rec))
                     continue;
-                if (rec.Relation == TripleRelation.Is && IsCompactKindSurface(rec.Obj.Surface))
+                if (rec.Relation == TripleRelation.IsA && IsCompactKindSurface(rec.Obj.Surface))
                 {
                     if (!kindAttrs.Any(a =>
                             a.Obj!.Surface.Equals(rec.Obj.Surface, StringComparison.OrdinalIgnoreCase)))
@@ -242,7 +242,7 @@ public static class PlanEvaluator
         foreach (var rec in uniqueKinds)
         {
             var s = rec.Obj!.Surface;
-            if (rec.Relation == TripleRelation.Is)
+            if (rec.Relation == TripleRelation.IsA)
             {
                 var article = ctx.Language.IndefiniteArticleFor(s);
                 attrParts.Add(string.IsNullOrEmpty(article) ? s : article + " " + s);
@@ -350,10 +350,10 @@ public static class PlanEvaluator
         var onlyA = Distinguishing(ctx, factsA, factsB);
         var onlyB = Distinguishing(ctx, factsB, factsA);
         var sharedKind = factsA
-            .Where(f => f.Fact.Relation == TripleRelation.Is && f.Fact.Obj is not null)
+            .Where(f => f.Fact.Relation == TripleRelation.IsA && f.Fact.Obj is not null)
             .Select(f => f.Fact.Obj!.Surface)
             .FirstOrDefault(sa => factsB.Any(f =>
-                f.Fact.Relation == TripleRelation.Is
+                f.Fact.Relation == TripleRelation.IsA
                 && string.Equals(f.Fact.Obj?.Surface, sa, StringComparison.OrdinalIgnoreCase)));
         return new DifferenceResult(plan.DisplayA, plan.DisplayB, onlyA, onlyB, sharedKind);
     }
@@ -370,7 +370,7 @@ public static class PlanEvaluator
         foreach (var key in SoftSubjectKeys(ctx, subject))
             foreach (var rec in SubjectRecords(ctx, key))
             {
-                if (rec.Obj is null || rec.Relation is not (TripleRelation.Is or TripleRelation.Attr
+                if (rec.Obj is null || rec.Relation is not (TripleRelation.IsA or TripleRelation.Attr
                         or TripleRelation.Has or TripleRelation.Did or TripleRelation.AtLoc or TripleRelation.With))
                     continue;
                 if (!RecordAdmissible(ctx, rec))
@@ -590,7 +590,7 @@ public static class PlanEvaluator
             {
                 if (rec.Obj is null || !RecordAdmissible(ctx, rec))
                     continue;
-                if (rec.Relation == TripleRelation.Is && IsCompactKindSurface(rec.Obj.Surface)
+                if (rec.Relation == TripleRelation.IsA && IsCompactKindSurface(rec.Obj.Surface)
                     && !lower.Contains(rec.Obj.Surface.ToLowerInvariant(), StringComparison.Ordinal))
                 {
                     var head = ctx.Language.HeadWordOf(rec.Obj.Surface).Trim().ToLowerInvariant();
@@ -672,7 +672,7 @@ public static class PlanEvaluator
                 if (id >= ctx.GrammarTriples.Records.Count)
                     continue;
                 var rec = ctx.GrammarTriples.Records[(int)id];
-                if (rec.Relation != TripleRelation.Is || !RecordAdmissible(ctx, rec))
+                if (rec.Relation != TripleRelation.IsA || !RecordAdmissible(ctx, rec))
                     continue;
                 var subKey = rec.Subj.Key();
                 if (seen.Add(subKey))
@@ -1070,7 +1070,7 @@ public static class PlanEvaluator
         {
             foreach (var rec in SubjectRecords(ctx, member.Key))
             {
-                if (rec.Relation is not (TripleRelation.Is or TripleRelation.Attr)
+                if (rec.Relation is not (TripleRelation.IsA or TripleRelation.Attr)
                     || rec.Obj is null || !RecordAdmissible(ctx, rec))
                     continue;
                 var words = rec.Obj.Surface.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -1292,7 +1292,7 @@ public static class PlanEvaluator
         {
             foreach (var rec in SubjectRecords(ctx, subjKey))
             {
-                if (rec.Relation != TripleRelation.Is || rec.Obj is null || !RecordAdmissible(ctx, rec))
+                if (rec.Relation != TripleRelation.IsA || rec.Obj is null || !RecordAdmissible(ctx, rec))
                     continue;
                 // The record's subject must equal the key, its singular form, or its entity key,
                 // so head-word matches from SubjectRecords do not count as membership.
@@ -1475,7 +1475,7 @@ public static class PlanEvaluator
             {
                 // Past-tense identity facts are ignored, so only current holders of a role are
                 // returned.
-                if (rec.Relation != TripleRelation.Is || rec.Obj is null || rec.Tense == FactTense.Past
+                if (rec.Relation != TripleRelation.IsA || rec.Obj is null || rec.Tense == FactTense.Past
                     || !RecordAdmissible(ctx, rec))
                     return;
                 var tag = $"{rec.ArticleId}|{rec.SentenceIdx}|{rec.Subj.Surface}|{rec.Obj.Surface}";
@@ -1624,7 +1624,7 @@ public static class PlanEvaluator
                 foreach (var rec in SubjectRecords(ctx, key))
                 {
                     if (rec.Obj is null || !RecordAdmissible(ctx, rec)
-                        || rec.Relation is not (TripleRelation.Is or TripleRelation.Attr))
+                        || rec.Relation is not (TripleRelation.IsA or TripleRelation.Attr))
                         continue;
                     if (ValueInCategory(ctx, rec.Obj.Surface, plan.Selector))
                         AddEnd(rec.Obj);
@@ -1749,7 +1749,7 @@ public static class PlanEvaluator
     {
         foreach (var rec in SubjectRecords(ctx, subject))
         {
-            if (rec.Relation is not (TripleRelation.Is or TripleRelation.Attr) || rec.Obj is null)
+            if (rec.Relation is not (TripleRelation.IsA or TripleRelation.Attr) || rec.Obj is null)
                 continue;
             var objWords = ContentWords(ctx.Language, rec.Obj.Surface);
             if (objWords.Count > 0 && string.Equals(objWords[^1], objHead, StringComparison.Ordinal))

@@ -28,4 +28,6 @@ public enum ProjectVia
     HasPart         = 6,
     AttributePhrase = 7,
     PassiveHow      = 8,
+    Why = 9,
+    CoMention = 10,
 }

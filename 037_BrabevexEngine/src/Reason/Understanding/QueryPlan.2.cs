@@ -1,5 +1,6 @@
 namespace Brabevex.Engine.Reason.Understanding;
 
+#if BRABEVEX_REPEAT_COPY // repeat of base record QueryPlan; the built copy is Reason/Understanding/QueryPlan.cs
 /// <summary>
 /// Retrieval-shaped queries — questions whose answer is a set, count, or
 /// extremum rather than a boolean verdict or a citation-only "named" lookup.
@@ -27,6 +28,7 @@ public abstract record QueryPlan
     /// </summary>
     public abstract string Describe();
 }
+#endif
 
 /// <summary>"What is my name?" — every user-introduction the guest has named
 /// over the session, in declaration order.</summary>

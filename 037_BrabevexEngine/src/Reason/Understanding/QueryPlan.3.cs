@@ -1,5 +1,6 @@
 namespace Brabevex.Engine.Reason.Understanding;
 
+#if BRABEVEX_REPEAT_COPY // repeat of base record QueryPlan; the built copy is Reason/Understanding/QueryPlan.cs
 /// <summary>
 /// The thin closed algebra over the
 /// <a href="../UnderstandingQueryPlan.md">UnderstandingQueryPlan</a> spine.
@@ -12,6 +13,7 @@ public abstract record QueryPlan
     /// <summary>Deterministic human-readable plan text, for the audit trace.</summary>
     public abstract string Describe();
 }
+#endif
 
 /// <summary>
 /// A difference between two resolved subjects, e.g.

@@ -20,6 +20,10 @@ public enum QuestionKind
     /// and one with no recognised wh-word.
     /// </summary>
     Unknown,
+    How,
+    HowLarge,
+    HowSmall,
+    HowTall,
 }
 
 /// <summary>

@@ -1,7 +1,6 @@
 namespace Brabevex.Engine.Substrate.GrammarTriples;
 
 using Brabevex.Engine.Language;
-using Brabevex.Engine.Language.Linguistics;
 
 /// <summary>Reference to a participant inside a <see cref="GrammarTriple"/> (doc/15.GRAMMAR-TRIPLE.md §2.1). Per §6 the mention is <i>resolved once at the action boundary</i> — reads + the question-answer path use it as-is, never re-resolve. Additive.</summary>
 public sealed record EntityRef(EntityId? EntityId, string Surface, byte SenseId = 0)

@@ -1,5 +1,3 @@
-using Brabevex.Engine.Plasticity;
-using Brabevex.Engine.Substrate.Grammar;
 
 namespace Brabevex.Engine.Substrate.GrammarTriples;
 

@@ -191,13 +191,13 @@ public sealed class Store {
     #region Query (forward + reverse lookups)
 
     /// <summary>Returns records whose subject matches <paramref name="subjKey"/> (an entity-id key).</summary>
-    public List<Record> Query(string subjKey, string? verbFilter)
+    public List<Record> Query(string subjKey, string? verbFilter = null)
         => QueryIndex(_bySubj, subjKey, verbFilter);
 
     /// <summary>BUG-62-FOLLOWUP-A — loose fallback: records whose subject SURFACE
     /// (lowercase/trimmed) matches; verbFilter compared case-insensitively. Consulted by
     /// Knowledge after the strict typed-entity <see cref="Query"/> misses.</summary>
-    public List<Record> QueryBySurface(string surfaceLower, string? verbFilter)
+    public List<Record> QueryBySurface(string surfaceLower, string? verbFilter = null)
         => QueryIndex(_bySubjSurface, surfaceLower, verbFilter);
 
     /// <summary>BUG-61-COREF-DEEPDIVE — facts about the ENTITY called <paramref name="surface"/>
@@ -205,7 +205,7 @@ public sealed class Store {
     /// indexed under one of the two for a given key — the surface alias is skipped when it equals
     /// the entity-id key — so concatenating them is honest, not a double-count. The no-resolver twin
     /// of <see cref="Query"/>+<see cref="QueryBySurface"/>, used on the answer path.</summary>
-    public List<Record> QueryAllBySurface(string surface, string? verbFilter)
+    public List<Record> QueryAllBySurface(string surface, string? verbFilter = null)
     {
         ArgumentNullException.ThrowIfNull(surface);
         // Both lookups use the trimmed, lowercased key, so an entity key with capitals is only
@@ -220,19 +220,19 @@ public sealed class Store {
 
     /// <summary>Head-noun index query (forward) — BUG-61-COREF-DEEPDIVE secondary fallback. Surface
     /// remains primary at the Knowledge layer.</summary>
-    public List<Record> QueryByHead(string headLower, string? verbFilter)
+    public List<Record> QueryByHead(string headLower, string? verbFilter = null)
         => QueryIndex(_bySubjHead, headLower, verbFilter);
 
     /// <summary>Reverse query: records whose OBJECT matches <paramref name="objKey"/> (entity-id key).
     /// "Who/what X" lands here when X is a thing queried on its object side, so object-side fact
     /// sets are attached to the right entity rather than collapsed onto the subject.</summary>
-    public List<Record> QueryReverse(string objKey, string? verbFilter)
+    public List<Record> QueryReverse(string objKey, string? verbFilter = null)
         => QueryIndex(_byObj, objKey, verbFilter);
 
     /// <summary>CC.42/CC.45: reverse HEAD query — records whose object's first/last noun equals
     /// <paramref name="headLower"/>. Object-side mirror of <see cref="QueryByHead"/>; surface stays
     /// primary, head is the loose fallback.</summary>
-    public List<Record> QueryReverseByHead(string headLower, string? verbFilter)
+    public List<Record> QueryReverseByHead(string headLower, string? verbFilter = null)
         => QueryIndex(_byObjHead, headLower, verbFilter);
 
     private List<Record> QueryIndex(Dictionary<string, List<uint>> index, string key, string? verbFilter)

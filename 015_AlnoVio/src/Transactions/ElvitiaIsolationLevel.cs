@@ -1,0 +1,9 @@
+namespace AlnoVio.Transactions;
+
+/// <summary>Transaction isolation levels.</summary>
+public enum ElvitiaIsolationLevel
+{
+    Snapshot,
+    ReadCommitted,
+    ReadUncommitted,
+}

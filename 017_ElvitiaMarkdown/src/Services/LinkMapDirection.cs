@@ -1,0 +1,7 @@
+namespace Elvitia.Markdown.Services;
+
+public enum LinkMapDirection
+{
+    Inbound,
+    Outbound,
+}

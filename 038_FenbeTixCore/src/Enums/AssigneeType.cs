@@ -1,0 +1,7 @@
+namespace FenbeTix.Core.Enums;
+
+public enum AssigneeType
+{
+    User,
+    Agent
+}

@@ -1,0 +1,9 @@
+namespace FenbeTix.Core.Enums;
+
+public enum IssueSortField
+{
+    Number,
+    Created,
+    Activity,
+    Priority
+}

@@ -1,0 +1,8 @@
+namespace FenbeTix.Core.Enums;
+
+public enum WorkItemCategory
+{
+    Task,
+    Bug,
+    Feature
+}

@@ -1,0 +1,66 @@
+using Brabevex.Engine.Compose.Forms;
+using Brabevex.Engine.Persist;
+using Brabevex.Engine.Reason.Quantities;
+using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Tokens;
+using EngineVocab = Brabevex.Engine.Vocab.Vocab;
+using English = Brabevex.Engine.Language.English.English;
+
+namespace Brabevex.Tests.Engine;
+
+public class SnapshotAndUnitsTests
+{
+    [Fact]
+    public void BinarySnapshotRoundTripKeepsVocabIdsDisplayAndCompounds()
+    {
+        var vocab = new EngineVocab();
+        uint paris = vocab.InternWithDisplay("paris", "Paris");
+        Assert.Equal(paris, vocab.InternWithDisplay("paris", "paris"));
+        uint city = vocab.Intern("city");
+        vocab.SetClass(city, OpClass.CommonNoun);
+        uint newYork = vocab.InternWithDisplay("new york", "New York");
+        var compounds = new CompoundStore();
+        compounds.Add(new CompoundEntry("New York", CompoundSource.CorpusMined, newYork));
+
+        using var stream = new MemoryStream();
+        BinarySnapshot.Write(stream, vocab, new EntityStore(), new ArticleStore(), compounds);
+        stream.Position = 0;
+        var read = BinarySnapshot.Read(stream);
+
+        Assert.True(read.Vocab.TryGetId("paris", out uint paris2));
+        Assert.Equal(paris, paris2);
+        Assert.Equal("Paris", read.Vocab.Display(paris2));
+        Assert.True(read.Vocab.TryGetId("city", out uint city2));
+        Assert.Equal((city, OpClass.CommonNoun), (city2, read.Vocab.Class(city2)));
+        var span = Assert.Single(read.Compounds.FindIn(new[] { "in", "new", "york" }));
+        Assert.Equal((1, 2, newYork), span);
+    }
+
+    [Fact]
+    public void QuantityExtractorConvertsUnitsThroughSi()
+    {
+        var found = QuantityExtractor.Extract(new English(), "The road is 5 km long and the car drives 90 km/h.");
+        Assert.Equal(2, found.Count);
+        Assert.Equal(5000, found[0].SiValue, 6);
+        Assert.Equal(Dimension.LengthDim, found[0].Dimension);
+        Assert.Equal(25, found[1].SiValue, 6);
+        Assert.Equal(Dimension.Speed, found[1].Dimension);
+        Assert.Null(UnitSystem.From(1, "furlong"));
+    }
+
+    [Fact]
+    public void FormPatternMinerLearnsStanzaShapeFromSpecimens()
+    {
+        var blocks = new[]
+        {
+            "== Examples ==",
+            "An old silent pond", "A frog jumps into the pond", "Splash silence again", "",
+            "Autumn moonlight falls", "A worm digs silently on", "Into the chestnut", "",
+            "This prose line is far too long to be read as a line of verse by the miner at all.",
+        };
+        var mined = FormPatternMiner.MineVerse(blocks, new English(), new EngineVocab());
+        Assert.NotNull(mined);
+        Assert.Equal(3, mined.Verse.LineCount);
+        Assert.Equal(2, mined.Corroboration);
+    }
+}
