@@ -46,6 +46,9 @@ internal static class HttpUdfArgs
 
     /// <summary>A NULL body on a body-verb means "no content"; empty string is treated as an empty body.</summary>
     public static string? BodyOf(ElvitiaValue value) => value.IsNullLike ? null : value.AsString;
+
+    /// <summary>A NULL text argument reads as null; PluginHttp.Send rejects a null url or method.</summary>
+    public static string? TextOf(ElvitiaValue value) => value.IsNullLike ? null : value.AsString;
 }
 
 /// <summary>Per-verb HTTP TVFs; body verbs take an optional @body argument.</summary>
@@ -64,8 +67,8 @@ public sealed class HttpVerbTvf : IElvitiaTableValuedUdf
         // For body verbs the positional order is @url, @body, @headers. For the others @headers
         // comes second. Both optional arguments default to NULL.
         Parameters = hasBody
-            ? new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@body", UdfType.String, isOptional: true, defaultValue: ElvitiaValue.Null), new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null) }
-            : new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null) };
+            ? new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@body", UdfType.String, HasDefault: true, DefaultValue: ElvitiaValue.Null), new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null) }
+            : new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null) };
         ReturnColumns = HttpResultColumns.All;
     }
 
@@ -77,6 +80,14 @@ public sealed class HttpVerbTvf : IElvitiaTableValuedUdf
     public bool IsDeterministic => false;
     public IReadOnlyList<UdfParameter> Parameters { get; }
     public IReadOnlyList<UdfColumn> ReturnColumns { get; }
+
+    public void Execute(ReadOnlySpan<ElvitiaValue> arguments, UdfRowSink sink)
+    {
+        var body = _hasBody ? HttpUdfArgs.BodyOf(arguments[1]) : null;
+        var headers = HttpUdfArgs.HeadersOf(arguments[_hasBody ? 2 : 1]);
+        var response = _http.Send(_method, HttpUdfArgs.TextOf(arguments[0])!, headers, body, timeout: null);
+        HttpResultColumns.Emit(response, sink);
+    }
 }
 
 /// <summary>
@@ -96,8 +107,8 @@ public sealed class HttpRequestTvf : IElvitiaTableValuedUdf
         {
             new UdfParameter("@method", UdfType.String),
             new UdfParameter("@url", UdfType.String),
-            new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null),
-            new UdfParameter("@body", UdfType.String, isOptional: true, defaultValue: ElvitiaValue.Null),
+            new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null),
+            new UdfParameter("@body", UdfType.String, HasDefault: true, DefaultValue: ElvitiaValue.Null),
         };
         ReturnColumns = HttpResultColumns.All;
     }
@@ -106,6 +117,14 @@ public sealed class HttpRequestTvf : IElvitiaTableValuedUdf
     public bool IsDeterministic => false;
     public IReadOnlyList<UdfParameter> Parameters { get; }
     public IReadOnlyList<UdfColumn> ReturnColumns { get; }
+
+    public void Execute(ReadOnlySpan<ElvitiaValue> arguments, UdfRowSink sink)
+    {
+        var response = _http.Send(
+            HttpUdfArgs.TextOf(arguments[0])!, HttpUdfArgs.TextOf(arguments[1])!,
+            HttpUdfArgs.HeadersOf(arguments[2]), HttpUdfArgs.BodyOf(arguments[3]), timeout: null);
+        HttpResultColumns.Emit(response, sink);
+    }
 }
 
 /// <summary>Scalar sibling of the verb TVFs, returning a single string value.</summary>
@@ -124,14 +143,22 @@ public sealed class HttpJsonScalar : IElvitiaScalarUdf
         // The parameter layout matches HttpVerbTvf, so a query can switch between the table form
         // and the scalar form without reordering arguments.
         Parameters = hasBody
-            ? new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@body", UdfType.String, isOptional: true, defaultValue: ElvitiaValue.Null), new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null) }
-            : new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null) };
+            ? new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@body", UdfType.String, HasDefault: true, DefaultValue: ElvitiaValue.Null), new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null) }
+            : new[] { new UdfParameter("@url", UdfType.String), new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null) };
     }
 
     public string Name { get; }
     public bool IsDeterministic => false;
     public UdfType ReturnType => UdfType.String;
     public IReadOnlyList<UdfParameter> Parameters { get; }
+
+    public ElvitiaValue Invoke(ReadOnlySpan<ElvitiaValue> arguments)
+    {
+        var body = _hasBody ? HttpUdfArgs.BodyOf(arguments[1]) : null;
+        var headers = HttpUdfArgs.HeadersOf(arguments[_hasBody ? 2 : 1]);
+        var response = _http.Send(_method, HttpUdfArgs.TextOf(arguments[0])!, headers, body, timeout: null);
+        return response.Body is null ? ElvitiaValue.Null : ElvitiaValue.FromString(response.Body);
+    }
 }
 
 public static class HttpGetTvf
@@ -199,7 +226,7 @@ public sealed class McpListToolsTvf : IElvitiaTableValuedUdf
         Parameters = new[]
         {
             new UdfParameter("@endpoint", UdfType.String),
-            new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null),
+            new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null),
         };
         ReturnColumns = new[]
         {
@@ -213,6 +240,46 @@ public sealed class McpListToolsTvf : IElvitiaTableValuedUdf
     public bool IsDeterministic => false;
     public IReadOnlyList<UdfParameter> Parameters { get; }
     public IReadOnlyList<UdfColumn> ReturnColumns { get; }
+
+    public void Execute(ReadOnlySpan<ElvitiaValue> arguments, UdfRowSink sink)
+    {
+        const string request = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\",\"params\":{}}";
+        var headers = MergeJsonHeaders(HttpUdfArgs.HeadersOf(arguments[1]), contentTypeJson: true);
+        var response = _http.Send("POST", HttpUdfArgs.TextOf(arguments[0])!, headers, request, timeout: null);
+
+        using var document = JsonDocument.Parse(response.Body ?? string.Empty);
+        var root = document.RootElement;
+        if (root.TryGetProperty("error", out var error))
+        {
+            var message = error.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
+                ? m.GetString() ?? error.GetRawText()
+                : error.GetRawText();
+            throw new InvalidOperationException($"MCP tools/list failed: {message}");
+        }
+
+        if (!root.TryGetProperty("result", out var result)
+            || !result.TryGetProperty("tools", out var tools)
+            || tools.ValueKind != JsonValueKind.Array)
+        {
+            return;
+        }
+
+        foreach (var tool in tools.EnumerateArray())
+        {
+            var name = tool.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
+            var description = tool.TryGetProperty("description", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
+            var schema = tool.TryGetProperty("inputSchema", out var i) ? i.GetRawText() : null;
+            if (!sink(
+            [
+                name is null ? ElvitiaValue.Null : ElvitiaValue.FromString(name),
+                description is null ? ElvitiaValue.Null : ElvitiaValue.FromString(description),
+                schema is null ? ElvitiaValue.Null : ElvitiaValue.FromString(schema),
+            ]))
+            {
+                return;
+            }
+        }
+    }
 
     internal static string MergeJsonHeaders(string? headersJson, bool contentTypeJson)
     {
@@ -272,8 +339,8 @@ public sealed class McpCallToolTvf : IElvitiaTableValuedUdf
         {
             new UdfParameter("@endpoint", UdfType.String),
             new UdfParameter("@tool", UdfType.String),
-            new UdfParameter("@arguments", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.FromString("{}")),
-            new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null),
+            new UdfParameter("@arguments", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.FromString("{}")),
+            new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null),
         };
         ReturnColumns = new[]
         {
@@ -287,6 +354,14 @@ public sealed class McpCallToolTvf : IElvitiaTableValuedUdf
     public bool IsDeterministic => false;
     public IReadOnlyList<UdfParameter> Parameters { get; }
     public IReadOnlyList<UdfColumn> ReturnColumns { get; }
+
+    public void Execute(ReadOnlySpan<ElvitiaValue> arguments, UdfRowSink sink)
+    {
+        var request = BuildToolsCall(HttpUdfArgs.TextOf(arguments[1])!, HttpUdfArgs.TextOf(arguments[2]) ?? "{}");
+        var headers = McpListToolsTvf.MergeJsonHeaders(HttpUdfArgs.HeadersOf(arguments[3]), contentTypeJson: true);
+        var response = _http.Send("POST", HttpUdfArgs.TextOf(arguments[0])!, headers, request, timeout: null);
+        EmitToolResult(response.Body ?? string.Empty, sink);
+    }
 
     /// <summary>
     /// Builds one JSON-RPC 2.0 request. For example, tool "echo" with no arguments gives
@@ -401,7 +476,7 @@ public sealed class McpCallScalar : IElvitiaScalarUdf
         {
             new UdfParameter("@endpoint", UdfType.String),
             new UdfParameter("@request", UdfType.Json),
-            new UdfParameter("@headers", UdfType.Json, isOptional: true, defaultValue: ElvitiaValue.Null),
+            new UdfParameter("@headers", UdfType.Json, HasDefault: true, DefaultValue: ElvitiaValue.Null),
         };
     }
 
@@ -409,4 +484,11 @@ public sealed class McpCallScalar : IElvitiaScalarUdf
     public bool IsDeterministic => false;
     public UdfType ReturnType => UdfType.Json;
     public IReadOnlyList<UdfParameter> Parameters { get; }
+
+    public ElvitiaValue Invoke(ReadOnlySpan<ElvitiaValue> arguments)
+    {
+        var headers = McpListToolsTvf.MergeJsonHeaders(HttpUdfArgs.HeadersOf(arguments[2]), contentTypeJson: true);
+        var response = _http.Send("POST", HttpUdfArgs.TextOf(arguments[0])!, headers, HttpUdfArgs.TextOf(arguments[1]), timeout: null);
+        return response.Body is null ? ElvitiaValue.Null : ElvitiaValue.FromString(response.Body);
+    }
 }

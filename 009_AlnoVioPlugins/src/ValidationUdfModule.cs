@@ -2,6 +2,7 @@ using AlnoVio.Udf;
 using AlnoVio.Values;
 using System.Globalization;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace AlnoVio.Plugins;
@@ -25,6 +26,9 @@ public sealed class IbanValidateScalar : IElvitiaScalarUdf
     public IReadOnlyList<UdfParameter> Parameters { get; } = new[] { new UdfParameter("@iban", UdfType.String) };
     public bool IsDeterministic => true;
     public UdfType ReturnType => UdfType.Boolean;
+
+    public ElvitiaValue Invoke(ReadOnlySpan<ElvitiaValue> arguments) =>
+        arguments[0].IsNullLike ? ElvitiaValue.Null : ElvitiaValue.FromBoolean(IsValidIban(arguments[0].AsString));
 
     internal static bool IsValidIban(string raw)
     {
@@ -72,6 +76,14 @@ public sealed class PhoneNormalizeScalar : IElvitiaScalarUdf
     public bool IsDeterministic => true;
     public UdfType ReturnType => UdfType.String;
 
+    public ElvitiaValue Invoke(ReadOnlySpan<ElvitiaValue> arguments)
+    {
+        var normalized = Normalize(
+            arguments[0].IsNullLike ? null : arguments[0].AsString,
+            arguments[1].IsNullLike ? null : arguments[1].AsString);
+        return normalized is null ? ElvitiaValue.Null : ElvitiaValue.FromString(normalized);
+    }
+
     internal static string? Normalize(string? raw, string? defaultCountryCode)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
@@ -98,6 +110,12 @@ public sealed class Sha256Scalar : IElvitiaScalarUdf
     public IReadOnlyList<UdfParameter> Parameters { get; } = new[] { new UdfParameter("@text", UdfType.String) };
     public bool IsDeterministic => true;
     public UdfType ReturnType => UdfType.String;
+
+    /// <summary>Lower-case hex of the SHA-256 of the text's UTF-8 bytes.</summary>
+    public ElvitiaValue Invoke(ReadOnlySpan<ElvitiaValue> arguments) =>
+        arguments[0].IsNullLike
+            ? ElvitiaValue.Null
+            : ElvitiaValue.FromString(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(arguments[0].AsString))));
 }
 
 public sealed class HmacSha256Scalar : IElvitiaScalarUdf
@@ -110,4 +128,11 @@ public sealed class HmacSha256Scalar : IElvitiaScalarUdf
     };
     public bool IsDeterministic => true;
     public UdfType ReturnType => UdfType.String;
+
+    /// <summary>Lower-case hex of HMAC-SHA256(secret, payload) over their UTF-8 bytes.</summary>
+    public ElvitiaValue Invoke(ReadOnlySpan<ElvitiaValue> arguments) =>
+        arguments[0].IsNullLike || arguments[1].IsNullLike
+            ? ElvitiaValue.Null
+            : ElvitiaValue.FromString(Convert.ToHexStringLower(HMACSHA256.HashData(
+                Encoding.UTF8.GetBytes(arguments[0].AsString), Encoding.UTF8.GetBytes(arguments[1].AsString))));
 }

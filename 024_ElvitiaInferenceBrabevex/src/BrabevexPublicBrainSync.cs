@@ -133,10 +133,10 @@ internal sealed class BrabevexPublicBrainSync : IDisposable
             var batchWindow = DateTimeOffset.UtcNow;
             var skipArticles = (ISet<uint>)_federatedArticles;
             var skipAliases = (ISet<string>)_federatedAliases;
-            // Only items with confidence of at least 75 are collected, capped at 1000 articles and
+            // Only items with source reliability of at least 75 are collected, capped at 1000 articles and
             // 1000 aliases per turn. Items already in the skip sets are left out.
-            var articles = collector.Collect(batchWindow, minConfidence: 75, maxArticles: 1000, skipArticleIds: skipArticles);
-            var aliases = collector.CollectAliases(batchWindow, minConfidence: 75, maxAliases: 1000, skipAliases: skipAliases);
+            var articles = collector.Collect(batchWindow, minReliability: 75, maxBatchSize: 1000, federatedArticleIds: skipArticles);
+            var aliases = collector.CollectAliases(batchWindow, minReliability: 75, maxBatchSize: 1000, federatedAliasKeys: skipAliases);
             // Nothing is uploaded when no new articles or aliases qualify.
             if (articles.Count == 0 && aliases.Count == 0) return;
             batch = new DeltaBatch(articles, aliases.Count > 0 ? aliases : null);

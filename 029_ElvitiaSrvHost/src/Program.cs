@@ -162,7 +162,7 @@ public class Program
         {
             var factory = sp.GetRequiredService<IHttpClientFactory>();
             var loggers = sp.GetRequiredService<ILoggerFactory>();
-            if (options.Role == NodeRole.Lead)
+            if (options.Role == NodeRole.Node)
             {
                 return new ControlPlaneSnapshotSource(
                     factory.CreateClient("lead"),
@@ -268,9 +268,9 @@ public class Program
         builder.Services.AddSingleton<SiteHandlerRegistry>();
         builder.Services.AddSingleton<NodePipeline>();
         builder.Services.AddSingleton<NodeWorkloadCoordinator>();
-        // Only the Lead role gets local sources. Every other role reads bundles and updates from
+        // Only a node reads bundles and updates from its lead. A lead or solo host reads them from
         // the control plane.
-        if (options.Role == NodeRole.Lead)
+        if (options.Role == NodeRole.Node)
         {
             // The lead serves its own bundles locally, which is both the
             // common case and what keeps a lead usable while partitioned
@@ -328,11 +328,11 @@ public class Program
                 // bound.
                 if (options.HttpPort > 0)
                 {
-                    kestrel.ListenAnyIP(options.HttpPort);
+                    ListenOn(kestrel, options.BindAddress, options.HttpPort);
                 }
                 if (options.HttpsPort > 0)
                 {
-                    kestrel.ListenAnyIP(options.HttpsPort, listen =>
+                    ListenOn(kestrel, options.BindAddress, options.HttpsPort, listen =>
                     {
                         // Chosen per connection from the SNI name. A client that sends no SNI
                         // gives the selector a null or empty name.
@@ -350,12 +350,12 @@ public class Program
                 // address we do not know in advance, so the control surface
                 // is protected by the join token and admin secret rather than
                 // by who is connecting.
-                kestrel.ListenAnyIP(options.ControlPort);
+                ListenOn(kestrel, options.BindAddress, options.ControlPort);
             }
 
             if (options.IsWorker)
             {
-                if (options.Role == NodeRole.Embedded)
+                if (options.Role == NodeRole.Solo)
                 {
                     // Loopback only: the one forwarder that dials it is on
                     // this machine.
@@ -363,7 +363,7 @@ public class Program
                 }
                 else
                 {
-                    kestrel.ListenAnyIP(options.NodePort);
+                    ListenOn(kestrel, options.BindAddress, options.NodePort);
                 }
             }
         });
@@ -569,6 +569,20 @@ public class Program
         return 0;
     }
 
+    // Every address unless --bind names one (servers run here bind 127.0.0.1).
+    private static void ListenOn(Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions kestrel, System.Net.IPAddress? bind, int port,
+        Action<Microsoft.AspNetCore.Server.Kestrel.Core.ListenOptions>? configure = null)
+    {
+        if (bind is null)
+        {
+            kestrel.ListenAnyIP(port, configure ?? (_ => { }));
+        }
+        else
+        {
+            kestrel.Listen(bind, port, configure ?? (_ => { }));
+        }
+    }
+
     // Keys the binder cannot reach, applied directly onto the options.
     internal static void ApplyDirectBindings(SrvOptions options, Microsoft.Extensions.Configuration.IConfiguration configuration)
     {
@@ -624,6 +638,10 @@ public class Program
         if (int.TryParse(configuration["node-port"], out var node))
         {
             options.NodePort = node;
+        }
+        if (System.Net.IPAddress.TryParse(configuration["bind"], out var bind))
+        {
+            options.BindAddress = bind;
         }
         // The address other machines should reach this one at; empty leaves detection in charge.
         if (Uri.TryCreate(configuration["advertise"], UriKind.Absolute, out var advertise))

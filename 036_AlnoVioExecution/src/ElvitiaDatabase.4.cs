@@ -237,8 +237,8 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         if (authorizer is null)
             return;
         // Check returns the failed requirements, so any entry means EXECUTE is denied.
-        if (authorizer.Check(Engine.Principal, [new RequiredPrivilege(target, PrivilegeFlags.Execute, span, false)]).Count > 0)
-            throw new InvalidOperationException($"'{Engine.Principal}' may not execute '{target.QualifiedName}': EXECUTE is required");
+        if (authorizer.Check(Engine.CurrentPrincipal, [new RequiredPrivilege(target, PrivilegeFlags.Execute, span, false)]).Count > 0)
+            throw new InvalidOperationException($"'{Engine.CurrentPrincipal}' may not execute '{target.QualifiedName}': EXECUTE is required");
     }
 
     // §09e §9.4 — changing a table's shape is a privilege, separate from everything else.

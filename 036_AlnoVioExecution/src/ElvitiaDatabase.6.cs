@@ -77,17 +77,17 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         if (authorizer is null) return;
         // Check returns the privileges still missing, and any entry denies. With no authorizer
         // every demand passes.
-        if (authorizer.Check(Engine.Principal, new[] { new RequiredPrivilege(target, PrivilegeFlags.Alter) }).Count > 0)
-            throw new InvalidOperationException($"'{Engine.Principal}' may not change the definition of '{target.QualifiedName}': ALTER is required");
+        if (authorizer.Check(Engine.CurrentPrincipal, new[] { new RequiredPrivilege(target, PrivilegeFlags.Alter) }).Count > 0)
+            throw new InvalidOperationException($"'{Engine.CurrentPrincipal}' may not change the definition of '{target.QualifiedName}': ALTER is required");
     }
     private void DemandSelect(CatalogObject target)
     {
         var authorizer = Engine.Authorizer;
         if (authorizer is null) return;
-        var missing = authorizer.Check(Engine.Principal,
+        var missing = authorizer.Check(Engine.CurrentPrincipal,
             new[] { new RequiredPrivilege(target, PrivilegeFlags.Select) });
         if (missing.Count > 0)
-            throw new InvalidOperationException($"'{Engine.Principal}' may not read '{target.QualifiedName}': SELECT is required");
+            throw new InvalidOperationException($"'{Engine.CurrentPrincipal}' may not read '{target.QualifiedName}': SELECT is required");
     }
     private void DemandCreate(string schema, string what, PrivilegeFlags privileges = PrivilegeFlags.Alter)
     {
@@ -97,8 +97,8 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         // authorizer needs to find it.
         var probe = new CatalogTable(ObjectId.None, schema, what, Array.Empty<CatalogColumn>(), null,
             Array.Empty<CatalogIndex>(), Array.Empty<CatalogCheck>(), null, null, null);
-        if (authorizer.Check(Engine.Principal, new[] { new RequiredPrivilege(probe, privileges) }).Count > 0)
-            throw new InvalidOperationException($"'{Engine.Principal}' may not create '{what}' in schema '{schema}': {privileges} on the schema is required");
+        if (authorizer.Check(Engine.CurrentPrincipal, new[] { new RequiredPrivilege(probe, privileges) }).Count > 0)
+            throw new InvalidOperationException($"'{Engine.CurrentPrincipal}' may not create '{what}' in schema '{schema}': {privileges} on the schema is required");
     }
     private void PermissionUnderGate(PermissionStatement statement)
     {
@@ -163,8 +163,8 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
     private void DemandGrantRight()
     {
         if (Engine.Authorizer is not CatalogAuthorizer catalog) return;
-        if (!catalog.MayGrant(Engine.Principal))
-            throw new UnauthorizedAccessException($"'{Engine.Principal}' may not change permissions: it holds no GRANT on this database");
+        if (!catalog.MayGrant(Engine.CurrentPrincipal))
+            throw new UnauthorizedAccessException($"'{Engine.CurrentPrincipal}' may not change permissions: it holds no GRANT on this database");
     }
     // The transaction is opened only when none is in flight, so a MERGE run from inside
     // BEGIN ... COMMIT runs in the ambient one instead of opening a second.

@@ -221,6 +221,8 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
             Archive = walArchive;
             Maintenance.Add(new WalRecycler(log, checkpointer, options.WalRetention ?? WalRetention.Default, walArchive));
         }
+        // Dirty pages are written back between checkpoints, so a long load never runs the pool out of clean frames.
+        Maintenance.Add(new BackgroundWriter(_pool, log));
         // The log barrier runs whether or not checkpoints are enabled.
         Maintenance.Add(new LogBarrier(log, options.Durability, options.FlushDelay ?? TimeSpan.FromMilliseconds(20)));
         // Every loop is registered before this point. Without BackgroundMaintenance, none of them

@@ -1396,7 +1396,7 @@ public sealed class ExpressionEvaluator
     }
 
     /// <summary>Compares two non-null-like values; values of different families do not compare.</summary>
-    private static int Compare(ElvitiaValue left, ElvitiaValue right)
+    internal static int Compare(ElvitiaValue left, ElvitiaValue right)
     {
         // ADR 0002 §8.3 - no implicit conversion between families. Numbers of different types
         // are one family and compare through CompareTo.

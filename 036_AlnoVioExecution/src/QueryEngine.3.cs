@@ -398,7 +398,9 @@ public sealed partial class QueryEngine
 		if (select.GroupBy is not null || having is not null ||
 			outputs.Any(BoundTree.ContainsAggregate))
 		{
-			AggregateSlotRewriter rewriter = new(width);
+			// A subquery's rows carry the enclosing row's slots first, so its aggregate slots
+			// follow the whole frame, not only its own columns.
+			AggregateSlotRewriter rewriter = new(baseOffset + width);
 			for (int i = 0; i < outputs.Count; i++)
 			{
 				outputs[i] = rewriter.Visit(outputs[i]);
@@ -471,7 +473,7 @@ public sealed partial class QueryEngine
 						is { } fused
 						? fused
 						: new AggregateOperator(
-							plan, [.. select.GroupBy ?? []], rewriter.Aggregates, width, evaluator);
+							plan, [.. select.GroupBy ?? []], rewriter.Aggregates, baseOffset + width, evaluator);
 			}
 
 			// This is set after every branch, so the count shortcuts still reserve their aggregate
@@ -484,7 +486,7 @@ public sealed partial class QueryEngine
 			plan = new FilterOperator(plan, having, evaluator);
 		}
 
-		int projectionWidth = width + aggregateCount;
+		int projectionWidth = baseOffset + width + aggregateCount;
 		if (outputs.Any(BoundTree.ContainsWindow) || orderBy.Any(key => key.Value is not null && BoundTree.ContainsWindow(key.Value)))
 		{
 			WindowSlotRewriter rewriter = new(projectionWidth);

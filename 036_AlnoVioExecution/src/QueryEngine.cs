@@ -501,7 +501,7 @@ public sealed partial class QueryEngine
         ExecuteScalar(sql, transaction, parameters, null);
 
     /// <inheritdoc cref="ExecuteScalar(string,ElvitiaTransaction)"/>
-    public ElvitiaValue? ExecuteScalar(string sql, ElvitiaTransaction transaction, IReadOnlyDictionary<string, ElvitiaValue>? parameters, IReadOnlyDictionary<string, SqlType>? declaredTypes)
+    public ElvitiaValue? ExecuteScalar(string sql, ElvitiaTransaction transaction, IReadOnlyDictionary<string, ElvitiaValue>? parameters, IReadOnlyDictionary<string, SqlType>? declaredTypes, string? principal = null)
     {
         ArgumentNullException.ThrowIfNull(sql);
         ArgumentNullException.ThrowIfNull(transaction);
@@ -512,7 +512,7 @@ public sealed partial class QueryEngine
         _scalarValue = null;
         try
         {
-            var result = Execute(sql, transaction, parameters, declaredTypes);
+            var result = Execute(sql, transaction, parameters, declaredTypes, principal);
             // The streaming path filled the slot itself. Otherwise the answer falls back to the
             // first cell of the materialized result.
             if (_scalarHandled)

@@ -1,5 +1,6 @@
 // Stand-in for the Orc sign-in/orchestrator service (an outside server that cannot be had here).
-// A local gRPC server (HTTP/2 without TLS) on 127.0.0.1 with only the RPCs the SDK clients call.
+// A local gRPC server (HTTP/2 without TLS) on 127.0.0.1 with only the RPCs the SDK clients and
+// the hosts (013 OrcContainer) call.
 // It prints each one-time code to its log and keeps users and issued client keys in
 // <data>/orc-standin.json.
 using System.Net;
@@ -17,8 +18,12 @@ public static class OrcStandInServer
         logging?.Invoke(builder.Logging);
         builder.Services.AddGrpc();
         builder.Services.AddSingleton(new OrcStore(dataDirectory));
+        builder.Services.AddSingleton<OrcHostHub>();
+        builder.Services.AddSingleton<OrcMarketplaceService>();
         var app = builder.Build();
         app.MapGrpcService<OrcAuthService>();
+        app.MapGrpcService<OrcHostService>();
+        app.MapGrpcService<OrcMarketplaceService>();
         return app;
     }
 

@@ -2,20 +2,21 @@ namespace AlnoVio.Values;
 
 /// <summary>
 /// The type of an <see cref="ElvitiaValue"/>. Stored on disk as the DJSON tag byte, so the numbers
-/// stay fixed; the order follows <see cref="ElvitiaTypeCodeExtensions.SortBand"/>.
+/// stay fixed: the high nibble is the <see cref="ElvitiaTypeCodeExtensions.SortBand"/>, the low one the
+/// member within its band (the record reader tests an Int64 column for tag 0x30).
 /// </summary>
 public enum ElvitiaTypeCode : byte
 {
-    Undefined = 0,
-    Null = 1,
-    Boolean = 2,
-    Int64 = 3,
-    Double = 4,
-    Decimal = 5,
-    Utf8 = 6,
-    Guid = 7,
-    DateTimeOffset = 8,
-    Binary = 9,
-    Array = 10,
-    Object = 11,
+    Undefined = 0x00,
+    Null = 0x10,
+    Boolean = 0x20,
+    Int64 = 0x30,
+    Double = 0x31,
+    Decimal = 0x32,
+    Utf8 = 0x40,
+    Guid = 0x50,
+    DateTimeOffset = 0x60,
+    Binary = 0x70,
+    Array = 0x80,
+    Object = 0x90,
 }

@@ -138,7 +138,7 @@ public sealed class Tier1Aggregator
                 Relation: id.Relation,
                 Verb: b.Verb,
                 Object: id.Object,
-                TotalSubmissions: b.Total,
+                TotalObservations: b.Total,
                 DistinctSubmitters: b.Submitters.Count,
                 DistinctHosts: b.Hosts.Count)
             {

@@ -3,7 +3,6 @@ using System.IO;
 using Brabevex.Engine.Persist;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.Tools;
-using Brabevex.Engine.Topology;
 using Brabevex.Engine.Vocab;
 
 using GrammarStore = Brabevex.Engine.Substrate.GrammarTriples.Store;
@@ -42,7 +41,7 @@ public sealed class EncryptedCloudTier2Store : ITier2Store, IAsyncDisposable
     /// This is the preference-store version at the last flush or at open, and is compared with the
     /// live version to detect unflushed preference changes.
     /// </summary>
-    private long _flushedPrefsVersion;
+    private ulong _flushedPrefsVersion;
     private bool _disposed;
     // Hot-path mutations (AddArticle) set _dirty without locking. The mutable
     // fields are therefore not thread-safe; callers serialize mutations with

@@ -63,7 +63,7 @@ public static class RoslynCodeBaseline
             foreach (TypeDeclarationSyntax type in ns.Members.OfType<TypeDeclarationSyntax>())
             {
                 string fqTypeName = $"{nsName}.{type.Identifier.Text}";
-                Bump(counts, CodeRelation.DeclaredInNamespace);
+                Bump(counts, CodeRelation.Namespace);
                 ScanType(type, fqTypeName, path, counts);
             }
         }
@@ -86,19 +86,19 @@ public static class RoslynCodeBaseline
         // Delegates are counted and surfaced as unparsed; enums are only counted.
         foreach (DelegateDeclarationSyntax @delegate in root.DescendantNodes().OfType<DelegateDeclarationSyntax>())
         {
-            Bump(counts, CodeRelation.DefinedIn);
+            Bump(counts, CodeRelation.DefinesIn);
             unparsed.Add($"delegate:{RelPath(path)}:{@delegate.Identifier.Text}");
         }
 
         foreach (EnumDeclarationSyntax @enum in root.DescendantNodes().OfType<EnumDeclarationSyntax>())
         {
-            Bump(counts, CodeRelation.DefinedIn);
+            Bump(counts, CodeRelation.DefinesIn);
         }
 
         // Constructors: a member, plus the invocations in their bodies.
         foreach (ConstructorDeclarationSyntax ctor in root.DescendantNodes().OfType<ConstructorDeclarationSyntax>())
         {
-            Bump(counts, CodeRelation.DefinedIn); // constructor IS a member
+            Bump(counts, CodeRelation.DefinesIn); // constructor IS a member
             Bump(counts, CodeRelation.MemberOf);
             // Adds the body's invocation count, for example 3 calls on a first constructor sets
             // Invokes to 3; zero still creates the key.
@@ -117,7 +117,7 @@ public static class RoslynCodeBaseline
     private static void ScanType(TypeDeclarationSyntax type, string typeName, string path, Dictionary<CodeRelation, int> counts)
     {
         // The TYPE is a member of its container (or of the namespace).
-        Bump(counts, CodeRelation.DefinedIn);
+        Bump(counts, CodeRelation.DefinesIn);
         Bump(counts, CodeRelation.MemberOf);
         // Type declaration bases: class/record : X -> Isa (interface) or Basetype (class).
         if (type is ClassDeclarationSyntax or RecordDeclarationSyntax)
@@ -138,8 +138,8 @@ public static class RoslynCodeBaseline
                     // Interface versus class is guessed from naming: "IDisposable" counts as Isa,
                     // "Item" or "I" as Basetype.
                     Bump(counts, baseName.StartsWith('I') && baseName.Length > 1 && char.IsUpper(baseName[1])
-                        ? CodeRelation.Isa
-                        : CodeRelation.Basetype);
+                        ? CodeRelation.IsA
+                        : CodeRelation.Inherits);
                 }
             }
         }
@@ -152,7 +152,7 @@ public static class RoslynCodeBaseline
             {
                 case MethodDeclarationSyntax method:
                     // The METHOD is itself a member of the type.
-                    Bump(counts, CodeRelation.DefinedIn); // method defined in type
+                    Bump(counts, CodeRelation.DefinesIn); // method defined in type
                     Bump(counts, CodeRelation.MemberOf);  // method is member of type
                     int invocations = method.DescendantNodes().OfType<InvocationExpressionSyntax>().Count();
                     // The guard avoids creating an Invokes key for methods without calls, unlike
@@ -164,13 +164,13 @@ public static class RoslynCodeBaseline
 
                     break;
                 case PropertyDeclarationSyntax property:
-                    Bump(counts, CodeRelation.DefinedIn);
+                    Bump(counts, CodeRelation.DefinesIn);
                     Bump(counts, CodeRelation.MemberOf);
                     break;
                 // A field declaration counts once, so "int a, b;" adds one DefinedIn and no
                 // MemberOf.
                 case FieldDeclarationSyntax field:
-                    Bump(counts, CodeRelation.DefinedIn);
+                    Bump(counts, CodeRelation.DefinesIn);
                     break;
             }
         }

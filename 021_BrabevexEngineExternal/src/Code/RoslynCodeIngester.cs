@@ -12,7 +12,7 @@ namespace Brabevex.Engine.External.Code;
 /// Ingests C# through the Roslyn SDK and writes its structure and dependencies as facts into the
 /// store. It records one triple per <see cref="CodeRelation"/>: defines, defined-in, calls, inherits,
 /// implements, registers, and one triple per literal <c>&lt;see cref&gt;</c> target inside the
-/// <em>summary</em> of a documentation comment (<see cref="CodeRelation.DescribedBy"/>).
+/// <em>summary</em> of a documentation comment (<see cref="CodeRelation.Documents"/>).
 /// </summary>
 /// <remarks>
 /// <para>
@@ -103,7 +103,7 @@ public static partial class RoslynCodeIngester
             foreach (var type in ns.Members.OfType<TypeDeclarationSyntax>())
             {
                 string q = $"{nsName}.{type.Identifier.Text}";
-                facts += Record(store, ctx, q, CodeRelation.InNamespace, nsName, token: type.Identifier);
+                facts += Record(store, ctx, q, CodeRelation.Namespace, nsName, token: type.Identifier);
                 facts += IngestType(store, ctx, type, q);
             }
         }
@@ -131,7 +131,7 @@ public static partial class RoslynCodeIngester
     }
 
     /// <summary>
-    /// Walks every member with a documentation comment and records one <see cref="CodeRelation.DescribedBy"/>
+    /// Walks every member with a documentation comment and records one <see cref="CodeRelation.Documents"/>
     /// triple per <c>&lt;see cref&gt;</c> in the comment, from the normalized first sentence of its
     /// <c>&lt;summary&gt;</c> to the short name of the cref target.
     /// </summary>
@@ -149,7 +149,7 @@ public static partial class RoslynCodeIngester
             // elements yields three facts from one subject.
             string concept = NormalizeSummaryConcept(summary!);
             foreach (string target in ExtractCrefs(doc))
-                facts += Record(store, ctx, concept, CodeRelation.DescribedBy, target, node: doc);
+                facts += Record(store, ctx, concept, CodeRelation.Documents, target, node: doc);
         }
         return facts;
     }
@@ -274,7 +274,7 @@ public static partial class RoslynCodeIngester
                     // The method name alone goes to defines; the extra defined-in triple below
                     // repeats the one RecordDefines already writes for the same symbol.
                     facts += RecordDefines(store, ctx, typeName, m.Identifier, m);
-                    facts += Record(store, ctx, sym, CodeRelation.DefinedIn, ctx.RelPath, token: m.Identifier);
+                    facts += Record(store, ctx, sym, CodeRelation.DefinesIn, ctx.RelPath, token: m.Identifier);
                     facts += IngestInvocations(store, ctx, sym, m);
                     break;
                 }
@@ -282,7 +282,7 @@ public static partial class RoslynCodeIngester
                 {
                     string sym = $"{typeName}.{p.Identifier.Text}";
                     facts += RecordDefines(store, ctx, typeName, p.Identifier, p);
-                    facts += Record(store, ctx, sym, CodeRelation.DefinedIn, ctx.RelPath, token: p.Identifier);
+                    facts += Record(store, ctx, sym, CodeRelation.DefinesIn, ctx.RelPath, token: p.Identifier);
                     break;
                 }
                 case FieldDeclarationSyntax f:
@@ -293,7 +293,7 @@ public static partial class RoslynCodeIngester
                     {
                         string sym = $"{typeName}.{v.Identifier.Text}";
                         facts += RecordDefines(store, ctx, typeName, v.Identifier, f);
-                        facts += Record(store, ctx, sym, CodeRelation.DefinedIn, ctx.RelPath, token: v.Identifier);
+                        facts += Record(store, ctx, sym, CodeRelation.DefinesIn, ctx.RelPath, token: v.Identifier);
                     }
                     break;
                 }
@@ -368,7 +368,7 @@ public static partial class RoslynCodeIngester
                                      SyntaxToken nameToken, SyntaxNode node)
     {
         int f = Record(store, ctx, owner, CodeRelation.Defines, nameToken.Text, token: nameToken);
-        f += Record(store, ctx, $"{owner}.{nameToken.Text}", CodeRelation.DefinedIn, ctx.RelPath,
+        f += Record(store, ctx, $"{owner}.{nameToken.Text}", CodeRelation.DefinesIn, ctx.RelPath,
                     token: nameToken);
         return f;
     }

@@ -97,7 +97,7 @@ public static class AnsweredByEdgeStatsPersistence
         var store = new AnsweredByEdgeStatsStore();
         Load(store, path);
         // Loaded stats take precedence over any edge stats already in the graph.
-        store.ApplyTo(graph, overwriteExisting: true);
+        store.ApplyTo(graph, replace: true);
     }
 
     public static void Load(QaFrameSubstrate substrate, string path)

@@ -75,10 +75,10 @@ public static class CuratedPrimerCatalog
             Fetch("https://en.wikipedia.org/wiki/Tokyo"),
             Fetch("https://en.wikipedia.org/wiki/Berlin"),
             Fetch("https://en.wikipedia.org/wiki/Rome"),
-            new PrimerStep { Action = PrimerStepAction.Converse, Prompt = "what is paris", ExpectContains = "France" },
-            new PrimerStep { Action = PrimerStepAction.Converse, Prompt = "what is tokyo", ExpectContains = "Japan" },
+            new PrimerStep { Action = PrimerStepAction.TestQuery, Prompt = "what is paris", ExpectContains = "France" },
+            new PrimerStep { Action = PrimerStepAction.TestQuery, Prompt = "what is tokyo", ExpectContains = "Japan" },
         ],
-        Verify = new PrimerVerify(minTestsPassedRatio: 0.5)
+        Verify = new PrimerVerify(MinTestsPassedRatio: 0.5)
     };
 
     private static PrimerDefinition BuildScienceBasics() => new()
@@ -97,15 +97,15 @@ public static class CuratedPrimerCatalog
             Fetch("https://en.wikipedia.org/wiki/Atom"),
             Fetch("https://en.wikipedia.org/wiki/DNA"),
             Fetch("https://en.wikipedia.org/wiki/Electricity"),
-            new PrimerStep { Action = PrimerStepAction.Converse, Prompt = "what is photosynthesis" },
-            new PrimerStep { Action = PrimerStepAction.Converse, Prompt = "what is gravity" },
+            new PrimerStep { Action = PrimerStepAction.TestQuery, Prompt = "what is photosynthesis" },
+            new PrimerStep { Action = PrimerStepAction.TestQuery, Prompt = "what is gravity" },
         ],
-        Verify = new PrimerVerify(minTestsPassedRatio: 0.5)
+        Verify = new PrimerVerify(MinTestsPassedRatio: 0.5)
     };
 
     private static PrimerStep Fetch(string url) => new()
     {
-        Action = PrimerStepAction.Fetch,
+        Action = PrimerStepAction.FetchAndIngest,
         Url = url
     };
 }

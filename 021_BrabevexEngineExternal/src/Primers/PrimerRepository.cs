@@ -186,11 +186,11 @@ public sealed class PrimerRepository
         };
 
     /// <summary>
-    /// Unknown or missing action names fall back to Consume instead of failing the whole read, and
-    /// matching ignores case, so "consume" and "Consume" are equivalent.
+    /// Unknown or missing action names fall back to FetchAndIngest instead of failing the whole read, and
+    /// matching ignores case, so "testquery" and "TestQuery" are equivalent.
     /// </summary>
     private static PrimerStepAction ParseAction(string action) =>
         Enum.TryParse<PrimerStepAction>(action, ignoreCase: true, out var a)
             ? a
-            : PrimerStepAction.Consume;
+            : PrimerStepAction.FetchAndIngest;
 }

@@ -112,8 +112,8 @@ public static class QaFrameHostBuilder
         ArgumentNullException.ThrowIfNull(language);
         var substrate = new QaFrameSubstrate(
             language,
-            inducer: null,
-            options: null,
+            isKnownWord: null,
+            induceOptions: null,
             assembleEnabled: assembleEnabled);
         // The pack is loaded even when assembleEnabled is false; the flag is handed to the
         // substrate and does not gate this step.
@@ -141,7 +141,7 @@ public static class QaFrameHostBuilder
         // (IsGraphBuilt is sentence-triggered, NOT pair-count triggered). Default (unforced)
         // rebuild — a fresh host has no ClearCachedBuildData snapshot so this is a REAL build,
         // not a warm no-op; graph IS guaranteed built after this returns.
-        substrate.RebuildGraph(force: false);
+        substrate.RebuildGraph();
         // The count is of pairs the substrate accepted, so it can be lower than the number of
         // pairs in the file.
         return accepted;

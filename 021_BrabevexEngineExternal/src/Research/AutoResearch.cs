@@ -383,10 +383,10 @@ public static class AutoResearch
             topic,
             source,
             url,
-            PageKey: PelberoUrl.CacheKeyFor(source, topic),
+            CacheKey: PelberoUrl.CacheKeyFor(source, topic),
             GapOrigin: gapOrigin,
-            DictionaryEntry: $"tier {source.Tag()} (reliability {source.Reliability()})",
-            ProbabilisticConfidence: source.Reliability() / 100.0f);
+            Reasoning: $"tier {source.Tag()} (reliability {source.Reliability()})",
+            Score: source.Reliability() / 100.0f);
         await writer.WriteAsync(new Stream.Trace(
             "try " + source.Tag() + ": " + url), ct).ConfigureAwait(false);
 

@@ -191,22 +191,20 @@ public static partial class Chat
         Brabevex.Engine.Language.ILanguage language,
         Brabevex.Engine.Research.IResearchFetcher? fetcher,
         Brabevex.Engine.Research.IMarkdownCleaner? cleaner,
-        // Ephemeral research keeps its search ledger in memory and records no
-        // stage evidence.
+        // Ephemeral research keeps its search ledger in memory.
         bool ephemeralResearch = false,
         System.Action<Brabevex.Engine.Grammar.Induction.InducedConstituentGrammar>? onConstituentGrammar = null,
         Brabevex.Engine.Substrate.SourceQualificationStore? qualification = null)
     {
-        // Each researcher gets its own fresh TripleAttrStore and MindChangeLog. Ephemeral research
-        // turns off stage evidence.
+        // Each researcher gets its own fresh TripleAttrStore and MindChangeLog.
         var ctx = new Brabevex.Engine.Ingest.ArticleIngester.ResearchContext(
             vocab, compounds, entities, articles,
             grammar,
             new Brabevex.Engine.Substrate.TripleAttrStore(),
             oracle, language, seen, strengths, quantities,
             new Brabevex.Engine.Substrate.MindChangeLog(),
-            coocc: null, buildDir: null, recordStageEvidence: !ephemeralResearch,
-            onConstituentGradesUpdated: onConstituentGrammar);
+            Windowed: null, CacheRoot: null,
+            OnConstituentGrammar: onConstituentGrammar);
         var ingester = new DefaultResearchIngester(ctx, ResearchBackend());
         // A null ledger here leaves the adapter to choose its own ledger. Only ephemeral research
         // forces the in-memory one.
@@ -223,7 +221,7 @@ public static partial class Chat
             EnvCap("BRABEVEX_RESEARCH_MAX_FETCHES"));
 
     private static Brabevex.Engine.Ingest.ExtractionBackend ResearchBackend() =>
-        Brabevex.Engine.Ingest.ExtractionBackend.Pattern;
+        Brabevex.Engine.Ingest.ExtractionBackend.Dependency;
 
     /// <summary>
     /// Unset, blank, unparsable or negative values give null, meaning no cap from that variable.
@@ -249,7 +247,7 @@ public sealed class DefaultResearchIngester : Brabevex.Engine.Research.IResearch
     public DefaultResearchIngester(
         Brabevex.Engine.Ingest.ArticleIngester.ResearchContext ctx,
         Brabevex.Engine.Ingest.ExtractionBackend backend =
-            Brabevex.Engine.Ingest.ExtractionBackend.Pattern)
+            Brabevex.Engine.Ingest.ExtractionBackend.Dependency)
     {
         System.ArgumentNullException.ThrowIfNull(ctx);
         _ctx = ctx;

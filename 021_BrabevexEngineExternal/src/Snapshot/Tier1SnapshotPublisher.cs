@@ -52,7 +52,7 @@ public sealed class Tier1SnapshotPublisher
         string version,
         bool makeActive = true,
         CancellationToken ct = default,
-        GrammarTriples.Store grammar = null,
+        Brabevex.Engine.Substrate.GrammarTriples.Store grammar = null,
         NgramOracle ngrams = null)
     {
         ArgumentNullException.ThrowIfNull(vocab);

@@ -144,16 +144,18 @@ public sealed class LeadPipeline
 
         // Continue counting against a site we'd otherwise have failed — an unresolved request
         // is noise, the 503s are the point of this histogram.
-        measurement.SiteId = site.Id;
+        measurement.SiteRuntimeId = site.RuntimeId;
+        // RecordAccess reads the site back from here.
+        context.Items[SiteLogs.HttpContextSiteKey] = site;
 
         // A managed app on a dynamic port won't serve until it has bound a port. Answer 503 with
         // a retry hint so the client retries and the page loads on the next beat. This follows
         // the site's own status: once it is serving, the 503 is gone.
-        if (site.Workload.Kind == WorkloadKind.AppService && site.Binding.DynamicPort)
+        if (site.Workload.Kind == WorkloadKind.ManagedApp)
         {
-            SiteRuntimeStatus status = _registry.StatusFor(site.Id);
-            // Any state other than Serving, including one not yet reported, gets the 503.
-            if (status.State != SiteState.Serving)
+            IReadOnlyList<SiteRuntimeStatus> statuses = _registry.StatusFor(site.Id);
+            // Any phase other than Ready on every node, including one not yet reported, gets the 503.
+            if (!statuses.Any(status => status.Phase == WorkloadPhase.Ready))
             {
                 context.Response.StatusCode = 503;
                 // A short hint (2 seconds), against 5 in WriteUnavailableAsync, because a port
@@ -164,12 +166,11 @@ public sealed class LeadPipeline
         }
 
         SitePolicy policy = EffectivePolicy(site);
-        NodeSnapshot snapshot = _registry.Snapshot();
         // Eligibility is per-site: a node that is draining or unreachable is excluded, and so is a
         // node whose heartbeat doesn't yet list this site as serving. Balancing therefore only ever
         // weighs nodes that can actually serve the request — a managed app starting on one node
         // never bounces its traffic.
-        IReadOnlyList<NodeState> eligible = snapshot.EligibleFor(site.Id);
+        IReadOnlyList<NodeState> eligible = [.. _registry.Eligible.Where(n => n.CanAcceptSite(site.Id))];
 
         // A node whose heartbeat still claims the site but whose serving bundle is older than
         // the site's active release answers visits with the old code — a deploy regression —
@@ -186,25 +187,27 @@ public sealed class LeadPipeline
             return measurement;
         }
 
-        (ForwardResult result, RequestFlags flags, NodeState servedBy) =
-            await ForwardWithRetryAsync(context, node, site, candidates, affinity, measurement.Flags).ConfigureAwait(false);
-        if (result.ResponseStarted)
+        // Set-Cookie has to go out with the member's headers, so the pin is made as the response
+        // starts, for the member that answered (the forwarder records it).
+        context.Response.OnStarting(() =>
         {
             // Pin only once the member actually answered: committing a user to a node that then
             // fails cleanly (ResponseStarted == false) would bind them to it for the cookie
             // lifetime and defeat the failover.
-            PinAffinityCookie(context, policy, servedBy.Id);
-        }
-        measurement.StatusCode = result.StatusCode;
-        measurement.RequestBytes = result.RequestBytes;
+            if (context.Response.StatusCode < 500 && context.Items[AnsweringNodeKey] is string answering)
+            {
+                PinAffinityCookie(context, policy, answering);
+            }
+            return Task.CompletedTask;
+        });
+        (ForwardResult result, RequestFlags flags, NodeState servedBy) =
+            await ForwardWithRetryAsync(context, node, site, candidates, affinity, measurement.Flags).ConfigureAwait(false);
+        // The forwarder leaves a failure unwritten; without this the client got an empty 200.
+        Elvitia.Srv.Host.Node.NodePipeline.Answer(context, result);
+        measurement.StatusCode = (ushort)result.StatusCode;
         measurement.ResponseBytes = result.ResponseBytes;
         measurement.Flags = flags;
-        measurement.NodeId = servedBy.Id;
-        // Hashes the affinity cookie the client sent. On a first visit there is none yet, so the
-        // hash is 0 even though a cookie may be set on this response.
-        measurement.AffinityHash = context.Request.Cookies.ContainsKey(CookieName(policy))
-            ? AffinityHash.HashUtf8(System.Text.Encoding.UTF8.GetBytes(context.Request.Cookies[CookieName(policy)]!))
-            : 0;
+        measurement.NodeRuntimeId = servedBy.RuntimeId;
         return measurement;
     }
 
@@ -241,7 +244,7 @@ public sealed class LeadPipeline
         {
             node.EndRequest();
         }
-        if (result.Status == ForwardStatus.Ok)
+        if (result.Status == ForwardStatus.Completed)
         {
             // Latency is recorded only for completed forwards: on a transport failure it is the
             // failure, not the node, that is timing out.
@@ -268,7 +271,7 @@ public sealed class LeadPipeline
             bool retry = retryConnect5xx && !upgradable;
             if (retry && !pinned)
             {
-                node.Health = NodeHealth.Unreachable;
+                node.Health = NodeHealth.Unhealthy;
                 // Marking the node unreachable comes before the second selection. The Id
                 // comparison still guards against a selector that returns the failed node again,
                 // which would mean repeating the same failure.
@@ -288,7 +291,7 @@ public sealed class LeadPipeline
                     {
                         alternate.EndRequest();
                     }
-                    if (second.Status == ForwardStatus.Ok)
+                    if (second.Status == ForwardStatus.Completed)
                         alternate.ObserveLatency((long)Stopwatch.GetElapsedTime(healTimestamp).TotalMicroseconds, cluster.LoadEwmaAlpha);
 
                     return (second, flags | RequestFlags.Retried, alternate);
@@ -313,9 +316,11 @@ public sealed class LeadPipeline
         if (!_selector.TrySelect(candidates, affinity.Span, site.Id, out NodeState? alternate, site.Policy.PinnedNodeId) || alternate.Id == node.Id)
         {
             await WriteUnavailableAsync(context, site).ConfigureAwait(false);
-            ForwardResult answered = held;
-            answered.StatusCode = context.Response.StatusCode;
-            answered.ResponseStarted = context.Response.HasStarted;
+            ForwardResult answered = held with
+            {
+                StatusCode = context.Response.StatusCode,
+                ResponseStarted = context.Response.HasStarted,
+            };
             return (answered, flags, node);
         }
         _logger.LogInformation("Retrying {Path} for {Slug} on node {Alternate}: {Node} has not started it yet.",
@@ -332,7 +337,7 @@ public sealed class LeadPipeline
         {
             alternate.EndRequest();
         }
-        if (second.Status == ForwardStatus.Ok)
+        if (second.Status == ForwardStatus.Completed)
             alternate.ObserveLatency((long)Stopwatch.GetElapsedTime(siteRetryTimestamp).TotalMicroseconds, cluster.LoadEwmaAlpha);
 
         // The alternate is marked too, so later visits skip both nodes that reported the site as
@@ -348,7 +353,7 @@ public sealed class LeadPipeline
     /// </summary>
     private static Task WriteUnavailableAsync(HttpContext context, Site site)
     {
-        if (site.Workload.Kind == WorkloadKind.AppService)
+        if (site.Workload.Kind == WorkloadKind.ManagedApp)
         {
             return PlatformPages.RestartingAsync(context, site);
         }
@@ -473,7 +478,7 @@ public sealed class LeadPipeline
             : $"No node is serving the active release {activeBundleId} of {site.Slug}; node {stale.Id} is answering " +
               $"from old bundle {servingBundleId}. Visitors are seeing old code.";
         _logger.LogWarning("{Message}", message);
-        _logs.Enqueue(SiteLogs.Capture(site.Id, stale.Id, LogKind.System,
+        _logs.Enqueue(SiteLogs.Capture(site.Id, stale.Id, LogKind.Platform,
             routedAway ? SiteLogLevel.Warning : SiteLogLevel.Error, "srv", message));
     }
 
@@ -522,7 +527,7 @@ public sealed class LeadPipeline
     /// </summary>
     private static ReadOnlyMemory<char> ResolveAffinityKey(HttpContext context, SitePolicy policy) => policy.Affinity switch
     {
-        SessionAffinity.SourceIp => (context.Connection.RemoteIpAddress?.ToString() ?? string.Empty).AsMemory(),
+        SessionAffinity.ClientIp => (context.Connection.RemoteIpAddress?.ToString() ?? string.Empty).AsMemory(),
         SessionAffinity.Cookie => (context.Request.Cookies[CookieName(policy)] ?? string.Empty).AsMemory(),
         _ => ReadOnlyMemory<char>.Empty,
     };

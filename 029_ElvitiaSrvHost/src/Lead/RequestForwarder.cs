@@ -61,6 +61,7 @@ public sealed class RequestForwarder(
         bool holdSiteUnavailable = false)
     {
         ArgumentNullException.ThrowIfNull(node);
+        context.Items[LeadPipeline.AnsweringNodeKey] = node.Id;
         return ForwardToAsync(context, node.Endpoint, node.Id, timeout, cancellationToken, holdSiteUnavailable);
     }
 

@@ -79,7 +79,7 @@ public static class RolloutPlanner
         ArgumentNullException.ThrowIfNull(sites);
 
         return sites
-            .Where(s => s.Phase == WorkloadPhase.Healthy)
+            .Where(s => s.Phase == WorkloadPhase.Ready)
             .Select(s => s.SiteId)
             .ToHashSet(StringComparer.Ordinal);
     }
@@ -216,7 +216,7 @@ public static class RolloutPlanner
             // All four must hold. A Failed peer still inside abortedGrace, or one silent for 15
             // seconds, never yields SwapNeverStarted and can only time out. The grace counts from
             // the start of the wait, not from the first Failed report.
-            if (alive && stillOld && peer.Health == NodeHealth.Failed && now - started > abortedGrace)
+            if (alive && stillOld && peer.Health == NodeHealth.Unhealthy && now - started > abortedGrace)
             {
                 return RejoinOutcome.SwapNeverStarted;
             }
@@ -251,7 +251,7 @@ public static class RolloutPlanner
 
             foreach (var site in sitesOn(other.Id))
             {
-                if (site.Phase == WorkloadPhase.Healthy)
+                if (site.Phase == WorkloadPhase.Ready)
                 {
                     servedElsewhere.Add(site.SiteId);
                 }
@@ -261,7 +261,7 @@ public static class RolloutPlanner
         // Pinned sites are left out whether they are covered or not, and sites on nodeId that are
         // not Healthy are never reported.
         return sitesOn(nodeId)
-            .Where(s => s.Phase == WorkloadPhase.Healthy
+            .Where(s => s.Phase == WorkloadPhase.Ready
                      && !pins.ContainsKey(s.SiteId)
                      && !servedElsewhere.Contains(s.SiteId))
             .Select(s => s.SiteId)

@@ -176,7 +176,7 @@ public sealed class UpdateRolloutService : BackgroundService
         foreach (var node in registry.Describe())
         {
             // Superseded nodes are never rolled and never block the lead.
-            if (node.Health is NodeHealth.Superseded)
+            if (node.Health is NodeHealth.Departed)
             {
                 continue;
             }
@@ -333,7 +333,7 @@ public sealed class UpdateRolloutService : BackgroundService
         }
 
         // A solo lead has no node to decline the release, so it stays out of this rollout.
-        if (options.Role is NodeRole.Both)
+        if (options.Role is NodeRole.Solo)
         {
             return;
         }

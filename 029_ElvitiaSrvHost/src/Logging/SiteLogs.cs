@@ -1,4 +1,5 @@
 using Elvitia.Srv.Abstractions.Admin;
+using LogLevel = Elvitia.Srv.Abstractions.Admin.LogLevel;
 
 namespace Elvitia.Srv.Host.Logging;
 
@@ -107,13 +108,12 @@ internal static class SiteLogs
     {
         LogKind.Stdout => "stdout",
         LogKind.Stderr => "stderr",
-        LogKind.Console => "console",
         LogKind.Access => "access",
         _ => "platform",
     };
 
     /// <summary>
-    /// "console" itself falls through to the default arm, which yields Console.
+    /// "console" itself falls through to the default arm, which yields Stdout.
     /// </summary>
     private static LogKind KindForSource(string? source) => source?.Trim().ToLowerInvariant() switch
     {
@@ -121,6 +121,6 @@ internal static class SiteLogs
         "stderr" => LogKind.Stderr,
         "access" => LogKind.Access,
         "platform" => LogKind.Platform,
-        _ => LogKind.Console,
+        _ => LogKind.Stdout,
     };
 }

@@ -87,7 +87,7 @@ public static class AlnoVioLinkEnv
         foreach (var id in workload.LinkedAlnoVioSiteIds)
         {
             var site = Find(sites, id);
-            if (site is null || site.Workload.Kind != WorkloadKind.AlnoVioSite) continue;
+            if (site is null || site.Workload.Kind != WorkloadKind.AlnoVio) continue;
             var url = Resolve(site, origins, nodes, thisNodeId);
             if (url is null) continue;
             // Slugs that differ only by case, '-' or '.' map to the same key, so a later link

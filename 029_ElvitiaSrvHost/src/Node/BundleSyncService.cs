@@ -39,7 +39,7 @@ public sealed class BundleSyncService : BackgroundService
         // Each applied snapshot also starts a sync at once, without waiting for the 30-second
         // poll. The task is discarded, so SyncSafelyAsync must log its own failures. The gate
         // stops it overlapping a polled pass.
-        _runtime.SnapshotApplied += _ => _ = SyncSafelyAsync(stoppingToken);
+        _runtime.SnapshotApplied += applied => _ = SyncSafelyAsync(stoppingToken);
         while (!stoppingToken.IsCancellationRequested)
         {
             await SyncSafelyAsync(stoppingToken).ConfigureAwait(false);

@@ -323,15 +323,14 @@ public sealed class NodeAgentService : BackgroundService
                     jf.RequestFlush();
                     break;
 
-                case NodeCommandKind.ApplyVersion when command.Version is not null:
+                case NodeCommandKind.ApplyUpdate when command.Version is not null:
                     await ApplyUpdateAsync(command.Version, cancellationToken).ConfigureAwait(false);
                     break;
 
                 // Known kinds that need no action on this node.
-                case NodeCommandKind.Ping:
                 case NodeCommandKind.StopSite:
                 case NodeCommandKind.StartSite:
-                case NodeCommandKind.ReloadConfig:
+                case NodeCommandKind.RefreshConfig:
                     break;
 
                 default:

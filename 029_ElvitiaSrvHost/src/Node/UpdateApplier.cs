@@ -163,7 +163,7 @@ public sealed class UpdateApplier : IUpdateApplier
             var restart = Environment.GetCommandLineArgs().Skip(1).ToArray();
             // Only the AlnoVio sites that are actually running count.
             var drain = _ddbSites?.DescribeAll()
-                .Where(s => s.Phase == WorkloadPhase.Running)
+                .Where(s => s.Phase == WorkloadPhase.Ready)
                 .Select(s => s.SiteId);
             var refreshDdbBinaries = DdbBinaryRefresh.Prepare(
                 installed, staging, StagingRoot, version, _logger, drain);

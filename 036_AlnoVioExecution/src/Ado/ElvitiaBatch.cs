@@ -161,7 +161,7 @@ public sealed class ElvitiaBatch : DbBatch
 
             // Detached before the next Execute can reuse the engine's pooled result, which all
             // entries in the list would otherwise share.
-            var result = engine.Execute(command.CommandText, transaction).DetachIfPooled();
+            var result = engine.Execute(command.CommandText, transaction, null, null, this.Connection!.Principal).DetachIfPooled();
             results.Add(result);
             // Set only after a successful execution. A throwing statement keeps its previous
             // Affected value.

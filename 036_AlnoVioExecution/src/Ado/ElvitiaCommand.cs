@@ -70,7 +70,7 @@ public sealed class ElvitiaCommand : DbCommand
         // timeout.
         if (database.HandlesItself(CommandText))
         {
-            var handled = database.Execute(CommandText);
+            var handled = database.Engine.RunAs(connection.Principal, () => database.Execute(CommandText));
             return handled.Rows.Count == 0 || handled.Columns.Count == 0 ? null : BoxScalar(handled[0, 0]);
         }
 
@@ -83,13 +83,13 @@ public sealed class ElvitiaCommand : DbCommand
         {
             // The scalar joins the connection transaction, so the command timeout and Cancel
             // interrupt that transaction's statement.
-            value = Bounded(ambient.Inner, () => database.Engine.ExecuteScalar(CommandText, ambient.Inner, parameters, declared));
+            value = Bounded(ambient.Inner, () => database.Engine.ExecuteScalar(CommandText, ambient.Inner, parameters, declared, connection.Principal));
         }
         else
         {
             // This read-only transaction is disposed on leaving the block and is never committed.
             using var scoped = database.BeginTransaction(readOnly: true);
-            value = Bounded(scoped, () => database.Engine.ExecuteScalar(CommandText, scoped, parameters, declared));
+            value = Bounded(scoped, () => database.Engine.ExecuteScalar(CommandText, scoped, parameters, declared, connection.Principal));
         }
 
         // Null means the engine produced no value. BoxScalar maps any type code it does not list
@@ -176,7 +176,7 @@ public sealed class ElvitiaCommand : DbCommand
                 throw new NotSupportedException(
                     "a schema or transaction statement takes no parameters: it names objects, and an object's name is part of the statement rather than a value supplied to it");
 
-            return database.Execute(CommandText);
+            return database.Engine.RunAs(connection.Principal, () => database.Execute(CommandText));
         }
 
         var ambient = connection.LocalTransaction;

@@ -14,21 +14,21 @@ internal static class UdfTypeMapper
     {
         SqlTypeKind kind = type.Kind switch
         {
-            UdfTypeKind.Integer => SqlTypeKind.Integer,
-            UdfTypeKind.BigInt => SqlTypeKind.BigInt,
-            UdfTypeKind.Double => SqlTypeKind.Double,
-            UdfTypeKind.Decimal => SqlTypeKind.Decimal,
-            UdfTypeKind.Char => SqlTypeKind.Char,
-            UdfTypeKind.VarChar => SqlTypeKind.VarChar,
             UdfTypeKind.Boolean => SqlTypeKind.Boolean,
-            UdfTypeKind.Date => SqlTypeKind.Date,
-            UdfTypeKind.DateTime => SqlTypeKind.DateTime,
+            UdfTypeKind.Integer => SqlTypeKind.Integer,
+            UdfTypeKind.Float => SqlTypeKind.Float,
+            UdfTypeKind.Decimal => SqlTypeKind.Decimal,
+            UdfTypeKind.String => SqlTypeKind.String,
+            UdfTypeKind.Binary => SqlTypeKind.Binary,
+            UdfTypeKind.Guid => SqlTypeKind.Guid,
+            UdfTypeKind.DateTimeOffset => SqlTypeKind.DateTimeOffset,
+            UdfTypeKind.Json => SqlTypeKind.Json,
             _ => throw new NotSupportedException($"UDF type kind '{type.Kind}' is not mapped"),
         };
 
-        // Only Char and VarChar carry a length, and MaxLength is passed through as-is, including
+        // Only String and Binary carry a length, and MaxLength is passed through as-is, including
         // -1. Other kinds get length 0.
-        bool sized = type.Kind is UdfTypeKind.Char or UdfTypeKind.VarChar;
+        bool sized = type.Kind is UdfTypeKind.String or UdfTypeKind.Binary;
         int length = sized
             ? (type.MaxLength == -1 ? -1 : type.MaxLength)
             : 0;

@@ -14,4 +14,10 @@ public abstract record FetchError
     {
         public override string Message => $"{Source} has no page for \"{Topic}\"";
     }
+
+    /// <summary>The source could not be asked (no token, transport failure, error status).</summary>
+    public sealed record Failed(SourceKind Source, string Topic, string Reason) : FetchError
+    {
+        public override string Message => $"{Source} fetch for \"{Topic}\" failed: {Reason}";
+    }
 }

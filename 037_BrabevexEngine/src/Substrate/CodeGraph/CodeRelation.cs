@@ -2,12 +2,12 @@ using Brabevex.Engine.Reason.Understanding;
 
 namespace Brabevex.Engine.Substrate.CodeGraph;
 
-/// <summary>The eleven first-class Code.* relations (overview.md §4.2.2.2).</summary>
+/// <summary>The twelve first-class Code.* relations (overview.md §4.2.2.2).</summary>
 public enum CodeRelation : byte
 {
     /// <summary>
-    /// Eleven members, 0..10, matching the summary's count; a twelfth relation must update it and
-    /// take value 11.
+    /// Twelve members, 0..11, matching the summary's count; a thirteenth relation must update it and
+    /// take value 12.
     /// </summary>
     Defines = 0,
     DefinesIn = 1,
@@ -20,4 +20,5 @@ public enum CodeRelation : byte
     IsA = 8,
     Invokes = 9,
     Documents = 10,
+    MemberOf = 11,
 }

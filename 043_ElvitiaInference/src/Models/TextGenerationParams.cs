@@ -1,0 +1,6 @@
+namespace Elvitia.Inference.Models;
+
+/// <summary>Generation settings passed with each chat turn.</summary>
+public sealed class TextGenerationParams
+{
+}

@@ -1,0 +1,40 @@
+using Brabevex.Engine.External.Research;
+using Brabevex.Engine.Ingest;
+using Brabevex.Engine.Language.English;
+using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Tracing;
+
+namespace Brabevex.Tests.External;
+
+public class AutoResearchTests
+{
+    [Fact]
+    public void Adapter_IngestsTheHitsOfAFrozenPelberoAnswer()
+    {
+        var dir = Directory.CreateTempSubdirectory("research").FullName;
+        var corpus = Path.Combine(dir, "corpus");
+        Directory.CreateDirectory(FrozenCorpusFetcher.FetchDir(corpus));
+        // The tier searches by the query shaped from the gap, and the frozen page is filed under its key.
+        var query = Brabevex.Engine.Research.ResearchQueryShaper.Primary("ferret", "what is a ferret");
+        var key = PelberoUrl.CacheKeyFor(SourceKind.WikipediaKnowledgeBase, query);
+        var envelope = System.Text.Json.JsonSerializer.Serialize(new
+        {
+            results = new[] { new { url = "https://en.wikipedia.org/wiki/Ferret", title = "Ferret", markdown = File.ReadAllText("External/ferret-article.md") } },
+        });
+        File.WriteAllText(Path.Combine(FrozenCorpusFetcher.FetchDir(corpus), FrozenCorpusFetcher.FileNameFor(key) + ".body"), envelope);
+
+        var tier2 = LocalTier2.Open(Path.Combine(dir, "brain"));
+        var language = new English();
+        var ingester = new DefaultResearchIngester(new ArticleIngester.ResearchContext(
+            tier2.Vocab, tier2.Compounds, tier2.Entities, tier2.Articles, tier2.Grammar, new TripleAttrStore(),
+            tier2.Ngrams, language, CacheRoot: Path.Combine(dir, "cache")));
+        var adapter = new AutoResearchAdapter(new FrozenCorpusFetcher(corpus), null, ingester,
+            SearchLedger.InMemory(), null, language);
+
+        int added = adapter.Research("ferret", "what is a ferret", Tracer.Null());
+
+        Assert.True(added > 0);
+        Assert.Equal(added, tier2.Grammar.Count);
+        Assert.Single(tier2.Articles.All);
+    }
+}

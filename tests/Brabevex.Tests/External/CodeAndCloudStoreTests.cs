@@ -1,0 +1,58 @@
+using Brabevex.Engine.External.CloudTier2;
+using Brabevex.Engine.External.Code;
+using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.CodeGraph;
+using Brabevex.Engine.Tokens;
+
+namespace Brabevex.Tests.External;
+
+public class CodeAndCloudStoreTests
+{
+    [Fact]
+    public void IngestDirectory_RecordsFacts_AndSkipsAnUnchangedFile()
+    {
+        var dir = Directory.CreateTempSubdirectory("code").FullName;
+        File.WriteAllText(Path.Combine(dir, "Greeter.cs"), """
+            namespace Demo;
+            public class Greeter : IGreeter
+            {
+                public string Greet() => Format("hi");
+            }
+            """);
+        var store = new Store();
+
+        var first = RoslynCodeIngester.IngestDirectory(store, dir);
+        var second = RoslynCodeIngester.IngestDirectory(store, dir);
+
+        Assert.Equal((1, 1), (first.FilesScanned, first.FilesUpdated));
+        Assert.True(first.FactsRecorded > 0);
+        Assert.Equal((1, 0, 0), (second.FilesScanned, second.FilesUpdated, second.FactsRecorded));
+        var greet = Assert.Single(store.Query("Demo.Greeter.Greet", CodeRelation.Calls));
+        Assert.Equal(("Format", "Greeter.cs", 4), (greet.Object, greet.SourceFile, greet.StartLine));
+        Assert.Contains(store.Query("Demo.Greeter"), f => f.Relation == CodeRelation.Implements && f.Object == "IGreeter");
+    }
+
+    [Fact]
+    public async Task LocalFileBackend_StoresABrain_ReopensIt_AndRefusesAStaleWrite()
+    {
+        var backend = new LocalFileCloudTier2Backend(Directory.CreateTempSubdirectory("tier2c").FullName);
+        var key = new byte[32];
+        key[0] = 7;
+
+        await using (var store = await EncryptedCloudTier2Store.OpenAsync(backend, "acct", key))
+            store.AddArticle(NewArticle(1, store.Vocab.Intern("ferret")));
+
+        var a = await EncryptedCloudTier2Store.OpenAsync(backend, "acct", key);
+        var b = await EncryptedCloudTier2Store.OpenAsync(backend, "acct", key);
+        Assert.True(a.Vocab.TryGetId("ferret", out _));
+        Assert.Single(a.Articles.All);
+
+        a.AddArticle(NewArticle(2, 0));
+        await a.FlushAsync();
+        b.AddArticle(NewArticle(3, 0));
+        await Assert.ThrowsAsync<Tier2ConcurrencyException>(() => b.FlushAsync());
+    }
+
+    private static Article NewArticle(uint id, uint subject) =>
+        new() { Id = id, Source = $"https://example.org/{id}", Subject = TokenId.From(subject) };
+}

@@ -1,0 +1,100 @@
+extern alias srvd;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using srvd::Elvitia.Srv.Host;
+using Microsoft.Extensions.Hosting;
+
+namespace Srv.Tests.Host;
+
+// srvd (029) started in-process through its own Main, on loopback ports with a temp state dir.
+public class SrvdHostTests
+{
+    private static readonly System.Reflection.MethodInfo Main = typeof(SrvOptions).Assembly.EntryPoint!;
+
+    [Fact]
+    public async Task Solo_serves_a_static_bundle_from_state_and_creates_the_join_token()
+    {
+        var state = Directory.CreateTempSubdirectory("srvd-").FullName;
+        Directory.CreateDirectory(Path.Combine(state, "bundles", "b1"));
+        File.WriteAllText(Path.Combine(state, "bundles", "b1", "index.html"), "<h1>hello a.test</h1>");
+        File.WriteAllText(Path.Combine(state, "sites.json"), """
+            {"version":1,"issuedUtc":"2026-01-01T00:00:00Z","sites":[
+              {"id":"s1","name":"A","slug":"a","desiredState":"Running","bindings":[{"host":"a.test"}],
+               "workload":{"kind":"static","bundleId":"b1","bundleHash":"unverified"}}]}
+            """);
+        int http = FreePort(), control = FreePort(), node = FreePort();
+
+        var (run, host) = await StartAsync(state, "--role", "solo", "--state", state, "--bind", "127.0.0.1",
+            "--http-port", $"{http}", "--https-port", "0", "--control-port", $"{control}", "--node-port", $"{node}");
+        try
+        {
+            using var client = new HttpClient();
+            string? body = null;
+            for (var i = 0; i < 60 && body is null; i++)
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{http}/");
+                request.Headers.Host = "a.test";
+                try
+                {
+                    using var response = await client.SendAsync(request);
+                    if (response.StatusCode == HttpStatusCode.OK) body = await response.Content.ReadAsStringAsync();
+                }
+                catch (HttpRequestException) { }
+                if (body is null) await Task.Delay(250);
+            }
+            Assert.Equal("<h1>hello a.test</h1>", body);
+
+            using var unknown = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{http}/");
+            unknown.Headers.Host = "nobody.test";
+            Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(unknown)).StatusCode);
+
+            // A solo host is its own lead: the join token is generated in the file the setup form uses.
+            Assert.False(string.IsNullOrWhiteSpace(File.ReadAllText(Path.Combine(state, "join-token"))));
+        }
+        finally
+        {
+            await host.StopAsync();
+            Assert.Equal(0, await run);
+        }
+    }
+
+    [Fact]
+    public void An_unknown_option_exits_2_before_anything_starts()
+    {
+        Assert.Equal(2, (int)Main.Invoke(null, [new[] { "--bogus", "x" }])!);
+    }
+
+    private static async Task<(Task<int> Run, IHost Host)> StartAsync(string state, params string[] args)
+    {
+        var built = new TaskCompletionSource<IHost>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
+        {
+            if (listener.Name == "Microsoft.Extensions.Hosting")
+                listener.Subscribe(new Observer<KeyValuePair<string, object?>>(e =>
+                {
+                    // Other tests build hosts too: take the one holding this state directory.
+                    if (e.Key == "HostBuilt" && e.Value is IHost h
+                        && (h.Services.GetService(typeof(SrvOptions)) as SrvOptions)?.StateDirectory == state)
+                        built.TrySetResult(h);
+                }));
+        }));
+        var run = Task.Run(() => (int)Main.Invoke(null, [args])!);
+        var host = await built.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        return (run, host);
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private sealed class Observer<T>(Action<T> next) : IObserver<T>
+    {
+        public void OnNext(T value) => next(value);
+        public void OnError(Exception error) { }
+        public void OnCompleted() { }
+    }
+}
