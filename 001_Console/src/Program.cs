@@ -138,6 +138,7 @@ public class Program
 
             // This is a second instance, separate from updateSvc above. Both share the same
             // settingsSvc.
+            builder.Services.AddSingleton<ISettingsService>(settingsSvc);
             builder.Services.AddSingleton<IUpdateService>(new VelopackUpdateService(settingsSvc));
             builder.Services.AddHostedService<HeartbeatBackgroundService>();
 

@@ -77,7 +77,7 @@ internal static class AdminPages
                 // so sign-in also works over plain HTTP. Lax still sends the cookie on the
                 // top-level redirect to /admin. The seven-day MaxAge covers only the cookie's
                 // life.
-                context.Response.Cookies.Append("dmail_token", value, new CookieOptions
+                context.Response.Cookies.Append(MailApplication.SessionCookieName, value, new CookieOptions
                 {
                     HttpOnly = true,
                     Secure = context.Request.IsHttps,
@@ -97,7 +97,7 @@ internal static class AdminPages
 
         app.MapPost("/admin/logout", (HttpContext context) =>
         {
-            context.Response.Cookies.Delete("dmail_token");
+            context.Response.Cookies.Delete(MailApplication.SessionCookieName);
             return Results.Redirect("/admin");
         }).DisableAntiforgery();
 

@@ -220,7 +220,7 @@ public static class MailApi
         {
             // Callers with read access may read; only callers who can manage the mailbox may
             // change things above.
-            if (!MailConsole.CanManageMailbox(store, context, id) && MaxAccess(store, context, id) < MailboxAccess.Read)
+            if (!MailConsole.CanManageMailbox(store, context, id) && MaxAccess(store, context, id) < MailboxAccess.Reader)
             {
                 return Problem(context, StatusCodes.Status403Forbidden, "forbidden", "Owner or admin required.");
             }
@@ -803,7 +803,8 @@ public static class MailApi
             }
             // At most 200 changes per call, starting after the given cursor. A missing cursor
             // means 0.
-            var rows = MailboxMail.Delta(store.Database, mailboxId, cursor ?? 0, 200);
+            IReadOnlyList<(string Resource, string ResourceId, string Op, long Seq)> rows =
+                MailboxMail.Delta(store.Database, mailboxId, cursor ?? 0, 200);
             var items = rows.Select(i => new DeltaItemDto
             {
                 Resource = i.Resource,
@@ -1323,7 +1324,7 @@ public static class MailApi
     /// <summary>The attachments of one of a mailbox's messages, on either surface.</summary>
     private static void MapAttachments(WebApplication app, MailboxStore store, string prefix, bool personal)
     {
-        app.MapGet(prefix + "/attachments", (HttpContext context, string mailboxId, string id) =>
+        app.MapGet(prefix + "/attachments", (HttpContext context, string? mailboxId, string id) =>
         {
             // write: false asks only for read access on the shared surface.
             if (ResolveWriteMailbox(store, context, personal, mailboxId, write: false, out var mid, out var error))
@@ -1341,7 +1342,7 @@ public static class MailApi
             }
         });
 
-        app.MapGet(prefix + "/attachments/{aid}", (HttpContext context, string mailboxId, string id, string aid) =>
+        app.MapGet(prefix + "/attachments/{aid}", (HttpContext context, string? mailboxId, string id, string aid) =>
         {
             if (ResolveWriteMailbox(store, context, personal, mailboxId, write: false, out var mid, out var error))
             {
@@ -1360,7 +1361,7 @@ public static class MailApi
             }
         });
 
-        app.MapGet(prefix + "/attachments/{aid}/content", (HttpContext context, string mailboxId, string id, string aid) =>
+        app.MapGet(prefix + "/attachments/{aid}/content", (HttpContext context, string? mailboxId, string id, string aid) =>
         {
             if (ResolveWriteMailbox(store, context, personal, mailboxId, write: false, out var mid, out var error))
             {
@@ -1378,7 +1379,7 @@ public static class MailApi
             }
         });
 
-        app.MapPost(prefix + "/attachments", (HttpContext context, string mailboxId, string id, AddAttachmentRequest body) =>
+        app.MapPost(prefix + "/attachments", (HttpContext context, string? mailboxId, string id, AddAttachmentRequest body) =>
         {
             // Adding and removing attachments need write access. Reading needs read access.
             if (ResolveWriteMailbox(store, context, personal, mailboxId, write: true, out var mid, out var error))
@@ -1415,7 +1416,7 @@ public static class MailApi
             }
         });
 
-        app.MapDelete(prefix + "/attachments/{aid}", (HttpContext context, string mailboxId, string id, string aid) =>
+        app.MapDelete(prefix + "/attachments/{aid}", (HttpContext context, string? mailboxId, string id, string aid) =>
         {
             if (ResolveWriteMailbox(store, context, personal, mailboxId, write: true, out var mid, out var error))
             {
@@ -1438,7 +1439,7 @@ public static class MailApi
     }
 
     /// <summary>Resolves the mailbox an attachment route addresses, for reading or for changing.</summary>
-    private static bool ResolveWriteMailbox(MailboxStore store, HttpContext context, bool personal, string mailboxId, bool write, out string? mid, out IResult? error)
+    private static bool ResolveWriteMailbox(MailboxStore store, HttpContext context, bool personal, string? mailboxId, bool write, out string? mid, out IResult? error)
     {
         mid = null;
         error = null;
@@ -1448,7 +1449,7 @@ public static class MailApi
         {
             return RequireMailbox(store, context, out mid, out _, out error);
         }
-        if (OpenMailbox(store, context, mailboxId, write, send: false, out _, out error))
+        if (OpenMailbox(store, context, mailboxId!, write, send: false, out _, out error))
         {
             return true;
         }
@@ -1609,7 +1610,7 @@ public static class MailApi
 
     private static void MapOneRsvp(WebApplication app, MailboxStore store, string path, bool personal, string partstat)
     {
-        app.MapPost(path, (HttpContext context, string mailboxId, string id) =>
+        app.MapPost(path, (HttpContext context, string? mailboxId, string id) =>
         {
             string? from;
             if (personal)
@@ -1621,7 +1622,7 @@ public static class MailApi
                     return error!;
                 }
             }
-            else if (OpenMailbox(store, context, mailboxId, write: true, send: true, out from, out var error))
+            else if (OpenMailbox(store, context, mailboxId!, write: true, send: true, out from, out var error))
             {
                 return error!;
             }
@@ -1629,8 +1630,8 @@ public static class MailApi
             {
                 // The sender is only passed on the shared surface. On the personal surface the
                 // caller is the mailbox.
-                var ev = MailboxCalendar.Rsvp(store.Database, mailboxId, id, from!, partstat, DateTimeOffset.UtcNow,
-                    sender: personal ? null : ActorPersonalAddress(store, context));
+                var ev = MailboxCalendar.Rsvp(store.Database, mailboxId!, id, from!, partstat, DateTimeOffset.UtcNow,
+                    senderAddress: personal ? null : ActorPersonalAddress(store, context));
                 return Results.Json(ToEventDto(store, ev), MailJsonContext.Default.CalendarEventDto,
                     statusCode: StatusCodes.Status202Accepted);
             }
@@ -1676,7 +1677,8 @@ public static class MailApi
                     body.ToRecipients is null ? MailboxMail.Recipients(store.Database, id, "to") : MapRecipients(body.ToRecipients),
                     body.CcRecipients is null ? MailboxMail.Recipients(store.Database, id, "cc") : MapRecipients(body.CcRecipients),
                     body.BccRecipients is null ? MailboxMail.Recipients(store.Database, id, "bcc") : MapRecipients(body.BccRecipients),
-                    current.InternetMessageId);
+                    current.InternetMessageId,
+                    null);
             }
 
             var updated = MailboxMail.Patch(store.Database, mailboxId, id, body.IsRead, body.IsFlagged, replacement, DateTimeOffset.UtcNow);
@@ -1734,7 +1736,9 @@ public static class MailApi
             isHtml ? body.Body?.Content : null,
             MapRecipients(body.ToRecipients),
             MapRecipients(body.CcRecipients),
-            MapRecipients(body.BccRecipients));
+            MapRecipients(body.BccRecipients),
+            null!,
+            null);
     }
 
     private static IReadOnlyList<MailAddress> MapRecipients(IReadOnlyList<RecipientDto>? list)
@@ -1763,7 +1767,7 @@ public static class MailApi
                 .Select(a => new RecipientDto { Address = a.Address, Name = a.Name }).ToList(),
             ReceivedDateTime = message.ReceivedUtc,
             SentDateTime = message.DateUtc,
-            IsRead = flags.HasFlag(MessageFlags.Read),
+            IsRead = flags.HasFlag(MessageFlags.Seen),
             IsDraft = flags.HasFlag(MessageFlags.Draft),
             HasAttachments = message.HasAttachments != 0,
             Importance = message.Importance switch
@@ -1907,7 +1911,7 @@ public static class MailApi
     }
 
     /// <summary>The address, kind, and principal of a mailbox.</summary>
-    private static MailboxProfile ReadMailbox(MailboxStore store, string id)
+    internal static MailboxProfile ReadMailbox(MailboxStore store, string id)
     {
         var rows = MailSql.Query(store.Database,
             "SELECT id, local_part, domain, display_name, kind, principal, disabled FROM mailboxes WHERE id = @id",

@@ -427,7 +427,7 @@ internal static class MailConsole
         // one global sort like the admin query.
         foreach (var d in owned)
         {
-            var scoped = store.Database.Query(
+            var scoped = MailSql.Query(store.Database,
                 "SELECT id FROM mailboxes WHERE domain = @d ORDER BY local_part",
                 MailSql.P(("@d", MailSql.Str(d.Domain))));
             ids.AddRange(scoped.Rows.Select(r => r[0].AsString));
@@ -437,7 +437,7 @@ internal static class MailConsole
 
     public static string? DomainOf(MailboxStore store, string mailboxId)
     {
-        var result = store.Database.Query(
+        var result = MailSql.Query(store.Database,
             "SELECT domain FROM mailboxes WHERE id = @id",
             MailSql.P(("@id", MailSql.Str(mailboxId))));
         // Null means no such mailbox, and callers treat it as a refusal.

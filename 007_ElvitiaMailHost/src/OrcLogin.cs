@@ -1,4 +1,4 @@
-using Elvitia.Protos.V1.AuthProto;
+using Elvitia.Protos.V1;
 using Elvitia.SDK.Clients.V1.Orc;
 using Elvitia.SDK.Interfaces.Authentication;
 using Elvitia.SDK.Models;

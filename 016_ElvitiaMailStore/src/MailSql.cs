@@ -79,7 +79,7 @@ public static class MailSql
         return v.TypeCode switch
         {
             ElvitiaTypeCode.Int64 => v.AsInt64,
-            ElvitiaTypeCode.String
+            ElvitiaTypeCode.Utf8
                 when long.TryParse(v.AsString,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out long parsed) => parsed,

@@ -72,7 +72,7 @@ public static class MailboxCalendar
             {
                 OutboundMessage invite = new(summary ?? "Invitation", ics, null,
                     new[] { new MailAddress(att.Address, att.DisplayName) }, [], [], null, now);
-                MailboxMail.Send(db, mailboxId, mailboxAddress, invite, now, submitNow: true,
+                MailboxMail.Send(db, mailboxId, mailboxAddress, invite, now, saveToSentItems: true,
                     senderAddress: senderAddress);
             }
         }
@@ -103,7 +103,7 @@ public static class MailboxCalendar
             {
                 OutboundMessage u = new(next.Summary ?? "Updated invitation", ics, null,
                     new[] { new MailAddress(a.Address, a.DisplayName) }, [], [], null, now);
-                MailboxMail.Send(db, mailboxId, mailboxAddress, u, now, submitNow: true,
+                MailboxMail.Send(db, mailboxId, mailboxAddress, u, now, saveToSentItems: true,
                     senderAddress: senderAddress);
             }
         }
@@ -125,7 +125,7 @@ public static class MailboxCalendar
             {
                 OutboundMessage c = new("Cancelled: " + (cur.Summary ?? "event"), ics, null,
                     new[] { new MailAddress(a.Address, a.DisplayName) }, [], [], null, now);
-                MailboxMail.Send(db, mailboxId, mailboxAddress, c, now, submitNow: true,
+                MailboxMail.Send(db, mailboxId, mailboxAddress, c, now, saveToSentItems: true,
                     senderAddress: senderAddress);
             }
         }
@@ -189,7 +189,7 @@ public static class MailboxCalendar
         string subject = string.IsNullOrWhiteSpace(cur.Summary) ? verb : verb + ": " + cur.Summary;
         OutboundMessage reply = new(subject, ics, null,
             new[] { new MailAddress(cur.OrganizerAddress!, null) }, [], [], null, now);
-        MailboxMail.Send(db, mailboxId, mailboxAddress, reply, now, submitNow: true,
+        MailboxMail.Send(db, mailboxId, mailboxAddress, reply, now, saveToSentItems: true,
             senderAddress: senderAddress);
         return Get(db, mailboxId, eventId)!;
     }

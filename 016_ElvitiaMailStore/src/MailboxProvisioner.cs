@@ -32,7 +32,7 @@ public static class MailboxProvisioner
         // An alias with the same address as this primary would be dead mail
         // at creation; the admin creating the mailbox is the one who hears it.
         MailboxAliases.RefuseOccupied(db, localPart.Trim().ToLowerInvariant()
-            + "@" + domain.Trim().ToLowerInvariant());
+            + "@" + domain.Trim().ToLowerInvariant(), exceptMailboxId: null);
 
         // One principal — one personal box. Binding the account to a second
         // address would split its mail in two.
@@ -118,7 +118,7 @@ public static class MailboxProvisioner
         }
 
         MailboxAliases.RefuseOccupied(db, localPart.Trim().ToLowerInvariant()
-            + "@" + domain.Trim().ToLowerInvariant());
+            + "@" + domain.Trim().ToLowerInvariant(), exceptMailboxId: null);
 
         var id = Guid.NewGuid().ToString();
         var utc = now.UtcDateTime.ToString("o");

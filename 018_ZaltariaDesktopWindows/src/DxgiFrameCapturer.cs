@@ -196,7 +196,7 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
                     // First failed acquire in window mode before any keyframe falls back to one
                     // still capture of the crop; _sentStill makes this happen at most once per
                     // capturer, later failures go cursor-only.
-                    if (_needKey && !_sentStill) { _sentStill = true; return WindowsDisplayDesktop.CaptureKeyframe(sessionId, layout, new DisplayInfo(Sid, still, still, 96, 96, 1, "", false), _maxEdge, seq, false, true); }
+                    if (_needKey && !_sentStill) { _sentStill = true; return WindowsDisplayDesktop.CaptureKeyframe(sessionId, layout, new DisplayInfo(Sid, still, still, 96, 96, 1, "", false, "", 0), _maxEdge, seq, false, true); }
                     return CursorOnly(sessionId, layout, seq);
                 }
                 // No new frame since last time — cursor-only unless a keyframe is owed.
@@ -240,7 +240,7 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
                 if (!_needKey && dirty.Count == 0) return CursorOnly(sessionId, layout, seq);
                 if (!TryCopyForEncode(tex, tex.Description, out var encW, out var encH))
                     return CursorOnly(sessionId, layout, seq);
-                var map = _context.Map(_staging!, 0, MapMode.Read, MapFlags.None);
+                var map = _context.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                 try
                 {
                     using var bmp = CopyMapped(map, encW, encH);
@@ -409,9 +409,9 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
             ScaleY = DesktopClickMapper.CanvasScale(physH, whole.H);
             NoteEncode($"crop {whole.W}x{whole.H} jpeg={whole.Jpeg.Length} src={src.Width}x{src.Height} max={_maxEdge}");
             return new ZaltariaMediaMessage(sessionId, Sid, layout.LayoutGeneration, seq,
-                DesktopMediaKind.Stream,
+                DesktopMediaKind.Keyframe, layout,
                 Rects: [ new MediaRect(1, 0, 0, whole.W, whole.H, "image/jpeg", ScaleX, ScaleY, physW, physH, whole.Jpeg) ],
-                Cursor: ReadCursor());
+                MoveRects: [], Cursor: ReadCursor(), Protected: false, Codec: DesktopCodec.Jpeg);
         }
         ScaleX = DesktopClickMapper.CanvasScale(physW, bmp.Width);
         ScaleY = DesktopClickMapper.CanvasScale(physH, bmp.Height);
@@ -432,9 +432,9 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
             _needKey = false;
             var jpeg = JpegBoundedEncoder.EncodeQuality(bmp);
             return new ZaltariaMediaMessage(sessionId, Sid, layout.LayoutGeneration, seq,
-                DesktopMediaKind.Stream,
+                DesktopMediaKind.Keyframe, layout,
                 Rects: [ new MediaRect(1, 0, 0, bmp.Width, bmp.Height, "image/jpeg", ScaleX, ScaleY, physW, physH, jpeg) ],
-                Cursor: ReadCursor());
+                MoveRects: [], Cursor: ReadCursor(), Protected: false, Codec: DesktopCodec.Jpeg);
         }
 
         // Hybrid: one potentially-larger bounding crop, but never a whole-desktop key frame
@@ -457,7 +457,7 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
                 "image/jpeg", ScaleX, ScaleY, physW, physH, jpeg));
         }
         if (rects.Count == 0) return CursorOnly(sessionId, layout, seq);
-        return new ZaltariaMediaMessage(sessionId, Sid, layout.LayoutGeneration, seq, DesktopMediaKind.Delta, Rects: rects, Cursor: ReadCursor());
+        return new ZaltariaMediaMessage(sessionId, Sid, layout.LayoutGeneration, seq, DesktopMediaKind.Dirty, layout, rects, [], ReadCursor(), false, DesktopCodec.Jpeg);
         }
         finally
         {
@@ -634,7 +634,7 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
         // copy stays inside the source texture.
         var box = new Box(local.X, local.Y, 0, local.X + local.Width, local.Y + local.Height, 1);
         _context.CopySubresourceRegion(_staging!, 0, 0, 0, 0, tex, 0, box);
-        var map = _context.Map(_staging!, 0, MapMode.Read, MapFlags.None);
+        var map = _context.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             using var bmp = CopyMapped(map, local.Width, local.Height);
@@ -688,7 +688,7 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
     /// <summary>No pixel change, only the pointer moved — no JPEG.</summary>
     private ZaltariaMediaMessage CursorOnly(string sessionId, DisplayLayout layout, ulong seq) =>
         new(sessionId, Sid, layout.LayoutGeneration, seq,
-            DesktopMediaKind.Noop, Rects: Array.Empty<MediaRect>(), Cursor: ReadCursor());
+            DesktopMediaKind.Cursor, layout, Array.Empty<MediaRect>(), [], ReadCursor(), false, DesktopCodec.Jpeg);
 
     /// <summary>
     /// Cursor coordinates are reported relative to the crop while a window is captured, otherwise

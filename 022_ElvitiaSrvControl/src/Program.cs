@@ -282,9 +282,9 @@ public class Program
                     // Any severity other than Error or Critical is logged at Information.
                     log.Log(UpdateHealth.Severity(verdict) switch
                     {
-                        VerdictSeverity.Error => LogLevel.Error,
-                        VerdictSeverity.Critical => LogLevel.Critical,
-                        _ => LogLevel.Information,
+                        VerdictSeverity.Error => Microsoft.Extensions.Logging.LogLevel.Error,
+                        VerdictSeverity.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,
+                        _ => Microsoft.Extensions.Logging.LogLevel.Information,
                     }, "Last self-update: {Verdict}. Running {Version}.", verdict, SrvVersion.Current);
                 }
             }

@@ -442,8 +442,8 @@ public class Program
                         var severity = Elvitia.Srv.Abstractions.UpdateHealth.Severity(verdict);
                         var level = severity switch
                         {
-                            Elvitia.Srv.Abstractions.VerdictSeverity.Rollback => LogLevel.Critical,
-                            Elvitia.Srv.Abstractions.VerdictSeverity.Hold => LogLevel.Error,
+                            Elvitia.Srv.Abstractions.VerdictSeverity.Critical => LogLevel.Critical,
+                            Elvitia.Srv.Abstractions.VerdictSeverity.Error => LogLevel.Error,
                             _ => LogLevel.Information,
                         };
                         log.Log(level, "Last self-update: {Verdict}. Running {Version}.",

@@ -223,11 +223,11 @@ public sealed class QueueDrainer
         var reporting = ReportingMta;
         var humanText = DsnReport.HumanText(reporting, envelopeTo, senderText, smtpCode, status);
         var report = DsnReport.Rfc3464(reporting, envelopeTo, senderText, smtpCode, original?.Subject,
-            deliveryStatus: status, messageId: "dsn-" + queueId + "@" + MailDomain);
+            status: status, messageId: "dsn-" + queueId + "@" + MailDomain);
         MailboxMail.DeliverInbound(db, mailboxId, fromAddress: "mailer-daemon@" + MailDomain,
             fromName: "Mail Delivery Subsystem", subject: DsnReport.Subject(original?.Subject),
-            textBody: humanText, htmlBody: null, messageId: "<dsn-" + queueId + "@" + MailDomain + ">",
-            "", recipients: new[] { new MailAddress(envelopeFrom, null) }, now, mime: report, blobsDirectory: BlobsDirectory);
+            text: humanText, html: null, internetMessageId: "<dsn-" + queueId + "@" + MailDomain + ">",
+            "", to: new[] { new MailAddress(envelopeFrom, null) }, now, rawRfc822: report, blobsDirectory: BlobsDirectory);
         // With a sender, the event is dsn_sent; the bounced event is recorded only when there is
         // no sender.
         RecordEvent(db, queueId, now, "dsn_sent", smtpCode, diagnostic);
@@ -258,11 +258,11 @@ public sealed class QueueDrainer
         // 451 and 4.0.0 say the message is still being tried, until retryUntil.
         var humanText = DsnReport.HumanText(reporting, envelopeTo, senderText, 451, "4.0.0", retryUntil);
         var report = DsnReport.Rfc3464(reporting, envelopeTo, senderText, 451, original?.Subject,
-            deliveryStatus: "4.0.0", messageId: "dsn-delay-" + queueId + "@" + MailDomain, retryUntil: retryUntil);
+            status: "4.0.0", messageId: "dsn-delay-" + queueId + "@" + MailDomain, retryUntil: retryUntil);
         MailboxMail.DeliverInbound(db, mailboxId, fromAddress: "mailer-daemon@" + MailDomain,
             fromName: "Mail Delivery Subsystem", subject: DsnReport.DelaySubject(original?.Subject),
-            textBody: humanText, htmlBody: null, messageId: "<dsn-delay-" + queueId + "@" + MailDomain + ">",
-            "", recipients: new[] { new MailAddress(envelopeFrom, null) }, now, mime: report, blobsDirectory: BlobsDirectory);
+            text: humanText, html: null, internetMessageId: "<dsn-delay-" + queueId + "@" + MailDomain + ">",
+            "", to: new[] { new MailAddress(envelopeFrom, null) }, now, rawRfc822: report, blobsDirectory: BlobsDirectory);
         RecordEvent(db, queueId, now, "delay_dsn", 451, senderText);
     }
 
@@ -280,8 +280,8 @@ public sealed class QueueDrainer
         // The serialized bytes are stored as the message's raw form alongside the parsed fields.
         mime.WriteTo(raw);
         MailboxMail.DeliverInbound(db, mailboxId, fromAddress, fromName: from?.Name,
-            subject: mime.Subject, textBody: mime.TextBody, htmlBody: mime.HtmlBody,
-            messageId: messageId, envelopeFrom, recipients: new[] { new MailAddress(envelopeTo, null) }, now, mime: raw.ToArray(), blobsDirectory: BlobsDirectory);
+            subject: mime.Subject, text: mime.TextBody, html: mime.HtmlBody,
+            internetMessageId: messageId, envelopeFrom, to: new[] { new MailAddress(envelopeTo, null) }, now, rawRfc822: raw.ToArray(), blobsDirectory: BlobsDirectory);
     }
 
     /// <summary>Appends a delivery_events row. <paramref name="name"/> is one of: delivered,

@@ -74,11 +74,11 @@ public static class UpdateHealth
         if (text.StartsWith("rolled back", StringComparison.OrdinalIgnoreCase)
             || text.StartsWith("failed", StringComparison.OrdinalIgnoreCase))
         {
-            return VerdictSeverity.Rollback;
+            return VerdictSeverity.Critical;
         }
 
         return text.StartsWith("held", StringComparison.OrdinalIgnoreCase)
-            ? VerdictSeverity.Hold
+            ? VerdictSeverity.Error
             : VerdictSeverity.Information;
     }
 

@@ -9,8 +9,4 @@ public enum VerdictSeverity
     Error,
     /// <summary>A blocking failure.</summary>
     Critical,
-    /// <summary>A self-update that was held back (the name the host's switch uses for <see cref="Error"/>).</summary>
-    Hold = Error,
-    /// <summary>A self-update that was rolled back (the name the host's switch uses for <see cref="Critical"/>).</summary>
-    Rollback = Critical,
 }

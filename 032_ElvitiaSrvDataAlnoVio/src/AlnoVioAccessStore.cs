@@ -449,7 +449,7 @@ VALUES (@id, @name, @prefix, @hash, @owner, @role, @site, @kind, @created, @expi
 
     // ---- Reading ----
 
-    private static AdminUser ReadUser(AlnoVio.Execution.Row row)
+    private static AdminUser ReadUser(global::AlnoVio.Execution.Row row)
     {
         return new AdminUser
         {
@@ -464,7 +464,7 @@ VALUES (@id, @name, @prefix, @hash, @owner, @role, @site, @kind, @created, @expi
         };
     }
 
-    private static Role ReadRole(AlnoVio.Execution.Row row)
+    private static Role ReadRole(global::AlnoVio.Execution.Row row)
     {
         return new Role
         {
@@ -476,7 +476,7 @@ VALUES (@id, @name, @prefix, @hash, @owner, @role, @site, @kind, @created, @expi
         };
     }
 
-    private static RoleAssignment ReadAssignment(AlnoVio.Execution.Row row)
+    private static RoleAssignment ReadAssignment(global::AlnoVio.Execution.Row row)
     {
         return new RoleAssignment
         {
@@ -490,7 +490,7 @@ VALUES (@id, @name, @prefix, @hash, @owner, @role, @site, @kind, @created, @expi
         };
     }
 
-    private static ApiToken ReadToken(AlnoVio.Execution.Row row)
+    private static ApiToken ReadToken(global::AlnoVio.Execution.Row row)
     {
         return new ApiToken
         {

@@ -170,7 +170,7 @@ internal sealed class AlnoVioCertificateStore : ICertificateStore
         ElvitiaValue blobValue = row[0];
         // A missing row and a key-material column that does not hold binary both return null, so
         // callers cannot tell the two apart.
-        if (blobValue.TypeCode != ElvitiaTypeCode.Varbinary)
+        if (blobValue.TypeCode != ElvitiaTypeCode.Binary)
         {
             return Task.FromResult<(byte[] Pkcs12, string? Password)?>(null);
         }
@@ -178,7 +178,7 @@ internal sealed class AlnoVioCertificateStore : ICertificateStore
         string? password = null;
         ElvitiaValue pwValue = row[1];
         // A password stored as SQL NULL comes back as a null password next to the key material.
-        if (!pwValue.IsNullLike && pwValue.TypeCode == ElvitiaTypeCode.Varbinary)
+        if (!pwValue.IsNullLike && pwValue.TypeCode == ElvitiaTypeCode.Binary)
         {
             password = Encoding.UTF8.GetString(_store.Protector.Unprotect(pwValue.AsBinary.ToArray()));
         }

@@ -40,7 +40,7 @@ namespace Elvitia.Srv.Data.AlnoVio {
 				Name = domain.Name.Trim().TrimEnd('.').ToLowerInvariant(),
 				CreatedUtc = domain.CreatedUtc == default(DateTimeOffset) ? _store.Clock.GetUtcNow() : domain.CreatedUtc
 			};
-			AlnoVio.Execution.QueryResult existing = AlnoVioSql.Query(_store.Db, "SELECT id FROM domains WHERE id = @id", AlnoVioSql.P(("@id", AlnoVioSql.Str(saved.Id))));
+			global::AlnoVio.Execution.QueryResult existing = AlnoVioSql.Query(_store.Db, "SELECT id FROM domains WHERE id = @id", AlnoVioSql.P(("@id", AlnoVioSql.Str(saved.Id))));
 			// Nameservers are stored as one newline-separated string. ReadAll splits on '\n' and
 			// drops empty entries, so an empty list comes back as an empty array.
 			string nameservers = string.Join('\n', saved.Nameservers);
@@ -89,7 +89,7 @@ namespace Elvitia.Srv.Data.AlnoVio {
 			return Task.FromResult(count > 0);
 		}
 		public Task<string> GetProviderSecretAsync(string provider, string key, CancellationToken cancellationToken = default) {
-			AlnoVio.Execution.QueryResult result = AlnoVioSql.Query(_store.Db, "SELECT secret_value FROM provider_secrets WHERE provider = @p AND secret_key = @k", AlnoVioSql.P(("@p", AlnoVioSql.Str(provider)), ("@k", AlnoVioSql.Str(key))));
+			global::AlnoVio.Execution.QueryResult result = AlnoVioSql.Query(_store.Db, "SELECT secret_value FROM provider_secrets WHERE provider = @p AND secret_key = @k", AlnoVioSql.P(("@p", AlnoVioSql.Str(provider)), ("@k", AlnoVioSql.Str(key))));
 			if (result.Rows.Count == 0) {
 				return Task.FromResult<string>(null);
 			}
@@ -110,18 +110,18 @@ namespace Elvitia.Srv.Data.AlnoVio {
 			return Task.CompletedTask;
 		}
 		public Task<IReadOnlyList<string>> ListConfiguredProvidersAsync(CancellationToken cancellationToken = default) {
-			AlnoVio.Execution.QueryResult result = AlnoVioSql.Query(_store.Db, "SELECT provider FROM provider_secrets");
+			global::AlnoVio.Execution.QueryResult result = AlnoVioSql.Query(_store.Db, "SELECT provider FROM provider_secrets");
 			// A provider has one row per secret key, so names are deduplicated, then sorted
 			// ordinally.
 			HashSet<string> providers = new HashSet<string>(StringComparer.Ordinal);
-			foreach (AlnoVio.Execution.Row row in result.Rows) {
+			foreach (global::AlnoVio.Execution.Row row in result.Rows) {
 				providers.Add(row[0].AsString);
 			}
 			return Task.FromResult((IReadOnlyList<string>)System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(providers, (string p) => p, StringComparer.Ordinal)));
 		}
-		private static IReadOnlyList<ManagedDomain> ReadAll(AlnoVio.Execution.QueryResult result) {
+		private static IReadOnlyList<ManagedDomain> ReadAll(global::AlnoVio.Execution.QueryResult result) {
 			List<ManagedDomain> domains = new List<ManagedDomain>(result.Rows.Count);
-			foreach (AlnoVio.Execution.Row row in result.Rows) {
+			foreach (global::AlnoVio.Execution.Row row in result.Rows) {
 				string nameservers = row[7].AsString;
 				domains.Add(new ManagedDomain {
 					Id = row[0].AsString,
@@ -206,9 +206,9 @@ namespace Elvitia.Srv.Data.AlnoVio {
 			AlnoVioSql.Exec(_store.Db, "DELETE FROM bundles WHERE id = @id", AlnoVioSql.P(("@id", AlnoVioSql.Str(id))));
 			return Task.FromResult(count > 0);
 		}
-		private static IReadOnlyList<DeploymentBundle> ReadAll(AlnoVio.Execution.QueryResult result) {
+		private static IReadOnlyList<DeploymentBundle> ReadAll(global::AlnoVio.Execution.QueryResult result) {
 			List<DeploymentBundle> bundles = new List<DeploymentBundle>(result.Rows.Count);
-			foreach (AlnoVio.Execution.Row row in result.Rows) {
+			foreach (global::AlnoVio.Execution.Row row in result.Rows) {
 				bundles.Add(new DeploymentBundle {
 					Id = row[0].AsString,
 					SiteId = row[1].AsString,

@@ -106,7 +106,7 @@ internal static class AlnoVioSql
             ElvitiaTypeCode.Double => (long)cell.AsDouble,
             ElvitiaTypeCode.Decimal => (long)cell.AsDecimal,
             ElvitiaTypeCode.Boolean => cell.AsBoolean ? 1L : 0L,
-            ElvitiaTypeCode.String => long.TryParse(cell.AsString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : defaultValue,
+            ElvitiaTypeCode.Utf8 => long.TryParse(cell.AsString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : defaultValue,
             _ => defaultValue,
         };
     }
@@ -141,8 +141,8 @@ internal static class AlnoVioSql
     /// </summary>
     internal static string? Text(ElvitiaValue cell) => cell.TypeCode switch
     {
-        ElvitiaTypeCode.Null or ElvitiaTypeCode.DbNull => null,
-        ElvitiaTypeCode.String => cell.AsString,
+        ElvitiaTypeCode.Null or ElvitiaTypeCode.Undefined => null,
+        ElvitiaTypeCode.Utf8 => cell.AsString,
         _ => cell.ToString(),
     };
 
@@ -190,7 +190,7 @@ internal static class AlnoVioSql
     /// </summary>
     private static string? JsonText(ElvitiaValue cell)
     {
-        if (cell.TypeCode != ElvitiaTypeCode.String)
+        if (cell.TypeCode != ElvitiaTypeCode.Utf8)
         {
             return null;
         }

@@ -87,11 +87,9 @@ public sealed class AlnoVioSrvStore : ISrvStore, IAsyncDisposable
         Directory.CreateDirectory(_options.DirectoryPath);
         _db = await ElvitiaDatabase.OpenOrCreateAsync(
                 _options.DirectoryPath,
-                new ElvitiaDatabaseOptions
-                {
-                    MutableEntryBytes = 16L * 1024 * 1024,
-                    MaxDirtyPages = 1024,
-                },
+                new ElvitiaDatabaseOptions(
+                    WalSegmentSize: 16L * 1024 * 1024,
+                    BufferFrames: 1024),
                 cancellationToken)
             .ConfigureAwait(false);
 

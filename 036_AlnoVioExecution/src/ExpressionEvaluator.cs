@@ -1209,6 +1209,9 @@ public sealed class ExpressionEvaluator
 
             case SqlTypeKind.Binary:
                 return ElvitiaValue.FromString(Stringify(value));
+            // A variant holds any value as it is: an untyped parameter beside a column.
+            case SqlTypeKind.Variant:
+                return value;
             default:
                 // Other target kinds do no conversion at all. A value passes only when its type
                 // code already equals the target's storage type.

@@ -133,7 +133,7 @@ public sealed partial class TableIndexes
         // The mode comes from the automatic index's policy for this table, while the write path
         // reads the table definition's policy.
         IndexingMode mode = automatic.PolicyFor(_table.Id).Mode;
-        if (mode == IndexingMode.Off) return null;
+        if (mode == IndexingMode.None) return null;
         if (mode == IndexingMode.Lazy)
         {
             // Lazy mode needs a snapshot the index can already answer for, so the snapshot-free

@@ -61,7 +61,7 @@ public static class ManagementApi
         }
 
         limiter.Reset(AuthFailureLimiter.Plane.Admin);
-        limiter.Reset(AuthFailureLimiter.Plane.Mcp);
+        limiter.Reset(AuthFailureLimiter.Plane.Agent);
         return Results.Ok(new { cleared = true });
     }
 
@@ -122,7 +122,7 @@ public static class ManagementApi
         return Results.Ok(agents);
     }
 
-    private static IResult CreateAgent(CreateAgentRequest request, IPolicyStore policyStore, IAgentTokenVault tokenVault)
+    private static IResult CreateAgent(CreateAgentRequest request, IPolicyStore policyStore, IAgentTokenVault tokenVault, HostRuntimeState runtime)
     {
         if (string.IsNullOrWhiteSpace(request.Name))
         {
@@ -151,9 +151,8 @@ public static class ManagementApi
         policyStore.Save(doc);
         tokenVault.Set(agent.Id, token);
 
-        // Fixed loopback address and port for the client snippet. It does not follow
-        // runtime.ListenUrl.
-        const string baseUrl = "http://127.0.0.1:17322";
+        // The client snippet points at the URL this host listens on.
+        var baseUrl = runtime.ListenUrl;
         var snippet = new
         {
             mcpServers = new Dictionary<string, object?>

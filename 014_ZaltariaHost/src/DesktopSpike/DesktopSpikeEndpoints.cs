@@ -179,7 +179,7 @@ public static class DesktopSpikeEndpoints
 
         try
         {
-            var request = new CaptureSessionRequest(ids, maxEdge, maxFps, "jpeg", IncludeCursor: true, IncludeLayout: true);
+            var request = new CaptureSessionRequest(ids, maxEdge, maxFps, "jpeg");
             try
             {
                 DisplayLayout? cachedLayout = null;

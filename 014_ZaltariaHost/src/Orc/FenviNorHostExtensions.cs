@@ -1,6 +1,7 @@
 using Zaltaria.Core.Config;
 using Elvitia.Host.Core.CommandServices.Handlers;
 using Elvitia.Host.Core.Services;
+using Elvitia.Host.Core.Tools;
 using Elvitia.Host.Core.Services.Interfaces;
 
 namespace Zaltaria.Host.Orc;

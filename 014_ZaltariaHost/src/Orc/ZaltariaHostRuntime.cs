@@ -1,5 +1,6 @@
 using Zaltaria.Abstractions.Desktop;
 using Elvitia.Host.Core.Services;
+using Elvitia.Host.Core.Tools;
 using Elvitia.Host.Core.Services.Interfaces;
 using Elvitia.Inference.Interfaces;
 using Elvitia.Inference.Models;

@@ -31,6 +31,9 @@ public sealed class BufferPool : IAsyncDisposable
     private readonly Dictionary<uint, int> _resident;
     private readonly Lock _gate = new();
 
+    /// <summary>How long a miss waits for a frame to become claimable before it gives up.</summary>
+    private const int ClaimWaitMilliseconds = 10_000;
+
     /// <summary>Serialises the write-backs that run outside the gate (background, force, flush).</summary>
     private readonly Lock _writeBack = new();
 
@@ -146,21 +149,29 @@ public sealed class BufferPool : IAsyncDisposable
     {
         int frame;
         ulong generation;
-        using (_gate.EnterScope())
+        long deadline = 0;
+        while (true)
         {
-            ThrowIfDisposed();
-            if (_resident.TryGetValue(pageId.Value, out frame))
+            using (_gate.EnterScope())
             {
-                _frames[frame].PinCount++;
-                _frames[frame].ClockReference = 1;
+                ThrowIfDisposed();
+                if (_resident.TryGetValue(pageId.Value, out frame))
+                {
+                    _frames[frame].PinCount++;
+                    _frames[frame].ClockReference = 1;
+                }
+                else if ((frame = ClaimFrame()) >= 0)
+                {
+                    FrameBytes(frame).Clear();
+                    Occupy(frame, pageId, objectId, default, BufferAccessStrategy.Normal);
+                }
+                if (frame >= 0)
+                {
+                    generation = _frames[frame].Generation;
+                    break;
+                }
             }
-            else
-            {
-                frame = ClaimFrame();
-                FrameBytes(frame).Clear();
-                Occupy(frame, pageId, objectId, default, BufferAccessStrategy.Normal);
-            }
-            generation = _frames[frame].Generation;
+            WaitForFrame(ref deadline);
         }
 
         _frames[frame].Latch.AcquireWrite(frame);
@@ -309,26 +320,47 @@ public sealed class BufferPool : IAsyncDisposable
     /// <summary>Pins the page's frame, loading it on a miss, and reports the frame's generation.</summary>
     private int Pin(PageId pageId, BufferAccessStrategy strategy, out ulong generation)
     {
-        using (_gate.EnterScope())
+        long deadline = 0;
+        while (true)
         {
-            ThrowIfDisposed();
-            if (_resident.TryGetValue(pageId.Value, out int frame))
+            using (_gate.EnterScope())
             {
-                _hits++;
-                _frames[frame].PinCount++;
-                if (strategy == BufferAccessStrategy.Normal) _frames[frame].ClockReference = 1;
-            }
-            else
-            {
-                _misses++;
+                ThrowIfDisposed();
+                if (_resident.TryGetValue(pageId.Value, out int frame))
+                {
+                    _hits++;
+                    _frames[frame].PinCount++;
+                    if (strategy == BufferAccessStrategy.Normal) _frames[frame].ClockReference = 1;
+                    generation = _frames[frame].Generation;
+                    return frame;
+                }
                 frame = ClaimFrame();
-                ReadPage(pageId, frame);
-                var header = new PageHeader(FrameBytes(frame));
-                Occupy(frame, pageId, header.ObjectId, header.PageLsn, strategy);
+                if (frame >= 0)
+                {
+                    _misses++;
+                    ReadPage(pageId, frame);
+                    var header = new PageHeader(FrameBytes(frame));
+                    Occupy(frame, pageId, header.ObjectId, header.PageLsn, strategy);
+                    generation = _frames[frame].Generation;
+                    return frame;
+                }
             }
-            generation = _frames[frame].Generation;
-            return frame;
+            WaitForFrame(ref deadline);
         }
+    }
+
+    /// <summary>
+    /// Every frame is pinned or waits on the log: the log barrier and the background writer run on
+    /// the maintenance loop's thread, so a miss gives them a bounded time to free one. Outside the gate.
+    /// </summary>
+    private void WaitForFrame(ref long deadline)
+    {
+        if (deadline == 0) deadline = Environment.TickCount64 + ClaimWaitMilliseconds;
+        else if (Environment.TickCount64 > deadline)
+            throw new InvalidOperationException(
+                $"all {_frames.Length} buffer frames are pinned or hold changes the log has not yet made durable; " +
+                "flush the log and let the checkpointer or background writer write pages back, or open the pool with more frames");
+        Thread.Sleep(1);
     }
 
     private void Unpin(int frame)
@@ -358,7 +390,7 @@ public sealed class BufferPool : IAsyncDisposable
 
     /// <summary>
     /// A free frame, or one emptied by the clock: an unpinned, unreferenced frame, written back
-    /// first when dirty and only when the log is durable past its LSN. Under the gate.
+    /// first when dirty and only when the log is durable past its LSN; -1 when there is none. Under the gate.
     /// </summary>
     private int ClaimFrame()
     {
@@ -387,9 +419,7 @@ public sealed class BufferPool : IAsyncDisposable
             return i;
         }
 
-        throw new InvalidOperationException(
-            $"all {_frames.Length} buffer frames are pinned or hold changes the log has not yet made durable; " +
-            "flush the log and let the checkpointer or background writer write pages back, or open the pool with more frames");
+        return -1;
     }
 
     /// <summary>Writes a frame the caller pinned, under its read latch, then unpins it.</summary>

@@ -9,6 +9,4 @@ public enum IndexingMode
     Log,
     Complete,
     Automatic,
-    /// <summary>The SQL name for <see cref="None"/>.</summary>
-    Off = None,
 }

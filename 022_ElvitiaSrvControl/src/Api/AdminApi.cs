@@ -61,7 +61,7 @@ internal static class AdminApi
     {
         api.MapGet("/version", async (HttpContext context, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
             return denied ?? Results.Ok(new ServerInfo { Version = SrvVersion.Current, StartedUtc = ServerStartedUtc });
         });
     }
@@ -93,7 +93,7 @@ internal static class AdminApi
 
         api.MapGet("/updates/status", async (HttpContext context, ClusterUpdateService updates, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageUpdates, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageCluster, cancellationToken);
             if (denied is not null) return denied;
             var status = await updates.StatusAsync(cancellationToken);
             return Results.Ok(status);
@@ -102,14 +102,14 @@ internal static class AdminApi
         // Every component's version on the source and on the fleet, for the Components page (Fenvinor/Services#197).
         api.MapGet("/updates/versions", async (HttpContext context, IComponentVersionsView view, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadNodes, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewNodes, cancellationToken);
             return denied
                 ?? Results.Ok(await view.GetAsync(cancellationToken));
         });
 
         api.MapPost("/updates/now", async (HttpContext context, ClusterUpdateService updates, CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageUpdates, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageCluster, cancellationToken);
             if (denied is not null) return denied;
             // Forces a re-check rather than waiting for the next tick; the result is the status either way.
             var status = await updates.ForceAsync(principal!, cancellationToken);
@@ -129,7 +129,7 @@ internal static class AdminApi
             long? since,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
 
             // A cheap version check first: if the worker already holds this build, don't marshal the whole cluster.
@@ -138,7 +138,7 @@ internal static class AdminApi
 
             // Only a cluster node gets the cluster-only parts of the snapshot; a human console reading the same
             // endpoint does not.
-            var forCluster = principal!.Kind == PrincipalKind.ClusterNode;
+            var forCluster = principal!.Kind == PrincipalKind.System;
             return Results.Ok(await builder.GetAsync(forCluster, cancellationToken));
         });
 
@@ -255,7 +255,7 @@ internal static class AdminApi
         // sites in the store, not persisted, so there is no second source to disagree with.
         api.MapGet("/accounts", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
 
             // A caller who may not browse accounts gets no list at all.
@@ -281,7 +281,7 @@ internal static class AdminApi
         api.MapGet("/sites/{id}", async (HttpContext context, ISrvStore store, string id, CancellationToken cancellationToken) =>
         {
             // A caller may read its own site but not a neighbour's by guessing an id (Elvitia.Srv#219).
-            var (_, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ReadSites, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
             var site = await store.Sites.GetAsync(id, cancellationToken);
             return site is null ? ApiHelpers.NotFound("site", id) : Results.Ok(SnapshotDefaults.WithDefaults(site));
@@ -296,7 +296,7 @@ internal static class AdminApi
             SiteWriteRequest request,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
             // Only an account caller creates sites (issue #197), so every site is filed under an account.
@@ -340,7 +340,7 @@ internal static class AdminApi
 
         api.MapDelete("/sites/{id}", async (HttpContext context, ISrvStore store, SnapshotBuilder snapshots, string id, CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
             var site = await store.Sites.GetAsync(id, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", id);
@@ -393,7 +393,7 @@ internal static class AdminApi
             PinSiteRequest request,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
             var site = await store.Sites.GetAsync(id, cancellationToken);
@@ -425,7 +425,7 @@ internal static class AdminApi
 
         api.MapDelete("/sites/{id}/pin", async (HttpContext context, ISrvStore store, SnapshotBuilder snapshots, string id, CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
             var site = await store.Sites.GetAsync(id, cancellationToken);
@@ -458,7 +458,7 @@ internal static class AdminApi
             string db,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ReadSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
 
             var app = await store.Sites.GetAsync(id, cancellationToken)
@@ -496,7 +496,7 @@ internal static class AdminApi
             string id,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
             var site = await store.Sites.GetAsync(id, cancellationToken);
@@ -507,7 +507,7 @@ internal static class AdminApi
                 var updated = await alnoVioBootstrap.RefreshBootstrapTokenAsync(
                     site,
                     principal.DisplayName,
-                    newBootstrapAdminToken: null,
+                    requestedToken: null,
                     cancellationToken).ConfigureAwait(false);
                 await snapshots.PublishAsync(cancellationToken);
                 await ApiHelpers.AuditAsync(
@@ -538,7 +538,7 @@ internal static class AdminApi
             MailDnsRequest request,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
             var site = await store.Sites.GetAsync(id, cancellationToken)
@@ -589,7 +589,7 @@ internal static class AdminApi
             MailPtrRequest request,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
             var site = await store.Sites.GetAsync(id, cancellationToken)
@@ -618,14 +618,14 @@ internal static class AdminApi
     {
         api.MapGet("/nodes", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadNodes, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewNodes, cancellationToken);
             if (denied is not null) return denied;
             return Results.Ok(await store.Nodes.ListAsync(cancellationToken));
         });
 
         api.MapGet("/nodes/enrollments", async (HttpContext context, EnrollmentStore enrollments, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadNodes, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewNodes, cancellationToken);
             return denied ?? Results.Ok(await enrollments.ListAsync(cancellationToken));
         });
 
@@ -727,7 +727,7 @@ internal static class AdminApi
         // absence or presence only through the store, never through this document.
         api.MapGet("/cluster/debug", async (HttpContext context, ISrvStore store, EnrollmentStore enrollments, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadNodes, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewNodes, cancellationToken);
             return denied ?? Results.Ok(await BuildDebugAsync(store, enrollments, cancellationToken));
         });
 
@@ -811,13 +811,13 @@ internal static class AdminApi
     {
         api.MapGet("/certificates", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
             return denied ?? Results.Ok(await store.Certificates.ListAsync(cancellationToken));
         });
 
         api.MapGet("/certificates/root", async (HttpContext context, CertificateService certificates, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
             var der = await certificates.GetRootCertificateAsync(cancellationToken);
             // Hand over the certificate as a PEM file, which is what client software expects to install.
@@ -900,7 +900,7 @@ internal static class AdminApi
             DateTimeOffset? to,
             CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadAnalytics, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewAnalytics, cancellationToken);
             if (denied is not null) return denied;
 
             if (!Enum.TryParse<RollupGranularity>(granularity ?? nameof(RollupGranularity.Hour), ignoreCase: true, out var parsed))
@@ -933,7 +933,7 @@ internal static class AdminApi
             string? minLevel, string? kind,
             DateTimeOffset? since, DateTimeOffset? until, int? limit, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadLogs, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewLogs, cancellationToken);
             if (denied is not null) return denied;
             if (!Enum.TryParse<LogLevel>(minLevel ?? nameof(LogLevel.Information), ignoreCase: true, out var level))
                 return ApiHelpers.Invalid($"Unknown log level '{minLevel}'.");
@@ -963,7 +963,7 @@ internal static class AdminApi
         // Clear logs on the control plane, optionally for one site.
         api.MapDelete("/logs", async (HttpContext context, ISrvStore store, string? siteId, CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadLogs, cancellationToken);
+            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewLogs, cancellationToken);
             if (denied is not null) return denied;
             int cleared;
             try
@@ -983,7 +983,7 @@ internal static class AdminApi
         api.MapGet("/audit", async (HttpContext context, ISrvStore store, DateTimeOffset? from, DateTimeOffset? to,
             string? actorId, string? targetId, int? limit, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadAudit, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewAudit, cancellationToken);
             if (denied is not null) return denied;
             var entries = await store.Audit.QueryAsync(
                 from ?? DateTimeOffset.UtcNow.AddDays(-7), to ?? DateTimeOffset.UtcNow,
@@ -1011,7 +1011,7 @@ internal static class AdminApi
 
         api.MapGet("/roles", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
-            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+            var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
             return denied ?? Results.Ok(await store.Access.ListRolesAsync(cancellationToken));
         });
 
@@ -1234,7 +1234,7 @@ internal static class AdminApi
         SiteWriteRequest request,
         CancellationToken cancellationToken)
     {
-        var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.WriteSites, cancellationToken);
+        var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
         if (denied is not null) return denied;
 
         var existing = await store.Sites.GetAsync(id, cancellationToken);
@@ -1279,7 +1279,7 @@ internal static class AdminApi
         string? account,
         CancellationToken cancellationToken)
     {
-        var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ReadSites, cancellationToken);
+        var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewSites, cancellationToken);
         if (denied is not null) return denied;
 
         var scope = account;
@@ -1299,7 +1299,7 @@ internal static class AdminApi
     internal static async Task<Microsoft.AspNetCore.Http.IResult> RetryRolloutAsync(
         HttpContext context, ISrvStore store, SnapshotBuilder snapshots, CancellationToken cancellationToken)
     {
-        var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageUpdates, cancellationToken);
+        var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageCluster, cancellationToken);
         if (denied is not null) return denied;
 
         var generation = await RolloutRetry.BumpAsync(store, cancellationToken);
@@ -1315,7 +1315,7 @@ internal static class AdminApi
     internal static async Task<Microsoft.AspNetCore.Http.IResult> GetTrustedProxiesAsync(
         HttpContext context, ITrustedProxySettings settings, CancellationToken cancellationToken)
     {
-        var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageUpdates, cancellationToken);
+        var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageCluster, cancellationToken);
         if (denied is not null) return denied;
         var setting = await settings.GetAsync(cancellationToken);
         return Results.Ok(setting);
@@ -1335,7 +1335,7 @@ internal static class AdminApi
         HttpContext context, ISrvStore store, ITrustedProxySettings settings,
         TrustedProxiesUpdate? body, CancellationToken cancellationToken)
     {
-        var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageUpdates, cancellationToken);
+        var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageCluster, cancellationToken);
         if (denied is not null) return denied;
 
         if (!TrustedProxySetting.TryNormalize(body?.Entries, out var normalized, out var refusal))

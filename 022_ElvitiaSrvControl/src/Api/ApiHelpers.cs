@@ -47,7 +47,7 @@ internal static class ApiHelpers {
         // hand-written URL gets the same answer as one that never existed.
         return SiteAccess.Evaluate(principal, site, required, false) switch {
             SiteAccessDecision.Allowed => (principal, null),
-            SiteAccessDecision.Forbidden => (principal, Forbidden(required)),
+            SiteAccessDecision.MissingPermission => (principal, Forbidden(required)),
             _ => (principal, NotFound("site", siteId)),
         };
     }
@@ -61,7 +61,7 @@ internal static class ApiHelpers {
         if (principal is null) return Unauthorized();
         // An authenticated caller that is not a service account gets its own data_plane_only code,
         // not the generic forbidden one.
-        return principal.Kind == PrincipalKind.ServiceAccount ? null : Problem(403, "data_plane_only", "This endpoint is only callable by the data plane.");
+        return principal.Kind == PrincipalKind.System ? null : Problem(403, "data_plane_only", "This endpoint is only callable by the data plane.");
     }
     public static IResult Unauthorized() => Problem(401, "unauthenticated", "Sign in or present a valid token.");
     public static IResult Forbidden(Permission required) => Problem(403, "forbidden", $"This action requires the {required} permission.");

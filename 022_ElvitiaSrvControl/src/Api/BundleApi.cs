@@ -15,14 +15,14 @@ internal static class BundleApi {
     private const long MaxUploadBytes = 512L * 1024 * 1024;
     public static void MapBundles(this IEndpointRouteBuilder api) {
         api.MapGet("/sites/{siteId}/bundles", async (HttpContext context, ISrvStore store, string siteId, CancellationToken cancellationToken) => {
-            var (_, error) = await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.SitesRead, cancellationToken);
+            var (_, error) = await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.ViewSites, cancellationToken);
             if (error is not null) return error;
             var bundles = await store.Bundles.ListAsync(siteId, cancellationToken);
             return Results.Ok(bundles);
         });
         // Upload takes the raw zip as the body rather than a multipart form.
         api.MapPost("/sites/{siteId}/bundles", async (HttpContext context, ISrvStore store, ControlOptions options, BundleDeployer deployer, string siteId, bool? activate, string? notes, CancellationToken cancellationToken) => {
-            var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.SitesManage, cancellationToken);
+            var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.ManageSites, cancellationToken);
             if (error is not null) return error;
             var site = await store.Sites.GetAsync(siteId, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", siteId);
@@ -64,7 +64,7 @@ internal static class BundleApi {
             // The bundle is loaded first because its SiteId is what the site check runs against.
             var bundle = await store.Bundles.GetAsync(id, cancellationToken);
             if (bundle is null) return ApiHelpers.NotFound("bundle", id);
-            var (_, error) = await ApiHelpers.AuthorizeSiteAsync(context, bundle.SiteId, Permission.SitesRead, cancellationToken);
+            var (_, error) = await ApiHelpers.AuthorizeSiteAsync(context, bundle.SiteId, Permission.ViewSites, cancellationToken);
             return error ?? Results.Ok(bundle);
         });
         // A service account may fetch any bundle's archive; anyone else needs to manage the site
@@ -77,7 +77,7 @@ internal static class BundleApi {
             if (principal is null) return ApiHelpers.Unauthorized();
             // Service accounts skip the per-site check entirely; every other caller must hold
             // SitesManage for the bundle's site.
-            if (principal.Kind != PrincipalKind.ServiceAccount && !principal.CanForSite(bundle.SiteId, Permission.SitesManage)) return ApiHelpers.Forbidden(Permission.SitesManage);
+            if (principal.Kind != PrincipalKind.System && !principal.CanForSite(bundle.SiteId, Permission.ManageSites)) return ApiHelpers.Forbidden(Permission.ManageSites);
             // A record can outlive its archive. 410 separates that case from an unknown id, which
             // gets 404.
             if (!File.Exists(bundle.StoragePath)) return ApiHelpers.Problem(StatusCodes.Status410Gone, "bundle_content_missing", $"Bundle {id} is recorded but its archive is missing from storage.");
@@ -86,7 +86,7 @@ internal static class BundleApi {
         api.MapPost("/bundles/{id}/activate", async (HttpContext context, ISrvStore store, BundleDeployer deployer, string id, CancellationToken cancellationToken) => {
             var bundle = await store.Bundles.GetAsync(id, cancellationToken);
             if (bundle is null) return ApiHelpers.NotFound("bundle", id);
-            var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, bundle.SiteId, Permission.SitesManage, cancellationToken);
+            var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, bundle.SiteId, Permission.ManageSites, cancellationToken);
             if (error is not null) return error;
             var site = await store.Sites.GetAsync(bundle.SiteId, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", bundle.SiteId);
@@ -97,7 +97,7 @@ internal static class BundleApi {
         api.MapDelete("/bundles/{id}", async (HttpContext context, ISrvStore store, string id, CancellationToken cancellationToken) => {
             var bundle = await store.Bundles.GetAsync(id, cancellationToken);
             if (bundle is null) return ApiHelpers.NotFound("bundle", id);
-            var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, bundle.SiteId, Permission.SitesManage, cancellationToken);
+            var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, bundle.SiteId, Permission.ManageSites, cancellationToken);
             if (error is not null) return error;
             // Refuse to delete the serving version.
             if (bundle.IsActive) return ApiHelpers.Conflict("That bundle is currently serving. Activate another one before deleting it.");

@@ -30,7 +30,7 @@ internal static class DomainApi
         api.MapGet("/providers", async (HttpContext context, DnsProviderRegistry dns,
             RegistrarRegistry registrars, CancellationToken cancellationToken) =>
         {
-            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
             var dnsProviders = new List<object>();
@@ -46,7 +46,7 @@ internal static class DomainApi
         api.MapPut("/providers/{provider}/credentials", async (HttpContext context, ISrvStore store,
             string provider, Dictionary<string, string> credentials, CancellationToken cancellationToken) =>
         {
-            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
             if (credentials.Count == 0) return ApiHelpers.Invalid("No credentials supplied.");
 
@@ -65,14 +65,14 @@ internal static class DomainApi
     {
         api.MapGet("/domains", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
-            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             return deny ?? Results.Ok(await store.Domains.ListAsync(cancellationToken));
         });
 
         api.MapGet("/domains/available", async (HttpContext context, RegistrarRegistry registrars,
             string domain, CancellationToken cancellationToken) =>
         {
-            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
             var registrar = await registrars.FindConfiguredAsync(cancellationToken);
@@ -86,7 +86,7 @@ internal static class DomainApi
         api.MapPost("/domains", async (HttpContext context, ISrvStore store, RegistrarRegistry registrars,
             MailSiteDomainBinder mailDomains, AttachDomainRequest request, CancellationToken cancellationToken) =>
         {
-            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
             if (string.IsNullOrWhiteSpace(request.Name)) return ApiHelpers.Invalid("A domain name is required.");
             if (await store.Domains.FindByNameAsync(request.Name, cancellationToken) is not null)
@@ -145,7 +145,7 @@ internal static class DomainApi
         api.MapDelete("/domains/{id}", async (HttpContext context, ISrvStore store, string id,
             CancellationToken cancellationToken) =>
         {
-            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
             if (!await store.Domains.DeleteAsync(id, cancellationToken)) return ApiHelpers.NotFound("domain", id);
             await ApiHelpers.AuditAsync(store, principal, "domain.forget", "domain", id, true, null, cancellationToken);
@@ -160,7 +160,7 @@ internal static class DomainApi
         api.MapGet("/domains/{id}/dns", async (HttpContext context, ISrvStore store,
             DnsProviderRegistry providers, string id, CancellationToken cancellationToken) =>
         {
-            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
             var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
@@ -173,7 +173,7 @@ internal static class DomainApi
         api.MapPost("/domains/{id}/dns", async (HttpContext context, ISrvStore store, DnsProviderRegistry providers,
             string id, DnsRecord record, CancellationToken cancellationToken) =>
         {
-            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
             var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
@@ -191,7 +191,7 @@ internal static class DomainApi
         api.MapDelete("/domains/{id}/dns/{recordId}", async (HttpContext context, ISrvStore store, DnsProviderRegistry providers,
             string id, string recordId, CancellationToken cancellationToken) =>
         {
-            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
             var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
@@ -206,7 +206,7 @@ internal static class DomainApi
         api.MapPost("/domains/{id}/point-at", async (HttpContext context, ISrvStore store, DnsProviderRegistry providers,
             string id, PointAtRequest request, CancellationToken cancellationToken) =>
         {
-            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ControlDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
             var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);

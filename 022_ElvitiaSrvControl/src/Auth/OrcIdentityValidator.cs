@@ -74,10 +74,10 @@ public sealed class SdkOrcIdentityLookup : IOrcIdentityLookup
 
             var user = me.User;
             // This denial is cached by the validator for RejectedTtl.
-            if (user is null || string.IsNullOrEmpty(user.UserId))
+            if (user is null || string.IsNullOrEmpty(user.Id))
             {
                 // A valid response with the user field empty: degrade to Denied.
-                return (OrcLookupStatus.Denied, null);
+                return (OrcLookupStatus.Rejected, null);
             }
 
             Account? account = null;
@@ -94,10 +94,10 @@ public sealed class SdkOrcIdentityLookup : IOrcIdentityLookup
             var (reportsIssuer, issuerId) = IssuingAppFrom(me);
             var identity = new OrcIdentity
             {
-                UserId = user.UserId,
-                Email = user.Email,
+                UserId = user.Id,
+                Email = user.EmailAddress,
                 DisplayName = user.Name,
-                Role = user.Role ?? "",
+                Role = user.Role.ToString(),
                 AccountId = me.AccountId,
                 AccountName = account?.Name,
                 IssuingAppReported = reportsIssuer,

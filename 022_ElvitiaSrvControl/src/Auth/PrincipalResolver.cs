@@ -30,7 +30,7 @@ public sealed class PrincipalResolver
     /// What the data plane is granted: manage instances of this cluster and read which sites
     /// it serves. It is not administrative.
     /// </summary>
-    public const Permission DataPlanePermissions = Permission.ManageInstances | Permission.ReadSites;
+    public const Permission DataPlanePermissions = Permission.ManageNodes | Permission.ViewSites;
 
     private readonly ISrvStore _store;
     private readonly ILogger<PrincipalResolver> _logger;
@@ -83,7 +83,7 @@ public sealed class PrincipalResolver
                 return new Principal
                 {
                     Id = DataPlanePrincipalId,
-                    Kind = PrincipalKind.Service,
+                    Kind = PrincipalKind.System,
                     DisplayName = "data plane",
                     ClusterPermissions = DataPlanePermissions,
                 };
@@ -112,7 +112,8 @@ public sealed class PrincipalResolver
             return null;
         }
 
-        var principal = await _store.Access.ResolvePrincipalAsync(token.Id, PrincipalKind.Token, cancellationToken).ConfigureAwait(false);
+        var principal = await _store.Access.ResolvePrincipalAsync(token.Id,
+            token.Kind == TokenKind.Agent ? PrincipalKind.Agent : PrincipalKind.Token, cancellationToken).ConfigureAwait(false);
         if (principal is null)
         {
             return null;

@@ -8,7 +8,7 @@ namespace Elvitia.Srv.Control.Logging;
 
 /// <summary>
 /// Writes every host-level log record at warning and above straight into the log store as an
-/// <see cref="LogKind.Event"/> entry.
+/// <see cref="LogKind.Platform"/> entry.
 /// </summary>
 /// <remarks>
 /// <list type="number">
@@ -130,7 +130,7 @@ internal sealed class StoreLoggerProvider : ILoggerProvider
                         // The timestamp is taken at write time, not when the event was raised.
                         TimestampUtc = DateTimeOffset.UtcNow,
                         Level = ToAdmin(logLevel),
-                        Kind = LogKind.Event,
+                        Kind = LogKind.Platform,
                         Source = _category,
                         Message = message,
                     }]).GetAwaiter().GetResult();

@@ -1,4 +1,3 @@
-using Elvitia.Srv.Abstractions.Health;
 using Elvitia.Srv.Data;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -121,7 +120,7 @@ public sealed class BootstrapService : IHostedService
             Hash = minted.Hash,
             OwnerUserId = userId,
             RoleId = "role-owner",
-            Kind = Abstractions.Admin.TokenKind.Login,
+            Kind = Abstractions.Admin.TokenKind.Automation,
             CreatedUtc = DateTimeOffset.UtcNow,
         }, cancellationToken).ConfigureAwait(false);
         // The grant gives the user the owner role; the token's RoleId is only its ceiling.

@@ -135,7 +135,7 @@ public sealed class ElvitiaMailDnsBootstrap
         var record = new DnsRecord
         {
             Name = selector + "._domainkey",
-            Type = DnsRecordType.Txt,
+            Type = DnsRecordType.TXT,
             Value = DkimTxt.Chunk(dkim),
             TtlSeconds = 300
         };
@@ -303,7 +303,7 @@ public sealed class ElvitiaMailDnsBootstrap
         foreach (var record in records)
         {
             // Only TXT records are considered, and the first SPF match is returned.
-            if (record.Type != DnsRecordType.Txt)
+            if (record.Type != DnsRecordType.TXT)
             {
                 continue;
             }

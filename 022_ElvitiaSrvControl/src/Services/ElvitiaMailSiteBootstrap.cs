@@ -77,7 +77,7 @@ public sealed class ElvitiaMailSiteBootstrap : ISiteCreateDefaults
             }
 
             var packed = await BundleArchive.PackAsync(stagingDir, archivePath, cancellationToken).ConfigureAwait(false);
-            await _deployer.RecordAsync(site, packageId, packed.Path, packed.Hash, packed.SizeBytes, true, role: "secrets", uploadedBy: uploadedBy, cancellationToken).ConfigureAwait(false);
+            await _deployer.RecordAsync(site, packageId, packed.Path, packed.Hash, packed.SizeBytes, true, notes: "secrets", uploadedBy: uploadedBy, cancellationToken).ConfigureAwait(false);
             _logger.LogInformation("Created DKIM secrets package {PackageId} for site {Slug}.", packageId, site.Slug);
             // The site is re-read so the caller gets the row as stored after RecordAsync. If the
             // row is gone, the input site is returned.

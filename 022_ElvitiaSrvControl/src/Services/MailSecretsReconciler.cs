@@ -138,9 +138,9 @@ public sealed class MailSecretsReconciler : BackgroundService
                 packed.Path,
                 packed.Hash,
                 packed.SizeBytes,
-                rollOut: true,
-                role: "secrets",
-                reason: "mail-secrets",
+                activate: true,
+                notes: "secrets",
+                uploadedBy: "mail-secrets",
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             _logger.LogInformation(
                 "Updated mail secrets package {PackageId} for site {Slug} (smtp.pfx {Pfx}).",
@@ -212,14 +212,14 @@ public sealed class MailSecretsReconciler : BackgroundService
 
         var material = await _store.Certificates.GetMaterialAsync(certificate.Id, cancellationToken).ConfigureAwait(false);
         // Empty PKCS#12 bytes count as no certificate.
-        if (material is not { } value || value.Pkcs12Bytes.Length == 0)
+        if (material is not { } value || value.Pkcs12.Length == 0)
         {
             return false;
         }
 
         await File.WriteAllBytesAsync(
             Path.Combine(stagingDir, MailSecretsFiles.SmtpPfx),
-            value.Pkcs12Bytes,
+            value.Pkcs12,
             cancellationToken).ConfigureAwait(false);
         return true;
     }

@@ -117,7 +117,7 @@ public sealed class SnapshotBuilder
         var nodes = new List<NodeLan>();
         foreach (var node in await _store.Nodes.ListAsync(cancellationToken).ConfigureAwait(false))
         {
-            if (node.Health == NodeHealth.RetiredAndRemoved) continue;
+            if (node.Health == NodeHealth.Departed) continue;
             nodes.Add(new NodeLan
             {
                 Id = node.Id,

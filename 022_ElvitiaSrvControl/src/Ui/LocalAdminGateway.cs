@@ -205,21 +205,21 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<ServerInfo> ServerInfoAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.SitesRead, cancellationToken);
+        await RequireAsync(Permission.ViewSites, cancellationToken);
         return new ServerInfo { Version = SrvVersion.Current, StartedUtc = Started };
     }
 
     /// <inheritdoc />
     public async Task<ClusterUpdateStatus> GetClusterUpdateAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.ClusterUpdate, cancellationToken);
+        await RequireAsync(Permission.ManageCluster, cancellationToken);
         return await clusterUpdates.StatusAsync(cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<ClusterUpdateStatus> ForceClusterUpdateAsync(CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.ClusterUpdate, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageCluster, cancellationToken);
         return await clusterUpdates.ForceAsync(principal, cancellationToken);
     }
 
@@ -228,7 +228,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<Site>> ListSitesAsync(string? accountId, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesRead, cancellationToken);
+        var principal = await RequireAsync(Permission.ViewSites, cancellationToken);
         // Global administrators may pick a scope. Client administrators are fenced to their own
         // account, so asking for someone else's scope is refused before anything is filtered.
         // When no account is picked, the scope is the caller's own account.
@@ -245,7 +245,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<AccountSummary>> ListAccountsAsync(CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesRead, cancellationToken);
+        var principal = await RequireAsync(Permission.ViewSites, cancellationToken);
         if (!principal.CanBrowseAccounts)
             return Array.Empty<AccountSummary>();
 
@@ -270,7 +270,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<Site?> GetSiteAsync(string id, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesRead, cancellationToken);
+        var principal = await RequireAsync(Permission.ViewSites, cancellationToken);
         var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
         if (site is null || !principal.CanAccessAccount(site))
             return null;
@@ -280,7 +280,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<Site> CreateSiteAsync(SiteWriteRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageSites, cancellationToken);
         if (!await store.Sites.IsSlugAvailableAsync(request.Slug, cancellationToken))
             throw Failed(System.Net.HttpStatusCode.Conflict, "conflict", $"A site with slug '{request.Slug}' already exists.");
         if (string.IsNullOrEmpty(principal.AccountId))
@@ -288,9 +288,9 @@ public sealed class LocalAdminGateway : IAdminGateway
 
         // Every site lands in the signed-in account. The account is the principal's, never the caller's:
         // there is no way for the request body to assign a site to someone else.
-        var site = request.ToSite(Guid.NewGuid().ToString("n"), null, principal.AccountId, principal.AccountName)
-            .Normalize()
-            .WithDefaultPin(await AdminApi.FirstReadyNodeIdAsync(store, cancellationToken));
+        var site = MailSiteRules.WithDefaultPin(
+            request.ToSite(Guid.NewGuid().ToString("n"), null, principal.AccountId, principal.AccountName).Normalize(),
+            await AdminApi.FirstReadyNodeIdAsync(store, cancellationToken));
         RejectIfMailInvalid(site, await store.Sites.ListAsync(cancellationToken));
         await RejectIfBundleNotOwnedAsync(site, existing: null, cancellationToken);
         var created = await store.Sites.CreateAsync(site.WithDefaults(), cancellationToken);
@@ -309,7 +309,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<Site> RefreshAlnoVioTokenAsync(string id, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageSites, cancellationToken);
         var existing = await store.Sites.GetAsync(id, cancellationToken)
             ?? await store.Sites.GetBySlugAsync(id, cancellationToken)
             ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{id}'.");
@@ -320,7 +320,7 @@ public sealed class LocalAdminGateway : IAdminGateway
         try
         {
             updated = await alnoVioBootstrap.RefreshBootstrapTokenAsync(
-                existing, principal.DisplayName, newToken: null, cancellationToken).ConfigureAwait(false);
+                existing, principal.DisplayName, requestedToken: null, cancellationToken).ConfigureAwait(false);
         }
         catch (InvalidOperationException cannot)
         {
@@ -337,7 +337,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<Site> UpdateSiteAsync(string id, SiteWriteRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageSites, cancellationToken);
         var existing = await store.Sites.GetAsync(id, cancellationToken)
             ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{id}'.");
         if (!principal.CanAccessAccount(existing))
@@ -366,7 +366,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task DeleteSiteAsync(string id, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageSites, cancellationToken);
         var existing = await store.Sites.GetAsync(id, cancellationToken)
             ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{id}'.");
         if (!principal.CanAccessAccount(existing))
@@ -379,7 +379,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task SetSiteStateAsync(string id, string verb, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.ClusterManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageCluster, cancellationToken);
         var site = await store.Sites.GetAsync(id, cancellationToken)
             ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{id}'.");
         if (!principal.CanAccessAccount(site))
@@ -402,33 +402,33 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<NodeDescriptor>> ListNodesAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.OperationsRead, cancellationToken);
+        await RequireAsync(Permission.ViewNodes, cancellationToken);
         return await store.Nodes.ListAsync(cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<NodeEnrollment>> ListEnrollmentsAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.OperationsRead, cancellationToken);
+        await RequireAsync(Permission.ViewNodes, cancellationToken);
         return await enrollments.ListAsync(cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<NodeEnrollment?> GetEnrollmentAsync(string id, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.OperationsManage, cancellationToken);
+        await RequireAsync(Permission.ManageNodes, cancellationToken);
         return await enrollments.GetAsync(id, cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<NodeEnrollment> ApproveEnrollmentAsync(string id, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.OperationsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageNodes, cancellationToken);
         var enrollment = await enrollments.GetAsync(id, cancellationToken)
             ?? throw Failed(System.Net.HttpStatusCode.NotFound, "enrollment_not_found", $"No enrollment '{id}'.");
-        if (enrollment.Status != NodeEnrollmentStatus.Active)
+        if (enrollment.Status != NodeEnrollmentStatus.Approved)
         {
-            enrollment = enrollment with { Status = NodeEnrollmentStatus.Active, ApprovedUtc = DateTimeOffset.UtcNow };
+            enrollment = enrollment with { Status = NodeEnrollmentStatus.Approved, ApprovedUtc = DateTimeOffset.UtcNow };
             await enrollments.UpsertAsync(enrollment, cancellationToken);
             var settings = await store.Cluster.GetSettingsAsync(cancellationToken);
             var approved = settings.ApprovedEnrollmentIds.ToList();
@@ -446,7 +446,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<ClusterSetup> GetClusterSetupAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.OperationsManage, cancellationToken);
+        await RequireAsync(Permission.ManageNodes, cancellationToken);
         var settings = await store.Cluster.GetSettingsAsync(cancellationToken);
         var enrollments = await this.enrollments.ListAsync(cancellationToken);
         var hosts = HostSetupStore.MergeWithEnrollments(
@@ -473,7 +473,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<ClusterSetup> SaveClusterSetupAsync(ClusterSetup setup, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.OperationsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageNodes, cancellationToken);
         // Settings, such as they are now, are about how the cluster signs in. The approved
         // enrollments are kept out of that record; the Nodes screen is how they change.
         if (setup.Settings is not null)
@@ -493,7 +493,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<JoinTokenResponse> RotateJoinTokenAsync(CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.OperationsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageNodes, cancellationToken);
         var minted = ApiTokens.Mint();
         await store.Cluster.SetValueAsync("cluster.join-token", minted.Value, cancellationToken);
         await ApiHelpers.AuditAsync(store, principal, "cluster.join-token.rotate", null, null, true, null, cancellationToken);
@@ -505,7 +505,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<AnalyticsResponse> AnalyticsAsync(string? siteId, RollupGranularity granularity, int hours, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.AnalyticsRead, cancellationToken);
+        await RequireAsync(Permission.ViewAnalytics, cancellationToken);
         var query = new AnalyticsQuery
         {
             SiteId = siteId,
@@ -516,8 +516,7 @@ public sealed class LocalAdminGateway : IAdminGateway
         try
         {
             var summary = await store.Analytics.SummarizeAsync(query, cancellationToken);
-            var response = new AnalyticsResponse { Summary = summary };
-            response.Buckets = await store.Analytics.QueryAsync(query, cancellationToken);
+            var response = new AnalyticsResponse { Summary = summary, Buckets = await store.Analytics.QueryAsync(query, cancellationToken) };
             return response;
         }
         catch (Exception ex)
@@ -535,7 +534,7 @@ public sealed class LocalAdminGateway : IAdminGateway
         // Logs live per node, in that node's own medium: durable ClickHouse on a node built with one,
         // its in-process buffer otherwise. Either way the node embeds the full SDK store, so one
         // interface-shaped read covers both &mdash; this just forwards the criteria and the answer.
-        await RequireAsync(Permission.LogsRead, cancellationToken);
+        await RequireAsync(Permission.ViewLogs, cancellationToken);
         try
         {
             return await store.Logs.QueryAsync(query, cancellationToken);
@@ -554,9 +553,9 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<int> ClearLogsAsync(string? siteId, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.LogsRead, cancellationToken);
+        var principal = await RequireAsync(Permission.ViewLogs, cancellationToken);
         // The store clears whatever holds the logs on this node (ClickHouse when present, the
-        // node's buffer otherwise). With a site id it is that site's logs only. Permission.LogsRead
+        // node's buffer otherwise). With a site id it is that site's logs only. Permission.ViewLogs
         // rather than its own permission: clearing is in the same trust domain as reading.
         try
         {
@@ -576,7 +575,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<AuditEntry>> AuditAsync(int days, int limit, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.AuditRead, cancellationToken);
+        await RequireAsync(Permission.ViewAudit, cancellationToken);
         return await store.Audit.QueryAsync(DateTimeOffset.UtcNow.AddDays(-days), DateTimeOffset.UtcNow, limit: limit, cancellationToken: cancellationToken);
     }
 
@@ -585,14 +584,14 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<ManagedDomain>> ListDomainsAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.DomainsManage, cancellationToken);
+        await RequireAsync(Permission.ManageDomains, cancellationToken);
         return await store.Domains.ListAsync(cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<ManagedDomain> AttachDomainAsync(AttachDomainRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.DomainsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
         ArgumentNullException.ThrowIfNull(request);
         if (string.IsNullOrWhiteSpace(request.Name))
             throw Failed(System.Net.HttpStatusCode.BadRequest, "invalid_request", "A domain name is required.");
@@ -614,7 +613,7 @@ public sealed class LocalAdminGateway : IAdminGateway
                 Id = Guid.NewGuid().ToString("n"),
                 Name = request.Name,
                 DnsProvider = request.DnsProvider,
-                Status = DomainStatus.Unverified,
+                Status = DomainStatus.Unknown,
                 SiteId = request.SiteId,
                 AccountId = account,
             },
@@ -632,7 +631,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task ForgetDomainAsync(string id, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.DomainsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
         var deleted = await store.Domains.DeleteAsync(id, cancellationToken);
         if (!deleted)
             throw Failed(System.Net.HttpStatusCode.NotFound, "domain_not_found", $"No domain '{id}'.");
@@ -642,15 +641,15 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<DnsRecord>> ListDnsRecordsAsync(string domainId, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.DomainsManage, cancellationToken);
+        await RequireAsync(Permission.ManageDomains, cancellationToken);
         var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
-        return await provider.ListAsync(domain.Name, ct: cancellationToken);
+        return await provider.ListAsync(domain.Name, cancellationToken: cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<DnsRecord> UpsertDnsRecordAsync(string domainId, DnsRecord record, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.DomainsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
         var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
         var saved = await provider.UpsertAsync(domain.Name, record, cancellationToken);
         await ApiHelpers.AuditAsync(store, principal, "dns.upsert", "domain", domain.Id, true, new { name = record.Name, type = record.Type.ToString() }, cancellationToken);
@@ -660,7 +659,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task DeleteDnsRecordAsync(string domainId, string recordId, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.DomainsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
         var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
         var deleted = await provider.DeleteAsync(domain.Name, recordId, cancellationToken);
         if (!deleted)
@@ -671,7 +670,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<DnsRecord>> PointDomainAtAsync(string domainId, PointAtRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.DomainsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
         var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
 
         if (!System.Net.IPAddress.TryParse(request.Address, out var address))
@@ -694,7 +693,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<DnsRecord>> PublishMailDnsAsync(string siteId, MailDnsRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageSites, cancellationToken);
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? await store.Sites.GetBySlugAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
@@ -710,7 +709,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<CertificateDescriptor> IssueCertificateAsync(IReadOnlyList<string> dnsNames, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.CertificatesManage, cancellationToken);
+        await RequireAsync(Permission.ManageCertificates, cancellationToken);
         return await certificates.IssueInternalAsync(dnsNames, cancellationToken);
     }
 
@@ -732,7 +731,7 @@ public sealed class LocalAdminGateway : IAdminGateway
         // Which registrars and DNS providers exist, and whether each has credentials.
         // It discloses nothing and changes nothing, but it tells an operator what is
         // wired-not-configured.
-        await RequireAsync(Permission.DomainsManage, cancellationToken);
+        await RequireAsync(Permission.ManageDomains, cancellationToken);
 
         var rows = new List<ProviderStatus>();
         foreach (var provider in dnsProviders.All)
@@ -756,7 +755,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     public async Task<ProviderCredentialsResponse> SetProviderCredentialsAsync(
         string provider, IReadOnlyDictionary<string, string> credentials, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.DomainsManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(provider);
         ArgumentNullException.ThrowIfNull(credentials);
 
@@ -781,21 +780,21 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<ApiToken>> ListTokensAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.TokensManage, cancellationToken);
+        await RequireAsync(Permission.ManageTokens, cancellationToken);
         return await store.Access.ListTokensAsync(cancellationToken: cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<Role>> ListRolesAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.SitesRead, cancellationToken);
+        await RequireAsync(Permission.ViewSites, cancellationToken);
         return await store.Access.ListRolesAsync(cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task<TokenCreatedResponse> CreateTokenAsync(CreateTokenRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.TokensManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageTokens, cancellationToken);
         var role = await store.Access.GetRoleAsync(request.RoleId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "role_not_found", $"No role with id '{request.RoleId}'.");
         if (!principal.Can(role.Permissions))
@@ -821,7 +820,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task RevokeTokenAsync(string id, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.TokensManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageTokens, cancellationToken);
         await store.Access.RevokeTokenAsync(id, cancellationToken);
         await ApiHelpers.AuditAsync(store, principal, "token.revoke", "token", id, true, null, cancellationToken);
     }
@@ -831,14 +830,14 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<CertificateDescriptor>> ListCertificatesAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.SitesRead, cancellationToken);
+        await RequireAsync(Permission.ViewSites, cancellationToken);
         return await store.Certificates.ListAsync(cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task RevokeCertificateAsync(string id, RevocationReason reason = RevocationReason.Unspecified, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.CertificatesManage, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageCertificates, cancellationToken);
         var outcome = await certificates.RevokeAsync(id, reason, cancellationToken);
         await ApiHelpers.AuditAsync(store, principal, "certificate.revoke", "certificate", id, outcome == RevocationOutcome.Revoked, outcome.ToString(), cancellationToken);
         switch (outcome)
@@ -860,14 +859,14 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<DeploymentBundle>> ListBundlesAsync(string? siteId, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.SitesRead, cancellationToken);
+        await RequireAsync(Permission.ViewSites, cancellationToken);
         return await store.Bundles.ListAsync(siteId, cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task ActivateBundleAsync(string bundleId, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.BundlesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.DeploySites, cancellationToken);
         var bundle = await store.Bundles.GetAsync(bundleId, cancellationToken)
                      ?? throw Failed(System.Net.HttpStatusCode.NotFound, "bundle_not_found", $"No bundle with id '{bundleId}'.");
         var site = await store.Sites.GetAsync(bundle.SiteId, cancellationToken)
@@ -879,7 +878,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<DeploymentBundle> UploadBundleZipAsync(string siteId, Stream zip, bool activate = true, string? notes = null, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.BundlesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.DeploySites, cancellationToken);
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
         var bundleId = Guid.NewGuid().ToString("n");
@@ -901,7 +900,7 @@ public sealed class LocalAdminGateway : IAdminGateway
         bool activate = true, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(content);
-        var principal = await RequireAsync(Permission.BundlesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.DeploySites, cancellationToken);
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{siteId}'.");
         if (site.Workload is not Elvitia.Srv.Abstractions.Sites.AlnoVioWorkload)
@@ -993,7 +992,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<Site> VerifyMailPtrAsync(string siteId, MailPtrRequest request, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.SitesWrite, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageSites, cancellationToken);
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? await store.Sites.GetBySlugAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{siteId}'.");

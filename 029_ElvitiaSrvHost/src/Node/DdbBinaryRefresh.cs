@@ -190,7 +190,7 @@ public static class DdbBinaryRefresh
     /// <summary>After a rolled-back release, says where the database backup taken before the swap is.</summary>
     public static void WarnOnRollback(string updatesDirectory, string verdict, ILogger logger)
     {
-        if (UpdateHealth.Severity(verdict) != VerdictSeverity.Rollback || !Directory.Exists(updatesDirectory))
+        if (UpdateHealth.Severity(verdict) != VerdictSeverity.Critical || !Directory.Exists(updatesDirectory))
         {
             return;
         }

@@ -58,7 +58,7 @@ public sealed class MailSiteRulesAndUpdateHealthTests
             var (healthy, verdict) = await UpdateHealth.ReportHealthyAfterAsync(dir, "srvd", "1.2.4", TimeSpan.Zero, default);
             Assert.True(healthy);
             Assert.True(File.Exists(UpdateHealth.MarkerPath(dir, "srvd", "1.2.4")));
-            Assert.Equal(VerdictSeverity.Rollback, UpdateHealth.Severity(verdict!));
+            Assert.Equal(VerdictSeverity.Critical, UpdateHealth.Severity(verdict!));
             Assert.Equal(VerdictSeverity.Information, UpdateHealth.Severity("chosen 1.2.4"));
 
             var (late, _) = await UpdateHealth.ReportHealthyAfterAsync(dir, "control", "1.2.4", TimeSpan.FromMinutes(1), new CancellationToken(true));

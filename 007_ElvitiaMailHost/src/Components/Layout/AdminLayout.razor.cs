@@ -83,7 +83,7 @@ __builder2.AddContent(33, "Traffic");
         __builder.AddAttribute(35, "class", "srv-nav-footer");
         __builder.OpenComponent<MailIoStrip>(36);
         // Uses the same test as the Traffic link, so the strip and the nav agree on admin status.
-        __builder.AddComponentParameter(37, "Admin", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>((object?)(__hc != null && MailConsole.IsAdmin(__hc))));
+        __builder.AddComponentParameter(37, "Admin", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>((__hc != null && MailConsole.IsAdmin(__hc))));
         __builder.CloseComponent();
         __builder.AddMarkupContent(38, "\n            ");
         // Sign-out submits a POST form; a plain link would send a GET instead.

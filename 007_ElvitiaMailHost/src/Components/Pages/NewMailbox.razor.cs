@@ -51,7 +51,7 @@ public class NewMailbox : ComponentBase
         _canHost = true;
         // Admins get every domain. Other callers get only the domains tied to their account.
         var rows = MailConsole.IsAdmin(ctx)
-            ? Elvitia.Mail.Store.MailDomains.List(Store.Database)
+            ? Elvitia.Mail.Store.MailDomains.List(Store.Database, null)
             : Elvitia.Mail.Store.MailDomains.List(Store.Database, MailConsole.AccountId(ctx));
         Domains = rows.Select(d => d.Domain).ToList();
         // Falls back to the configured mail domain so the domain select is never empty. For

@@ -33,6 +33,7 @@ public class OrcContainer
     private readonly HostClientKeyProvider _keys;
     private readonly ILogger _logger;
     private CancellationTokenSource? _current;
+    private ChannelWriter<Command>? _outgoing;
 
     public OrcContainer(IServiceProvider services, HostClientKeyProvider keys, ILoggerFactory loggerFactory)
     {
@@ -105,6 +106,9 @@ public class OrcContainer
         }
     }
 
+    /// <summary>Queues a command the host itself sends (e.g. a heartbeat); false when no stream is open.</summary>
+    public bool TrySend(Command command) => _outgoing?.TryWrite(command) == true;
+
     /// <summary>Drops the current stream, so the loop connects again (to the address now in the settings).</summary>
     public void Reconnect() => _current?.Cancel();
 
@@ -124,6 +128,7 @@ public class OrcContainer
         _logger.LogInformation("Connected to Orc at {Url}.", ElvitiaStaticSettings.OrcUrl);
 
         var replies = Channel.CreateUnbounded<Command>();
+        _outgoing = replies.Writer;
         var sender = Task.Run(async () =>
         {
             await foreach (var reply in replies.Reader.ReadAllAsync(current.Token))
@@ -151,6 +156,7 @@ public class OrcContainer
         }
         finally
         {
+            _outgoing = null;
             replies.Writer.TryComplete();
             current.Cancel();
             try { await sender; } catch (OperationCanceledException) { } catch (RpcException) { }

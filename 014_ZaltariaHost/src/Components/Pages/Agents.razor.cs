@@ -318,15 +318,15 @@ public partial class Agents : ComponentBase, IDisposable
             {
                 Console.CreateCustomApp(
                     proc.DisplayName,
-                    executableName: proc.ExecutableName,
-                    executablePath: null);
+                    windowsExe: proc.ExecutableName,
+                    linuxPathContains: null);
             }
             else
             {
                 Console.CreateCustomApp(
                     proc.DisplayName,
-                    executableName: null,
-                    executablePath: proc.ExecutablePath ?? proc.ExecutableName);
+                    windowsExe: null,
+                    linuxPathContains: proc.ExecutablePath ?? proc.ExecutableName);
             }
 
             ReloadAgentsAndApps();

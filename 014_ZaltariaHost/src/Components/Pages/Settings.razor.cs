@@ -81,7 +81,7 @@ public partial class Settings
         _voiceFolder = m?.VoiceModelFolderPath ?? "";
         _transcription = m?.TranscriptionModelPath ?? "";
         _defaultVoice = m?.DefaultVoiceId ?? "";
-        _runtime = m?.Runtime ?? BackendRuntimes.BackendAuto;
+        _runtime = m?.Runtime ?? BackendRuntimes.Auto;
         _llamaPath = m?.LlamaPath ?? "";
         _llavaPath = m?.LlavaPath ?? "";
         _autoDownloads = m?.AutomaticDownloads ?? true;

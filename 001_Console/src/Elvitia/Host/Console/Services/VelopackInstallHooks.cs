@@ -1,4 +1,3 @@
-using NuGet.Versioning;
 using System.Diagnostics;
 using System.Runtime.Versioning;
 using Velopack;

@@ -1,5 +1,3 @@
-using Elvitia.Host.Core.Orc.Logging;
-using Elvitia.SDK.Simulator;
 using Microsoft.Extensions.Logging;
 
 namespace Elvitia.Host.Console.Tui

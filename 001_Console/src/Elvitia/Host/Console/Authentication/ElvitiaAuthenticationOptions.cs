@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Authentication;
+
+namespace Elvitia.Host.Console.Authentication
+{
+    public class ElvitiaAuthenticationOptions : AuthenticationSchemeOptions
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace Zaltaria.Desktop.Windows.Native;
+
+internal static class Kernel32
+{
+    public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+
+    [DllImport("kernel32.dll")] public static extern uint GetCurrentThreadId();
+    [DllImport("kernel32.dll")] public static extern nint GetCurrentProcess();
+    [DllImport("kernel32.dll", SetLastError = true)] public static extern nint OpenProcess(uint dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
+    [DllImport("kernel32.dll")] public static extern bool CloseHandle(nint hObject);
+}

@@ -1,0 +1,169 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Elvitia.Srv.Abstractions.Admin;
+using Elvitia.Srv.Control;
+using Elvitia.Srv.Control.Auth;
+using Elvitia.Srv.Data;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace Srv.Tests.Control;
+
+// srvd-control (022) started in-process through its own Main, on a loopback port with a temp state dir.
+public class ControlPlaneTests
+{
+    private static readonly System.Reflection.MethodInfo Main = typeof(ControlOptions).Assembly.EntryPoint!;
+
+    [Fact]
+    public async Task Owner_token_drives_the_api_and_an_agent_token_the_mcp_tools()
+    {
+        var state = Directory.CreateTempSubdirectory("srvd-control-").FullName;
+        var port = FreePort();
+        var (run, host) = await StartAsync(state, "--state", state, "--urls", $"http://127.0.0.1:{port}");
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+            string? health = null;
+            for (var i = 0; i < 80 && health is null; i++)
+            {
+                try { health = await http.GetStringAsync("health"); }
+                catch (HttpRequestException) { await Task.Delay(250); }
+            }
+            Assert.Equal("""{"status":"ok"}""", health);
+
+            // The bootstrap owner token acts for its owner's account once that owner exists.
+            var owner = File.ReadAllText(Path.Combine(state, "owner.token")).Trim();
+            var store = host.Services.GetRequiredService<ISrvStore>();
+            var bootstrap = (await store.Access.ListTokensAsync()).Single(t => t.Name == "bootstrap owner");
+            await store.Access.UpsertUserAsync(new AdminUser
+            {
+                Id = bootstrap.OwnerUserId!, FenvinorUserId = "orc-owner", Email = "owner@example.test",
+                FenvinorAccountId = "acct-1", IsActive = true,
+            });
+
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", owner);
+            using (var me = JsonDocument.Parse(await http.GetStringAsync("api/v1/me")))
+                Assert.Equal("bootstrap owner", me.RootElement.GetProperty("displayName").GetString());
+
+            var created = await http.PostAsync("api/v1/sites", Json("""
+                {"name":"Hello","slug":"hello","bindings":[{"host":"hello.test"}],
+                 "workload":{"kind":"static","bundleId":"","bundleHash":""}}
+                """));
+            Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+            Assert.Contains("\"slug\":\"hello\"", await http.GetStringAsync("api/v1/sites"));
+
+            // A zip bundle uploads and becomes the site's active bundle.
+            var siteId = JsonDocument.Parse(await created.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
+            var zip = new MemoryStream();
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+                using (var entry = new StreamWriter(archive.CreateEntry("index.html").Open())) entry.Write("<h1>hello</h1>");
+            var uploaded = await http.PostAsync($"api/v1/sites/{siteId}/bundles", new ByteArrayContent(zip.ToArray()));
+            Assert.Equal(HttpStatusCode.Created, uploaded.StatusCode);
+            var bundleId = JsonDocument.Parse(await uploaded.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
+            Assert.Contains($"\"bundleId\":\"{bundleId}\"", await http.GetStringAsync($"api/v1/sites/{siteId}"));
+
+            // An agent token: MCP lists the tools and srv_site_list finds the site.
+            var minted = await http.PostAsync("api/v1/tokens", Json("""{"name":"agent","roleId":"role-owner","kind":"Agent"}"""));
+            Assert.True(minted.IsSuccessStatusCode, await minted.Content.ReadAsStringAsync());
+            var agent = JsonDocument.Parse(await minted.Content.ReadAsStringAsync()).RootElement.GetProperty("secret").GetString();
+            var tools = await McpAsync(http, agent!, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""");
+            Assert.Contains("srv_site_list", tools);
+            var sites = await McpAsync(http, agent!, """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"srv_site_list","arguments":{}}}""");
+            Assert.Contains("hello", sites);
+
+            // A token the store does not know is refused; /mcp refuses a cookie-only caller.
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "srv_not-a-token");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/sites")).StatusCode);
+            http.DefaultRequestHeaders.Authorization = null;
+            Assert.Equal(HttpStatusCode.Unauthorized,
+                (await http.PostAsync("mcp", Json("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}"""))).StatusCode);
+        }
+        finally
+        {
+            await host.StopAsync();
+            // The stopped host ends Main's RunAsync with a cancellation.
+            try { await run; } catch (OperationCanceledException) { }
+        }
+    }
+
+    [Theory]
+    [InlineData("10.0.0.7", "10.0.0.7/32")]
+    [InlineData(" 10.1.0.0/16 ", "10.1.0.0/16")]
+    [InlineData("::1", "::1/128")]
+    public void A_trusted_proxy_entry_is_stored_as_a_network(string entry, string stored)
+    {
+        Assert.True(TrustedProxySetting.TryNormalizeOne(entry, out var normalized, out _));
+        Assert.Equal(stored, normalized);
+    }
+
+    [Fact]
+    public void One_malformed_trusted_proxy_refuses_the_whole_list()
+    {
+        Assert.False(TrustedProxySetting.TryNormalize(["10.0.0.1", "proxy.example"], out var normalized, out var refusal));
+        Assert.Empty(normalized);
+        Assert.Contains("proxy.example", refusal);
+    }
+
+    [Fact]
+    public void Issuing_app_policy_refuses_another_apps_key_only_when_enforced()
+    {
+        var identity = new OrcIdentity { UserId = "u1", Email = "u@x.test", DisplayName = "u", IssuingAppReported = true, IssuingAppId = "other" };
+        var enforced = new IssuingAppPolicy("mine", enforceAllowList: true, ledger: null, TimeProvider.System, logOnly: false);
+        var logged = new IssuingAppPolicy("mine", enforceAllowList: false, ledger: null, TimeProvider.System, logOnly: true);
+        Assert.Equal(IssuingAppDecision.RejectedOtherApp, enforced.Evaluate(identity, reportsIssuer: true));
+        Assert.Equal(IssuingAppDecision.AllowedLogOnly, logged.Evaluate(identity, reportsIssuer: true));
+        Assert.Equal(IssuingAppDecision.Allowed, enforced.Evaluate(identity with { IssuingAppId = "mine" }, reportsIssuer: true));
+    }
+
+    private static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
+
+    private static async Task<string> McpAsync(HttpClient http, string token, string body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "mcp") { Content = Json(body) };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        using var response = await http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return text;
+    }
+
+    private static async Task<(Task Run, IHost Host)> StartAsync(string state, params string[] args)
+    {
+        var built = new TaskCompletionSource<IHost>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
+        {
+            if (listener.Name == "Microsoft.Extensions.Hosting")
+                listener.Subscribe(new Observer<KeyValuePair<string, object?>>(e =>
+                {
+                    // Other tests build hosts too: take the one holding this state directory.
+                    if (e.Key == "HostBuilt" && e.Value is IHost h
+                        && (h.Services.GetService(typeof(ControlOptions)) as ControlOptions)?.StateDirectory == state)
+                        built.TrySetResult(h);
+                }));
+        }));
+        var run = Task.Run(() => (Task)Main.Invoke(null, [args])!);
+        var first = await Task.WhenAny(built.Task, run, Task.Delay(TimeSpan.FromSeconds(60)));
+        if (first == run) await run;
+        return (run, await built.Task.WaitAsync(TimeSpan.FromSeconds(1)));
+    }
+
+    private static int FreePort()
+    {
+        using var socket = new TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        return ((IPEndPoint)socket.LocalEndpoint).Port;
+    }
+
+    private sealed class Observer<T>(Action<T> next) : IObserver<T>
+    {
+        public void OnNext(T value) => next(value);
+        public void OnCompleted() { }
+        public void OnError(Exception error) { }
+    }
+}
