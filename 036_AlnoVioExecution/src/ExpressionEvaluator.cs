@@ -1207,8 +1207,9 @@ public sealed class ExpressionEvaluator
                     _ => null,
                 };
 
+            // Bytes stay bytes; any other value is stored as its text form.
             case SqlTypeKind.Binary:
-                return ElvitiaValue.FromString(Stringify(value));
+                return value.TypeCode == ElvitiaTypeCode.Binary ? value : ElvitiaValue.FromString(Stringify(value));
             // A variant holds any value as it is: an untyped parameter beside a column.
             case SqlTypeKind.Variant:
                 return value;

@@ -24,6 +24,7 @@ public static class OrcStandInServer
         app.MapGrpcService<OrcAuthService>();
         app.MapGrpcService<OrcHostService>();
         app.MapGrpcService<OrcMarketplaceService>();
+        app.MapGrpcService<OrcAccountsService>();
         return app;
     }
 

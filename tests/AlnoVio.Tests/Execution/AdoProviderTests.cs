@@ -42,6 +42,17 @@ public sealed class AdoProviderTests : IDisposable
     }
 
     [Fact]
+    public void Binary_parameter_is_stored_as_bytes()
+    {
+        using var connection = Open("dbo");
+        Run(connection, "CREATE TABLE dbo.b (id bigint NOT NULL PRIMARY KEY, blob varbinary(100))");
+        Run(connection, "INSERT INTO dbo.b (id, blob) VALUES (@id, @blob)", ("@id", 1L), ("@blob", new byte[] { 0, 1, 254 }));
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT blob FROM dbo.b";
+        Assert.Equal(new byte[] { 0, 1, 254 }, command.ExecuteScalar());
+    }
+
+    [Fact]
     public void Parameterized_rows_read_back_roll_back_and_survive_reopen()
     {
         using (var connection = Open("dbo"))
