@@ -33,4 +33,19 @@ public class QaFrameTests
         copy.ImportStats(AnsweredByEdgeStatsCodec.Deserialize(AnsweredByEdgeStatsCodec.Serialize(graph.ExportStats())), replace: true);
         Assert.Equal(graph.ExportStats(), copy.ExportStats());
     }
+
+    [Fact]
+    public void SubstrateObservesPairs_SelectBestReturnsTheInducedFrame()
+    {
+        var qa = new QaFrameSubstrate(new English());
+        qa.IngestPair("What is a cat?", "A cat is a small mammal. It is kept as a pet. However, some cats are wild.", "t");
+        qa.IngestPair("What is a dog?", "A dog is a domestic mammal. It descends from wolves. However, some dogs are feral.", "t");
+        qa.IngestPair("What is a fox?", "A fox is a wild canid. It hunts at night. However, some foxes live in cities.", "t");
+
+        var frame = Assert.Single(qa.LastInduction.PromotedTypes);
+        var selection = qa.SelectForPrompt("What is a wolf?");
+        Assert.Equal("describe(wolf)", selection.PlanDescribe);
+        Assert.Equal(frame.Id, qa.Graph.SelectBest(selection.QType));
+        Assert.Equal(frame.Id, selection.AFrameId);
+    }
 }
