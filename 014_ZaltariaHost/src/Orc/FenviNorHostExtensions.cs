@@ -1,5 +1,6 @@
 using Zaltaria.Core.Config;
 using Elvitia.Host.Core.CommandServices.Handlers;
+using Elvitia.Host.Core.Extensions;
 using Elvitia.Host.Core.Services;
 using Elvitia.Host.Core.Tools;
 using Elvitia.Host.Core.Services.Interfaces;
@@ -18,6 +19,7 @@ public static class FenviNorHostExtensions
         services.AddSingleton<ZaltariaHostSettingsService>();
         services.AddSingleton<ISettingsService>(sp => sp.GetRequiredService<ZaltariaHostSettingsService>());
         services.AddSingleton<IUpdateService, HostCoreUpdateAdapter>();
+        services.AddHostClientKeyProvider();
         services.AddSingleton<ModelService>();
         services.AddSingleton<InferenceService>();
         services.AddSingleton<ToolService>();

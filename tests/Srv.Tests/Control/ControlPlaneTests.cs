@@ -2,14 +2,20 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Elvitia.Srv.Abstractions.Admin;
 using Elvitia.Srv.Control;
 using Elvitia.Srv.Control.Auth;
 using Elvitia.Srv.Data;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
+using OrcStandIn;
 
 namespace Srv.Tests.Control;
 
@@ -27,13 +33,7 @@ public class ControlPlaneTests
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
-            string? health = null;
-            for (var i = 0; i < 80 && health is null; i++)
-            {
-                try { health = await http.GetStringAsync("health"); }
-                catch (HttpRequestException) { await Task.Delay(250); }
-            }
-            Assert.Equal("""{"status":"ok"}""", health);
+            Assert.Equal("""{"status":"ok"}""", await HealthAsync(http));
 
             // The bootstrap owner token acts for its owner's account once that owner exists.
             var owner = File.ReadAllText(Path.Combine(state, "owner.token")).Trim();
@@ -66,6 +66,15 @@ public class ControlPlaneTests
             var bundleId = JsonDocument.Parse(await uploaded.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
             Assert.Contains($"\"bundleId\":\"{bundleId}\"", await http.GetStringAsync($"api/v1/sites/{siteId}"));
 
+            // An internal-CA certificate revokes, and the issuing CRL then lists its serial.
+            var issued = await http.PostAsync("api/v1/certificates/issue", Json("""{"dnsNames":["hello.test"]}"""));
+            var certId = JsonDocument.Parse(await issued.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString()!;
+            Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"api/v1/certificates/{certId}/revoke", Json("{}"))).StatusCode);
+            var material = (await store.Certificates.GetMaterialAsync(certId))!.Value;
+            using (var leaf = X509CertificateLoader.LoadPkcs12(material.Pkcs12, material.Password))
+                Assert.True(CertificateRevocationListBuilder.Load(await http.GetByteArrayAsync("api/v1/certificates/crl"), out _)
+                    .RemoveEntry(Convert.FromHexString(leaf.SerialNumber)));
+
             // An agent token: MCP lists the tools and srv_site_list finds the site.
             var minted = await http.PostAsync("api/v1/tokens", Json("""{"name":"agent","roleId":"role-owner","kind":"Agent"}"""));
             Assert.True(minted.IsSuccessStatusCode, await minted.Content.ReadAsStringAsync());
@@ -86,6 +95,41 @@ public class ControlPlaneTests
         {
             await host.StopAsync();
             // The stopped host ends Main's RunAsync with a cancellation.
+            try { await run; } catch (OperationCanceledException) { }
+        }
+    }
+
+    [Fact]
+    public async Task Code_from_the_orc_log_signs_a_browser_in_and_a_wrong_code_is_refused()
+    {
+        var log = new CodeLog();
+        var state = Directory.CreateTempSubdirectory("srvd-control-").FullName;
+        await using var orc = OrcStandInServer.Build(Path.Combine(state, "orc"), 0, l => l.AddProvider(log));
+        await orc.StartAsync();
+        var orcPort = new Uri(orc.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
+        var port = FreePort();
+        var (run, host) = await StartAsync(state, "--state", state, "--urls", $"http://127.0.0.1:{port}",
+            "--Elvitia:OrcIpAddressOrDomain=127.0.0.1", $"--Elvitia:OrcPort={orcPort}", "--Elvitia:OrcUseSSL=false");
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+            await HealthAsync(http);
+            FormUrlEncodedContent Form(string code) => new([new("email", "ada@example.test"), new("code", code)]);
+            Assert.True((await http.PostAsync("auth/send-code", Form(""))).IsSuccessStatusCode);
+            var code = log.LastCode!;
+
+            var wrong = await http.PostAsync("auth/verify", Form(code == "000000" ? "000001" : "000000"));
+            Assert.Contains("error=", wrong.RequestMessage!.RequestUri!.Query);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/me")).StatusCode);
+
+            await http.PostAsync("auth/verify", Form(code));
+            using (var me = JsonDocument.Parse(await http.GetStringAsync("api/v1/me")))
+                Assert.Equal("ada@example.test", me.RootElement.GetProperty("displayName").GetString());
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("sites")).StatusCode);
+        }
+        finally
+        {
+            await host.StopAsync();
             try { await run; } catch (OperationCanceledException) { }
         }
     }
@@ -131,6 +175,31 @@ public class ControlPlaneTests
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, text);
         return text;
+    }
+
+    private static async Task<string?> HealthAsync(HttpClient http)
+    {
+        for (var i = 0; i < 80; i++)
+        {
+            try { return await http.GetStringAsync("health"); }
+            catch (HttpRequestException) { await Task.Delay(250); }
+        }
+        return null;
+    }
+
+    // The Orc stand-in prints each one-time code to its log.
+    private sealed class CodeLog : ILoggerProvider, ILogger
+    {
+        public string? LastCode { get; private set; }
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? ex, Func<TState, Exception?, string> format)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(format(state, ex), @"One-time code for .+: (\d{6})");
+            if (m.Success) LastCode = m.Groups[1].Value;
+        }
+        public void Dispose() { }
     }
 
     private static async Task<(Task Run, IHost Host)> StartAsync(string state, params string[] args)

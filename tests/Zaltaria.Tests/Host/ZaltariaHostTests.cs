@@ -158,7 +158,6 @@ public sealed class ZaltariaHostTests(ZaltariaHostFixture host)
     [Fact]
     public async Task Brabevex_inference_streams_tokens_and_counts_them()
     {
-        Assert.True(File.Exists(host.Paths.ElvitiaSettingsPath));
         var brabevex = host.App.Services.GetRequiredService<BrabevexInferenceService>();
         await brabevex.WarmupAsync();
         var created = await brabevex.CreateAsync(new CreateInferenceRequest { SessionId = "s1", ModelName = "Brabevex" }, default);
@@ -172,5 +171,14 @@ public sealed class ZaltariaHostTests(ZaltariaHostFixture host)
         Assert.True(brabevex.Close(new CloseInferenceRequest { InferenceId = created.InferenceId }).Success);
         await foreach (var unknown in brabevex.SendAsync(new SendInferenceRequest { InferenceId = created.InferenceId, Text = "again" }, default))
             Assert.Equal("unknown_inference", unknown.Content);
+    }
+
+    [Fact]
+    public async Task Settings_save_writes_elvitia_settings_json()
+    {
+        var settings = host.App.Services.GetRequiredService<Elvitia.Host.Core.Services.Interfaces.ISettingsService>();
+        settings.Settings.Host.Name = "test-box";
+        await settings.SaveAsync();
+        Assert.Contains("test-box", await File.ReadAllTextAsync(host.Paths.ElvitiaSettingsPath));
     }
 }
