@@ -124,8 +124,11 @@ public class ControlPlaneTests
 
             await http.PostAsync("auth/verify", Form(code));
             using (var me = JsonDocument.Parse(await http.GetStringAsync("api/v1/me")))
+            {
                 Assert.Equal("ada@example.test", me.RootElement.GetProperty("displayName").GetString());
-            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("sites")).StatusCode);
+                // The account name comes from Orc's accounts service.
+                Assert.Equal("ada@example.test", me.RootElement.GetProperty("accountName").GetString());
+            }
         }
         finally
         {
