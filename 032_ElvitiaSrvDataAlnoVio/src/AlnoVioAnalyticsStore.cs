@@ -6,6 +6,8 @@ using AlnoVio.Values;
 using Elvitia.Srv.Abstractions.Analytics;
 using Elvitia.Srv.Abstractions.Control;
 using Elvitia.Srv.Core.Analytics;
+using Elvitia.Srv.Data.Sqlite;
+using static Elvitia.Srv.Data.Sqlite.SqliteAnalyticsStore;
 
 namespace Elvitia.Srv.Data.AlnoVio;
 
@@ -17,12 +19,6 @@ namespace Elvitia.Srv.Data.AlnoVio;
 /// </summary>
 internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
 {
-    private static readonly RollupGranularity[] UniqueTracking =
-        [RollupGranularity.Hour, RollupGranularity.Day];
-
-    private static readonly RollupGranularity[] AllGranularities =
-        [RollupGranularity.Minute, RollupGranularity.Hour, RollupGranularity.Day];
-
     private readonly AlnoVioSrvStore _store;
 
     public AlnoVioAnalyticsStore(AlnoVioSrvStore store) => _store = store;
@@ -57,42 +53,6 @@ internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
 
         tx.Commit();
         return Task.FromResult(true);
-    }
-
-    /// <summary>Events bucketed by site + granularity + truncated time.</summary>
-    private static Dictionary<BucketKey, Accumulator> Aggregate(AnalyticsBatch batch)
-    {
-        var buckets = new Dictionary<BucketKey, Accumulator>();
-        foreach (var e in batch.Events)
-        {
-            var time = DateTimeOffset.UnixEpoch.AddTicks(e.TimestampUnixMicros * 10L);
-            foreach (var granularity in AllGranularities)
-            {
-                var key = new BucketKey(e.SiteRuntimeId, granularity, Truncate(time, granularity));
-                if (!buckets.TryGetValue(key, out var accumulator))
-                {
-                    accumulator = new Accumulator();
-                    buckets[key] = accumulator;
-                }
-
-                accumulator.Add(e, trackClients: Array.IndexOf(UniqueTracking, granularity) >= 0);
-            }
-        }
-
-        // Host-tracked drops are spread evenly over the batch's buckets, the remainder on the first.
-        if (batch.DroppedEvents > 0 && buckets.Count > 0)
-        {
-            var share = batch.DroppedEvents / buckets.Count;
-            var remainder = batch.DroppedEvents % buckets.Count;
-            foreach (var accumulator in buckets.Values)
-            {
-                accumulator.Dropped += share;
-            }
-
-            buckets.Values.First().Dropped += remainder;
-        }
-
-        return buckets;
     }
 
     private static void MergeBucket(ElvitiaDatabase db, ElvitiaTransaction tx, BucketKey key, Accumulator accumulator)
@@ -387,56 +347,4 @@ internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
         return site?.RuntimeId;
     }
 
-    /// <summary>Truncates to the UTC start of the minute, hour or day.</summary>
-    private static DateTimeOffset Truncate(DateTimeOffset value, RollupGranularity granularity)
-    {
-        var utc = value.ToUniversalTime();
-        return granularity switch
-        {
-            RollupGranularity.Minute => new DateTimeOffset(utc.Year, utc.Month, utc.Day, utc.Hour, utc.Minute, 0, TimeSpan.Zero),
-            RollupGranularity.Hour => new DateTimeOffset(utc.Year, utc.Month, utc.Day, utc.Hour, 0, 0, TimeSpan.Zero),
-            RollupGranularity.Day => new DateTimeOffset(utc.Year, utc.Month, utc.Day, 0, 0, 0, TimeSpan.Zero),
-            _ => utc,
-        };
-    }
-
-    /// <summary>Client-side accumulation of one (site, granularity, bucket).</summary>
-    private sealed class Accumulator
-    {
-        public long Requests;
-        public long ClientErrors;
-        public long ServerErrors;
-        public long RequestBytes;
-        public long ResponseBytes;
-        public long Dropped;
-        public LatencyHistogram Histogram { get; } = new();
-        public HashSet<uint> Clients { get; } = [];
-
-        public void Add(in RequestEvent e, bool trackClients)
-        {
-            Requests++;
-            RequestBytes += e.RequestBytes;
-            ResponseBytes += e.ResponseBytes;
-            Histogram.Record(e.DurationMicros);
-
-            // Each event counts as at most one error: 4xx client, 5xx server, and an upstream
-            // error or timeout below 400 as a server error.
-            if (e.StatusCode is >= 400 and < 500)
-            {
-                ClientErrors++;
-            }
-            else if (e.StatusCode >= 500 || e.Outcome is RequestOutcome.UpstreamError or RequestOutcome.TimedOut)
-            {
-                ServerErrors++;
-            }
-
-            // Hash 0 means "no client" and never counts.
-            if (trackClients && e.ClientHash != 0)
-            {
-                Clients.Add(e.ClientHash);
-            }
-        }
-    }
-
-    private readonly record struct BucketKey(int SiteRuntimeId, RollupGranularity Granularity, DateTimeOffset BucketStart);
 }

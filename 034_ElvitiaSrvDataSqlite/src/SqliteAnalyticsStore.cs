@@ -74,14 +74,14 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
         return true;
     }
 
-    private static readonly RollupGranularity[] UniqueTracking =
+    internal static readonly RollupGranularity[] UniqueTracking =
         [RollupGranularity.Hour, RollupGranularity.Day];
 
     private static readonly RollupGranularity[] AllGranularities =
         [RollupGranularity.Minute, RollupGranularity.Hour, RollupGranularity.Day];
 
     /// <summary>Events bucketed by site + granularity + truncated time.</summary>
-    private static Dictionary<BucketKey, Accumulator> Aggregate(AnalyticsBatch batch)
+    internal static Dictionary<BucketKey, Accumulator> Aggregate(AnalyticsBatch batch)
     {
         var buckets = new Dictionary<BucketKey, Accumulator>();
         foreach (var e in batch.Events)
@@ -525,7 +525,7 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
     }
 
     /// <summary>Client-side accumulation of one (site, granularity, bucket).</summary>
-    private sealed class Accumulator
+    internal sealed class Accumulator
     {
         public long Requests;
         public long ClientErrors;
@@ -572,6 +572,6 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
     /// Value equality over all three fields makes this the dictionary key. Each event lands in
     /// three keys, one per granularity.
     /// </summary>
-    private readonly record struct BucketKey(
+    internal readonly record struct BucketKey(
         int SiteRuntimeId, RollupGranularity Granularity, DateTimeOffset BucketStart);
 }
