@@ -596,7 +596,16 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         // The count is taken from the snapshot itself, so paths minted after it still count as
         // unsaved next time.
         var snapshot = Catalog.Paths.Snapshot();
-        store.SavePaths(transaction, snapshot);
+        try
+        {
+            store.SavePaths(transaction, snapshot);
+        }
+        catch (AlnoVio.Transactions.WriteConflictException)
+        {
+            // Another writer (a maintenance transaction, say) committed its own snapshot of the
+            // record after this one began; the paths stay unsaved and the next commit writes them.
+            return;
+        }
         _storedPathCount = snapshot.Count;
     }
 
