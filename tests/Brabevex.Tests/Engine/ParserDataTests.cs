@@ -58,11 +58,11 @@ public class ParserDataTests
         var (ctx, tier2) = Open(dir);
         var session = new Session();
         ChatLayer.ProcessTurn(ctx, session, "Cats are mammals.", new ComposerKnobs(), new Tracer());
-        Assert.Contains("mammal", ChatLayer.ProcessTurn(ctx, session, "What are cats?", new ComposerKnobs(), new Tracer()));
+        Assert.Equal("Cats are mammals.", ChatLayer.ProcessTurn(ctx, session, "What are cats?", new ComposerKnobs(), new Tracer()));
         tier2.Dispose();
 
         var (reopened, tier2b) = Open(dir);
         using (tier2b)
-            Assert.Contains("mammal", ChatLayer.ProcessTurn(reopened, new Session(), "What are cats?", new ComposerKnobs(), new Tracer()));
+            Assert.Equal("Cats are mammals.", ChatLayer.ProcessTurn(reopened, new Session(), "What are cats?", new ComposerKnobs(), new Tracer()));
     }
 }

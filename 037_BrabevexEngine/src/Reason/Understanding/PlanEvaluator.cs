@@ -238,13 +238,16 @@ public static class PlanEvaluator
         {
             return new DescribeResult(RenderFact(ctx.Language, bestAction).TrimEnd('.') + ".", plan.Subject);
         }
+        // A plural subject ("cats") takes the plural copula, and its kinds stay bare plurals.
+        var head = ctx.Language.HeadWordOf(role).ToLowerInvariant();
+        var plural = ctx.Language.IsPluralNoun(head) || ctx.Language.IsLikelyPluralNoun(head, w => ctx.Vocab.TryGetId(w, out _));
         var attrParts = new List<string>();
         foreach (var rec in uniqueKinds)
         {
             var s = rec.Obj!.Surface;
             if (rec.Relation == TripleRelation.IsA)
             {
-                var article = ctx.Language.IndefiniteArticleFor(s);
+                var article = plural ? string.Empty : ctx.Language.IndefiniteArticleFor(s);
                 attrParts.Add(string.IsNullOrEmpty(article) ? s : article + " " + s);
             }
             else
@@ -255,7 +258,7 @@ public static class PlanEvaluator
         var attrClause = attrParts.Count == 1
             ? attrParts[0]
             : string.Join(", ", attrParts.Take(attrParts.Count - 1)) + " and " + attrParts[^1];
-        var prose = $"{role} is {attrClause}";
+        var prose = $"{role} {(plural ? "are" : "is")} {attrClause}";
         if (bestAction is not null)
         {
             var verb = bestAction.Obj!.Surface;
