@@ -108,7 +108,7 @@ public sealed partial class English
     };
 
     /// <summary>Simple past of a base verb: the irregular form, else the regular -ed spelling.</summary>
-    private static string PastTense(string verb)
+    public string PastTense(string verb)
     {
         var lower = verb.ToLowerInvariant();
         if (EnglishIrregularPast(lower) is { } irregular) return irregular;
