@@ -296,7 +296,7 @@ public sealed partial class QueryEngine
                 switch (node)
                 {
                     case BoundColumn column:
-                        Cover(covered, column.SourceIndex, column.Column.Name);
+                        MarkRead(covered, column.SourceIndex, column.Column.Name);
                         break;
 
                     // A pinned extraction marks the pinned column instead of the document. This
@@ -305,7 +305,7 @@ public sealed partial class QueryEngine
                         when access.Source is BoundColumn { SourceIndex: var source } &&
                              Pinning(table, path) is { } pinned &&
                              source == sourceIndex:
-                        Cover(covered, sourceIndex, pinned.Name);
+                        MarkRead(covered, sourceIndex, pinned.Name);
                         break;
                 }
             }

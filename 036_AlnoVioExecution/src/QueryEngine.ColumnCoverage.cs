@@ -2,10 +2,6 @@ namespace AlnoVio.Execution;
 
 public sealed partial class QueryEngine
 {
-    /// <summary>Records that the scan of <paramref name="source"/> must produce column <paramref name="name"/>.</summary>
-    private static void Cover(Dictionary<int, HashSet<string>> covered, int source, string name) =>
-        MarkRead(covered, source, name);
-
     /// <summary>Adds <paramref name="name"/> to the columns read from <paramref name="source"/>.</summary>
     private static void MarkRead(Dictionary<int, HashSet<string>> read, int source, string name)
     {

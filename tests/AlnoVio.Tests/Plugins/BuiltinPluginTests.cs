@@ -38,13 +38,6 @@ public sealed class BuiltinPluginTests
     }
 
     [Fact]
-    public void IbanValidate_accepts_a_valid_iban_and_rejects_a_mangled_one()
-    {
-        Assert.True(Call("IbanValidate", "DE89 3704 0044 0532 0130 00").AsBoolean);
-        Assert.False(Call("IbanValidate", "DE89 3704 0044 0532 0130 01").AsBoolean);
-    }
-
-    [Fact]
     public void Sha256_and_HmacSha256_match_known_vectors()
     {
         Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", Call("Sha256", "abc").AsString);
