@@ -19,7 +19,7 @@ public class ParserDataTests
         public IReadOnlyList<string>? GetRawSentences(Article a) => null;
     }
 
-    private static (ReasonPipeline.Context Ctx, EncryptedTier2Store Tier2) Open(string dir)
+    internal static (ReasonPipeline.Context Ctx, EncryptedTier2Store Tier2) Open(string dir)
     {
         var tier2 = LocalTier2.Open(dir);
         var lang = new English();

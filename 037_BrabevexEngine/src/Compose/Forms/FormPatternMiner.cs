@@ -302,7 +302,7 @@ public static class FormPatternMiner
         foreach (var raw in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             var w = TrimWordPunctuation(raw).ToLowerInvariant();
-            if (w.Length < 2 || lang.Classify(w).IsFunction() || lang.Classify(w) == OpClass.Det) continue;
+            if (w.Length < 2 || lang.Classify(w).IsFunction()) continue;
             words.Add(w);
         }
         return words;

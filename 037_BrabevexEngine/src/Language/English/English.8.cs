@@ -115,14 +115,12 @@ public sealed partial class English
         var prefixed = PrefixedIrregular(lower, EnglishIrregularPast);
         if (prefixed is not null) return prefixed;
         if (lower.EndsWith('e')) return lower + "d";
-        if (lower.Length > 2 && lower.EndsWith('y') && !IsVowelLetter(lower[^2])) return lower[..^1] + "ied";
-        if (lower.Length >= 3 && lower.Length <= 4 && !IsVowelLetter(lower[^1]) && lower[^1] is not ('w' or 'x' or 'y')
-            && IsVowelLetter(lower[^2]) && !IsVowelLetter(lower[^3]))
+        if (lower.Length > 2 && lower.EndsWith('y') && !IsVowelChar(lower[^2])) return lower[..^1] + "ied";
+        if (lower.Length >= 3 && lower.Length <= 4 && !IsVowelChar(lower[^1]) && lower[^1] is not ('w' or 'x' or 'y')
+            && IsVowelChar(lower[^2]) && !IsVowelChar(lower[^3]))
             return lower + lower[^1] + "ed";
         return lower + "ed";
     }
-
-    private static bool IsVowelLetter(char c) => c is 'a' or 'e' or 'i' or 'o' or 'u';
 
     private static readonly string[] IrregularPrefixes = { "under", "over", "with", "fore", "mis", "out", "re", "un" };
 

@@ -375,7 +375,7 @@ public static class AFrameMoveExecutor
     /// Accepts leading digits followed by ')', '.' or ':', for example "2)" or "10.". A bare number
     /// or "3 apples" does not count as numbered.
     /// </summary>
-    private static bool LooksNumbered(string text)
+    internal static bool LooksNumbered(string text)
     {
         var trimmed = text.TrimStart();
         if (trimmed.Length == 0 || !char.IsDigit(trimmed[0]))

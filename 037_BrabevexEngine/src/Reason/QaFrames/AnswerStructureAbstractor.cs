@@ -27,9 +27,9 @@ public static class AnswerStructureAbstractor
             if (line.Length == 0)
                 continue;
 
-            if (LooksNumbered(line) || LooksBulleted(line))
+            if (AFrameMoveExecutor.LooksNumbered(line) || LooksBulleted(line))
             {
-                slots.Add(new AnswerSlot(LooksNumbered(line) ? AnswerSlotKind.PlanStep : AnswerSlotKind.ListItem));
+                slots.Add(new AnswerSlot(AFrameMoveExecutor.LooksNumbered(line) ? AnswerSlotKind.PlanStep : AnswerSlotKind.ListItem));
                 sentenceCount++;
                 hasContent = true;
                 continue;
@@ -62,14 +62,6 @@ public static class AnswerStructureAbstractor
         }
 
         return new AnswerStructure(slots, sentenceCount);
-    }
-
-    /// <summary>Leading digits followed by ')', '.' or ':' ("1." / "2)").</summary>
-    private static bool LooksNumbered(string line)
-    {
-        int i = 0;
-        while (i < line.Length && char.IsDigit(line[i])) i++;
-        return i > 0 && i < line.Length && line[i] is ')' or '.' or ':';
     }
 
     private static bool LooksBulleted(string line)
