@@ -191,7 +191,7 @@ public class MarketplaceToolSyncService
         _logger.LogInformation("Cached marketplace skill: {SkillName} v{Version}", item.Name, item.Version);
     }
 
-    private static string SanitizeFileName(string name)
+    internal static string SanitizeFileName(string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         return string.Join("-", name.Split(invalid, StringSplitOptions.RemoveEmptyEntries))

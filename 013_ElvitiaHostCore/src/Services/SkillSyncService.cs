@@ -1,4 +1,4 @@
-using Elvitia.Host.Core.CommandServices.Containers;
+using Elvitia.SDK.Clients.V1.Orc;
 using Elvitia.Host.Core.Services.Interfaces;
 using Elvitia.Protos.V1;
 using Elvitia.SDK.Models.Skills;
@@ -32,14 +32,14 @@ public class SkillSyncService
     {
         try
         {
-            client ??= new SkillsProto.SkillsProtoClient(OrcCalls.Create(_keys));
+            client ??= new SkillsProto.SkillsProtoClient(OrcConnection.Create(_keys));
             var response = await client.GetRequiredSkillsAsync(new GetRequiredSkillsRequest());
             var folder = Path.Combine(_settings.GetRootFolder(), "elvitia-skills", "required");
             Directory.CreateDirectory(folder);
 
             foreach (var info in response.Skills)
             {
-                var path = Path.Combine(folder, string.Join("-", info.Name.Split(Path.GetInvalidFileNameChars(), StringSplitOptions.RemoveEmptyEntries)).Replace(' ', '-').ToLowerInvariant() + ".md");
+                var path = Path.Combine(folder, MarketplaceToolSyncService.SanitizeFileName(info.Name) + ".md");
                 if (File.Exists(path) && SkillFileLoader.ParseFrontmatter(await File.ReadAllTextAsync(path)).Skill?.Version == info.Version)
                     continue;
 

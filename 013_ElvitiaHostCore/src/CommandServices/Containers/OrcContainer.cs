@@ -4,6 +4,7 @@ using Elvitia.Host.Core.CommandServices.Interfaces;
 using Elvitia.Host.Core.Services;
 using Elvitia.Host.Core.Services.Interfaces;
 using Elvitia.Protos.V1;
+using Elvitia.SDK.Clients.V1.Orc;
 using Elvitia.SDK.Models;
 using Grpc.Core;
 using Microsoft.Extensions.DependencyInjection;
@@ -61,7 +62,7 @@ public class OrcContainer
 
         try
         {
-            var auth = new AuthProto.AuthProtoClient(OrcCalls.Create(_keys));
+            var auth = new AuthProto.AuthProtoClient(OrcConnection.Create(_keys));
             var response = await auth.CreateClientKeyAsync(new CreateClientKeyRequest { SecretKey = secret });
             _keys.SetClientKey(response.ClientKey);
             _logger.LogInformation("Host client key created.");
@@ -121,7 +122,7 @@ public class OrcContainer
     {
         using var current = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _current = current;
-        var client = new HostsProto.HostsProtoClient(OrcCalls.Create(_keys));
+        var client = new HostsProto.HostsProtoClient(OrcConnection.Create(_keys));
         using var call = client.Connect(cancellationToken: current.Token);
         await call.ResponseHeadersAsync;
         IsConnected = true;

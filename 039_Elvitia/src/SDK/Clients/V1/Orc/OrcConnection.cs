@@ -11,17 +11,17 @@ namespace Elvitia.SDK.Clients.V1.Orc;
 /// Shared channels to the Orc (one per address) and the interceptor that puts the caller's client
 /// key on every call.
 /// </summary>
-internal static class OrcConnection
+public static class OrcConnection
 {
     internal const string ClientKeyHeader = "x-elvitia-client-key";
 
     private static readonly ConcurrentDictionary<string, GrpcChannel> Channels = new();
 
     /// <summary>A call invoker to the Orc at <see cref="ElvitiaStaticSettings.OrcUrl"/>, as it is now.</summary>
-    internal static CallInvoker Create(IClientKeyProvider? keys) =>
+    public static CallInvoker Create(IClientKeyProvider? keys) =>
         WithClientKey(Channels.GetOrAdd(ElvitiaStaticSettings.OrcUrl, url => GrpcChannel.ForAddress(url)), keys);
 
-    internal static CallInvoker WithClientKey(ChannelBase channel, IClientKeyProvider? keys) =>
+    public static CallInvoker WithClientKey(ChannelBase channel, IClientKeyProvider? keys) =>
         channel.Intercept(metadata =>
         {
             // Read per call, so a sign-in after the client was made is carried by its next call.
