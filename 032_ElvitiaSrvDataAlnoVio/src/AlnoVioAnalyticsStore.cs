@@ -132,8 +132,12 @@ internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
     public async Task<IReadOnlyList<AnalyticsRollup>> QueryAsync(AnalyticsQuery query, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(query);
+        return await QueryAsync(query, await ResolveSiteAsync(query.SiteId, cancellationToken).ConfigureAwait(false), cancellationToken)
+            .ConfigureAwait(false);
+    }
 
-        var siteRuntimeId = await ResolveSiteAsync(query.SiteId, cancellationToken).ConfigureAwait(false);
+    private async Task<IReadOnlyList<AnalyticsRollup>> QueryAsync(AnalyticsQuery query, int? siteRuntimeId, CancellationToken cancellationToken)
+    {
         // An unknown site yields nothing rather than every site's rows.
         if (query.SiteId is not null && siteRuntimeId is null)
         {
@@ -181,14 +185,14 @@ internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
     /// <inheritdoc />
     public async Task<AnalyticsRollup?> SummarizeAsync(AnalyticsQuery query, CancellationToken cancellationToken = default)
     {
-        var buckets = await QueryAsync(query, cancellationToken).ConfigureAwait(false);
+        ArgumentNullException.ThrowIfNull(query);
+        var siteRuntimeId = await ResolveSiteAsync(query.SiteId, cancellationToken).ConfigureAwait(false);
+        var buckets = await QueryAsync(query, siteRuntimeId, cancellationToken).ConfigureAwait(false);
         // No bucket in range (or an unknown site) gives null.
         if (buckets.Count == 0)
         {
             return null;
         }
-
-        var siteRuntimeId = await ResolveSiteAsync(query.SiteId, cancellationToken).ConfigureAwait(false);
 
         // Quantiles are not additive: merge the underlying histograms.
         var merged = new LatencyHistogram();
@@ -296,20 +300,11 @@ internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
             return hashes;
         }
 
-        var parameters = AlnoVioSql.P(
-            ("@granularity", AlnoVioSql.Int((int)granularity)),
-            ("@from", AlnoVioSql.Int(from)),
-            ("@to", AlnoVioSql.Int(to)));
-        if (siteRuntimeId is not null)
-        {
-            parameters["@site"] = AlnoVioSql.Int(siteRuntimeId.Value);
-        }
-
         foreach (var row in AlnoVioSql.Query(_store.Db,
                      "SELECT client_hash FROM analytics_clients\n" +
                      "WHERE granularity = @granularity AND bucket_start >= @from AND bucket_start < @to" +
                      (siteRuntimeId is null ? string.Empty : " AND site_runtime_id = @site"),
-                     parameters).Rows)
+                     RangeParameters(granularity, from, to, siteRuntimeId)).Rows)
         {
             hashes.Add(AlnoVioSql.Int64(row[0]));
         }
@@ -317,12 +312,15 @@ internal sealed class AlnoVioAnalyticsStore : IAnalyticsStore
         return hashes;
     }
 
-    private static Dictionary<string, ElvitiaValue> RangeParameters(AnalyticsQuery query, int? siteRuntimeId)
+    private static Dictionary<string, ElvitiaValue> RangeParameters(AnalyticsQuery query, int? siteRuntimeId) =>
+        RangeParameters(query.Granularity, query.FromUtc.ToUnixTimeSeconds(), query.ToUtc.ToUnixTimeSeconds(), siteRuntimeId);
+
+    private static Dictionary<string, ElvitiaValue> RangeParameters(RollupGranularity granularity, long from, long to, int? siteRuntimeId)
     {
         var parameters = AlnoVioSql.P(
-            ("@granularity", AlnoVioSql.Int((int)query.Granularity)),
-            ("@from", AlnoVioSql.Int(query.FromUtc.ToUnixTimeSeconds())),
-            ("@to", AlnoVioSql.Int(query.ToUtc.ToUnixTimeSeconds())));
+            ("@granularity", AlnoVioSql.Int((int)granularity)),
+            ("@from", AlnoVioSql.Int(from)),
+            ("@to", AlnoVioSql.Int(to)));
         if (siteRuntimeId is not null)
         {
             parameters["@site"] = AlnoVioSql.Int(siteRuntimeId.Value);

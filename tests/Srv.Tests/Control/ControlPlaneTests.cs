@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
@@ -28,7 +26,7 @@ public class ControlPlaneTests
     public async Task Owner_token_drives_the_api_and_an_agent_token_the_mcp_tools()
     {
         var state = Directory.CreateTempSubdirectory("srvd-control-").FullName;
-        var port = FreePort();
+        var port = HostCapture.FreePort();
         var (run, host) = await StartAsync(state, "--state", state, "--urls", $"http://127.0.0.1:{port}");
         try
         {
@@ -107,7 +105,7 @@ public class ControlPlaneTests
         await using var orc = OrcStandInServer.Build(Path.Combine(state, "orc"), 0, l => l.AddProvider(log));
         await orc.StartAsync();
         var orcPort = new Uri(orc.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        var port = FreePort();
+        var port = HostCapture.FreePort();
         var (run, host) = await StartAsync(state, "--state", state, "--urls", $"http://127.0.0.1:{port}",
             "--Elvitia:OrcIpAddressOrDomain=127.0.0.1", $"--Elvitia:OrcPort={orcPort}", "--Elvitia:OrcUseSSL=false");
         try
@@ -208,34 +206,12 @@ public class ControlPlaneTests
     private static async Task<(Task Run, IHost Host)> StartAsync(string state, params string[] args)
     {
         var built = new TaskCompletionSource<IHost>(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var subscription = DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
-        {
-            if (listener.Name == "Microsoft.Extensions.Hosting")
-                listener.Subscribe(new Observer<KeyValuePair<string, object?>>(e =>
-                {
-                    // Other tests build hosts too: take the one holding this state directory.
-                    if (e.Key == "HostBuilt" && e.Value is IHost h
-                        && (h.Services.GetService(typeof(ControlOptions)) as ControlOptions)?.StateDirectory == state)
-                        built.TrySetResult(h);
-                }));
-        }));
+        // Other tests build hosts too: take the one holding this state directory.
+        using var subscription = HostCapture.OnHostBuilt(
+            h => (h.Services.GetService(typeof(ControlOptions)) as ControlOptions)?.StateDirectory == state, built);
         var run = Task.Run(() => (Task)Main.Invoke(null, [args])!);
         var first = await Task.WhenAny(built.Task, run, Task.Delay(TimeSpan.FromSeconds(60)));
         if (first == run) await run;
         return (run, await built.Task.WaitAsync(TimeSpan.FromSeconds(1)));
-    }
-
-    private static int FreePort()
-    {
-        using var socket = new TcpListener(IPAddress.Loopback, 0);
-        socket.Start();
-        return ((IPEndPoint)socket.LocalEndpoint).Port;
-    }
-
-    private sealed class Observer<T>(Action<T> next) : IObserver<T>
-    {
-        public void OnNext(T value) => next(value);
-        public void OnCompleted() { }
-        public void OnError(Exception error) { }
     }
 }

@@ -1,7 +1,5 @@
 extern alias srvd;
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using srvd::Elvitia.Srv.Host;
 using Microsoft.Extensions.Hosting;
 
@@ -23,7 +21,7 @@ public class SrvdHostTests
               {"id":"s1","name":"A","slug":"a","desiredState":"Running","bindings":[{"host":"a.test"}],
                "workload":{"kind":"static","bundleId":"b1","bundleHash":"unverified"}}]}
             """);
-        int http = FreePort(), control = FreePort(), node = FreePort();
+        int http = HostCapture.FreePort(), control = HostCapture.FreePort(), node = HostCapture.FreePort();
 
         var (run, host) = await StartAsync(state, "--role", "solo", "--state", state, "--bind", "127.0.0.1",
             "--http-port", $"{http}", "--https-port", "0", "--control-port", $"{control}", "--node-port", $"{node}");
@@ -68,33 +66,11 @@ public class SrvdHostTests
     private static async Task<(Task<int> Run, IHost Host)> StartAsync(string state, params string[] args)
     {
         var built = new TaskCompletionSource<IHost>(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var subscription = DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
-        {
-            if (listener.Name == "Microsoft.Extensions.Hosting")
-                listener.Subscribe(new Observer<KeyValuePair<string, object?>>(e =>
-                {
-                    // Other tests build hosts too: take the one holding this state directory.
-                    if (e.Key == "HostBuilt" && e.Value is IHost h
-                        && (h.Services.GetService(typeof(SrvOptions)) as SrvOptions)?.StateDirectory == state)
-                        built.TrySetResult(h);
-                }));
-        }));
+        // Other tests build hosts too: take the one holding this state directory.
+        using var subscription = HostCapture.OnHostBuilt(
+            h => (h.Services.GetService(typeof(SrvOptions)) as SrvOptions)?.StateDirectory == state, built);
         var run = Task.Run(() => (int)Main.Invoke(null, [args])!);
         var host = await built.Task.WaitAsync(TimeSpan.FromSeconds(30));
         return (run, host);
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
-    private sealed class Observer<T>(Action<T> next) : IObserver<T>
-    {
-        public void OnNext(T value) => next(value);
-        public void OnError(Exception error) { }
-        public void OnCompleted() { }
     }
 }
