@@ -259,7 +259,7 @@ public sealed partial class SrvMcpTools
         var pin = db.Policy.PinnedNodeId;
         foreach (var n in nodes)
         {
-            if (n.Health == NodeHealth.Departed)
+            if (n.Health == NodeHealth.Unhealthy)
             {
                 continue;
             }

@@ -45,10 +45,10 @@ public class Dashboard : ComponentBase
 
             _nodes = await Gateway.ListNodesAsync();
             _ready = _nodes.Count(n => n.Health == NodeHealth.Ready);
-            // A node whose health is none of Ready, Degraded or Offline appears only in the node
+            // A node whose health is none of Ready, Degraded or Unhealthy appears only in the node
             // total, neither as ready nor here.
             _unhealthy = _nodes
-                .Where(n => n.Health is NodeHealth.Degraded or NodeHealth.Departed)
+                .Where(n => n.Health is NodeHealth.Degraded or NodeHealth.Unhealthy)
                 .ToList();
 
             var analytics = await Gateway.AnalyticsAsync(
