@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using AlnoVio.Execution;
 using AlnoVio.Server;
@@ -80,5 +83,60 @@ public sealed class McpStdioTests : IDisposable
         var replies = await Pipe(false, Call(1, "remember", new { topic = "x", body = "y" }));
 
         Assert.Equal(Mcp.InvalidParams, replies[0].GetProperty("error").GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public async Task Serve_answers_the_bridge_as_each_tokens_principal_and_refuses_a_wrong_token()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var serve = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "ddb.dll"), "serve", "--data", _dir, "--port", $"{port}",
+                "--token", "owner-token-0123456789=dbo", "--token", "reader-token-0123456789=reader" },
+        })!;
+        try
+        {
+            using var health = new HttpClient();
+            var status = HttpStatusCode.ServiceUnavailable;
+            for (var i = 0; i < 100 && status != HttpStatusCode.OK; i++)
+            {
+                try { status = (await health.GetAsync($"http://127.0.0.1:{port}/health")).StatusCode; }
+                catch (HttpRequestException) { await Task.Delay(100); }
+            }
+            Assert.Equal(HttpStatusCode.OK, status);
+
+            async Task<JsonElement[]> Bridge(string token, params string[] lines)
+            {
+                using var http = new HttpClient();
+                http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+                var output = new StringWriter();
+                await McpBridge.RunAsync(http, $"http://127.0.0.1:{port}/mcp", new StringReader(string.Join("\n", lines)), output, TextWriter.Null);
+                return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(l => JsonDocument.Parse(l).RootElement.Clone()).ToArray();
+            }
+
+            var owner = await Bridge("owner-token-0123456789",
+                """{"jsonrpc":"2.0","method":"notifications/initialized"}""",
+                Call(1, "sql_execute", new { sql = "CREATE TABLE dbo.t (id bigint NOT NULL PRIMARY KEY, name nvarchar(40))" }),
+                Call(2, "sql_execute", new { sql = "INSERT INTO dbo.t (id, name) VALUES (1, 'alpha'), (2, 'beta')" }),
+                Call(3, "sql_query", new { sql = "SELECT id, name FROM dbo.t ORDER BY id" }),
+                Call(4, "sql_execute", new { sql = "DENY SELECT ON dbo.t TO reader" }));
+            var reader = await Bridge("reader-token-0123456789", Call(5, "sql_query", new { sql = "SELECT id FROM dbo.t" }));
+            var wrong = await Bridge("wrong-token-0123456789", Call(6, "sql_query", new { sql = "SELECT 1" }));
+
+            Assert.Equal(4, owner.Length);
+            Assert.Equal(["id | name", "1 | alpha", "2 | beta", "", "2 row(s)."], Text(owner[2]).Split(Environment.NewLine));
+            Assert.True(IsError(reader[0]));
+            Assert.Equal(6, wrong[0].GetProperty("id").GetInt32());
+            Assert.Contains("401", wrong[0].GetProperty("error").GetProperty("message").GetString());
+        }
+        finally
+        {
+            serve.Kill();
+            await serve.WaitForExitAsync();
+        }
     }
 }
