@@ -700,7 +700,7 @@ internal static class AdminApi
             var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageNodes, cancellationToken);
             if (denied is not null) return denied;
             var token = await store.Cluster.GetValueAsync(ClusterKeys.JoinToken, cancellationToken);
-            return Results.Ok(new { token });
+            return Results.Ok(new JoinTokenResponse { JoinToken = token });
         });
 
         api.MapPost("/cluster/join-token/rotate", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
@@ -710,7 +710,7 @@ internal static class AdminApi
             var minted = ApiTokens.Mint();
             await store.Cluster.SetValueAsync(ClusterKeys.JoinToken, minted.Value, cancellationToken);
             await ApiHelpers.AuditAsync(store, principal, "cluster.join-token.rotate", null, null, true, null, cancellationToken);
-            return Results.Ok(new { token = minted.Value });
+            return Results.Ok(new JoinTokenResponse { JoinToken = minted.Value });
         });
 
         // The operator "repair a rollout" affordance (Fenvinor/Elvitia.Srv#227): mint a fresh update generation and
@@ -1074,7 +1074,7 @@ internal static class AdminApi
             await ApiHelpers.AuditAsync(store, principal, "token.create", "token", token.Id, true,
                 new { request.Name, request.RoleId, Kind = request.Kind.ToString() }, cancellationToken);
             // The secret rides along exactly once, here. The store has only the hash.
-            return Results.Ok(new { secret = minted.Value, token });
+            return Results.Ok(new TokenCreatedResponse { Token = minted.Value, Created = token });
         });
 
         api.MapDelete("/tokens/{id}", async (HttpContext context, ISrvStore store, string id, CancellationToken cancellationToken) =>

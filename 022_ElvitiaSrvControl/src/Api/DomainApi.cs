@@ -33,11 +33,11 @@ internal static class DomainApi
             var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
-            var dnsProviders = new List<object>();
+            var dnsProviders = new List<ProviderStatus>();
             foreach (var p in dns.All)
-                dnsProviders.Add(new { name = p.Provider, kind = "dns", configured = await p.IsConfiguredAsync(cancellationToken) });
+                dnsProviders.Add(new ProviderStatus { Provider = p.Provider, Kind = "dns", Configured = await p.IsConfiguredAsync(cancellationToken) });
             foreach (var r in registrars.All)
-                dnsProviders.Add(new { name = r.Provider, kind = "registrar", configured = await r.IsConfiguredAsync(cancellationToken) });
+                dnsProviders.Add(new ProviderStatus { Provider = r.Provider, Kind = "registrar", Configured = await r.IsConfiguredAsync(cancellationToken) });
 
             return Results.Ok(dnsProviders);
         });
@@ -147,8 +147,11 @@ internal static class DomainApi
         {
             var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
-            if (!await store.Domains.DeleteAsync(id, cancellationToken)) return ApiHelpers.NotFound("domain", id);
-            await ApiHelpers.AuditAsync(store, principal, "domain.forget", "domain", id, true, null, cancellationToken);
+            // Accept either the managed row's id or the domain name, as ResolveAsync does.
+            var domain = await store.Domains.GetAsync(id, cancellationToken)
+                         ?? await store.Domains.FindByNameAsync(id, cancellationToken);
+            if (domain is null || !await store.Domains.DeleteAsync(domain.Id, cancellationToken)) return ApiHelpers.NotFound("domain", id);
+            await ApiHelpers.AuditAsync(store, principal, "domain.forget", "domain", domain.Id, true, null, cancellationToken);
             return Results.NoContent();
         });
     }

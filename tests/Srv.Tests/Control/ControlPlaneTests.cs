@@ -4,9 +4,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Elvitia.Srv.Abstractions.Admin;
+using Elvitia.Srv.Abstractions.Api;
 using Elvitia.Srv.Control;
 using Elvitia.Srv.Control.Auth;
 using Elvitia.Srv.Data;
+using Elvitia.Srv.Sdk;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -73,10 +75,18 @@ public class ControlPlaneTests
                 Assert.True(CertificateRevocationListBuilder.Load(await http.GetByteArrayAsync("api/v1/certificates/crl"), out _)
                     .RemoveEntry(Convert.FromHexString(leaf.SerialNumber)));
 
+            // The SDK reads the join-token and provider answers, and a domain is forgotten by its name.
+            using var sdk = new SrvClient(new SrvClientOptions { BaseAddress = http.BaseAddress!, Token = owner });
+            var rotated = (await sdk.Nodes.RotateJoinTokenAsync()).JoinToken;
+            Assert.NotNull(rotated);
+            Assert.Equal(rotated, (await sdk.Nodes.GetJoinTokenAsync()).JoinToken);
+            Assert.Contains(await sdk.Domains.ProvidersAsync(), p => p.Provider == "cloudflare" && !p.Configured);
+            await sdk.Domains.AddAsync(new AttachDomainRequest { Name = "example.test" });
+            await sdk.Domains.ForgetAsync("example.test");
+            Assert.Empty(await sdk.Domains.ListAsync());
+
             // An agent token: MCP lists the tools and srv_site_list finds the site.
-            var minted = await http.PostAsync("api/v1/tokens", Json("""{"name":"agent","roleId":"role-owner","kind":"Agent"}"""));
-            Assert.True(minted.IsSuccessStatusCode, await minted.Content.ReadAsStringAsync());
-            var agent = JsonDocument.Parse(await minted.Content.ReadAsStringAsync()).RootElement.GetProperty("secret").GetString();
+            var agent = (await sdk.Access.CreateTokenAsync(new CreateTokenRequest { Name = "agent", RoleId = "role-owner", Kind = TokenKind.Agent })).Token;
             var tools = await McpAsync(http, agent!, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""");
             Assert.Contains("srv_site_list", tools);
             var sites = await McpAsync(http, agent!, """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"srv_site_list","arguments":{}}}""");
