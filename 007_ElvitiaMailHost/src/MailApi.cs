@@ -151,6 +151,10 @@ public static class MailApi
                 // Every InvalidOperationException from creation is reported as mailbox_exists.
                 return Problem(context, StatusCodes.Status409Conflict, "mailbox_exists", ex.Message);
             }
+            catch (ArgumentException ex)
+            {
+                return Problem(context, StatusCodes.Status400BadRequest, "invalid_mailbox", ex.Message);
+            }
         });
 
         app.MapGet("/v1/users", (HttpContext context) =>
@@ -394,6 +398,10 @@ public static class MailApi
             catch (InvalidOperationException ex)
             {
                 return Problem(context, StatusCodes.Status409Conflict, "request_exists", ex.Message);
+            }
+            catch (ArgumentException ex)
+            {
+                return Problem(context, StatusCodes.Status400BadRequest, "invalid_mailbox", ex.Message);
             }
         });
 

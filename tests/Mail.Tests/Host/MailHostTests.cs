@@ -171,12 +171,24 @@ public sealed class MailHostTests(MailHostFixture host) : IClassFixture<MailHost
     }
 
     [Fact]
-    public async Task Unknown_token_is_refused_with_401()
+    public async Task Unknown_token_is_refused_with_401_and_an_empty_mailbox_name_with_400()
     {
         using var request = MailHostFixture.Request(HttpMethod.Get, "/v1/me/messages", "dma_not-a-token");
         var response = await host.Http.SendAsync(request);
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         Assert.Equal("unauthorized", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+
+        var (_, token) = await host.CreateMailboxAsync("asker");
+        var users = (await host.GetJsonAsync("/v1/users", MailHostFixture.AdminSecret)).GetProperty("items").GetArrayLength();
+        foreach (var (path, secret) in new[] { ("/v1/users", MailHostFixture.AdminSecret), ("/v1/mailbox-requests", token) })
+        {
+            using var empty = MailHostFixture.Request(HttpMethod.Post, path, secret, new { kind = "personal", localPart = "", principal = "p@example.test" });
+            var refused = await host.Http.SendAsync(empty);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("localPart", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+        }
+        Assert.Equal(users, (await host.GetJsonAsync("/v1/users", MailHostFixture.AdminSecret)).GetProperty("items").GetArrayLength());
+        Assert.Empty((await host.GetJsonAsync("/v1/mailbox-requests", MailHostFixture.AdminSecret)).GetProperty("items").EnumerateArray());
     }
 
     [Fact]
