@@ -1,13 +1,16 @@
+using System.Runtime.Versioning;
 using Zaltaria.Core.Bootstrap;
 using Zaltaria.Core.Config;
 using Zaltaria.Host.Cli;
+using Zaltaria.Host.Tray;
 
 namespace Zaltaria.Host;
 
 /// <summary>
 /// Console start: CLI commands first; otherwise build the host, take the single-instance lock,
 /// initialize and run. Exit codes as the tray host: 0 normal or another instance running, 3 start
-/// failure, 4 port taken.
+/// failure, 4 port taken. On Windows, <c>--service</c> is the service manager's watchdog and
+/// <c>--host</c> the tray session host it starts; elsewhere both run the console host.
 /// </summary>
 public static class Program
 {
@@ -16,6 +19,20 @@ public static class Program
         if (CliDispatcher.TryHandleNonServerCommands(args, out var exitCode))
         {
             return exitCode;
+        }
+
+        if (OperatingSystem.IsWindows() && args.Length > 0)
+        {
+            if (args[0].Equals(SessionHostArgs.Service, StringComparison.OrdinalIgnoreCase))
+            {
+                await SessionHostWatchdog.RunAsync(args);
+                return 0;
+            }
+
+            if (args[0].Equals(SessionHostArgs.Host, StringComparison.OrdinalIgnoreCase))
+            {
+                return RunTray(args);
+            }
         }
 
         var paths = ZaltariaPaths.FromEnvironment();
@@ -48,5 +65,17 @@ public static class Program
         app.Logger.LogInformation("ZALTARIA host listening on {ListenUrl}", listenUrl);
         await app.WaitForShutdownAsync();
         return 0;
+    }
+
+    /// <summary>The tray's window and message loop live on their own STA thread.</summary>
+    [SupportedOSPlatform("windows")]
+    private static int RunTray(string[] args)
+    {
+        var exit = 0;
+        var tray = new Thread(() => exit = WindowsTrayHost.Run(args));
+        tray.SetApartmentState(ApartmentState.STA);
+        tray.Start();
+        tray.Join();
+        return exit;
     }
 }

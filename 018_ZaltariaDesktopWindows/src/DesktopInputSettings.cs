@@ -1,7 +1,10 @@
-// Stand-in for the Windows input settings of Zaltaria.Desktop.Windows (whether SendInput moves the
-// real cursor). Holds the flag and reads the ZALTARIA_INJECT_SYSTEM_CURSOR override 014 names.
 namespace Zaltaria.Desktop.Windows;
 
+/// <summary>
+/// Whether display input (<see cref="WindowsDisplayDesktop.InjectAsync"/>) moves the real cursor
+/// through SendInput; off leaves the pointer to the viewer's overlay. The host sets it from
+/// <c>Zaltaria:InjectSystemCursor</c>, then <c>ZALTARIA_INJECT_SYSTEM_CURSOR</c> overrides it.
+/// </summary>
 public static class DesktopInputSettings
 {
     public static bool InjectSystemCursor { get; set; } = true;

@@ -1,11 +1,10 @@
-// Stand-in for the Windows admin-browser opener (shell-executes the host UI URL) that the tray
-// host names. Opens the URL with the platform's default handler.
 using System.Diagnostics;
 
 namespace Zaltaria.Host.Tray;
 
 public static class AdminBrowser
 {
+    /// <summary>Opens the host UI in the default browser (shell-executes the URL).</summary>
     public static void OpenUi(string listenUrl, string path = "/ui")
     {
         var url = listenUrl.TrimEnd('/') + path;

@@ -1,10 +1,11 @@
-// Win32 declarations (user32, kernel32, shell32) for the tray icon of 014 (NativeTrayIcon,
-// WindowsTrayHost), which only runs on Windows. Stands in for the tray's own Native class; the
-// declarations bind to the Windows DLLs and are never called off Windows.
 using System.Runtime.InteropServices;
 
 namespace Zaltaria.Host.Tray;
 
+/// <summary>
+/// Win32 declarations (user32, kernel32, shell32) of the tray icon and the tray host, which only run
+/// on Windows.
+/// </summary>
 public static class Native
 {
     public const uint TpmRightButton = 0x0002;
