@@ -66,8 +66,9 @@ public static class ComparisonRenderer
     private static string Predicate(ILanguage lang, TripleRelation relation, string verb, Record record)
     {
         bool past = record.Tense == FactTense.Past;
-        if (IsCopular(relation)) return lang.CopulaFor(past);
-        if (relation == TripleRelation.Has) return past ? lang.PastTense("have") : lang.PresentTenseThirdPerson("have");
+        bool plural = lang.TakesPluralAgreement(record.Subj.Surface);
+        if (IsCopular(relation)) return lang.CopulaFor(past, plural);
+        if (relation == TripleRelation.Has) return past ? lang.PastTense("have") : plural ? "have" : lang.PresentTenseThirdPerson("have");
         return verb;
     }
 

@@ -48,7 +48,8 @@ public static class SourceKindExtensions
         SourceKind.Curated => 100,
         SourceKind.UserSupplied => 90,
         SourceKind.Grokipedia => 90,
-        SourceKind.Wikipedia => 80,
+        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
+            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => 80,
         SourceKind.Scholarly => 75,
         SourceKind.News => 60,
         SourceKind.Community => 50,
@@ -67,7 +68,8 @@ public static class SourceKindExtensions
         SourceKind.UserSupplied => ulong.MaxValue,
         SourceKind.Scholarly => 90UL * 86400UL,
         SourceKind.Grokipedia => 30UL * 86400UL,
-        SourceKind.Wikipedia => 30UL * 86400UL,
+        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
+            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => 30UL * 86400UL,
         SourceKind.Community => 7UL * 86400UL,
         SourceKind.Code => 7UL * 86400UL,
         SourceKind.Web => 86400UL,
@@ -87,6 +89,10 @@ public static class SourceKindExtensions
         SourceKind.Community => "community",
         SourceKind.Web => "web",
         SourceKind.Code => "code",
+        SourceKind.PerformingArtsWikipedia => "performing_arts_wikipedia",
+        SourceKind.MilitaryWikipediaKnowledgeBase => "military_wikipedia_knowledge_base",
+        SourceKind.NarcWikipediaKnowledgeBase => "narc_wikipedia_knowledge_base",
+        SourceKind.WikipediaKnowledgeBase => "wikipedia_knowledge_base",
         _ => "unknown",
     };
 
@@ -98,7 +104,8 @@ public static class SourceKindExtensions
     {
         SourceKind.Curated => SourceClass.Public,
         SourceKind.Grokipedia => SourceClass.Public,
-        SourceKind.Wikipedia => SourceClass.Public,
+        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
+            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => SourceClass.Public,
         SourceKind.Scholarly => SourceClass.Public,
         SourceKind.News => SourceClass.Public,
         SourceKind.Community => SourceClass.Public,
@@ -113,7 +120,8 @@ public static class SourceKindExtensions
     public static string? FaviconDomain(this SourceKind kind) => kind switch
     {
         SourceKind.Grokipedia => "grokipedia.com",
-        SourceKind.Wikipedia => "en.wikipedia.org",
+        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
+            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => "en.wikipedia.org",
         SourceKind.Scholarly => "arxiv.org",
         SourceKind.News => "bbc.co.uk",
         SourceKind.Community => "reddit.com",
@@ -134,6 +142,10 @@ public static class SourceKindExtensions
         "community" => SourceKind.Community,
         "web" => SourceKind.Web,
         "code" => SourceKind.Code,
+        "performing_arts_wikipedia" => SourceKind.PerformingArtsWikipedia,
+        "military_wikipedia_knowledge_base" => SourceKind.MilitaryWikipediaKnowledgeBase,
+        "narc_wikipedia_knowledge_base" => SourceKind.NarcWikipediaKnowledgeBase,
+        "wikipedia_knowledge_base" => SourceKind.WikipediaKnowledgeBase,
         _ => null,
     };
 
@@ -152,6 +164,10 @@ public static class SourceKindExtensions
         6 => SourceKind.Community,
         7 => SourceKind.Web,
         8 => SourceKind.Code,
+        10 => SourceKind.PerformingArtsWikipedia,
+        11 => SourceKind.MilitaryWikipediaKnowledgeBase,
+        12 => SourceKind.NarcWikipediaKnowledgeBase,
+        13 => SourceKind.WikipediaKnowledgeBase,
         _ => null,
     };
 }

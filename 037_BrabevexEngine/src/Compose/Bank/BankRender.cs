@@ -142,7 +142,7 @@ public static class BankRender
 	{
 		SlotKind.Subject => RenderEntity(record.Subj.Surface, vocab, lang),
 		SlotKind.Verb => lang.PastTense(record.Verb),
-		SlotKind.VerbPresent => lang.PresentTenseThirdPerson(record.Verb),
+		SlotKind.VerbPresent => lang.TakesPluralAgreement(record.Subj.Surface) ? record.Verb : lang.PresentTenseThirdPerson(record.Verb),
 		SlotKind.VerbBare => record.Verb,
 		SlotKind.Object => record.Obj is null ? string.Empty : RenderObjectEntity(record.Obj.Surface, vocab, lang),
 		SlotKind.Mod => slot.Index < mods.Count ? DisplayPhrase(mods[slot.Index], vocab, lang) : string.Empty,

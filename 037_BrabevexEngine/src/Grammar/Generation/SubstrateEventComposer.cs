@@ -915,7 +915,7 @@ public static class SubstrateEventComposer
     internal static string DefinitionSentence(string subject, string apposition, ILanguage lang, Vocab.Vocab? vocab = null, INgramOracle? oracle = null)
     {
         string subj = subject.Trim();
-        string copula = lang.CopulaFor(past: false);
+        string copula = lang.CopulaFor(past: false, plural: lang.TakesPluralAgreement(subj));
         // A missing copula falls back to the English "be".
         if (string.IsNullOrEmpty(copula)) copula = "be";
         // With an empty subject, the sentence starts at the copula.

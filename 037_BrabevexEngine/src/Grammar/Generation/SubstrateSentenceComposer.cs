@@ -42,6 +42,7 @@ public static class SubstrateSentenceComposer
             subject = DetermineDefinite(subject, lang, vocab, oracle);
 
         bool past = (tenseOverride ?? record.Tense) == FactTense.Past;
+        bool plural = lang.TakesPluralAgreement(subject);
         string obj = record.Obj?.Surface?.Trim() ?? string.Empty;
         string verb = record.Verb.Trim();
 
@@ -54,7 +55,7 @@ public static class SubstrateSentenceComposer
             case TripleRelation.NotIsA:
             {
                 if (obj.Length == 0) return null;
-                string cop = lang.CopulaFor(past);
+                string cop = lang.CopulaFor(past, plural);
                 if (record.Relation == TripleRelation.NotIsA)
                 {
                     if (lang.NegationMarkers.Count == 0) return null;
@@ -71,7 +72,7 @@ public static class SubstrateSentenceComposer
             case TripleRelation.Attr:
             {
                 if (obj.Length == 0) return null;
-                predicate = lang.CopulaFor(past);
+                predicate = lang.CopulaFor(past, plural);
                 complement = obj;
                 fact["root.cop"] = predicate;
                 fact["root"] = obj;
@@ -80,7 +81,7 @@ public static class SubstrateSentenceComposer
             case TripleRelation.Has:
             {
                 if (obj.Length == 0) return null;
-                predicate = past ? lang.PastTense("have") : lang.PresentTenseThirdPerson("have");
+                predicate = past ? lang.PastTense("have") : plural ? "have" : lang.PresentTenseThirdPerson("have");
                 complement = DetermineObject(obj, lang);
                 fact["root"] = predicate;
                 fact["obj"] = complement;
@@ -93,7 +94,7 @@ public static class SubstrateSentenceComposer
                 {
                     // A typed fact with no verb reads as a copular location/time/with phrase.
                     if (obj.Length == 0 || prep.Length == 0) return null;
-                    predicate = lang.CopulaFor(past);
+                    predicate = lang.CopulaFor(past, plural);
                 }
                 else
                 {

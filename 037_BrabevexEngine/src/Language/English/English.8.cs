@@ -122,6 +122,46 @@ public sealed partial class English
         return lower + "ed";
     }
 
+    /// <summary>
+    /// Third-person singular present of a base verb ("is", "has", "digs", "catches", "flies"); a
+    /// stored surface that is already inflected ("was", "dug", "eats", "living") is returned as it
+    /// is, and only the first word of a phrasal verb is inflected.
+    /// </summary>
+    public string PresentTenseThirdPerson(string verb)
+    {
+        var space = verb.IndexOf(' ');
+        if (space > 0) return PresentTenseThirdPerson(verb[..space]) + verb[space..];
+        var lower = verb.ToLowerInvariant();
+        if (lower == "be") return "is";
+        if (lower == "have") return "has";
+        if (lower.Length == 0 || IrregularInverse(lower) is not null || IsPresentParticiple(lower)
+            || lower.EndsWith("ed", StringComparison.Ordinal) && !lower.EndsWith("eed", StringComparison.Ordinal)
+            || lower.EndsWith('s') && !lower.EndsWith("ss", StringComparison.Ordinal))
+            return verb;
+        if (lower.EndsWith('s') || lower.EndsWith('x') || lower.EndsWith('z') || lower.EndsWith('o')
+            || lower.EndsWith("sh", StringComparison.Ordinal) || lower.EndsWith("ch", StringComparison.Ordinal))
+            return lower + "es";
+        if (lower.Length > 2 && lower.EndsWith('y') && !IsVowelChar(lower[^2])) return lower[..^1] + "ies";
+        return lower + "s";
+    }
+
+    /// <summary>
+    /// True when <paramref name="subject"/> takes a plural verb: its head is a plural pronoun or a
+    /// plural noun — a lexicon plural, or a lower-case head whose singular differs ("otters"); a
+    /// capitalised name ("Mars") is not read as plural from its ending.
+    /// </summary>
+    public bool TakesPluralAgreement(string subject)
+    {
+        var head = HeadWordOf(subject);
+        var lower = head.ToLowerInvariant();
+        return IsThirdPersonPluralPron(head) || IsPluralNoun(lower)
+            || head == lower && !string.Equals(SingularizeNoun(lower), lower, StringComparison.Ordinal);
+    }
+
+    /// <summary>Present or past "be" agreeing in number: is/are, was/were.</summary>
+    public string CopulaFor(bool past, bool plural = false) =>
+        plural ? (past ? "were" : "are") : past ? PastTense("be") : PresentTenseThirdPerson("be");
+
     private static readonly string[] IrregularPrefixes = { "under", "over", "with", "fore", "mis", "out", "re", "un" };
 
     /// <summary>

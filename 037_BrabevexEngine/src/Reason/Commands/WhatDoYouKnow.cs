@@ -84,7 +84,7 @@ public static class WhatDoYouKnow
     private static string RenderEdge(Brabevex.Engine.Language.ILanguage language, EntityRelator.Edge edge)
     {
         string subject = TitleCase(edge.SubjectSurface);
-        string predicate = language.PresentTenseThirdPerson(edge.Verb);
+        string predicate = language.TakesPluralAgreement(edge.SubjectSurface) ? edge.Verb : language.PresentTenseThirdPerson(edge.Verb);
         string obj = TitleCase(edge.ObjectSurface);
         return $"{subject} {predicate} {obj}.";
     }

@@ -240,7 +240,7 @@ public static class PlanEvaluator
         }
         // A plural subject ("cats") takes the plural copula, and its kinds stay bare plurals.
         var head = ctx.Language.HeadWordOf(role).ToLowerInvariant();
-        var plural = ctx.Language.IsPluralNoun(head) || ctx.Language.IsLikelyPluralNoun(head, w => ctx.Vocab.TryGetId(w, out _));
+        var plural = ctx.Language.TakesPluralAgreement(role) || ctx.Language.IsLikelyPluralNoun(head, w => ctx.Vocab.TryGetId(w, out _));
         var attrParts = new List<string>();
         foreach (var rec in uniqueKinds)
         {
@@ -616,10 +616,12 @@ public static class PlanEvaluator
         }
         if (bestKind is not null)
         {
-            var article = ctx.Language.IndefiniteArticleFor(bestKind);
-            var kindPhrase = string.IsNullOrEmpty(article) ? bestKind : article + " " + bestKind;
             var headline = plan.Display.Length > 0 ? plan.Display : plan.Subject;
-            prose = $"{CapitalizeDescribe(headline)} is {kindPhrase}. {prose}";
+            // A plural headline ("wombats") takes the plural copula and a bare plural kind.
+            var plural = ctx.Language.TakesPluralAgreement(headline);
+            var article = plural ? string.Empty : ctx.Language.IndefiniteArticleFor(bestKind);
+            var kindPhrase = string.IsNullOrEmpty(article) ? bestKind : article + " " + bestKind;
+            prose = $"{CapitalizeDescribe(headline)} {ctx.Language.CopulaFor(past: false, plural: plural)} {kindPhrase}. {prose}";
             lower = prose.ToLowerInvariant();
         }
         // The action is added only if the possibly extended prose still does not mention it.
@@ -2007,10 +2009,11 @@ public static class PlanEvaluator
 
     internal static string RenderFact(ILanguage lang, GrammarTriples.Record rec)
     {
-        // An empty verb is rendered as the present form of "be".
+        // An empty verb is rendered as the present form of "be"; the verb agrees with the subject.
+        var plural = lang.TakesPluralAgreement(rec.Subj.Surface);
         var verb = rec.Verb.Length == 0
-            ? lang.PresentTenseThirdPerson("be")
-            : lang.PresentTenseThirdPerson(rec.Verb);
+            ? lang.CopulaFor(past: false, plural: plural)
+            : plural ? rec.Verb : lang.PresentTenseThirdPerson(rec.Verb);
         return rec.Obj is not null
             ? $"{rec.Subj.Surface} {verb} {rec.Obj.Surface}"
             : rec.Subj.Surface + " " + verb;
