@@ -1,6 +1,7 @@
 // Stand-in for the Orc sign-in/orchestrator service (an outside server): the hosts' command
 // stream. A host opens HostsProto.Connect with its client key; OrcHostHub.SendAsync pushes a
-// command to that host (by the account of its secret key) and returns the host's first reply.
+// command to that host (by the account of its secret key) and returns the host's first reply, or
+// hands every reply to a callback.
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using Elvitia.Protos.V1;
@@ -13,7 +14,7 @@ public sealed class OrcHostHub
     private sealed class Connection
     {
         public Channel<Command> Outgoing { get; } = Channel.CreateUnbounded<Command>();
-        public ConcurrentDictionary<string, TaskCompletionSource<Command>> Pending { get; } = new();
+        public ConcurrentDictionary<string, Action<Command>> Pending { get; } = new();
     }
 
     private readonly ConcurrentDictionary<string, Connection> _hosts = new();
@@ -26,16 +27,22 @@ public sealed class OrcHostHub
     /// <summary>Sends the command (a RequestId is set when it has none) and waits for the reply carrying that id.</summary>
     public async Task<Command> SendAsync(string hostAccountId, Command command, CancellationToken ct)
     {
+        var reply = new TaskCompletionSource<Command>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await SendAsync(hostAccountId, command, c => reply.TrySetResult(c), ct);
+        try { return await reply.Task.WaitAsync(ct); }
+        finally { if (_hosts.TryGetValue(hostAccountId, out var connection)) connection.Pending.TryRemove(command.RequestId, out _); }
+    }
+
+    /// <summary>Sends the command (a RequestId is set when it has none); every reply carrying that id goes to <paramref name="onReply"/> while the host stays connected.</summary>
+    public async Task SendAsync(string hostAccountId, Command command, Action<Command> onReply, CancellationToken ct)
+    {
         if (!_hosts.TryGetValue(hostAccountId, out var connection))
             throw new InvalidOperationException($"Host {hostAccountId} is not connected.");
         if (string.IsNullOrEmpty(command.RequestId))
             command.RequestId = Guid.NewGuid().ToString("N");
 
-        var reply = new TaskCompletionSource<Command>(TaskCreationOptions.RunContinuationsAsynchronously);
-        connection.Pending[command.RequestId] = reply;
+        connection.Pending[command.RequestId] = onReply;
         await connection.Outgoing.Writer.WriteAsync(command, ct);
-        try { return await reply.Task.WaitAsync(ct); }
-        finally { connection.Pending.TryRemove(command.RequestId, out _); }
     }
 
     internal async Task ServeAsync(string hostAccountId, IAsyncStreamReader<Command> incoming, IServerStreamWriter<Command> outgoing, ILogger logger, CancellationToken ct)
@@ -53,8 +60,8 @@ public sealed class OrcHostHub
         {
             await foreach (var command in incoming.ReadAllAsync(ct))
             {
-                if (!string.IsNullOrEmpty(command.RequestId) && connection.Pending.TryRemove(command.RequestId, out var reply))
-                    reply.TrySetResult(command);
+                if (!string.IsNullOrEmpty(command.RequestId) && connection.Pending.TryGetValue(command.RequestId, out var onReply))
+                    onReply(command);
                 else
                     logger.LogInformation("Host {Host}: {Command}", hostAccountId, command.Name);
             }

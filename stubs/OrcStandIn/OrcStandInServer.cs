@@ -25,11 +25,13 @@ public static class OrcStandInServer
         app.MapGrpcService<OrcHostService>();
         app.MapGrpcService<OrcMarketplaceService>();
         app.MapGrpcService<OrcAccountsService>();
+        app.MapGrpcService<OrcSkillsService>();
         return app;
     }
 
     /// <summary>
-    /// <c>OrcStandIn [--port N] [--data DIR]</c> serves; <c>OrcStandIn secret NAME [--data DIR]</c>
+    /// <c>OrcStandIn [--port N] [--data DIR]</c> serves and takes <c>send</c> lines on stdin
+    /// (<see cref="OrcCommandLine"/>); <c>OrcStandIn secret NAME [--data DIR]</c>
     /// registers an app or host and prints its new secret key.
     /// </summary>
     public static async Task<int> Main(string[] args)
@@ -43,7 +45,9 @@ public static class OrcStandInServer
 
         var port = int.TryParse(Option(args, "--port"), out var p) ? p : 5299;
         await using var app = Build(data, port);
-        await app.RunAsync();
+        await app.StartAsync();
+        _ = OrcCommandLine.RunAsync(app.Services, app.Lifetime.ApplicationStopping);
+        await app.WaitForShutdownAsync();
         return 0;
     }
 

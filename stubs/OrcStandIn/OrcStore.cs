@@ -38,6 +38,8 @@ public sealed class OrcStore
         public List<UserRecord> Users { get; set; } = new();
         public List<ClientKeyRecord> ClientKeys { get; set; } = new();
         public List<SecretKeyRecord> SecretKeys { get; set; } = new();
+        /// <summary>The skills every host must have, each a SkillInfo in protobuf JSON.</summary>
+        public List<JsonElement> RequiredSkills { get; set; } = new();
     }
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
@@ -112,6 +114,17 @@ public sealed class OrcStore
     {
         if (string.IsNullOrWhiteSpace(key)) return null;
         lock (_gate) return _state.SecretKeys.FirstOrDefault(s => s.Key == key);
+    }
+
+    /// <summary>The app or host registered last under this name.</summary>
+    public SecretKeyRecord? FindSecretKeyByName(string name)
+    {
+        lock (_gate) return _state.SecretKeys.LastOrDefault(s => s.Name == name);
+    }
+
+    public List<string> RequiredSkills()
+    {
+        lock (_gate) return _state.RequiredSkills.Select(s => s.GetRawText()).ToList();
     }
 
     public SecretKeyRecord AddSecretKey(string name)

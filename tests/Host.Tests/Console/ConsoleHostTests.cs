@@ -1,13 +1,16 @@
 using System.Reflection;
 using Elvitia.Host.Console.Services;
 using Elvitia.Host.Console.Tui;
+using Elvitia.Host.Core.Services;
 using Elvitia.Protos.V1;
 using Elvitia.SDK.Clients.V1.Host;
+using Grpc.Core;
 using Grpc.Net.Client;
 using Host.Tests.HostCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using OrcStandIn;
 
 namespace Host.Tests.Console;
 
@@ -17,7 +20,7 @@ public class ConsoleHostTests
     private static readonly Type ProgramType = typeof(DesktopSettingsService).Assembly.GetType("Program")!;
 
     [Fact]
-    public async Task Console_host_serves_settings_and_tools_over_h2c_on_4242()
+    public async Task Console_host_serves_settings_and_tools_over_h2c_on_4242_to_known_client_keys_only()
     {
         var (orc, secret) = await OrcStandInRun.StartAsync();
         var home = Directory.CreateTempSubdirectory("elvitia-home").FullName;
@@ -32,18 +35,25 @@ public class ConsoleHostTests
             for (var i = 0; i < 300 && !main.IsCompleted; i++)
             {
                 app = (WebApplication?)ProgramType.GetProperty("App")!.GetValue(null);
-                if (app is not null && app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStarted.IsCancellationRequested) break;
+                if (app?.Services.GetRequiredService<HostClientKeyProvider>().GetClientKey() is not null) break;
                 await Task.Delay(100);
             }
             Assert.NotNull(app);
 
+            Metadata Key(string key) => new() { { "x-elvitia-client-key", key } };
             using var channel = GrpcChannel.ForAddress("http://127.0.0.1:4242");
-            var settings = await new SettingsProto.SettingsProtoClient(channel).GetAllAsync(new GetAllSettingsRequest());
-            var tool = await new ToolClient("127.0.0.1").ExecuteToolAsync(new ExecuteToolRequest { ToolId = "no-such-tool" });
+            var settingsClient = new SettingsProto.SettingsProtoClient(channel);
+            var anonymous = await Assert.ThrowsAsync<RpcException>(() => settingsClient.GetAllAsync(new GetAllSettingsRequest()).ResponseAsync);
+            var madeUp = await Assert.ThrowsAsync<RpcException>(() => settingsClient.GetAllAsync(new GetAllSettingsRequest(), Key("made-up")).ResponseAsync);
+            var anonymousTool = await Assert.ThrowsAsync<RpcException>(() => new ToolClient("127.0.0.1").ExecuteToolAsync(new ExecuteToolRequest { ToolId = "no-such-tool" }));
+            var settings = await settingsClient.GetAllAsync(new GetAllSettingsRequest(), Key(app!.Services.GetRequiredService<HostClientKeyProvider>().GetClientKey()!));
+            var userKey = orc.Services.GetRequiredService<OrcStore>().IssueClientKey("user", secret.AccountId, null, TimeSpan.FromHours(1)).Key;
+            var tool = await new ToolsProto.ToolsProtoClient(channel).ExecuteAsync(new ExecuteToolRequest { ToolId = "no-such-tool" }, Key(userKey));
 
             app.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
             await main.WaitAsync(TimeSpan.FromSeconds(30));
 
+            Assert.All(new[] { anonymous, madeUp, anonymousTool }, e => Assert.Equal(StatusCode.Unauthenticated, e.StatusCode));
             Assert.Equal(secret.Key, settings.Settings.Host.SecretKey);
             Assert.False(tool.Success);
         }

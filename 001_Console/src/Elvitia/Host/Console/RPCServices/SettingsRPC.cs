@@ -1,10 +1,12 @@
 using Elvitia.Host.Core.Services.Interfaces;
 using Elvitia.Protos.V1;
 using Grpc.Core;
+using Microsoft.AspNetCore.Authorization;
 
 namespace Elvitia.Host.Console.RPCServices
 {
     /// <summary>SettingsProto on the host: reads and replaces the host's settings (the SDK's SettingsClient).</summary>
+    [Authorize]
     public class SettingsRPC : SettingsProto.SettingsProtoBase
     {
         private readonly ISettingsService _settings;
