@@ -41,7 +41,7 @@ public class InferenceService
     /// Opens a chat over the model the request names (empty: the default loaded text model);
     /// fails as <see cref="InferenceModelResolver.Resolve"/> does when no such model is loaded.
     /// </summary>
-    public async Task<CreateInferenceResponse> CreateAsync(CreateInferenceRequest request)
+    public virtual async Task<CreateInferenceResponse> CreateAsync(CreateInferenceRequest request)
     {
         LocalModel model = InferenceModelResolver.Resolve(_models.LocalModels, request.ModelName, AIModelTypes.TextGeneration);
         var backend = model.Backend ?? throw new InvalidOperationException($"Model {model.AIModel.Name} has no backend.");
@@ -55,7 +55,7 @@ public class InferenceService
     }
 
     /// <summary>Runs one user turn and streams the reply as text chunks.</summary>
-    public async IAsyncEnumerable<SendInferenceResponse> SendAsync(SendInferenceRequest request, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public virtual async IAsyncEnumerable<SendInferenceResponse> SendAsync(SendInferenceRequest request, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         if (!_open.TryGetValue(request.InferenceId, out var open))
             throw new KeyNotFoundException($"No open inference {request.InferenceId}.");
@@ -82,7 +82,7 @@ public class InferenceService
         open.SessionComputeTimeMs += open.LastMessageComputeTimeMs;
     }
 
-    public InferenceStatsResponse GetStats(InferenceStatsRequest request)
+    public virtual InferenceStatsResponse GetStats(InferenceStatsRequest request)
     {
         if (!_open.TryGetValue(request.InferenceId, out var open))
             return new InferenceStatsResponse { SessionId = request.SessionId, InferenceId = request.InferenceId, Success = false };
@@ -98,7 +98,7 @@ public class InferenceService
         };
     }
 
-    public CloseInferenceResponse Close(CloseInferenceRequest request)
+    public virtual CloseInferenceResponse Close(CloseInferenceRequest request)
     {
         var closed = _open.TryRemove(request.InferenceId, out var open);
         open?.Chat.Dispose();

@@ -1,4 +1,5 @@
 using Zaltaria.Core.Config;
+using Elvitia.Host.Core.CommandServices.Containers;
 using Elvitia.Host.Core.CommandServices.Handlers;
 using Elvitia.Host.Core.Extensions;
 using Elvitia.Host.Core.Services;
@@ -21,7 +22,8 @@ public static class FenviNorHostExtensions
         services.AddSingleton<IUpdateService, HostCoreUpdateAdapter>();
         services.AddHostClientKeyProvider();
         services.AddSingleton<ModelService>();
-        services.AddSingleton<InferenceService>();
+        // Brabevex inference goes to BrabevexInferenceService (registered by HostApplication).
+        services.AddSingleton<InferenceService, ZaltariaInferenceService>();
         services.AddSingleton<ToolService>();
         services.AddSingleton<SkillSyncService>();
         services.AddSingleton<OnnxEmbeddingService>();
@@ -85,6 +87,8 @@ public static class FenviNorHostExtensions
         services.AddSingleton<RemoveModelCommandHandler>();
         services.AddSingleton<PipelineStageCommandHandler>();
         services.AddSingleton<McpSyncCommandHandler>();
+        // The Orc's command stream, opened by the runtime once the stack is ready.
+        services.AddSingleton<OrcContainer>();
 
         // The runtime starts with the host and resolves its services from this container, so every
         // registration above must be in place before the host is built.

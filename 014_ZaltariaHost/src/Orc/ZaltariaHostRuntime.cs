@@ -1,4 +1,5 @@
 using Zaltaria.Abstractions.Desktop;
+using Elvitia.Host.Core.CommandServices.Containers;
 using Elvitia.Host.Core.Services;
 using Elvitia.Host.Core.Tools;
 using Elvitia.Host.Core.Services.Interfaces;
@@ -74,7 +75,13 @@ public sealed class ZaltariaHostRuntime : IHostedService
         // Runs the stack on the thread pool so host startup is not held up by model downloads and
         // loads. The token passed to Task.Run is None so a cancelled startup token never stops the
         // task from being scheduled; the stack itself still observes the token.
-        _ = Task.Run(() => StartStackAsync(cancellationToken), CancellationToken.None);
+        _ = Task.Run(async () =>
+        {
+            await StartStackAsync(cancellationToken).ConfigureAwait(false);
+            // Then the Orc's command stream, kept open until the host stops.
+            await _services.GetRequiredService<OrcContainer>()
+                .StayConnectedToOrcAsync(_services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping).ConfigureAwait(false);
+        }, CancellationToken.None);
     }
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
@@ -87,6 +94,8 @@ public sealed class ZaltariaHostRuntime : IHostedService
     {
         try
         {
+            // The host client key first: the skill sync and the Orc's command stream send it.
+            await _services.GetRequiredService<OrcContainer>().CreateHostClientKey(_services).ConfigureAwait(false);
             await ConfigureBackendsAsync(cancellationToken).ConfigureAwait(false);
 
             var toolService = _services.GetRequiredService<ToolService>();
@@ -119,7 +128,7 @@ public sealed class ZaltariaHostRuntime : IHostedService
             if (defaultModel is null || defaultModel.ModelHandle is null)
             {
                 _logger.LogWarning(
-                    "Default model {ModelName} is null or unloaded; Orc requests that name no model will fail until a loadable text default exists.",
+                    "Default model {ModelName} is null or unloaded; Orc requests that name no model go to Brabevex.",
                     defaultModel?.AIModel.Name ?? "(none)");
             }
             else

@@ -9,6 +9,13 @@ using Zaltaria.Host;
 using Zaltaria.Host.Cli;
 using Zaltaria.Host.Orc;
 using Elvitia.Protos.V1;
+using System.Threading.Channels;
+using Google.Protobuf;
+using Google.Protobuf.WellKnownTypes;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.Hosting;
+using OrcStandIn;
 
 namespace Zaltaria.Tests.Host;
 
@@ -171,6 +178,40 @@ public sealed class ZaltariaHostTests(ZaltariaHostFixture host)
         Assert.True(brabevex.Close(new CloseInferenceRequest { InferenceId = created.InferenceId }).Success);
         await foreach (var unknown in brabevex.SendAsync(new SendInferenceRequest { InferenceId = created.InferenceId, Text = "again" }, default))
             Assert.Equal("unknown_inference", unknown.Content);
+    }
+
+    [Fact]
+    public async Task Runtime_connects_to_the_orc_and_brabevex_inference_commands_reach_the_engine()
+    {
+        await using var orc = OrcStandInServer.Build(Path.Combine(host.Root, "orc"), 0);
+        await orc.StartAsync();
+        var secret = orc.Services.GetRequiredService<OrcStore>().AddSecretKey("zaltaria");
+        var settings = host.App.Services.GetRequiredService<Elvitia.Host.Core.Services.Interfaces.ISettingsService>();
+        settings.Settings.Host.SecretKey = secret.Key;
+        settings.Settings.Host.OrcIpAddressOrDomain = "127.0.0.1";
+        settings.Settings.Host.OrcPort = new Uri(orc.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
+        settings.Settings.Host.OrcUseSSL = false;
+        await settings.SaveAsync();
+        await host.App.Services.GetServices<IHostedService>().OfType<ZaltariaHostRuntime>().Single().StartAsync(default);
+
+        var hub = orc.Services.GetRequiredService<OrcHostHub>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await hub.WaitForHostAsync(secret.AccountId, timeout.Token);
+        await host.App.Services.GetRequiredService<BrabevexInferenceService>().WarmupAsync();
+        Command Cmd(string name, IMessage payload) => new() { Name = name, Payload = Any.Pack(payload) };
+        var created = (await hub.SendAsync(secret.AccountId, Cmd("CreateInferenceRequest", new CreateInferenceRequest { ModelName = "Brabevex" }), timeout.Token))
+            .Payload.Unpack<CreateInferenceResponse>();
+        var chunks = Channel.CreateUnbounded<Command>();
+        await hub.SendAsync(secret.AccountId, Cmd("SendInferenceRequest", new SendInferenceRequest { InferenceId = created.InferenceId, Text = "What is 12 plus 30?" }),
+            c => chunks.Writer.TryWrite(c), timeout.Token);
+        var text = "";
+        await foreach (var chunk in chunks.Reader.ReadAllAsync(timeout.Token))
+            if ((text += chunk.Payload.Unpack<SendInferenceResponse>().Content).Contains("42")) break;
+        var unknown = await hub.SendAsync(secret.AccountId, Cmd("SendInferenceRequest", new SendInferenceRequest { InferenceId = "inf-none", Text = "hi" }), timeout.Token);
+
+        Assert.StartsWith("inf-", created.InferenceId); // an id of BrabevexInferenceService's
+        Assert.Contains("42", text);
+        Assert.Equal(InferenceResponseTypes.Error, unknown.Payload.Unpack<SendInferenceResponse>().Type);
     }
 
     [Fact]

@@ -13,6 +13,8 @@ using Zaltaria.Sso;
 
 namespace Zaltaria.Tests.Sso;
 
+// The SDK's Orc address is static; the host tests point it at their own Orc stand-in.
+[Collection("ZaltariaHost")]
 public class ZaltariaSsoTests
 {
     private sealed class CodeLog : ILoggerProvider, ILogger
