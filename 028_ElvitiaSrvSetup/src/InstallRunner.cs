@@ -21,8 +21,9 @@ internal static class InstallRunner
 {
     /// <summary>The lead's cluster join token, kept in its state directory.</summary>
     internal const string JoinTokenFileName = "join-token";
-    /// <summary>The token the lead uses with a control plane on the same machine, kept in the control state directory.</summary>
-    internal const string ControlTokenFileName = "control-token";
+    /// <summary>The token the lead uses with a control plane on the same machine, kept in the control state directory
+    /// under the name the control plane reads and adopts it from.</summary>
+    internal const string ControlTokenFileName = "data-plane.token";
 
     [DataContract]
     internal sealed class EnrollmentNotice
@@ -89,6 +90,7 @@ internal static class InstallRunner
                     "--role", request.Role.ToString().ToLowerInvariant(),
                     "--state", request.StateDirectory,
                     "--control-plane", request.Role == SetupRole.Node ? null : controlPlane,
+                    "--control-token", request.Role == SetupRole.Node ? null : request.ControlToken,
                     "--lead", request.Role == SetupRole.Node ? request.LeadEndpoint : null,
                     "--join-token", request.Role == SetupRole.Node ? request.JoinToken : null,
                     "--advertise", request.Advertise,

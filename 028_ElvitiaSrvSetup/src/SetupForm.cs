@@ -27,11 +27,11 @@ internal sealed class SetupForm : Form
         _installDir = new TextBox { Dock = DockStyle.Fill };
         _state = new TextBox { Dock = DockStyle.Fill };
         _controlPlane = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "https://control.example:7001" };
-        // The token boxes are never added to the layout. They only carry values between a request,
-        // the secret fill and the next read.
+        // The control token box is never added to the layout. It only carries the value between a
+        // request, the secret fill and the next read.
         _controlToken = new TextBox();
         _leadUrl = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "http://10.0.0.5:7443" };
-        _joinToken = new TextBox();
+        _joinToken = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "the lead's join-token (from its state directory)" };
         _advertise = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "optional, if the lead cannot reach this host:7480" };
         _name = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "optional node name (defaults to this machine)" };
         _log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Font = new Font("Consolas", 9f) };
@@ -41,7 +41,7 @@ internal sealed class SetupForm : Form
         _hint = new Label { AutoSize = true, ForeColor = Color.FromArgb(70, 70, 70) };
         _status = new Label { AutoSize = true, Font = new Font("Segoe UI", 12f, FontStyle.Bold), Padding = new Padding(0, 4, 0, 8), MaximumSize = new Size(680, 0) };
 
-        Text = "Install ElvitiaSrv"; Width = 720; Height = 720; MinimumSize = new Size(640, 560);
+        Text = "Install ElvitiaSrv"; Width = 720; Height = 752; MinimumSize = new Size(640, 560);
         StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 9.75f);
 
         _lead.Checked = true; // the control plane is installed first; a lead is the default second step
@@ -52,7 +52,7 @@ internal sealed class SetupForm : Form
         var roles = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Dock = DockStyle.Top };
         roles.Controls.AddRange(new Control[] { _control, _lead, _node, _solo, _none, _cli, _start });
 
-        var grid = new TableLayoutPanel { ColumnCount = 2, RowCount = 8, Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 8, 0, 8) };
+        var grid = new TableLayoutPanel { ColumnCount = 2, RowCount = 9, Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 8, 0, 8) };
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150f));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         AddRow(grid, 0, "Install directory", _installDir);
@@ -61,8 +61,9 @@ internal sealed class SetupForm : Form
         AddRow(grid, 3, "Control state", _controlState);
         AddRow(grid, 4, "Control plane URL", _controlPlane);
         AddRow(grid, 5, "Lead address", _leadUrl);
-        AddRow(grid, 6, "Advertise", _advertise);
-        AddRow(grid, 7, "Node name", _name);
+        AddRow(grid, 6, "Join token", _joinToken);
+        AddRow(grid, 7, "Advertise", _advertise);
+        AddRow(grid, 8, "Node name", _name);
 
         var note = new Label { Text = "Install the control plane first, then a lead or node. After Control starts, open the admin URL and create your account.", AutoSize = true, MaximumSize = new Size(680, 0), Padding = new Padding(0, 0, 0, 8) };
 
@@ -92,9 +93,10 @@ internal sealed class SetupForm : Form
         _node.CheckedChanged += (_, _) =>
         {
             // Selecting a node turns off the control plane option, because a node joins an
-            // existing cluster. While a saved request is being applied this is skipped, so the
-            // request's own choice is kept.
-            if (!_applying && _node.Checked) _control.Checked = false;
+            // existing cluster, and empties the join token a lead choice filled, so the lead's is
+            // pasted. While a saved request is being applied this is skipped, so the request's own
+            // choice is kept.
+            if (!_applying && _node.Checked) { _control.Checked = false; _joinToken.Text = ""; }
             RefreshFields();
         };
         foreach (var r in new[] { _lead, _solo, _none }) r.CheckedChanged += (_, _) => RefreshFields();
@@ -147,6 +149,7 @@ internal sealed class SetupForm : Form
         // control plane.
         _controlPlane.Enabled = needsLead && !anyControl;
         _leadUrl.Enabled = isNode;
+        _joinToken.Enabled = isNode;
         _advertise.Enabled = isNode;
         _name.Enabled = anyService;
         _installDir.Enabled = anyService;

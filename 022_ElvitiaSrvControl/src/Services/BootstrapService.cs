@@ -145,8 +145,8 @@ public sealed class BootstrapService : IHostedService
     }
 
     /// <summary>
-    /// Returns the value for a secret, minting and persisting one on first
-    /// start. The value is also written to a file in the state directory —
+    /// Returns the value for a secret, adopting its file or minting and
+    /// persisting one on first start. The value is also written to a file in the state directory —
     /// it is the thing an operator configures the data plane with, so it
     /// has to be reachable without a database client.
     /// </summary>
@@ -159,15 +159,18 @@ public sealed class BootstrapService : IHostedService
             return existing;
         }
 
-        // The file is written only when a value is minted. An existing secret whose file was
-        // deleted is not written out again.
-        var value = Auth.ApiTokens.Mint().Value;
-        await _store.Cluster.SetValueAsync(key, value, cancellationToken).ConfigureAwait(false);
-
+        // A file already in the state directory (the setup form writes the lead's token there
+        // before the first start) is adopted; otherwise a value is minted and written. An existing
+        // secret whose file was deleted is not written out again.
         var path = Path.Combine(_options.StateDirectory, fileName);
-        await WriteSecretFileAsync(path, value, cancellationToken).ConfigureAwait(false);
-
-        _logger.LogInformation("Generated {Key} and wrote it to {Path}.", key, path);
+        var value = File.Exists(path) ? (await File.ReadAllTextAsync(path, cancellationToken).ConfigureAwait(false)).Trim() : "";
+        if (value.Length == 0)
+        {
+            value = Auth.ApiTokens.Mint().Value;
+            await WriteSecretFileAsync(path, value, cancellationToken).ConfigureAwait(false);
+            _logger.LogInformation("Generated {Key} and wrote it to {Path}.", key, path);
+        }
+        await _store.Cluster.SetValueAsync(key, value, cancellationToken).ConfigureAwait(false);
         return value;
     }
 

@@ -26,12 +26,19 @@ public class ControlPlaneTests
     public async Task Owner_token_drives_the_api_and_an_agent_token_the_mcp_tools()
     {
         var state = Directory.CreateTempSubdirectory("srvd-control-").FullName;
+        // The setup form places the lead's token before the first start; the control plane adopts it.
+        File.WriteAllText(Path.Combine(state, "data-plane.token"), "srv_from-setup");
         var port = HostCapture.FreePort();
         var (run, host) = await StartAsync(state, "--state", state, "--urls", $"http://127.0.0.1:{port}");
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
             Assert.Equal("""{"status":"ok"}""", await HealthAsync(http));
+            using (var pull = new HttpRequestMessage(HttpMethod.Get, "api/v1/config?since=0"))
+            {
+                pull.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "srv_from-setup");
+                Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(pull)).StatusCode);
+            }
 
             // The bootstrap owner token acts for its owner's account once that owner exists.
             var owner = File.ReadAllText(Path.Combine(state, "owner.token")).Trim();
