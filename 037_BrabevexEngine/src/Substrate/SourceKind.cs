@@ -41,15 +41,23 @@ public enum SourceKind : byte
 public static class SourceKindExtensions
 {
     /// <summary>
+    /// The kind a research tier is graded as: the encyclopedia tiers of the auto-research order
+    /// are Wikipedia; every other kind is itself. Tags and byte codes stay the tier's own.
+    /// </summary>
+    private static SourceKind Graded(this SourceKind kind) => kind is SourceKind.PerformingArtsWikipedia
+        or SourceKind.MilitaryWikipediaKnowledgeBase or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase
+        ? SourceKind.Wikipedia
+        : kind;
+
+    /// <summary>
     /// The reliability dial (0..100, 100 = most reliable) used to rank sources against each other.
     /// </summary>
-    public static byte Reliability(this SourceKind kind) => kind switch
+    public static byte Reliability(this SourceKind kind) => kind.Graded() switch
     {
         SourceKind.Curated => 100,
         SourceKind.UserSupplied => 90,
         SourceKind.Grokipedia => 90,
-        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
-            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => 80,
+        SourceKind.Wikipedia => 80,
         SourceKind.Scholarly => 75,
         SourceKind.News => 60,
         SourceKind.Community => 50,
@@ -62,14 +70,13 @@ public static class SourceKindExtensions
     /// How long content of this kind stays fresh, in seconds; <see cref="ulong.MaxValue"/>
     /// means it never ages out.
     /// </summary>
-    public static ulong CacheTtlSeconds(this SourceKind kind) => kind switch
+    public static ulong CacheTtlSeconds(this SourceKind kind) => kind.Graded() switch
     {
         SourceKind.Curated => ulong.MaxValue,
         SourceKind.UserSupplied => ulong.MaxValue,
         SourceKind.Scholarly => 90UL * 86400UL,
         SourceKind.Grokipedia => 30UL * 86400UL,
-        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
-            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => 30UL * 86400UL,
+        SourceKind.Wikipedia => 30UL * 86400UL,
         SourceKind.Community => 7UL * 86400UL,
         SourceKind.Code => 7UL * 86400UL,
         SourceKind.Web => 86400UL,
@@ -100,12 +107,11 @@ public static class SourceKindExtensions
     /// The privacy class of a kind: user-supplied lessons are private, published sources are
     /// public, anything else is unknown.
     /// </summary>
-    public static SourceClass PrivacyClass(this SourceKind kind) => kind switch
+    public static SourceClass PrivacyClass(this SourceKind kind) => kind.Graded() switch
     {
         SourceKind.Curated => SourceClass.Public,
         SourceKind.Grokipedia => SourceClass.Public,
-        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
-            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => SourceClass.Public,
+        SourceKind.Wikipedia => SourceClass.Public,
         SourceKind.Scholarly => SourceClass.Public,
         SourceKind.News => SourceClass.Public,
         SourceKind.Community => SourceClass.Public,
@@ -117,11 +123,10 @@ public static class SourceKindExtensions
     /// <summary>
     /// The domain whose favicon represents a kind; <c>null</c> when the kind has none.
     /// </summary>
-    public static string? FaviconDomain(this SourceKind kind) => kind switch
+    public static string? FaviconDomain(this SourceKind kind) => kind.Graded() switch
     {
         SourceKind.Grokipedia => "grokipedia.com",
-        SourceKind.Wikipedia or SourceKind.PerformingArtsWikipedia or SourceKind.MilitaryWikipediaKnowledgeBase
-            or SourceKind.NarcWikipediaKnowledgeBase or SourceKind.WikipediaKnowledgeBase => "en.wikipedia.org",
+        SourceKind.Wikipedia => "en.wikipedia.org",
         SourceKind.Scholarly => "arxiv.org",
         SourceKind.News => "bbc.co.uk",
         SourceKind.Community => "reddit.com",
