@@ -46,7 +46,7 @@ public static class OrcStandInServer
         var port = int.TryParse(Option(args, "--port"), out var p) ? p : 5299;
         await using var app = Build(data, port);
         await app.StartAsync();
-        _ = OrcCommandLine.RunAsync(app.Services, app.Lifetime.ApplicationStopping);
+        _ = Task.Run(() => OrcCommandLine.RunAsync(app.Services, app.Lifetime.ApplicationStopping));
         await app.WaitForShutdownAsync();
         return 0;
     }

@@ -30,7 +30,7 @@ public class ConsoleHostTests
         Environment.SetEnvironmentVariable("HOME", home);
         try
         {
-            var main = (Task)ProgramType.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { Array.Empty<string>() })!;
+            var main = Task.Run(() => (Task)ProgramType.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { Array.Empty<string>() })!);
             WebApplication? app = null;
             for (var i = 0; i < 300 && !main.IsCompleted; i++)
             {
