@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Elvitia.Protos.V1;
 using Elvitia.SDK.Clients.V1.Orc;
 using Elvitia.SDK.Interfaces.Authentication;
@@ -14,20 +13,6 @@ namespace Host.Tests.Sdk;
 
 public class OrcSignInTests
 {
-    private sealed class CodeLog : ILoggerProvider, ILogger
-    {
-        public string? LastCode { get; private set; }
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? ex, Func<TState, Exception?, string> format)
-        {
-            var m = Regex.Match(format(state, ex), @"One-time code for .+: (\d{6})");
-            if (m.Success) LastCode = m.Groups[1].Value;
-        }
-        public void Dispose() { }
-    }
-
     private sealed class FixedKey(string key) : IClientKeyProvider
     {
         public string? GetClientKey() => key;

@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 using OrcStandIn;
 
 namespace Srv.Tests.Control;
@@ -203,21 +202,6 @@ public class ControlPlaneTests
             catch (HttpRequestException) { await Task.Delay(250); }
         }
         return null;
-    }
-
-    // The Orc stand-in prints each one-time code to its log.
-    private sealed class CodeLog : ILoggerProvider, ILogger
-    {
-        public string? LastCode { get; private set; }
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? ex, Func<TState, Exception?, string> format)
-        {
-            var m = System.Text.RegularExpressions.Regex.Match(format(state, ex), @"One-time code for .+: (\d{6})");
-            if (m.Success) LastCode = m.Groups[1].Value;
-        }
-        public void Dispose() { }
     }
 
     private static async Task<(Task Run, IHost Host)> StartAsync(string state, params string[] args)

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Elvitia.SDK.Models;
 using Elvitia.Zaltaria.V1;
 using Grpc.Core;
@@ -17,20 +16,6 @@ namespace Zaltaria.Tests.Sso;
 [Collection("ZaltariaHost")]
 public class ZaltariaSsoTests
 {
-    private sealed class CodeLog : ILoggerProvider, ILogger
-    {
-        public string? LastCode { get; private set; }
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? ex, Func<TState, Exception?, string> format)
-        {
-            var m = Regex.Match(format(state, ex), @"One-time code for .+: (\d{6})");
-            if (m.Success) LastCode = m.Groups[1].Value;
-        }
-        public void Dispose() { }
-    }
-
     // Answers ListNodes with the key and account headers it received.
     private sealed class DesktopProbe : ZaltariaDesktop.ZaltariaDesktopBase
     {
