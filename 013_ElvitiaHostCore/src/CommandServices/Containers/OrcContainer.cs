@@ -62,7 +62,7 @@ public class OrcContainer
 
         try
         {
-            var auth = new AuthProto.AuthProtoClient(OrcConnection.Create(_keys));
+            var auth = new AuthClientFactory(_keys).Create();
             var response = await auth.CreateClientKeyAsync(new CreateClientKeyRequest { SecretKey = secret });
             _keys.SetClientKey(response.ClientKey);
             _logger.LogInformation("Host client key created.");
@@ -83,8 +83,8 @@ public class OrcContainer
             {
                 if (string.IsNullOrWhiteSpace(_keys.GetClientKey()))
                     await CreateHostClientKey(_services);
-                if (await ConnectOnceAsync(cancellationToken))
-                    failures = 0;
+                await ConnectOnceAsync(cancellationToken);
+                failures = 0;
             }
             catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
@@ -117,8 +117,8 @@ public class OrcContainer
     public static TimeSpan BackOff(int failures) =>
         TimeSpan.FromSeconds(Math.Min(MaxBackOff.TotalSeconds, Math.Pow(2, Math.Max(0, failures - 1))));
 
-    /// <summary>One stream; true when it was open (the Orc accepted it) before it ended.</summary>
-    private async Task<bool> ConnectOnceAsync(CancellationToken cancellationToken)
+    /// <summary>One stream, from the Orc accepting it until it ends.</summary>
+    private async Task ConnectOnceAsync(CancellationToken cancellationToken)
     {
         using var current = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _current = current;
@@ -139,8 +139,6 @@ public class OrcContainer
         var handlers = HandlerTypes
             .Select(t => _services.GetService(t))
             .OfType<IHostCommandHandler>()
-            .Concat(_services.GetServices<IHostCommandHandler>())
-            .Distinct()
             .ToList();
 
         try
@@ -163,7 +161,6 @@ public class OrcContainer
             try { await sender; } catch (OperationCanceledException) { } catch (RpcException) { }
             _current = null;
         }
-        return true;
     }
 
     private async Task DispatchAsync(IHostCommandHandler handler, Command command, ChannelWriter<Command> replies, CancellationToken cancellationToken)

@@ -51,6 +51,16 @@ namespace Elvitia.Host.Console.Tui
                 return _entries.Skip(Math.Max(0, count - firstKept)).ToList();
             }
         }
+
+        /// <summary>As <see cref="GetEntriesSince(int)"/>, with <see cref="Count"/> read under the same lock.</summary>
+        public IReadOnlyList<ActivityFeedEntry> GetEntriesSince(int count, out int total)
+        {
+            lock (_gate)
+            {
+                total = _count;
+                return GetEntriesSince(count);
+            }
+        }
     }
 
     /// <summary>Console output turned into feed lines, one per written line.</summary>

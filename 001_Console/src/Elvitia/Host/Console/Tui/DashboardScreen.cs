@@ -98,8 +98,8 @@ namespace Elvitia.Host.Console.Tui
             var shown = 0;
             while (true)
             {
-                var count = _feed.Count;
-                foreach (var entry in _feed.GetEntriesSince(shown))
+                var entries = _feed.GetEntriesSince(shown, out var count);
+                foreach (var entry in entries)
                     AnsiConsole.WriteRaw($"{entry.Time:HH:mm:ss} {entry.Level,-10} {entry.Message}{Environment.NewLine}");
                 shown = count;
                 AnsiConsole.Flush();
