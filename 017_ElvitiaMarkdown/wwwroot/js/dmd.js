@@ -191,9 +191,12 @@ window.dmd = (function () {
     wireLinkMapViewport(viewport, dotnet) {
       if (!viewport) throw new Error('link map not rendered');
       viewport._dmdDotnet = dotnet;
-      const surface = viewport.querySelector('.link-map-surface');
-      let scale = 1, x = 0, y = 0;
-      const apply = () => { if (surface) surface.style.transform = `translate(${x}px,${y}px) scale(${scale})`; };
+      // The view lives on the element, so a rewire for a new map resets what the listeners read.
+      viewport._dmdView = { scale: 1, x: 0, y: 0 };
+      const apply = () => {
+        const { scale, x, y } = viewport._dmdView, surface = viewport.querySelector('.link-map-surface');
+        if (surface) surface.style.transform = `translate(${x}px,${y}px) scale(${scale})`;
+      };
       apply();
       if (viewport._dmdMap) return;
       viewport._dmdMap = true;
@@ -201,19 +204,20 @@ window.dmd = (function () {
       panel.addEventListener('click', e => {
         const zoom = e.target.closest('[data-lm-zoom]');
         if (!zoom) return;
-        const k = zoom.getAttribute('data-lm-zoom');
-        if (k === 'reset') { scale = 1; x = 0; y = 0; } else scale = Math.max(0.3, Math.min(3, scale * (k === 'in' ? 1.2 : 1 / 1.2)));
+        const k = zoom.getAttribute('data-lm-zoom'), v = viewport._dmdView;
+        if (k === 'reset') { v.scale = 1; v.x = 0; v.y = 0; } else v.scale = Math.max(0.3, Math.min(3, v.scale * (k === 'in' ? 1.2 : 1 / 1.2)));
         apply();
       });
       viewport.addEventListener('wheel', e => {
         e.preventDefault();
-        scale = Math.max(0.3, Math.min(3, scale * (e.deltaY < 0 ? 1.1 : 1 / 1.1)));
+        const v = viewport._dmdView;
+        v.scale = Math.max(0.3, Math.min(3, v.scale * (e.deltaY < 0 ? 1.1 : 1 / 1.1)));
         apply();
       }, { passive: false });
       viewport.addEventListener('pointerdown', e => {
         if (e.target.closest('.lm-node')) return;
-        const sx = e.clientX - x, sy = e.clientY - y;
-        const move = m => { x = m.clientX - sx; y = m.clientY - sy; apply(); };
+        const v = viewport._dmdView, sx = e.clientX - v.x, sy = e.clientY - v.y;
+        const move = m => { v.x = m.clientX - sx; v.y = m.clientY - sy; apply(); };
         const up = () => { window.removeEventListener('pointermove', move); window.removeEventListener('pointerup', up); };
         window.addEventListener('pointermove', move);
         window.addEventListener('pointerup', up);
