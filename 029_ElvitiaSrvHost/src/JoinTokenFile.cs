@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 
 namespace Elvitia.Srv.Host;
@@ -25,8 +26,7 @@ public static class JoinTokenFile
                 return existing;
             }
         }
-        var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var token = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         File.WriteAllText(path, token);
         created = true;
         return token;

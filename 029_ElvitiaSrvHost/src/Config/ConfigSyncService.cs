@@ -19,7 +19,7 @@ public sealed class ConfigSyncService(
             if (cached is not null)
             {
                 logger.LogInformation("Configuration source has nothing yet; serving cached configuration v{Version}.", cached.Version);
-                runtime.Apply(cached.WithDefaults());
+                PutInForce(cached.WithDefaults());
             }
         }
         else
@@ -54,6 +54,13 @@ public sealed class ConfigSyncService(
     private async Task ApplyAsync(ConfigSnapshot snapshot, CancellationToken cancellationToken)
     {
         snapshot = snapshot.WithDefaults();
+        PutInForce(snapshot);
+        logger.LogInformation("Applied configuration v{Version} ({Sites} site(s)).", snapshot.Version, snapshot.Sites.Count);
+        await cache.WriteAsync(snapshot, cancellationToken).ConfigureAwait(false);
+    }
+
+    private void PutInForce(ConfigSnapshot snapshot)
+    {
         try
         {
             runtime.Apply(snapshot);
@@ -63,7 +70,5 @@ public sealed class ConfigSyncService(
             // A subscriber that throws must not stop the sync: the snapshot is in force regardless.
             logger.LogError(ex, "Applying configuration v{Version} failed in a subscriber.", snapshot.Version);
         }
-        logger.LogInformation("Applied configuration v{Version} ({Sites} site(s)).", snapshot.Version, snapshot.Sites.Count);
-        await cache.WriteAsync(snapshot, cancellationToken).ConfigureAwait(false);
     }
 }

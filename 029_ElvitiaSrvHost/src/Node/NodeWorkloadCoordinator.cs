@@ -21,10 +21,10 @@ public sealed class NodeWorkloadCoordinator(SrvRuntime runtime, SiteHandlerRegis
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var here = SitesHere(snapshot).ToList();
+            var here = SitesHere(snapshot).ToLookup(handlers.For);
             foreach (var handler in handlers.Handlers)
             {
-                var mine = here.Where(site => handlers.For(site) == handler).ToList();
+                var mine = here[handler].ToList();
                 try
                 {
                     await handler.ReconcileAsync(mine, snapshot, cancellationToken).ConfigureAwait(false);
