@@ -8,7 +8,7 @@ using Zaltaria.Host.Orc;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using System.Text.Json;
+using Zaltaria.Host.Ui;
 
 namespace Zaltaria.Host.Api;
 
@@ -122,7 +122,7 @@ public static class ManagementApi
         return Results.Ok(agents);
     }
 
-    private static IResult CreateAgent(CreateAgentRequest request, IPolicyStore policyStore, IAgentTokenVault tokenVault, HostRuntimeState runtime)
+    private static IResult CreateAgent(CreateAgentRequest request, IPolicyStore policyStore, IAgentTokenVault tokenVault, OperatorConsole console)
     {
         if (string.IsNullOrWhiteSpace(request.Name))
         {
@@ -151,25 +151,11 @@ public static class ManagementApi
         policyStore.Save(doc);
         tokenVault.Set(agent.Id, token);
 
-        // The client snippet points at the URL this host listens on.
-        var baseUrl = runtime.ListenUrl;
-        var snippet = new
-        {
-            mcpServers = new Dictionary<string, object?>
-            {
-                ["zaltaria"] = new
-                {
-                    url = baseUrl.TrimEnd('/') + "/mcp",
-                    headers = new { Authorization = "Bearer " + token }
-                }
-            }
-        };
-
         return Results.Ok(new CreateAgentResponse(
             agent.Id,
             agent.Name,
             token,
-            JsonSerializer.Serialize(snippet, new JsonSerializerOptions { WriteIndented = true })));
+            console.HttpMcpSnippet(token)));
     }
 
     private static IResult RevokeAgent(string id, IPolicyStore policyStore, IAgentTokenVault tokenVault)

@@ -17,7 +17,7 @@ public sealed class BrabevexEngineUpdater : BackgroundService
     private readonly BrabevexInferenceService _brabevex;
     private readonly ZaltariaPaths _paths;
     private readonly ILogger<BrabevexEngineUpdater> _log;
-    private string? _applied;
+    private bool _reportedNone;
 
     public BrabevexEngineUpdater(BrabevexInferenceService brabevex, ZaltariaPaths paths, ILogger<BrabevexEngineUpdater> log)
     {
@@ -37,16 +37,16 @@ public sealed class BrabevexEngineUpdater : BackgroundService
                 var version = File.Exists(pointer) ? (await File.ReadAllTextAsync(pointer, stoppingToken).ConfigureAwait(false)).Trim() : null;
                 if (string.IsNullOrEmpty(version))
                 {
-                    if (_applied is null)
+                    if (!_reportedNone)
                     {
                         _log.LogInformation("No Brabevex engine installed under {Dir}; the in-process brain serves inference.", _paths.BrabevexEngineDir);
-                        _applied = "";
+                        _reportedNone = true;
                     }
                 }
-                else if (!string.Equals(version, _applied, StringComparison.Ordinal))
+                // A swap put off while inference is busy, or a sidecar that failed to start, is tried again on the next check.
+                else if (!string.Equals(version, _brabevex.SidecarVersion, StringComparison.Ordinal))
                 {
                     await _brabevex.ApplyDownloadedRuntimeAsync(stoppingToken).ConfigureAwait(false);
-                    _applied = version;
                 }
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)

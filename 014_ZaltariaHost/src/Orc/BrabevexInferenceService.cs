@@ -56,6 +56,9 @@ public sealed class BrabevexInferenceService
 
     public bool HasInFlight => Volatile.Read(ref _inFlight) > 0;
 
+    /// <summary>The version of the sidecar engine serving inference; null while the in-process brain serves.</summary>
+    public string? SidecarVersion => _sidecar?.Version;
+
     public static bool IsBrabevex(string? name) =>
         !string.IsNullOrWhiteSpace(name) && name.Contains(ModelName, StringComparison.OrdinalIgnoreCase);
 

@@ -93,7 +93,8 @@ public sealed class ZaltariaHostTests(ZaltariaHostFixture host)
         Assert.Equal(0, help.Exit);
         Assert.Contains("agent list|add|revoke", help.Out);
         Assert.False(Cli("run").Handled);
-        Assert.Equal((true, 1), (Cli("frobnicate").Handled, Cli("frobnicate").Exit));
+        var bad = Cli("frobnicate");
+        Assert.Equal((true, 1), (bad.Handled, bad.Exit));
     }
 
     [Fact]
