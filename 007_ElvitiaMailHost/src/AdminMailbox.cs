@@ -63,9 +63,7 @@ internal static class AdminMailbox
     public static string MintApiToken(TokenBook tokens, HttpContext context)
     {
         var isAdmin = MailConsole.IsAdmin(context);
-        var principal = context.Items["mail.principal"] as string;
-        if (string.IsNullOrWhiteSpace(principal))
-            principal = isAdmin ? "role:admin" : throw new InvalidOperationException("Sign in first.");
+        var principal = MailApi.TokenPrincipal(context) ?? (isAdmin ? "role:admin" : throw new InvalidOperationException("Sign in first."));
         return tokens.Issue(principal, MailConsole.AccountId(context), isAdmin);
     }
 }

@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using System.Text;
 using DnsClient;
 using Elvitia.Mail.Smtp;
-using MailKit.Net.Smtp;
 using MimeKit;
 
 namespace Elvitia.Mail.Host;
@@ -31,21 +30,8 @@ public sealed class ConnectProxyDelivery(string proxyHost, int proxyPort, string
                 await using var tunnel = await OpenTunnelAsync(ProxyHost, ProxyPort, proxyToken, mx.Host, 25, cancellationToken).ConfigureAwait(false);
                 using var client = SmtpClientFactory.CreateForMx(heloName);
                 await client.ConnectAsync(tunnel, mx.Host, 25, MailKit.Security.SecureSocketOptions.None, cancellationToken).ConfigureAwait(false);
-                try
-                {
-                    await client.SendAsync(message, new MailboxAddress(string.Empty, envelopeFrom),
-                        new[] { new MailboxAddress(string.Empty, envelopeTo) }, cancellationToken).ConfigureAwait(false);
-                    return;
-                }
-                catch (SmtpCommandException ex) when ((int)ex.StatusCode >= 500)
-                {
-                    throw new SmtpPermanentFailureException((int)ex.StatusCode, ex.Message,
-                        SenderReason.Remote((int)ex.StatusCode, ex.Message));
-                }
-                finally
-                {
-                    await SmtpClientFactory.QuitQuietlyAsync(client).ConfigureAwait(false);
-                }
+                await SmtpClientFactory.SendAsync(client, envelopeFrom, envelopeTo, message, cancellationToken).ConfigureAwait(false);
+                return;
             }
             catch (SmtpPermanentFailureException) { throw; }
             catch (Exception ex) when (ex is not OperationCanceledException)

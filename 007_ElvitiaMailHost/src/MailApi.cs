@@ -2024,7 +2024,7 @@ public static class MailApi
 
     /// <summary>The caller's principal without its `mailbox:` prefix, or <c>null</c> for no
     /// principal or the administrator role.</summary>
-    private static string? TokenPrincipal(HttpContext context)
+    internal static string? TokenPrincipal(HttpContext context)
     {
         var principal = context.Items["mail.principal"] as string;
         // The administrator role has no principal of its own here.

@@ -1,4 +1,3 @@
-using MailKit.Net.Smtp;
 using MimeKit;
 
 namespace Elvitia.Mail.Smtp;
@@ -30,21 +29,7 @@ public sealed class DirectSmtpDelivery : ISmtpDelivery
             using var client = SmtpClientFactory.CreateForMx(_heloName);
             await client.ConnectAsync(_host, _port, MailKit.Security.SecureSocketOptions.None, cancellationToken)
                         .ConfigureAwait(false);
-            try
-            {
-                await client.SendAsync(message, new MailboxAddress(string.Empty, envelopeFrom),
-                    new[] { new MailboxAddress(string.Empty, envelopeTo) }, cancellationToken).ConfigureAwait(false);
-            }
-            catch (MailKit.Net.Smtp.SmtpCommandException ex) when ((int)ex.StatusCode >= 500)
-            {
-                throw new SmtpPermanentFailureException((int)ex.StatusCode, ex.Message,
-                    SenderReason.Remote((int)ex.StatusCode, ex.Message));
-            }
-            finally
-            {
-                // Polite disconnect; failures here are ignored.
-                await SmtpClientFactory.QuitQuietlyAsync(client).ConfigureAwait(false);
-            }
+            await SmtpClientFactory.SendAsync(client, envelopeFrom, envelopeTo, message, cancellationToken).ConfigureAwait(false);
         }
         // 5xx receiver verdicts stay typed and are never retried. Anything else is wrapped in an
         // IOException whose message carries the whole exception chain and the hop.
