@@ -679,7 +679,8 @@ public sealed partial class QueryEngine
         var previousPrincipal = _scopedPrincipal;
         _scopedParameters = parameters;
         _declaredTypes = declaredTypes;
-        _scopedPrincipal = principal;
+        // A nested call that names no principal runs as its caller, not as the engine default.
+        _scopedPrincipal = principal ?? previousPrincipal;
         try
         {
             return Run(sql, transaction);

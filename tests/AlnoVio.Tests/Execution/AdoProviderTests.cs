@@ -100,6 +100,8 @@ public sealed class AdoProviderTests : IDisposable
         Run(owner, "DENY INSERT ON dbo.t TO bob");
         Assert.Equal(1, Count(bob));
         Assert.Throws<ElvitiaQueryException>(() => Run(bob, "INSERT INTO dbo.t VALUES (2,'b')"));
+        // A batch the database routes itself runs its statements as the caller too.
+        Assert.Throws<ElvitiaQueryException>(() => Run(bob, "IF 1 = 1 INSERT INTO dbo.t VALUES (2,'b')"));
         Assert.Throws<UnauthorizedAccessException>(() => Run(bob, "GRANT INSERT ON dbo.t TO bob"));
         Assert.Equal(1, Count(owner));
     }
