@@ -15,7 +15,7 @@ public sealed class AutoResearchAdapter : Brabevex.Engine.Reason.Thinking.IAutoR
     private readonly IResearchFetcher? _fetcher;
     private readonly IMarkdownCleaner? _cleaner;
     private readonly IResearchIngester _ingester;
-    private readonly SearchLedger? _ledger;
+    private readonly SearchLedger _ledger;
     private readonly SourceQualificationStore? _qualification;
     private readonly ILanguage _language;
 
@@ -32,7 +32,7 @@ public sealed class AutoResearchAdapter : Brabevex.Engine.Reason.Thinking.IAutoR
         _fetcher = fetcher;
         _cleaner = cleaner;
         _ingester = ingester;
-        _ledger = ledger;
+        _ledger = ledger ?? SearchLedger.OpenDefault();
         _qualification = qualification;
         _language = language;
     }
@@ -46,7 +46,7 @@ public sealed class AutoResearchAdapter : Brabevex.Engine.Reason.Thinking.IAutoR
             _cleaner ?? new MarkdownCleaner(),
             _ingester,
             tracer,
-            _ledger ?? SearchLedger.OpenDefault(),
+            _ledger,
             _qualification,
             _language);
         return AutoResearch.RunAsync(ctx, subject, gapOrigin).GetAwaiter().GetResult();
