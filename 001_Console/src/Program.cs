@@ -345,11 +345,11 @@ public class Program
             });
 
             // Graceful model unload, triggered by clean shutdown.
-            App.Lifetime.ApplicationStopping.Register(async () =>
+            App.Lifetime.ApplicationStopping.Register(() =>
             {
                 var scoped = App.Services.CreateScope();
                 var inferenceService = scoped.ServiceProvider.GetService<InferenceService>();
-                await inferenceService.CloseAllAtHostClosingAsync();
+                inferenceService.CloseAllAtHostClosingAsync().GetAwaiter().GetResult();
             });
 
             App.Lifetime.ApplicationStopped.Register(async () =>
