@@ -1040,13 +1040,13 @@ public static class CliApp
                     return 2;
                 }
 
-                // --site is sent as typed here, without the slug lookup that token create does.
+                // --site goes through the same slug-or-id lookup that token create does.
                 var attached = await client.Domains.AddAsync(new AttachDomainRequest
                 {
                     Name = name,
                     Register = false,
                     DnsProvider = args.Value("dns"),
-                    SiteId = args.Value("site"),
+                    SiteId = args.Value("site") is { } siteRef ? (await RequireSiteAsync(client, siteRef)).Id : null,
                 });
                 Console.WriteLine($"Attached '{attached.Name}' ({attached.Id}).");
                 return 0;
