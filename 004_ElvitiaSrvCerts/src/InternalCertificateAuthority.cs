@@ -248,7 +248,7 @@ public sealed class InternalCertificateAuthority
     {
         ArgumentNullException.ThrowIfNull(pkcs12);
         var collection = X509CertificateLoader.LoadPkcs12Collection(
-            pkcs12, password, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.EphemeralKeySet);
+            pkcs12, password, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.EphemeralKeySet | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
         X509Certificate2? root = null, intermediate = null;
         foreach (var cert in collection)
         {
