@@ -219,7 +219,8 @@ public sealed class CloudflareDnsProvider : IDnsProvider
     /// record and the domain-verification TXT both live on the apex - so "first record of this
     /// type" must not decide the update. For TXT the distinguishing key is the policy prefix
     /// (<c>v=spf1</c>, <c>v=DKIM1</c>, <c>v=DMARC1</c>); only a record carrying the same prefix
-    /// is the one this should replace. Everything else falls back to the first record of the type.
+    /// is the one this should replace. Any other TXT record matches only an identical value; other
+    /// types fall back to the first record of the type.
     /// </summary>
     internal static string? MatchExisting(DnsRecord record, IReadOnlyList<DnsRecord> existing)
     {
@@ -237,6 +238,13 @@ public sealed class CloudflareDnsProvider : IDnsProvider
             }
             // No record with the same prefix: create, even when other TXT records sit on the name.
             return null;
+        }
+
+        if (record.Type == DnsRecordType.TXT)
+        {
+            // A TXT record without a policy prefix is the same record only when it carries the same value.
+            var value = record.Value?.Trim().Trim('"');
+            return existing.FirstOrDefault(c => string.Equals(c.Value?.Trim().Trim('"'), value, StringComparison.Ordinal))?.Id;
         }
 
         // The first record of the type, which is what a single-record type would hold anyway.
