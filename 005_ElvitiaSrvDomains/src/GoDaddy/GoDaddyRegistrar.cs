@@ -281,7 +281,7 @@ public sealed class GoDaddyRegistrar : IDomainRegistrar
         }
 
         // Action endpoints (delegate, auto-renew, purchase) may return no body.
-        if (response.Content.Headers.ContentLength is null or 0)
+        if (response.Content.Headers.ContentLength is 0)
         {
             return default;
         }
