@@ -405,7 +405,6 @@ internal sealed record OutboundProbeResponse(
 [JsonSerializable(typeof(AttachmentDto))]
 [JsonSerializable(typeof(AttachmentListResponse))]
 [JsonSerializable(typeof(AddAttachmentRequest))]
-[JsonSerializable(typeof(WellKnownMail))]
 [JsonSerializable(typeof(CalendarAttendeeDto))]
 [JsonSerializable(typeof(CreateEventRequest))]
 [JsonSerializable(typeof(PatchEventRequest))]
