@@ -116,7 +116,8 @@ public static class Program
             var query = context.Request.Query;
             var includeToken = query.TryGetValue("include", out var include) &&
                 string.Equals(include.ToString(), "token", StringComparison.OrdinalIgnoreCase);
-            var tenantScoped = !query.TryGetValue("scope", out var scope) ||
+            var tenantScoped = host.TryTenancyBearer(context.Request, out _) ||
+                !query.TryGetValue("scope", out var scope) ||
                 !string.Equals(scope.ToString(), "all", StringComparison.OrdinalIgnoreCase);
             var tenantId = tenantScoped ? host.BoundTenantId() : null;
             var mailboxes = await host.ListMailboxesAsync(principal, tenantId, includeToken);
