@@ -57,7 +57,8 @@ public sealed class PluginHttp : IDisposable
         if (body is not null)
         {
             request.Content = new StringContent(body, Encoding.UTF8);
-            // A Content-Type given in the headers JSON replaces the one StringContent set.
+            request.Content.Headers.ContentType = null;
+            // A Content-Type given in the headers JSON is applied here; otherwise the default below.
             ApplyContentHeaders(request, headersJson);
             if (request.Content.Headers.ContentType is null)
             {
