@@ -199,7 +199,7 @@ public partial class NewSite : ComponentBase
 
             Nav.NavigateTo($"sites/{site.Id}");
         }
-        catch (Exception e) when (e is SrvApiException or HttpRequestException or InvalidOperationException)
+        catch (Exception e) when (e is SrvApiException or HttpRequestException or InvalidOperationException or System.IO.IOException)
         {
             _error = e.Message;
             _busy = false;
