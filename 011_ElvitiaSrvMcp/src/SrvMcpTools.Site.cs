@@ -145,6 +145,7 @@ public sealed partial class SrvMcpTools
         var bundles = await store.Bundles.ListAsync(resolved.Id, cancellationToken).ConfigureAwait(false);
 
         DeploymentBundle? target = null;
+        var live = bundles.FirstOrDefault(b => b.IsActive);
         foreach (var bundle in bundles)
         {
             if (bundleId is not null)
@@ -158,8 +159,9 @@ public sealed partial class SrvMcpTools
                 continue;
             }
 
-            // No id given: the newest release that is not the one already live.
-            if (!bundle.IsActive && (target is null || bundle.Version > target.Version))
+            // No id given: the newest release older than the one already live.
+            if (!bundle.IsActive && (live is null || bundle.Version < live.Version)
+                && (target is null || bundle.Version > target.Version))
             {
                 target = bundle;
             }
