@@ -51,7 +51,7 @@ public sealed class MediaFrameAssembler
         var head = msg.Rects[0];
         // A ChunkCount of zero or below is read as an unchunked rect.
         var chunkCount = head.ChunkCount < 1 ? 1 : head.ChunkCount;
-        if (chunkCount == 1 && msg.Rects.Count == 1)
+        if (chunkCount == 1 && msg.Rects.All(r => r.ChunkCount <= 1))
         {
             ready = msg;
             return true;
