@@ -156,6 +156,7 @@ public static class MediaMux
             Seq = template.Seq,
             Kind = ZaltariaMediaMessage.Types.Kind.FullFrame,
             Codec = template.Codec,
+            Cursor = template.Cursor?.Clone(),
         };
         // Index and count 99 hold room for two-digit varints, so real chunk numbers below 128 do
         // not exceed the measured size.
