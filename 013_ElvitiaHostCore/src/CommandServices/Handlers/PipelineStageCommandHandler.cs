@@ -162,8 +162,8 @@ public class PipelineStageCommandHandler : IHostCommandHandler
                 existingStage.Dispose();
             }
             _stages[req.PipelineGroupId] = handle;
-            // A reload that turns relay off or omits a valid next-stage address leaves any earlier
-            // route in _nextStagePeers, so relay to the old peer continues.
+            // A reload that turns relay off or omits a valid next-stage address removes any earlier
+            // route from _nextStagePeers.
             _peerRelayEnabled[req.PipelineGroupId] = req.PeerRelayEnabled;
 
             // Set up next-stage route for P2P relay
@@ -173,6 +173,10 @@ public class PipelineStageCommandHandler : IHostCommandHandler
                 _logger.LogInformation(
                     "ElvitiaChain: P2P relay enabled for group {GroupId} → {NextIp}:{NextPort}",
                     req.PipelineGroupId, stage.NextStageHostIp, stage.NextStageHostPort);
+            }
+            else
+            {
+                _nextStagePeers.Remove(req.PipelineGroupId);
             }
 
             _logger.LogInformation("ElvitiaChain: Pipeline stage loaded successfully for {GroupId}", req.PipelineGroupId);
@@ -240,6 +244,19 @@ public class PipelineStageCommandHandler : IHostCommandHandler
             _logger.LogError(ex,
                 "ElvitiaChain: Forward activation failed for group {GroupId} stage {Stage}",
                 req.PipelineGroupId, req.StageIndex);
+            responseQueue.TryWrite(new Command
+            {
+                Name = "ForwardActivationResponse",
+                SessionId = req.SessionId,
+                RequestId = command.RequestId,
+                Payload = Any.Pack(new ForwardActivationResponse
+                {
+                    PipelineGroupId = req.PipelineGroupId,
+                    SessionId = req.SessionId,
+                    InferenceId = req.InferenceId,
+                    StageIndex = req.StageIndex,
+                })
+            });
         }
     }
 
