@@ -49,6 +49,7 @@ public partial class Agents : ComponentBase, IDisposable
     private string _stdio = "";
     private string _skillUrl = "";
     private System.Threading.Timer? _timer;
+    private bool _disposed;
 
     private List<InstalledAppInfo> FilteredInstalled
     {
@@ -99,6 +100,11 @@ public partial class Agents : ComponentBase, IDisposable
         ReloadAgentsAndApps();
         ReloadSessions();
         await ReloadHistoryAsync();
+        if (_disposed)
+        {
+            return;
+        }
+
         // Poll every 3 s for live sessions and history. The callback runs on a thread-pool thread,
         // so the work is sent through InvokeAsync onto the component's dispatcher. Dispose stops
         // the timer when the page is torn down.
@@ -461,5 +467,9 @@ public partial class Agents : ComponentBase, IDisposable
         }
     }
 
-    public void Dispose() => _timer?.Dispose();
+    public void Dispose()
+    {
+        _disposed = true;
+        _timer?.Dispose();
+    }
 }
