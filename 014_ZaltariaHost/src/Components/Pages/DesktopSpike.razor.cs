@@ -226,7 +226,7 @@ public class DesktopSpike : ComponentBase, IAsyncDisposable
         // The stream is started here, after render, rather than in OpenFull. The canvas with id
         // "spike-canvas" only exists once the full-screen markup has rendered. _starting stops a
         // second render during the await from opening a second socket.
-        if (_openIndex is { } && _conn is null && !_starting)
+        if (_openIndex is { } && _conn is null && !_starting && !_waitingResume)
         {
             _starting = true;
             try
@@ -263,6 +263,7 @@ public class DesktopSpike : ComponentBase, IAsyncDisposable
             // A missing "enabled" counts as disabled. An error message from the host takes
             // priority over the screen list when rendering.
             _enabled = root.TryGetProperty("enabled", out var en) && en.GetBoolean();
+            _error = "";
             if (root.TryGetProperty("error", out var er))
                 _error = er.GetString() ?? "";
 
@@ -478,6 +479,7 @@ public class DesktopSpike : ComponentBase, IAsyncDisposable
         // NotifySpikeClosed and start a reconnect on a disposed component.
         _self?.Dispose();
         _self = null;
+        _openIndex = null;
         await StopAsync();
     }
 }
