@@ -70,9 +70,16 @@ public sealed class WireDebugListener : BackgroundService
                 {
                     k.Listen(ip, uri.Port);
                 }
+                else if (uri.IsLoopback)
+                {
+                    k.ListenLocalhost(uri.Port);
+                }
                 else
                 {
-                    k.ListenAnyIP(uri.Port);
+                    foreach (var addr in Dns.GetHostAddresses(uri.Host))
+                    {
+                        k.Listen(addr, uri.Port);
+                    }
                 }
             });
 
@@ -81,21 +88,25 @@ public sealed class WireDebugListener : BackgroundService
             app.MapGet("/debug/wire", (HttpRequest http) => WireDebugEndpoints.Get(http, _trace, _mux, _runtime, _lan));
             app.MapPost("/debug/wire/clear", () => WireDebugEndpoints.Clear(_trace));
 
-            _lan.Url = $"http://0.0.0.0:{uri.Port}";
+            _lan.Url = $"http://{uri.Authority}";
             _log.LogInformation("ZALTARIA wire debug on {DebugUrl}/debug/wire and {Local}/debug/wire (last {InCap} in + {OutCap} out + {MediaCap} media).",
                 _lan.Url, _runtime.ListenUrl.TrimEnd('/'), 1000, 1000, 1000);
-            try
+            // The LAN addresses are listed only when the listener binds every interface.
+            if (uri.Host is "0.0.0.0" or "*" or "+" or "")
             {
-                foreach (var lanUrl in Dns.GetHostAddresses(Dns.GetHostName())
-                             .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
-                             .Select(a => $"http://{a}:{uri.Port}/debug/wire"))
+                try
                 {
-                    _log.LogInformation("ZALTARIA wire debug LAN {Url}", lanUrl);
+                    foreach (var lanUrl in Dns.GetHostAddresses(Dns.GetHostName())
+                                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
+                                 .Select(a => $"http://{a}:{uri.Port}/debug/wire"))
+                    {
+                        _log.LogInformation("ZALTARIA wire debug LAN {Url}", lanUrl);
+                    }
                 }
-            }
-            catch
-            {
-                // best-effort logging only
+                catch
+                {
+                    // best-effort logging only
+                }
             }
 
             await app.RunAsync(stoppingToken).ConfigureAwait(false);
@@ -128,7 +139,7 @@ public sealed class WireDebugListener : BackgroundService
             return null;
         }
 
-        return $"http://0.0.0.0:{DefaultPort}";
+        return $"http://127.0.0.1:{DefaultPort}";
     }
 }
 
