@@ -102,20 +102,29 @@ public sealed class BrabevexInferenceService
         await ready.ConfigureAwait(false);
 
         IChatSession chat;
-        if (_sidecar is not null)
+        string inferenceId;
+        await _load.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            chat = await _sidecar.CreateChatAsync(request.InitializationPrompt, ct)
-                .ConfigureAwait(false);
+            if (_sidecar is not null)
+            {
+                chat = await _sidecar.CreateChatAsync(request.InitializationPrompt, ct)
+                    .ConfigureAwait(false);
+            }
+            else
+            {
+                chat = await _backend.CreateChatSessionAsync(_handle!, request.InitializationPrompt)
+                    .ConfigureAwait(false);
+            }
+            // Uses the first 12 hex digits of a random GUID, which gives 48 bits of randomness. The
+            // id is stored with an ordinal, case-sensitive key.
+            inferenceId = "inf-" + Guid.NewGuid().ToString("N")[..12];
+            _sessions[inferenceId] = new Slot(chat);
         }
-        else
+        finally
         {
-            chat = await _backend.CreateChatSessionAsync(_handle!, request.InitializationPrompt)
-                .ConfigureAwait(false);
+            _load.Release();
         }
-        // Uses the first 12 hex digits of a random GUID, which gives 48 bits of randomness. The id
-        // is stored with an ordinal, case-sensitive key.
-        var inferenceId = "inf-" + Guid.NewGuid().ToString("N")[..12];
-        _sessions[inferenceId] = new Slot(chat);
 
         _log.LogInformation("Brabevex inference {InferenceId} opened.", inferenceId);
         return new CreateInferenceResponse { SessionId = request.SessionId, InferenceId = inferenceId };
@@ -232,7 +241,8 @@ public sealed class BrabevexInferenceService
     /// <summary>
     /// Start loading the Brabevex brain once; inference waits for this singleton warmup task.
     /// </summary>
-    public SystemTask WarmupAsync() => _warmup ??= EnsureLoadedAsync();
+    public SystemTask WarmupAsync() =>
+        _warmup is { IsFaulted: false } warmup ? warmup : (_warmup = EnsureLoadedAsync());
 
     /// <summary>
     /// Switch a live service to a background-downloaded sidecar runtime. This is
@@ -241,17 +251,16 @@ public sealed class BrabevexInferenceService
     public async SystemTask ApplyDownloadedRuntimeAsync(CancellationToken ct)
     {
         // A swap only happens with no open sessions and nothing streaming, because existing chats
-        // hold the old sidecar. This check runs outside _load, so a session opened right after it
-        // can still end up bound to the disposed runtime.
-        if (_sessions.Count > 0 || HasInFlight)
-        {
-            _log.LogInformation("Brabevex sidecar swap deferred until inference is idle.");
-            return;
-        }
-
+        // hold the old sidecar. This check runs under _load, which CreateAsync also holds while
+        // binding a new chat to the current runtime.
         await _load.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            if (_sessions.Count > 0 || HasInFlight)
+            {
+                _log.LogInformation("Brabevex sidecar swap deferred until inference is idle.");
+                return;
+            }
             var next = await BrabevexSidecarRuntime.TryStartAsync(_paths, _credentials, _log, ct).ConfigureAwait(false);
             // When the new runtime fails to start, the current runtime, sidecar or in-process,
             // stays in place.
