@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
@@ -54,7 +55,7 @@ public sealed class BrabevexSidecarRuntime : IAsyncDisposable
         var version = (await File.ReadAllTextAsync(currentPtr, ct).ConfigureAwait(false)).Trim();
         var engineDir = Path.Combine(paths.BrabevexEngineDir, version);
         var exe = Path.Combine(engineDir, "Brabevex.ZaltariaRuntime.exe");
-        if (!File.Exists(exe))
+        if (!File.Exists(exe) && Directory.Exists(engineDir))
         {
             // Falls back to searching every subfolder of the version directory when the executable
             // is not at its top level; an empty path makes the next existence check fail.
@@ -89,34 +90,64 @@ public sealed class BrabevexSidecarRuntime : IAsyncDisposable
         }
 
         var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-        if (!proc.Start())
+        bool started;
+        try
         {
+            started = proc.Start();
+        }
+        catch (Win32Exception ex)
+        {
+            log.LogWarning(ex, "Brabevex sidecar failed to start.");
+            started = false;
+        }
+
+        if (!started)
+        {
+            proc.Dispose();
             return null;
         }
+
+        proc.ErrorDataReceived += (_, e) =>
+        {
+            if (e.Data != null)
+            {
+                log.LogInformation("Brabevex sidecar: {Line}", e.Data);
+            }
+        };
+        proc.BeginErrorReadLine();
 
         int port = 0;
         var deadline = DateTime.UtcNow.AddSeconds(45);
         // Reads stdout line by line until the port line appears, the process exits, output ends or
         // 45 seconds pass; the deadline is only checked between lines, so a silent process can
         // block past it until ct is cancelled.
-        while (DateTime.UtcNow < deadline && !proc.HasExited)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            var line = await proc.StandardOutput.ReadLineAsync(ct).ConfigureAwait(false);
-            if (line == null)
+            while (DateTime.UtcNow < deadline && !proc.HasExited)
             {
-                break;
-            }
+                ct.ThrowIfCancellationRequested();
+                var line = await proc.StandardOutput.ReadLineAsync(ct).ConfigureAwait(false);
+                if (line == null)
+                {
+                    break;
+                }
 
-            log.LogInformation("Brabevex sidecar: {Line}", line);
-            // The announcement must be exactly "BRABEVEX_RUNTIME_PORT=<n>" with a positive integer;
-            // for example "BRABEVEX_RUNTIME_PORT=51234" yields port 51234, while a non-numeric or
-            // zero value leaves the loop reading.
-            if (line.StartsWith("BRABEVEX_RUNTIME_PORT=", StringComparison.Ordinal) &&
-                int.TryParse(line["BRABEVEX_RUNTIME_PORT=".Length..], out port) && port > 0)
-            {
-                break;
+                log.LogInformation("Brabevex sidecar: {Line}", line);
+                // The announcement must be exactly "BRABEVEX_RUNTIME_PORT=<n>" with a positive integer;
+                // for example "BRABEVEX_RUNTIME_PORT=51234" yields port 51234, while a non-numeric or
+                // zero value leaves the loop reading.
+                if (line.StartsWith("BRABEVEX_RUNTIME_PORT=", StringComparison.Ordinal) &&
+                    int.TryParse(line["BRABEVEX_RUNTIME_PORT=".Length..], out port) && port > 0)
+                {
+                    break;
+                }
             }
+        }
+        catch
+        {
+            try { proc.Kill(entireProcessTree: true); } catch { /* ignore */ }
+            proc.Dispose();
+            throw;
         }
 
         // Port stays zero when the loop ended without a valid announcement, so the started process
@@ -128,6 +159,19 @@ public sealed class BrabevexSidecarRuntime : IAsyncDisposable
             log.LogWarning("Brabevex sidecar did not publish a loopback port.");
             return null;
         }
+
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                string? rest;
+                while ((rest = await proc.StandardOutput.ReadLineAsync().ConfigureAwait(false)) != null)
+                {
+                    log.LogInformation("Brabevex sidecar: {Line}", rest);
+                }
+            }
+            catch { /* ignore */ }
+        });
 
         // The long timeout covers streamed replies, since HttpClient.Timeout also limits how long
         // a response body may take to read.
