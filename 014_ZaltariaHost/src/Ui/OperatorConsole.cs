@@ -254,9 +254,10 @@ public sealed class OperatorConsole
     {
         if (string.IsNullOrWhiteSpace(installed.ExecutableName) && string.IsNullOrWhiteSpace(installed.ExecutablePath))
             throw new ArgumentException("Installed app has no executable identity.");
-        // ExecutableName takes precedence. ExecutablePath is used only when the name is null, and
-        // the guard above ensures one of the two is present.
-        var exe = installed.ExecutableName ?? Path.GetFileName(installed.ExecutablePath!)
+        // ExecutableName takes precedence. ExecutablePath is used only when the name is null or
+        // blank, and the guard above ensures one of the two is present.
+        var exe = (string.IsNullOrWhiteSpace(installed.ExecutableName) ? null : installed.ExecutableName)
+            ?? Path.GetFileName(installed.ExecutablePath!)
             ?? throw new ArgumentException("Executable name is required.");
         return UpsertApp(new AppEntry
         {
