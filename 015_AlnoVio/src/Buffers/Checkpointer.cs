@@ -273,11 +273,12 @@ public sealed class Checkpointer : IMaintenanceTask
             }
         }
 
-        if (_writtenThisCheckpoint < _dirtyAtBegin && _pool.DirtyCount > 0 && pagesThisTick > 0)
+        if (_writtenThisCheckpoint < _dirtyAtBegin && _pool.DirtyCount > 0)
         {
             // Nothing more could be written back this tick, so the pass stays open. The
-            // tick counts as worked only once the pass has written something.
-            return _writtenThisCheckpoint > 0;
+            // tick counts as worked only once the pass has written something, and not when this
+            // tick's paced allowance is spent, so the loop waits before the next tick.
+            return pagesThisTick >= 0 && _writtenThisCheckpoint > 0;
         }
 
         End();
