@@ -156,7 +156,10 @@ public sealed class MaintenanceLoop : IAsyncDisposable
         }
 
         // The wait is bounded to 5 seconds.
-        thread?.Join(TimeSpan.FromSeconds(5));
-        _stopping.Dispose();
+        // A thread still running after it keeps reading the token, so the source is left undisposed.
+        if (thread?.Join(TimeSpan.FromSeconds(5)) ?? true)
+        {
+            _stopping.Dispose();
+        }
     }
 }
