@@ -49,6 +49,7 @@ public sealed partial class HeapFile
     private ulong _visibleCountXmin;
     private ulong _visibleCountXmax;
     private long _visibleCountAsOfTicks;
+    private readonly Lock _visibleCountLock = new();
     /// <summary>The page the heap chain starts at; fixed for the life of the object.</summary>
     public Primitives.PageId FirstPage { get; }
 
@@ -652,6 +653,7 @@ public sealed partial class HeapFile
         foreach (int slot in dead)
         {
             if (!sp.TryRead(slot, out var rec)
+                || RecordHeader.IsRelocation(rec)
                 || !TryResolveBody(page.PageId, sp, rec, out var body)
                 || !RecordAccessor.IsPayloadOverflowed(body))
                 continue;
@@ -1540,14 +1542,18 @@ public sealed partial class HeapFile
         bool emptyInProgress = snapshot.InProgress.IsEmpty;
         // Reuse needs the same generation and the same snapshot bounds: xmin, xmax and AS-OF
         // ticks.
-        if (emptyInProgress &&
-            snapshot.MyXid.IsInvalid &&
-            _visibleCountCache >= 0 &&
-            _visibleCountGeneration == generation &&
-            _visibleCountXmin == snapshot.Xmin.Value &&
-            _visibleCountXmax == snapshot.Xmax.Value &&
-            _visibleCountAsOfTicks == snapshot.AsOfTicks)
-            return _visibleCountCache;
+        lock (_visibleCountLock)
+        {
+            long cached = _visibleCountCache;
+            if (emptyInProgress &&
+                snapshot.MyXid.IsInvalid &&
+                cached >= 0 &&
+                _visibleCountGeneration == generation &&
+                _visibleCountXmin == snapshot.Xmin.Value &&
+                _visibleCountXmax == snapshot.Xmax.Value &&
+                _visibleCountAsOfTicks == snapshot.AsOfTicks)
+                return cached;
+        }
 
         long visible = 0;
         var pageId = FirstPage;
@@ -1589,11 +1595,14 @@ public sealed partial class HeapFile
             // The generation was read before the walk. If a write lands during the walk, this
             // entry carries the older generation and the next call recomputes instead of reusing
             // the count.
-            _visibleCountCache = visible;
-            _visibleCountGeneration = generation;
-            _visibleCountXmin = snapshot.Xmin.Value;
-            _visibleCountXmax = snapshot.Xmax.Value;
-            _visibleCountAsOfTicks = snapshot.AsOfTicks;
+            lock (_visibleCountLock)
+            {
+                _visibleCountCache = visible;
+                _visibleCountGeneration = generation;
+                _visibleCountXmin = snapshot.Xmin.Value;
+                _visibleCountXmax = snapshot.Xmax.Value;
+                _visibleCountAsOfTicks = snapshot.AsOfTicks;
+            }
         }
 
         return visible;
@@ -1947,9 +1956,8 @@ public sealed partial class HeapFile
         }
 
         int write = 0, i = 0;
-        // Here only AS-OF snapshots bypass the map; a snapshot with its own xid still takes the
-        // all-visible shortcut.
-        var map = snapshot.Kind == SnapshotKind.AsOfTime
+        // AS-OF snapshots and a snapshot with its own xid bypass the map and test every row.
+        var map = snapshot.Kind == SnapshotKind.AsOfTime || !snapshot.MyXid.IsInvalid
             ? null
             : _mutator.Visibility;
         while (i < rids.Length)
