@@ -498,7 +498,14 @@ public sealed partial class OverflowStore
                 next = header.NextPage;
             }
 
-            Retain(page);
+            lock (_pageRefs)
+            {
+                // An untracked page already has its one implied owner; record it before adding
+                // another.
+                if (!_pageRefs.ContainsKey(page.Value))
+                    _pageRefs[page.Value] = 1;
+                Retain(page);
+            }
             page = next;
         }
     }
