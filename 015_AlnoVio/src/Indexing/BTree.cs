@@ -69,21 +69,31 @@ public sealed partial class BTree
     public bool TryGet(ReadOnlySpan<byte> key, out byte[] value)
     {
         var leaf = DescendToLeaf(key);
-        using var page = _pool.Fix(leaf, PageLatchMode.Read);
-        var node = new BTreeNode(page.Bytes);
-
-        int index = node.Search(key, out bool found);
-        if (!found)
+        while (true)
         {
-            // A miss returns an empty array, never null.
-            value = [];
-            return false;
-        }
+            using var page = _pool.Fix(leaf, PageLatchMode.Read);
+            var node = new BTreeNode(page.Bytes);
 
-        // The value is copied because the span points into the buffered page, which is released on
-        // return.
-        value = node.ValueAt(index).ToArray();
-        return true;
+            int index = node.Search(key, out bool found);
+            if (!found)
+            {
+                // A split after the descent may have moved the key's range to the right sibling.
+                if (index >= node.Count && !node.RightSibling.IsNone)
+                {
+                    leaf = node.RightSibling;
+                    continue;
+                }
+
+                // A miss returns an empty array, never null.
+                value = [];
+                return false;
+            }
+
+            // The value is copied because the span points into the buffered page, which is released on
+            // return.
+            value = node.ValueAt(index).ToArray();
+            return true;
+        }
     }
 
     /// <summary>
@@ -107,15 +117,15 @@ public sealed partial class BTree
 
         if (!leafHint.IsNone)
         {
-            // trustLeaf lets a key past the hinted leaf's last entry be placed there even when the
-            // leaf has a right sibling.
+            // The hint may predate a split, so a key past the hinted leaf's last entry is not placed
+            // there while the leaf has a right sibling.
             if (TryInsertOnLeaf(
                     leafHint,
                     key,
                     value,
                     writer,
                     out var stillHot,
-                    trustLeaf: true))
+                    trustLeaf: false))
             {
                 return true;
             }
@@ -527,6 +537,8 @@ public sealed partial class BTree
                 node.RemoveAt(index);
                 if (!node.TryInsertAt(index, key, value))
                 {
+                    // The removal is logged so the page matches the log before the caller falls back.
+                    Touch(page, writer);
                     stillHot = false;
                     return false;
                 }
@@ -615,6 +627,11 @@ public sealed partial class BTree
                             Touch(page, writer);
                             return false;
                         }
+
+                        // The removal is logged, and a leaf left with fewer than two entries is
+                        // expanded rather than split.
+                        Touch(page, writer);
+                        mayNeedAnExpansion = node.Count < 2;
                     }
                 }
                 else
