@@ -101,7 +101,7 @@ public sealed class LsmPathIndex
     /// fewer WAL appends than a record per key, each carrying a larger
     /// body.
     /// </summary>
-    private readonly byte[] _insertPayload;
+    private byte[] _insertPayload;
 
     /// <summary>The byte bound of one bulk payload.</summary>
     private const int BatchPayloadBytes = 8192;
@@ -170,6 +170,15 @@ public sealed class LsmPathIndex
         lock (_gate)
         {
             _policies[objectId.Value] = policy;
+            // A persistent index's record buffer must fit the largest key of every mounted policy.
+            if (_storage is not null)
+            {
+                var needed = LsmMemtableLog.SizeFor(MaxKeyLength(policy));
+                if (needed > _insertPayload.Length)
+                {
+                    _insertPayload = new byte[needed];
+                }
+            }
         }
     }
 
@@ -863,6 +872,19 @@ public sealed class LsmPathIndex
             var to = PathIndexKey.UpperBound(prefix);
             if (to.Length > 0)
             {
+                foreach (var run in _runs)
+                {
+                    foreach (var (key, _) in run.Scan(prefix, to))
+                    {
+                        if (key.Length > sizeof(uint) * 2 + 8 &&
+                            KeyEncoder.TryDecodeLeadingInt64(
+                                key.AsSpan(8, key.Length - 8 - 8), out var runRaw, out _))
+                        {
+                            Consider(runRaw);
+                        }
+                    }
+                }
+
                 foreach (var key in MemtableRange(prefix, to))
                 {
                     if (key.Length > sizeof(uint) * 2 + 8)
@@ -886,9 +908,8 @@ public sealed class LsmPathIndex
         if (FindPathExists(objectId, CoveredPath).Count > 0)
         {
             // Markers exist only in durable runs: a marker carrying the
-            // complete value answers complete, and an object with
-            // markers of any other value is treated as complete too
-            // (defensive).
+            // complete value answers complete, and markers of any
+            // other shape are not evidence.
             var complete = Find(
                 objectId,
                 CoveredPath,
@@ -902,7 +923,7 @@ public sealed class LsmPathIndex
                 objectId,
                 CoveredPath,
                 ElvitiaValue.FromInt64((long)CompleteHorizon.Value)).Count;
-            return CompleteHorizon;
+            return null;
         }
 
         return null;
