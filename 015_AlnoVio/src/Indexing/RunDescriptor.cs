@@ -106,6 +106,21 @@ public sealed record LsmRunDescriptor(
     private IReadOnlyList<PageId>? _dataPages;
     private IReadOnlyList<PageId>? _indexPages;
 
+    // A copy starts with empty page caches, because a with-expression may replace either extent list.
+    private LsmRunDescriptor(LsmRunDescriptor original)
+    {
+        Sequence = original.Sequence;
+        Level = original.Level;
+        EntryCount = original.EntryCount;
+        SizeInBytes = original.SizeInBytes;
+        DataExtents = original.DataExtents;
+        IndexExtents = original.IndexExtents;
+        Filter = original.Filter;
+        FilterHashCount = original.FilterHashCount;
+        FirstKey = original.FirstKey;
+        LastKey = original.LastKey;
+    }
+
     /// <summary>The data pages in entry order.</summary>
     public IReadOnlyList<PageId> DataPages => _dataPages ??= Extents.Expand(DataExtents);
 
