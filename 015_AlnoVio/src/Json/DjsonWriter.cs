@@ -338,7 +338,8 @@ public static class DjsonWriter
     {
         // Entries go out in list order, and TryGetMember's binary search only finds members when
         // that order ascends by path value.
-        var sorted = members;
+        var sorted = new List<KeyValuePair<PathId, ElvitiaValue>>(members);
+        sorted.Sort((a, b) => a.Key.Value.CompareTo(b.Key.Value));
 
         var containerStart = writer.Reserve(sizeof(int));
         var payloadStart = writer.Length;
