@@ -82,6 +82,13 @@ public static class JsonText
             // names. For example, {"person":{"name":"x"}} binds "$.person.name".
             if (!ReadObject(ref reader, paths, prefix: "$", members, out error))
                 return false;
+
+            // Anything after the top-level object other than whitespace or comments is refused.
+            if (reader.Read())
+            {
+                error = "a document is a single JSON object, but more content follows it";
+                return false;
+            }
         }
         catch (JsonException ex)
         {
