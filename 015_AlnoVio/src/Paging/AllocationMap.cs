@@ -481,7 +481,13 @@ public sealed partial class PageAllocator : IPageAllocator
     /// Makes sure the pool's device covers <paramref name="page"/> before a reader or writer is
     /// handed it.
     /// </summary>
-    public void EnsureCovered(PageId page) => EnsureDeviceCovers(page);
+    public void EnsureCovered(PageId page)
+    {
+        using (_gate.EnterScope())
+        {
+            EnsureDeviceCovers(page);
+        }
+    }
 
     private void EnsureDeviceCovers(PageId page)
     {
