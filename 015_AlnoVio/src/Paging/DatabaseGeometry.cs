@@ -107,6 +107,8 @@ public static class DatabaseFile
         // Allocation map pages reserve a fixed 64-byte header. A page smaller than that could not
         // hold even the header.
         ArgumentOutOfRangeException.ThrowIfLessThan(options.PageSize, 64);
+        // Page headers store offsets in 16-bit fields, so a page must not be larger than they can address.
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(options.PageSize, (int)ushort.MaxValue);
 
         // Both copies are checked, so a device whose primary copy was lost but whose mirror
         // survived is still recognised as a database.
