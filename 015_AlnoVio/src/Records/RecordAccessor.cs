@@ -209,7 +209,8 @@ public static class RecordAccessor
 
         foreach (PinnedColumn column in schema.Columns)
         {
-            if (!TryGetValue(record, schema, column.Path, out ElvitiaValue value) || value.IsUndefined)
+            if (!schema.TryGetSlot(column.Path, out int columnSlot) || columnSlot >= columnCount
+                || !TryReadColumn(record, schema, columnSlot, out ElvitiaValue value) || value.IsUndefined)
                 continue;
             // A linear search is acceptable because only pinned paths are merged. The column value
             // overwrites a payload member of the same path.
@@ -340,9 +341,10 @@ public static class RecordAccessor
         out ReadOnlySpan<byte> data)
     {
         data = default;
-        if (IsColumnNull(record, schema, slot))
-            return false;
         ushort columnCount = RecordHeader.ColumnCountOf(record);
+        if (slot >= columnCount || (RecordHeader.FlagsOf(record) & RecordFlags.HasColumns) == 0
+            || IsColumnNull(record, schema, slot))
+            return false;
         int nullBitmapBytes = NullBitmapBytesFor(columnCount);
         int bodyOffset = RecordHeader.BodyOffset(record);
         // Each slot has a 4-byte descriptor (SlotDescriptorSize) after the null bitmap. For
