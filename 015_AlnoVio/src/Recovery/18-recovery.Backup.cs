@@ -87,7 +87,8 @@ public sealed class BackupManager
             await device.ReadExactAsync(0, image, cancellationToken).ConfigureAwait(false);
             segments.Add(new BackupSegment(number, image));
 
-            (long segmentFirst, long segmentLast) = await ScanCommitRangeAsync(device, number,
+            (long segmentFirst, long segmentLast) = await ScanCommitRangeAsync(
+                new ImageDevice(image, WalManager.NameOf(number)), number,
                 databaseId, cancellationToken).ConfigureAwait(false);
             // A segment with no commit gives (0, 0). Its 0 is kept out of the minimum, so an empty
             // segment cannot pull the first commit time down to zero.
@@ -390,7 +391,9 @@ public sealed class BackupManager
             copied++;
             highest = Math.Max(highest, number);
 
-            (long segmentFirst, long segmentLast) = await ScanCommitRangeAsync(source, number,
+            await using IStorageDevice copy = await destination.OpenAsync(prefix + WalManager.NameOf(number),
+                StorageOpenMode.OpenExisting, cancellationToken).ConfigureAwait(false);
+            (long segmentFirst, long segmentLast) = await ScanCommitRangeAsync(copy, number,
                 databaseId, cancellationToken).ConfigureAwait(false);
             if (segmentFirst > 0)
             {
@@ -863,10 +866,9 @@ public sealed class BackupManager
         ArgumentNullException.ThrowIfNull(dataDevice);
         ArgumentNullException.ThrowIfNull(walDevice);
 
-        // Both lengths are read before any copying starts. Data and log are then copied only up to
-        // those lengths, even if the database grows meanwhile.
+        // Each length is read just before its own copy starts. Data and log are then copied only up
+        // to those lengths, even if the database grows meanwhile.
         long dataLength = await dataDevice.GetLengthAsync(cancellationToken).ConfigureAwait(false);
-        long walLength = await walDevice.GetLengthAsync(cancellationToken).ConfigureAwait(false);
 
         var dataImage = new byte[dataLength];
         var page = new byte[pageSizeInBytes];
@@ -876,12 +878,14 @@ public sealed class BackupManager
             page.CopyTo(dataImage.AsSpan((int)offset));
         }
 
-        // The log image is the length read before the data copy. Records appended after that
+        // The log image is the length read after the data copy. Records appended after that
         // moment are not in it.
+        long walLength = await walDevice.GetLengthAsync(cancellationToken).ConfigureAwait(false);
         var walImage = new byte[walLength];
         await walDevice.ReadExactAsync(0, walImage, cancellationToken).ConfigureAwait(false);
 
-        (long first, long last) = await ScanCommitRangeAsync(walDevice, segmentNumber,
+        (long first, long last) = await ScanCommitRangeAsync(
+            new ImageDevice(walImage, walDevice.Name), segmentNumber,
             databaseId, cancellationToken).ConfigureAwait(false);
 
         var manifest = new BackupManifest(
@@ -1063,8 +1067,8 @@ public sealed class BackupManager
             .ConfigureAwait(false);
         long first = long.MaxValue;
         long last = 0;
-        // The scan runs over the live device. Every record type is read past, and only commits
-        // contribute.
+        // The scan runs over the device it is given. Every record type is read past, and only
+        // commits contribute.
         await reader.ScanAsync(reader.FirstRecordLsn,
             (in WalRecordView record) =>
             {
