@@ -292,8 +292,8 @@ public sealed class RecoveryManager
                     seen.Add(set.Value);
                     if (set > highestXid) highestXid = set;
 
-                    if (status == XactStatus.Committed)   committed.Add(set.Value);
-                    else if (status == XactStatus.Aborted) aborted.Add(set.Value);
+                    if (status == XactStatus.Committed)   { committed.Add(set.Value); aborted.Remove(set.Value); }
+                    else if (status == XactStatus.Aborted) { aborted.Add(set.Value); committed.Remove(set.Value); }
                     break;
                 }
             }
