@@ -114,7 +114,7 @@ public sealed class FileStorageDevice : ISyncStorageDevice
             // concurrently. The preallocation size only takes effect when this call creates the
             // file.
             var handle = File.OpenHandle(fullPath, fileMode, access, FileShare.ReadWrite,
-                FileOptions.RandomAccess, preallocationSize);
+                FileOptions.RandomAccess, fileMode == FileMode.Open ? 0 : preallocationSize);
 
             // Only a writable handle is marked sparse. A read-only open leaves the file as it is.
             if (!readOnly)
