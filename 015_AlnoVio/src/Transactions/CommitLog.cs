@@ -381,6 +381,9 @@ public sealed class CommitLog
     {
         if (depth > MaxSubtransactionDepth || !_entries.TryGetValue(xid.Value, out var entry))
             return null;
+        // An aborted entry has no commit timestamp, whatever its ancestors did.
+        if (entry.Status == XactStatus.Aborted)
+            return 0L;
         // Non-zero ticks mean committed. Subtransactions committed through CommitInMemory carry
         // the top's ticks directly.
         if (entry.CommitTicks != 0)
