@@ -18,6 +18,7 @@ public sealed class StatementInterrupt
     private volatile bool _cancelled;
     private int _checks;
     private TimeSpan _limit;
+    private int _depth;
 
     /// <summary>True when a cancellation is pending or a time limit is set.</summary>
     public bool IsArmed => _cancelled || _deadline != 0;
@@ -29,6 +30,7 @@ public sealed class StatementInterrupt
         _limit = default;
         _cancelled = false;
         _checks = 0;
+        _depth = 0;
     }
 
     /// <summary>
@@ -50,12 +52,19 @@ public sealed class StatementInterrupt
         var previous = new Scope(_deadline, _limit, _cancelled);
         // Rounding up means a partial millisecond counts as a whole one, for example 1.5 ms
         // becomes 2 ms. TickCount64 is not affected by wall-clock changes.
-        _deadline = limit == TimeSpan.Zero ? 0 : Environment.TickCount64 + (long)Math.Ceiling(limit.TotalMilliseconds);
+        long deadline = limit == TimeSpan.Zero ? 0 : Environment.TickCount64 + (long)Math.Ceiling(limit.TotalMilliseconds);
+        if (_deadline != 0 && (deadline == 0 || _deadline < deadline))
+        {
+            deadline = _deadline;
+            limit = _limit;
+        }
+        _deadline = deadline;
         _limit = limit;
         // A cancellation pending on the outer statement does not reach the inner one. End restores
         // it.
         _cancelled = false;
         _checks = 0;
+        _depth++;
         return previous;
     }
 
@@ -64,7 +73,9 @@ public sealed class StatementInterrupt
     {
         _deadline = scope.Deadline;
         _limit = scope.Limit;
-        _cancelled = scope.Cancelled;
+        // A cancellation that arrived while a nested statement ran stays pending for the outer one.
+        _depth--;
+        _cancelled = scope.Cancelled || (_depth > 0 && _cancelled);
         // The counter restarts, so the next clock read comes a full Interval after restoring.
         _checks = 0;
     }
