@@ -422,7 +422,7 @@ public sealed class TransactionManager
         // Any written subtransactions' xids ride on the record, or recovery would commit only the
         // top-level xid and silently re-hide the subtransaction's writes.
         IReadOnlyList<Xid> sub = transaction.SubtransactionIds;
-        Span<byte> payload = stackalloc byte[XactCommitPayload.SizeFor(sub.Count)];
+        Span<byte> payload = new byte[XactCommitPayload.SizeFor(sub.Count)];
         // An abort record carries zero ticks.
         XactCommitPayload.Write(payload, committed ? transaction.CommitTicks : 0L, sub);
 
