@@ -55,7 +55,7 @@ public static class Visibility
             return !commitLog.IsRolledBack(xmin);
         }
 
-        if (commitLog.GetStatus(xmin) is not XactStatus.Committed)
+        if (commitLog.IsRolledBack(xmin) || commitLog.GetStatus(xmin) is not XactStatus.Committed)
         {
             return false;
         }
@@ -79,7 +79,7 @@ public static class Visibility
             return !commitLog.IsRolledBack(xmax);
         }
 
-        if (commitLog.GetStatus(xmax) is not XactStatus.Committed)
+        if (commitLog.IsRolledBack(xmax) || commitLog.GetStatus(xmax) is not XactStatus.Committed)
         {
             return false;
         }
@@ -150,8 +150,9 @@ public static class Visibility
             return false;
         }
 
-        // Only Aborted clears the row; an xmax still in progress counts as a conflict, just like a
-        // committed one.
-        return commitLog.GetStatus(version.Xmax) is not XactStatus.Aborted;
+        // Only an aborted or rolled-back xmax clears the row; an xmax still in progress counts as a
+        // conflict, just like a committed one.
+        return !commitLog.IsRolledBack(version.Xmax)
+            && commitLog.GetStatus(version.Xmax) is not XactStatus.Aborted;
     }
 }
