@@ -59,6 +59,7 @@ public static class WalLogReader
                 break;
             }
 
+            await using IStorageDevice openedDevice = device;
             WalReader? reader = await WalReader.TryOpenAsync(device, segment, databaseId, cancellationToken)
                 .ConfigureAwait(false);
             // Ends the scan with the previous segment's result.
