@@ -645,6 +645,8 @@ public sealed class WalManager : IWalAppender, IAsyncDisposable
             cancellationToken).ConfigureAwait(false);
         var reused = new WalWriter(device, number, _segmentSize, epoch, _durability);
         await reused.InitialiseSegmentAsync(_databaseId, cancellationToken).ConfigureAwait(false);
+        // The new name must be durable before the segment can become current and take commits.
+        await _environment.FlushDirectoryAsync(cancellationToken).ConfigureAwait(false);
 
         lock (_gate)
         {
