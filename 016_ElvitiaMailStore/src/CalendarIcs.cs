@@ -114,7 +114,8 @@ namespace Elvitia.Mail.Store {
             string organizer = ev.OrganizerAddress ?? "";
             // Backslashes are doubled before commas are escaped. In the reverse order, the
             // backslash added before each comma would be doubled too.
-            string summary = (ev.Summary ?? "").Replace("\\", "\\\\", StringComparison.Ordinal).Replace(",", "\\,", StringComparison.Ordinal);
+            string summary = (ev.Summary ?? "").Replace("\\", "\\\\", StringComparison.Ordinal).Replace(",", "\\,", StringComparison.Ordinal)
+                .Replace("\r\n", "\\n", StringComparison.Ordinal).Replace("\r", "\\n", StringComparison.Ordinal).Replace("\n", "\\n", StringComparison.Ordinal);
             return $"BEGIN:VCALENDAR\nMETHOD:REPLY\nPRODID:-//elvitia-mail//EN\nVERSION:2.0\nBEGIN:VEVENT\nUID:{ev.Uid}\nSEQUENCE:{ev.Sequence}\nDTSTAMP:{now}\nDTSTART:{dtStart}\nDTEND:{dtEnd}\nSUMMARY:{summary}\nORGANIZER:MAILTO:{organizer}\nATTENDEE;PARTSTAT={mapped}:MAILTO:{mailboxAddress}\nEND:VEVENT\nEND:VCALENDAR";
         }
 
@@ -132,7 +133,8 @@ namespace Elvitia.Mail.Store {
             sb.AppendLine("DTSTAMP:" + now);
             sb.AppendLine("DTSTART:" + FormatIcsInstant(ev.StartUtc, ev.AllDay != 0));
             sb.AppendLine("DTEND:" + FormatIcsInstant(ev.EndUtc, ev.AllDay != 0));
-            if (!string.IsNullOrEmpty(ev.Summary)) sb.AppendLine("SUMMARY:" + ev.Summary.Replace(",", "\\,", StringComparison.Ordinal));
+            if (!string.IsNullOrEmpty(ev.Summary)) sb.AppendLine("SUMMARY:" + ev.Summary.Replace(",", "\\,", StringComparison.Ordinal)
+                .Replace("\r\n", "\\n", StringComparison.Ordinal).Replace("\r", "\\n", StringComparison.Ordinal).Replace("\n", "\\n", StringComparison.Ordinal));
             if (!string.IsNullOrEmpty(ev.OrganizerAddress)) sb.AppendLine("ORGANIZER:MAILTO:" + ev.OrganizerAddress);
             // The stored lowercase form is uppercased here, e.g. needs-action becomes
             // NEEDS-ACTION.
@@ -176,9 +178,14 @@ namespace Elvitia.Mail.Store {
         }
 
         private static (string Name, string Params, string Value) Split(string line) {
-            // Splits at the first colon, so later colons stay in the value:
+            // Splits at the first colon outside double quotes, so later colons stay in the value:
             // "ATTENDEE;ROLE=CHAIR:MAILTO:x" gives value "MAILTO:x".
-            int colon = line.IndexOf(':');
+            int colon = -1;
+            bool quoted = false;
+            for (int i = 0; i < line.Length; i++) {
+                if (line[i] == '"') quoted = !quoted;
+                else if (line[i] == ':' && !quoted) { colon = i; break; }
+            }
             // A line with no colon becomes a name with empty params and an empty value.
             if (colon < 0) return (line, "", "");
             string head = line.Substring(0, colon);
