@@ -163,6 +163,7 @@ public static class MailboxAttachments
             throw new KeyNotFoundException(attachmentId);
         var blobId = attachment.Rows[0][0].AsString;
         var size = (int)attachment.Rows[0][1].AsInt64;
+        var blobRow = MailSql.Query(db, tx, "SELECT path FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(blobId))));
 
         // The row is deleted before the count below, so the count excludes it and has_attachments
         // drops to 0 only when the last attachment goes.
@@ -188,15 +189,23 @@ public static class MailboxAttachments
             MailSql.P(("@m", MailSql.Str(mailboxId)), ("@s", MailSql.Int(seq)), ("@id", MailSql.Str(messageId)), ("@u", MailSql.Str(now.UtcDateTime.ToString("o")))));
 
         tx.Commit();
+        // The blob file goes only once the removal of its row is committed.
+        if (blobRow.Rows.Count > 0
+            && MailSql.Query(db, "SELECT 1 FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(blobId)))).Rows.Count == 0)
+        {
+            try { var path = blobRow.Rows[0][0].AsString; if (File.Exists(path)) File.Delete(path); }
+            catch (IOException) { }
+        }
     }
 
     /// <summary>Drops a deleted/expunged message's attachments and releases their
-    /// blobs (deleting the file once no reference remains). Caller commits.</summary>
+    /// blobs (deleting the blob row once no reference remains; its file goes in freed). Caller commits.</summary>
     public static void PurgeForMessage(
         ElvitiaDatabase db,
         ElvitiaTransaction tx,
         string messageId,
-        string blobsDirectory)
+        string blobsDirectory,
+        ICollection<(string Id, string Path)>? freed = null)
     {
         // Only attachment and blob rows change here. Message sizes, has_attachments and mailbox
         // used_bytes are not adjusted. A blob shared with another message keeps its file.
@@ -205,7 +214,7 @@ public static class MailboxAttachments
         foreach (var attachment in attachments)
         {
             MailSql.Exec(db, tx, "DELETE FROM attachments WHERE id = @id", MailSql.P(("@id", MailSql.Str(attachment[0].AsString))));
-            Release(db, tx, attachment[1].AsString, blobsDirectory);
+            Release(db, tx, attachment[1].AsString, blobsDirectory, freed);
         }
     }
 
@@ -233,13 +242,15 @@ public static class MailboxAttachments
     /// <summary>
     /// tx may be null. A missing blob row is a no-op.
     /// </summary>
-    public static void Release(ElvitiaDatabase db, ElvitiaTransaction? tx, string blobId, string blobsDirectory)
+    public static void Release(ElvitiaDatabase db, ElvitiaTransaction? tx, string blobId, string blobsDirectory,
+        ICollection<(string Id, string Path)>? freed = null)
     {
         var blob = MailSql.Query(db, tx, "SELECT ref_count, path FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(blobId))));
         if (blob.Rows.Count == 0)
             return;
-        // This is the count after this release. A blob at 1 reaches 0, and its row and file are
-        // removed.
+        // This is the count after this release. A blob at 1 reaches 0, and its row is removed; its
+        // file is removed here only when no transaction is given, since a rollback restores the
+        // row, and otherwise by DeleteFreed after the commit.
         var refs = blob.Rows[0][0].AsInt64 - 1;
         if (refs > 0)
         {
@@ -248,10 +259,26 @@ public static class MailboxAttachments
         }
         MailSql.Exec(db, tx, "DELETE FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(blobId))));
         var path = blob.Rows[0][1].AsString;
+        // Inside a transaction the file is handed to freed, for DeleteFreed after the commit.
+        if (tx != null)
+            freed?.Add((blobId, path));
         // An IOException while deleting the file is swallowed, so the row deletion still stands in
         // the transaction.
-        try { if (File.Exists(path)) File.Delete(path); }
+        try { if (tx == null && File.Exists(path)) File.Delete(path); }
         catch (IOException) { }
+    }
+
+    /// <summary>Deletes the files of blobs released in a committed transaction whose rows are
+    /// still gone.</summary>
+    public static void DeleteFreed(ElvitiaDatabase db, IEnumerable<(string Id, string Path)> freed)
+    {
+        foreach (var (id, path) in freed)
+        {
+            if (MailSql.Query(db, "SELECT 1 FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(id)))).Rows.Count > 0)
+                continue;
+            try { if (File.Exists(path)) File.Delete(path); }
+            catch (IOException) { }
+        }
     }
 
     private static void RequireMessage(ElvitiaDatabase db, string mailboxId, string messageId)

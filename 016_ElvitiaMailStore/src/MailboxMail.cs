@@ -478,6 +478,7 @@ public static class MailboxMail
     }
 
     using var tx = db.BeginTransaction();
+    var freed = new List<(string Id, string Path)>();
     var flags = (MessageFlags)existing.Flags;
     var unread = flags.HasFlag(MessageFlags.Seen) ? 0 : 1;
     MailSql.Exec(db, tx,
@@ -493,12 +494,12 @@ public static class MailboxMail
     {
       // Release this message's own attachments and its raw blob before the
       // message row goes.
-      MailboxAttachments.PurgeForMessage(db, tx, messageId, blobsDirectory);
+      MailboxAttachments.PurgeForMessage(db, tx, messageId, blobsDirectory, freed);
       // raw_blob_id must be read before the message row is deleted further down.
       var blob = MailSql.Query(db, tx, "SELECT raw_blob_id FROM messages WHERE id = @id",
           MailSql.P(("@id", MailSql.Str(messageId))));
       if (blob.Rows.Count > 0 && !blob.Rows[0][0].IsNullLike)
-        MailboxAttachments.Release(db, tx, blob.Rows[0][0].AsString, blobsDirectory);
+        MailboxAttachments.Release(db, tx, blob.Rows[0][0].AsString, blobsDirectory, freed);
     }
     // Dependent rows go first, and the message row last.
     MailSql.Exec(db, tx, "DELETE FROM recipients WHERE message_id = @id",
@@ -516,6 +517,7 @@ public static class MailboxMail
     // The "del" entry keeps the id so syncing clients can drop their copy.
     LogChange(db, tx, mailboxId, seq, "message", messageId, "del", date);
     tx.Commit();
+    MailboxAttachments.DeleteFreed(db, freed);
     return true;
   }
 

@@ -244,6 +244,7 @@ public static class MailboxProvisioner
         // Every row deletion below uses this one transaction. The token removal at the end does
         // not.
         using var tx = db.BeginTransaction(false);
+        var freed = new List<(string Id, string Path)>();
 
         var msgs = MailSql.Query(db, tx,
             "SELECT id FROM messages WHERE mailbox_id = @m",
@@ -254,14 +255,14 @@ public static class MailboxProvisioner
             var msgId = row[0].AsString;
 
             // Attachments and the raw message blob are released first.
-            MailboxAttachments.PurgeForMessage(db, tx, msgId, blobsDirectory);
+            MailboxAttachments.PurgeForMessage(db, tx, msgId, blobsDirectory, freed);
             // A message may have no raw blob. A null raw_blob_id is skipped below.
             var raw = MailSql.Query(db, tx,
                 "SELECT raw_blob_id FROM messages WHERE id = @id",
                 MailSql.P(("@id", MailSql.Str(msgId))));
             if (raw.Rows.Count > 0 && !raw.Rows[0][0].IsNullLike)
             {
-                MailboxAttachments.Release(db, tx, raw.Rows[0][0].AsString, blobsDirectory);
+                MailboxAttachments.Release(db, tx, raw.Rows[0][0].AsString, blobsDirectory, freed);
             }
 
             MailSql.Exec(db, tx,
@@ -305,7 +306,7 @@ public static class MailboxProvisioner
             // An event without an iCal blob has nothing to release.
             if (!ev[1].IsNullLike)
             {
-                MailboxAttachments.Release(db, tx, ev[1].AsString, blobsDirectory);
+                MailboxAttachments.Release(db, tx, ev[1].AsString, blobsDirectory, freed);
             }
         }
         MailSql.Exec(db, tx,
@@ -348,6 +349,7 @@ public static class MailboxProvisioner
             MailSql.P(("@id", MailSql.Str(mailboxId))));
 
         tx.Commit();
+        MailboxAttachments.DeleteFreed(db, freed);
 
         // Tokens issued for the mailbox's address are removed after the commit.
         MailTokens.DeleteByPrincipal(db, "mailbox:" + address);
