@@ -291,12 +291,12 @@ public static class MailboxCalendar
     {
         AlnoVio.Execution.QueryResult existing = MailSql.Query(db, tx,
             """
-            SELECT id FROM calendar_events
+            SELECT id, sequence FROM calendar_events
             WHERE mailbox_id = @m AND uid = @u AND recurrence_id = @r
             """,
             MailSql.P(("@m", MailSql.Str(mailboxId)), ("@u", MailSql.Str(draft.Uid)),
                 ("@r", MailSql.Str(draft.RecurrenceId))));
-        if (existing.Rows.Count == 0)
+        if (existing.Rows.Count == 0 || draft.Sequence < (int)existing.Rows[0][1].AsInt64)
         {
             return;
         }
