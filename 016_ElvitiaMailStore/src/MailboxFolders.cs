@@ -63,6 +63,9 @@ public static class MailboxFolders
             MailSql.Query(db, "SELECT id FROM folders WHERE id = @id AND mailbox_id = @m",
                 MailSql.P(("@id", MailSql.Str(parentId)), ("@m", MailSql.Str(mailboxId)))).Rows.Count == 0)
             throw new InvalidOperationException("Parent folder not found.");
+        if (parentId != null && parentId != Guid.Empty.ToString() &&
+            IsSelfOrDescendant(db, mailboxId, folderId, parentId))
+            throw new InvalidOperationException("A folder cannot be moved under itself or its subfolders.");
 
         using var tx = db.BeginTransaction();
         if (name != null)
@@ -108,6 +111,24 @@ public static class MailboxFolders
             MailSql.P(("@m", MailSql.Str(mailboxId)), ("@s", MailSql.Int(seq)),
                       ("@id", MailSql.Str(folderId)), ("@u", MailSql.Str(now.UtcDateTime.ToString("o")))));
         tx.Commit();
+    }
+
+    /// <summary>
+    /// True when candidateId is folderId or lies below it, found by walking up parent_id links.
+    /// </summary>
+    private static bool IsSelfOrDescendant(ElvitiaDatabase db, string mailboxId, string folderId, string candidateId)
+    {
+        var seen = new HashSet<string>();
+        string? cur = candidateId;
+        while (!string.IsNullOrEmpty(cur) && cur != Guid.Empty.ToString() && seen.Add(cur))
+        {
+            if (cur == folderId) return true;
+            var r = MailSql.Query(db, "SELECT parent_id FROM folders WHERE id = @id AND mailbox_id = @m",
+                MailSql.P(("@id", MailSql.Str(cur)), ("@m", MailSql.Str(mailboxId))));
+            if (r.Rows.Count == 0) return false;
+            cur = r.Rows[0][0].AsString;
+        }
+        return false;
     }
 
     /// <summary>
