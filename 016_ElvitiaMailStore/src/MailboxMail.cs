@@ -252,7 +252,7 @@ public static class MailboxMail
         ?? throw new InvalidOperationException("Mailbox has no sentitems folder.");
     using var tx = db.BeginTransaction();
     var hit = MailSql.Query(db, tx,
-        "SELECT flags, subject, from_addr, from_name, size_bytes FROM messages WHERE id = @id AND mailbox_id = @m",
+        "SELECT flags, subject, from_addr, from_name, size_bytes, folder_id FROM messages WHERE id = @id AND mailbox_id = @m",
         MailSql.P(("@id", MailSql.Str(messageId)), ("@m", MailSql.Str(mailboxId))));
     if (hit.Rows.Count == 0)
       throw new KeyNotFoundException(messageId);
@@ -264,10 +264,20 @@ public static class MailboxMail
     var recipients = LoadRecipients(db, tx, messageId);
     if (recipients.Count == 0)
       throw new InvalidOperationException("A send needs at least one recipient.");
+    if (recipients.Count > MaxRecipients)
+      throw new InvalidOperationException($"A send may have at most {MaxRecipients} recipients.");
     MailboxAllowlist.EnsureAllowed(db, mailboxId, recipients);
 
     var date = now.UtcDateTime.ToString("o");
     var seq = NextSeq(db, tx, mailboxId);
+    var draftFolder = hit.Rows[0][5].AsString;
+    var draftUnread = ((MessageFlags)hit.Rows[0][0].AsInt64).HasFlag(MessageFlags.Seen) ? 0 : 1;
+    MailSql.Exec(db, tx,
+        "UPDATE folders SET total_count = total_count - 1, unread_count = unread_count - @u WHERE id = @id",
+        MailSql.P(("@u", MailSql.Int(draftUnread)), ("@id", MailSql.Str(draftFolder))));
+    MailSql.Exec(db, tx,
+        "UPDATE folders SET total_count = total_count + 1 WHERE id = @id",
+        MailSql.P(("@id", MailSql.Str(sentItems))));
     // Flags become exactly Seen, dropping Draft and every other flag. Both dates are reset to the
     // send time.
     MailSql.Exec(db, tx,
@@ -628,10 +638,10 @@ public static class MailboxMail
     MailSql.Exec(db, tx,
         "UPDATE mailboxes SET used_bytes = used_bytes + @sz WHERE id = @id",
         MailSql.P(("@sz", MailSql.Int(bodyLength)), ("@id", MailSql.Str(mailboxId))));
-    // Only total_count is raised here; unread_count is left untouched.
+    // total_count is raised here, and unread_count too when the message is not Seen.
     MailSql.Exec(db, tx,
-        "UPDATE folders SET total_count = total_count + 1 WHERE id = @id",
-        MailSql.P(("@id", MailSql.Str(folderId))));
+        "UPDATE folders SET total_count = total_count + 1, unread_count = unread_count + @u WHERE id = @id",
+        MailSql.P(("@u", MailSql.Int(flags.HasFlag(MessageFlags.Seen) ? 0 : 1)), ("@id", MailSql.Str(folderId))));
 
     foreach (var token in SearchTokenizer.Tokenize(
         message.Subject, fromAddress, fromName, snippet, message.TextBody))
