@@ -34,11 +34,17 @@ public static class MailboxSearch
                 return Array.Empty<StoredMessage>();
         }
 
-        // Only the first 500 messages that List returns for the folder are filtered. At most
+        // The messages that List returns for the folder are filtered 500 at a time. At most
         // MaxHits of those are kept, in List's order.
-        return MailboxMail.List(db, mailboxId, folderId, 500, 0)
-            .Where(m => hit!.Contains(m.Id))
-            .Take(MaxHits)
-            .ToList();
+        var results = new List<StoredMessage>();
+        for (var offset = 0; results.Count < MaxHits;)
+        {
+            var page = MailboxMail.List(db, mailboxId, folderId, 500, offset).ToList();
+            if (page.Count == 0)
+                break;
+            results.AddRange(page.Where(m => hit!.Contains(m.Id)).Take(MaxHits - results.Count));
+            offset += page.Count;
+        }
+        return results;
     }
 }
