@@ -76,6 +76,9 @@ public class FormattedPreview : ComponentBase
         catch (JSException)
         {
             // Preview can render before dmd.js is loaded on first navigation.
+            _appliedGeneration = int.MinValue;
+            _appliedHtml = null;
+            _renderedGeneration = int.MinValue;
         }
     }
 }
