@@ -247,6 +247,7 @@ public partial class Home
             var fileRef = Git.RefFor(path);
             var file = await Git.OpenAsync(fileRef);
             Doc.OpenRemote(fileRef, file);
+            ShowActiveDocument();
         }
         catch (Exception ex)
         {
