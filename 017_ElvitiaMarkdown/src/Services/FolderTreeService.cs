@@ -23,6 +23,7 @@ public sealed class FolderTreeService : IDisposable
     private readonly object _watchLock = new();
     private readonly bool _watchFileSystem;
     private CancellationTokenSource? _debounceCts;
+    private readonly SynchronizationContext? _syncContext;
     private bool _disposed;
 
     public FolderTreeService(IFavoriteFolderRoots favorites, bool watchFileSystem = true)
@@ -30,6 +31,7 @@ public sealed class FolderTreeService : IDisposable
         ArgumentNullException.ThrowIfNull(favorites);
         _favorites = favorites;
         _watchFileSystem = watchFileSystem;
+        _syncContext = SynchronizationContext.Current;
         _favorites.Changed += OnFavoritesChanged;
         if (_watchFileSystem)
             SyncWatchers();
@@ -638,7 +640,16 @@ public sealed class FolderTreeService : IDisposable
         // touching the tree.
         if (_disposed)
             return;
-        Refresh();
+        if (_syncContext is null)
+        {
+            Refresh();
+            return;
+        }
+        _syncContext.Post(_ =>
+        {
+            if (!_disposed)
+                Refresh();
+        }, null);
     }
 
     public void Dispose()
