@@ -33,7 +33,7 @@ internal sealed class DxgiFrameCapturer : IFrameCapturer, IDisposable
     private ID3D11ShaderResourceView? _srv;
     private bool _gotFrame;
     private int _empty;
-    private bool _mipsOk;
+    private bool _mipsOk = true;
     private uint _rectId;
     private int _srcW, _srcH;
 
