@@ -223,6 +223,7 @@ public sealed class EncryptedCloudTier2Store : ITier2Store, IAsyncDisposable
         // alone still triggers a write; with neither changed, no backend call is made.
         if (!_dirty && _preferences.Version == _flushedPrefsVersion) return;
 
+        var prefsVersion = _preferences.Version;
         using var ms = new MemoryStream();
         // No induced constituent grammar is persisted here.
         BinarySnapshot.Write(ms, _vocab, _entities, _articles, _compounds, _grammar, _preferences, _ngrams, _seen, _strengths, _code, _bridge, _tools, _toolSpecs, _quantities, null);
@@ -231,14 +232,16 @@ public sealed class EncryptedCloudTier2Store : ITier2Store, IAsyncDisposable
         // Passing the cached ETag makes the write conditional: the backend is expected to reject
         // it if the stored blob changed since it was read or last written. A null ETag (no blob at
         // open) is a create-only write.
-        var newEtag = await _backend.WriteAsync(_accountId, encrypted, _etag, ct).ConfigureAwait(false);
-        // The new ETag is kept only after a successful write; if WriteAsync throws, _dirty and the
-        // preference version stay as they were, so the next flush retries the same changes.
-        _etag = newEtag;
         _dirty = false;
-        // This reads the version after the write, so a preference change made during the await is
-        // counted as flushed without being written.
-        _flushedPrefsVersion = _preferences.Version;
+        string? newEtag;
+        try { newEtag = await _backend.WriteAsync(_accountId, encrypted, _etag, ct).ConfigureAwait(false); }
+        catch { _dirty = true; throw; }
+        // The new ETag is kept only after a successful write; if WriteAsync throws, _dirty is set
+        // again and the preference version stays as it was, so the next flush retries the changes.
+        _etag = newEtag;
+        // This uses the version captured before serialization, so a preference change made during
+        // the await stays pending for the next flush.
+        _flushedPrefsVersion = prefsVersion;
     }
 
     /// <inheritdoc />
