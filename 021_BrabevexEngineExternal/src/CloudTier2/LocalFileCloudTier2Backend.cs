@@ -60,9 +60,16 @@ public sealed class LocalFileCloudTier2Backend : ICloudTier2Backend
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            // With ifMatch null there is no existence check, so a first write overwrites any file
-            // already there, unlike the Azure backend.
-            if (ifMatch is not null)
+            // With ifMatch null the write only creates; an existing file is a conflict, as in the
+            // Azure backend.
+            if (ifMatch is null)
+            {
+                if (File.Exists(path))
+                {
+                    throw new Tier2ConcurrencyException(accountId, ifMatch);
+                }
+            }
+            else
             {
                 if (!File.Exists(path))
                 {
