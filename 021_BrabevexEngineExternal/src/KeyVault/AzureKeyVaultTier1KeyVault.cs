@@ -41,8 +41,15 @@ public sealed class AzureKeyVaultTier1KeyVault : ITier1KeyVault
 
         var secretName = ToSecretName(keyId);
         var value = Convert.ToBase64String(keyBytes);
-        // Setting an existing secret name writes a new version, so re-registering a key id
-        // replaces the value that later reads return.
+        // Keys are write-once: re-registering the same value is a no-op, and a different value
+        // for an existing key id is rejected.
+        var existing = await TryGetAsync(keyId, ct).ConfigureAwait(false);
+        if (existing is not null)
+        {
+            if (existing.AsSpan().SequenceEqual(keyBytes))
+                return;
+            throw new InvalidOperationException($"Tier 1 key '{keyId}' is already registered with a different value.");
+        }
         await _client.SetSecretAsync(secretName, value, ct).ConfigureAwait(false);
     }
 
