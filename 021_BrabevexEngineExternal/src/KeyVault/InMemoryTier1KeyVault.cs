@@ -19,7 +19,10 @@ public sealed class InMemoryTier1KeyVault : ITier1KeyVault
 
         // The key is copied on the way in and again on the way out, so later changes to the
         // caller's array or to a returned array never alter the stored key.
-        _keys[keyId] = (byte[])keyBytes.Clone();
+        var copy = (byte[])keyBytes.Clone();
+        var stored = _keys.GetOrAdd(keyId, copy);
+        if (!ReferenceEquals(stored, copy) && !stored.AsSpan().SequenceEqual(keyBytes))
+            throw new InvalidOperationException($"Key '{keyId}' is already registered with different key material.");
         return Task.CompletedTask;
     }
 
