@@ -79,10 +79,9 @@ public sealed class PrimerRepository
         doc.UpdatedAt = now;
         // This read costs an extra round trip before the write, and it is not atomic with the
         // upsert, so a concurrent writer can interleave between them.
-        var existing = await GetAsync(primer.Id, primer.Category, ct).ConfigureAwait(false);
-        // A new item gets the current time; an existing one keeps whatever CreatedAt the mapped
-        // document already carries.
-        doc.CreatedAt = existing is null ? now : doc.CreatedAt;
+        var existing = await ReadDocumentAsync(primer.Id, primer.Category, ct).ConfigureAwait(false);
+        // A new item gets the current time; an existing one keeps its stored CreatedAt.
+        doc.CreatedAt = existing is null ? now : existing.CreatedAt;
         await Container
             .UpsertItemAsync(doc, new PartitionKey(primer.Category), cancellationToken: ct)
             .ConfigureAwait(false);
@@ -130,6 +129,23 @@ public sealed class PrimerRepository
         }
 
         return removed;
+    }
+
+    private async Task<PrimerCosmosDocument?> ReadDocumentAsync(string id, string category, CancellationToken ct)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(id);
+        ArgumentException.ThrowIfNullOrEmpty(category);
+        try
+        {
+            var response = await Container
+                .ReadItemAsync<PrimerCosmosDocument>(id, new PartitionKey(category), cancellationToken: ct)
+                .ConfigureAwait(false);
+            return response.Resource;
+        }
+        catch (CosmosException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            return null;
+        }
     }
 
     private sealed class PrimerRef
