@@ -185,7 +185,15 @@ public sealed class BootstrapService : IHostedService
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await File.WriteAllTextAsync(path, value, cancellationToken).ConfigureAwait(false);
+            var fileOptions = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows())
+            {
+                fileOptions.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            }
+            await using (var writer = new StreamWriter(path, fileOptions))
+            {
+                await writer.WriteAsync(value.AsMemory(), cancellationToken).ConfigureAwait(false);
+            }
             // SetUnixFileMode is not supported on Windows, hence the guard; elsewhere the file
             // ends up owner read/write only.
             if (!OperatingSystem.IsWindows())
@@ -193,7 +201,7 @@ public sealed class BootstrapService : IHostedService
                 File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             }
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _logger.LogWarning(ex, "Could not write {Path}; read the value from the database instead.", path);
         }
