@@ -164,10 +164,11 @@ public static class SegmentReader
                 break;
             }
 
-            if (count <= 0)
+            if (count <= 0 || (long)count * SegmentFormat.EventSize > (stream.CanSeek ? stream.Length - stream.Position : Array.MaxLength))
             {
-                // Neither a block's event count nor the seal sentinel is negative, so this word
-                // is not on a block boundary any more. Everything before it still stands.
+                // Neither a block's event count nor the seal sentinel is negative, and no block
+                // runs past the end of the file, so this word is not on a block boundary any more.
+                // Everything before it still stands.
                 truncated = true;
                 break;
             }
