@@ -108,7 +108,8 @@ public static class McpBridge
         try
         {
             using var document = JsonDocument.Parse(request);
-            if (document.RootElement.TryGetProperty("id", out var element))
+            if (document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("id", out var element))
             {
                 id = element.GetRawText();
             }
