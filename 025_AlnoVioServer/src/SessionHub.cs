@@ -191,6 +191,7 @@ internal sealed class ServerSession : IDisposable
     /// </summary>
     private long _lastUsedUtcTicks;
     private bool _disposed;
+    private readonly SemaphoreSlim _turn = new(1, 1);
 
     public ServerSession(
         string id, string principal, ElvitiaConnection connection, AlnoVioTransaction? transaction, TimeSpan idle)
@@ -224,6 +225,7 @@ internal sealed class ServerSession : IDisposable
     {
         // Dispose takes this same gate, so a session reaped mid-statement closes only after the
         // work returns. The lease is renewed when the work starts, not when it ends.
+        using (EnterTurn())
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -239,7 +241,7 @@ internal sealed class ServerSession : IDisposable
     /// </remarks>
     public async Task<T> WithLockAsync<T>(Func<Task<T>> work)
     {
-        Monitor.Enter(_gate);
+        await _turn.WaitAsync().ConfigureAwait(false);
         try
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -248,13 +250,14 @@ internal sealed class ServerSession : IDisposable
         }
         finally
         {
-            Monitor.Exit(_gate);
+            _turn.Release();
         }
     }
 
     /// <summary>Opens a transaction on a session that was created without one.</summary>
     public void Begin()
     {
+        using (EnterTurn())
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -271,6 +274,7 @@ internal sealed class ServerSession : IDisposable
     /// <summary>Commits and ends the session's transaction.</summary>
     public void Commit()
     {
+        using (EnterTurn())
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -289,6 +293,7 @@ internal sealed class ServerSession : IDisposable
     /// <summary>Rolls back and ends the session's transaction.</summary>
     public void Rollback()
     {
+        using (EnterTurn())
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -306,6 +311,7 @@ internal sealed class ServerSession : IDisposable
 
     public void Dispose()
     {
+        using (EnterTurn())
         lock (_gate)
         {
             if (_disposed)
@@ -329,5 +335,20 @@ internal sealed class ServerSession : IDisposable
             // release failed.
             Connection.Dispose();
         }
+    }
+
+    private IDisposable EnterTurn()
+    {
+        _turn.Wait();
+        return new Turn(_turn);
+    }
+
+    private sealed class Turn : IDisposable
+    {
+        private readonly SemaphoreSlim _semaphore;
+
+        public Turn(SemaphoreSlim semaphore) => _semaphore = semaphore;
+
+        public void Dispose() => _semaphore.Release();
     }
 }
