@@ -134,8 +134,11 @@ public sealed class ElvitiaSsoService(
                 session.UserRole = HostAccessRules.NormalizeRole(profile.User.Role);
             if (string.IsNullOrWhiteSpace(session.UserName))
                 session.UserName = profile.User.Name ?? "";
-            // The same object is already stored; saving again keeps the store consistent if it was
-            // cleared meanwhile.
+            // Saved only while this session is still the stored one, so a sign-out meanwhile
+            // stays in effect.
+            var stored = store.Load();
+            if (stored is null || !string.Equals(stored.ClientKey, session.ClientKey, StringComparison.Ordinal))
+                return;
             store.Save(session);
         }
         catch
