@@ -34,9 +34,11 @@ public sealed class ZaltariaDesktopClientFactory(
         {
             // The key is read per call, not captured, so a later sign-in or sign-out changes what
             // new calls send.
+            var current = sessions.Load();
             var key = keys.GetClientKey()
-                      ?? ElvitiaStaticSettings.ClientKey
-                      ?? session?.ClientKey;
+                      ?? (current is not null && current.IsValid
+                          ? ElvitiaStaticSettings.ClientKey ?? current.ClientKey
+                          : null);
             if (!string.IsNullOrWhiteSpace(key))
                 metadata.Add("x-elvitia-client-key", key);
             // The session is captured once, so its expiry is tested again on every call and an
