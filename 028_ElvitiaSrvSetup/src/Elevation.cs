@@ -45,6 +45,8 @@ internal static class Elevation
         // an empty string, is quoted with inner quotes escaped, so a b"c becomes "a b\"c".
         if (value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
             return value;
-        return "\"" + value.Replace("\"", "\\\"", StringComparison.Ordinal) + "\"";
+        var escaped = System.Text.RegularExpressions.Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+        escaped = System.Text.RegularExpressions.Regex.Replace(escaped, @"(\\+)\z", @"$1$1");
+        return "\"" + escaped + "\"";
     }
 }
