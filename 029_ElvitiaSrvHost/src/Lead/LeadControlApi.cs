@@ -214,6 +214,10 @@ public sealed class LeadControlApi
             logger.LogWarning("Could not cache release {Version} for {Rid}: {Message}", version, rid, ex.Message);
             return false;
         }
+        finally
+        {
+            TryDelete(staging);
+        }
     }
 
     /// <summary>Drops cached archives of superseded releases, keeping the new one's.</summary>
@@ -328,6 +332,10 @@ public sealed class LeadControlApi
             }
             logger.LogWarning("Could not cache bundle {BundleId}: {Message}", bundleId, ex.Message);
             return false;
+        }
+        finally
+        {
+            TryDelete(staging);
         }
     }
 
