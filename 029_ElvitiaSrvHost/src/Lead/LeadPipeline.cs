@@ -263,11 +263,11 @@ public sealed class LeadPipeline
 
         if (result.Status != ForwardStatus.SiteUnavailable)
         {
-            // An upstream error before anything was written, on a request without a body and
+            // An upstream error before anything was written, on a safe request without a body and
             // without an upgrade, is retried once on another member when the cluster allows it;
             // the failed node is marked unreachable.
             bool retryConnect5xx = cluster.RetryIdempotentOnNodeFailure && result.Status == ForwardStatus.UpstreamError && !result.ResponseStarted
-                && context.Request.ContentLength is null or 0;
+                && IsSafeMethod(context.Request.Method) && HasNoBody(context.Request);
             bool retry = retryConnect5xx && !upgradable;
             if (retry && !pinned)
             {
