@@ -134,7 +134,11 @@ public sealed class RolloutAttempts
                 json.WriteEndObject();
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            var directory = Path.GetDirectoryName(_path);
+            if (!string.IsNullOrEmpty(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
 
             // Unique per process *and* per call, so two saves in flight cannot
             // collide on the staging file before the rename picks a winner.
