@@ -96,7 +96,7 @@ public sealed class InboundSmtpServer : IAsyncDisposable
         }
         // The writer's newline is CRLF because it terminates SMTP response lines.
         Stream smtp = stream;
-        var reader = new StreamReader(smtp, Encoding.UTF8, false, -1, leaveOpen: true);
+        var reader = new StreamReader(smtp, Encoding.Latin1, false, -1, leaveOpen: true);
         var writer = new StreamWriter(smtp, new UTF8Encoding(false), -1, leaveOpen: true) { NewLine = "\r\n", AutoFlush = true };
         await writer.WriteLineAsync("220 " + Hostname + " ESMTP elvitia-mail").ConfigureAwait(false);
 
@@ -110,6 +110,7 @@ public sealed class InboundSmtpServer : IAsyncDisposable
             var line = await ReadLineAsync(reader, cancellationToken).ConfigureAwait(false);
             if (line is null)
                 break;
+            line = Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(line));
 
             if (Starts(line, "EHLO") || Starts(line, "HELO"))
             {
@@ -148,7 +149,7 @@ public sealed class InboundSmtpServer : IAsyncDisposable
                 }, cancellationToken).ConfigureAwait(false);
                 smtp = ssl;
                 tls = true;
-                reader = new StreamReader(smtp, Encoding.UTF8, false, -1, leaveOpen: true);
+                reader = new StreamReader(smtp, Encoding.Latin1, false, -1, leaveOpen: true);
                 writer = new StreamWriter(smtp, new UTF8Encoding(false), -1, leaveOpen: true) { NewLine = "\r\n", AutoFlush = true };
                 continue;
             }
@@ -188,6 +189,8 @@ public sealed class InboundSmtpServer : IAsyncDisposable
                 }
                 await writer.WriteLineAsync("354 Start mail input").ConfigureAwait(false);
                 var data = await ReadDataAsync(reader, cancellationToken).ConfigureAwait(false);
+                if (data is null)
+                    break;
                 if (data.Length > MaxMessageBytes)
                 {
                     await writer.WriteLineAsync("552 5.3.4 Message too large").ConfigureAwait(false);
@@ -348,21 +351,21 @@ public sealed class InboundSmtpServer : IAsyncDisposable
     private static async Task<byte[]> ReadDataAsync(StreamReader reader, CancellationToken cancellationToken)
     {
         using var ms = new MemoryStream();
-        var utf8 = new UTF8Encoding(false);
+        var latin1 = Encoding.Latin1;
         var oversized = false;
         string line;
         while ((line = await ReadLineAsync(reader, cancellationToken).ConfigureAwait(false)) is not null)
         {
-            if (line == ".") break;
+            if (line == ".") return ms.ToArray();
             // Past the limit the rest of the body is still consumed, so it is never read as commands.
             if (oversized) continue;
             if (line.StartsWith("..", StringComparison.Ordinal)) line = line[1..];
-            var bytes = utf8.GetBytes(line + "\r\n");
+            var bytes = latin1.GetBytes(line + "\r\n");
             ms.Write(bytes);
             // Stop buffering a runaway body; the caller answers 552.
             if (ms.Length > MaxMessageBytes) oversized = true;
         }
-        return ms.ToArray();
+        return null;
     }
 
     /// <summary>Reads one line, never holding more than <see cref="MaxMessageBytes"/> characters of it.</summary>
