@@ -68,10 +68,10 @@ public static class SiteAccess
         if (string.IsNullOrEmpty(scope) && !spans)
             return [];
 
-        // Only sites whose account id equals the scope exactly, by case-sensitive ordinal
-        // comparison, are kept.
+        // With a scope, only sites whose account id equals the scope exactly, by case-sensitive
+        // ordinal comparison, are kept.
         var filtered = sites.Where(s =>
-            string.Equals(s.AccountId, scope, StringComparison.Ordinal)
+            (string.IsNullOrEmpty(scope) || string.Equals(s.AccountId, scope, StringComparison.Ordinal))
             && (spans || principal.CanAccessAccount(s)));
 
         // Values are stripped after defaults are applied, so nothing the defaults step returns
