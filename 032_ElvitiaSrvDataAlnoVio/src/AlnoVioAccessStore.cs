@@ -121,9 +121,9 @@ WHERE id = @id",
             }
             catch (InvalidOperationException)
             {
-                // On this failure the previously stored user is returned, so the caller sees what
-                // the row still holds rather than what it asked for.
-                return Task.FromResult(existing);
+                // On this failure the exception propagates, so the caller never believes the edit
+                // was saved.
+                throw;
             }
         }
 
