@@ -204,18 +204,21 @@ internal sealed class AlnoVioSiteStore(AlnoVioSrvStore store) : ISiteStore
         var created = site.CreatedUtc.ToString("O", CultureInfo.InvariantCulture);
         var updated = site.UpdatedUtc.ToString("O", CultureInfo.InvariantCulture);
 
-        // An update replaces the document row.
+        // An update replaces the document row. The delete and the insert share one transaction, so
+        // an insert that fails leaves the stored site as it was.
+        using var tx = store.Db.BeginTransaction();
         if (!insert)
         {
-            AlnoVioSql.Exec(store.Db, "DELETE FROM sites WHERE id = @id", AlnoVioSql.P(("@id", AlnoVioSql.Str(site.Id))));
+            store.Db.Engine.Execute("DELETE FROM sites WHERE id = @id", tx, AlnoVioSql.P(("@id", AlnoVioSql.Str(site.Id))));
         }
 
         var sql = "INSERT INTO sites (id, slug, name, runtime_id, desired_state, created_utc, updated_utc, doc)\n"
             + $"VALUES (@id, @slug, @name, @runtime, @state, @created, @updated, {payloadSql})";
-        AlnoVioSql.Exec(store.Db, sql, AlnoVioSql.P(
+        store.Db.Engine.Execute(sql, tx, AlnoVioSql.P(
             ("@id", AlnoVioSql.Str(site.Id)), ("@slug", AlnoVioSql.Str(site.Slug)), ("@name", AlnoVioSql.Str(site.Name)),
             ("@runtime", AlnoVioSql.Int(site.RuntimeId)), ("@state", AlnoVioSql.Int((int)site.DesiredState)),
             ("@created", AlnoVioSql.Str(created)), ("@updated", AlnoVioSql.Str(updated))));
+        tx.Commit();
     }
 
     /// <summary>
