@@ -51,7 +51,15 @@ public sealed class AgentTokenVault : IAgentTokenVault
         lock (_gate)
         {
             // Every lookup rereads the file, so external edits are seen without a restart.
-            return LoadUnlocked().Tokens.TryGetValue(agentId, out var token) ? token : null;
+            try
+            {
+                return LoadUnlocked().Tokens.TryGetValue(agentId, out var token) ? token : null;
+            }
+            catch
+            {
+                // An unreadable file reads as no token for this lookup.
+                return null;
+            }
         }
     }
 
@@ -86,17 +94,12 @@ public sealed class AgentTokenVault : IAgentTokenVault
             return new AgentTokenFile();
         }
 
-        try
-        {
-            var json = File.ReadAllText(_paths.AgentTokensPath);
-            // A missing, empty or unreadable file loads as no tokens. A following Set then
-            // replaces the whole file with just its own entry.
-            return JsonSerializer.Deserialize<AgentTokenFile>(json, JsonOptions) ?? new AgentTokenFile();
-        }
-        catch
-        {
-            return new AgentTokenFile();
-        }
+        var json = File.ReadAllText(_paths.AgentTokensPath);
+        // A missing or empty file loads as no tokens. An unreadable file throws, so a following
+        // Set or Remove does not replace the stored tokens.
+        return string.IsNullOrWhiteSpace(json)
+            ? new AgentTokenFile()
+            : JsonSerializer.Deserialize<AgentTokenFile>(json, JsonOptions) ?? new AgentTokenFile();
     }
 
     private void SaveUnlocked(AgentTokenFile doc)
