@@ -106,6 +106,8 @@ public sealed class PolicyEngine : IPolicyEngine
     /// </summary>
     public AppEntry? TryMatchApp(ProcessIdentity process)
     {
+        if (process is null)
+            return null;
         var doc = _store.Current;
         var candidates = new List<(AppEntry App, int Score)>();
         foreach (var app in doc.Apps.Where(a => a.Enabled))
