@@ -107,18 +107,24 @@ internal sealed class SqliteAnalyticsStore : IAnalyticsStore
         // Host-tracked drops accompany the segment rather than any events.
         if (batch.DroppedEvents > 0 && buckets.Count > 0)
         {
-            // Drops are split evenly across every bucket of the batch, minute, hour and day alike.
-            // The remainder goes to whichever bucket the dictionary enumerates first. Example: 10
-            // drops over 3 buckets gives 3 each, with 4 on the first. The Count > 0 guard avoids
-            // dividing by zero, so a segment with drops but no events records none of them.
-            var share = batch.DroppedEvents / buckets.Count;
-            var remainder = batch.DroppedEvents % buckets.Count;
-            foreach (var accumulator in buckets.Values)
+            // Drops are split evenly across the buckets of each granularity separately, so minute,
+            // hour and day totals each carry the full drop count. The remainder goes to whichever
+            // bucket of that granularity the dictionary enumerates first. Example: 10 drops over 3
+            // buckets gives 3 each, with 4 on the first. The Count > 0 guard avoids dividing by
+            // zero, so a segment with drops but no events records none of them.
+            foreach (var granularity in AllGranularities)
             {
-                accumulator.Dropped += share;
-            }
+                var perGranularity = buckets.Where(b => b.Key.Granularity == granularity)
+                    .Select(b => b.Value).ToList();
+                var share = batch.DroppedEvents / perGranularity.Count;
+                var remainder = batch.DroppedEvents % perGranularity.Count;
+                foreach (var accumulator in perGranularity)
+                {
+                    accumulator.Dropped += share;
+                }
 
-            buckets.Values.First().Dropped += remainder;
+                perGranularity[0].Dropped += remainder;
+            }
         }
 
         return buckets;
