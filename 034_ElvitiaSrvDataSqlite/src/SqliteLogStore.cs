@@ -102,6 +102,12 @@ internal sealed class SqliteLogStore : ILogStore
             : await LogSiteFilter.ResolveAsync(
                     db.Sites, query.SiteId, cancellationToken)
                 .ConfigureAwait(false);
+        // If the site cannot be resolved, as for a retired one, the given string serves as both id
+        // and slug.
+        if (query.SiteId is not null)
+        {
+            resolved ??= (query.SiteId, query.SiteId);
+        }
 
         await using var connection = await this.db.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
