@@ -18,6 +18,8 @@ public sealed class ElvitiaConnection : DbConnection
     private bool _owned;
     private ISessionTransport? _transport;
     private ConnectionState _state;
+    // The caller-owned database this connection was constructed over, kept across Close.
+    private readonly ElvitiaDatabase? _given;
 
     [System.Diagnostics.CodeAnalysis.AllowNull]
     public override string ConnectionString { get; set; } = string.Empty;
@@ -27,6 +29,7 @@ public sealed class ElvitiaConnection : DbConnection
     {
         ArgumentNullException.ThrowIfNull(database);
         _database = database;
+        _given = database;
         // The transport is created here, so OpenAsync keeps it and never reads the connection
         // string to find a database.
         _transport = new EmbeddedSessionTransport(database, false);
@@ -235,14 +238,14 @@ public sealed class ElvitiaConnection : DbConnection
         Transaction?.Dispose();
         Transaction = null;
 
-        // Close can be called repeatedly. A second call finds both fields null and only sets the
-        // state.
+        // Close can be called repeatedly. A second call finds no transport and nothing owned, and
+        // only sets the state.
         if (_transport is not null)
         {
             // Blocks on the asynchronous disposal because Close is synchronous.
             _transport.DisposeAsync().AsTask().GetAwaiter().GetResult();
             _transport = null;
-            _database = null;
+            _database = _given;
             _owned = false;
         }
         else if (_owned && _database is not null)
