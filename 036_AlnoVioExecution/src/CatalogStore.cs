@@ -213,10 +213,12 @@ public sealed class CatalogStore
             if (RecordAccessor.IsPayloadOverflowed(record))
             {
                 var payload = Payload(record);
-                // For an object id, the path snapshot is excluded before the payload is decoded as
-                // an entry. For null, only the snapshot record matches.
+                // For an object id, the path snapshot, permission and schema records are excluded
+                // before the payload is decoded as an entry. For null, only the snapshot record matches.
                 if (objectId is { } id
                     ? CatalogCodec.IsPathSnapshot(payload)
+                        || CatalogCodec.IsPermissions(payload)
+                        || CatalogCodec.IsSchemas(payload)
                         || CatalogCodec.Decode(payload).Object.Id.Value != id
                     : !CatalogCodec.IsPathSnapshot(payload))
                     return true;
