@@ -338,7 +338,8 @@ public sealed class UpdateOperator : QueryOperator
         // Materialise the input's rows first, so reading ahead of the writes keeps the set stable.
         var pending = new List<(Rid Rid, byte[] Record, List<KeyValuePair<PathId, ElvitiaValue>> Members)>();
         // All updates are computed and validated while reading, and written only afterwards. A
-        // failing row therefore throws before any heap or index change.
+        // row failing against stored data therefore throws before any heap or index change; a
+        // unique clash between the updated rows themselves is found while writing.
         _rows.Execute(row =>
         {
             // No new snapshot: the input already scanned the query's slice, and the rids here were
@@ -371,8 +372,15 @@ public sealed class UpdateOperator : QueryOperator
             pending.Add((row.Rid, record, members));
             return true;
         });
+        var written = new HashSet<Rid>();
         foreach (var (rid, record, members) in pending)
         {
+            // A row the input yields twice (a join matching it twice) is written once; the later
+            // copy would be superseded anyway.
+            if (!written.Add(rid)) continue;
+            // Earlier rows of this statement are already indexed, so this also catches a value
+            // repeated across the updated rows.
+            _indexes.EnsureUnique(in _token, _heap, _transaction, _commitLog, members, rid);
             // Copy-on-write update: emits a NEW copy under this transaction; the committed original
             // stays visible to other readers via version selection.
             var newRid = _heap.Update(ref _token, _transaction, rid, record);
