@@ -449,6 +449,8 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         source = source with { Schema = statement.Target.Schema?.Value ?? Catalog.DefaultSchema };
 
         Catalog.Add(source);
+        BindChecks(source, source.QualifiedName);
+        BindDefaults(source, source.QualifiedName);
         BuildStorageFor(source);
 
         // Each ']' is doubled inside the brackets, so a column named a]b becomes [a]]b].
