@@ -292,6 +292,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
     {
         string schema = sequence.Name.Schema?.Value ?? Catalog.DefaultSchema;
         string name = sequence.Name.Name.Value;
+        DemandCreate(schema, name);
         string key = SequenceKey(schema, name);
         // Duplicates are judged by the identity registry's key, not the catalog. An unqualified
         // name takes the default schema, and a sequence s in schema app keys as "seq:app.s".
