@@ -221,7 +221,7 @@ public sealed class ForeignKeys
             {
                 case ReferentialAction.NoAction:
                     // A row still pointing at this key refuses the change.
-                    if (Exists(childTable, constraint.Columns, key, transaction, leaving))
+                    if (Exists(childTable, constraint.Columns, key, transaction, childTable.Id.Value == parent.Id.Value ? leaving : Rid.None))
                     {
                         throw new ElvitiaQueryException(
                             $"'{constraint.Name}' on '{childTable.QualifiedName}' still references this " +
@@ -235,7 +235,7 @@ public sealed class ForeignKeys
                     break;
 
                 case ReferentialAction.Cascade:
-                    if (Exists(childTable, constraint.Columns, key, transaction, leaving))
+                    if (Exists(childTable, constraint.Columns, key, transaction, childTable.Id.Value == parent.Id.Value ? leaving : Rid.None))
                     {
                         throw new ElvitiaQueryException(
                             $"'{constraint.Name}' on '{childTable.QualifiedName}' references this row of " +
@@ -258,7 +258,7 @@ public sealed class ForeignKeys
                     // The parent key moved, so the children keep pointing at
                     // the old key and no longer match anything. Say so rather
                     // than corrupt the dependents silently.
-                    if (Exists(childTable, constraint.Columns, key, transaction, leaving))
+                    if (Exists(childTable, constraint.Columns, key, transaction, childTable.Id.Value == parent.Id.Value ? leaving : Rid.None))
                     {
                         throw new ElvitiaQueryException(
                             $"'{constraint.Name}' on '{childTable.QualifiedName}' references this row of " +
