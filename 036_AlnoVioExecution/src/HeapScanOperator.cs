@@ -379,6 +379,12 @@ public sealed class HeapScanOperator : QueryOperator
                 Array.Resize(ref collectedTexts, size);
             }
 
+            byte[]? spilled;
+            if (!TrySpill(record, schema, out spilled))
+            {
+                return true;
+            }
+
             // A missing or non-integer ID becomes 0, which cannot be told apart from a stored ID
             // of 0.
             long id = 0;
@@ -391,9 +397,9 @@ public sealed class HeapScanOperator : QueryOperator
             }
             else
             {
-                // No resolved payload is passed, so this fallback reads only what the primary
-                // record holds.
-                ElvitiaValue idValue = ReadSortSlot(record, schema, idSlot, null);
+                // The resolved payload is passed, so this fallback also reads members that
+                // spilled to overflow.
+                ElvitiaValue idValue = ReadSortSlot(record, schema, idSlot, spilled);
                 if (idValue.TypeCode == ElvitiaTypeCode.Int64)
                 {
                     id = idValue.AsInt64;
@@ -410,7 +416,7 @@ public sealed class HeapScanOperator : QueryOperator
             }
             else
             {
-                ElvitiaValue strValue = ReadSortSlot(record, schema, stringSlot, null);
+                ElvitiaValue strValue = ReadSortSlot(record, schema, stringSlot, spilled);
                 text = strValue.TypeCode == ElvitiaTypeCode.Utf8 ? strValue.AsString : null;
             }
 
