@@ -66,7 +66,7 @@ public sealed class IdentityAllocator
         _next.TryAdd(key, seed);
         while (true)
         {
-            if (!_next.TryGetValue(key, out long current)) continue;
+            long current = _next.GetOrAdd(key, seed);
             // Checked arithmetic throws on overflow instead of wrapping back onto values already
             // issued, and the counter is left unchanged.
             long following = checked(current + increment);
