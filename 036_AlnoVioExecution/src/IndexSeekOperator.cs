@@ -141,9 +141,9 @@ public sealed partial class IndexSeekOperator(
         // The narrow cell-extraction shortcut: a projected seek onto a unique index emits the
         // single cell directly, never a Row. Saves the Row heap-alloc on every such lookup.
         var slots = projectionSlots;
-        // Limited to unique indexes because at most one record can match, and the shortcut holds
-        // only one cell.
-        if (slots is null || slots.Length != 1 || !index.IsUnique) return base.MaterializeResult(columns, columnTypes);
+        // Limited to a full key on a unique index because then at most one record can match, and
+        // the shortcut holds only one cell.
+        if (slots is null || slots.Length != 1 || !index.IsUnique || keyExpressions.Count < index.Paths.Count) return base.MaterializeResult(columns, columnTypes);
 
         _emitCell = true;
         // Cleared first so a cell left from an earlier run is never returned for a seek that finds
