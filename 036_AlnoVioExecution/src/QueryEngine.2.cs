@@ -177,7 +177,7 @@ public sealed partial class QueryEngine
         }
 
         AccessToken token = TokenFor(bound);
-        TimeTravel(bound.Command);
+        TimeTravel(bound.Command)?.Dispose();
 
         if (explain)
             return ExplainCommand(bound, statement, historical, token);
