@@ -143,6 +143,18 @@ public sealed record QueryResult : IReadOnlyList<Row>, IReadOnlyCollection<Row>
     /// too.
     /// </summary>
     public IReadOnlyList<Row> Rows => _many ?? this;
+
+    // Record printer: Rows is written as the list only when one is held, since otherwise it is
+    // this instance and printing it would re-enter ToString.
+    private bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append("Columns = ").Append(Columns);
+        builder.Append(", Rows = ").Append(_many is not null ? _many.ToString() : GetType().Name);
+        builder.Append(", RowsAffected = ").Append(RowsAffected);
+        builder.Append(", ColumnTypes = ").Append(ColumnTypes);
+        builder.Append(", Count = ").Append(Count);
+        return true;
+    }
     public long RowsAffected
     {
         get => _rowsAffected;
