@@ -53,7 +53,7 @@ public sealed partial class TableIndexes
     /// Serialises a table's unique protocol. The protocol looks up a key's candidates and only
     /// then files the row, so two writers of the same key must not both pass the check. While
     /// the table holds a unique index, or is building one, its writers queue on this latch;
-    /// tables with no unique index queue on nothing.
+    /// tables with no unique index queue on it only for multi-row inserts, which share scratch.
     /// </summary>
     private readonly Lock _gate = new();
 
@@ -336,6 +336,8 @@ public sealed partial class TableIndexes
 
         // One snapshot of the maintained set serves the whole batch, so key, prefix and hint slots
         // stay aligned even if BeginBuild or Retire swaps the array meanwhile.
+        // The batch scratch below is pooled per table, so batches queue on the latch here.
+        using Lock.Scope scratch = _gate.EnterScope();
         TableIndex[] maintained = _maintained;
         int n = rows.Count;
         ElvitiaValue[][][] allKeys = RentBatchKeys(n, maintained);
@@ -720,12 +722,12 @@ public sealed partial class TableIndexes
                 arr[j] = inner;
             }
 
-            // Each row gets one key array per maintained index, at least as long as that index's
+            // Each row gets one key array per maintained index, exactly as long as that index's
             // path count; FillKey writes into it.
             for (int i = 0; i < maintained.Length; i++)
             {
                 int cols = maintained[i].Index.Paths.Count;
-                if (inner[i] is null || inner[i].Length < cols)
+                if (inner[i] is null || inner[i].Length != cols)
                     inner[i] = new ElvitiaValue[cols];
             }
         }
