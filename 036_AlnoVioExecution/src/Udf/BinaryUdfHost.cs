@@ -56,8 +56,8 @@ internal sealed class BinaryUdfHost : IDisposable
 
         try
         {
-            // All validation runs in Collect before any catalog.Add. A bad name or collision
-            // therefore throws before anything is published.
+            // Names and collisions are checked in Collect before any catalog.Add, so they throw
+            // before anything is published; a function refused while adding is withdrawn below.
             if (options.LoadBuiltinPlugins)
             {
                 var identity = PluginIdentity.From(
@@ -91,6 +91,7 @@ internal sealed class BinaryUdfHost : IDisposable
         }
         catch
         {
+            host.Uninstall(catalog);
             host.Dispose();
             throw;
         }
