@@ -165,7 +165,7 @@ public sealed class VectorizedFilterOperator : QueryOperator
     /// <summary>A copy of this operator that evaluates its projection instead of passing
     /// every input column through — the form in which a projection over a batched filter
     /// stays batched. <c>projection</c> is bound against THIS operator's output schema,
-    /// which is its input's unless it <see cref="Projects"/> already.</summary>
+    /// which is its input's; an operator that <see cref="Projects"/> already is refused.</summary>
     public VectorizedFilterOperator WithProjection(IReadOnlyList<BoundExpression> projection)
     {
         ArgumentNullException.ThrowIfNull(projection);
@@ -173,6 +173,12 @@ public sealed class VectorizedFilterOperator : QueryOperator
         if (Aggregates)
         {
             throw new InvalidOperationException("a filter cannot both project and aggregate: the projection reads the aggregate's output slots, which are not columns of the batch");
+        }
+
+        // A second projection reads the first one's outputs, which are not columns of the batch.
+        if (Projects)
+        {
+            throw new InvalidOperationException("a filter cannot project twice: the new projection reads the existing projection's outputs, which are not columns of the batch");
         }
 
         return new VectorizedFilterOperator(_input, _predicate, _width, _paths, _evaluator.Scalars, projection, aggregates: null, keys: null);
