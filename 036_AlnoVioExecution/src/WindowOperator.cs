@@ -300,8 +300,8 @@ public sealed class WindowOperator(
         var descending = sort.Direction == SortDirection.Descending;
         ElvitiaValue? startValue = RangeBoundValue(frame.Start, currentKey, descending, isStart: true, rows[order[current]]);
         ElvitiaValue? endValue = RangeBoundValue(frame.End, currentKey, descending, isStart: false, rows[order[current]]);
-        // Keeps startValue no greater than endValue after a descending sign flip.
-        if (startValue.HasValue && endValue.HasValue && CompareKeys(startValue.Value, endValue.Value) > 0)
+        // Keeps startValue no greater than endValue in ascending order, and no smaller in descending order.
+        if (startValue.HasValue && endValue.HasValue && (descending ? -CompareKeys(startValue.Value, endValue.Value) : CompareKeys(startValue.Value, endValue.Value)) > 0)
         {
             (startValue, endValue) = (endValue, startValue);
         }
@@ -319,7 +319,7 @@ public sealed class WindowOperator(
             for (var position = partitionStart; position < partitionEnd; position++)
             {
                 var key = evaluator.Evaluate(sort.Value, rows[order[position]]);
-                if (!key.IsNullLike && CompareKeys(key, startValue.Value) >= 0)
+                if (!key.IsNullLike && (descending ? CompareKeys(key, startValue.Value) <= 0 : CompareKeys(key, startValue.Value) >= 0))
                 {
                     start = position;
                     break;
@@ -333,7 +333,7 @@ public sealed class WindowOperator(
             for (var position = partitionEnd - 1; position >= partitionStart; position--)
             {
                 var key = evaluator.Evaluate(sort.Value, rows[order[position]]);
-                if (!key.IsNullLike && CompareKeys(key, endValue.Value) <= 0)
+                if (!key.IsNullLike && (descending ? CompareKeys(key, endValue.Value) >= 0 : CompareKeys(key, endValue.Value) <= 0))
                 {
                     end = position + 1;
                     break;
@@ -401,7 +401,9 @@ public sealed class WindowOperator(
                 return isStart ? current : current + 1;
             case WindowFrameBoundKind.Preceding:
                 // The offset is evaluated against the current row.
-                return current - (int)OffsetAsNumber(bound.Offset!, rows[order[current]]);
+                return isStart
+                    ? current - (int)OffsetAsNumber(bound.Offset!, rows[order[current]])
+                    : current - (int)OffsetAsNumber(bound.Offset!, rows[order[current]]) + 1;
             case WindowFrameBoundKind.Following:
                 return isStart
                     ? current + (int)OffsetAsNumber(bound.Offset!, rows[order[current]])
