@@ -219,7 +219,7 @@ public static class CorpusAnalytics
                 string nextWord = parts[i + 1].ToLowerInvariant();
                 bool nextIsFunction = vocab.TryGetId(nextWord, out var wid) &&
                     vocab.Class(wid) is OpClass.Verb or OpClass.Aux;
-                if (!nextIsFunction) continue;
+                if (nextIsFunction) continue;
                 string modWord = parts[i].ToLowerInvariant();
                 compoundCounts[modWord] = compoundCounts.GetValueOrDefault(modWord) + 1;
             }
