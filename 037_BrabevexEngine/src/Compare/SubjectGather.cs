@@ -72,8 +72,8 @@ public static class SubjectGather
         // containing a space.
         if (subjLower.Length > 0 && subjLower.IndexOf(' ') < 0)
         {
-            // Only reached for single-word subjects, where ctx.Articles is dereferenced with a
-            // null-forgiving operator; a null Articles store throws here.
+            // Only reached for single-word subjects; a null Articles store keeps every row, as the
+            // article is unavailable.
             rows = rows.Where(r => ArticleSubjectOrSlugMatches(r.ArticleId, subjLower, ctx.Articles, ctx.Vocab)).ToList();
         }
 
@@ -180,7 +180,7 @@ public static class SubjectGather
     //   • The article or its source path is unavailable.
     private static bool ArticleSubjectOrSlugMatches(uint articleId, string subjLower, ArticleStore? articles, Vocab.Vocab vocab)
     {
-        var art = articles!.Get(articleId);
+        var art = articles?.Get(articleId);
         if (art is null) return true;
         // Article's declared subject is a vocab surface id; resolve to the
         // surface text and compare to the single-word query.
