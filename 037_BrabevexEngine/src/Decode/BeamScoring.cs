@@ -194,6 +194,7 @@ public static class BeamScoring
 
             // BFS from all relation tokens (they're the "seeds" with d=0).
             var q = new Queue<(TokenId t, uint d)>();
+            var visited = new HashSet<uint>();
             foreach (uint sid in relationTermIds)
             {
                 var rt = TokenId.From(sid, 0);
@@ -203,6 +204,7 @@ public static class BeamScoring
                     dist[sid] = 0;  // relation tokens are distance 0 — the ideal
                 // Seeds are built with a second part of 0, so only bigram nodes keyed exactly that
                 // way are reached from a seed; preds carry their own full TokenId onward.
+                visited.Add(sid);
                 q.Enqueue((rt, 0));
             }
 
@@ -217,11 +219,12 @@ public static class BeamScoring
                 {
                     uint pSid = p.SurfaceId;
                     uint pD = d + 1;
-                    // Only update if this is the first time OR we found a
-                    // shorter path, possibly via an earlier article.
-                    if (!dist.TryGetValue(pSid, out var existing) || existing > pD)
+                    // Each node is expanded once per article; dist keeps its
+                    // shortest distance over all articles.
+                    if (visited.Add(pSid))
                     {
-                        dist[pSid] = pD;
+                        if (!dist.TryGetValue(pSid, out var existing) || existing > pD)
+                            dist[pSid] = pD;
                         q.Enqueue((p, pD));
                     }
                 }
