@@ -31,7 +31,8 @@ public sealed class DeltaCollector
     /// <summary>
     /// Collects deltas for every public-class article not already in <paramref name="federatedArticleIds"/>
     /// whose source reliability reaches <paramref name="minReliability"/>, up to
-    /// <paramref name="maxBatchSize"/> triples. Each article collected in full is added to
+    /// <paramref name="maxBatchSize"/> triples. Each article collected in full, or cut off after filling an
+    /// otherwise empty batch by itself, is added to
     /// <paramref name="federatedArticleIds"/>. Non-public articles are skipped — personal and customer
     /// data never federates to the academic store.
     /// </summary>
@@ -63,13 +64,20 @@ public sealed class DeltaCollector
             }
 
             var sourceHostHash = HashHost(art.Origin.Identifier);
+            var startedEmpty = deltas.Count == 0;
 
             foreach (var triple in art.Triples)
             {
                 // Returning here skips the Add at the end. A cut-off article is not marked
-                // federated, so the next call starts it again from its first triple.
+                // federated, so the next call starts it again from its first triple, unless it
+                // filled an empty batch by itself: then it is marked and its remaining triples dropped.
                 if (deltas.Count >= maxBatchSize)
                 {
+                    if (startedEmpty)
+                    {
+                        federatedArticleIds?.Add(art.Id);
+                    }
+
                     return deltas;
                 }
 
