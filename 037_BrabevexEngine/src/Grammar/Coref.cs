@@ -629,9 +629,10 @@ public static partial class Coref
         if (PronounFeatures(mention.Surface) is not { } feats) return null;
         int? bestIdx = null;
         long bestScore = long.MinValue;
-        // A singular neuter object pronoun ("it" / "itself") binds only to a
+        // A reflexive singular neuter object pronoun ("itself") binds only to a
         // cluster that is already mentioned in the same sentence.
         bool reflexiveObject = mention.Role == MentionRole.Object
+            && feats.Reflexive
             && feats.Number == Number.Singular
             && feats.Gender == Gender.Neuter;
         // Gendered pronouns get a strong bonus for the cluster whose canonical
@@ -649,7 +650,7 @@ public static partial class Coref
             var cg = InferNumber(c.Canonical);
             // A plural-looking person name without " and " (e.g. a surname ending
             // in 's') is treated as singular.
-            if (feats.Number == Number.Plural && cg == Number.Plural
+            if (cg == Number.Plural
                 && !c.Canonical.Contains(" and ", StringComparison.Ordinal)
                 && ClusterIsPersonCandidate(c, vocab, lang))
             {
@@ -670,8 +671,8 @@ public static partial class Coref
             {
                 continue;
             }
-            // reflexiveObject covers any singular neuter object pronoun, including plain "it", not
-            // only "itself". Such a pronoun needs a cluster that already has a mention in the same
+            // reflexiveObject covers only a reflexive singular neuter object pronoun ("itself"), not
+            // plain "it". Such a pronoun needs a cluster that already has a mention in the same
             // sentence.
             if (reflexiveObject
                 && !c.Mentions.Any(m => m.SentenceIdx == mention.SentenceIdx))
