@@ -1108,7 +1108,8 @@ public static partial class DependencyClauseExtractor
         foreach (var (child, rel) in tree.Children(verb))
         {
             if (rel == "nsubj:pass") return true;
-            if (Base(rel) == Aux && lang.CopulaVerbs.Contains(tree.Surface(child))) return true;
+            if (Base(rel) == Aux && lang.CopulaVerbs.Contains(tree.Surface(child))
+                && (rel == "aux:pass" || lang.IsPastParticiple(tree.Surface(verb)))) return true;
         }
         return false;
     }
