@@ -303,8 +303,8 @@ public static class SubstrateEventComposer
         var used = new bool[eventChain.Count];
         int startIdx = 0;
         // The first event was already used as the lead sentence, so the loop starts after it. In
-        // the definitional branch the first event was not printed, yet it is still skipped.
-        if (!leadFromApposition && eventChain.Count > 0)
+        // the definitional branch the first event was not printed, so it is not skipped.
+        if (!leadFromApposition && !firstUsed && eventChain.Count > 0)
         {
             used[0] = true;
             startIdx = 1;
@@ -350,9 +350,10 @@ public static class SubstrateEventComposer
             else if (mate >= 0)
             {
                 // A mate that overlaps but fails the unique-keys test is marked used and never
-                // printed: it is treated as a restatement of event i. Event i then goes through
-                // neither the date nor the plain branch, so it is not printed either.
+                // printed: it is treated as a restatement of event i. Event i is printed plainly.
                 used[mate] = true;
+                sentences.Add(Capitalize($"{shown} {eventChain[i].Predicate}") + ".");
+                datePending = true;
             }
             else if (datePending && TryFrontDate(eventChain[i].Predicate, lang, out var year, out var body))
             {
