@@ -184,8 +184,8 @@ public static class PpAttacher
         if (slot.Verb.Tokens.Count > 0)
         {
             // HeadIndex is absolute, so subtracting Start gives the position inside the chunk; Max
-            // clamps a head before Start to the first token.
-            anchors.Add(slot.Verb.Tokens[Math.Max(0, slot.Verb.HeadIndex - slot.Verb.Start)]);
+            // clamps a head before Start to the first token, Min a head past the end to the last.
+            anchors.Add(slot.Verb.Tokens[Math.Min(slot.Verb.Tokens.Count - 1, Math.Max(0, slot.Verb.HeadIndex - slot.Verb.Start))]);
         }
         else
         {
