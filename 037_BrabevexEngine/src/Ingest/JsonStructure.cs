@@ -405,7 +405,8 @@ public static class JsonStructure
             return string.Empty;
         StringBuilder sb = new(name.Length + 4);
         bool lastSpace = true;
-        foreach (char c in name)
+        bool lastUpper = false;
+        foreach (char c in name.TrimStart('@'))
         {
             // Separators collapse into one space, and a leading separator is dropped because
             // lastSpace starts true. "__foo" becomes "foo". A trailing separator leaves a trailing
@@ -419,10 +420,11 @@ public static class JsonStructure
                 }
                 continue;
             }
-            if (char.IsUpper(c) && !lastSpace && sb.Length > 0)
+            if (char.IsUpper(c) && !lastSpace && !lastUpper && sb.Length > 0)
                 sb.Append(' ');
             sb.Append(char.ToLowerInvariant(c));
             lastSpace = false;
+            lastUpper = char.IsUpper(c);
         }
         return CollapseWs(sb.ToString());
     }
