@@ -684,7 +684,7 @@ public sealed partial class English : ILanguage
         bool hasVowel = false;
         foreach (var c in stem)
         {
-            if (IsVowelChar(c)) { hasVowel = true; break; }
+            if (IsVowelChar(c) || c == 'y' || c == 'Y') { hasVowel = true; break; }
         }
         if (stem.Length < 2 || !hasVowel) return null;
 
