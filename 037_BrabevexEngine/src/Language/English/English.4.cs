@@ -362,9 +362,10 @@ public sealed partial class English : ILanguage
     public QuantitativeShape? ParseQuantitativeQuestion(string prompt)
     {
         ArgumentNullException.ThrowIfNull(prompt);
-        // Text is lowered after terminators are trimmed, so every later StartsWith and IndexOf
-        // compares lowercase text ordinally.
-        var text = ((ILanguage)this).TrimSentenceTerminators(prompt.Trim()).ToLowerInvariant();
+        // Text is lowered after terminators are trimmed. The rate and reach parsers take the
+        // trimmed text with its case kept, so the given can be found, and lower the body themselves.
+        var trimmed = ((ILanguage)this).TrimSentenceTerminators(prompt.Trim());
+        var text = trimmed.ToLowerInvariant();
 
         // "how long" questions are not parsed here.
         if (text.StartsWith("how long ", StringComparison.Ordinal))
@@ -378,7 +379,7 @@ public sealed partial class English : ILanguage
         {
             // 9 is the length of "how fast ". If the rate parse fails, the text falls through to
             // the later branches; "how fast" can then still be read as a degree fact.
-            var fwShape = ParseRequiredRate(text[9..]);
+            var fwShape = ParseRequiredRate(trimmed[9..]);
             if (fwShape is not null) return fwShape;
         }
 
@@ -386,7 +387,7 @@ public sealed partial class English : ILanguage
         if (text.StartsWith("how far ", StringComparison.Ordinal))
         {
             // 8 is the length of "how far ".
-            var hfShape = ParseReachableLength(text[8..]);
+            var hfShape = ParseReachableLength(trimmed[8..]);
             if (hfShape is not null) return hfShape;
         }
 
@@ -404,6 +405,7 @@ public sealed partial class English : ILanguage
         // Both rate and reach questions need a trailing " in <Capitalised>" constraint. Without
         // one they are not parsed as rate or reach questions.
         if (given is null) return null;
+        body = body.ToLowerInvariant();
 
         // "A need(s) to V ..." / "A have to V ...": the agent comes before the modal.
         int modalAt = body.IndexOf(" need to ", StringComparison.Ordinal);
@@ -477,6 +479,7 @@ public sealed partial class English : ILanguage
     {
         var (span, given) = SplitTrailingGiven(rest);
         if (given is null) return null;
+        span = span.ToLowerInvariant();
         var tokens = span.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // aux [determiner] agent verb — at least aux + agent + verb
         if (tokens.Length < 3) return null;
@@ -540,11 +543,10 @@ public sealed partial class English : ILanguage
         if (inSplit <= 0) return (text, null);
         var givenPart = text[(inSplit + " in ".Length)..].Trim();
         var givenSegs = givenPart.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        // The given must hold a capitalised token. The caller lowers the text first, so in
-        // practice only a non-cased or titlecase letter can pass; lowercase input always yields no
-        // given.
+        // The given must hold a capitalised token. The callers pass the text with its case kept;
+        // lowercase input always yields no given. The given is handed on lowered, as the body is.
         if (!givenSegs.Any(t => t.Length > 0 && char.IsUpper(t[0]))) return (text, null);
-        return (text[..inSplit].Trim(), givenPart);
+        return (text[..inSplit].Trim(), givenPart.ToLowerInvariant());
     }
 
     private static string StripLeadingAux(string phrase)
