@@ -682,7 +682,7 @@ public sealed partial class English : ILanguage
             return false;
         // A reply that is a whole-list match was handled above; here only the first word, split on
         // spaces and commas, decides: "yes, please do it" → true.
-        var first = lower.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)[0];
+        var first = lower.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         if (first is "yes" or "yeah" or "yep" or "yup")
             return true;
         if (first is "no" or "nope" or "nah")
