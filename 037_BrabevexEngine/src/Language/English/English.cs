@@ -855,7 +855,7 @@ public sealed partial class English : ILanguage
 
         const string separator = " is to ";
         int leftSep = left.IndexOf(separator, System.StringComparison.Ordinal);
-        int rightSep = right.IndexOf(separator, System.StringComparison.Ordinal);
+        int rightSep = (right + " ").IndexOf(separator, System.StringComparison.Ordinal);
         // Both halves must hold " is to "; the fourth term after the right separator is never
         // read, so "a is to b as c is to" still parses.
         if (leftSep < 0 || rightSep < 0)
