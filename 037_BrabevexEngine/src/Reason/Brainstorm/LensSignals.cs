@@ -123,6 +123,7 @@ public sealed record LensSignals(
         // with the strongest record, ties broken by the larger number of records stating it.
         var slots = new Dictionary<string, List<int>>(StringComparer.Ordinal);
         var selfDenied = new HashSet<string>(StringComparer.Ordinal);
+        var pairCount = new Dictionary<string, int>(StringComparer.Ordinal);
         for (var i = 0; i < records.Count; i++)
         {
             var r = records[i];
@@ -134,6 +135,7 @@ public sealed record LensSignals(
             }
 
             slot.Add(i);
+            pairCount[SubjObjKey(r)] = pairCount.GetValueOrDefault(SubjObjKey(r)) + 1;
             // Denials are keyed by subject and object alone, so a denial contradicts the matching
             // classification whatever its verb.
             if (r.Relation == TripleRelation.NotIsA)
@@ -193,7 +195,7 @@ public sealed record LensSignals(
             var r = records[i];
             // A denial marks itself as contradicting too when it shares its subject/object pair
             // with any other record, since the set of denied pairs includes its own.
-            if ((r.Relation == TripleRelation.IsA || r.Relation == TripleRelation.NotIsA) && selfDenied.Contains(SubjObjKey(r)))
+            if ((r.Relation == TripleRelation.IsA || (r.Relation == TripleRelation.NotIsA && pairCount[SubjObjKey(r)] > 1)) && selfDenied.Contains(SubjObjKey(r)))
                 signals[i] = signals[i] with { ContradictsInSet = true };
         }
 
