@@ -257,7 +257,9 @@ public sealed class RandomBuiltin : IHostBuiltinTool
         var end = t.Length;
         // Trailing punctuation such as "?" or "." is cut, so "tea or coffee?" gives "coffee", not
         // "coffee?".
-        while (end > 0 && !char.IsAsciiLetterOrDigit(t[end - 1]))
+        while (end > 0 && !char.IsLetterOrDigit(t[end - 1]) &&
+               CharUnicodeInfo.GetUnicodeCategory(t[end - 1]) is not (UnicodeCategory.NonSpacingMark
+                   or UnicodeCategory.SpacingCombiningMark or UnicodeCategory.Surrogate))
             end--;
 
         return end == t.Length ? t : t[..end];
