@@ -260,7 +260,7 @@ public sealed class UnitConversionBuiltin : IHostBuiltinTool
             v = v.Replace(" / ", "/").Replace(" /", "/").Replace("/ ", "/");
         // "celsius", "mps" and "m/s" keep their 's'; otherwise "celsiu", "mp" and "m/" would miss
         // the table.
-        if (v.EndsWith('s') && v != "celsius" && v != "mps" && v != "m/s"
+        if (v.EndsWith('s') && v != "s" && v != "celsius" && v != "mps" && v != "m/s"
             && !v.EndsWith("inches") && !v.Contains('/'))
             v = v[..^1];
         return v;
