@@ -110,7 +110,7 @@ public static class IdentityResponder
            || q.Contains("what can you help")
            || q.Contains("what are you capable")
            || q.Contains("what are you good at")
-           || q.Contains("what do you do");
+           || Tail(q, "what do you do");
 
     private static bool IsSystem(string q)
         // Questions about the kind of system and how it works.
@@ -128,7 +128,7 @@ public static class IdentityResponder
            || q.Contains("what are you built on")
            || q.Contains("what are you built with")
            || q.Contains("what are you trained on")
-           || q.Contains("how do you do");
+           || Tail(q, "how do you do");
 
     private static bool IsMade(string q)
         // How-was-it-made questions, kept apart from who-made-it so maker and
@@ -201,7 +201,7 @@ public static class IdentityResponder
 
     /// <summary>The interrogative "are" vocabulary: "are you", "are u", "r u".</summary>
     private static bool AsksAreYou(string q)
-        => q.Contains("are you") || q.Contains("are u") || q.Contains("r u");
+        => HasWord(q, "are you") || HasWord(q, "are u") || HasWord(q, "r u");
 
     /// <summary>True if <paramref name="q"/> refers to the bot.</summary>
     private static bool Refers(string q)
