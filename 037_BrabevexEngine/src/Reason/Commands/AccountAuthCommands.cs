@@ -33,9 +33,9 @@ public static class AccountAuthCommands
             // parts keeps the rest of the prompt together as one argument.
             var leadWords = lower.StartsWith("sign me in", StringComparison.Ordinal)
                 || lower.StartsWith("log me in", StringComparison.Ordinal) ? 3 : 2;
-            // This splits the untrimmed-terminator prompt, so a final "." or "?" stays on the
-            // argument.
-            var parts = prompt.Trim().Split(' ', leadWords + 1, StringSplitOptions.RemoveEmptyEntries);
+            // This splits the prompt with sentence terminators trimmed, so a final "." or "?" is
+            // not kept on the argument.
+            var parts = language.TrimSentenceTerminators(prompt.Trim()).Trim().Split(' ', leadWords + 1, StringSplitOptions.RemoveEmptyEntries);
             return parts.Length > leadWords ? parts[leadWords] : string.Empty;
         });
 
