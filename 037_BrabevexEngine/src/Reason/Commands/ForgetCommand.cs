@@ -76,6 +76,11 @@ public static class ForgetCommand
                 orphanedArticles.Add(gone.ArticleId);
             }
         }
+        // Articles still backing facts that remain in the grammar store are kept.
+        foreach (var r in ctx.Grammar.Records)
+        {
+            orphanedArticles.Remove(r.ArticleId);
+        }
         if (ctx.SeenSources is not null)
         {
             // Sources are read before the articles are removed, because Get must still find them.
@@ -88,7 +93,7 @@ public static class ForgetCommand
                 }
             }
         }
-        // An article is removed whole even if it also backs facts about other subjects.
+        // Only articles that back no remaining fact are removed.
         foreach (var articleId in orphanedArticles)
         {
             ctx.Articles.Remove(articleId);
