@@ -1308,7 +1308,8 @@ public static partial class IntentGeometry
                 }
 
                 // "give me a rundown of X": the topic hangs as an nmod under the request's object.
-                if (rel == "obj" && IsSpeechOrTransferVerb(lang, verb) && !HasIndefiniteDet(lang, t, oblIdx))
+                if (rel == "obj" && IsSpeechOrTransferVerb(lang, verb)
+                    && (!HasIndefiniteDet(lang, t, oblIdx) || IsDescribeMetaHead(t.Surface(oblIdx))))
                 {
                     foreach (int nmod in t.ChildrenWith(oblIdx, "nmod"))
                     {
