@@ -23,6 +23,8 @@ public static class NumberRender
         // such as 2.0000000001 showing as "2".
         if (Math.Abs(n - Math.Round(n)) < 1e-9)
         {
+            if (Math.Abs(Math.Round(n)) >= long.MaxValue)
+                return Math.Round(n).ToString("#,0", CultureInfo.InvariantCulture);
             var i = (long)Math.Round(n);
             // Thousands separators start at 10000 in either sign, so 9999 stays "9999" and 70021
             // becomes "70,021".
