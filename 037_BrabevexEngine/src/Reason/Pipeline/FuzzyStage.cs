@@ -84,9 +84,14 @@ public static class FuzzyStage
         if (language.IsPolarYesNoAux(words[0]))
         {
             string[] rest = words[1..];
+            // In "is it likely (that) X are Ys" the leading "it", likelihood and "that" words are
+            // skipped so X is taken as the subject.
+            int z = 0;
+            if (rest[0] == "it" && rest.Length > 1 && language.IsLikelihoodWord(rest[1]))
+                while (z < rest.Length && (rest[z] is "it" or "that" || language.IsLikelihoodWord(rest[z]))) z++;
             // Without a likelihood word anywhere, a plain yes/no question is left for other
             // stages; the aux itself is already sliced off.
-            return rest.Any(language.IsLikelihoodWord) ? ClaimFrom(language, rest) : null;
+            return rest.Any(language.IsLikelihoodWord) ? ClaimFrom(language, rest[z..]) : null;
         }
         return null;
     }
