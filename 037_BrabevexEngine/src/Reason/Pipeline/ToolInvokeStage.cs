@@ -457,11 +457,20 @@ public static class ToolInvokeStage
         ArgumentException.ThrowIfNullOrEmpty(toolId);
         ArgumentNullException.ThrowIfNull(tracer);
 
-        // Only registry ids resolve here, so a bridge-synthesised tool that is pending returns
-        // null. UserConfirmed is forced true so the gate does not ask again.
+        // Registry ids resolve first, then bridge-synthesised tools by their exact id. An unknown
+        // id returns null. UserConfirmed is forced true so the gate does not ask again.
         if (!ctx.Tools.TryGet(toolId, out var entry))
         {
-            return null;
+            var bare = toolId.StartsWith("brabevex ", StringComparison.OrdinalIgnoreCase)
+                ? toolId["brabevex ".Length..]
+                : toolId;
+            var bridged = ResolveFromBridge(ctx.Tools, ctx.Bridge, bare);
+            if (bridged is null || !string.Equals(bridged.ToolId, toolId, StringComparison.Ordinal))
+            {
+                return null;
+            }
+
+            entry = bridged;
         }
 
         return Execute(
