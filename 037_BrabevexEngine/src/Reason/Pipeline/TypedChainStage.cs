@@ -34,7 +34,7 @@ public static class TypedChainStage
         IWindowedCooccurrence? Windowed = null,
         StandingInducerLoop? StandingInducer = null);
 
-    private const int MaxLen = 1;
+    private const int MaxLen = 3;
 
     /// <summary>
     /// Only the exact string "0" disables the stage; an unset variable, "false" or " 0" all leave
