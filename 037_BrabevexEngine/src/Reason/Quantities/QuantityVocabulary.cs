@@ -137,7 +137,8 @@ public static class QuantityExtractor
         // Commas are stripped before parsing, so "1,200" reads as 1200 regardless of culture.
         var t = TrimWordPunct(word).Replace(",", "");     // "120," / "1,200" count too
         // Only tokens starting with an ASCII digit count, so ".5" or "-3" are not read as numbers.
-        if (t.Length == 0 || !char.IsAsciiDigit(t[0]))     // a word's shape, not a lookup of it
+        if (t.Length == 0 || !char.IsAsciiDigit(t[0])     // a word's shape, not a lookup of it
+            || word.TrimStart(',', ';', ':', '!', '?', '(', ')', '"', '\'').StartsWith('.'))
             return null;
         // Rejects infinities from oversized literals like "1e999", so only finite values reach
         // unit conversion.
