@@ -161,7 +161,7 @@ public static class CounterfactualExtractor {
             var right = StripNonAlnum(rightRaw);
             var combined = $"{left} {right}";
             if (combined.Split(' ').Any(w => w.Length < 4)) continue;
-            if (subjectWords.Contains(combined)) continue;
+            if (combined == subject || subjectWords.Contains(combined)) continue;
             var phraseLower = combined.ToLowerInvariant();
             if (contextEntities.Any(c => string.Equals(c.ToLowerInvariant(), phraseLower, StringComparison.Ordinal))) continue;
             if (!ctx.Compounds.TryLookup(phraseLower).HasValue) continue;
