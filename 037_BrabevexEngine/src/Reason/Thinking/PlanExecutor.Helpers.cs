@@ -38,7 +38,7 @@ public static partial class PlanExecutor
                 // The loose pattern also accepts spacing and casing variants such as "{ Step 3 }".
                 alternates += "|\\{\\s*step\\s*" + Regex.Escape(num) + "\\s*\\}";
             }
-            var next = Regex.Replace(result, alternates, binding.Value,
+            var next = Regex.Replace(result, alternates, _ => binding.Value,
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             // The ordinal comparison is what decides whether a replacement happened, so only real
             // text changes set usedBinding.
