@@ -557,11 +557,31 @@ public static partial class PlanExecutor
     private static IEnumerable<Quantity> ParseGivenQuantities(
         ILanguage lang, string phrase)
     {
-        // Number words are turned into digits one word at a time. "seven hundred km" becomes "7
-        // 100 km", since each word is converted on its own.
-        var canonical = string.Join(' ', phrase.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Select(w => lang.NumberWordValue(w) is { } v
-                ? v.ToString(CultureInfo.InvariantCulture) : w));
+        // Consecutive number words are combined into one value. "seven hundred km" becomes
+        // "700 km".
+        var parts = new List<string>();
+        double total = 0, current = 0;
+        var inNumber = false;
+        foreach (var w in phrase.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (lang.NumberWordValue(w) is { } v)
+            {
+                var n = Convert.ToDouble(v, CultureInfo.InvariantCulture);
+                if (n >= 1000) { total += (current == 0 ? 1 : current) * n; current = 0; }
+                else if (n == 100) current = (current == 0 ? 1 : current) * n;
+                else current += n;
+                inNumber = true;
+                continue;
+            }
+            if (inNumber)
+            {
+                parts.Add((total + current).ToString(CultureInfo.InvariantCulture));
+                total = 0; current = 0; inNumber = false;
+            }
+            parts.Add(w);
+        }
+        if (inNumber) parts.Add((total + current).ToString(CultureInfo.InvariantCulture));
+        var canonical = string.Join(' ', parts);
         return QuantityExtractor.Extract(lang, canonical);
     }
 
