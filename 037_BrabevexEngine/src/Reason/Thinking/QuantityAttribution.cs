@@ -122,7 +122,7 @@ public static class QuantityAttribution
             for (int j = 0; j < qs.Count; j++)
             {
                 if (j == i || qs[j].IsShell) continue;
-                if (CompatibleAddends(qs[i], qs[j]))
+                if (group.TrueForAll(g => CompatibleAddends(g, qs[j])))
                     group.Add(qs[j]);
             }
             if (group.Count > best.Count) best = group;
