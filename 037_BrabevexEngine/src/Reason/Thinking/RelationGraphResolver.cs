@@ -43,8 +43,9 @@ public static class RelationGraphResolver
         ArgumentNullException.ThrowIfNull(readingGroups);
         ArgumentNullException.ThrowIfNull(aggregateTotals);
         if (readingGroups.Count < 1) return null;
-        // The product of group sizes is the number of combinations; an empty group counts as 1
-        // here, and the cap of 64 stops enumeration early. Example: groups of 2, 3 and 4 readings
+        if (readingGroups.Any(group => group.Count == 0)) return null;
+        // The product of group sizes is the number of combinations; an empty group yields no
+        // reading, and the cap of 64 stops enumeration early. Example: groups of 2, 3 and 4 readings
         // give 24 combinations.
         long bound = 1;
         foreach (var group in readingGroups)
