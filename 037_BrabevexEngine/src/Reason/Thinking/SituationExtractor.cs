@@ -445,19 +445,19 @@ public static partial class SituationExtractor
         double Factor(string from, string to)
         {
             // Exact factor for a known subunit pair; the inverse when the stated quantity is
-            // the coarser unit; 0 (decline) otherwise.
+            // the finer unit; 0 (decline) otherwise.
             if (string.Equals(from, to, StringComparison.Ordinal))
             {
                 return 1.0;
             }
-            // This asks how many `from` units fit in one `to`, so a `from` that is a subunit of
+            // This asks how many `to` units fit in one `from`, so a `from` that is coarser than
             // the goal is tried directly first.
-            double direct = goalTemporal ? language.TemporalSubunitCount(to, from) : language.UnitSubunitCount(to, from);
+            double direct = goalTemporal ? language.TemporalSubunitCount(from, to) : language.UnitSubunitCount(from, to);
             if (direct > 0)
             {
                 return direct;
             }
-            double inverse = goalTemporal ? language.TemporalSubunitCount(from, to) : language.UnitSubunitCount(from, to);
+            double inverse = goalTemporal ? language.TemporalSubunitCount(to, from) : language.UnitSubunitCount(to, from);
             return inverse > 0 ? 1.0 / inverse : 0.0;
         }
         // A goal that is neither a measure nor a temporal unit has no unit family to convert
@@ -610,7 +610,7 @@ public static partial class SituationExtractor
             // whatever TemporalSubunitCount returns, with no check here.
             double scale = string.Equals(period, goalPeriod, StringComparison.OrdinalIgnoreCase)
                 ? 1.0
-                : language.TemporalSubunitCount(period, goalPeriod);
+                : language.TemporalSubunitCount(goalPeriod, period);
             model.SetQuantityPeriodScale(i, scale);
         }
     }
@@ -1069,7 +1069,11 @@ public static partial class SituationExtractor
         for (int c = 0; c < tokens.Count; c++)
         {
             // "half an hour" / "another hour".
-            if (c + 1 < tokens.Count && language.IsHourUnit(tokens[c + 1]))
+            int hourAt = c + 1 < tokens.Count && language.IsHourUnit(tokens[c + 1]) ? c + 1
+                : c + 2 < tokens.Count && language.IsIndefiniteArticle(tokens[c + 1].ToLowerInvariant())
+                    && language.IsHourUnit(tokens[c + 2]) ? c + 2
+                : -1;
+            if (hourAt >= 0)
             {
                 double? half = language.UnitFractionValue(tokens[c].TrimEnd('.', ',', ';', ':'));
                 if (half.GetValueOrDefault() == 0.5)
@@ -1077,12 +1081,12 @@ public static partial class SituationExtractor
                     model.AddQuantity(0.5, "hours", "half-hour", true, false, null, false, false, false, null, null, 0, null,
                         SentenceOf(c), false, false, null, null, false, false, false, false);
                     Track(c);
-                    // The extra c++ skips the hour token, so it is not read again as a unit or a
-                    // quantity.
-                    c++;
+                    // Moving c to the hour token skips it (and any article before it), so it is
+                    // not read again as a unit or a quantity.
+                    c = hourAt;
                     continue;
                 }
-                if (language.IsAdditiveDeterminer(tokens[c]))
+                if (hourAt == c + 1 && language.IsAdditiveDeterminer(tokens[c]))
                 {
                     model.AddQuantity(1.0, "hours", "another hour", true, false, null, false, false, false, null, null, 0, null,
                         SentenceOf(c), false, false, null, null, false, false, false, false);
@@ -1094,7 +1098,7 @@ public static partial class SituationExtractor
             // A unit-fraction word ("half", "third") read as a fraction quantity.
             double? unitFraction = language.UnitFractionValue(tokens[c].TrimEnd('.', ',', ';', ':'));
             if (unitFraction is { } fractionValue
-                && (fractionValue != 0.5 || c + 1 >= tokens.Count || !language.IsHourUnit(tokens[c + 1])))
+                && (fractionValue != 0.5 || hourAt < 0))
             {
                 bool afterOne = c > 0
                     && (language.IsIndefiniteArticle(tokens[c - 1]) || language.NumberWordValue(tokens[c - 1].ToLowerInvariant()) == 1);
@@ -1660,7 +1664,7 @@ public static partial class SituationExtractor
             }
             // Possessive endings are stripped ("Tom's" becomes "Tom"). A token holding an
             // apostrophe is finally cut at its first apostrophe.
-            string bare = token.TrimEnd('\'', 's', 'S');
+            string bare = token.Contains('\'', StringComparison.Ordinal) ? token.TrimEnd('\'', 's', 'S') : token;
             if (bare.EndsWith('\'') || bare.EndsWith("'s", StringComparison.OrdinalIgnoreCase))
             {
                 bare = bare.TrimEnd('s', 'S').TrimEnd('\'');
