@@ -48,7 +48,7 @@ public static class SubstrateGate
     /// (sasimi sentence_head 43→53, csv_to_json 125→131, our-world
     /// 49→55): empty = 0, thin = 41-53, ok = 251+. Sits mid-gap; below
     /// this, the new evidence must come from research, not from the LLM.
-    public const int CausalThinHits = 50;
+    public const int CausalThinHits = 150;
 
     /// Ensure the comparator subjects have NON-THIN substrate. Every
     /// subject whose grammar-triple evidence falls below
