@@ -43,7 +43,7 @@ public sealed record UnitConversionQuery(double Value, string From, string To)
         // An invariant parse with Float styles accepts "5", "2.5" or "1e3"; a numeral it cannot
         // parse, such as a spelled "five", drops to the implicit reading.
         if (number == 0 || !double.TryParse(tree.Surface(number), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
-            return ReadImplicitOne(tree);
+            return ReadImplicitOne(lang, tree);
 
         // The spelled measurement's head is the source unit; the target is the counted noun of a "how many",
         // else the unit in the target clause.
@@ -67,13 +67,14 @@ public sealed record UnitConversionQuery(double Value, string From, string To)
     /// The cross reading "how many FEET are in ONE MILE": the counted unit is the target, the unit in the
     /// prepositional scope the source, and the value 1.
     /// </summary>
-    private static UnitConversionQuery ReadImplicitOne(DependencyTree tree)
+    private static UnitConversionQuery ReadImplicitOne(ILanguage lang, DependencyTree tree)
     {
         // Here the counted noun is the target and the scope is the source; for example, "how many
         // feet are in one mile" gives 1 mile to feet.
         if (ReverseTarget(tree) is not int from
             || ForwardTarget(tree, from) is not int to
-            || tree.FirstChild(to, "det") is null)   // "in ONE mile" — the determiner makes it a COUNT question, not a descriptive use
+            || (tree.FirstChild(to, "det") is null
+                && !(tree.FirstChild(to, "nummod") is int one && lang.NumberWordValue(tree.Surface(one).ToLowerInvariant()) == 1)))   // "in ONE mile" — the determiner or numeral one makes it a COUNT question, not a descriptive use
             return null;
 
         var source = tree.Phrase(to);
