@@ -75,8 +75,8 @@ public sealed class ArticleGraph
     /// <summary>
     /// Walk every table in <paramref name="src"/> and merge its entries into
     /// this graph, transforming each <see cref="TokenId"/> through
-    /// <paramref name="map"/>. Counts add; each successor list is replaced by
-    /// the remapped list of the source context. <see cref="TotalTokens"/>
+    /// <paramref name="map"/>. Counts add; each remapped successor list is merged
+    /// into the list for its context. <see cref="TotalTokens"/>
     /// accrues additively.
     /// </summary>
     public void AddRemappedFrom(ArticleGraph src, Func<TokenId, TokenId> map)
@@ -102,21 +102,35 @@ public sealed class ArticleGraph
         foreach (var (k, count) in src.FiveGrams)
             Add(FiveGrams, (map(k.Item1), map(k.Item2), map(k.Item3), map(k.Item4), map(k.Item5)), count);
 
-        // Successor lists are assigned, not merged: a context already present here loses its own
-        // successors, and if map sends two source contexts to one key, only the last one iterated
-        // survives. The n-gram counts above are summed instead, so the two can disagree after a
-        // merge.
+        // Successor lists are merged per remapped context, summing counts for equal next tokens,
+        // so they stay consistent with the n-gram counts summed above.
         foreach (var (tok, list) in src.BigramSucc)
-            BigramSucc[map(tok)] = RemapSucc(list, map);
+            MergeSucc(BigramSucc, map(tok), RemapSucc(list, map));
 
         foreach (var (k, list) in src.TrigramSucc)
-            TrigramSucc[(map(k.Item1), map(k.Item2))] = RemapSucc(list, map);
+            MergeSucc(TrigramSucc, (map(k.Item1), map(k.Item2)), RemapSucc(list, map));
 
         foreach (var (k, list) in src.FourGramSucc)
-            FourGramSucc[(map(k.Item1), map(k.Item2), map(k.Item3))] = RemapSucc(list, map);
+            MergeSucc(FourGramSucc, (map(k.Item1), map(k.Item2), map(k.Item3)), RemapSucc(list, map));
 
         foreach (var (k, list) in src.FiveGramSucc)
-            FiveGramSucc[(map(k.Item1), map(k.Item2), map(k.Item3), map(k.Item4))] = RemapSucc(list, map);
+            MergeSucc(FiveGramSucc, (map(k.Item1), map(k.Item2), map(k.Item3), map(k.Item4)), RemapSucc(list, map));
+    }
+
+    private static void MergeSucc<TKey>(
+        Dictionary<TKey, List<(TokenId Next, uint Count)>> succ,
+        TKey context,
+        List<(TokenId Next, uint Count)> add)
+        where TKey : notnull
+    {
+        if (!succ.TryGetValue(context, out var list) || list is null)
+            succ[context] = list = new List<(TokenId, uint)>(add.Count);
+        foreach (var (next, count) in add)
+        {
+            int i = list.FindIndex(e => e.Next.Equals(next));
+            if (i >= 0) list[i] = (next, list[i].Count + count);
+            else list.Add((next, count));
+        }
     }
 
     private static void Add<TKey>(Dictionary<TKey, uint> table, TKey key, uint count)
