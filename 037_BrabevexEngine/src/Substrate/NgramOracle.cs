@@ -45,7 +45,7 @@ public sealed class NgramOracle : INgramOracle
     {
         ArgumentNullException.ThrowIfNull(articles);
         var o = new NgramOracle();
-        foreach (var a in articles.All) Accumulate(o, a);
+        foreach (var a in articles.All) o.Fold(a);
         return o;
     }
 
