@@ -80,8 +80,8 @@ public static class DispatchCallerListEdit
     {
         var list = new List<string>();
         var seen = new HashSet<string>(NameComparer);
-        // A null current list throws here, even though the parameter is declared nullable.
-        foreach (var raw in current!)
+        // A null current list is treated as empty, since the parameter is declared nullable.
+        foreach (var raw in current ?? Enumerable.Empty<string>())
         {
             var name = raw?.Trim() ?? "";
             if (name.Length == 0) continue;
