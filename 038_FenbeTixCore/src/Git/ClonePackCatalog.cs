@@ -54,9 +54,9 @@ public static class ClonePackCatalog
         repo.ClonePacks = segments;
         // Keep the legacy scalars meaning "the first (base) segment" for old readers.
         repo.ClonePackFileId = segments[0].FileId;
-        // The count is a total across all segments: a base of 5000 plus layers of 40 and 12 gives
-        // 5052.
-        repo.ClonePackObjectCount = segments.Sum(s => s.ObjectCount);
+        // The count is the base segment's own: a base of 5000 with layers of 40 and 12 stays
+        // 5000.
+        repo.ClonePackObjectCount = segments[0].ObjectCount;
         // This feeds the 100-commit fold threshold and only goes back to zero in SetSingle.
         repo.ClonePackCommitsSinceCompact += commitCount;
     }

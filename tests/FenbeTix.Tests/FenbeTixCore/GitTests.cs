@@ -158,7 +158,7 @@ public class GitTests
         ClonePackCatalog.Append(repo, "layer", 40, 100);
 
         Assert.Equal(["base", "layer"], ClonePackCatalog.EffectiveSegments(repo).Select(s => s.FileId));
-        Assert.Equal(5040, repo.ClonePackObjectCount);
+        Assert.Equal(5000, repo.ClonePackObjectCount);
         Assert.True(ClonePackCatalog.ShouldCompact(repo));
         ClonePackCatalog.SetSingle(repo, "folded", 5040);
         Assert.False(ClonePackCatalog.ShouldCompact(repo));
