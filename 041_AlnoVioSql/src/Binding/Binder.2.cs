@@ -52,7 +52,10 @@ public sealed partial class Binder
          return Invalid(window.Span);
       }
 
-      BoundExpression? argument = ranking ? null : BindExpression(window.Call.Arguments[0]);
+      BoundExpression? argument = ranking ? null
+          : window.Call.Arguments[0] is StarExpression && signature.Function is BuiltInFunction.Count
+              ? new BoundLiteral(window.Call.Arguments[0].Span, new SqlType(SqlTypeKind.Integer, false), ElvitiaValue.FromInt64(1))
+              : BindExpression(window.Call.Arguments[0]);
 
       var partition = new List<BoundExpression>(window.Over.PartitionBy.Count);
       foreach (Expression order in window.Over.PartitionBy)
@@ -455,6 +458,8 @@ public sealed partial class Binder
                   SqlType targetType = declared[assignment.Target];
                   if (TypeSystem.Coerce(value.Type, targetType) is not CoercionResult.Impossible)
                      value = Convert(value, targetType);
+                  else
+                     Report(SqlErrorCode.TypeMismatch, value.Span, $"{value.Type} cannot be assigned to '{assignment.Target}', which is {targetType}");
                   operations.Add(new BoundAssignOp(assignment.Target, value));
                }
                break;
