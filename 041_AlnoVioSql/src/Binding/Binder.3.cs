@@ -421,17 +421,24 @@ public sealed partial class Binder
         _viewGuardFor = _viewName is not null ? new ViewGuard(target.Index, _viewColumns ?? Array.Empty<(string, string)>()) : null;
         var savedGuard = Guard();
         BoundExpression boundWhere;
+        BoundFromItem others = null;
         try
         {
             if (from is not null)
                 foreach (var item in from)
                 {
                     var bound = BindTableReference(item);
-                    // A FROM item that already contains the target replaces the tree rather than
-                    // being cross-joined to it, so UPDATE t FROM t JOIN u reads (t JOIN u), not t
-                    // × (t JOIN u).
-                    joined = FindTarget(item, table) is not null ? bound : CrossJoin(joined, bound);
+                    // A FROM item that already contains the target replaces the target's place
+                    // rather than being cross-joined to it, so UPDATE t FROM t JOIN u reads
+                    // (t JOIN u), not t × (t JOIN u). Other items are cross-joined to it.
+                    if (FindTarget(item, table) is not null)
+                        joined = bound;
+                    else
+                        others = others is null ? bound : CrossJoin(others, bound);
                 }
+
+            if (others is not null)
+                joined = CrossJoin(joined, others);
 
             _writeTarget = null;
             _writeTargetSource = null;
