@@ -116,8 +116,8 @@ public sealed partial class Binder
     /// </summary>
     // A bare column is reported with its name because that is what the fix
     // is: either add it to the GROUP BY list or put it inside an aggregate. A
-    // JSON path is reported the same way; any other expression is checked
-    // through its children.
+    // JSON path is reported the same way unless it reads from a key; any
+    // other expression is checked through its children.
     private void RequireGroupedOrAggregated(
         BoundExpression expression, IReadOnlyList<BoundExpression> keys, string clause)
     {
@@ -144,7 +144,8 @@ public sealed partial class Binder
             return;
         }
 
-        if (expression is BoundJsonAccess)
+        if (expression is BoundJsonAccess
+            && !BoundTree.DescendantsAndSelf(expression).Any(node => keys.Any(key => BoundTree.Equivalent(key, node))))
         {
             Report(
                 SqlErrorCode.ColumnNotGrouped,
