@@ -363,7 +363,12 @@ public sealed partial class Binder
         {
             elseArm = BindExpression(@case.Else);
             // With no WHEN arms, the ELSE type alone sets the result.
-            result = Types.TypeSystem.Unify(result ?? elseArm.Type, elseArm.Type) ?? Types.SqlType.Variant;
+            result = Types.TypeSystem.Unify(result ?? elseArm.Type, elseArm.Type);
+            if (result is null)
+            {
+                Report(SqlErrorCode.TypeMismatch, @case.Else.Span, "the arms of a CASE have no common type — write a cast to say which is meant");
+                result = Types.SqlType.Variant;
+            }
         }
         // A CASE with no ELSE produces null for the rows it does not match.
         var type = (result ?? Types.SqlType.Variant).WithNullability(true);
