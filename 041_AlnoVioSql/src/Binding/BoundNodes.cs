@@ -45,6 +45,16 @@ public abstract record BoundQuery(SourceSpan Span, IReadOnlyList<BoundOutputColu
     private SqlType[]? _types;
 
     /// <summary>
+    /// Copies the query without the cached output names and types, which are rebuilt from the
+    /// copy's own Outputs on first access.
+    /// </summary>
+    protected BoundQuery(BoundQuery original) : base(original)
+    {
+        Outputs = original.Outputs;
+        _subqueries = Volatile.Read(in original._subqueries);
+    }
+
+    /// <summary>
     /// Whether the bound tree has been recorded as containing no subqueries.
     /// </summary>
     public bool HasNoSubqueries => Volatile.Read(in _subqueries) == 1;
