@@ -87,6 +87,23 @@ public sealed record CatalogTable(
     public IReadOnlyList<CatalogColumn> Retired => RetiredColumns ?? [];
 
     /// <summary>
+    /// Compares the declared members only; the lazily built RequiredColumns cache is ignored.
+    /// </summary>
+    public bool Equals(CatalogTable? other) =>
+        base.Equals(other)
+        && object.Equals(Columns, other!.Columns)
+        && object.Equals(DocumentColumn, other.DocumentColumn)
+        && object.Equals(Indexes, other.Indexes)
+        && object.Equals(Checks, other.Checks)
+        && object.Equals(IndexingPolicy, other.IndexingPolicy)
+        && object.Equals(ForeignKeys, other.ForeignKeys)
+        && object.Equals(RetiredColumns, other.RetiredColumns);
+
+    /// <inheritdoc />
+    public override int GetHashCode() =>
+        HashCode.Combine(base.GetHashCode(), Columns, DocumentColumn, Indexes, Checks, IndexingPolicy, ForeignKeys, RetiredColumns);
+
+    /// <summary>
     /// Gets the layout columns for the value-row codec: the active columns
     /// plus the retired columns, ordered by their per-object ordinal.
     /// </summary>
