@@ -284,11 +284,12 @@ public sealed class SqlCatalog
         bool self = comparer.Equals(referencedName, table)
             && (written.Object.Schema is not { } wanted || comparer.Equals(wanted.Value, schema));
         // Any other reference needs its target already in the catalog. The target is looked up by
-        // name alone, and a match that is not a CatalogTable fails the same way as no match at
-        // all.
+        // name, and by schema too when one is written, and a match that is not a CatalogTable
+        // fails the same way as no match at all.
         CatalogTable? referenced = self
             ? null
-            : Objects.FirstOrDefault(o => comparer.Equals(o.Name, referencedName)) as CatalogTable
+            : Objects.FirstOrDefault(o => comparer.Equals(o.Name, referencedName)
+                && (written.Object.Schema is not { } target || comparer.Equals(o.Schema, target.Value))) as CatalogTable
                 ?? throw new NotSupportedException(
                     $"'{schema}.{table}' references '{referencedName}', which does not exist. A " +
                     "reference is resolved where it is declared, so the referenced object has to be declared first.");
