@@ -547,7 +547,7 @@ public sealed class SqlParser
         Expect(TokenKind.Merge);
         Match(TokenKind.Into);
         var target = ParseObjectName();
-        var alias = TryParseAlias();
+        var alias = MatchContextualPeek("USING") ? null : TryParseAlias();
         // USING is contextual, so it is tested by spelling and consumed separately.
         if (!MatchContextualPeek("USING"))
             throw Error(SqlErrorCode.UnexpectedToken, Current.Span, "a MERGE needs USING after its target");
