@@ -398,6 +398,12 @@ public sealed class StatementShape : IReadOnlyList<AlnoVio.Values.ElvitiaValue>
 
             if (!IsLiftable(token.Kind) || temporal)
             {
+                // Only a sign may stand between the range's AND and its upper bound.
+                if (token.Kind != TokenKind.Minus)
+                {
+                    betweenUpper = false;
+                }
+
                 continue;
             }
 
