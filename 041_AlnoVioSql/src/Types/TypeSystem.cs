@@ -214,8 +214,8 @@ public static class TypeSystem
         var nullable = left.IsNullable || right.IsNullable;
 
         // Same kind widens to fit both. For example, nvarchar(10) with nvarchar(50) gives
-        // nvarchar(50), and decimal(10,6) with decimal(12,2) gives decimal(12,6), since precision
-        // and scale are each taken independently.
+        // nvarchar(50), and decimal(10,6) with decimal(12,2) gives decimal(16,6), since the most
+        // integer digits and the largest scale are each kept.
         if (left.Kind == right.Kind)
         {
             // Kinds without size metadata keep the left side's values.
@@ -230,7 +230,8 @@ public static class TypeSystem
                 SqlTypeKind.Decimal => left with
                 {
                     IsNullable = nullable,
-                    Precision = Math.Max(left.Precision, right.Precision),
+                    Precision = Math.Max(left.Precision - left.Scale, right.Precision - right.Scale)
+                        + Math.Max(left.Scale, right.Scale),
                     Scale = Math.Max(left.Scale, right.Scale),
                 },
 
