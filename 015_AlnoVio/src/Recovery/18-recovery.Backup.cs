@@ -585,7 +585,9 @@ public sealed class BackupManager
             copied++;
             highest = Math.Max(highest, number);
 
-            (long segmentFirst, long segmentLast) = await ScanCommitRangeAsync(source, number,
+            await using IStorageDevice copy = await destination.OpenAsync(prefix + WalManager.NameOf(number),
+                StorageOpenMode.OpenExisting, cancellationToken).ConfigureAwait(false);
+            (long segmentFirst, long segmentLast) = await ScanCommitRangeAsync(copy, number,
                 databaseId, cancellationToken).ConfigureAwait(false);
             if (segmentFirst > 0)
             {
