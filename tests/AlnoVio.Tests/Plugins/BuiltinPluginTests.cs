@@ -71,6 +71,20 @@ public sealed class BuiltinPluginTests
     }
 
     [Fact]
+    public void HttpPost_without_a_content_type_header_sends_json()
+    {
+        string? contentType = null;
+        var rows = Rows("HttpPost", new Handler(request =>
+        {
+            contentType = request.Content!.Headers.ContentType!.MediaType;
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("ok") };
+        }), ElvitiaValue.FromString("http://127.0.0.1:9/x"), ElvitiaValue.FromString("{\"a\":1}"), ElvitiaValue.Null);
+
+        Assert.Equal(200, Assert.Single(rows)[0].AsInt64);
+        Assert.Equal("application/json", contentType);
+    }
+
+    [Fact]
     public void McpCallTool_sends_tools_call_and_reports_a_json_rpc_error()
     {
         string? sent = null;
