@@ -172,6 +172,29 @@ public sealed class StorageEngineTests : IDisposable
     }
 
     [Fact]
+    public async Task BTreeReplacesAValueWithALongerOneOnAFullLeaf()
+    {
+        await using var engine = await Engine.CreateAsync(_dir, pageSize: 4096);
+        var tree = BTree.Create(engine.Pool, engine.Mutator, engine.Allocator, Table);
+        static byte[] Key(int i) => BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(i));
+        const int Keys = 6;
+        static byte[] Value(int size) => Enumerable.Repeat((byte)(size % 251), size).ToArray();
+        for (int i = 0; i < Keys; i++) Assert.True(tree.Insert(Key(i), Value(1200)));
+
+        // Each round grows every value, so a full leaf has to make room for the longer one.
+        const int Last = 1299;
+        for (int size = 1201; size <= Last; size += 7)
+            for (int i = 0; i < Keys; i++) tree.Insert(Key(i), Value(size));
+
+        Assert.True(tree.Validate(out var reason), reason);
+        for (int i = 0; i < Keys; i++)
+        {
+            Assert.True(tree.TryGet(Key(i), out var value), $"key {i}");
+            Assert.Equal(Value(Last), value);
+        }
+    }
+
+    [Fact]
     public async Task RecoveryKeepsTheCommittedTransactionAndDropsTheOpenOne()
     {
         PageId first;
