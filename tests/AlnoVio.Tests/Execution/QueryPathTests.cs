@@ -74,4 +74,55 @@ public sealed class QueryPathTests : IAsyncLifetime
     {
         Assert.Equal(["B|1|z"], Cells("SELECT UPPER(name), LEN(name), COALESCE(NULL, 'z') FROM dbo.t WHERE id = 2"));
     }
+
+    [Fact]
+    public void UpdateGivingTwoRowsOneUniqueValueFailsAndLeavesTheRowsAlone()
+    {
+        _db.Execute("CREATE TABLE dbo.u (id INT NOT NULL PRIMARY KEY, k INT, n INT)");
+        _db.Execute("CREATE UNIQUE INDEX ux ON dbo.u (k)");
+        _db.Execute("INSERT INTO dbo.u (id, k, n) VALUES (1, 1, 1), (2, 2, 1)");
+        var error = Assert.Throws<ElvitiaQueryException>(() => _db.Execute("UPDATE dbo.u SET k = 5 WHERE n = 1"));
+        Assert.Contains("unique", error.Message);
+        Assert.Equal(["1|1", "2|2"], Cells("SELECT id, k FROM dbo.u ORDER BY id"));
+
+        // A join that matches one target row twice writes that row once and is no clash.
+        _db.Execute("CREATE TABLE dbo.s (tid INT, name NVARCHAR(20))");
+        _db.Execute("INSERT INTO dbo.s (tid, name) VALUES (1, 'x'), (1, 'x')");
+        _db.Execute("UPDATE dbo.t SET name = s.name FROM dbo.t JOIN dbo.s s ON dbo.t.id = s.tid");
+        Assert.Equal(["x"], Cells("SELECT name FROM dbo.t WHERE id = 1"));
+    }
+
+    [Fact]
+    public void KeyPrefixSeekOnAUniqueCompositeIndexReturnsEveryMatch()
+    {
+        _db.Execute("CREATE TABLE dbo.p (id INT NOT NULL PRIMARY KEY, g INT, h INT, w NVARCHAR(10))");
+        _db.Execute("CREATE UNIQUE INDEX pgh ON dbo.p (g, h)");
+        _db.Execute("INSERT INTO dbo.p (id, g, h, w) VALUES (1, 1, 1, 'x'), (2, 1, 2, 'y'), (3, 2, 1, 'z')");
+        Assert.Equal(["x", "y"], Cells("SELECT w FROM dbo.p WHERE g = 1").Order());
+    }
+
+    [Fact]
+    public void WindowFramesCountRowsAndValueRanges()
+    {
+        Assert.Equal(["1|3", "2|3", "3|3"], Cells("SELECT id, COUNT(*) OVER () FROM dbo.t ORDER BY id"));
+        Assert.Equal(["1|null", "2|1", "3|3"],
+            Cells("SELECT id, SUM(id) OVER (ORDER BY id ROWS BETWEEN 2 PRECEDING AND 1 PRECEDING) FROM dbo.t ORDER BY id"));
+        Assert.Equal(["1|3", "2|6", "3|5"],
+            Cells("SELECT id, SUM(id) OVER (ORDER BY id DESC RANGE BETWEEN 1 PRECEDING AND 1 FOLLOWING) FROM dbo.t ORDER BY id"));
+    }
+
+    [Fact]
+    public void UpdateFromAListWhoseTargetItemComesSecond()
+    {
+        _db.Execute("CREATE TABLE dbo.s (id INT NOT NULL PRIMARY KEY, name NVARCHAR(20))");
+        _db.Execute("INSERT INTO dbo.s (id, name) VALUES (1, 'x'), (2, 'y')");
+        _db.Execute("UPDATE dbo.t SET name = q.name FROM dbo.s q, dbo.t JOIN dbo.s r ON dbo.t.id = r.id WHERE q.id = 3 - dbo.t.id");
+        Assert.Equal(["y", "x", "a"], Cells("SELECT name FROM dbo.t ORDER BY id"));
+    }
+
+    [Fact]
+    public void ASingleRowResultPrintsItself()
+    {
+        Assert.Contains("RowsAffected", _db.Query("SELECT COUNT(*) FROM dbo.t").ToString());
+    }
 }
