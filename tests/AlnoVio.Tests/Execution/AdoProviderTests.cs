@@ -121,4 +121,17 @@ public sealed class AdoProviderTests : IDisposable
         Assert.Throws<NotSupportedException>(() =>
             Run(connection, "CREATE TABLE dbo.t (id bigint NOT NULL PRIMARY KEY)", ("@x", 1L)));
     }
+
+    [Fact]
+    public async Task Connection_over_a_database_opens_again_after_close()
+    {
+        await using var db = await ElvitiaDatabase.OpenOrCreateAsync(_dir);
+        using var connection = new ElvitiaConnection(db);
+        connection.Open();
+        connection.Close();
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT 1";
+        Assert.Equal(1L, Convert.ToInt64(command.ExecuteScalar()));
+    }
 }
