@@ -57,6 +57,14 @@ public sealed class SqlFrontEndTests
     }
 
     [Fact]
+    public void Merge_target_without_alias_parses()
+    {
+        var merge = Assert.IsType<MergeStatement>(
+            SqlParser.ParseStatement("MERGE INTO t USING s ON t.id = s.id WHEN MATCHED THEN UPDATE SET a = s.a"));
+        Assert.Null(merge.TargetAlias);
+    }
+
+    [Fact]
     public void Syntax_error_reports_its_position()
     {
         const string sql = "SELECT a FROM t WHERE";
