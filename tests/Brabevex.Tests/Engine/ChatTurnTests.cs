@@ -1,6 +1,9 @@
 using Brabevex.Engine.Decode;
+using Brabevex.Engine.Ingest;
+using Brabevex.Engine.Language.English;
 using Brabevex.Engine.Reason;
 using Brabevex.Engine.Reason.Pipeline;
+using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tracing;
 
 namespace Brabevex.Tests.Engine;
@@ -22,5 +25,32 @@ public class ChatTurnTests
         Assert.Null(session.PendingCommandConfirm);
 
         Assert.Equal(new[] { "/whatdoyouknow", "/forget cats", "no" }, session.Turns.Select(t => t.Prompt));
+    }
+
+    [Fact]
+    public void Forget_KeepsAnArticleThatStillBacksOtherFacts()
+    {
+        var (ctx, tier2) = ParserDataTests.Open(Directory.CreateTempSubdirectory("brain").FullName);
+        using (tier2)
+        {
+            var article = new TextIngester(new English()).IngestText(tier2, "notes://pets",
+                "Cats are mammals. Dogs are loyal.", new SourceTag(SourceClass.HumanAuthored, "notes://pets"));
+            Assert.NotNull(article);
+            var session = new Session { IsAdmin = true };
+            ReasonPipeline.ReasonAbout(ctx, session, "/forget cats", new ComposerKnobs(), new Tracer());
+            ReasonPipeline.ReasonAbout(ctx, session, "yes", new ComposerKnobs(), new Tracer());
+
+            Assert.DoesNotContain(tier2.Grammar.Records, r => r.Subj.Key() == "cats");
+            Assert.Contains(tier2.Grammar.Records, r => r.ArticleId == article.Id);
+            Assert.NotNull(tier2.Articles.Get(article.Id));
+        }
+    }
+
+    [Fact]
+    public void English_ParsesAnAnalogyAskingItsFourthTerm_AndACommaOnlyReply()
+    {
+        var lang = new English();
+        Assert.Equal(("paris", "france", "rome"), lang.ParseProportionalAnalogy("Paris is to France as Rome is to?"));
+        Assert.Null(lang.ClassifyAffirmation(", ,"));
     }
 }
