@@ -1,5 +1,6 @@
 using Brabevex.Engine.Compose.Forms;
 using Brabevex.Engine.Persist;
+using Brabevex.Engine.Reason.Builtins;
 using Brabevex.Engine.Reason.Quantities;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
@@ -46,6 +47,14 @@ public class SnapshotAndUnitsTests
         Assert.Equal(25, found[1].SiValue, 6);
         Assert.Equal(Dimension.Speed, found[1].Dimension);
         Assert.Null(UnitSystem.From(1, "furlong"));
+    }
+
+    [Fact]
+    public void UnitConversionBuiltinConvertsSecondsWrittenAsS()
+    {
+        var tool = new UnitConversionBuiltin();
+        Assert.True(tool.TryMatch("convert 90 s to minutes", out var match));
+        Assert.Contains("1.5", tool.Invoke(match));
     }
 
     [Fact]
