@@ -3,6 +3,8 @@ using Brabevex.Engine.Ingest;
 using Brabevex.Engine.Language.English;
 using Brabevex.Engine.Reason;
 using Brabevex.Engine.Reason.Pipeline;
+using Brabevex.Engine.Reason.Thinking;
+using Brabevex.Engine.Reason.WorkingMemory;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tracing;
 
@@ -52,5 +54,16 @@ public class ChatTurnTests
         var lang = new English();
         Assert.Equal(("paris", "france", "rome"), lang.ParseProportionalAnalogy("Paris is to France as Rome is to?"));
         Assert.Null(lang.ClassifyAffirmation(", ,"));
+    }
+
+    [Fact]
+    public void PlanStepRefsAndLikelihoodQuestionsKeepTheUsersWords()
+    {
+        var scratch = new WorkingMemoryScratch();
+        scratch.Bind("step1", "$0.50", ScratchBindingKind.Fact);
+        Assert.Equal("Double $0.50 please", PlanExecutor.ExpandScratchRefs("Double {step1} please", scratch, out _));
+
+        var lang = new English();
+        Assert.Equal("crows", FuzzyStage.SubjectSurfaceFromPrompt(lang, "is it likely crows are birds"));
     }
 }

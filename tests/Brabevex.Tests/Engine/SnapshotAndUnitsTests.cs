@@ -1,7 +1,11 @@
 using Brabevex.Engine.Compose.Forms;
+using Brabevex.Engine.Lexicon;
 using Brabevex.Engine.Persist;
+using Brabevex.Engine.Reason;
 using Brabevex.Engine.Reason.Builtins;
 using Brabevex.Engine.Reason.Quantities;
+using Brabevex.Engine.Reason.Thinking;
+using Brabevex.Engine.Reason.Understanding;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Tokens;
 using EngineVocab = Brabevex.Engine.Vocab.Vocab;
@@ -55,6 +59,27 @@ public class SnapshotAndUnitsTests
         var tool = new UnitConversionBuiltin();
         Assert.True(tool.TryMatch("convert 90 s to minutes", out var match));
         Assert.Contains("1.5", tool.Invoke(match));
+    }
+
+    [Fact]
+    public void NumbersAndUnitsKeepTheirMagnitude()
+    {
+        var lang = new English();
+        Assert.Equal("10,000,000,000,000,000,000", NumberRender.Humanize(1e19));
+        Assert.DoesNotContain(QuantityExtractor.Extract(lang, "The wire is .5 m thick."), q => q.SiValue == 5);
+        Assert.Contains(SituationExtractor.TryBuild(lang, "Tom read for half an hour.").Quantities,
+            q => q.Value == 0.5 && q.UnitOrRole == "hours");
+        Assert.Equal(new UnitConversionQuery(1, "mile", "feet"), UnitConversionQuery.Read(lang, "how many feet are in one mile"));
+        Assert.Null(UnitConversionQuery.Read(lang, "how many feet are in two miles"));
+
+        var thing = LexFeature.KindThing;
+        var addends = QuantityAttribution.HomogeneousAddends(new[]
+        {
+            new SituationQuantity(3, "apples", Features: thing, BoundEntity: "tom"),
+            new SituationQuantity(4, "apples", Features: thing, BoundEntity: "ann"),
+            new SituationQuantity(5, "pears", Features: thing, BoundEntity: "tom"),
+        });
+        Assert.Equal(2, addends.Count);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using Brabevex.Engine.External.CloudTier2;
 using Brabevex.Engine.External.Code;
+using Brabevex.Engine.External.KeyVault;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.CodeGraph;
 using Brabevex.Engine.Tokens;
@@ -51,6 +52,58 @@ public class CodeAndCloudStoreTests
         await a.FlushAsync();
         b.AddArticle(NewArticle(3, 0));
         await Assert.ThrowsAsync<Tier2ConcurrencyException>(() => b.FlushAsync());
+    }
+
+    [Fact]
+    public async Task LocalFileBackend_RefusesASecondFirstWrite_AndAFlushKeepsAnArticleAddedWhileItWrites()
+    {
+        var root = Directory.CreateTempSubdirectory("tier2c").FullName;
+        var key = new byte[32];
+        var a = await EncryptedCloudTier2Store.OpenAsync(new LocalFileCloudTier2Backend(root), "first", key);
+        var b = await EncryptedCloudTier2Store.OpenAsync(new LocalFileCloudTier2Backend(root), "first", key);
+        a.AddArticle(NewArticle(1, 0));
+        await a.FlushAsync();
+        b.AddArticle(NewArticle(2, 0));
+        await Assert.ThrowsAsync<Tier2ConcurrencyException>(() => b.FlushAsync());
+
+        var backend = new AddDuringWriteBackend(new LocalFileCloudTier2Backend(root));
+        var store = await EncryptedCloudTier2Store.OpenAsync(backend, "busy", key);
+        store.AddArticle(NewArticle(1, 0));
+        backend.OnWrite = () => store.AddArticle(NewArticle(2, 0));
+        await store.FlushAsync();
+        await store.FlushAsync();
+        var reopened = await EncryptedCloudTier2Store.OpenAsync(new LocalFileCloudTier2Backend(root), "busy", key);
+        Assert.Equal(2, reopened.Articles.All.Count());
+    }
+
+    [Fact]
+    public async Task InMemoryKeyVault_KeepsTheFirstKeyForAnId()
+    {
+        var vault = new InMemoryTier1KeyVault();
+        var first = new byte[32];
+        first[0] = 1;
+        var second = new byte[32];
+        second[0] = 2;
+        await vault.RegisterAsync("k", first);
+        await vault.RegisterAsync("k", first);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => vault.RegisterAsync("k", second));
+        Assert.Equal(first, await vault.TryGetAsync("k"));
+    }
+
+    private sealed class AddDuringWriteBackend(ICloudTier2Backend inner) : ICloudTier2Backend
+    {
+        public Action? OnWrite { get; set; }
+
+        public Task<Tier2BlobRead> ReadAsync(string accountId, CancellationToken ct = default) => inner.ReadAsync(accountId, ct);
+
+        public async Task<string> WriteAsync(string accountId, byte[] bytes, string ifMatch, CancellationToken ct = default)
+        {
+            await Task.Yield();
+            var onWrite = OnWrite;
+            OnWrite = null;
+            onWrite?.Invoke();
+            return await inner.WriteAsync(accountId, bytes, ifMatch, ct);
+        }
     }
 
     private static Article NewArticle(uint id, uint subject) =>
