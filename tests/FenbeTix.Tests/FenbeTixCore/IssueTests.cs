@@ -60,6 +60,15 @@ public class IssueTests
     }
 
     [Fact]
+    public void CallerListWithNoGrantsYetTakesTheFirstCaller()
+    {
+        var (next, added, _) = DispatchCallerListEdit.Add(null, ["Ann"]);
+        Assert.Equal(["Ann"], next);
+        Assert.Equal(1, added);
+        Assert.Equal("Caller 'Ann' is not on the grant list.", DispatchCallerListEdit.Remove(null, ["Ann"]).Error);
+    }
+
+    [Fact]
     public void FlagLookingTextIsRefused()
     {
         Assert.Throws<ArgumentException>(() => BareCliFlag.ThrowIfMatch(" --verbose ", "Title"));
