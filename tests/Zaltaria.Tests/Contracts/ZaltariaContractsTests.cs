@@ -43,6 +43,18 @@ public class ZaltariaContractsTests
     }
 
     [Fact]
+    public void Assembler_PassesUnchunkedMultiRectMessageWhole()
+    {
+        var pb = new Pb.ZaltariaMediaMessage { Kind = Pb.ZaltariaMediaMessage.Types.Kind.VideoBatch };
+        pb.Rects.Add(new Pb.MediaRect { RectId = 1, Bytes = Google.Protobuf.ByteString.CopyFrom([1, 2]) });
+        pb.Rects.Add(new Pb.MediaRect { RectId = 2, Bytes = Google.Protobuf.ByteString.CopyFrom([3]) });
+
+        Assert.True(new MediaFrameAssembler().TryComplete(pb, out var ready));
+        Assert.Equal([1u, 2u], ready.Rects.Select(r => r.RectId));
+        Assert.Equal([3], ready.Rects[1].Bytes.ToByteArray());
+    }
+
+    [Fact]
     public void OversizeVideoBatch_IsDropped()
     {
         var pb = new Pb.ZaltariaMediaMessage { Kind = Pb.ZaltariaMediaMessage.Types.Kind.VideoBatch };
