@@ -41,6 +41,19 @@ public sealed class ZaltariaCoreTests : IDisposable
     }
 
     [Fact]
+    public void AgentTokenVault_UnreadableFileIsNotOverwrittenBySet()
+    {
+        var vault = new AgentTokenVault(_paths);
+        vault.Set("agent-a", "token-a");
+        var partial = File.ReadAllText(_paths.AgentTokensPath)[..10];
+        File.WriteAllText(_paths.AgentTokensPath, partial);
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => vault.Set("agent-b", "token-b"));
+        Assert.Equal(partial, File.ReadAllText(_paths.AgentTokensPath));
+        Assert.Null(vault.TryGet("agent-a"));
+    }
+
+    [Fact]
     public void PolicyStore_MigratesV1FileToCurrent()
     {
         Directory.CreateDirectory(_paths.ConfigDir);
