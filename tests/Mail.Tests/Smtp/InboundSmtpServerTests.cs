@@ -86,4 +86,45 @@ public sealed class InboundSmtpServerTests : IAsyncLifetime
         Assert.Equal(IPAddress.Parse("1.2.3.4"), source?.Address);
         Assert.Equal('E', stream.ReadByte());
     }
+    [Fact]
+    public async Task Eight_bit_body_in_a_legacy_charset_is_stored_as_sent()
+    {
+        await using var server = Start(requireProxy: false);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, server.Port);
+        var stream = client.GetStream();
+        var writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true };
+        var reader = new StreamReader(stream, Encoding.UTF8);
+        Assert.StartsWith("220", await reader.ReadLineAsync());
+        Assert.StartsWith("250 ", await Send(writer, reader, "EHLO sender.test"));
+        Assert.StartsWith("250 ", await Send(writer, reader, "MAIL FROM:<bob@remote.test> BODY=8BITMIME"));
+        Assert.StartsWith("250 2.1.5", await Send(writer, reader, "RCPT TO:<alice@example.test>"));
+        Assert.StartsWith("354", await Send(writer, reader, "DATA"));
+        await stream.WriteAsync(Encoding.Latin1.GetBytes("From: bob@remote.test\r\nSubject: Menu\r\n" +
+            "Content-Type: text/plain; charset=iso-8859-1\r\nContent-Transfer-Encoding: 8bit\r\n\r\nCaf\u00e9 cr\u00e8me\r\n"));
+        Assert.StartsWith("250 2.0.0", await Send(writer, reader, "."));
+
+        var message = Assert.Single(MailboxMail.List(_store.Database, _mailbox, null, 10, 0));
+        Assert.StartsWith("Caf\u00e9 cr\u00e8me", MailboxMail.GetBody(_store.Database, _mailbox, message.Id).Text);
+    }
+
+    [Fact]
+    public async Task Connection_lost_before_the_end_of_data_stores_nothing()
+    {
+        await using var server = Start(requireProxy: false);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, server.Port);
+        var stream = client.GetStream();
+        var writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true };
+        var reader = new StreamReader(stream, Encoding.UTF8);
+        Assert.StartsWith("220", await reader.ReadLineAsync());
+        Assert.StartsWith("250 ", await Send(writer, reader, "MAIL FROM:<bob@remote.test>"));
+        Assert.StartsWith("250 2.1.5", await Send(writer, reader, "RCPT TO:<alice@example.test>"));
+        Assert.StartsWith("354", await Send(writer, reader, "DATA"));
+        await writer.WriteAsync("From: bob@remote.test\r\nSubject: Cut\r\n\r\nfirst half\r\n");
+        client.Client.Shutdown(SocketShutdown.Send);
+
+        Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Empty(MailboxMail.List(_store.Database, _mailbox, null, 10, 0));
+    }
 }
