@@ -50,6 +50,25 @@ public class AnalyticsSegmentTests
     }
 
     [Fact]
+    public void SegmentReader_FlagsTruncationWhenACountWordIsDamaged()
+    {
+        using var stream = new MemoryStream();
+        using (var writer = new SegmentWriter(stream, "seg-c", 1, DateTimeOffset.UnixEpoch, leaveOpen: true))
+        {
+            writer.WriteBlock([Event(1, 200)]);
+            writer.WriteBlock([Event(2, 200)]);
+        }
+
+        var bytes = stream.ToArray();
+        var second = 64 + 12 + System.Runtime.InteropServices.Marshal.SizeOf<RequestEvent>();
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(second), int.MaxValue);
+        var read = SegmentReader.Read(new MemoryStream(bytes));
+
+        Assert.True(read.Truncated);
+        Assert.Equal(1, Assert.Single(read.Events).SiteRuntimeId);
+    }
+
+    [Fact]
     public void Recorder_RingAndDrainPump_ProduceASealedSegment()
     {
         var dir = Directory.CreateTempSubdirectory("srv-analytics-");
