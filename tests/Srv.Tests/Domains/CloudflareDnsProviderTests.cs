@@ -38,6 +38,25 @@ public class CloudflareDnsProviderTests
     }
 
     [Fact]
+    public async Task UpsertingAVerificationTxt_KeepsTheSpfRecordOnTheApex()
+    {
+        using var api = new LoopbackApi((request, body) => request.Url!.AbsolutePath switch
+        {
+            "/client/v4/zones" => (200, Zones),
+            "/client/v4/zones/z1/dns_records" when request.HttpMethod == "GET" =>
+                (200, """{"success":true,"result":[{"id":"spf","type":"TXT","name":"example.test","content":"\"v=spf1 mx -all\"","ttl":300}]}"""),
+            "/client/v4/zones/z1/dns_records" when request.HttpMethod == "POST" =>
+                (200, """{"success":true,"result":{"id":"r2","type":"TXT","name":"example.test","content":"verify-123","ttl":300}}"""),
+            _ => (400, """{"success":false,"errors":[{"code":1,"message":"unexpected request"}]}"""),
+        });
+
+        var created = await Provider(api).UpsertAsync("example.test", new DnsRecord { Name = "@", Type = DnsRecordType.TXT, Value = "verify-123" });
+
+        Assert.Equal("r2", created.Id);
+        Assert.DoesNotContain(api.Requests, r => r.PathAndQuery.Contains("/dns_records/spf"));
+    }
+
+    [Fact]
     public async Task FailureEnvelope_AndMissingToken_BecomeProviderErrors()
     {
         using var api = new LoopbackApi((_, _) => (403, """{"success":false,"errors":[{"code":9109,"message":"Invalid access token"}]}"""));
