@@ -61,20 +61,23 @@ internal sealed class AlnoVioNodeStore : INodeStore
             JsonSerializer.Serialize(withId, SrvJsonContext.Default.NodeDescriptor));
         string lastSeen = withId.LastSeenUtc.ToString("O", CultureInfo.InvariantCulture);
 
-        // Replace any existing row: delete it first, then insert.
+        // Replace any existing row: delete it first, then insert, in one transaction so a failed
+        // insert keeps the old row.
         bool exists = AlnoVioSql.Query(_store.Db,
             "SELECT id FROM nodes WHERE id = @id",
             AlnoVioSql.P(("@id", AlnoVioSql.Str(node.Id)))).Rows.Count > 0;
+        using var tx = _store.Db.BeginTransaction();
         if (exists)
-            AlnoVioSql.Exec(_store.Db, "DELETE FROM nodes WHERE id = @id",
+            _store.Db.Engine.Execute("DELETE FROM nodes WHERE id = @id", tx,
                 AlnoVioSql.P(("@id", AlnoVioSql.Str(withId.Id))));
-        AlnoVioSql.Exec(_store.Db,
+        _store.Db.Engine.Execute(
             "INSERT INTO nodes (id, runtime_id, last_seen_utc, doc)\n" +
-            "VALUES (@id, @runtime, @seen, " + payload + ")",
+            "VALUES (@id, @runtime, @seen, " + payload + ")", tx,
             AlnoVioSql.P(
                 ("@id", AlnoVioSql.Str(withId.Id)),
                 ("@runtime", AlnoVioSql.Int(runtimeId)),
                 ("@seen", AlnoVioSql.Str(lastSeen))));
+        tx.Commit();
 
         return Task.CompletedTask;
     }
