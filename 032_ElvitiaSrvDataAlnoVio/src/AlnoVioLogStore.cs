@@ -32,7 +32,8 @@ internal sealed class AlnoVioLogStore : ILogStore
     {
         (string Type, string Id)? siteTarget = query.SiteId is null
             ? null
-            : await LogSiteFilter.ResolveAsync(_store.Sites, query.SiteId, cancellationToken).ConfigureAwait(false);
+            : await LogSiteFilter.ResolveAsync(_store.Sites, query.SiteId, cancellationToken).ConfigureAwait(false)
+                ?? (query.SiteId, query.SiteId);
 
         // Rows arrive newest first, and every filter below runs in memory.
         QueryResult result = QueryLogs();
