@@ -1,4 +1,5 @@
 using System.Text;
+using Elvitia.Srv.Abstractions.Admin;
 using Elvitia.Srv.Abstractions.Analytics;
 using Elvitia.Srv.Abstractions.Control;
 using Elvitia.Srv.Abstractions.Sites;
@@ -63,6 +64,30 @@ public class SqliteStoreTests : IDisposable
         Assert.False(await analytics.IngestAsync(batch));
 
         Assert.Equal(1, (await analytics.SummarizeAsync(HourQuery))!.Requests);
+    }
+
+    [Fact]
+    public async Task DroppedEvents_CountInFullAtEachGranularity()
+    {
+        var (analytics, site) = await OpenAsync();
+
+        Assert.True(await analytics.IngestAsync(Batch("seg-1", Event(site, 5, 200, 7)) with { DroppedEvents = 6 }));
+
+        Assert.Equal(6, (await analytics.SummarizeAsync(HourQuery))!.DroppedEvents);
+    }
+
+    [Fact]
+    public async Task LogQuery_ForASiteThatCannotBeResolved_KeepsTheSiteFilter()
+    {
+        await OpenAsync();
+        var logs = new SqliteLogStore(new SqliteSrvStore(Path.Combine(_dir, "srv.db")));
+        await logs.AppendAsync(
+        [
+            new LogEntry { TimestampUtc = Hour, Level = LogLevel.Information, SiteId = "s1", Message = "served" },
+            new LogEntry { TimestampUtc = Hour, Level = LogLevel.Information, SiteId = "retired", Message = "stopped" },
+        ]);
+
+        Assert.Equal("stopped", Assert.Single(await logs.QueryAsync(new LogQuery { SiteId = "retired" })).Message);
     }
 
     [Fact]
