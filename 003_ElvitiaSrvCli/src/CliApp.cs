@@ -259,15 +259,15 @@ public static class CliApp
                 var site = await RequireSiteAsync(client, args);
                 var all = await client.Bundles.ListAsync(site.Id);
 
-                // Defaults to the most recent release that is *not* already
+                // Defaults to the most recent release before the one already
                 // serving — rolling back to what is live is a no-op.
                 var id = args.Value("to");
-                // With no --to, this picks the highest version that is not active, which is not
-                // always an older one. With v1..v4 and v4 active it picks v3, but with v3 active
-                // and v4 staged it picks v4. --to matches either the bundle id or the "vN" form,
-                // so "v3" finds version 3.
+                // With no --to, this picks the highest version below the active one. With v1..v4
+                // and v4 active it picks v3, and with v3 active and v4 staged it picks v2. --to
+                // matches either the bundle id or the "vN" form, so "v3" finds version 3.
+                var live = all.FirstOrDefault(b => b.IsActive);
                 var target = id is null
-                    ? all.Where(b => !b.IsActive).MaxBy(b => b.Version)
+                    ? all.Where(b => !b.IsActive && (live is null || b.Version < live.Version)).MaxBy(b => b.Version)
                     : all.FirstOrDefault(b => b.Id == id || "v" + b.Version == id);
 
                 if (target is null)
