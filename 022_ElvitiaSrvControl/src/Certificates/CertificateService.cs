@@ -50,7 +50,11 @@ public sealed class CertificateService
             {
                 _authority = InternalCertificateAuthority.Create(_certificateOptions.Organization, crlDistributionPoint: crl);
                 Directory.CreateDirectory(_options.StateDirectory);
-                await File.WriteAllBytesAsync(AuthorityPath, _authority.Export(), cancellationToken).ConfigureAwait(false);
+                var fileOptions = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows())
+                    fileOptions.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                await using (var file = new FileStream(AuthorityPath, fileOptions))
+                    await file.WriteAsync(_authority.Export(), cancellationToken).ConfigureAwait(false);
                 if (!OperatingSystem.IsWindows())
                     File.SetUnixFileMode(AuthorityPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 _logger.LogInformation("Created the internal certificate authority in {Path}.", AuthorityPath);
