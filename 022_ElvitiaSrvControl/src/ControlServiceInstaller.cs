@@ -27,7 +27,7 @@ public static class ControlServiceInstaller
         try
         {
             ServiceControlManager.Create(ServiceName, binary,
-                string.Join(' ', rest.Select(a => a.Contains(' ') ? "\"" + a.Replace("\"", "\\\"") + "\"" : a)), Console.Out);
+                string.Join(' ', rest.Select(a => a.Contains(' ') ? "\"" + a.Replace("\"", "\\\"") + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"" : a)), Console.Out);
             ServiceControlManager.Start(ServiceName, Console.Out);
             return 0;
         }
