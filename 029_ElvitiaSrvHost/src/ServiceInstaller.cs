@@ -46,5 +46,5 @@ public static class ServiceInstaller
     }
 
     private static string Quote(string argument) =>
-        argument.Contains(' ') ? "\"" + argument.Replace("\"", "\\\"") + "\"" : argument;
+        argument.Contains(' ') ? "\"" + argument.Replace("\"", "\\\"") + new string('\\', argument.Length - argument.TrimEnd('\\').Length) + "\"" : argument;
 }
