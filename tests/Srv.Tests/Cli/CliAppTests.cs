@@ -37,6 +37,24 @@ public class CliAppTests
     }
 
     [Fact]
+    public async Task DomainAdd_WithASiteSlug_SendsTheSiteId()
+    {
+        const string site = """{"id":"s1","name":"Blog","slug":"blog","workload":{"kind":"static","bundleId":"b1","bundleHash":"h1"},"bindings":[{"host":"blog.test","pathPrefix":"/"}]}""";
+        using var api = new LoopbackApi((request, _) => request.Url!.AbsolutePath switch
+        {
+            "/api/v1/sites" => (200, "[" + site + "]"),
+            "/api/v1/sites/s1" => (200, site),
+            "/api/v1/domains" => (200, """{"id":"d1","name":"example.test"}"""),
+            _ => (404, "{}"),
+        });
+
+        var (exit, _) = await WithLoginAsync(api, () => CliApp.RunAsync(["domain", "add", "example.test", "--site", "blog"]));
+
+        Assert.Equal(0, exit);
+        Assert.Contains("\"siteId\":\"s1\"", api.Requests.Single(r => r.Method == "POST").Body);
+    }
+
+    [Fact]
     public async Task UnknownVerb_IsAUsageError_ExitingTwoWithoutARequest()
     {
         using var api = new LoopbackApi((_, _) => (500, "{}"));
