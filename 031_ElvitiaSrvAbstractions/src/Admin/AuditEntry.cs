@@ -37,4 +37,4 @@ public sealed record AuditEntry
     public string? Detail { get; init; }
 }
 
-// PrincipalKind: built copy in Principal.2.cs (members of both copies joined there).
+// PrincipalKind: built copy in Permission.cs (members of both copies joined there).
