@@ -51,7 +51,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         }
     }
 
-// Repeats of members built elsewhere: HeapFor/IndexesFor in ElvitiaDatabase.7.cs, Parts in
+// Repeats of members built elsewhere: HeapFor/IndexesFor in ElvitiaDatabase.ExecuteAndBackup.cs, Parts in
 // ElvitiaDatabase.cs. Kept out of the build.
 #if ALNOVIO_REPEATED_MEMBERS
     /// <summary>The live <see cref="HeapFile"/> for a table.</summary>
