@@ -40,7 +40,7 @@ namespace Elvitia.Mail.Host;
 [JsonSerializable(typeof(DeltaItemDto))]
 [JsonSerializable(typeof(DeltaResponse))]
 
-// Phase 3a additions.
+// Later additions.
 [JsonSerializable(typeof(CalendarEventDto))]
 [JsonSerializable(typeof(EventListResponse))]
 [JsonSerializable(typeof(AttachmentDto))]
