@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace Zaltaria.Host;
 
 /// <summary>
-/// Capability #14 — the running brain checks the release feed for a newer <c>zaltaria-v*</c> release (via
+/// The running brain checks the release feed for a newer <c>zaltaria-v*</c> release (via
 /// Velopack) and, **only when allowed**, drains sessions and swaps to it. The gate is the user's
 /// <c>auto-update</c> preference (default **on**).
 ///

@@ -8,7 +8,7 @@ using Velopack;
 namespace Zaltaria.Host;
 
 /// <summary>
-/// Capability #14 — the running brain checks the release feed for a newer <c>zaltaria-v*</c> release (via
+/// The running brain checks the release feed for a newer <c>zaltaria-v*</c> release (via
 /// Velopack) and, if one exists, downloads it, drains the host and applies it on exit. Reports
 /// "not installed" when the Velopack install context isn't present (e.g. `dotnet run`), so dev boxes
 /// are a no-op.
