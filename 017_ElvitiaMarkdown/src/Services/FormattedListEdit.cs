@@ -6,7 +6,7 @@ namespace Elvitia.Markdown.Services;
 /// they're pure functions of (selection state, item emptiness, modifier
 /// keys), which lets unit tests pin the exact behavior of the
 /// "Enter splits / on empty exits" and "Backspace lifts the last empty
-/// item out of its list" fixes (#52, #54).
+/// item out of its list" fixes.
 ///
 /// The DOM walk on the editor side finds the active list item; this class
 /// only decides what to do once we know there is one.
