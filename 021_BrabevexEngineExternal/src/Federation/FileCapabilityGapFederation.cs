@@ -5,7 +5,7 @@ namespace Brabevex.Engine.External.Federation;
 
 /// <summary>The shared-directory federation adapter (RFC 0009): a ledger file many instances reach
 /// — a network share, a synced folder — one newline-delimited JSON line per instance, so the merge needs
-/// no coordinating server at all. A malformed line is skipped (drift tolerance #56).</summary>
+/// no coordinating server at all. A malformed line is skipped (drift tolerance).</summary>
 public sealed class FileCapabilityGapFederation : ICapabilityGapFederation
 {
   private readonly string _path;

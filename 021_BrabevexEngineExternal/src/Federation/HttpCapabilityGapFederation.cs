@@ -6,7 +6,7 @@ namespace Brabevex.Engine.External.Federation;
 
 /// <summary>The HTTP federation adapter (RFC 0009): a pooling service many instances POST to and GET from —
 /// the shared-directory adapter's network sibling. A thin client; any endpoint answering the same Pool
-/// shape pools. Drift tolerant (#56): an unreachable, failing, or malformed pool reads as an empty pool —
+/// shape pools. Drift tolerant: an unreachable, failing, or malformed pool reads as an empty pool —
 /// silently, per the adapter contract — while a failed Publish throws (the next diverge-run re-publishes
 /// the local pool, so a lost POST heals).</summary>
 public sealed class HttpCapabilityGapFederation : ICapabilityGapFederation

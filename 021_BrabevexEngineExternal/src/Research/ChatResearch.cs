@@ -136,11 +136,11 @@ public static partial class Chat
     }
 
     /// <summary>
-    /// AUTHORITY 1366 (#35): build the INTERNAL-audience twin of the SAME
+    /// AUTHORITY 1366: build the INTERNAL-audience twin of the SAME
     /// <see cref="Brabevex.Engine.Reason.Pipeline.ReasonPipeline.Context"/> the chat
     /// delegate uses, over the SAME grains, with
     /// <see cref="Brabevex.Engine.Reason.ReasonAudience.Internal"/>. Do NOT fork the
-    /// entity store or auto-research for introspection (#38).
+    /// entity store or auto-research for introspection.
     /// </summary>
     public static Brabevex.Engine.Reason.Pipeline.ReasonPipeline.Context BuildInternalContext(
         Brabevex.Engine.Substrate.ITier2Store tier2,

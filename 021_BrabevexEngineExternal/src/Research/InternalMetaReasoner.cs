@@ -4,7 +4,7 @@ using Brabevex.Engine.Reason.Pipeline;
 namespace Brabevex.Engine.External.Research;
 
 /// <summary>
-/// AUTHORITY 1366 (#35): introspection uses the SAME reason pipeline as chat,
+/// AUTHORITY 1366: introspection uses the SAME reason pipeline as chat,
 /// restricted to an Internal-audience context.
 /// </summary>
 public static class InternalMetaReasoner

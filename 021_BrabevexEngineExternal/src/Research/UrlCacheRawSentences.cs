@@ -40,7 +40,7 @@ public sealed class UrlCacheRawSentences : CausalPassageComposer.IArticleRawSent
         // No cache root is passed, so this always reads under the helper's default root, unlike
         // UrlCacheRawBlocks, which takes one.
         ArgumentNullException.ThrowIfNull(article);
-        // The on-disk cache file for this source — read by spinal URI at the compose pass (R-056 step 0).
+        // The on-disk cache file for this source — read by spinal URI at the compose pass.
         var path = IngestHelpers.CachePathForSource(article.Source);
 
         string[] lines;
