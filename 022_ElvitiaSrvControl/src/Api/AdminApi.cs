@@ -99,7 +99,7 @@ internal static class AdminApi
             return Results.Ok(status);
         });
 
-        // Every component's version on the source and on the fleet, for the Components page (Fenvinor/Services#197).
+        // Every component's version on the source and on the fleet, for the Components page.
         api.MapGet("/updates/versions", async (HttpContext context, IComponentVersionsView view, CancellationToken cancellationToken) =>
         {
             var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewNodes, cancellationToken);
@@ -186,7 +186,7 @@ internal static class AdminApi
             return Results.Ok(new { accepted, events = segment.Events.Count, segmentId = segment.SegmentId });
         });
 
-        // Log ingest (issue #540): the node POSTs a batch of its logs; the control plane appends them to its log
+        // Log ingest: the node POSTs a batch of its logs; the control plane appends them to its log
         // store, where the Logs page reads.
         api.MapPost("/logs", async (HttpContext context, ISrvStore store, RecentLogIds recentIds, List<LogEntry> entries, CancellationToken cancellationToken) =>
         {
@@ -201,7 +201,7 @@ internal static class AdminApi
                         entries[i] = entries[i] with { NodeId = header };
 
             // RecentLogIds remembers which entries the node already delivered; only the rest are appended, so
-            // re-sending a batch costs nothing (issue #538).
+            // re-sending a batch costs nothing.
             var (ingested, rejected) = await recentIds.AppendNewAsync(store.Logs, entries, cancellationToken);
             return Results.Ok(new { ingested, rejected });
         });
@@ -219,7 +219,7 @@ internal static class AdminApi
                 aliases[node.Id] = await store.Nodes.EnsureRuntimeIdAsync(node.Id, cancellationToken);
             }
 
-            // Record that this report landed, when, and how many it carried (#532). Change-only, so a node reported
+            // Record that this report landed, when, and how many it carried. Change-only, so a node reported
             // every few seconds does not churn the cluster table with a timestamp.
             var names = nodes.Select(n => n.Name).ToArray();
             var previous = await store.Cluster.GetValueAsync("cluster.last-node-report", cancellationToken);
@@ -251,7 +251,7 @@ internal static class AdminApi
     {
         api.MapGet("/sites", ListSitesAsync);
 
-        // Accounts that own sites, for the browse view's account picker (Fenvinor/Elvitia.Srv#312). Compiled from the
+        // Accounts that own sites, for the browse view's account picker. Compiled from the
         // sites in the store, not persisted, so there is no second source to disagree with.
         api.MapGet("/accounts", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
@@ -280,7 +280,7 @@ internal static class AdminApi
 
         api.MapGet("/sites/{id}", async (HttpContext context, ISrvStore store, string id, CancellationToken cancellationToken) =>
         {
-            // A caller may read its own site but not a neighbour's by guessing an id (Elvitia.Srv#219).
+            // A caller may read its own site but not a neighbour's by guessing an id.
             var (_, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
             var site = await store.Sites.GetAsync(id, cancellationToken);
@@ -299,11 +299,11 @@ internal static class AdminApi
             var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
-            // Only an account caller creates sites (issue #197), so every site is filed under an account.
+            // Only an account caller creates sites, so every site is filed under an account.
             if (string.IsNullOrEmpty(principal!.AccountId))
                 return ApiHelpers.Problem(StatusCodes.Status403Forbidden, "no_account", "Sign in with a Fenvinor account to create a site.");
 
-            // A freshly created site defaults to the first ready node and is pinned to it (#282).
+            // A freshly created site defaults to the first ready node and is pinned to it.
             var site = MailSiteRules.Normalize(request
                 .ToSite(Guid.NewGuid().ToString("n"), accountId: principal.AccountId, accountName: principal.AccountName));
 
@@ -350,7 +350,7 @@ internal static class AdminApi
             return Results.NoContent();
         });
 
-        // Lifecycle is tiered separately from general site editing (Fenvinor/Elvitia.Srv#219): start/stop/maintenance
+        // Lifecycle is tiered separately from general site editing: start/stop/maintenance
         // and restart need ManageSites on the site. Restart returns 202; the other lifecycle calls return 200 and
         // the new state.
         foreach (var action in new[] { "start", "stop", "maintenance" })
@@ -384,7 +384,7 @@ internal static class AdminApi
             return Results.Accepted($"/api/v1/sites/{id}");
         });
 
-        // Node pin (Fenvinor/Elvitia.Srv#282): set the site's affinity to a known node. WriteSites gates it.
+        // Node pin: set the site's affinity to a known node. WriteSites gates it.
         api.MapPut("/sites/{id}/pin", async (
             HttpContext context,
             ISrvStore store,
@@ -449,7 +449,7 @@ internal static class AdminApi
             return Results.Ok(updated);
         });
 
-        // Resolve the control-plane base a managed-app site should call for LAN AlnoVio (issue #300). The {db} must
+        // Resolve the control-plane base a managed-app site should call for LAN AlnoVio. The {db} must
         // be a granted AlnoVio, so a caller cannot use this endpoint to discover arbitrary hostnames.
         api.MapGet("/sites/{id}/alnovio/{db}/origin", async (
             HttpContext context,
@@ -487,7 +487,7 @@ internal static class AdminApi
                 : Results.Ok(origin);
         });
 
-        // Mint a fresh AlnoVio bootstrap token (issue #302). WriteSites on this site gates it.
+        // Mint a fresh AlnoVio bootstrap token. WriteSites on this site gates it.
         api.MapPost("/sites/{id}/alnovio/tokens/refresh", async (
             HttpContext context,
             ISrvStore store,
@@ -528,7 +528,7 @@ internal static class AdminApi
             }
         });
 
-        // Elvitia.Mail DNS bootstrap (Fenvinor/Elvitia.Srv#509): publish the mail records for the given address.
+        // Elvitia.Mail DNS bootstrap: publish the mail records for the given address.
         // WriteSites on this site gates it.
         api.MapPost("/sites/{id}/mail/dns", async (
             HttpContext context,
@@ -629,8 +629,7 @@ internal static class AdminApi
             return denied ?? Results.Ok(await enrollments.ListAsync(cancellationToken));
         });
 
-        // A node announces itself (data plane only). The enrollment is Pending until an administrator approves it
-        // (issue #282).
+        // A node announces itself (data plane only). The enrollment is Pending until an administrator approves it.
         api.MapPost("/nodes/enrollments", async (
             HttpContext context,
             EnrollmentStore enrollments,
@@ -713,7 +712,7 @@ internal static class AdminApi
             return Results.Ok(new JoinTokenResponse { JoinToken = minted.Value });
         });
 
-        // The operator "repair a rollout" affordance (Fenvinor/Elvitia.Srv#227): mint a fresh update generation and
+        // The operator "repair a rollout" affordance: mint a fresh update generation and
         // publish immediately.
         api.MapPost("/cluster/rollout/retry", RetryRolloutAsync);
 
@@ -734,7 +733,7 @@ internal static class AdminApi
         // ——— review flow: the wizard's operator route ———
 
         // What the setup page renders, in one call so it is one consistent document: the cluster settings, the host
-        // records, the join token and the same diagnostics (issue #283).
+        // records, the join token and the same diagnostics.
         api.MapGet("/cluster/setup", async (HttpContext context, ISrvStore store, EnrollmentStore enrollments, CancellationToken cancellationToken) =>
         {
             var (_, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageNodes, cancellationToken);
@@ -742,7 +741,7 @@ internal static class AdminApi
 
             var settings = await store.Cluster.GetSettingsAsync(cancellationToken);
             var saved = await HostSetupStore.ListAsync(store, cancellationToken);
-            // Announced enrollments that are still pending are merged in, so the page shows what awaits approval (#478).
+            // Announced enrollments that are still pending are merged in, so the page shows what awaits approval.
             var enrollmentList = await enrollments.ListAsync(cancellationToken);
             var hosts = HostSetupStore.MergeWithEnrollments(saved, enrollmentList);
             string? token = await store.Cluster.GetValueAsync(ClusterKeys.JoinToken, cancellationToken);
@@ -1124,7 +1123,7 @@ internal static class AdminApi
         return null;
     }
 
-    /// <summary>Validation that needs the store: bundle ownership (issue #476) and the single mail site.</summary>
+    /// <summary>Validation that needs the store: bundle ownership and the single mail site.</summary>
     /// <param name="existing">The site this write replaces, or null for a create. Its own claim must not collide with the write.</param>
     internal static async Task<Microsoft.AspNetCore.Http.IResult?> ValidateAsync(ISrvStore store, Site site,
         CancellationToken cancellationToken, Site? existing = null)
@@ -1213,7 +1212,7 @@ internal static class AdminApi
         };
     }
 
-    /// <summary>A new site lands on the first ready node, or the first known one, and stays there until told otherwise (#282).</summary>
+    /// <summary>A new site lands on the first ready node, or the first known one, and stays there until told otherwise.</summary>
     internal static async Task<string?> FirstReadyNodeIdAsync(ISrvStore store, CancellationToken cancellationToken)
     {
         var nodes = await store.Nodes.ListAsync(cancellationToken).ConfigureAwait(false);
@@ -1241,7 +1240,7 @@ internal static class AdminApi
         if (existing is null) return ApiHelpers.NotFound("site", id);
 
         var preserved = MailSiteRules.Normalize(SiteEnvironmentWrite.PreserveBlankedValues(existing, request.ToSite(id, existing.CreatedUtc, existing.AccountId, existing.AccountName), request.ClearEnvironmentKeys));
-        // PtrVerified is sticky (issue #353): a full-document save that leaves it off must not erase proof already
+        // PtrVerified is sticky: a full-document save that leaves it off must not erase proof already
         // demonstrated against this hostname.
         preserved = preserved with { PtrVerified = MailSiteRules.PreservePtrVerified(existing, preserved) };
         {
@@ -1253,7 +1252,7 @@ internal static class AdminApi
         var invalid = await ValidateAsync(store, preserved, cancellationToken, existing);
         if (invalid is not null) return invalid;
 
-        // A rename must still satisfy the same uniqueness invariant a create does (issue #195).
+        // A rename must still satisfy the same uniqueness invariant a create does.
         if (!string.Equals(existing.Slug, preserved.Slug, StringComparison.Ordinal)
             && !await store.Sites.IsSlugAvailableAsync(preserved.Slug, cancellationToken))
             return ApiHelpers.Conflict($"A site with slug '{preserved.Slug}' already exists.");
@@ -1267,7 +1266,7 @@ internal static class AdminApi
     }
 
     /// <summary>
-    /// The sites this principal may read, optionally narrowed to one account (Fenvinor/Elvitia.Srv#312).
+    /// The sites this principal may read, optionally narrowed to one account.
     /// <para>
     /// The account filter only ever narrows what the principal could already see. A caller who may not browse
     /// accounts is refused for any account but their own; their own account is honoured.
@@ -1293,9 +1292,9 @@ internal static class AdminApi
         return Results.Ok(SiteAccess.ListScoped(principal!, sites, scope));
     }
 
-    // ——— repair (Fenvinor/Elvitia.Srv#227) ———
+    // ——— repair ———
 
-    /// <summary>POST /cluster/rollout/retry (issue #227): mint a fresh update generation and publish it now.</summary>
+    /// <summary>POST /cluster/rollout/retry: mint a fresh update generation and publish it now.</summary>
     internal static async Task<Microsoft.AspNetCore.Http.IResult> RetryRolloutAsync(
         HttpContext context, ISrvStore store, SnapshotBuilder snapshots, CancellationToken cancellationToken)
     {
@@ -1311,7 +1310,7 @@ internal static class AdminApi
 
     // ——— trusted proxies ———
 
-    /// <summary>GET /cluster/trusted-proxies: the forwarding proxies (issue #342).</summary>
+    /// <summary>GET /cluster/trusted-proxies: the forwarding proxies.</summary>
     internal static async Task<Microsoft.AspNetCore.Http.IResult> GetTrustedProxiesAsync(
         HttpContext context, ITrustedProxySettings settings, CancellationToken cancellationToken)
     {
@@ -1322,7 +1321,7 @@ internal static class AdminApi
     }
 
     /// <summary>
-    /// PUT /cluster/trusted-proxies: replace the forwarding-proxy list (issue #342).
+    /// PUT /cluster/trusted-proxies: replace the forwarding-proxy list.
     /// <para>
     /// Whole-list: the body overwrites rather than merges; the console edits the list and sends the whole thing back.
     /// </para>
