@@ -52,7 +52,7 @@ public sealed class NodeState
     public int RuntimeId { get; set; }
 
     /// <summary>
-    /// Base URI of the node's relay, the one address trusted to terminate and re-originate (gremlin #31).
+    /// Base URI of the node's relay, the one address trusted to terminate and re-originate.
     /// For process-backed sites the peer selector builds a leased URI on this base and dials it directly.
     /// </summary>
     public Uri Endpoint { get; set; }
@@ -105,7 +105,7 @@ public sealed class NodeState
     /// site that is not answering — it would only round-trip to ask its question again.
     ///
     /// <c>Health</c> moves only on a heartbeat, which can be tens of seconds stale on an idle node; the
-    /// per-site set can be marked ahead of it by <see cref="MarkSiteUnavailable"/> (gremlin #11).
+    /// per-site set can be marked ahead of it by <see cref="MarkSiteUnavailable"/>.
     /// </summary>
     public bool CanAcceptSite(string? siteId)
         => CanAccept && (siteId is null || UnavailableSites is null || !UnavailableSites.Contains(siteId));
@@ -152,7 +152,6 @@ public sealed class NodeState
     /// Observing a failure as a latency sample is how a node with a broken substream came to price
     /// <i>below</i> a healthy one: failed attempts return in microseconds (no connection to refuse), so the
     /// EWMA recorded the worst node in the cluster as the fastest one. Release the slot, alter nothing.
-    /// (gremlin #10)
     /// </summary>
     public void EndRequest()
     {

@@ -93,7 +93,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
 
     /// <summary>
     /// Raised when the membership loop publishes a fresh snapshot, so the one owner of cluster state can
-    /// reconcile its durable mirror (<c>SqliteClusterCatalog.ReconcileNodes</c>, gremlin #23). It fires
+    /// reconcile its durable mirror (<c>SqliteClusterCatalog.ReconcileNodes</c>). It fires
     /// O(publishes), never per request, and it is subscribed rather than awaited here so the routing
     /// layer stays free of any persistence dependency.
     /// </summary>
@@ -102,7 +102,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
     /// <summary>
     /// Whether <paramref name="enrollmentId"/> has been approved by an administrator — the durable record
     /// that survives a restart, and the admission path for a node the administrator pre-adds without ever
-    /// learning a join token (gremlin #36). Lock-free.
+    /// learning a join token. Lock-free.
     /// </summary>
     public bool IsEnrollmentApproved(string enrollmentId) =>
         !string.IsNullOrWhiteSpace(enrollmentId) && _approvedEnrollments.ContainsKey(enrollmentId);
@@ -231,7 +231,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
         // Admission first, because nothing after it is safe to run for an unauthorised node — a join
         // effectively admits the caller into the cluster. A node presenting neither an approved enrollment
         // id, nor an id it was previously assigned, nor a valid token, is not admitted. When it presented
-        // an enrollment id, the reason names it so an administrator can add it. (gremlin #32/#36)
+        // an enrollment id, the reason names it so an administrator can add it.
         if (!IsAdmitted(request, expectedJoinToken))
         {
             // Only the wording differs; both branches refuse.
@@ -400,7 +400,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
 
             // Loss is read off the report's AGE, not off a miss counter decremented here. Measuring it needs
             // no bookkeeping over fleet state and cannot go stale: a node is degraded after the configured
-            // number of missed intervals and unhealthy after four times that many (gremlin #17).
+            // number of missed intervals and unhealthy after four times that many.
             var age = now - entry.LastSeenUtc;
             // Whole intervals elapsed, floored. With a 10 s interval an age of 29 s gives 2
             // misses. A zero interval disables aging altogether.
@@ -645,18 +645,18 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
     /// checked in this order:
     /// <list type="number">
     /// <item>An administrator pre-added its enrollment id via <c>elvitia-node-add</c>, which is how a node
-    /// that was never granted a token gets in (gremlin #36).</item>
+    /// that was never granted a token gets in.</item>
     /// <item>It presented an id it was previously assigned (a rejoin across restart or lead transition).
     /// Knowing that id <i>is</i> the proof it belongs — only a node that was admitted ever received it.</item>
     /// <item>It presented a correct join token (the legacy shared-secret path).</item>
     /// </list>
     /// Pure over <c>_nodes</c>/<c>_runtimeIds</c>/<c>_approvedEnrollments</c> and the expected token, so no
-    /// lock is taken. The token comparison is fixed-time, and an empty token admits no one (gremlin #32).
+    /// lock is taken. The token comparison is fixed-time, and an empty token admits no one.
     /// </summary>
     private bool IsAdmitted(NodeJoinRequest request, string expectedJoinToken)
     {
         // A node may present the enrollment id of an administrator pre-add it was never given a join
-        // token for (gremlin #36).
+        // token for.
         if (!string.IsNullOrWhiteSpace(request.EnrollmentId)
             && _approvedEnrollments.ContainsKey(request.EnrollmentId))
         {
@@ -679,7 +679,7 @@ public sealed class NodeRegistry(ClusterSettings? settings = null, TimeProvider?
 
     /// <summary>
     /// Fixed-time comparison so a wrong token cannot be brute-forced a byte at a time off the join timing;
-    /// an empty presented or expected token is never valid. (The authenticated handshake, gremlin #32.)
+    /// an empty presented or expected token is never valid. (The authenticated handshake.)
     /// </summary>
     private static bool IsValidJoinToken(string? presented, string expected)
     {
