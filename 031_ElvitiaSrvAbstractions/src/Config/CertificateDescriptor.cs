@@ -42,15 +42,15 @@ public sealed record CertificateDescriptor
     /// is stored separately by the future Let's Encrypt manager.
     /// </summary>
     /// <remarks>
-    /// Phase 15a stores this inline in the control-plane document. A
-    /// future phase moves cert bytes to a dedicated certificate store
+    /// This is stored inline in the control-plane document. A
+    /// future change moves cert bytes to a dedicated certificate store
     /// so the document stays small.
     /// </remarks>
     public string Pkcs12Base64 { get; init; }
 
     /// <summary>
     /// Soft-delete marker. Null when the cert is active; set to a
-    /// UTC timestamp when the operator revokes it. Used by Phase 15b's
+    /// UTC timestamp when the operator revokes it. Used by the
     /// TLS handshake to refuse certs that shouldn't be served.
     /// </summary>
     public DateTimeOffset? RevokedUtc { get; init; }

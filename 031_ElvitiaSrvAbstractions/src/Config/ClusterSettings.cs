@@ -1,10 +1,10 @@
 namespace Elvitia.Srv.Abstractions.Config;
 
 /// <summary>
-/// Phase 16 — Lead-cluster configuration shared across the cluster.
+/// Lead-cluster configuration shared across the cluster.
 /// Mostly read by the cluster service (heartbeat / health /
 /// config-sync); failover + idempotency-retry policy properties are
-/// declared here so Phase 17's document migration can wire them
+/// declared here so a later document migration can wire them
 /// without a settings reshape. Persisted inside <see cref="ElvitiaConfig"/>.
 /// </summary>
 public sealed record ClusterSettings
@@ -48,7 +48,7 @@ public sealed record ClusterSettings
     public string ControlPlaneUrl { get; init; } = "";
 
     /// <summary>
-    /// Phase 20 — per-node retry generation counter. The operator bumps this
+    /// Per-node retry generation counter. The operator bumps this
     /// (via <c>PATCH /api/cluster/rollouts/{id}/retry?node=&lt;nodeId&gt;</c>) to
     /// ask a specific node to re-run a rollout. The node's ControlPlanePullTask
     /// compares it to its locally-persisted value and executes again on change.
