@@ -3,8 +3,8 @@ using Brabevex.Engine.Compose.Forms;
 namespace Brabevex.Engine.Reason;
 
 /// <summary>
-/// User-requested form output offered and awaiting the user's word
-/// (forms surface Step 4): compiled candidate structures for a
+/// User-requested form output offered and awaiting the user's word:
+/// compiled candidate structures for a
 /// recognized <c>output_forms</c> form request ("write me a haiku")
 /// are staged here and NOT emitted as prose; the reply announces the
 /// option count and the next ACCEPT-class turn emits option 1 as the

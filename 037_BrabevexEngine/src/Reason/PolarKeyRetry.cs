@@ -4,7 +4,7 @@ using Brabevex.Engine.Vocab;
 
 namespace Brabevex.Engine.Reason;
 
-/// <summary>F2 #201: bounded second attempt after a polar compose slice misses its exact entity key — ≤1 verified alternate (lemma or alias), never invented free-form synonyms/hyponyms.</summary>
+/// <summary>Bounded second attempt after a polar compose slice misses its exact entity key — ≤1 verified alternate (lemma or alias), never invented free-form synonyms/hyponyms.</summary>
 public static class PolarKeyRetry
 {
     /// <param name="primary">The key that grounded (after fuzzy anchoring) but missed the store.</param>

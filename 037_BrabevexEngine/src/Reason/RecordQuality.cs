@@ -40,7 +40,7 @@ public static class RecordQuality
         var polar = record.Relation is TripleRelation.Can or TripleRelation.Cannot or TripleRelation.Unable;
         if (polar)
         {
-            // F2 #202: bare gerund / progressive object ("acknowledging") is clause leakage — never usable as "can V" Y.
+            // Bare gerund / progressive object ("acknowledging") is clause leakage — never usable as "can V" Y.
             if (IsGerundObject(obj.Surface, lang))
             {
                 return false;
@@ -73,7 +73,7 @@ public static class RecordQuality
 
         foreach (var w in words)
         {
-            // F2 #201: "do find some articles" — polar YES/NO auxiliaries in an object shell are parser echo, not actions.
+            // "do find some articles" — polar YES/NO auxiliaries in an object shell are parser echo, not actions.
             if (lang.IsPolarYesNoAux(w) || lang.Classify(w) == OpClass.Aux)
             {
                 return false;

@@ -23,7 +23,7 @@ public readonly record struct PromotionDryRunReport(
 }
 
 /// <summary>
-/// Phase 5 CP2 — scores every edge in one store through <see cref="PromotionQuality"/> and tallies verdicts.
+/// Scores every edge in one store through <see cref="PromotionQuality"/> and tallies verdicts.
 /// </summary>
 public static class PromotionDryRun
 {

@@ -5,7 +5,7 @@ namespace Brabevex.Engine.Compose.Paragraph;
 /// <summary>
 /// Causal reasoning utilities over the Grammar Triple store — names the causal
 /// direction of subject-action-object triples whose verb is causal ("cause of X",
-/// "conclude what follows from Y"). Phase 9 Pillar 2 slice 1 (#193 L2 chain #196).
+/// "conclude what follows from Y").
 ///
 /// <para><b>Edge construction (HONEST framing)</b> — a direct causal edge
 /// (A → B) is a subject-action-object triple whose verb is in the mined
@@ -19,16 +19,16 @@ namespace Brabevex.Engine.Compose.Paragraph;
 ///
 /// <para><b>Pearl causal-depth scoping (load-bearing VALUE)</b> — all shipped
 /// causal queries here run on Pearl Level 1: associational co-occurrence
-/// (#35 buildable depth), NOT Level 2 interventional do(X) or Level 3
+/// (buildable depth), NOT Level 2 interventional do(X) or Level 3
 /// counterfactual. <see cref="DirectCauses"/> / <see cref="DirectEffects"/> are
-/// L1 answered straight off the store with no ancestral topological recursion
-/// (#86/#35). The closures walk L1 edges recursively — still L1. NO L2
+/// L1 answered straight off the store with no ancestral topological recursion.
+/// The closures walk L1 edges recursively — still L1. NO L2
 /// <c>do(X)</c> operator is built (deferred until L2 has demand). The
 /// honest reading is "X co-occurs in causal-verb context with Y", never "X
 /// causes Y" — a do-operator answer would be building past demand.</para>
 ///
 /// <para>All operations are PURE STRUCTURAL: confidence-ranked store-index
-/// lookups. No synthesis, no LLM (#66 forbidden sinks). The closures are
+/// lookups. No synthesis, no LLM (forbidden sinks). The closures are
 /// depth-bounded BFS over the direct-edge relation (bounded, not open-ended
 /// chained inference).</para>
 /// </summary>
@@ -241,7 +241,7 @@ public static class CausalReasoner
                 }
             }
         }
-        // Shared sense-purity helper (#213): records of a competing sense of
+        // Shared sense-purity helper: records of a competing sense of
         // the node are removed.
         raw = Compare.ReasonerKeys.ExcludeCompetingSenses(raw, node, ctx.Compounds, ctx.Articles);
 

@@ -3,8 +3,8 @@ using System.Globalization;
 namespace Brabevex.Engine.Compose.Paragraph;
 
 /// <summary>
-/// F2 #205 — Pillar-3 counterfactual reasoning (the F2 phase atop F1's
-/// causal reasoning #196/#204). Pearl Level 3 over the existing Grammar
+/// Counterfactual reasoning (atop the existing causal
+/// reasoning). Pearl Level 3 over the existing Grammar
 /// Triple store: "if not X, what alters". Structural only, no learned
 /// counterfactual model.
 ///
@@ -63,7 +63,7 @@ public static class CounterfactualComposer
         // DirectEffects is sorted by support, so the limit keeps the best-supported effects.
         foreach (var effect in asIs.Take(limit))
         {
-            // Inspectable independent predicate (#61, ShapeFirstComposer
+            // Inspectable independent predicate (ShapeFirstComposer
             // proposition-independence): each altered-effect sentence stands
             // alone — no chained inference between hypotheticals (PILLAR-PLAN
             // hard rule: never iterative chained inference).
@@ -127,7 +127,7 @@ public static class CounterfactualComposer
                 "DirectEffects({0}) support={1}", removed, effect.Support),
         };
         // L3 counterfactual is a distinct reasoning regime — own entry kind,
-        // never rides Did (Pearl-depth #35 / subject-axis #305).
+        // never rides Did (Pearl depth / subject axis).
         tracer.RecordInference(new Tracing.InferenceRecord(
             Mode: Tracing.ReasoningMode.CausalCounterfactual,
             Premises: premises,

@@ -82,7 +82,7 @@ public static class EventNarrativeComposer
 
         // Agent steps precede patient steps in the narrative, and each side keeps its query order.
         var events = asAgent.Concat(asPatient).ToList();
-        // Shared sense-purity helper (#213): a homograph's competing-sense
+        // Shared sense-purity helper: a homograph's competing-sense
         // event steps are removed.
         events = Compare.ReasonerKeys.ExcludeCompetingSenses(events, subject, ctx.Compounds, ctx.Articles);
         if (events.Count == 0) return paragraph;
@@ -109,7 +109,7 @@ public static class EventNarrativeComposer
                 Shape = ShapeName,
             });
         }
-        // True emitted count pinned to the Prose length (#61).
+        // True emitted count pinned to the Prose length.
         paragraph.Emitted = paragraph.Sentences.Count;
         return paragraph;
     }

@@ -28,13 +28,13 @@ public static class SubstrateSubjectQuery
         ILanguage Language,
         /// <summary>Factorised oracle for prosody-verified picks — bridge-LM nominated in the worker composition root (<c>--judge=bridgelm</c>).</summary>
         NgramOracle? VerifyOracle = null,
-        /// <summary>Context-conditioned fluency judge for adversarial fluency gates (#4809) — bridge-LM, phrase-keyed.</summary>
+        /// <summary>Context-conditioned fluency judge for adversarial fluency gates — bridge-LM, phrase-keyed.</summary>
         INgramOracle? JudgeOracle = null,
-        /// <summary>Category-listing output quality: source-quality head selection, dedup, no lexical garbage (#4809, <c>--category-quality=bridgelm</c>).</summary>
+        /// <summary>Category-listing output quality: source-quality head selection, dedup, no lexical garbage (<c>--category-quality=bridgelm</c>).</summary>
         bool CategoryQualityGate = false,
-        /// <summary>Per-fact source-tier + recency strength (#4809, <c>--tier-weight=bridgelm</c>).</summary>
+        /// <summary>Per-fact source-tier + recency strength (<c>--tier-weight=bridgelm</c>).</summary>
         FactStrengthStore? FactStrengths = null,
-        /// <summary>A4 windowed co-occurrence PMI (#4809) — predicate narrowing for lens/index/column predicates.</summary>
+        /// <summary>A4 windowed co-occurrence PMI — predicate narrowing for lens/index/column predicates.</summary>
         IWindowedCooccurrence? Windowed = null)
     {
         /// <summary>
@@ -182,7 +182,7 @@ public static class SubstrateSubjectQuery
         // preferring the affix-extended compound wore "Dream sequence is a
         // sequence of visual patterns experienced in a dream" over Dream's
         // own facts (entity-4202 — same named-concept-vs-longer-compound
-        // shape as the transport fix, #4440).
+        // shape as the transport fix).
         return bareMass >= compoundMass;
     }
 

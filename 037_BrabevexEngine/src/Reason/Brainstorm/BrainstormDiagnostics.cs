@@ -55,13 +55,13 @@ public static class BrainstormDiagnostics
                 if (bagged.Add(rec)) all.Add(rec);
         }
 
-        // (#4) Competing senses are dropped first, then each `When` anchor is
+        // Competing senses are dropped first, then each `When` anchor is
         // reattached to the other facts of its sentence.
         return ReattachStrandedDates(ReasonerKeys.ExcludeCompetingSenses(all, subject, ctx.Compounds, ctx.Articles));
     }
 
     // Tokenized temporal/locational anchors that came back WITHOUT their fact
-    // (a bracket glued to a number leaves the When orphaned — (#4)). Re-associate
+    // (a bracket glued to a number leaves the When orphaned). Re-associate
     // each to a fact sharing its sentence so the date/place survives for
     // enrichment. Absorbs the nouns the way _ResolveTokenizedAnchor absorbs the
     // tokenized verb (doc/new_capabilities.md).

@@ -1,6 +1,6 @@
 namespace Brabevex.Engine.Reason.Brainstorm;
 
-// MERGE + CONTRADICT (#97). Converge every advisor's settled findings into one view without COLLAPSING
+// MERGE + CONTRADICT. Converge every advisor's settled findings into one view without COLLAPSING
 // the dissent: foreground what the panel agrees on, and surface where it disagrees as named contradictions
 // (the stronger-supported record is named, but the peer is kept so the disagreement is SHOWN — surface
 // tension, don't average). Pure and deterministic, no I/O.

@@ -1,8 +1,8 @@
 namespace Brabevex.Engine.Reason.Brainstorm;
 
 /// <summary>
-/// The explainable derivation ("derive, never hand-author" gate,
-/// <c>docs/PLAN-brainstorm.md</c> Step 7). The roster is an OUTPUT of the
+/// The explainable derivation ("derive, never hand-author" gate).
+/// The roster is an OUTPUT of the
 /// subject's own substrate signal — it names WHAT signals are present before the
 /// lenses materialize them — rather than a hand-curated choice. This is the
 /// NO_COGNITION-byproduct rung: the roster, the scores each lens computes, and

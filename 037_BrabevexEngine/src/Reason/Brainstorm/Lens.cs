@@ -38,7 +38,7 @@ public sealed record Lens(
 
 /// <summary>
 /// The brainstorm <b>lens library</b>: the first-class, shared set of perspectives,
-/// each a pure function over <see cref="LensSignals"/> (PLAN-brainstorm.md Step 1).
+/// each a pure function over <see cref="LensSignals"/>.
 /// A lens reads only the bound substrate, so it is cognition-free and portable; the
 /// lenses ported from the Persona fork's Stories.md Session N are the starting library,
 /// and parliament personas reference these by name rather than owning private copies.

@@ -86,7 +86,7 @@ public static class ChatLayer
             turn.Citations = trailerCitations;
             turn.Inferences = session.LastInferences;
             // Stamped by WhyHandler when this turn was a why — the conversation log
-            // owns why-answers, not a bubble overlay (PLAN.md Pillar 2 done well).
+            // owns why-answers, not a bubble overlay.
             // Cleared after taking it so a later turn can't inherit it.
             var why = session.LastBrainstorm;
             // Cleared after copying so the next turn's check sees null unless it stamps its own.

@@ -105,7 +105,7 @@ public static class IdentityResponder
            || q.Contains("who is elvitia");
 
     private static bool IsCapabilities(string q)
-        // "what can you do", "what are you good at" (PLAN.md Pillar 2).
+        // "what can you do", "what are you good at".
         => q.Contains("what can you do")
            || q.Contains("what can you help")
            || q.Contains("what are you capable")

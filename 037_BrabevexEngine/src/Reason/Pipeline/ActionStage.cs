@@ -17,7 +17,7 @@ using GrammarTriples = Brabevex.Engine.Substrate.GrammarTriples;
 namespace Brabevex.Engine.Reason.Pipeline;
 
 /// <summary>
-/// Stage 2b of <see cref="AnswerPipeline"/> — the grammar-action stage (#196). A
+/// Stage 2b of <see cref="AnswerPipeline"/> — the grammar-action stage. A
 /// lexeme→grammar interface over the <see cref="GrammarTriples.Store"/>, resolved through
 /// the target <see cref="Brabevex.Engine.Language.ILanguage"/>. The pipeline calls
 /// <see cref="Try"/>: parse the prompt's action shape in the target language; if it parses,
@@ -78,7 +78,7 @@ public static class ActionStage
     }
 
     /// <summary>
-    /// The narrowed query SUBJECT for stage 1's generality path (#303): for the action shapes
+    /// The narrowed query SUBJECT for stage 1's generality path: for the action shapes
     /// stage 2b also serves (polar yes/no, object-for, typed object-for, subject-for) the
     /// subject (or, for subject-for, the object) surface the parse found. <c>null</c> when the
     /// prompt isn't one of those shapes — the caller falls back to the stage 1 classifier's
@@ -473,7 +473,7 @@ public static class ActionStage
     }
 
     /// <summary>
-    /// Multi-hop polar fallback (F2 #99, #206). When <c>TryActionQuery</c>'s direct
+    /// Multi-hop polar fallback. When <c>TryActionQuery</c>'s direct
     /// (subj, verb, obj) probe misses and the verb is causal, find the shortest causal chain
     /// from the subject key to the goal key (<see cref="FindShortestCausalChain"/>) and render
     /// it as a polar affirmation through the intermediates. <c>null</c> when no chain of at
@@ -643,7 +643,7 @@ public static class ActionStage
     }
 
     /// <summary>
-    /// Render a multi-hop causal chain polar reply (F2 #206). The chain is bound into the
+    /// Render a multi-hop causal chain polar reply. The chain is bound into the
     /// context's working memory (or a temporary one that is cleared afterwards); the reply
     /// names the intermediates in a <c>(via …)</c> clause and carries one citation per hop,
     /// and the tracer receives each hop's <c>Did(...)</c> gloss as a premise.

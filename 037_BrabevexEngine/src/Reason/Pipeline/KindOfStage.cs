@@ -91,7 +91,7 @@ public static class KindOfStage
     }
 
     /// <summary>Parse "is [det] SUBJECT an/a KIND" and "is every SUBJECT an KIND", plus the compressed
-    /// "is [det] SUBJECT POL KIND" form (ASP-013 #2). The kind is taken as the pair's final word: a kind is an
+    /// "is [det] SUBJECT POL KIND" form. The kind is taken as the pair's final word: a kind is an
     /// entity, so its last surface word is always one after singularisation ("is a springtail a reptile" → kind
     /// "reptile"). Det/quantifier leads are stripped so the key space matches "is every g a h" and
     /// "is a springtail reptile" alike.</summary>
@@ -109,7 +109,7 @@ public static class KindOfStage
         // rejects the prompt before any split.
         if (!language.IsPolarYesNoAux(aux)) return null;
         var rest = s[(spaceIndex + 1)..];
-        // ASP-013 #2 — compressed copula-complement form ("is [det] SUBJECT POL KIND"): multi-word separators
+        // Compressed copula-complement form ("is [det] SUBJECT POL KIND"): multi-word separators
         // are literal strings from the language profile, checked before the single-word final-token split below.
         // Both fields flow through the same NormalizeKindSurface the final-token path uses, so
         // case/number/det/quantifier handling is identical.

@@ -19,16 +19,16 @@ using Brabevex.Engine.Substrate.GrammarTriples;
 
 namespace Brabevex.Engine.Reason.Pipeline;
 
-/// <summary>The recognizer-led read path (#83, #87)—extracted from <see cref="ReasoningPipeline"/>'s
+/// <summary>The recognizer-led read path—extracted from <see cref="ReasoningPipeline"/>'s
 /// <c>ReadTurn</c> so it is independently readable and composes with pipeline stages later
 /// (state-boundary for C7; admissibility at the stage boundary; SVP). Reads <c>BRABEVEX_RECOGNIZER_OFF</c>
-/// on every path (not a cached field)—a live A/B of the recognizer (#87 path correctness).</summary>
+/// on every path (not a cached field)—a live A/B of the recognizer (path correctness).</summary>
 public static class RecognizerStage
 {
-    /// <summary>The live recognizer feature flag (#87 path correctness): <c>BRABEVEX_RECOGNIZER_OFF=1</c>
+    /// <summary>The live recognizer feature flag (path correctness): <c>BRABEVEX_RECOGNIZER_OFF=1</c>
     /// skips the recognizer-led read path, falling through to the typed-DU / legacy readers. Read on
     /// EVERY A/B (not a cached field)—a startup-frozen flag mislabeled recognizer-off runs. Exposed
-    /// for A/B corpus tooling (#87.4), which imports and calls this facade rather than the internal
+    /// for A/B corpus tooling, which imports and calls this facade rather than the internal
     /// pipeline member.
     /// </summary>
     public static bool Enabled => Environment.GetEnvironmentVariable("BRABEVEX_RECOGNIZER_OFF") == null;
@@ -44,7 +44,7 @@ public static class RecognizerStage
 
         // C7 — the typed-state pipeline boundary: the prompt becomes an owned IntentIr FIRST; the plan is
         // DERIVED from the record, never re-derived from the raw string. Production path:
-        // IntentIrBuilder by default; IntentGeometry when BRABEVEX_USE_LEGACY_COMPILER=1 (#94 explicit fallback).
+        // IntentIrBuilder by default; IntentGeometry when BRABEVEX_USE_LEGACY_COMPILER=1 (explicit fallback).
         IntentIr.IntentIr? intent = null;
         // The plan is null on entry and stays null when the compiler finds no shape; every later
         // branch keys off that null rather than off the chosen compiler.
@@ -115,7 +115,7 @@ public static class RecognizerStage
 
         tracer.Record(TraceKind.RegionWalk, "recognizer plan: " + plan.Describe());
 
-        // #97 — bounded location-ask edge pin: a where-ask answers from the location stage before the
+        // Bounded location-ask edge pin: a where-ask answers from the location stage before the
         // modal / gather paths when an AtLoc row reaches the head.
         if (WantsWherePrefer(ctx, plan, prompt))
         {
@@ -163,7 +163,7 @@ public static class RecognizerStage
         var result = PlanEvaluator.Evaluate(evalCtx, plan);
         var prose = result is null ? null : Render(ctx, plan, result);
 
-        // #93 — kind-free inductive answering: after stored inheritance, a held property whose
+        // Kind-free inductive answering: after stored inheritance, a held property whose
         // held-out attr clears the evidence policy yields a hedged answer carrying the
         // generalization edge. Negated asks stay out of scope.
         if (prose is null && plan is HoldsPlan inductiveAsk && !inductiveAsk.Negated)
@@ -178,7 +178,7 @@ public static class RecognizerStage
             }
         }
 
-        // C7.5 (#83/#91): when nothing rendered, hand the prompt to the compute capabilities—unless
+        // C7.5: when nothing rendered, hand the prompt to the compute capabilities—unless
         // the ask is an algebra-owned composition.
         if (prose is null && ctx.ComputeCapabilities is { } caps
             && !AlgebraOwnedAsk.IsComposition(
@@ -206,7 +206,7 @@ public static class RecognizerStage
             }
         }
 
-        // #83 gather-until-answerable (#91): when part of the plan has no stored evidence — an unmet
+        // Gather-until-answerable: when part of the plan has no stored evidence — an unmet
         // NEED, or the whole answer when nothing composed — hand each unmet need's query LADDER
         // (narrow→broad) to the auto-researcher; after each rung that lands records, re-evaluate and
         // re-examine the unmet set; stop when an answer lands or the ladder is dry.
@@ -266,7 +266,7 @@ public static class RecognizerStage
                 tracer.Record(TraceKind.RegionWalk,
                     $"gather rung {rung + 1}/{maxRungs}: unmet {string.Join(" + ", unmet.Select(n => n.Prose))} → multi-query [{string.Join(", ", issue)}]");
                 var multi = MultiQueryGatherPlan.FromSubjects(prompt, issue);
-                // #97 bounded early-stop: after landed records, re-evaluate (location-plan aware) so a
+                // Bounded early-stop: after landed records, re-evaluate (location-plan aware) so a
                 // where-ask stops at AtLoc and a renderable answer is kept as the current one.
                 string? whereHit = null;
                 // The stop callback runs inside the gather after records land and decides whether
@@ -333,7 +333,7 @@ public static class RecognizerStage
                         + (gatherStep.StopReason == GatherStopReason.AnswerableFactLanded
                             ? " (answerable-stopped)"
                             : string.Empty));
-                    // Budget honesty (#83): when the call-count/wall budget stopped the gather, the
+                    // Budget honesty: when the call-count/wall budget stopped the gather, the
                     // remaining rungs cannot land through this cap, so stop escalating and let the
                     // miss path below own the decline.
                     if (gatherStep.BudgetStopped)
@@ -403,7 +403,7 @@ public static class RecognizerStage
                 }
                 else if (plan is HoldsPlan { Negated: false } holds)
                 {
-                    // #93 after gathering: induction is the fallback only when no stored answer rendered.
+                    // After gathering: induction is the fallback only when no stored answer rendered.
                     var induced = TryInductiveHolds(ctx, holds, tracer);
                     if (induced is not null)
                     {
@@ -413,7 +413,7 @@ public static class RecognizerStage
                     }
                 }
 
-                // Location-ask re-select (#97): a where-ask surfaces the location fact over the
+                // Location-ask re-select: a where-ask surfaces the location fact over the
                 // default render, using the same shared location policy as the early stop above.
                 if (WantsWherePrefer(ctx, plan, prompt))
                 {
@@ -442,7 +442,7 @@ public static class RecognizerStage
             return null; // no residual-question fallback—an honest miss (A3/C6)
         }
 
-        // #87 step 1: a where-ask prefers the location stage's AtLoc answer over the rendered plan.
+        // A where-ask prefers the location stage's AtLoc answer over the rendered plan.
         if (WantsWherePrefer(ctx, plan, prompt))
         {
             var loc = TryLocationAnswer(ctx, prompt, tracer);
@@ -494,7 +494,7 @@ public static class RecognizerStage
         return IntentIrLeads.IsWhoOrWhatLead(ctx.Language, prompt);
     }
 
-    /// <summary>#97 bounded location-ask gate: a where-lead prompt whose compiled plan is NOT already a
+    /// <summary>Bounded location-ask gate: a where-lead prompt whose compiled plan is NOT already a
     /// cued-location projection.</summary>
     private static bool WantsWherePrefer(Pipeline.RecognizerStage.Context ctx, QueryPlan plan, string prompt)
     {
@@ -534,7 +534,7 @@ public static class RecognizerStage
 
         tracer.Record(TraceKind.RegionWalk, "recognizer: plan-null where-lead → research \"" + surface + "\"");
 
-        // 3) Full span first, then its head word (#92).
+        // 3) Full span first, then its head word.
         var head = HeadForResearch(surface);
         // A single-word surface makes the head equal the span, and the ignore-case tried set then
         // skips the second query.
@@ -644,7 +644,7 @@ public static class RecognizerStage
     }
 
     /// <summary>IR-driven describe subject: the <see cref="IntentTask.DescribeTask.Subject"/> of a
-    /// describe task, or of the first describe part of a conjoined task (#93—no parallel extractor).
+    /// describe task, or of the first describe part of a conjoined task (no parallel extractor).
     /// <c>null</c> when the IR carries none.</summary>
     private static string? DescribeSubjectFromIntent(IntentIr.IntentIr? intent)
     {
@@ -678,7 +678,7 @@ public static class RecognizerStage
         var raw = q?.SubjectSurface?.Trim();
         if (!string.IsNullOrWhiteSpace(raw))
         {
-            // #94: drop a leading article ("the denominator in X" -> "denominator in X").
+            // Drop a leading article ("the denominator in X" -> "denominator in X").
             var parts = raw!.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // The article is dropped only when another word follows, so a subject that is just
             // "the" stays as it is.
@@ -718,7 +718,7 @@ public static class RecognizerStage
     }
 
     /// <summary>One LocationStage bind (no research loop)—shared by the definitional path and
-    /// the main location gate (#87 step 1).</summary>
+    /// the main location gate.</summary>
     private static string? TryLocationAnswer(Pipeline.RecognizerStage.Context ctx, string prompt, Tracer tracer)
     {
         // A non-ngram oracle, or none, gives the location stage an empty oracle, and the entity
@@ -738,7 +738,7 @@ public static class RecognizerStage
             tracer);
     }
 
-    /// <summary>The last link in the answerability chain (#83): hand an open prompt to the compute
+    /// <summary>The last link in the answerability chain: hand an open prompt to the compute
     /// capabilities. A failing capability is traced and yields <c>null</c>—never a fabricated answer.</summary>
     private static string? TryComputeCapabilities(IComputeCapabilityProvider caps, string prompt, Tracer tracer)
     {
@@ -784,7 +784,7 @@ public static class RecognizerStage
             _ => TopicOf(plan),
         }) ?? string.Empty;
 
-        // #97 capability-gap register: a miss is classified (extraction dropped it / render gap /
+        // Capability-gap register: a miss is classified (extraction dropped it / render gap /
         // web lacked it) and recorded with its evidence and any suggested approach.
         if (topNeed is not null
             && ctx.AutoResearcher is not null
@@ -813,7 +813,7 @@ public static class RecognizerStage
                 $"{plan.Describe()} — needed {topNeed.Prose}{evidenceNote}{qualificationNote}");
         }
 
-        // #101 sub-1: the unanswered turn's subject becomes the session's last understood intent.
+        // The unanswered turn's subject becomes the session's last understood intent.
         if (session is not null
             && topNeed is not null
             && topic.Length > 0)
@@ -826,7 +826,7 @@ public static class RecognizerStage
         }
     }
 
-    /// <summary>UNDERSTOOD-MISS subject register (#101 sub-1): whether the plan OWNS its answer (the
+    /// <summary>UNDERSTOOD-MISS subject register: whether the plan OWNS its answer (the
     /// answer type is the plan's subject), so a rephrase of the missed question is truthful.</summary>
     private static bool OwnsAnswer(QueryPlan plan) => plan switch
     {
@@ -845,7 +845,7 @@ public static class RecognizerStage
         _ => false,
     };
 
-    /// <summary>A missed plan still carries substance when a partial result recorded it (#31).
+    /// <summary>A missed plan still carries substance when a partial result recorded it.
     /// <c>Nearest</c> and <c>Scalar</c> are by definition a recorded number/member.</summary>
     private static bool HasSubstance(PlanEvaluator.Result? result) => result switch
     {
@@ -945,7 +945,7 @@ public static class RecognizerStage
         _ => null,
     };
 
-    /// <summary>The gather loop's escalation policy (#83/#91): a partial enumeration (or a conjoined
+    /// <summary>The gather loop's escalation policy: a partial enumeration (or a conjoined
     /// part that is one) may need another rung, while <see cref="PlanNeeds.Unmet"/>
     /// still owns the narrow gaps INSIDE a landed answer.</summary>
     private static bool WantsStatedUpgrade(PlanEvaluator.Result result)
@@ -966,19 +966,19 @@ public static class RecognizerStage
             case PlanEvaluator.ExtremeResult x:
                 evidence.Add(x.StatedFact);
                 break;
-            case PlanEvaluator.HoldsResult h: // #90: the edge that settled the question is the evidence
+            case PlanEvaluator.HoldsResult h: // The edge that settled the question is the evidence
                 evidence.Add($"{h.StatedFact} [{h.Level}]");
                 break;
-            case PlanEvaluator.DescribeResult d: // #90 step 2: the sentences the profile distils
+            case PlanEvaluator.DescribeResult d: // The sentences the profile distils
                 evidence.Add(d.Prose);
                 break;
-            case PlanEvaluator.ScalarResult s: // #96: a computed value traces to its operands
+            case PlanEvaluator.ScalarResult s: // A computed value traces to its operands
                 // Invariant culture keeps the decimal point fixed whatever the host culture, so
                 // the trace text does not depend on locale.
                 evidence.Add(string.Create(CultureInfo.InvariantCulture,
                     $"{s.Op.ToString().ToLowerInvariant()}({s.LeftOperand}, {s.RightOperand}) → {s.Value}"));
                 break;
-            case PlanEvaluator.NearestResult n: // #96: which subject/property/distance decided it
+            case PlanEvaluator.NearestResult n: // Which subject/property/distance decided it
                 evidence.Add(string.Create(CultureInfo.InvariantCulture,
                     $"{n.Winner.Surface}: {n.Property} = {n.Value} (nearest to {n.Reference} among {n.Considered} with stated values)"));
                 break;
@@ -992,7 +992,7 @@ public static class RecognizerStage
         }
     }
 
-    /// <summary>The modal-force evaluator call (#40): compiled <see cref="ModalHoldsPlan"/> →
+    /// <summary>The modal-force evaluator call: compiled <see cref="ModalHoldsPlan"/> →
     /// <see cref="ModalDeonticReasoner.AnswerModal"/>. A held answer returns the modal clause prose
     /// and records its <see cref="InferenceRecord"/>; <c>null</c> on no derivation.</summary>
     private static string? TryModalHolds(Pipeline.RecognizerStage.Context ctx, ModalHoldsPlan plan, Tracer tracer)
@@ -1081,7 +1081,7 @@ public static class RecognizerStage
         return deny;
     }
 
-    /// <summary>Key variants for a parsed subject surface (#95): the lowered subject, its singular and
+    /// <summary>Key variants for a parsed subject surface: the lowered subject, its singular and
     /// plural, and its last word when multi-word.</summary>
     private static List<string> SubjectKeysFor(Pipeline.RecognizerStage.Context ctx, string subject)
     {
@@ -1108,7 +1108,7 @@ public static class RecognizerStage
         return keys;
     }
 
-    /// <summary>The fuzzy-logic evaluator call (#41): compiled <see cref="FuzzyHoldsPlan"/> → the
+    /// <summary>The fuzzy-logic evaluator call: compiled <see cref="FuzzyHoldsPlan"/> → the
     /// stored strength of the subject's matching edge → <see cref="FuzzyTruth.Degree"/> → band →
     /// <see cref="FuzzyTruth.Hedge"/> prose + its <see cref="InferenceRecord"/>. <c>null</c> (fall
     /// through) when no stored row matches the property's head—never a fabricated degree.</summary>
@@ -1168,7 +1168,7 @@ public static class RecognizerStage
         return Capitalize(FuzzyTruth.Hedge(band)) + " — " + clause + ".";
     }
 
-    /// <summary>#93—kind-free inductive holds: generalize from the plan's subject over observed Attr
+    /// <summary>Kind-free inductive holds: generalize from the plan's subject over observed Attr
     /// rows; answer only when the asked property survives as a generalization, carrying the
     /// generalization edge as the structured finding.</summary>
     private static string? TryInductiveHolds(Pipeline.RecognizerStage.Context ctx, HoldsPlan plan, Tracer tracer)
@@ -1234,7 +1234,7 @@ public static class RecognizerStage
                     return null!;
                 }
 
-                // Anti-fragment promotion (#83): a member whose words all occur in a longer member's
+                // Anti-fragment promotion: a member whose words all occur in a longer member's
                 // surface reads as a fragment of it, so only the longer surface is printed.
                 var promoted = set.Members
                     .Select(m => Capitalize(CanonicalMemberName(ctx, m.Surface)))
@@ -1256,7 +1256,7 @@ public static class RecognizerStage
                         : LocationStage.JoinEnglishList(surfaces) + " — those are the ones I've found.";
                 }
 
-                // #83: any other projection's set is a plain list, never the HasPart rephrase.
+                // Any other projection's set is a plain list, never the HasPart rephrase.
                 if (plan is ProjectPlan)
                 {
                     return surfaces.Count == 1
@@ -1291,9 +1291,9 @@ public static class RecognizerStage
                 return $"At least {num} {kind} that I've found: {names}. "
                     + "There may be more I don't know about.";
             }
-            case PlanEvaluator.ExtremeResult x: // #96: the person-valued extreme carries an authored fact verbatim
+            case PlanEvaluator.ExtremeResult x: // The person-valued extreme carries an authored fact verbatim
                 return Capitalize(x.StatedFact) + ".";
-            case PlanEvaluator.HoldsResult h when plan is HoldsPlan hp: // #90: the settled verdict IS the sentence
+            case PlanEvaluator.HoldsResult h when plan is HoldsPlan hp: // The settled verdict IS the sentence
             {
                 var subjectDisplay = ProseSurface.TitleIfLowerMultiWord(hp.Display, lang);
                 var copula = CopulaFor(ctx, subjectDisplay, hp.SubjectPlural);
@@ -1318,7 +1318,7 @@ public static class RecognizerStage
                 if (h.KindMembership)
                 {
                     // The kind's subject display comes from the asked plan unless the stored subject
-                    // names a different head (#90); the premises of the chain follow the verdict.
+                    // names a different head; the premises of the chain follow the verdict.
                     var kindSubject = KindSubjectDisplay(hp, h, lang);
                     var kindCopula = CopulaFor(ctx, kindSubject, hp.SubjectPlural);
                     string propClause;
@@ -1363,7 +1363,7 @@ public static class RecognizerStage
                     return verdict;
                 }
 
-                // #95: an action-membership edge renders its stated claim under the polarity lead.
+                // An action-membership edge renders its stated claim under the polarity lead.
                 if (h.ActionMembership && !string.IsNullOrWhiteSpace(h.StatedFact))
                 {
                     var verbClaim = Capitalize(h.StatedFact!.TrimEnd('.'));
@@ -1389,14 +1389,14 @@ public static class RecognizerStage
 
                 return rendered;
             }
-            case PlanEvaluator.DescribeResult d: // #90 step 2: the EntityProfile sentences, ordered + emitted
+            case PlanEvaluator.DescribeResult d: // The EntityProfile sentences, ordered + emitted
                 // Multi-sentence or multi-line prose is returned trimmed but otherwise as it is; a
                 // single sentence is capitalized and given exactly one final period.
                 return d.Prose.Contains('\n') || d.Prose.Contains(". ")
                     ? d.Prose.Trim() // structured lead + attribute spine render lines verbatim
                     : Capitalize(d.Prose.TrimEnd('.')) + ".";
             case PlanEvaluator.DifferenceResult d when d.OnlyA.Count > 0 && d.OnlyB.Count > 0:
-                // #93 sharp-differ: ONLY_A/ONLY_B are STORED predicates (Attr / IsA / HasA), never a shared
+                // Sharp-differ: ONLY_A/ONLY_B are STORED predicates (Attr / IsA / HasA), never a shared
                 // token prefix and never an invented diff_/source_ template.
                 var sharedKindLead = d.SharedKind is not null
                     ? "Both are " + lang.PluralizeNoun(lang.SingularizeNoun(d.SharedKind)) + ". "
@@ -1442,7 +1442,7 @@ public static class RecognizerStage
                 && ap.Op == ArithmeticOp.Subtract
                 && ap.Left is EnvironmentPlan left && left.Input == EnvironmentInput.TodayYear
                 && ap.Right is ProjectPlan { Via: ProjectVia.CuedTime }:
-                // #92 current age: today's year minus the birth year composes a sentence with its basis.
+                // Current age: today's year minus the birth year composes a sentence with its basis.
                 return Capitalize(ap.Display) + " is "
                     + s.Value.ToString("0", CultureInfo.InvariantCulture) + " years old "
                     + $"(born {s.RightOperand.ToString("0", CultureInfo.InvariantCulture)}).";
@@ -1517,7 +1517,7 @@ public static class RecognizerStage
     {
         PlanEvaluator.CountResult c => c.Provenance == PlanEvaluator.Completeness.PartialEnumeration,
         PlanEvaluator.NearestResult => true, // #96b: nearest is measured over KNOWN candidates
-        PlanEvaluator.ScalarResult => true, // #96: derived over STORED facts, never a stated row
+        PlanEvaluator.ScalarResult => true, // Derived over STORED facts, never a stated row
         PlanEvaluator.ConjoinResult c => c.Parts.Any(p => IsPartial(p.Part)),
         _ => false,
     };
@@ -1535,7 +1535,7 @@ public static class RecognizerStage
                     : ctx.Language.IndefiniteArticle(surface, w => ctx.Vocab.TryGetId(w, out _)) is { Length: > 0 } a
                         ? a + " "
                         : string.Empty) + surface,
-                // #94 sub-layer 1: Attr is a stored attribute, rendered bare.
+                // Attr is a stored attribute, rendered bare.
                 TripleRelation.Attr => "is " + surface,
                 _ => "has " + surface,
             };
@@ -1546,7 +1546,7 @@ public static class RecognizerStage
     private static string? PreferDisplay(string display, string key) =>
         display.Length > 0 ? display : key;
 
-    // #92 name-continuation: a set answer may carry a single proper-noun member ("Luna") beside the
+    // Name-continuation: a set answer may carry a single proper-noun member ("Luna") beside the
     // full name it belongs to ("Luna Lovegood"). A stored name-like compound that word-spans the member
     // and carries grammar edges promotes the member to its full name. When two distinct such compounds
     // qualify, the member stays as it is.
@@ -1634,17 +1634,17 @@ public static class RecognizerStage
         return true;
     }
 
-    /// <summary>The answer-render front door the prose-smoke drives (#83 WS-8): the rendered surface,
+    /// <summary>The answer-render front door the prose-smoke drives: the rendered surface,
     /// SHARING the pipeline's own <see cref="Render"/>. <c>null</c> when nothing renders.</summary>
     public static string? RenderShortAnswer(Pipeline.RecognizerStage.Context ctx, QueryPlan plan, PlanEvaluator.Result result)
         => Render(ctx, plan, result);
 
-    /// <summary>The prose-smoke's modal-force entrypoint (#40): the SAME <see cref="TryModalHolds"/>
+    /// <summary>The prose-smoke's modal-force entrypoint: the SAME <see cref="TryModalHolds"/>
     /// the pipeline calls, with a null tracer.</summary>
     public static string? ModalHoldsAnswer(Pipeline.RecognizerStage.Context ctx, ModalHoldsPlan plan)
         => TryModalHolds(ctx, plan, Tracer.Null());
 
-    /// <summary>The prose-smoke's fuzzy-logic entrypoint (#41): the SAME <see cref="TryFuzzyHolds"/>
+    /// <summary>The prose-smoke's fuzzy-logic entrypoint: the SAME <see cref="TryFuzzyHolds"/>
     /// the pipeline calls, with a null tracer.</summary>
     public static string? FuzzyHoldsAnswer(Pipeline.RecognizerStage.Context ctx, FuzzyHoldsPlan plan)
         => TryFuzzyHolds(ctx, plan, Tracer.Null());

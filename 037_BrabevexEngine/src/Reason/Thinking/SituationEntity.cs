@@ -6,8 +6,8 @@ namespace Brabevex.Engine.Reason.Thinking;
 public sealed record SituationEntity(string Name, string? Role = null,
     LexFeature Features = LexFeature.None, string? KindBucket = null)
 {
-    // STORY #7801 — the agent bit is the entity's lexicon kind (a human is bound as an agent at the door
-    // (#9543), never promoted here by role-title words) or — OCP extension point — an explicit
+    // The agent bit is the entity's lexicon kind (a human is bound as an agent at the door,
+    // never promoted here by role-title words) or — OCP extension point — an explicit
     // "agent" <see cref="Role"/>. An agent-bound noun can hold
     // stock ("5 hours of ballet") but is never a countable stock that wages split among.
     public bool IsAgent => (Features & (LexFeature.KindPerson | LexFeature.AgentRole)) != 0 ||

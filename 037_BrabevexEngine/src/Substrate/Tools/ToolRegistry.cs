@@ -1,7 +1,7 @@
 namespace Brabevex.Engine.Substrate.Tools;
 
 /// <summary>
-/// Canonical tool surface for the substrate (Tools.md §3.1 / doc/4 §Open work #2 step 1). A plain
+/// Canonical tool surface for the substrate (Tools.md §3.1). A plain
 /// data structure — entries + lookups + additive mutation. <b>Deliberately does NOT</b> subscribe to
 /// pattern motifs; the 8.5 bridge class is thin and lives separately so the registry stays efficient at
 /// large tool counts (AI.md §1, AISTUDIO.md §2.2). Consumers call <see cref="Entries"/> and resolve by
