@@ -103,28 +103,19 @@ VALUES (@id, @did, @aid, @email, @name, @active, @created, @seen)",
                 return Task.FromResult(existing);
             }
 
-            try
-            {
-                // created_utc is never rewritten, so the first stored creation time stays.
-                AlnoVioSql.Exec(this.store.Db,
-                    @"UPDATE users SET fenvinor_user_id = @did, fenvinor_account_id = @aid, email = @email,
+            // created_utc is never rewritten, so the first stored creation time stays.
+            AlnoVioSql.Exec(this.store.Db,
+                @"UPDATE users SET fenvinor_user_id = @did, fenvinor_account_id = @aid, email = @email,
     display_name = @name, is_active = @active, last_seen_utc = @seen
 WHERE id = @id",
-                    AlnoVioSql.P(
-                        ("@id", AlnoVioSql.Str(user.Id)),
-                        ("@did", AlnoVioSql.Str(user.FenvinorUserId)),
-                        ("@aid", AlnoVioSql.Str(user.FenvinorAccountId)),
-                        ("@email", AlnoVioSql.Str(user.Email)),
-                        ("@name", AlnoVioSql.Str(user.DisplayName)),
-                        ("@active", AlnoVioSql.Int(user.IsActive ? 1 : 0)),
-                        ("@seen", AlnoVioSql.Str(seenUtc))));
-            }
-            catch (InvalidOperationException)
-            {
-                // On this failure the exception propagates, so the caller never believes the edit
-                // was saved.
-                throw;
-            }
+                AlnoVioSql.P(
+                    ("@id", AlnoVioSql.Str(user.Id)),
+                    ("@did", AlnoVioSql.Str(user.FenvinorUserId)),
+                    ("@aid", AlnoVioSql.Str(user.FenvinorAccountId)),
+                    ("@email", AlnoVioSql.Str(user.Email)),
+                    ("@name", AlnoVioSql.Str(user.DisplayName)),
+                    ("@active", AlnoVioSql.Int(user.IsActive ? 1 : 0)),
+                    ("@seen", AlnoVioSql.Str(seenUtc))));
         }
 
         return Task.FromResult(user);
