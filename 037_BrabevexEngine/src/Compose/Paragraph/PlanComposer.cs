@@ -6,7 +6,7 @@ using Brabevex.Engine.Tokens;
 namespace Brabevex.Engine.Compose.Paragraph;
 
 /// <summary>
-/// Deliberate plan recipe (causal.md §3; working_plan.md): answers *how* by
+/// Deliberate plan recipe (causal.md §3): answers *how* by
 /// walking causal bridge Records and *why* via backward causes — a causal-web
 /// chain, not a keyword recommender. Emits a hedged planning paragraph from
 /// substrate causes of a goal subject.

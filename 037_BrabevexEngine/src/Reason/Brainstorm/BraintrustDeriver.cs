@@ -9,7 +9,7 @@ namespace Brabevex.Engine.Reason.Brainstorm;
 /// the ranking over them are all deterministic functions of the substrate
 /// records. No model call, no free-text judgement.
 ///
-/// <para>Coverage (<c>docs/PLAN-brainstorm.md</c> "Design constraints") guarantees
+/// <para>Coverage guarantees
 /// the roster is never the degenerate all-generalist answer: the moment the
 /// subject carries any substrate mass at all, at least one narrow lens fires, so
 /// the braintrust is derived, not defaulted. Only a genuinely EMPTY subject —

@@ -119,7 +119,7 @@ public static class CitationExtractor
     /// <summary>
     /// <c>structural</c> and <c>?</c> are placeholders the bare-referent builder
     /// may substitute — not attributed prose. Either one is a dead-end label in the
-    /// trailer, never a real source (PLAN.md Session E).
+    /// trailer, never a real source.
     /// </summary>
     private static bool IsRealSource(string source) =>
         !source.Equals("structural", StringComparison.OrdinalIgnoreCase)
