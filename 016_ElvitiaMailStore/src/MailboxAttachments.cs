@@ -163,12 +163,12 @@ public static class MailboxAttachments
             throw new KeyNotFoundException(attachmentId);
         var blobId = attachment.Rows[0][0].AsString;
         var size = (int)attachment.Rows[0][1].AsInt64;
-        var blobRow = MailSql.Query(db, tx, "SELECT path FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(blobId))));
 
         // The row is deleted before the count below, so the count excludes it and has_attachments
         // drops to 0 only when the last attachment goes.
         MailSql.Exec(db, tx, "DELETE FROM attachments WHERE id = @id", MailSql.P(("@id", MailSql.Str(attachmentId))));
-        Release(db, tx, blobId, blobsDirectory);
+        var freed = new List<(string Id, string Path)>();
+        Release(db, tx, blobId, blobsDirectory, freed);
 
         var remaining = MailSql.Query(db, tx, "SELECT COUNT(*) FROM attachments WHERE message_id = @id", MailSql.P(("@id", MailSql.Str(messageId))));
         var hasAttachments = remaining.Rows[0][0].AsInt64 > 0 ? 1 : 0;
@@ -190,12 +190,7 @@ public static class MailboxAttachments
 
         tx.Commit();
         // The blob file goes only once the removal of its row is committed.
-        if (blobRow.Rows.Count > 0
-            && MailSql.Query(db, "SELECT 1 FROM blobs WHERE id = @id", MailSql.P(("@id", MailSql.Str(blobId)))).Rows.Count == 0)
-        {
-            try { var path = blobRow.Rows[0][0].AsString; if (File.Exists(path)) File.Delete(path); }
-            catch (IOException) { }
-        }
+        DeleteFreed(db, freed);
     }
 
     /// <summary>Drops a deleted/expunged message's attachments and releases their
