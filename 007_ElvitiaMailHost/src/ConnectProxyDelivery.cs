@@ -29,8 +29,6 @@ public sealed class ConnectProxyDelivery(string proxyHost, int proxyPort, string
             {
                 await using var tunnel = await OpenTunnelAsync(ProxyHost, ProxyPort, proxyToken, mx.Host, 25, cancellationToken).ConfigureAwait(false);
                 using var client = SmtpClientFactory.CreateForMx(heloName);
-                // Opportunistic TLS: a certificate that can't be verified still beats plain text.
-                client.ServerCertificateValidationCallback = (_, _, _, _) => true;
                 await client.ConnectAsync(tunnel, mx.Host, 25, MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable, cancellationToken).ConfigureAwait(false);
                 await SmtpClientFactory.SendAsync(client, envelopeFrom, envelopeTo, message, cancellationToken).ConfigureAwait(false);
                 return;

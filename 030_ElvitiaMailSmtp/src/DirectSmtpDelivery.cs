@@ -27,8 +27,6 @@ public sealed class DirectSmtpDelivery : ISmtpDelivery
         try
         {
             using var client = SmtpClientFactory.CreateForMx(_heloName);
-            // Opportunistic TLS: a certificate that can't be verified still beats plain text.
-            client.ServerCertificateValidationCallback = (_, _, _, _) => true;
             await client.ConnectAsync(_host, _port, MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable, cancellationToken)
                         .ConfigureAwait(false);
             await SmtpClientFactory.SendAsync(client, envelopeFrom, envelopeTo, message, cancellationToken).ConfigureAwait(false);
