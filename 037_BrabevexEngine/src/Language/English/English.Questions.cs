@@ -363,7 +363,7 @@ public sealed partial class English : ILanguage
     {
         ArgumentNullException.ThrowIfNull(prompt);
         // Text is lowered after terminators are trimmed. The rate and reach parsers take the
-        // trimmed text with its case kept, so the given can be found, and lower the body themselves.
+        // trimmed text with its case kept, so the given can be found; the split lowers what it returns.
         var trimmed = ((ILanguage)this).TrimSentenceTerminators(prompt.Trim());
         var text = trimmed.ToLowerInvariant();
 
@@ -405,7 +405,6 @@ public sealed partial class English : ILanguage
         // Both rate and reach questions need a trailing " in <Capitalised>" constraint. Without
         // one they are not parsed as rate or reach questions.
         if (given is null) return null;
-        body = body.ToLowerInvariant();
 
         // "A need(s) to V ..." / "A have to V ...": the agent comes before the modal.
         int modalAt = body.IndexOf(" need to ", StringComparison.Ordinal);
@@ -479,7 +478,6 @@ public sealed partial class English : ILanguage
     {
         var (span, given) = SplitTrailingGiven(rest);
         if (given is null) return null;
-        span = span.ToLowerInvariant();
         var tokens = span.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // aux [determiner] agent verb — at least aux + agent + verb
         if (tokens.Length < 3) return null;
@@ -544,9 +542,9 @@ public sealed partial class English : ILanguage
         var givenPart = text[(inSplit + " in ".Length)..].Trim();
         var givenSegs = givenPart.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // The given must hold a capitalised token. The callers pass the text with its case kept;
-        // lowercase input always yields no given. The given is handed on lowered, as the body is.
+        // lowercase input always yields no given. Body and given are handed on lowered.
         if (!givenSegs.Any(t => t.Length > 0 && char.IsUpper(t[0]))) return (text, null);
-        return (text[..inSplit].Trim(), givenPart.ToLowerInvariant());
+        return (text[..inSplit].Trim().ToLowerInvariant(), givenPart.ToLowerInvariant());
     }
 
     private static string StripLeadingAux(string phrase)
