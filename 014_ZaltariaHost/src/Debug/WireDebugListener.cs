@@ -56,11 +56,12 @@ public sealed class WireDebugListener : BackgroundService
         // Dedicated host with its own Kestrel listener for plain JSON requests.
         try
         {
+            var anyInterface = uri.Host is "0.0.0.0" or "*" or "+" or "";
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.ConfigureKestrel(k =>
             {
-                if (uri.Host is "0.0.0.0" or "*" or "+" or "")
+                if (anyInterface)
                 {
                     k.Listen(IPAddress.Any, uri.Port);
                     return;
@@ -92,7 +93,7 @@ public sealed class WireDebugListener : BackgroundService
             _log.LogInformation("ZALTARIA wire debug on {DebugUrl}/debug/wire and {Local}/debug/wire (last {InCap} in + {OutCap} out + {MediaCap} media).",
                 _lan.Url, _runtime.ListenUrl.TrimEnd('/'), 1000, 1000, 1000);
             // The LAN addresses are listed only when the listener binds every interface.
-            if (uri.Host is "0.0.0.0" or "*" or "+" or "")
+            if (anyInterface)
             {
                 try
                 {
