@@ -288,7 +288,16 @@ internal static class AdminPages
                     "Your sign-in did not include an account. Sign in again."));
             }
 
-            MailDomains.Upsert(store.Database, form["domain"].ToString(), accountId, DateTimeOffset.UtcNow);
+            // A domain another account already registered stays with that account; only its owner
+            // or an admin may claim it again.
+            var domain = form["domain"].ToString();
+            if (MailDomains.Get(store.Database, domain) is not null && !MailConsole.CanUseDomain(store, context, domain))
+            {
+                return Results.Redirect("/admin/domains?error=" + Uri.EscapeDataString(
+                    "This domain belongs to another account."));
+            }
+
+            MailDomains.Upsert(store.Database, domain, accountId, DateTimeOffset.UtcNow);
             return Results.Redirect("/admin/domains");
         }).DisableAntiforgery();
 

@@ -39,6 +39,12 @@ public static class MailApi
             {
                 return Problem(context, StatusCodes.Status400BadRequest, "account_required", "Sign in with an account.");
             }
+            // A domain another account already registered stays with that account; only its owner
+            // or an administrator may claim it again.
+            if (MailDomains.Get(store.Database, body.Domain) is not null && !MailConsole.CanUseDomain(store, context, body.Domain))
+            {
+                return Problem(context, StatusCodes.Status403Forbidden, "forbidden", "This domain is not yours.");
+            }
             try
             {
                 var row = MailDomains.Upsert(store.Database, body.Domain, account, DateTimeOffset.UtcNow);

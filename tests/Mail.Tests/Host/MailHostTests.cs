@@ -205,6 +205,34 @@ public sealed class MailHostTests(MailHostFixture host) : IClassFixture<MailHost
     }
 
     [Fact]
+    public async Task A_domain_registered_by_another_account_stays_with_that_account()
+    {
+        using (var claim = MailHostFixture.Request(HttpMethod.Put, "/v1/domains", MailHostFixture.AdminSecret, new { domain = "other.test", accountId = "acct-2" }))
+            Assert.Equal(HttpStatusCode.OK, (await host.Http.SendAsync(claim)).StatusCode);
+        try
+        {
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "owner@example.test", ["code"] = "123456" });
+            var verified = await host.Http.PostAsync("/admin/verify", form);
+            var cookie = verified.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("lanlavia_token=")).Split(';')[0];
+
+            using var add = new HttpRequestMessage(HttpMethod.Post, "/admin/domains/add") { Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["domain"] = "other.test" }) };
+            add.Headers.Add("Cookie", cookie);
+            Assert.Contains("error=", (await host.Http.SendAsync(add)).Headers.Location!.OriginalString);
+            using var put = MailHostFixture.Request(HttpMethod.Put, "/v1/domains", null, new { domain = "other.test", accountId = "" });
+            put.Headers.Add("Cookie", cookie);
+            Assert.Equal(HttpStatusCode.Forbidden, (await host.Http.SendAsync(put)).StatusCode);
+
+            var domains = await host.GetJsonAsync("/v1/domains", MailHostFixture.AdminSecret);
+            Assert.Equal("acct-2", Assert.Single(domains.GetProperty("items").EnumerateArray()).GetProperty("accountId").GetString());
+        }
+        finally
+        {
+            using var release = MailHostFixture.Request(HttpMethod.Delete, "/v1/domains/other.test", MailHostFixture.AdminSecret);
+            await host.Http.SendAsync(release);
+        }
+    }
+
+    [Fact]
     public async Task Personal_attachment_routes_bind_without_a_mailbox_id()
     {
         var (_, token) = await host.CreateMailboxAsync("att");
