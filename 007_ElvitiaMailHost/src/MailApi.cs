@@ -1209,9 +1209,7 @@ public static class MailApi
             error = Problem(context, StatusCodes.Status403Forbidden, "forbidden", "Not a member of this mailbox.");
             return true;
         }
-        // When send is set, this write check is skipped and the send rules below decide instead. A
-        // send on a mailbox of any kind other than personal or shared therefore needs only read
-        // access here.
+        // When send is set, this write check is skipped and the send rules below decide instead.
         if (write && !send && !MailboxAcl.CanWrite(access))
         {
             error = Problem(context, StatusCodes.Status403Forbidden, "forbidden", "Write not permitted.");
@@ -1229,9 +1227,9 @@ public static class MailApi
                     "Cannot send as another person's mailbox.");
                 return true;
             }
-            // On a shared mailbox the grant itself must allow sending. A member whose access fails
-            // CanSendShared gets 403 send_not_permitted.
-            if (string.Equals(kind, "shared", StringComparison.OrdinalIgnoreCase)
+            // On a shared or bot mailbox, or any kind other than personal, the grant itself must
+            // allow sending. A member whose access fails CanSendShared gets 403 send_not_permitted.
+            if (!string.Equals(kind, "personal", StringComparison.OrdinalIgnoreCase)
                 && !MailboxAcl.CanSendShared(access))
             {
                 error = Problem(context, StatusCodes.Status403Forbidden, "send_not_permitted",

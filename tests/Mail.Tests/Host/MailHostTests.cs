@@ -233,6 +233,29 @@ public sealed class MailHostTests(MailHostFixture host) : IClassFixture<MailHost
     }
 
     [Fact]
+    public async Task A_reader_of_a_bot_mailbox_cannot_send_as_it()
+    {
+        var (_, reader) = await host.CreateMailboxAsync("reed");
+        using var create = MailHostFixture.Request(HttpMethod.Post, "/v1/users", MailHostFixture.AdminSecret,
+            new { kind = "bot", localPart = "helper", principal = "bot:helper" });
+        var bot = (await (await host.Http.SendAsync(create)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        using (var members = MailHostFixture.Request(HttpMethod.Put, $"/v1/users/{bot}/members", MailHostFixture.AdminSecret,
+            new[] { new { principal = "bot:helper", access = "owner" }, new { principal = "reed@example.test", access = "reader" } }))
+            Assert.Equal(HttpStatusCode.OK, (await host.Http.SendAsync(members)).StatusCode);
+        using (var allow = MailHostFixture.Request(HttpMethod.Put, $"/v1/mailboxes/{bot}/allowlist", MailHostFixture.AdminSecret, new { addresses = new[] { "reed@example.test" } }))
+            Assert.Equal(HttpStatusCode.OK, (await host.Http.SendAsync(allow)).StatusCode);
+
+        using var send = MailHostFixture.Request(HttpMethod.Post, $"/v1/mailboxes/{bot}/sendMail", reader, new
+        {
+            message = new { subject = "As the bot", body = new { contentType = "text", content = "hi" }, toRecipients = new[] { new { address = "reed@example.test" } } },
+        });
+        var refused = await host.Http.SendAsync(send);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Equal("send_not_permitted", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await host.Http.SendAsync(MailHostFixture.Request(HttpMethod.Get, $"/v1/mailboxes/{bot}/mailFolders", reader))).StatusCode);
+    }
+
+    [Fact]
     public async Task Personal_attachment_routes_bind_without_a_mailbox_id()
     {
         var (_, token) = await host.CreateMailboxAsync("att");
