@@ -176,12 +176,13 @@ internal static class AdminPages
                 }
 
                 // The mailbox token is bound to the mailbox address and the caller's account, and
-                // is never admin. Its value travels back in the query string for the page to show.
+                // is never admin. Its value travels back in a cookie for the page to show once.
                 var mailbox = AdminMailbox.Read(store, id);
                 var minted = tokens.Issue(
                     "mailbox:" + mailbox.Address, MailConsole.AccountId(context), false);
-                return Results.Redirect("/admin/mailboxes/" + Uri.EscapeDataString(id)
-                    + "?minted=" + Uri.EscapeDataString(minted));
+                var page = "/admin/mailboxes/" + Uri.EscapeDataString(id);
+                PassMinted(context, page, minted);
+                return Results.Redirect(page);
             }).DisableAntiforgery();
 
         app.MapPost("/admin/mailboxes/{id}/disable", (HttpContext context, string id) =>
@@ -329,7 +330,8 @@ internal static class AdminPages
             }
 
             var minted = AdminMailbox.MintApiToken(tokens, context);
-            return Results.Redirect("/admin/tokens?minted=" + Uri.EscapeDataString(minted));
+            PassMinted(context, "/admin/tokens", minted);
+            return Results.Redirect("/admin/tokens");
         }).DisableAntiforgery();
 
         app.MapPost("/admin/tokens/{id}/delete", (HttpContext context, string id) =>
@@ -349,5 +351,35 @@ internal static class AdminPages
             }
             return Results.Redirect("/admin/tokens");
         }).DisableAntiforgery();
+    }
+
+    private const string MintedCookieName = "lanlavia_minted";
+
+    /// <summary>
+    /// Hands a freshly minted token to the page that shows it in a short-lived cookie scoped to
+    /// that page, so the secret stays out of the URL, the history and the logs.
+    /// </summary>
+    private static void PassMinted(HttpContext context, string page, string minted) =>
+        context.Response.Cookies.Append(MintedCookieName, minted, new CookieOptions
+        {
+            HttpOnly = true,
+            Secure = context.Request.IsHttps,
+            SameSite = SameSiteMode.Lax,
+            Path = page,
+            MaxAge = TimeSpan.FromMinutes(1),
+        });
+
+    /// <summary>
+    /// The token <see cref="PassMinted"/> handed to this page, or null. The cookie is dropped as it
+    /// is read, so a reload does not show the token again.
+    /// </summary>
+    internal static string? TakeMinted(HttpContext context, string page)
+    {
+        var minted = context.Request.Cookies[MintedCookieName];
+        if (minted is not null)
+        {
+            context.Response.Cookies.Delete(MintedCookieName, new CookieOptions { Path = page });
+        }
+        return minted;
     }
 }

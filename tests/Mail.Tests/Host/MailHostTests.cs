@@ -233,6 +233,25 @@ public sealed class MailHostTests(MailHostFixture host) : IClassFixture<MailHost
     }
 
     [Fact]
+    public async Task A_minted_mailbox_token_is_shown_once_and_kept_out_of_the_url()
+    {
+        var (id, _) = await host.CreateMailboxAsync("minty");
+        using var mint = MailHostFixture.Request(HttpMethod.Post, $"/admin/mailboxes/{id}/token", MailHostFixture.AdminSecret);
+        var minted = await host.Http.SendAsync(mint);
+        Assert.Equal(HttpStatusCode.Redirect, minted.StatusCode);
+        Assert.Equal($"/admin/mailboxes/{id}", minted.Headers.Location!.OriginalString);
+        var cookie = minted.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("lanlavia_minted=")).Split(';')[0];
+        var token = Uri.UnescapeDataString(cookie["lanlavia_minted=".Length..]);
+
+        using var page = MailHostFixture.Request(HttpMethod.Get, $"/admin/mailboxes/{id}", MailHostFixture.AdminSecret);
+        page.Headers.Add("Cookie", cookie);
+        var shown = await host.Http.SendAsync(page);
+        Assert.Contains("New PAT (shown once): " + token, await shown.Content.ReadAsStringAsync());
+        Assert.Contains(shown.Headers.GetValues("Set-Cookie"), c => c.StartsWith("lanlavia_minted=;"));
+        Assert.Equal(HttpStatusCode.OK, (await host.Http.SendAsync(MailHostFixture.Request(HttpMethod.Get, "/v1/me/messages", token))).StatusCode);
+    }
+
+    [Fact]
     public async Task A_reader_of_a_bot_mailbox_cannot_send_as_it()
     {
         var (_, reader) = await host.CreateMailboxAsync("reed");

@@ -21,18 +21,18 @@ public class MailboxDetail : ComponentBase
     [Inject] private IHttpContextAccessor Http { get; set; } = null!;
 
     [Parameter] public string Id { get; set; } = "";
-    [SupplyParameterFromQuery] public string? Minted { get; set; }
     [SupplyParameterFromQuery] public string? Error { get; set; }
 
     private HttpContext? Ctx => Http.HttpContext;
     private MailboxProfile? Profile { get; set; }
     private string Allow { get; set; } = "";
     private string AliasText { get; set; } = "";
+    private string? Minted { get; set; }
     private bool ShowAllowlist =>
         Profile is not null && MailboxAllowlist.IsBot(Profile.Kind, Profile.Principal);
     /// <summary>
-    /// Minted comes straight from the query string and is displayed as given. When it is blank, the
-    /// layout receives null and shows no message.
+    /// Minted is the token the mint post handed over and is displayed as given. When it is blank,
+    /// the layout receives null and shows no message.
     /// </summary>
     private string Flash => string.IsNullOrWhiteSpace(Minted) ? null! : $"New PAT (shown once): {Minted}";
 
@@ -44,6 +44,7 @@ public class MailboxDetail : ComponentBase
         if (!MailConsole.CanManageMailbox(Store, Ctx, Id))
         { Nav.NavigateTo("/admin"); return; }
         Profile = AdminMailbox.Read(Store, Id);
+        Minted = AdminPages.TakeMinted(Ctx!, "/admin/mailboxes/" + Uri.EscapeDataString(Id));
         // Entries are joined with '\n' so each one fills a textarea line, matching the "one
         // address per line" labels.
         Allow = string.Join('\n', MailboxAllowlist.List(Store.Database, Id));

@@ -15,15 +15,15 @@ public class Tokens : ComponentBase
     [Inject] private ServeOptions Options { get; set; } = default!;
     [Inject] private MailboxStore Store { get; set; } = default!;
     [Inject] private IHttpContextAccessor Http { get; set; } = default!;
-    [SupplyParameterFromQuery] public string? Minted { get; set; }
 
     private HttpContext Ctx => Http.HttpContext!;
     private bool Admin => MailConsole.IsAdmin(Ctx);
     private string Role => Admin ? "Admin" : "Owner";
     private List<(string Id, string Prefix, string Kind, string Who, bool Revoked)> Rows { get; set; } = [];
+    private string? Minted { get; set; }
     /// <summary>
-    /// A blank or whitespace Minted query gives no flash. The token text is shown only while the
-    /// query carries it.
+    /// A blank or whitespace Minted gives no flash. The token text is shown only on the first load
+    /// after the mint post.
     /// </summary>
     private string? Flash => string.IsNullOrWhiteSpace(Minted) ? null : $"New API token (shown once): {Minted}";
 
@@ -38,6 +38,7 @@ public class Tokens : ComponentBase
             return;
         }
 
+        Minted = AdminPages.TakeMinted(Ctx, "/admin/tokens");
         // A non-admin sees a token when its principal matches theirs ignoring case, or its account
         // id matches exactly. Admins see every token.
         var principal = Ctx.Items["mail.principal"] as string;
