@@ -31,6 +31,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                     throw new InvalidOperationException($"there is no sequence called '{schema}.{name}' to drop");
                 return false;
             }
+            DemandAlter(resolved);
             Engine.Identities.TryDropSequence(key);
             DropObject(resolved, releasePermissions: false);
             return true;

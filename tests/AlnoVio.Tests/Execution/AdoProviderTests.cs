@@ -107,6 +107,19 @@ public sealed class AdoProviderTests : IDisposable
     }
 
     [Fact]
+    public void Dropping_a_sequence_needs_alter_on_it()
+    {
+        using var owner = Open("dbo");
+        Run(owner, "CREATE SEQUENCE dbo.s START WITH 1 INCREMENT BY 1");
+
+        using var bob = Open("bob");
+        var refused = Assert.Throws<InvalidOperationException>(() => Run(bob, "DROP SEQUENCE dbo.s"));
+        Assert.Contains("ALTER is required", refused.Message);
+        // The refused drop left the sequence in place for its owner to drop.
+        Run(owner, "DROP SEQUENCE dbo.s");
+    }
+
+    [Fact]
     public void A_server_connection_without_a_transport_fails_with_the_providers_error()
     {
         using var connection = new ElvitiaConnection("Server=grpc://127.0.0.1:1;Principal=dbo");
