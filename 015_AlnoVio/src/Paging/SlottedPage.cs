@@ -30,8 +30,11 @@ public readonly ref struct SlottedPage
     /// <summary>Size in bytes of one slot entry. See <see cref="PageHeader.Lower"/>.</summary>
     public const int SlotSize = 4;
 
-    /// <summary>Largest page this layout accepts: 64 KiB.</summary>
-    public const int MaxPageSize = 65536;
+    /// <summary>
+    /// Largest page this layout accepts: 65535 bytes, the most the header's 16-bit
+    /// <see cref="PageHeader.Upper"/> can point at as the page end.
+    /// </summary>
+    public const int MaxPageSize = ushort.MaxValue;
 
     private readonly Span<byte> _page;
 

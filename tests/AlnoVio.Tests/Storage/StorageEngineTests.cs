@@ -271,6 +271,18 @@ public sealed class StorageEngineTests : IDisposable
     }
 
     [Fact]
+    public void SlottedPageTakesTheLargestSizeItsHeaderAddressesAndRefusesALargerOne()
+    {
+        var page = SlottedPage.Initialise(new byte[SlottedPage.MaxPageSize], new PageId(1u), Table, PageType.Heap);
+        Assert.True(page.TryDelete(page.TryInsert("row"u8)));
+        page.Compact();
+        Assert.True(page.Validate(out var reason), reason);
+        Assert.Equal(0, page.TryInsert("row"u8));
+
+        Assert.Throws<ArgumentException>(() => { SlottedPage.Initialise(new byte[65536], new PageId(1u), Table, PageType.Heap); });
+    }
+
+    [Fact]
     public async Task PoolEvictsADirtyPageOnlyOnceTheLogIsDurablePastIt()
     {
         await using var environment = new FileStorageEnvironment(_dir);
