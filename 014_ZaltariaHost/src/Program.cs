@@ -53,7 +53,7 @@ public static class Program
         }
         catch (Exception ex) when (HostApplication.IsAddressInUse(ex))
         {
-            Console.Error.WriteLine($"Port {new Uri(listenUrl).Port} is already in use.");
+            Console.Error.WriteLine($"Port {new Uri(HostApplication.LocalUrl(listenUrl)).Port} is already in use.");
             return 4;
         }
         catch (Exception ex)

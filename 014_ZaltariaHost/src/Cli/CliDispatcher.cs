@@ -227,7 +227,7 @@ Env:
 
         // The base URL has its trailing slash removed, and paths start with '/', so BaseAddress
         // and path combine into a single URL.
-        var baseUrl = HostApplication.ResolveListenUrl(paths).TrimEnd('/');
+        var baseUrl = HostApplication.LocalUrl(HostApplication.ResolveListenUrl(paths)).TrimEnd('/');
         // A new client is made per call because each command sends exactly one request and then
         // exits.
         using var client = new HttpClient { BaseAddress = new Uri(baseUrl), Timeout = TimeSpan.FromSeconds(10) };

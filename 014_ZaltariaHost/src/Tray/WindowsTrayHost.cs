@@ -50,7 +50,7 @@ internal static class WindowsTrayHost
                 // the clashing port.
                 Native.MessageBoxW(
                     IntPtr.Zero,
-                    $"Port {new Uri(listenUrl).Port} is already in use.",
+                    $"Port {new Uri(HostApplication.LocalUrl(listenUrl)).Port} is already in use.",
                     "ZALTARIA",
                     0x10);
                 return 4;

@@ -86,7 +86,7 @@ public sealed class OperatorConsole
             Version: _runtime.Version,
             ListenUrl: _runtime.ListenUrl,
             ConfigRoot: _paths.Root,
-            McpUrl: _runtime.ListenUrl.TrimEnd('/') + "/mcp",
+            McpUrl: HostApplication.LocalUrl(_runtime.ListenUrl).TrimEnd('/') + "/mcp",
             UptimeSeconds: (long)(DateTimeOffset.UtcNow - _runtime.StartedAtUtc).TotalSeconds,
             Agents: doc.Agents.OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase).ToList(),
             Apps: doc.Apps.OrderBy(a => a.DisplayName, StringComparer.OrdinalIgnoreCase).ToList(),
@@ -94,7 +94,7 @@ public sealed class OperatorConsole
             EnabledAppCount: doc.Apps.Count(a => a.Enabled));
     }
 
-    public string AgentSkillUrl() => AgentSkill.UrlFor(_runtime.ListenUrl);
+    public string AgentSkillUrl() => AgentSkill.UrlFor(HostApplication.LocalUrl(_runtime.ListenUrl));
 
     public Task<IReadOnlyList<ToolCallRecord>> RecentHistoryAsync(int take = 50, CancellationToken ct = default) =>
         _history.ListRecentAsync(take, ct);
@@ -192,7 +192,7 @@ public sealed class OperatorConsole
 
     private CreatedAgent BuildAgentCredentials(string id, string name, string token)
     {
-        var mcpUrl = _runtime.ListenUrl.TrimEnd('/') + "/mcp";
+        var mcpUrl = HostApplication.LocalUrl(_runtime.ListenUrl).TrimEnd('/') + "/mcp";
         // This builds the mcpServers JSON shape that MCP clients expect. The real token goes into
         // an HTTP Bearer header.
         var snippet = new
@@ -312,7 +312,7 @@ public sealed class OperatorConsole
 
     public string HttpMcpSnippet(string tokenPlaceholder = "zaltaria_YOUR_TOKEN")
     {
-        var mcpUrl = _runtime.ListenUrl.TrimEnd('/') + "/mcp";
+        var mcpUrl = HostApplication.LocalUrl(_runtime.ListenUrl).TrimEnd('/') + "/mcp";
         var snippet = new
         {
             mcpServers = new Dictionary<string, object>
@@ -333,7 +333,7 @@ public sealed class OperatorConsole
     /// </summary>
     public string StdioMcpSnippet(string tokenPlaceholder = "zaltaria_YOUR_TOKEN")
     {
-        var mcpUrl = _runtime.ListenUrl.TrimEnd('/') + "/mcp";
+        var mcpUrl = HostApplication.LocalUrl(_runtime.ListenUrl).TrimEnd('/') + "/mcp";
         var snippet = new
         {
             mcpServers = new Dictionary<string, object>

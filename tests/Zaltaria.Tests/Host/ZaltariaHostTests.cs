@@ -126,6 +126,24 @@ public sealed class ZaltariaHostTests(ZaltariaHostFixture host)
         Assert.Contains("\"cli-bot\"", list.Out);
     }
 
+    [Theory]
+    [InlineData("http://*:{0}")]
+    [InlineData("http://127.0.0.1:{0};http://[::1]:{0}")]
+    public void Cli_reaches_the_host_when_the_listen_url_is_a_wildcard_or_a_list(string form)
+    {
+        var port = new Uri(host.Url).Port;
+        Environment.SetEnvironmentVariable("ZALTARIA_LISTEN_URL", string.Format(form, port));
+        try
+        {
+            var list = Cli("agent", "list");
+            Assert.Equal(0, list.Exit);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZALTARIA_LISTEN_URL", host.Url);
+        }
+    }
+
     [Fact]
     public async Task Running_apps_are_empty_off_windows()
     {
