@@ -2,12 +2,17 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Zaltaria.Core.Bootstrap;
 using Zaltaria.Core.Config;
 using Zaltaria.Host;
 using Zaltaria.Host.Cli;
 using Zaltaria.Host.Orc;
+using Zaltaria.Host.Ui;
+using Zaltaria.Host.Components.Pages;
 using Elvitia.Protos.V1;
 using System.Threading.Channels;
 using Google.Protobuf;
@@ -15,6 +20,8 @@ using Google.Protobuf.WellKnownTypes;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.JSInterop;
 using OrcStandIn;
 
 namespace Zaltaria.Tests.Host;
@@ -142,6 +149,55 @@ public sealed class ZaltariaHostTests(ZaltariaHostFixture host)
         {
             Environment.SetEnvironmentVariable("ZALTARIA_LISTEN_URL", host.Url);
         }
+    }
+
+    private sealed class Nav : NavigationManager
+    {
+        public string? To;
+        public Nav() => Initialize("http://127.0.0.1/", "http://127.0.0.1/ui");
+        protected override void NavigateToCore(string uri, NavigationOptions options) => To = uri;
+    }
+
+    private sealed class NoJs : IJSRuntime
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => throw new NotSupportedException(identifier);
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => throw new NotSupportedException(identifier);
+    }
+
+    /// <summary>Renders a page and keeps each button's click handler by the button's text.</summary>
+    private sealed class ClickRenderer(IServiceProvider services) : Renderer(services, NullLoggerFactory.Instance)
+    {
+        public readonly Dictionary<string, ulong> Clicks = new();
+        public override Dispatcher Dispatcher { get; } = Dispatcher.CreateDefault();
+        public Task RenderAsync<T>() where T : IComponent => RenderRootComponentAsync(AssignRootComponentId(InstantiateComponent(typeof(T))));
+        protected override void HandleException(Exception exception) => throw exception;
+
+        protected override Task UpdateDisplayAsync(in RenderBatch batch)
+        {
+            ulong click = 0;
+            for (var i = 0; i < batch.ReferenceFrames.Count; i++)
+            {
+                var frame = batch.ReferenceFrames.Array[i];
+                if (frame.FrameType == RenderTreeFrameType.Attribute && frame.AttributeName == "onclick") click = frame.AttributeEventHandlerId;
+                else if (frame.FrameType == RenderTreeFrameType.Text && click != 0) (Clicks[frame.TextContent], click) = (click, 0);
+            }
+            return Task.CompletedTask;
+        }
+    }
+
+    [Theory]
+    [InlineData("New agent", "/ui/agents")]
+    [InlineData("Approve app", "/ui/apps")]
+    [InlineData("MCP setup", "/ui/connect")]
+    public async Task Overview_quick_actions_go_to_their_own_pages(string button, string page)
+    {
+        var nav = new Nav();
+        var services = new ServiceCollection().AddSingleton<NavigationManager>(nav).AddSingleton<IJSRuntime>(new NoJs())
+            .AddSingleton(host.App.Services.GetRequiredService<OperatorConsole>()).BuildServiceProvider();
+        await using var renderer = new ClickRenderer(services);
+        await renderer.Dispatcher.InvokeAsync(renderer.RenderAsync<Overview>);
+        await renderer.Dispatcher.InvokeAsync(() => renderer.DispatchEventAsync(renderer.Clicks[button], null, new MouseEventArgs()));
+        Assert.Equal(page, nav.To);
     }
 
     [Fact]

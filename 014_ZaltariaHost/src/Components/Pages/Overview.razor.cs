@@ -89,9 +89,9 @@ public class Overview : ComponentBase, IDisposable
         builder.AddMarkupContent(74, "<div class=\"panel-head\"><h2>Quick actions</h2></div>\n        ");
         builder.OpenElement(75, "div");
         builder.AddAttribute(76, "class", "panel-body actions-col");
-        AddNavButton(builder, 77, "btn primary block", "New agent");
-        AddNavButton(builder, 83, "btn block", "Approve app");
-        AddNavButton(builder, 89, "btn ghost block", "MCP setup");
+        AddNavButton(builder, 77, "btn primary block", "New agent", "/ui/agents");
+        AddNavButton(builder, 83, "btn block", "Approve app", "/ui/apps");
+        AddNavButton(builder, 89, "btn ghost block", "MCP setup", "/ui/connect");
         builder.CloseElement();
         builder.CloseElement();
 
@@ -139,13 +139,13 @@ public class Overview : ComponentBase, IDisposable
         builder.CloseComponent();
     }
 
-    private void AddNavButton(RenderTreeBuilder builder, int seq, string cssClass, string text)
+    private void AddNavButton(RenderTreeBuilder builder, int seq, string cssClass, string text, string href)
     {
         builder.OpenElement(seq, "button");
         builder.AddAttribute(seq + 1, "class", cssClass);
         builder.AddAttribute(seq + 2, "type", "button");
-        // All three quick-action buttons go to the agents page whatever their label.
-        builder.AddAttribute(seq + 3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/ui/agents")));
+        // Each quick-action button goes to the page its label names.
+        builder.AddAttribute(seq + 3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo(href)));
         builder.AddContent(seq + 4, text);
         builder.CloseElement();
     }
