@@ -265,14 +265,14 @@ public sealed partial class SrvMcpTools
         Principal principal;
         if (!string.IsNullOrWhiteSpace(site))
         {
-            var (s, p) = await ResolveForAsync(site, Permission.ViewLogs, cancellationToken).ConfigureAwait(false);
+            var (s, p) = await ResolveForAsync(site, Permission.ManageSites, cancellationToken).ConfigureAwait(false);
             siteId = s.Id;
             slug = s.Slug;
             principal = p;
         }
         else
         {
-            principal = await guard.RequireClusterAsync(Permission.ViewLogs, cancellationToken).ConfigureAwait(false);
+            principal = await guard.RequireClusterAsync(Permission.ManageCluster, cancellationToken).ConfigureAwait(false);
         }
 
         var cleared = await store.Logs.ClearAsync(siteId, cancellationToken).ConfigureAwait(false);

@@ -95,6 +95,18 @@ public sealed class SrvMcpToolsTests
     }
 
     [Fact]
+    public async Task ClearingLogs_NeedsAManageRight_NotTheReadRight()
+    {
+        _store.SiteRows["s1"] = new Site { Id = "s1", Name = "b", Slug = "blog", AccountId = "acct", Workload = new StaticWorkload { BundleId = "", BundleHash = "h" } };
+        _agent = _agent with { ClusterPermissions = Permission.ViewSites | Permission.ViewLogs };
+
+        var all = await Assert.ThrowsAsync<McpException>(() => Tools().ClearLogsAsync(confirm: "clear"));
+        Assert.Contains(nameof(Permission.ManageCluster), all.Message);
+        var one = await Assert.ThrowsAsync<McpException>(() => Tools().ClearLogsAsync("blog", "clear"));
+        Assert.Contains(nameof(Permission.ManageSites), one.Message);
+    }
+
+    [Fact]
     public async Task MailSite_IsCreatedStoppedAndPinned_OnlyOnce_AndWontStartUnverified()
     {
         AddNode("n0", "gone", NodeHealth.Departed);
