@@ -28,9 +28,9 @@ public interface IBundleStore
 
     /// <summary>
     /// Pins a bundle as the active release for its site (the site's previously active bundle is
-    /// deactivated). Pass null id to clear and revert to live assets.
+    /// deactivated). An unknown id changes nothing and returns false.
     /// </summary>
-    Task<bool> ActivateAsync(string? bundleId, CancellationToken cancellationToken = default);
+    Task<bool> ActivateAsync(string bundleId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Removes the registry entry for the id; the package itself lives on disk.
