@@ -959,10 +959,13 @@ internal static class AdminApi
             return Results.Ok(entries);
         });
 
-        // Clear logs on the control plane, optionally for one site.
+        // Clear logs on the control plane, optionally for one site: one site's logs need ManageSites
+        // on that site, every site's need ManageCluster.
         api.MapDelete("/logs", async (HttpContext context, ISrvStore store, string? siteId, CancellationToken cancellationToken) =>
         {
-            var (principal, denied) = await ApiHelpers.AuthorizeAsync(context, Permission.ViewLogs, cancellationToken);
+            var (principal, denied) = string.IsNullOrWhiteSpace(siteId)
+                ? await ApiHelpers.AuthorizeAsync(context, Permission.ManageCluster, cancellationToken)
+                : await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
             int cleared;
             try

@@ -98,6 +98,15 @@ public class ControlPlaneTests
             var sites = await McpAsync(http, agent!, """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"srv_site_list","arguments":{}}}""");
             Assert.Contains("hello", sites);
 
+            // Reading logs is not enough to clear them.
+            var viewer = (await sdk.Access.CreateTokenAsync(new CreateTokenRequest { Name = "viewer", RoleId = "role-viewer" })).Token;
+            using (var clear = new HttpRequestMessage(HttpMethod.Delete, "api/v1/logs"))
+            {
+                clear.Headers.Authorization = new AuthenticationHeaderValue("Bearer", viewer);
+                Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(clear)).StatusCode);
+            }
+            Assert.Equal(HttpStatusCode.OK, (await http.DeleteAsync($"api/v1/logs?siteId={siteId}")).StatusCode);
+
             // A token the store does not know is refused; /mcp refuses a cookie-only caller.
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "srv_not-a-token");
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/sites")).StatusCode);
