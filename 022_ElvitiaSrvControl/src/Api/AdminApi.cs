@@ -283,7 +283,7 @@ internal static class AdminApi
             // A caller may read its own site but not a neighbour's by guessing an id.
             var (_, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ViewSites, cancellationToken);
             if (denied is not null) return denied;
-            var site = await store.Sites.GetAsync(id, cancellationToken);
+            var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
             return site is null ? ApiHelpers.NotFound("site", id) : Results.Ok(SnapshotDefaults.WithDefaults(site));
         });
 
@@ -342,11 +342,11 @@ internal static class AdminApi
         {
             var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
-            var site = await store.Sites.GetAsync(id, cancellationToken);
+            var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", id);
-            await store.Sites.DeleteAsync(id, cancellationToken);
+            await store.Sites.DeleteAsync(site.Id, cancellationToken);
             await snapshots.PublishAsync(cancellationToken);
-            await ApiHelpers.AuditAsync(store, principal, "site.delete", "site", id, true, new { site.Slug }, cancellationToken);
+            await ApiHelpers.AuditAsync(store, principal, "site.delete", "site", site.Id, true, new { site.Slug }, cancellationToken);
             return Results.NoContent();
         });
 
@@ -359,7 +359,7 @@ internal static class AdminApi
             {
                 var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
                 if (denied is not null) return denied;
-                var site = await store.Sites.GetAsync(id, cancellationToken);
+                var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
                 if (site is null) return ApiHelpers.NotFound("site", id);
                 var started = SiteLifecycle.Apply(site, action);
                 var refusal = MailSiteRules.RefuseRunning(started);
@@ -367,7 +367,7 @@ internal static class AdminApi
                     return ApiHelpers.Problem(StatusCodes.Status400BadRequest, "ptr_not_verified", refusal);
                 var updated = await store.Sites.UpdateAsync(started, cancellationToken);
                 await snapshots.PublishAsync(cancellationToken);
-                await ApiHelpers.AuditAsync(store, principal, $"site.{action}", "site", id, true, null, cancellationToken);
+                await ApiHelpers.AuditAsync(store, principal, $"site.{action}", "site", site.Id, true, null, cancellationToken);
                 return Results.Ok(updated);
             });
         }
@@ -376,12 +376,12 @@ internal static class AdminApi
         {
             var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
-            var site = await store.Sites.GetAsync(id, cancellationToken);
+            var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", id);
             await store.Sites.UpdateAsync(SiteLifecycle.Apply(site, "restart"), cancellationToken);
             await snapshots.PublishAsync(cancellationToken);
-            await ApiHelpers.AuditAsync(store, principal, "site.restart", "site", id, true, null, cancellationToken);
-            return Results.Accepted($"/api/v1/sites/{id}");
+            await ApiHelpers.AuditAsync(store, principal, "site.restart", "site", site.Id, true, null, cancellationToken);
+            return Results.Accepted($"/api/v1/sites/{site.Id}");
         });
 
         // Node pin: set the site's affinity to a known node. WriteSites gates it.
@@ -396,7 +396,7 @@ internal static class AdminApi
             var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
-            var site = await store.Sites.GetAsync(id, cancellationToken);
+            var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", id);
 
             var nodes = await store.Nodes.ListAsync(cancellationToken);
@@ -411,7 +411,7 @@ internal static class AdminApi
                 principal,
                 "site.pin",
                 "site",
-                id,
+                site.Id,
                 true,
                 new
                 {
@@ -428,7 +428,7 @@ internal static class AdminApi
             var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
-            var site = await store.Sites.GetAsync(id, cancellationToken);
+            var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", id);
 
             var refusal = SitePin.RefuseUnpin(site);
@@ -442,7 +442,7 @@ internal static class AdminApi
                 principal,
                 "site.unpin",
                 "site",
-                id,
+                site.Id,
                 true,
                 new { PreviousNode = site.Policy.PinnedNodeId },
                 cancellationToken);
@@ -499,7 +499,7 @@ internal static class AdminApi
             var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
             if (denied is not null) return denied;
 
-            var site = await store.Sites.GetAsync(id, cancellationToken);
+            var site = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", id);
 
             try
@@ -515,7 +515,7 @@ internal static class AdminApi
                     principal,
                     "site.alnovio.token.refresh",
                     "site",
-                    id,
+                    site.Id,
                     true,
                     new { updated.Slug },
                     cancellationToken);
@@ -1239,10 +1239,10 @@ internal static class AdminApi
         var (principal, denied) = await ApiHelpers.AuthorizeSiteAsync(context, id, Permission.ManageSites, cancellationToken);
         if (denied is not null) return denied;
 
-        var existing = await store.Sites.GetAsync(id, cancellationToken);
+        var existing = await store.Sites.GetAsync(id, cancellationToken) ?? await store.Sites.GetBySlugAsync(id, cancellationToken);
         if (existing is null) return ApiHelpers.NotFound("site", id);
 
-        var preserved = MailSiteRules.Normalize(SiteEnvironmentWrite.PreserveBlankedValues(existing, request.ToSite(id, existing.CreatedUtc, existing.AccountId, existing.AccountName), request.ClearEnvironmentKeys));
+        var preserved = MailSiteRules.Normalize(SiteEnvironmentWrite.PreserveBlankedValues(existing, request.ToSite(existing.Id, existing.CreatedUtc, existing.AccountId, existing.AccountName), request.ClearEnvironmentKeys));
         // PtrVerified is sticky: a full-document save that leaves it off must not erase proof already
         // demonstrated against this hostname.
         preserved = preserved with { PtrVerified = MailSiteRules.PreservePtrVerified(existing, preserved) };
@@ -1264,7 +1264,7 @@ internal static class AdminApi
             SnapshotDefaults.WithDefaults(preserved),
             cancellationToken);
         await snapshots.PublishAsync(cancellationToken);
-        await ApiHelpers.AuditAsync(store, principal, "site.update", "site", id, true, null, cancellationToken);
+        await ApiHelpers.AuditAsync(store, principal, "site.update", "site", existing.Id, true, null, cancellationToken);
         return Results.Ok(updated);
     }
 

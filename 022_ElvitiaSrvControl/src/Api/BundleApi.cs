@@ -17,14 +17,16 @@ internal static class BundleApi {
         api.MapGet("/sites/{siteId}/bundles", async (HttpContext context, ISrvStore store, string siteId, CancellationToken cancellationToken) => {
             var (_, error) = await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.ViewSites, cancellationToken);
             if (error is not null) return error;
-            var bundles = await store.Bundles.ListAsync(siteId, cancellationToken);
+            // The route may hold the slug, which the check above accepts; bundles are kept by id.
+            var site = await store.Sites.GetAsync(siteId, cancellationToken) ?? await store.Sites.GetBySlugAsync(siteId, cancellationToken);
+            var bundles = await store.Bundles.ListAsync(site?.Id ?? siteId, cancellationToken);
             return Results.Ok(bundles);
         });
         // Upload takes the raw zip as the body rather than a multipart form.
         api.MapPost("/sites/{siteId}/bundles", async (HttpContext context, ISrvStore store, ControlOptions options, BundleDeployer deployer, string siteId, bool? activate, string? notes, CancellationToken cancellationToken) => {
             var (principal, error) = await ApiHelpers.AuthorizeSiteAsync(context, siteId, Permission.ManageSites, cancellationToken);
             if (error is not null) return error;
-            var site = await store.Sites.GetAsync(siteId, cancellationToken);
+            var site = await store.Sites.GetAsync(siteId, cancellationToken) ?? await store.Sites.GetBySlugAsync(siteId, cancellationToken);
             if (site is null) return ApiHelpers.NotFound("site", siteId);
             // A proxy site is refused before any of the body is read or written to disk.
             if (site.Workload is ProxyWorkload) return ApiHelpers.Invalid("A proxy site forwards to origins you already run; there is nothing to deploy to it.");
@@ -57,7 +59,7 @@ internal static class BundleApi {
             }
             // A missing activate flag counts as true; only an explicit false skips activation.
             var bundle = await deployer.RecordAsync(site, id, path, hash, size, activate is not false, notes, principal!.DisplayName, cancellationToken);
-            await ApiHelpers.AuditAsync(store, principal, "bundle.upload", "site", siteId, detail: new { bundle = bundle.Id, bundle.Hash, bundle.Version, Activate = activate is not false }, cancellationToken: cancellationToken);
+            await ApiHelpers.AuditAsync(store, principal, "bundle.upload", "site", site.Id, detail: new { bundle = bundle.Id, bundle.Hash, bundle.Version, Activate = activate is not false }, cancellationToken: cancellationToken);
             return Results.Created("/api/v1/bundles/" + bundle.Id, bundle);
         });
         api.MapGet("/bundles/{id}", async (HttpContext context, ISrvStore store, string id, CancellationToken cancellationToken) => {

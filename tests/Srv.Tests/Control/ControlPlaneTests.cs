@@ -71,6 +71,9 @@ public class ControlPlaneTests
             Assert.Equal(HttpStatusCode.Created, uploaded.StatusCode);
             var bundleId = JsonDocument.Parse(await uploaded.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
             Assert.Contains($"\"bundleId\":\"{bundleId}\"", await http.GetStringAsync($"api/v1/sites/{siteId}"));
+            // The route takes the slug too.
+            Assert.Equal(HttpStatusCode.Created, (await http.PostAsync("api/v1/sites/hello/bundles?activate=false", new ByteArrayContent(zip.ToArray()))).StatusCode);
+            Assert.Equal(2, JsonDocument.Parse(await http.GetStringAsync("api/v1/sites/hello/bundles")).RootElement.GetArrayLength());
 
             // An internal-CA certificate revokes, and the issuing CRL then lists its serial.
             var issued = await http.PostAsync("api/v1/certificates/issue", Json("""{"dnsNames":["hello.test"]}"""));
