@@ -19,7 +19,8 @@ namespace Elvitia.Srv.Host.Tls;
 /// way.
 /// </para>
 /// <para>
-/// The fallback is created once per hostname and kept.
+/// The fallback is created once per hostname a site is bound to and kept; any other name shares
+/// the one made for <c>localhost</c>.
 /// </para>
 /// </remarks>
 public sealed class CertificateSelector
@@ -47,6 +48,7 @@ public sealed class CertificateSelector
     private readonly ConcurrentDictionary<string, DateTimeOffset> _fallbackWarned;
     private readonly ConcurrentDictionary<string, SslStreamCertificateContext> _byHost;
     private readonly ConcurrentDictionary<string, SslStreamCertificateContext> _fallbacks;
+    private volatile HashSet<string> _boundHosts = new(StringComparer.OrdinalIgnoreCase);
 
     public CertificateSelector(
         ILogger<CertificateSelector> logger,
@@ -76,6 +78,8 @@ public sealed class CertificateSelector
     public void Apply(ConfigSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
+        _boundHosts = snapshot.Sites.SelectMany(site => site.Bindings, (_, binding) => binding.Host)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         var loaded = 0;
         foreach (var descriptor in snapshot.Certificates)
@@ -165,10 +169,26 @@ public sealed class CertificateSelector
 
     private SslStreamCertificateContext Fallback(string? hostName)
     {
-        var host = string.IsNullOrWhiteSpace(hostName) ? "localhost" : hostName;
+        // A name no site is bound to gets the shared localhost fallback, so made-up names do not
+        // each cost a key, a file and a cache entry. A name under a *. binding gets that binding's.
+        var host = string.IsNullOrWhiteSpace(hostName) ? "localhost" : BoundHost(hostName) ?? "localhost";
         var context = _fallbacks.GetOrAdd(host, CreateFallback);
         WarnIfStale(host);
         return context;
+    }
+
+    /// <summary>The site binding <paramref name="hostName"/> falls under: itself, else a <c>*.</c> wildcard one.</summary>
+    private string? BoundHost(string hostName)
+    {
+        var hosts = _boundHosts;
+        if (hosts.Contains(hostName))
+            return hostName;
+        for (var dot = hostName.IndexOf('.'); dot > 0; dot = hostName.IndexOf('.', dot + 1))
+        {
+            if (hosts.Contains("*" + hostName[dot..]))
+                return "*" + hostName[dot..];
+        }
+        return null;
     }
 
     /// <summary>

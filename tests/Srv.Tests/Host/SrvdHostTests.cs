@@ -1,7 +1,11 @@
 extern alias srvd;
 using System.Net;
+using Elvitia.Srv.Abstractions.Config;
+using Elvitia.Srv.Abstractions.Sites;
 using srvd::Elvitia.Srv.Host;
+using srvd::Elvitia.Srv.Host.Tls;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Srv.Tests.Host;
 
@@ -56,6 +60,22 @@ public class SrvdHostTests
             Assert.Equal(0, await run);
         }
     }
+
+    [Fact]
+    public void Names_no_site_is_bound_to_share_one_fallback_certificate()
+    {
+        var folder = Directory.CreateTempSubdirectory("tls-fallback-").FullName;
+        var selector = new CertificateSelector(NullLogger<CertificateSelector>.Instance, folder);
+        selector.Apply(Snapshot(new Site { Id = "s1", Name = "A", Slug = "a", Bindings = [new() { Host = "a.test" }, new() { Host = "*.w.test" }],
+            Workload = new StaticWorkload { BundleId = "b1", BundleHash = "unverified" } }));
+
+        Assert.Same(selector.Select("x1.test"), selector.Select("x2.test"));
+        Assert.Same(selector.Select("p.w.test"), selector.Select("q.w.test"));
+        Assert.NotSame(selector.Select("a.test"), selector.Select("x1.test"));
+        Assert.Equal(3, Directory.GetFiles(folder, "*.pfx").Length);
+    }
+
+    private static ConfigSnapshot Snapshot(Site site) => new() { Version = 1, IssuedUtc = DateTimeOffset.UnixEpoch, Sites = [site] };
 
     [Fact]
     public void An_unknown_option_exits_2_before_anything_starts()
