@@ -22,6 +22,8 @@ public sealed class BundleSyncService : BackgroundService
     private readonly NodeWorkloadCoordinator _coordinator;
     private readonly ILogger<BundleSyncService> _logger;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    // Bundles this process has verified on disk or fetched; used only under the gate.
+    private readonly HashSet<string> _verified = new(StringComparer.Ordinal);
 
     public BundleSyncService(SrvOptions options, SrvRuntime runtime, IBundleSource source, BundleInventory inventory,
         NodeWorkloadCoordinator coordinator, ILogger<BundleSyncService> logger)
@@ -92,9 +94,10 @@ public sealed class BundleSyncService : BackgroundService
             var arrived = new List<string>();
             foreach (var entry in wanted)
             {
-                // A non-live bundle already in the inventory is trusted without touching disk.
-                // Live database bundles are always checked on disk.
-                if (entry.LiveDatabase == false && _inventory.Has(entry.BundleId))
+                // A non-live bundle this process has already verified or fetched is trusted without
+                // touching disk; one found on disk after a restart is hashed once first. Live
+                // database bundles are always checked on disk.
+                if (entry.LiveDatabase == false && _verified.Contains(entry.BundleId))
                 {
                     continue;
                 }
@@ -102,6 +105,7 @@ public sealed class BundleSyncService : BackgroundService
                 if (await AlreadyOnDiskAsync(entry.BundleId, entry.Hash, entry.LiveDatabase, cancellationToken).ConfigureAwait(false))
                 {
                     _inventory.MarkPresent(entry.BundleId);
+                    _verified.Add(entry.BundleId);
                     continue;
                 }
 
@@ -110,6 +114,7 @@ public sealed class BundleSyncService : BackgroundService
                 if (await FetchAsync(entry.BundleId, entry.Hash, cancellationToken).ConfigureAwait(false))
                 {
                     _inventory.MarkPresent(entry.BundleId);
+                    _verified.Add(entry.BundleId);
                     arrived.Add(entry.SiteId);
                 }
             }
@@ -232,8 +237,8 @@ public sealed class BundleSyncService : BackgroundService
 
             _logger.LogWarning("Bundle {BundleId} on disk hashes to {Actual} but should be {Expected}; re-fetching it.",
                 bundleId, actual, hash);
-            // Dropped from the inventory so a failed re-fetch is not later skipped by the Has
-            // check.
+            // Dropped from the inventory. It is not in the verified set either, so a failed
+            // re-fetch is tried again on the next pass.
             _inventory.Forget(bundleId);
             return false;
         }

@@ -2,7 +2,9 @@ extern alias srvd;
 using System.Net;
 using Elvitia.Srv.Abstractions.Config;
 using Elvitia.Srv.Abstractions.Sites;
+using Elvitia.Srv.Bundles;
 using srvd::Elvitia.Srv.Host;
+using srvd::Elvitia.Srv.Host.Node;
 using srvd::Elvitia.Srv.Host.Tls;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -73,6 +75,36 @@ public class SrvdHostTests
         Assert.Same(selector.Select("p.w.test"), selector.Select("q.w.test"));
         Assert.NotSame(selector.Select("a.test"), selector.Select("x1.test"));
         Assert.Equal(3, Directory.GetFiles(folder, "*.pfx").Length);
+    }
+
+    [Fact]
+    public async Task A_bundle_left_on_disk_that_fails_its_hash_is_fetched_again()
+    {
+        var state = Directory.CreateTempSubdirectory("srvd-").FullName;
+        var source = Directory.CreateDirectory(Path.Combine(state, "src")).FullName;
+        File.WriteAllText(Path.Combine(source, "index.html"), "<h1>whole</h1>");
+        var packed = await BundleArchive.PackAsync(source, Path.Combine(state, "b1.bundle"), default);
+        Directory.CreateDirectory(Path.Combine(state, "bundles", "b1"));
+        File.WriteAllText(Path.Combine(state, "bundles", "b1", "index.html"), "<h1>torn");
+
+        var options = new SrvOptions { StateDirectory = state, Name = "n1" };
+        var runtime = new SrvRuntime(options);
+        runtime.Apply(Snapshot(new Site { Id = "s1", Name = "A", Slug = "a", Bindings = [new() { Host = "a.test" }],
+            Workload = new StaticWorkload { BundleId = "b1", BundleHash = packed.Hash } }));
+        using var sync = new BundleSyncService(options, runtime, new PackedSource(packed), new BundleInventory(options),
+            new NodeWorkloadCoordinator(runtime, new SiteHandlerRegistry([]), NullLogger<NodeWorkloadCoordinator>.Instance),
+            NullLogger<BundleSyncService>.Instance);
+        await sync.StartAsync(default);
+        // The directory is swapped while it is replaced, so a read may miss it for a moment.
+        string Index() { try { return File.ReadAllText(Path.Combine(state, "bundles", "b1", "index.html")); } catch (IOException) { return ""; } }
+        for (var i = 0; i < 40 && Index() != "<h1>whole</h1>"; i++) await Task.Delay(250);
+        await sync.StopAsync(default);
+        Assert.Equal("<h1>whole</h1>", Index());
+    }
+
+    private sealed class PackedSource(PackedBundle packed) : IBundleSource
+    {
+        public Task<Stream?> OpenAsync(string bundleId, CancellationToken cancellationToken) => Task.FromResult<Stream?>(packed.OpenRead());
     }
 
     private static ConfigSnapshot Snapshot(Site site) => new() { Version = 1, IssuedUtc = DateTimeOffset.UnixEpoch, Sites = [site] };
