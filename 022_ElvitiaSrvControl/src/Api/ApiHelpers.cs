@@ -52,6 +52,12 @@ internal static class ApiHelpers {
         };
     }
     /// <summary>
+    /// Whether the caller may reach <paramref name="domain" />: one that browses accounts reaches
+    /// every domain, anyone else only its own account's, the account a domain is attached to.
+    /// </summary>
+    public static bool CanAccessDomain(Principal principal, ManagedDomain domain) =>
+        principal.CanBrowseAccounts || string.Equals(domain.AccountId, principal.AccountId, StringComparison.Ordinal);
+    /// <summary>
     /// Authenticates the caller, then refuses it unless it is a service account, the only kind
     /// of caller that may talk to the data plane endpoints.
     /// </summary>

@@ -584,8 +584,9 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<ManagedDomain>> ListDomainsAsync(CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.ManageDomains, cancellationToken);
-        return await store.Domains.ListAsync(cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
+        var domains = await store.Domains.ListAsync(cancellationToken);
+        return [.. domains.Where(d => ApiHelpers.CanAccessDomain(principal, d))];
     }
 
     /// <inheritdoc />
@@ -632,6 +633,8 @@ public sealed class LocalAdminGateway : IAdminGateway
     public async Task ForgetDomainAsync(string id, CancellationToken cancellationToken = default)
     {
         var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
+        if (await store.Domains.GetAsync(id, cancellationToken) is { } domain && !ApiHelpers.CanAccessDomain(principal, domain))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "domain_not_found", $"No domain '{id}'.");
         var deleted = await store.Domains.DeleteAsync(id, cancellationToken);
         if (!deleted)
             throw Failed(System.Net.HttpStatusCode.NotFound, "domain_not_found", $"No domain '{id}'.");
@@ -641,8 +644,8 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<DnsRecord>> ListDnsRecordsAsync(string domainId, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.ManageDomains, cancellationToken);
-        var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
+        var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
+        var (domain, provider) = await ResolveDnsAsync(principal, domainId, cancellationToken);
         return await provider.ListAsync(domain.Name, cancellationToken: cancellationToken);
     }
 
@@ -650,7 +653,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     public async Task<DnsRecord> UpsertDnsRecordAsync(string domainId, DnsRecord record, CancellationToken cancellationToken = default)
     {
         var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
-        var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
+        var (domain, provider) = await ResolveDnsAsync(principal, domainId, cancellationToken);
         var saved = await provider.UpsertAsync(domain.Name, record, cancellationToken);
         await ApiHelpers.AuditAsync(store, principal, "dns.upsert", "domain", domain.Id, true, new { name = record.Name, type = record.Type.ToString() }, cancellationToken);
         return saved;
@@ -660,7 +663,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     public async Task DeleteDnsRecordAsync(string domainId, string recordId, CancellationToken cancellationToken = default)
     {
         var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
-        var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
+        var (domain, provider) = await ResolveDnsAsync(principal, domainId, cancellationToken);
         var deleted = await provider.DeleteAsync(domain.Name, recordId, cancellationToken);
         if (!deleted)
             throw Failed(System.Net.HttpStatusCode.NotFound, "record_not_found", $"No DNS record '{recordId}'.");
@@ -671,7 +674,7 @@ public sealed class LocalAdminGateway : IAdminGateway
     public async Task<IReadOnlyList<DnsRecord>> PointDomainAtAsync(string domainId, PointAtRequest request, CancellationToken cancellationToken = default)
     {
         var principal = await RequireAsync(Permission.ManageDomains, cancellationToken);
-        var (domain, provider) = await ResolveDnsAsync(domainId, cancellationToken);
+        var (domain, provider) = await ResolveDnsAsync(principal, domainId, cancellationToken);
 
         if (!System.Net.IPAddress.TryParse(request.Address, out var address))
             throw Failed(System.Net.HttpStatusCode.BadRequest, "invalid_request", $"'{request.Address}' is not an IP address.");
@@ -697,6 +700,8 @@ public sealed class LocalAdminGateway : IAdminGateway
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? await store.Sites.GetBySlugAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
+        if (!principal.CanAccessAccount(site))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
 
         // The records a Mail site &mdash; or any site &mdash; needs to receive and send mail,
         // published once rather than looked up at every registrar by hand. See
@@ -713,12 +718,14 @@ public sealed class LocalAdminGateway : IAdminGateway
         return await certificates.IssueInternalAsync(dnsNames, cancellationToken);
     }
 
-    /// <summary>The domain's provider when it names one, else the configured one.</summary>
-    private async Task<(ManagedDomain Domain, IDnsProvider Provider)> ResolveDnsAsync(string id, CancellationToken cancellationToken)
+    /// <summary>The caller's domain and its provider when it names one, else the configured one.</summary>
+    private async Task<(ManagedDomain Domain, IDnsProvider Provider)> ResolveDnsAsync(Principal principal, string id, CancellationToken cancellationToken)
     {
         var domain = await store.Domains.GetAsync(id, cancellationToken)
                      ?? await store.Domains.FindByNameAsync(id, cancellationToken)
                      ?? throw Failed(System.Net.HttpStatusCode.NotFound, "domain_not_found", $"No domain '{id}'.");
+        if (!ApiHelpers.CanAccessDomain(principal, domain))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "domain_not_found", $"No domain '{id}'.");
         var provider = dnsProviders.Find(domain.DnsProvider)
                        ?? await dnsProviders.FindConfiguredAsync(cancellationToken)
                        ?? throw Failed(System.Net.HttpStatusCode.ServiceUnavailable, "no_dns_provider", "No DNS provider is configured.");
@@ -859,8 +866,10 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<IReadOnlyList<DeploymentBundle>> ListBundlesAsync(string? siteId, CancellationToken cancellationToken = default)
     {
-        await RequireAsync(Permission.ViewSites, cancellationToken);
-        return await store.Bundles.ListAsync(siteId, cancellationToken);
+        var principal = await RequireAsync(Permission.ViewSites, cancellationToken);
+        // Only bundles of sites the caller's account reaches, as the site listing is scoped.
+        var reachable = (await store.Sites.ListAsync(cancellationToken)).Where(principal.CanAccessAccount).Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
+        return [.. (await store.Bundles.ListAsync(siteId, cancellationToken)).Where(b => reachable.Contains(b.SiteId))];
     }
 
     /// <inheritdoc />
@@ -871,6 +880,8 @@ public sealed class LocalAdminGateway : IAdminGateway
                      ?? throw Failed(System.Net.HttpStatusCode.NotFound, "bundle_not_found", $"No bundle with id '{bundleId}'.");
         var site = await store.Sites.GetAsync(bundle.SiteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"Bundle '{bundleId}' belongs to a site that no longer exists.");
+        if (!principal.CanAccessAccount(site))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "bundle_not_found", $"No bundle with id '{bundleId}'.");
         await deployer.ActivateAsync(site, bundle, cancellationToken);
         await ApiHelpers.AuditAsync(store, principal, "bundle.activate", "site", site.Id, true, null, cancellationToken);
     }
@@ -881,6 +892,8 @@ public sealed class LocalAdminGateway : IAdminGateway
         var principal = await RequireAsync(Permission.DeploySites, cancellationToken);
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
+        if (!principal.CanAccessAccount(site))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
         var bundleId = Guid.NewGuid().ToString("n");
         var path = Path.Combine(options.ResolveBundleDirectory(), bundleId + ".zip");
         Directory.CreateDirectory(options.ResolveBundleDirectory());
@@ -903,6 +916,8 @@ public sealed class LocalAdminGateway : IAdminGateway
         var principal = await RequireAsync(Permission.DeploySites, cancellationToken);
         var site = await store.Sites.GetAsync(siteId, cancellationToken)
                    ?? throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{siteId}'.");
+        if (!principal.CanAccessAccount(site))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site with id '{siteId}'.");
         if (site.Workload is not Elvitia.Srv.Abstractions.Sites.AlnoVioWorkload)
             throw Failed(System.Net.HttpStatusCode.BadRequest, "not_alnovio",
                 "Database packages can only be uploaded to a AlnoVio site.");

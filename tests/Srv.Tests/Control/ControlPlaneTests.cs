@@ -5,11 +5,15 @@ using System.Text;
 using System.Text.Json;
 using Elvitia.Srv.Abstractions.Admin;
 using Elvitia.Srv.Abstractions.Api;
+using Elvitia.Srv.Abstractions.Sites;
+using Elvitia.Srv.Admin.Components.Services;
 using Elvitia.Srv.Control;
 using Elvitia.Srv.Control.Auth;
+using Elvitia.Srv.Control.Ui;
 using Elvitia.Srv.Data;
 using Elvitia.Srv.Sdk;
 using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -121,6 +125,69 @@ public class ControlPlaneTests
         {
             await host.StopAsync();
             // The stopped host ends Main's RunAsync with a cancellation.
+            try { await run; } catch (OperationCanceledException) { }
+        }
+    }
+
+    [Fact]
+    public async Task A_client_administrator_reaches_only_its_own_accounts_sites_domains_and_bundles()
+    {
+        var state = Directory.CreateTempSubdirectory("srvd-control-").FullName;
+        var port = HostCapture.FreePort();
+        var (run, host) = await StartAsync(state, "--state", state, "--urls", $"http://127.0.0.1:{port}");
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+            await HealthAsync(http);
+            var store = host.Services.GetRequiredService<ISrvStore>();
+            await store.Sites.CreateAsync(new Site { Id = "site-web", Name = "Web", Slug = "web", AccountId = "acct-1",
+                Workload = new StaticWorkload { BundleId = "", BundleHash = "" } });
+            await store.Sites.CreateAsync(new Site { Id = "site-db", Name = "Db", Slug = "db", AccountId = "acct-1",
+                Workload = new AlnoVioWorkload() });
+            using var scope = host.Services.CreateScope();
+            var gateway = scope.ServiceProvider.GetRequiredService<IAdminGateway>();
+            var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
+            void ActAs(string account) => context.Items[PrincipalResolver.ItemKey] = new Principal
+            {
+                Id = "admin-" + account, Kind = PrincipalKind.User, DisplayName = account, AccountId = account,
+                ClusterPermissions = Role.BuiltIn.Single(r => r.Id == "role-account").Permissions,
+            };
+            static MemoryStream Zip()
+            {
+                var zip = new MemoryStream();
+                using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+                    using (var entry = new StreamWriter(archive.CreateEntry("index.html").Open())) entry.Write("<h1>web</h1>");
+                zip.Position = 0;
+                return zip;
+            }
+
+            // Its own account's administrator deploys to the site and attaches a domain.
+            ActAs("acct-1");
+            var bundle = await gateway.UploadBundleZipAsync("site-web", Zip());
+            var domain = await gateway.AttachDomainAsync(new AttachDomainRequest { Name = "web.test" });
+
+            // Another account's administrator neither sees nor changes any of it.
+            ActAs("acct-2");
+            async Task NotFound(Func<Task> act) =>
+                Assert.Equal(HttpStatusCode.NotFound, (await Assert.ThrowsAsync<SrvApiException>(act)).Status);
+            Assert.DoesNotContain(await gateway.ListDomainsAsync(), d => d.Id == domain.Id);
+            await NotFound(() => gateway.ForgetDomainAsync(domain.Id));
+            await NotFound(() => gateway.ListDnsRecordsAsync(domain.Id));
+            await NotFound(() => gateway.PublishMailDnsAsync("site-web", new MailDnsRequest { Address = "127.0.0.1" }));
+            await NotFound(() => gateway.UploadBundleZipAsync("site-web", Zip()));
+            await NotFound(() => gateway.ActivateBundleAsync(bundle.Id));
+            await NotFound(() => gateway.UploadAlnoVioPackageAsync("site-db", new MemoryStream([1, 2, 3]), AlnoVioPackageRoles.Database));
+            Assert.Empty(await gateway.ListBundlesAsync("site-web"));
+            Assert.Empty(await ((LocalAdminGateway)gateway).ListBundlesAsync(null));
+
+            ActAs("acct-1");
+            Assert.Contains(await gateway.ListDomainsAsync(), d => d.Id == domain.Id);
+            Assert.Equal([bundle.Id], (await gateway.ListBundlesAsync("site-web")).Select(b => b.Id));
+        }
+        finally
+        {
+            await host.StopAsync();
             try { await run; } catch (OperationCanceledException) { }
         }
     }
