@@ -65,8 +65,8 @@ internal static class DomainApi
     {
         api.MapGet("/domains", async (HttpContext context, ISrvStore store, CancellationToken cancellationToken) =>
         {
-            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
-            return deny ?? Results.Ok(await store.Domains.ListAsync(cancellationToken));
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
+            return deny ?? Results.Ok((await store.Domains.ListAsync(cancellationToken)).Where(d => ApiHelpers.CanAccessDomain(principal, d)).ToList());
         });
 
         api.MapGet("/domains/available", async (HttpContext context, RegistrarRegistry registrars,
@@ -150,7 +150,7 @@ internal static class DomainApi
             // Accept either the managed row's id or the domain name, as ResolveAsync does.
             var domain = await store.Domains.GetAsync(id, cancellationToken)
                          ?? await store.Domains.FindByNameAsync(id, cancellationToken);
-            if (domain is null || !await store.Domains.DeleteAsync(domain.Id, cancellationToken)) return ApiHelpers.NotFound("domain", id);
+            if (domain is null || !ApiHelpers.CanAccessDomain(principal, domain) || !await store.Domains.DeleteAsync(domain.Id, cancellationToken)) return ApiHelpers.NotFound("domain", id);
             await ApiHelpers.AuditAsync(store, principal, "domain.forget", "domain", domain.Id, true, null, cancellationToken);
             return Results.NoContent();
         });
@@ -163,10 +163,10 @@ internal static class DomainApi
         api.MapGet("/domains/{id}/dns", async (HttpContext context, ISrvStore store,
             DnsProviderRegistry providers, string id, CancellationToken cancellationToken) =>
         {
-            var (_, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
+            var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
-            var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
+            var (domain, provider, miss) = await ResolveAsync(store, providers, principal, id, cancellationToken);
             if (miss is not null) return miss;
 
             try { return Results.Ok(await provider!.ListAsync(domain!.Name, cancellationToken: cancellationToken)); }
@@ -179,7 +179,7 @@ internal static class DomainApi
             var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
-            var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
+            var (domain, provider, miss) = await ResolveAsync(store, providers, principal, id, cancellationToken);
             if (miss is not null) return miss;
 
             try
@@ -197,7 +197,7 @@ internal static class DomainApi
             var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
-            var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
+            var (domain, provider, miss) = await ResolveAsync(store, providers, principal, id, cancellationToken);
             if (miss is not null) return miss;
 
             var deleted = await provider!.DeleteAsync(domain!.Name, recordId, cancellationToken);
@@ -212,7 +212,7 @@ internal static class DomainApi
             var (principal, deny) = await ApiHelpers.AuthorizeAsync(context, Permission.ManageDomains, cancellationToken);
             if (deny is not null) return deny;
 
-            var (domain, provider, miss) = await ResolveAsync(store, providers, id, cancellationToken);
+            var (domain, provider, miss) = await ResolveAsync(store, providers, principal, id, cancellationToken);
             if (miss is not null) return miss;
 
             if (!System.Net.IPAddress.TryParse(request.Address, out var address))
@@ -238,12 +238,12 @@ internal static class DomainApi
     // ---- shared resolution -----------------------------------------------------------------
 
     private static async Task<(ManagedDomain? Domain, IDnsProvider? Provider, IResult? Miss)> ResolveAsync(
-        ISrvStore store, DnsProviderRegistry providers, string id, CancellationToken cancellationToken)
+        ISrvStore store, DnsProviderRegistry providers, Principal principal, string id, CancellationToken cancellationToken)
     {
-        // Accept either the managed row's id or the domain name.
+        // Accept either the managed row's id or the domain name; another account's reads as unknown.
         var domain = await store.Domains.GetAsync(id, cancellationToken)
                      ?? await store.Domains.FindByNameAsync(id, cancellationToken);
-        if (domain is null) return (null, null, ApiHelpers.NotFound("domain", id));
+        if (domain is null || !ApiHelpers.CanAccessDomain(principal, domain)) return (null, null, ApiHelpers.NotFound("domain", id));
 
         var provider = providers.Find(domain.DnsProvider) ?? await providers.FindConfiguredAsync(cancellationToken);
         if (provider is null) return (domain, null, ApiHelpers.Problem(503, "no_dns_provider", "No DNS provider is configured. Add credentials under /api/v1/providers."));

@@ -181,6 +181,19 @@ public class ControlPlaneTests
             Assert.Empty(await gateway.ListBundlesAsync("site-web"));
             Assert.Empty(await ((LocalAdminGateway)gateway).ListBundlesAsync(null));
 
+            // The HTTP API keeps the same fence for a token acting for the other account.
+            var owner = File.ReadAllText(Path.Combine(state, "owner.token")).Trim();
+            var bootstrap = (await store.Access.ListTokensAsync()).Single(t => t.Name == "bootstrap owner");
+            await store.Access.UpsertUserAsync(new AdminUser
+            {
+                Id = bootstrap.OwnerUserId!, FenvinorUserId = "orc-owner", Email = "owner@example.test",
+                FenvinorAccountId = "acct-2", IsActive = true,
+            });
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", owner);
+            Assert.DoesNotContain("web.test", await http.GetStringAsync("api/v1/domains"));
+            Assert.Equal(HttpStatusCode.NotFound, (await http.DeleteAsync("api/v1/domains/web.test")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("api/v1/domains/web.test/dns")).StatusCode);
+
             ActAs("acct-1");
             Assert.Contains(await gateway.ListDomainsAsync(), d => d.Id == domain.Id);
             Assert.Equal([bundle.Id], (await gateway.ListBundlesAsync("site-web")).Select(b => b.Id));
