@@ -553,10 +553,12 @@ public sealed class LocalAdminGateway : IAdminGateway
     /// <inheritdoc />
     public async Task<int> ClearLogsAsync(string? siteId, CancellationToken cancellationToken = default)
     {
-        var principal = await RequireAsync(Permission.ViewLogs, cancellationToken);
+        var principal = await RequireAsync(string.IsNullOrEmpty(siteId) ? Permission.ManageCluster : Permission.ManageSites, cancellationToken);
+        if (!string.IsNullOrEmpty(siteId) && await store.Sites.GetAsync(siteId, cancellationToken) is { } site && !principal.CanAccessAccount(site))
+            throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
         // The store clears whatever holds the logs on this node (ClickHouse when present, the
-        // node's buffer otherwise). With a site id it is that site's logs only. Permission.ViewLogs
-        // rather than its own permission: clearing is in the same trust domain as reading.
+        // node's buffer otherwise). With a site id it is that site's logs only, which needs
+        // ManageSites on that site; every site's logs need ManageCluster.
         try
         {
             var cleared = await store.Logs.ClearAsync(siteId, cancellationToken);

@@ -180,6 +180,8 @@ public class ControlPlaneTests
             await NotFound(() => gateway.UploadAlnoVioPackageAsync("site-db", new MemoryStream([1, 2, 3]), AlnoVioPackageRoles.Database));
             Assert.Empty(await gateway.ListBundlesAsync("site-web"));
             Assert.Empty(await ((LocalAdminGateway)gateway).ListBundlesAsync(null));
+            await NotFound(() => gateway.ClearLogsAsync("site-web"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<SrvApiException>(() => gateway.ClearLogsAsync(null))).Status);
 
             // The HTTP API keeps the same fence for a token acting for the other account.
             var owner = File.ReadAllText(Path.Combine(state, "owner.token")).Trim();
@@ -197,6 +199,7 @@ public class ControlPlaneTests
             ActAs("acct-1");
             Assert.Contains(await gateway.ListDomainsAsync(), d => d.Id == domain.Id);
             Assert.Equal([bundle.Id], (await gateway.ListBundlesAsync("site-web")).Select(b => b.Id));
+            Assert.Equal(0, await gateway.ClearLogsAsync("site-web"));
         }
         finally
         {
