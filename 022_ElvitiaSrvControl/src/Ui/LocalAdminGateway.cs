@@ -554,7 +554,9 @@ public sealed class LocalAdminGateway : IAdminGateway
     public async Task<int> ClearLogsAsync(string? siteId, CancellationToken cancellationToken = default)
     {
         var principal = await RequireAsync(string.IsNullOrEmpty(siteId) ? Permission.ManageCluster : Permission.ManageSites, cancellationToken);
-        if (!string.IsNullOrEmpty(siteId) && await store.Sites.GetAsync(siteId, cancellationToken) is { } site && !principal.CanAccessAccount(site))
+        if (!string.IsNullOrEmpty(siteId)
+            && (await store.Sites.GetAsync(siteId, cancellationToken) ?? await store.Sites.GetBySlugAsync(siteId, cancellationToken)) is { } site
+            && !principal.CanAccessAccount(site))
             throw Failed(System.Net.HttpStatusCode.NotFound, "site_not_found", $"No site '{siteId}'.");
         // The store clears whatever holds the logs on this node (ClickHouse when present, the
         // node's buffer otherwise). With a site id it is that site's logs only, which needs

@@ -181,6 +181,7 @@ public class ControlPlaneTests
             Assert.Empty(await gateway.ListBundlesAsync("site-web"));
             Assert.Empty(await ((LocalAdminGateway)gateway).ListBundlesAsync(null));
             await NotFound(() => gateway.ClearLogsAsync("site-web"));
+            await NotFound(() => gateway.ClearLogsAsync("web"));
             Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<SrvApiException>(() => gateway.ClearLogsAsync(null))).Status);
 
             // The HTTP API keeps the same fence for a token acting for the other account.
