@@ -122,6 +122,12 @@ public sealed class SdkOrcIdentityLookup : IOrcIdentityLookup
             _logger.LogWarning(ex, "Orc identity lookup unavailable; failing closed.");
             return (OrcLookupStatus.Unavailable, null);
         }
+        catch (OrcApiException ex) when (ex.ServiceStatusCode
+            is StatusCode.Unauthenticated or StatusCode.PermissionDenied or StatusCode.NotFound)
+        {
+            // A revoked or unknown key: a definite denial, which the validator caches.
+            return (OrcLookupStatus.Rejected, null);
+        }
     }
 
     /// <summary>

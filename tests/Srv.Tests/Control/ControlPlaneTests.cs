@@ -239,6 +239,11 @@ public class ControlPlaneTests
                 // The account name comes from Orc's accounts service.
                 Assert.Equal("ada@example.test", me.RootElement.GetProperty("accountName").GetString());
             }
+
+            // A key the Orc doesn't know is refused, not a server error.
+            using var stale = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = http.BaseAddress };
+            stale.DefaultRequestHeaders.Add("Cookie", "clientKey=revoked-or-unknown-key");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await stale.GetAsync("api/v1/me")).StatusCode);
         }
         finally
         {
