@@ -216,6 +216,8 @@ public sealed partial class QueryEngine
 
         int n = rows.Count;
         byte[][] encodedRows = new byte[n][];
+        // Without the loader's promise each row's members are kept, to check its keys before anything is written.
+        var members = assumeUniqueKeys ? null : new List<KeyValuePair<PathId, ElvitiaValue>>[n];
         // Indexed as [index][row]: each maintained index gets one key array per row, in row order,
         // matching encodedRows.
         var keys = new ElvitiaValue[unique.Count][][];
@@ -240,6 +242,8 @@ public sealed partial class QueryEngine
                 slots.Add(new KeyValuePair<PathId, ElvitiaValue>(pathIds[c], row[c]));
 
             encodedRows[r] = RecordShape.Build(slots, transaction, heap, encodeRecord);
+            if (members is not null)
+                members[r] = slots;
             for (int u = 0; u < unique.Count; u++)
             {
                 int[] slotsFor = uniqueSlots[u];
@@ -262,6 +266,18 @@ public sealed partial class QueryEngine
         // Under the table's writer scope.
         using (indexes.ForWriting())
         {
+            // Every unique key is checked against the table's rows and the rows before it in this
+            // batch, unless the loader vouches for them.
+            var seen = new HashSet<string>();
+            for (int r = 0; members is not null && r < n; r++)
+            {
+                indexes.EnsureUnique(access, heap, transaction, _transactions.CommitLog, members[r]);
+                for (int u = 0; u < unique.Count; u++)
+                    if (unique[u].Index.IsUnique && !keys[u][r].Any(part => part.IsUndefined)
+                        && !seen.Add(u + ":" + Convert.ToHexString(KeyEncoder.EncodeComposite(keys[u][r], unique[u].Index.Directions))))
+                        throw new ElvitiaQueryException($"duplicate key on unique index '{unique[u].Definition.Name}' within the same bulk load");
+            }
+
             Rid[] headRids = indexes.InsertEncodedBatch(
                 access, heap, transaction, encodedRows, keys, coverings, pageImageBulk: pageImageBulk,
                 deferIndexes: true);

@@ -121,6 +121,24 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void BulkLoadRefusesADuplicateKeyUnlessTheLoaderVouchesForIt()
+    {
+        using (var transaction = _db.BeginTransaction())
+        {
+            var inBatch = Assert.Throws<ElvitiaQueryException>(() => _db.Engine.BulkInsert("t", ["id", "name"], [[ElvitiaValue.FromInt64(5), ElvitiaValue.FromString("x")], [ElvitiaValue.FromInt64(5), ElvitiaValue.FromString("y")]], transaction));
+            Assert.Contains("unique", inBatch.Message);
+            var stored = Assert.Throws<ElvitiaQueryException>(() => _db.Engine.BulkInsert("t", ["id", "name"], [[ElvitiaValue.FromInt64(2), ElvitiaValue.FromString("x")]], transaction));
+            Assert.Contains("unique", stored.Message);
+        }
+        using (var transaction = _db.BeginTransaction())
+        {
+            Assert.Equal(2, _db.Engine.BulkInsert("t", ["id", "name"], [[ElvitiaValue.FromInt64(5), ElvitiaValue.FromString("x")], [ElvitiaValue.FromInt64(6), ElvitiaValue.FromString("y")]], transaction));
+            transaction.Commit();
+        }
+        Assert.Equal(["x", "y"], Cells("SELECT name FROM dbo.t WHERE id > 4 ORDER BY id"));
+    }
+
+    [Fact]
     public void ASingleRowResultPrintsItself()
     {
         Assert.Contains("RowsAffected", _db.Query("SELECT COUNT(*) FROM dbo.t").ToString());
