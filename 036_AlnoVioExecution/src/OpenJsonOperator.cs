@@ -19,6 +19,7 @@ public sealed class OpenJsonOperator : QueryOperator
     private readonly ExpressionEvaluator _evaluator;   // the document and the WITH casts
     private readonly PathDictionary _paths;            // resolving a path argument and the keys
     private readonly bool _outer;                      // emit a NULL row when nothing matches
+    private readonly BoundExpression? _condition;      // a join's ON condition, over outer and shredded row
     private readonly QueryOperator[] _inputs;
 
     public OpenJsonOperator(
@@ -26,13 +27,15 @@ public sealed class OpenJsonOperator : QueryOperator
         BoundShred shred,
         ExpressionEvaluator evaluator,
         PathDictionary paths,
-        bool keepsUnmatched = false)
+        bool keepsUnmatched = false,
+        BoundExpression? condition = null)
     {
         _input = input;
         _shred = shred;
         _evaluator = evaluator;
         _paths = paths;
         _outer = keepsUnmatched;
+        _condition = condition;
         _inputs = new[] { input };
     }
 
@@ -68,7 +71,7 @@ public sealed class OpenJsonOperator : QueryOperator
 
             // The NULL row is added only when this outer row emitted nothing and the operator
             // keeps unmatched rows. The sink's answer to that row becomes the result.
-            return RowsProduced != emitted || !_outer || Emit(row, ElvitiaValue.Null, ElvitiaValue.Null, sink);
+            return RowsProduced != emitted || !_outer || Emit(row, ElvitiaValue.Null, ElvitiaValue.Null, sink, padding: true);
         }));
     }
 
@@ -130,12 +133,20 @@ public sealed class OpenJsonOperator : QueryOperator
         return true;
     }
 
-    private bool Emit(Row outer, ElvitiaValue key, ElvitiaValue value, RowSink sink)
+    private bool Emit(Row outer, ElvitiaValue key, ElvitiaValue value, RowSink sink, bool padding = false)
     {
+        var combined = Row.Concat(outer, new Row(Columns(key, value)));
+        // A row the join condition does not hold for is no match: it is neither counted nor
+        // passed on. The NULL row of an unmatched outer row is not tested.
+        if (!padding && _condition is not null && !ExpressionEvaluator.IsTrue(_evaluator.Evaluate(_condition, combined)))
+        {
+            return true;
+        }
+
         // This is counted before the sink call so that Execute sees the row even when the sink
         // stops here.
         RowsProduced++;
-        return sink(Row.Concat(outer, new Row(Columns(key, value))));
+        return sink(combined);
     }
 
     // key/value/type by default; a WITH clause casts each declared column through the

@@ -80,8 +80,10 @@ public sealed partial class QueryEngine
         // join strategies below.
         if (join.Right is BoundFromSource { Source.Shred: { } rightShred }) {
             // An OPENJSON right side is itself a correlated source: it enumerates per left row, outer for a LEFT join.
+            // The condition placed at the join, else its own, decides which shredded rows match.
             return new OpenJsonOperator(BuildFrom(join.Left, transaction, evaluator, token, pushed, atJoin, filters,
-                joinFilters, documentSources, readColumns), rightShred, evaluator, _catalog.Paths, join.Kind == JoinKind.Left);
+                joinFilters, documentSources, readColumns), rightShred, evaluator, _catalog.Paths, join.Kind == JoinKind.Left,
+                atJoin.TryGetValue(join, out var atShred) ? atShred : join.Condition);
         }
 
         var leftWidth = WidthOf(join.Left);

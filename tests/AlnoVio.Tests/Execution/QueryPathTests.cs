@@ -121,6 +121,14 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void OpenJsonJoinKeepsItsOnCondition()
+    {
+        // The ON condition decides which shredded rows join, and which outer rows are padded.
+        Assert.Equal(["1|1", "2|2"], Cells("SELECT t.id, j.value FROM dbo.t t JOIN OPENJSON(CAST('{\"a\": 1, \"b\": 2}' AS JSON)) j ON j.value = t.id ORDER BY t.id"));
+        Assert.Equal(["1|1", "2|2", "3|null"], Cells("SELECT t.id, j.value FROM dbo.t t LEFT JOIN OPENJSON(CAST('{\"a\": 1, \"b\": 2}' AS JSON)) j ON j.value = t.id ORDER BY t.id"));
+    }
+
+    [Fact]
     public void BulkLoadRefusesADuplicateKeyUnlessTheLoaderVouchesForIt()
     {
         using (var transaction = _db.BeginTransaction())
