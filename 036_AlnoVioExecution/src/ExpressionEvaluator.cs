@@ -1130,8 +1130,9 @@ public sealed class ExpressionEvaluator
 
                     return parsed;
                 }
+            // Any value becomes its text form.
             case SqlTypeKind.String:
-                return value;
+                return ElvitiaValue.FromString(Stringify(value));
 
             // Numbers convert to booleans by non-zero, and NaN is false. Text accepts true/yes/1
             // and false/no/0, case-insensitively and after trimming. Any other text does not

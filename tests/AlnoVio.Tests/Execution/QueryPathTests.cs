@@ -121,6 +121,14 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void CastToTextGivesText()
+    {
+        Assert.Equal(["2|1|2.5"], Cells("SELECT CAST(id AS NVARCHAR(10)), CAST(CAST(1 AS BIT) AS NVARCHAR(5)), CAST(2.5 AS NVARCHAR(10)) FROM dbo.t WHERE id = 2"));
+        Assert.Equal(ElvitiaTypeCode.Utf8, _db.Query("SELECT CAST(id AS NVARCHAR(10)) FROM dbo.t WHERE id = 2").Rows[0][0].TypeCode);
+        Assert.Equal(["b"], Cells("SELECT name FROM dbo.t WHERE CAST(id AS NVARCHAR(10)) = '2'"));
+    }
+
+    [Fact]
     public void OpenJsonJoinKeepsItsOnCondition()
     {
         // The ON condition decides which shredded rows join, and which outer rows are padded.
