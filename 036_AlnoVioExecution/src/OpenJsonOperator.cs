@@ -175,12 +175,12 @@ public sealed class OpenJsonOperator : QueryOperator
 
     public bool KeepsUnmatched => _outer;
 
-    // The TYPE column's number: 0 null, 1 numeric, 2 string, 3 boolean, 4 array, 5 object.
+    // The TYPE column's number: 0 null, 1 string, 2 numeric, 3 boolean, 4 array, 5 object.
     private static long TypeCodeOf(ElvitiaValue value) => value.TypeCode switch
     {
         ElvitiaTypeCode.Null => 0,
-        ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Decimal or ElvitiaTypeCode.Double => 1,
-        ElvitiaTypeCode.Utf8 or ElvitiaTypeCode.Utf8 or ElvitiaTypeCode.Utf8 => 2,
+        ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Int64 or ElvitiaTypeCode.Decimal or ElvitiaTypeCode.Double => 2,
+        ElvitiaTypeCode.Utf8 or ElvitiaTypeCode.Utf8 or ElvitiaTypeCode.Utf8 => 1,
         ElvitiaTypeCode.Boolean => 3,
         ElvitiaTypeCode.Array => 4,
         ElvitiaTypeCode.Object => 5,

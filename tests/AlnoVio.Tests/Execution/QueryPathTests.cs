@@ -129,6 +129,12 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void OpenJsonTypeColumnNumbersStringsOneAndNumbersTwo()
+    {
+        Assert.Equal(["$.a|2", "$.b|1"], Cells("SELECT j.[key], j.type FROM OPENJSON(CAST('{\"a\": 7, \"b\": \"x\"}' AS JSON)) j ORDER BY j.[key]"));
+    }
+
+    [Fact]
     public void OpenJsonJoinKeepsItsOnCondition()
     {
         // The ON condition decides which shredded rows join, and which outer rows are padded.
