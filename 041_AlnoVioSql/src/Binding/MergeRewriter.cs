@@ -44,7 +44,8 @@ public static class MergeRewriter
         // one insert.
         var output = new List<Statement>(3 + matched.Count);
         // Negated means NOT EXISTS a source row joining under ON, so this reaches only target rows
-        // with no source match. The clause's AND is placed inside that subquery, next to the ON.
+        // with no source match. The clause's AND stays outside that subquery, because it filters
+        // target rows.
         if (unmatchedBySource is not null)
             output.Add(unmatchedBySource.Action is MergeActionKind.Delete
                 ? Delete(merge, unmatchedBySource, negated: true, filter: unmatchedBySource.AndPredicate)
@@ -145,7 +146,7 @@ public static class MergeRewriter
             return new(
                 clause.Span, merge.Target, merge.TargetAlias, clause.Assignments,
                 From: null,
-                Where: Matching(merge, negated.Value, filter));
+                Where: And(Matching(merge, negated.Value), filter));
         }
         // The target comes first in the join, so the statement's own target stays the left side
         // and source columns resolve for both the assignments and the filter.
@@ -157,7 +158,8 @@ public static class MergeRewriter
     }
 
     private static DeleteStatement Delete(MergeStatement merge, MergeClause clause, bool negated, Expression? filter)
-        => new(clause.Span, merge.Target, merge.TargetAlias, From: null, Where: Matching(merge, negated, filter));
+        => new(clause.Span, merge.Target, merge.TargetAlias, From: null,
+            Where: negated ? And(Matching(merge, negated), filter) : Matching(merge, negated, filter));
 
     /// <summary>
     /// SELECT 1 FROM source WHERE ON [AND filter] is correlated to the outer target row only

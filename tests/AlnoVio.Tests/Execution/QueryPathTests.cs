@@ -76,6 +76,16 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void MergeNotMatchedBySourceWithAConditionLeavesMatchedRowsAlone()
+    {
+        _db.Execute("CREATE TABLE dbo.m (id INT NOT NULL PRIMARY KEY)");
+        _db.Execute("INSERT INTO dbo.m (id) VALUES (2)");
+        _db.Execute("MERGE INTO dbo.t AS tgt USING dbo.m AS src ON tgt.id = src.id WHEN NOT MATCHED BY SOURCE AND tgt.name = 'b' THEN DELETE");
+        _db.Execute("MERGE INTO dbo.t AS tgt USING dbo.m AS src ON tgt.id = src.id WHEN NOT MATCHED BY SOURCE AND tgt.id = 3 THEN UPDATE SET name = 'c'");
+        Assert.Equal(["1|a", "2|b", "3|c"], Cells("SELECT id, name FROM dbo.t ORDER BY id"));
+    }
+
+    [Fact]
     public void UpdateGivingTwoRowsOneUniqueValueFailsAndLeavesTheRowsAlone()
     {
         _db.Execute("CREATE TABLE dbo.u (id INT NOT NULL PRIMARY KEY, k INT, n INT)");
