@@ -8,7 +8,7 @@ namespace Brabevex.Engine.Ingest;
 public static class BrainRebuild
 {
     /// <summary>Rebuilds the triple layer from cached sources. <see cref="SourcesRebuilt"/> 0 with
-    /// <see cref="Rebuilt"/> false = nothing cached, nothing reset.</summary>
+    /// <see cref="Rebuilt"/> false = nothing cached, or a source lacks its cache; nothing reset.</summary>
     public sealed record Result(bool Rebuilt, int SourcesRebuilt, int SourcesMissingCache);
 
     public static Result RebuildFactsFromCache(ArticleIngester.ResearchContext ctx)
@@ -17,8 +17,8 @@ public static class BrainRebuild
 
         // Gather first: re-ingesting appends, so iterating the living log would shift under us.
         var pages = new List<(string Source, string Subject, string Text, ulong FetchedAt)>();
-        // Counts distinct sources with no cached page; those sources are lost from the article log
-        // once it is cleared below.
+        // Counts distinct sources with no cached page; any such source stops the rebuild, since
+        // clearing the article log below would lose it.
         var missing = 0;
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var article in ctx.Articles.All)
@@ -33,9 +33,9 @@ public static class BrainRebuild
             pages.Add((article.Source, ctx.Vocab.Display(article.Subject.SurfaceId), cached.Text, cached.FetchedAt));
         }
 
-        // With nothing cached, the stores are left untouched so a rebuild never wipes facts it
-        // cannot restore.
-        if (pages.Count == 0) return new Result(false, 0, missing);
+        // With nothing cached, or a source without its cache, the stores are left untouched so a
+        // rebuild never wipes facts it cannot restore.
+        if (pages.Count == 0 || missing > 0) return new Result(false, 0, missing);
 
         // Reset the learned layers; the vocabulary and grammar survive. Triples and entities are
         // derived, articles re-recorded.

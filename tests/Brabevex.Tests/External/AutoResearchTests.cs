@@ -37,4 +37,26 @@ public class AutoResearchTests
         Assert.Equal(added, tier2.Grammar.Count);
         Assert.Single(tier2.Articles.All);
     }
+
+    [Fact]
+    public void RebuildFromCache_KeepsTheBrainWhenASourceHasNoCachedPage()
+    {
+        var dir = Directory.CreateTempSubdirectory("rebuild").FullName;
+        var cache = Path.Combine(dir, "cache");
+        var tier2 = LocalTier2.Open(Path.Combine(dir, "brain"));
+        var ctx = new ArticleIngester.ResearchContext(
+            tier2.Vocab, tier2.Compounds, tier2.Entities, tier2.Articles, tier2.Grammar, new TripleAttrStore(),
+            tier2.Ngrams, new English(), CacheRoot: cache);
+        var text = File.ReadAllText("External/ferret-article.md");
+        foreach (var url in new[] { "https://example.org/ferret", "https://example.org/ferrets" })
+            ArticleIngester.IngestResearchMarkdown(ctx, text, url, "ferret", new Source(SourceKind.Web, url, 1));
+        File.Delete(IngestHelpers.CachePathForSource("https://example.org/ferrets", cache));
+        int facts = tier2.Grammar.Count;
+
+        var result = BrainRebuild.RebuildFactsFromCache(ctx);
+
+        Assert.Equal(2, tier2.Articles.All.Count());
+        Assert.Equal(facts, tier2.Grammar.Count);
+        Assert.Equal((false, 1), (result.Rebuilt, result.SourcesMissingCache));
+    }
 }
