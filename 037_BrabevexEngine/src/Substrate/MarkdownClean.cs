@@ -235,8 +235,8 @@ public static class MarkdownClean
     /// <summary>
     /// Reverse UTF-8-decoded-as-Latin-1 corruption. Re-decodes each maximal
     /// run of two or more high-bit chars through a UTF-8 decoder; replaces
-    /// the run with the decoded text on success, space on a malformed
-    /// sequence.
+    /// the run with the decoded text on success, and keeps it as it was on
+    /// a malformed sequence.
     /// </summary>
     public static string RepairMojibake(string s)
     {
@@ -269,22 +269,22 @@ public static class MarkdownClean
             if (n == 1) { sb.Append(s[i]); i = j; continue; }
             var bytes = new byte[n];
             // Masking to the low byte assumes each char was a Latin-1 byte; chars above 0xFF lose
-            // their high bits, and the result usually fails decoding and becomes a space.
+            // their high bits, and the result usually fails decoding and the run is kept as it was.
             for (int k = 0; k < n; k++) bytes[k] = (byte)(s[i + k] & 0xFF);
             try
             {
                 var decoded = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 // Successful repair must shrink the run; for example "Ã©" (2 chars) decodes to "é"
                 // (1 char). A run that decodes to the same length, or that contains U+FFFD, is
-                // treated as not mojibake and replaced with a space.
+                // treated as not mojibake and kept as it was.
                 if (decoded.Length < n && !decoded.Contains('\uFFFD'))
                     sb.Append(decoded);
                 else
-                    sb.Append(' ');
+                    sb.Append(s, i, n);
             }
             catch (System.Text.DecoderFallbackException)
             {
-                sb.Append(' ');
+                sb.Append(s, i, n);
             }
             i = j;
         }

@@ -59,4 +59,11 @@ public class AutoResearchTests
         Assert.Equal(facts, tier2.Grammar.Count);
         Assert.Equal((false, 1), (result.Rebuilt, result.SourcesMissingCache));
     }
+
+    [Fact]
+    public void MarkdownClean_KeepsAdjacentNonAsciiLetters_AndRepairedOnes()
+    {
+        Assert.Equal("Moscow is Москва — “the capital”.", MarkdownClean.CleanMarkdown("Moscow is Москва — “the capital”."));
+        Assert.Equal("caféé", MarkdownClean.RepairMojibake("cafÃ©Ã©"));
+    }
 }
