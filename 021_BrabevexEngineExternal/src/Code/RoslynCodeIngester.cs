@@ -117,7 +117,7 @@ public static partial class RoslynCodeIngester
         }
 
         // Constructors are walked over the whole tree rather than inside the type switch, because
-        // the switch only handles methods, properties and fields.
+        // the switch only handles methods, properties, fields and nested types.
         foreach (var ctor in root.DescendantNodes().OfType<ConstructorDeclarationSyntax>())
         {
             string owner = OwnerSymbol(ctor, root);
@@ -297,6 +297,9 @@ public static partial class RoslynCodeIngester
                     }
                     break;
                 }
+                case TypeDeclarationSyntax nested:
+                    facts += IngestType(store, ctx, nested, $"{typeName}.{nested.Identifier.Text}");
+                    break;
             }
         }
 

@@ -34,6 +34,29 @@ public class CodeAndCloudStoreTests
     }
 
     [Fact]
+    public void IngestDirectory_RecordsANestedClass()
+    {
+        var dir = Directory.CreateTempSubdirectory("code").FullName;
+        File.WriteAllText(Path.Combine(dir, "Outer.cs"), """
+            namespace Demo;
+            public class Outer
+            {
+                private sealed class Inner : IGreeter
+                {
+                    public string Greet() => Format("hi");
+                }
+            }
+            """);
+        var store = new Store();
+
+        RoslynCodeIngester.IngestDirectory(store, dir);
+
+        var greet = Assert.Single(store.Query("Demo.Outer.Inner.Greet", CodeRelation.Calls));
+        Assert.Equal(("Format", 6), (greet.Object, greet.StartLine));
+        Assert.Contains(store.Query("Demo.Outer.Inner"), f => f.Relation == CodeRelation.Implements && f.Object == "IGreeter");
+    }
+
+    [Fact]
     public async Task LocalFileBackend_StoresABrain_ReopensIt_AndRefusesAStaleWrite()
     {
         var backend = new LocalFileCloudTier2Backend(Directory.CreateTempSubdirectory("tier2c").FullName);
