@@ -87,7 +87,8 @@ public static class BinarySnapshot
         Brabevex.Engine.Substrate.Tools.ToolRegistry? tools = null,
         Brabevex.Engine.Substrate.Tools.ToolSpecStore? toolSpecs = null,
         Brabevex.Engine.Substrate.QuantityStore? quantities = null,
-        Brabevex.Engine.Grammar.Induction.InducedConstituentGrammar? constituentGrammar = null)
+        Brabevex.Engine.Grammar.Induction.InducedConstituentGrammar? constituentGrammar = null,
+        ushort ingestEpoch = IngestEpoch)
     {
         // Only the stream and the first three stores are required. Every other store defaults to
         // an empty instance when written.
@@ -105,7 +106,7 @@ public static class BinarySnapshot
         w.Write(Magic);
         w.Write(CurrentVersion);
         // Header compat stamp: the ingest epoch (Reserved pre-v30).
-        w.Write(IngestEpoch);
+        w.Write(ingestEpoch);
 
         var compoundsToWrite = compounds ?? new CompoundStore();
         // A null grammar store is replaced before collection so that CollectTables and

@@ -202,7 +202,7 @@ namespace Brabevex.Engine.Substrate
             {
                 // Quantities and the constituent grammar are written but are not in the signature,
                 // so changes to them alone persist only when the store is marked dirty.
-                Persist.BinarySnapshot.Write(ms, _vocab, _entities, _articles, _compounds, _grammar, _preferences, _ngrams, _seen, _strengths, _code, _bridge, _tools, _toolSpecs, _quantities, _constituentGrammar);
+                Persist.BinarySnapshot.Write(ms, _vocab, _entities, _articles, _compounds, _grammar, _preferences, _ngrams, _seen, _strengths, _code, _bridge, _tools, _toolSpecs, _quantities, _constituentGrammar, (ushort)_loadedIngestEpoch);
                 var plaintext = ms.ToArray();
                 var sealedBlob = AesGcmCrypto.Encrypt(plaintext, _key);
                 var dir = Path.GetDirectoryName(_path);

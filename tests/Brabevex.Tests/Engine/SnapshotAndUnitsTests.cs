@@ -42,6 +42,27 @@ public class SnapshotAndUnitsTests
     }
 
     [Fact]
+    public void EncryptedStoreKeepsAnOldIngestEpochUntilMarkedCurrent()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("tier2").FullName, "brain.bin");
+        var key = new byte[32];
+        using (var stream = new MemoryStream())
+        {
+            BinarySnapshot.Write(stream, new EngineVocab(), new EntityStore(), new ArticleStore(), ingestEpoch: 1);
+            File.WriteAllBytes(path, AesGcmCrypto.Encrypt(stream.ToArray(), key));
+        }
+
+        using (var store = new EncryptedTier2Store(path, key))
+            store.AddArticle(new Article { Id = 1, Source = "https://example.org/1", Subject = TokenId.From(0) });
+        var reopened = new EncryptedTier2Store(path, key);
+        Assert.Equal(1, reopened.LoadedIngestEpoch);
+
+        reopened.MarkIngestEpochCurrent();
+        reopened.Flush();
+        Assert.Equal(EncryptedTier2Store.CurrentIngestEpoch, new EncryptedTier2Store(path, key).LoadedIngestEpoch);
+    }
+
+    [Fact]
     public void QuantityExtractorConvertsUnitsThroughSi()
     {
         var found = QuantityExtractor.Extract(new English(), "The road is 5 km long and the car drives 90 km/h.");
