@@ -138,7 +138,7 @@ internal static class SemanticReader
             {
                 foreach (var s in ev.Subjects)
                 {
-                    outTriples.Add(item: new DepTriple(tree.Phrase(head: s), typed, "", Object: loc));
+                    outTriples.Add(item: new DepTriple(Subj(tree, idx: s, antecedent, lang), typed, "", Object: loc));
                 }
             }
             else if (IsParticle(ev.Verb, prep, ctx))
