@@ -83,6 +83,14 @@ public class SnapshotAndUnitsTests
     }
 
     [Fact]
+    public void ArithmeticReadsASpeedInMilesPerHourOverMinutesAsADistance()
+    {
+        var tool = new ArithmeticBuiltin();
+        Assert.True(tool.TryMatch("A car travels 60 miles per hour for 30 minutes. How far does it go?", out var match));
+        Assert.Equal("30.", tool.Invoke(match));
+    }
+
+    [Fact]
     public void NumbersAndUnitsKeepTheirMagnitude()
     {
         var lang = new English();

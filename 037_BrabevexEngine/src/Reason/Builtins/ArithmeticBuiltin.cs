@@ -32,8 +32,8 @@ public sealed class ArithmeticBuiltin : IHostBuiltinTool
         // patterns run before the generic list, percent and command forms, and the free-form
         // expression parser runs last as the catch-all.
         return TrySequentialWordProblem(tokens, i, match)
-               || TryNarrativeWordProblem(tokens, i, match)
                || TryRateTimeDistance(tokens, match)
+               || TryNarrativeWordProblem(tokens, i, match)
                || TryListStats(tokens, i, match)
                || TryPercentAdjust(tokens, i, match)
                || TryPercent(tokens, i, match)
