@@ -497,6 +497,8 @@ public static class GrammarReasoner
 
             if (!RecordIsHighQuality(rec, vocab, language))
                 continue;
+            if (FactPrecedence.IsSupersededForAnswer(store, rec))
+                continue;
 
             outList.Add(rec);
             if (outList.Count >= 64)

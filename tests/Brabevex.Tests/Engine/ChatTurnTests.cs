@@ -6,7 +6,9 @@ using Brabevex.Engine.Reason.Pipeline;
 using Brabevex.Engine.Reason.Thinking;
 using Brabevex.Engine.Reason.WorkingMemory;
 using Brabevex.Engine.Substrate;
+using Brabevex.Engine.Substrate.GrammarTriples;
 using Brabevex.Engine.Tracing;
+using Record = Brabevex.Engine.Substrate.GrammarTriples.Record;
 
 namespace Brabevex.Tests.Engine;
 
@@ -46,6 +48,19 @@ public class ChatTurnTests
             Assert.Contains(tier2.Grammar.Records, r => r.ArticleId == article.Id);
             Assert.NotNull(tier2.Articles.Get(article.Id));
         }
+    }
+
+    [Fact]
+    public void QueryAction_LeavesOutAGeneralFactThatTheUsersCorrectionSupersedes()
+    {
+        var grammar = new Store();
+        Record Ate(string food, SourceKind kind, ulong at) => new(new EntityRef(null, "tom"), TripleRelation.Did, "ate",
+            new EntityRef(null, food), "", 1, 0, new Source(kind, "notes://tom", at));
+        grammar.LoadRecord(Ate("fish", SourceKind.Wikipedia, 100));
+        grammar.LoadRecord(Ate("bread", SourceKind.UserSupplied, 200));
+
+        var hits = GrammarReasoner.QueryAction(grammar, new Brabevex.Engine.Vocab.Vocab(), new English(), "tom", "ate", null);
+        Assert.Equal(new[] { "bread" }, hits.Select(r => r.Obj.Surface));
     }
 
     [Fact]
