@@ -2,6 +2,7 @@ using Brabevex.Engine.Decode;
 using Brabevex.Engine.Ingest;
 using Brabevex.Engine.Language.English;
 using Brabevex.Engine.Reason;
+using Brabevex.Engine.Reason.Chat;
 using Brabevex.Engine.Reason.Pipeline;
 using Brabevex.Engine.Reason.Thinking;
 using Brabevex.Engine.Reason.WorkingMemory;
@@ -61,6 +62,13 @@ public class ChatTurnTests
 
         var hits = GrammarReasoner.QueryAction(grammar, new Brabevex.Engine.Vocab.Vocab(), new English(), "tom", "ate", null);
         Assert.Equal(new[] { "bread" }, hits.Select(r => r.Obj.Surface));
+    }
+
+    [Fact]
+    public void IdentityAnswersWhoMadeTheBot_NotWhoWroteABook()
+    {
+        Assert.Equal("maker", IdentityResponder.MatchedForm("Who made this?"));
+        Assert.Null(IdentityResponder.MatchedForm("Who wrote this book?"));
     }
 
     [Fact]
