@@ -9,4 +9,5 @@ namespace Brabevex.Engine.Reason;
 /// cleared when the next turn advances, or after one turn when declined.
 /// </summary>
 /// <param name="ToolId">The offered figure's id.</param>
-public sealed record PendingToolInvoke(string ToolId);
+/// <param name="Plan">The multi-step prompt whose whole plan runs on confirmation; null for one tool.</param>
+public sealed record PendingToolInvoke(string ToolId, string? Plan = null);

@@ -5,9 +5,11 @@ using Brabevex.Engine.Reason;
 using Brabevex.Engine.Reason.Chat;
 using Brabevex.Engine.Reason.Pipeline;
 using Brabevex.Engine.Reason.Thinking;
+using Brabevex.Engine.Reason.Tools;
 using Brabevex.Engine.Reason.WorkingMemory;
 using Brabevex.Engine.Substrate;
 using Brabevex.Engine.Substrate.GrammarTriples;
+using Brabevex.Engine.Substrate.Tools;
 using Brabevex.Engine.Tracing;
 using Record = Brabevex.Engine.Substrate.GrammarTriples.Record;
 
@@ -49,6 +51,39 @@ public class ChatTurnTests
             Assert.Contains(tier2.Grammar.Records, r => r.ArticleId == article.Id);
             Assert.NotNull(tier2.Articles.Get(article.Id));
         }
+    }
+
+    private sealed class RecordingRunner : IToolRunner
+    {
+        public List<string> Ran { get; } = new();
+
+        public ToolResult Invoke(ToolEntry entry, ToolInvokeContext context)
+        {
+            Ran.Add(entry.ToolId);
+            return new ToolResult(0, "", "");
+        }
+    }
+
+    [Fact]
+    public void AConfirmedMultiStepPlanRunsEveryStep()
+    {
+        var tools = new ToolRegistry();
+        foreach (var id in new[] { "wipe cache", "rebuild index" })
+            tools.Register(new ToolEntry { ToolId = id, DisplayName = id, HandlerKind = ToolHandlerKind.InProcess,
+                Contract = new ToolContract { ArgsSchema = "", ReadOnly = false } });
+        var runner = new RecordingRunner();
+        var ctx = ParserDataTests.Open(Directory.CreateTempSubdirectory("brain").FullName).Ctx with
+        {
+            Tools = tools, ToolRunner = runner, Bridge = new Brabevex.Engine.Substrate.Bridge.Store(),
+            Audience = ReasonAudience.Internal,
+        };
+        var session = new Session();
+        string Turn(string prompt) => ReasonPipeline.ReasonAbout(ctx, session, prompt, new ComposerKnobs(), new Tracer());
+
+        Turn("run tool wipe cache then run tool rebuild index");
+        Assert.Empty(runner.Ran);
+        Turn("yes");
+        Assert.Equal(new[] { "wipe cache", "rebuild index" }, runner.Ran);
     }
 
     [Fact]

@@ -299,6 +299,10 @@ public static class ReasonPipeline
             session.PendingToolInvoke = null;
             switch (lang.ClassifyAffirmation(prompt))
             {
+                case true when pendingTool.Plan is { } plan && ctx.AsToolInvokeContext(session) is { } planCtx:
+                    if (ToolInvokeStage.Try(planCtx with { InvokeContext = planCtx.InvokeContext with { UserConfirmed = true } },
+                            plan, session, tracer, userAudience: ctx.Audience == ReasonAudience.User) is { } planRan) return planRan;
+                    break;
                 case true when ctx.AsToolInvokeContext(session) is { } toolCtx:
                     if (ToolInvokeStage.ExecutePending(toolCtx, pendingTool.ToolId, tracer) is { } ran) return ran;
                     break;

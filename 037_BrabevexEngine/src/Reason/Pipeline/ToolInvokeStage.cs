@@ -117,11 +117,11 @@ public static class ToolInvokeStage
                 return "That tool needs a signed-in FenviNor account. Use /login <email> first.";
             }
 
-            // The first state-changing step ends the turn. Only that step's tool id is stored as
-            // pending, and no step has run yet.
+            // The first state-changing step ends the turn. That step's tool id is stored as pending
+            // with the prompt, so a yes runs the whole plan, and no step has run yet.
             if (!step.Entry.Contract.ReadOnly && !ctx.InvokeContext.UserConfirmed)
             {
-                session.PendingToolInvoke = new PendingToolInvoke(step.Entry.ToolId);
+                session.PendingToolInvoke = new PendingToolInvoke(step.Entry.ToolId, prompt);
                 tracer.Record(
                     TraceKind.StageRan,
                     $"stage 3c: awaiting confirmation for {step.Entry.ToolId} " +
