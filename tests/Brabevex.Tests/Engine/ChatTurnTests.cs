@@ -103,6 +103,7 @@ public class ChatTurnTests
     public void IdentityAnswersWhoMadeTheBot_NotWhoWroteABook()
     {
         Assert.Equal("maker", IdentityResponder.MatchedForm("Who made this?"));
+        Assert.Equal("maker", IdentityResponder.MatchedForm("Who made this chatbot?"));
         Assert.Null(IdentityResponder.MatchedForm("Who wrote this book?"));
     }
 

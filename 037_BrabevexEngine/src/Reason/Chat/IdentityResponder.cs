@@ -203,10 +203,10 @@ public static class IdentityResponder
     private static bool AsksAreYou(string q)
         => HasWord(q, "are you") || HasWord(q, "are u") || HasWord(q, "r u");
 
-    /// <summary>True if <paramref name="q"/> refers to the bot. A bare "this" only at the
-    /// end ("who made this"), so "who wrote this book" is not about the bot.</summary>
+    /// <summary>True if <paramref name="q"/> refers to the bot. "this" only at the end ("who
+    /// made this", "who made this chatbot"), so "who wrote this book" is not about the bot.</summary>
     private static bool Refers(string q)
-        => q.Contains("you") || q.Contains("brabevex") || Tail(q, "this");
+        => q.Contains("you") || q.Contains("brabevex") || Tail(q, "this") || Tail(q, "this bot") || Tail(q, "this chatbot");
 
     /// <summary>True if <paramref name="q"/> is, or ends with, the phrase
     /// <paramref name="core"/>, optionally followed by one filler. "who are you"
