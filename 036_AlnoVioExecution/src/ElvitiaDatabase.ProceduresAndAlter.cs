@@ -44,7 +44,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                     // not fail.
                     var type = TypeSystem.Resolve(variable.Type, true);
                     types[variable.Name] = type;
-                    parameters[variable.Name] = variable.Default is null ? ElvitiaValue.Null : evaluator.Evaluate(BindExecuteValue(variable.Default, type), Row.Empty);
+                    parameters[variable.Name] = variable.Default is null ? ElvitiaValue.Null : evaluator.Evaluate(BindExecuteValue(variable.Default, type, types), Row.Empty);
                     // The evaluator keeps its own copy of the variables, so every write must go to
                     // both dictionaries. Otherwise later conditions and values would read a stale
                     // value.
@@ -60,7 +60,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                     throw new InvalidOperationException(
                         $"there is no variable called '{assignment.Target}' to assign in procedure " +
                         $"'{procedure.QualifiedName}' — DECLARE it first, or use a parameter name");
-                var value = evaluator.Evaluate(BindExecuteValue(assignment.Value, type), Row.Empty);
+                var value = evaluator.Evaluate(BindExecuteValue(assignment.Value, type, types), Row.Empty);
                 parameters[assignment.Target] = value;
                 // This keeps the evaluator's copy in step, as DECLARE does above.
                 evaluator.Parameters[assignment.Target] = value;
@@ -215,9 +215,9 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
         return bound;
     }
 
-    private BoundExpression BindExecuteValue(Expression expression, SqlType target)
+    private BoundExpression BindExecuteValue(Expression expression, SqlType target, IReadOnlyDictionary<string, SqlType>? types = null)
     {
-        var binder = new Binder(Catalog, SqlWriter.Write(expression), autoParameters: null);
+        var binder = new Binder(Catalog, SqlWriter.Write(expression), autoParameters: null, declaredParameters: types);
         var bound = binder.BindExpressionPublic(expression);
         if (binder.Diagnostics.Count > 0)
             throw new ElvitiaQueryException(binder.Diagnostics[0].Message, binder.Diagnostics);

@@ -70,6 +70,14 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void RoutinesReadTheCallersVariables()
+    {
+        // A value read from a variable is bound at the variable's type, so a BIT compares to 1.
+        _db.Execute("CREATE PROCEDURE dbo.pick @on BIT AS BEGIN DECLARE @r INT = CASE WHEN @on = 1 THEN 5 ELSE 6 END; SELECT @r END");
+        Assert.Equal("5", _db.Execute("EXEC dbo.pick 1").Rows[0][0].ToString());
+    }
+
+    [Fact]
     public void BuiltInFunctionsReturnTheirValues()
     {
         Assert.Equal(["B|1|z"], Cells("SELECT UPPER(name), LEN(name), COALESCE(NULL, 'z') FROM dbo.t WHERE id = 2"));
