@@ -124,7 +124,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                     throw new InvalidOperationException($"there is no procedure called '{executeStatement.Name}' to execute");
                 // §09e §9.10 — the nested procedure runs as ITS caller.
                 DemandExecute(nested, executeStatement.Name.Span);
-                var nestedParameters = BindExecuteArguments(nested, executeStatement);
+                var nestedParameters = BindExecuteArguments(nested, executeStatement, evaluator, types);
                 // The nested procedure gets only its bound arguments, not this procedure's
                 // variables. Its result replaces last.
                 last = RunProcedureBody(nested, nestedParameters, transaction);
@@ -173,11 +173,12 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
     }
 
     private Dictionary<string, ElvitiaValue> BindExecuteArguments(
-        AlnoVio.Sql.Catalog.CatalogProcedure procedure, ExecuteStatement statement)
+        AlnoVio.Sql.Catalog.CatalogProcedure procedure, ExecuteStatement statement,
+        ExpressionEvaluator? caller = null, IReadOnlyDictionary<string, SqlType>? types = null)
     {
         // Names match case-insensitively. A name given twice keeps the last value.
         var bound = new Dictionary<string, ElvitiaValue>(StringComparer.OrdinalIgnoreCase);
-        var evaluator = new ExpressionEvaluator(Catalog.Paths);
+        var evaluator = caller ?? new ExpressionEvaluator(Catalog.Paths);
         var named = false;
         for (var index = 0; index < statement.Arguments.Count; index++)
         {
@@ -187,7 +188,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                 named = true;
                 var parameter = procedure.Parameters.FirstOrDefault(p => string.Equals(p.Name, argumentName, StringComparison.OrdinalIgnoreCase))
                     ?? throw new InvalidOperationException($"procedure '{procedure.QualifiedName}' has no parameter called '{argumentName}'");
-                bound[parameter.Name] = evaluator.Evaluate(BindExecuteValue(argument.Value, parameter.Type), Row.Empty);
+                bound[parameter.Name] = evaluator.Evaluate(BindExecuteValue(argument.Value, parameter.Type, types), Row.Empty);
             }
             else
             {
@@ -199,7 +200,7 @@ public sealed partial class ElvitiaDatabase : IAsyncDisposable
                         $"procedure '{procedure.QualifiedName}' takes {procedure.Parameters.Count} " +
                         $"argument(s), and this EXECUTE has {statement.Arguments.Count}");
                 var parameter = procedure.Parameters[index];
-                bound[parameter.Name] = evaluator.Evaluate(BindExecuteValue(argument.Value, parameter.Type), Row.Empty);
+                bound[parameter.Name] = evaluator.Evaluate(BindExecuteValue(argument.Value, parameter.Type, types), Row.Empty);
             }
         }
         // Defaults are evaluated on each call, and only for parameters the EXECUTE left out.

@@ -75,6 +75,12 @@ public sealed class QueryPathTests : IAsyncLifetime
         // A value read from a variable is bound at the variable's type, so a BIT compares to 1.
         _db.Execute("CREATE PROCEDURE dbo.pick @on BIT AS BEGIN DECLARE @r INT = CASE WHEN @on = 1 THEN 5 ELSE 6 END; SELECT @r END");
         Assert.Equal("5", _db.Execute("EXEC dbo.pick 1").Rows[0][0].ToString());
+
+        // A nested EXEC passes the loop counter's current value.
+        _db.Execute("CREATE PROCEDURE dbo.twice @v INT AS BEGIN SELECT @v * 2 END");
+        _db.Execute("CREATE PROCEDURE dbo.count_to @n INT AS BEGIN DECLARE @i INT = 0; " +
+                    "WHILE @i < @n BEGIN SET @i = @i + 1 END; EXEC dbo.twice @i END");
+        Assert.Equal("6", _db.Execute("EXEC dbo.count_to 3").Rows[0][0].ToString());
     }
 
     [Fact]
