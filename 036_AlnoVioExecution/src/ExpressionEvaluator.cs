@@ -504,13 +504,20 @@ public sealed class ExpressionEvaluator
             saved[name] = (existed ? previous : default, existed);
         }
 
+        // Every argument is evaluated, in parameter order and against the caller's row and
+        // variables, before any parameter is bound, so a later argument never reads an earlier
+        // parameter's new value.
+        var arguments = new ElvitiaValue[call.Function.Parameters.Count];
+        for (var i = 0; i < arguments.Length; i++)
+        {
+            arguments[i] = Evaluate(call.Arguments[i], row);
+        }
+
         for (var i = 0; i < call.Function.Parameters.Count; i++)
         {
             var name = call.Function.Parameters[i].Name;
             Touch(name);
-            // Arguments are evaluated in parameter order and bound one at a time, each against the
-            // caller's row.
-            Parameters[name] = Evaluate(call.Arguments[i], row);
+            Parameters[name] = arguments[i];
         }
 
         try

@@ -81,6 +81,11 @@ public sealed class QueryPathTests : IAsyncLifetime
         _db.Execute("CREATE PROCEDURE dbo.count_to @n INT AS BEGIN DECLARE @i INT = 0; " +
                     "WHILE @i < @n BEGIN SET @i = @i + 1 END; EXEC dbo.twice @i END");
         Assert.Equal("6", _db.Execute("EXEC dbo.count_to 3").Rows[0][0].ToString());
+
+        // A call that swaps the caller's parameters passes the caller's values.
+        _db.Execute("CREATE FUNCTION dbo.pair(@a INT, @b INT) RETURNS INT AS BEGIN RETURN @a * 10 + @b END");
+        _db.Execute("CREATE FUNCTION dbo.swapped(@a INT, @b INT) RETURNS INT AS BEGIN RETURN dbo.pair(@b, @a) END");
+        Assert.Equal(["13"], Cells("SELECT dbo.swapped(3, 1)"));
     }
 
     [Fact]
