@@ -277,8 +277,8 @@ public sealed partial class QueryEngine
 
     /// <summary>
     /// The column mask a seek-driven leaf scan needs for the expressions evaluated above it, or null
-    /// when it equals the seek's current mask. Coverage sets resolve by (source, name): two sources
-    /// can share a column name.
+    /// when it equals the seek's current mask or a subquery above it makes the columns read unknown.
+    /// Coverage sets resolve by (source, name): two sources can share a column name.
     /// </summary>
     private static bool[]? NarrowSeekMask(
         BoundSelect select,
@@ -295,6 +295,11 @@ public sealed partial class QueryEngine
             {
                 switch (node)
                 {
+                    // A correlated subquery can read any column of the scanned table, so the seek
+                    // keeps its mask, as ReadColumns keeps every column.
+                    case BoundSubquery:
+                        return null;
+
                     case BoundColumn column:
                         MarkRead(covered, column.SourceIndex, column.Column.Name);
                         break;

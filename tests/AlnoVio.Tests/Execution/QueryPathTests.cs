@@ -67,6 +67,8 @@ public sealed class QueryPathTests : IAsyncLifetime
         Assert.Equal(["3|a"], Cells("SELECT id, name FROM dbo.t WHERE id IN (SELECT MAX(id) FROM dbo.t)"));
         Assert.Equal(["1", "2"],
             Cells("SELECT o.id FROM dbo.t o WHERE o.id = (SELECT MIN(i.id) FROM dbo.t i WHERE i.name = o.name) ORDER BY o.id"));
+        // Above a key seek, the column only the correlated subquery reads is still loaded.
+        Assert.Equal(["1|2"], Cells("SELECT o.id, (SELECT COUNT(*) FROM dbo.t i WHERE i.name = o.name) FROM dbo.t o WHERE o.id = 1"));
     }
 
     [Fact]
