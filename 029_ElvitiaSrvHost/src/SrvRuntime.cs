@@ -65,20 +65,24 @@ public sealed class SrvRuntime
             return false;
         }
         var hosts = _hosts;
-        if (hosts.TryGetValue(host, out var exact))
+        return BindingFor(host, hosts.ContainsKey) is { } binding && hosts.TryGetValue(binding, out site!);
+    }
+
+    /// <summary>The binding <paramref name="host"/> falls under: itself, else the nearest <c>*.</c> wildcard one.</summary>
+    internal static string? BindingFor(string host, Func<string, bool> isBound)
+    {
+        if (isBound(host))
         {
-            site = exact;
-            return true;
+            return host;
         }
         for (var dot = host.IndexOf('.'); dot > 0; dot = host.IndexOf('.', dot + 1))
         {
-            if (hosts.TryGetValue("*" + host[dot..], out var wildcard))
+            if (isBound("*" + host[dot..]))
             {
-                site = wildcard;
-                return true;
+                return "*" + host[dot..];
             }
         }
-        return false;
+        return null;
     }
 
     /// <summary>

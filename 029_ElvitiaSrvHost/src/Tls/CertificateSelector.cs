@@ -171,24 +171,10 @@ public sealed class CertificateSelector
     {
         // A name no site is bound to gets the shared localhost fallback, so made-up names do not
         // each cost a key, a file and a cache entry. A name under a *. binding gets that binding's.
-        var host = string.IsNullOrWhiteSpace(hostName) ? "localhost" : BoundHost(hostName) ?? "localhost";
+        var host = string.IsNullOrWhiteSpace(hostName) ? "localhost" : SrvRuntime.BindingFor(hostName, _boundHosts.Contains) ?? "localhost";
         var context = _fallbacks.GetOrAdd(host, CreateFallback);
         WarnIfStale(host);
         return context;
-    }
-
-    /// <summary>The site binding <paramref name="hostName"/> falls under: itself, else a <c>*.</c> wildcard one.</summary>
-    private string? BoundHost(string hostName)
-    {
-        var hosts = _boundHosts;
-        if (hosts.Contains(hostName))
-            return hostName;
-        for (var dot = hostName.IndexOf('.'); dot > 0; dot = hostName.IndexOf('.', dot + 1))
-        {
-            if (hosts.Contains("*" + hostName[dot..]))
-                return "*" + hostName[dot..];
-        }
-        return null;
     }
 
     /// <summary>
