@@ -72,6 +72,11 @@ public class SnapshotAndUnitsTests
         Assert.Equal(25, found[1].SiValue, 6);
         Assert.Equal(Dimension.Speed, found[1].Dimension);
         Assert.Null(UnitSystem.From(1, "furlong"));
+
+        // A derived speed shows its value in the units its text names, and keeps the SI value.
+        var speed = QuantitativeSolver.Solve(Dimension.Speed,
+            [new("distance", UnitSystem.From(120, "cm")!), new("time", UnitSystem.From(2, "s")!)])!.Result;
+        Assert.Equal(("60 cm/(s)", 0.6), (speed.Display, speed.SiValue));
     }
 
     [Fact]

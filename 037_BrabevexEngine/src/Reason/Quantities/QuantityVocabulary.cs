@@ -26,7 +26,7 @@ public readonly record struct Dimension(int Length, int Time, int Mass)
 }
 
 /// <summary>A numeric quantity: the displayed <c>Value</c> in its <c>Unit</c>, an exact <c>SiValue</c>, and its <c>Dimension</c>. Unit
-/// arithmetic (Multiply/Divide) goes through SI, so the result's value is the SI value and its unit names both operands.</summary>
+/// arithmetic (Multiply/Divide) combines the displayed values under a unit that names both operands, and the SI values alongside.</summary>
 public sealed record Quantity(double Value, string Unit, Dimension Dimension, double SiValue)
 {
     /// The value as it should be read back — integers shown without a decimal point.
@@ -36,11 +36,11 @@ public sealed record Quantity(double Value, string Unit, Dimension Dimension, do
         Value, Unit);
 
     /// <summary>
-    /// Value is the SI ratio, not a ratio of displayed values: 120 cm over 2 s gives 0.6, not 60,
-    /// under the unit text "cm/(s)".
+    /// Value is the ratio of the displayed values, which the unit text names, and SiValue the SI
+    /// ratio: 120 cm over 2 s gives 60 "cm/(s)" and 0.6 m/s.
     /// </summary>
-    public static Quantity Divide(Quantity a, Quantity b) => new(a.SiValue / b.SiValue, a.Unit + "/(" + b.Unit + ")", a.Dimension / b.Dimension, a.SiValue / b.SiValue);
-    public static Quantity Multiply(Quantity a, Quantity b) => new(a.SiValue * b.SiValue, a.Unit + "·" + b.Unit, a.Dimension * b.Dimension, a.SiValue * b.SiValue);
+    public static Quantity Divide(Quantity a, Quantity b) => new(a.Value / b.Value, a.Unit + "/(" + b.Unit + ")", a.Dimension / b.Dimension, a.SiValue / b.SiValue);
+    public static Quantity Multiply(Quantity a, Quantity b) => new(a.Value * b.Value, a.Unit + "·" + b.Unit, a.Dimension * b.Dimension, a.SiValue * b.SiValue);
 }
 
 /// A quantity together with the label it was given.
