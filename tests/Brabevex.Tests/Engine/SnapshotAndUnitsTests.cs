@@ -103,6 +103,10 @@ public class SnapshotAndUnitsTests
         Assert.DoesNotContain(QuantityExtractor.Extract(lang, "The wire is .5 m thick."), q => q.SiValue == 5);
         Assert.Contains(SituationExtractor.TryBuild(lang, "Tom read for half an hour.").Quantities,
             q => q.Value == 0.5 && q.UnitOrRole == "hours");
+        // A rate written as one token keeps its number, and a known abbreviation gives its units.
+        Assert.Contains(SituationExtractor.TryBuild(lang, "A car drives 60km/h for 2 hours.").Quantities,
+            q => q.Value == 60 && q.UnitOrRole == "kilometer" && q.PerPeriod == "hour");
+        Assert.Contains(SituationExtractor.TryBuild(lang, "A worker earns 20/h for 8 hours.").Quantities, q => q.Value == 20);
         Assert.Equal(new UnitConversionQuery(1, "mile", "feet"), UnitConversionQuery.Read(lang, "how many feet are in one mile"));
         Assert.Null(UnitConversionQuery.Read(lang, "how many feet are in two miles"));
 

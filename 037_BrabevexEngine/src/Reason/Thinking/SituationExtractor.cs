@@ -2243,8 +2243,10 @@ public static partial class SituationExtractor
                 }
                 else if (c == '/')
                 {
-                    // A slash joins a simple integer-over-integer fraction ("5/7").
-                    if (sb.Length > 0 && LooksLikeIntegerSurface(sb.ToString()) && !sb.ToString().Contains('/', StringComparison.Ordinal))
+                    // A slash joins a simple integer-over-integer fraction ("5/7") or a glued
+                    // number-unit's rate ("60km/h").
+                    if (sb.Length > 0 && (LooksLikeIntegerSurface(sb.ToString()) || TryParseGluedNumberUnit(sb.ToString(), out _, out _, out _))
+                        && !sb.ToString().Contains('/', StringComparison.Ordinal))
                     {
                         sb.Append(c);
                     }
@@ -2386,8 +2388,9 @@ public static partial class SituationExtractor
 
     /// <summary>
     /// Recognizes a number fused directly to a unit word with no space ("3cm", "5.5kg",
-    /// "5cups"). The parse anchors at the token's first character, so a digit inside a word
-    /// never fires; the unit is everything after the numeral, which must start with a letter.
+    /// "5cups", "20/h"). The parse anchors at the token's first character, so a digit inside a word
+    /// never fires; the unit is everything after the numeral, which must start with a letter, or
+    /// with a slash and a letter.
     /// </summary>
     private static bool TryParseGluedNumberUnit(string token, out double value, out string surface, out string unit)
     {
@@ -2424,7 +2427,7 @@ public static partial class SituationExtractor
             return false;
         }
 
-        if (!char.IsLetter(token[i]))
+        if (!char.IsLetter(token[i]) && !(token[i] == '/' && i + 1 < token.Length && char.IsLetter(token[i + 1])))
         {
             return false;
         }
