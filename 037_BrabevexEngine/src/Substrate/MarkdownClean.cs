@@ -513,7 +513,7 @@ public static class MarkdownClean
 
     /// <summary>
     /// Drop every line whose lowercased content contains any of the
-    /// markers. Used for chrome that interleaves through the body rather
+    /// markers as a word. Used for chrome that interleaves through the body rather
     /// than dumping at the tail.
     /// </summary>
     private static string DropLinesContaining(string s, IReadOnlyList<string> markers)
@@ -526,9 +526,7 @@ public static class MarkdownClean
             bool hit = false;
             foreach (var m in markers)
             {
-                // Substring match on short markers such as "save" or "report" drops any line that
-                // contains those letters anywhere, including prose.
-                if (lower.Contains(m, StringComparison.Ordinal)) { hit = true; break; }
+                if (ContainsMarker(lower, m)) { hit = true; break; }
             }
             if (hit) continue;
             if (!first) sb.Append('\n');
@@ -536,6 +534,22 @@ public static class MarkdownClean
             first = false;
         }
         return sb.ToString();
+    }
+
+    /// <summary>
+    /// True when the marker occurs as its own word: a marker end that is a letter may not touch
+    /// another letter, so "report" matches "save report" but not "reported".
+    /// </summary>
+    private static bool ContainsMarker(string line, string marker)
+    {
+        for (int at = line.IndexOf(marker, StringComparison.Ordinal); at >= 0; at = line.IndexOf(marker, at + 1, StringComparison.Ordinal))
+        {
+            int end = at + marker.Length;
+            if ((!char.IsLetter(marker[0]) || at == 0 || !char.IsLetter(line[at - 1]))
+                && (!char.IsLetter(marker[^1]) || end == line.Length || !char.IsLetter(line[end])))
+                return true;
+        }
+        return false;
     }
 
     // ---- Source-agnostic primitives --------------------------------------
@@ -636,17 +650,18 @@ public static class MarkdownClean
     /// <summary>
     /// Remove HTML tags <c>&lt;foo&gt;</c>. Everything from a <c>&lt;</c>
     /// up to the next <c>&gt;</c> is dropped, brackets included; a stray
-    /// <c>&gt;</c> is dropped as well.
+    /// <c>&gt;</c> is dropped as well, and a <c>&lt;</c> with no later <c>&gt;</c> is kept.
     /// </summary>
     private static string StripHtmlTags(string s)
     {
         var sb = new StringBuilder(s.Length);
         bool inTag = false;
-        foreach (var c in s)
+        int lastClose = s.LastIndexOf('>');
+        for (int i = 0; i < s.Length; i++)
         {
-            // A '<' with no later '>' drops the remainder of the text, including across line
-            // breaks.
-            if (c == '<') { inTag = true; continue; }
+            var c = s[i];
+            // A '<' with no later '>' is kept as text, such as the sign of "3 < 5".
+            if (c == '<' && i < lastClose) { inTag = true; continue; }
             if (c == '>') { inTag = false; continue; }
             if (inTag) continue;
             sb.Append(c);

@@ -66,4 +66,14 @@ public class AutoResearchTests
         Assert.Equal("Moscow is Москва — “the capital”.", MarkdownClean.CleanMarkdown("Moscow is Москва — “the capital”."));
         Assert.Equal("caféé", MarkdownClean.RepairMojibake("cafÃ©Ã©"));
     }
+
+    [Fact]
+    public void MarkdownClean_KeepsProseWithALoneLessThan_OrAChromeWordInsideAWord()
+    {
+        Assert.Contains("3 < 5 holds", MarkdownClean.CleanMarkdown("Note that 3 < 5 holds.\n\nThe second line stays."));
+        Assert.Contains("The second line stays.", MarkdownClean.CleanMarkdown("Note that 3 < 5 holds.\n\nThe second line stays."));
+        var community = MarkdownClean.CleanFor(SourceKind.Community, "The bug was reported and the file saved.\npermalink save report");
+        Assert.Contains("The bug was reported and the file saved.", community);
+        Assert.DoesNotContain("permalink", community);
+    }
 }
