@@ -223,6 +223,7 @@ public sealed class InsertOperator : QueryOperator
         // Using ??= keeps rows from earlier WriteMany or WriteFrom calls. Both ReturnedRows and
         // RowsWritten accumulate until Execute or Rebind resets them.
         ReturnedRows ??= _insert.Returning is null ? null : new List<Row>(rows.Count);
+        SeedIdentityCounters();
         using var writeLock=_indexes.ForWriting();
         for(int i=0;i<rows.Count;i++) WriteFromUnlocked(rows[i]);
     }
@@ -235,6 +236,10 @@ public sealed class InsertOperator : QueryOperator
         // `row` aligns with `_insert.Columns` positionally.
         for (int index = 0; index < _insert.Columns.Count && index < row.Length; index++)
             Assign(members, _insert.Columns[index], row[index]);
+        // The default and identity values the binder added follow the row's own columns.
+        var defaults = _insert.Query is not null && _insert.Rows.Count == 1 ? _insert.Rows[0] : [];
+        for (int index = 0; index < defaults.Count; index++)
+            Assign(members, _insert.Columns[_insert.Columns.Count - defaults.Count + index], _evaluator.Evaluate(defaults[index], Empty));
         WriteUnlocked(members);
         CaptureReturning(members);
         RowsWritten++;

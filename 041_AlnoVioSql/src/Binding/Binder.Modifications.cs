@@ -289,8 +289,12 @@ public sealed partial class Binder
         if (select.Outputs.Count != columns.Count)
             Report(SqlErrorCode.WrongArgumentCount, source.Span, $"the query produces {select.Outputs.Count} column(s) and '{table.QualifiedName}' expects {columns.Count}");
 
+        // The columns the query leaves out that have a default or an identity are appended, and
+        // their values go in one row that the insert evaluates for each row the query gives.
+        var defaults = new List<IReadOnlyList<BoundExpression>> { Array.Empty<BoundExpression>() };
+        columns = ApplyDefaults(table, columns, defaults, statement.Span);
         var returned = BindReturning(table, statement.Returning, statement.Span);
-        return Finish(new BoundInsert(statement.Span, table, columns, Array.Empty<IReadOnlyList<BoundExpression>>(), select, returned));
+        return Finish(new BoundInsert(statement.Span, table, columns, defaults[0].Count == 0 ? Array.Empty<IReadOnlyList<BoundExpression>>() : defaults, select, returned));
     }
 
     /// <summary>The columns a RETURNING clause names; every column when it names none, and null when there is no clause.</summary>

@@ -4,7 +4,8 @@ using AlnoVio.Sql.Syntax;
 namespace AlnoVio.Sql.Binding;
 
 /// <summary>
-/// Rows holds one bound expression list per inserted row, next to an optional Query source.
+/// Rows holds one bound expression list per inserted row. With a Query source it holds at most one
+/// list: the values of the default and identity columns that follow the query's columns.
 /// </summary>
 public sealed record BoundInsert(
     SourceSpan Span,

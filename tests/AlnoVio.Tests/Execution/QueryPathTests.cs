@@ -91,6 +91,15 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void InsertSelectFillsTheIdentityAndDefaultColumnsItLeavesOut()
+    {
+        _db.Execute("CREATE TABLE dbo.n (id INT IDENTITY(1,1) NOT NULL PRIMARY KEY, name NVARCHAR(20), note NVARCHAR(10) DEFAULT 'x')");
+        _db.Execute("INSERT INTO dbo.n (name) VALUES ('first')");
+        _db.Execute("INSERT INTO dbo.n (name) SELECT name FROM dbo.t WHERE id < 3");
+        Assert.Equal(["1|first|x", "2|a|x", "3|b|x"], Cells("SELECT id, name, note FROM dbo.n ORDER BY id"));
+    }
+
+    [Fact]
     public void BuiltInFunctionsReturnTheirValues()
     {
         Assert.Equal(["B|1|z"], Cells("SELECT UPPER(name), LEN(name), COALESCE(NULL, 'z') FROM dbo.t WHERE id = 2"));
