@@ -1399,8 +1399,9 @@ public sealed class ExpressionEvaluator
         {
             BinaryOperator.Equal => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) == 0),
             BinaryOperator.NotEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) != 0),
-            BinaryOperator.Less => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) < 0),
-            BinaryOperator.LessOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) <= 0),
+            // int.MinValue is Compare's answer for values of different families, which are not ordered.
+            BinaryOperator.Less => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) is < 0 and > int.MinValue),
+            BinaryOperator.LessOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) is <= 0 and > int.MinValue),
             BinaryOperator.Greater => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) > 0),
             BinaryOperator.GreaterOrEqual => ElvitiaValue.FromBoolean(Compare(leftValue, rightValue) >= 0),
             _ => Arithmetic(binary.Operator, leftValue, rightValue),
@@ -1415,7 +1416,7 @@ public sealed class ExpressionEvaluator
         if (Family(left) != Family(right))
         {
             // Values from different families never compare equal, so Equal is false for them.
-            // Callers that only test for == 0 depend on this.
+            // Callers that only test for == 0 depend on this; Less and LessOrEqual test for this value.
             return int.MinValue;
         }
 

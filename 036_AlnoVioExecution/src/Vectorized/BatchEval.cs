@@ -425,12 +425,12 @@ internal readonly struct NotEqualOperator : IComparisonOperator
 
 internal readonly struct LessOperator : IComparisonOperator
 {
-    public static bool Matches(int comparison) => comparison < 0;
+    public static bool Matches(int comparison) => comparison is < 0 and > int.MinValue;
 }
 
 internal readonly struct LessOrEqualOperator : IComparisonOperator
 {
-    public static bool Matches(int comparison) => comparison <= 0;
+    public static bool Matches(int comparison) => comparison is <= 0 and > int.MinValue;
 }
 
 internal readonly struct GreaterOperator : IComparisonOperator

@@ -100,6 +100,15 @@ public sealed class QueryPathTests : IAsyncLifetime
     }
 
     [Fact]
+    public void ValuesOfDifferentFamiliesAreNotOrdered()
+    {
+        _db.Execute("CREATE TABLE dbo.v (a SQL_VARIANT)");
+        _db.Execute("INSERT INTO dbo.v (a) VALUES ('abc'), (5)");
+        Assert.Equal(["0|1"], Cells("SELECT (SELECT COUNT(*) FROM dbo.v WHERE a < 3), (SELECT COUNT(*) FROM dbo.v WHERE a > 3)"));
+        Assert.Equal(["5|0"], Cells("SELECT a, CASE WHEN a <= 'abc' THEN 1 ELSE 0 END FROM dbo.v WHERE a >= 5"));
+    }
+
+    [Fact]
     public void BuiltInFunctionsReturnTheirValues()
     {
         Assert.Equal(["B|1|z"], Cells("SELECT UPPER(name), LEN(name), COALESCE(NULL, 'z') FROM dbo.t WHERE id = 2"));
