@@ -76,7 +76,7 @@ public sealed class SdkOrcIdentityLookup : IOrcIdentityLookup
             // This denial is cached by the validator for RejectedTtl.
             if (user is null || string.IsNullOrEmpty(user.Id))
             {
-                // A valid response with the user field empty: degrade to Denied.
+                // A valid response with the user field empty: degrade to Rejected.
                 return (OrcLookupStatus.Rejected, null);
             }
 
