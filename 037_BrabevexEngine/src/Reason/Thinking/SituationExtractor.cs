@@ -2245,8 +2245,9 @@ public static partial class SituationExtractor
                 {
                     // A slash joins a simple integer-over-integer fraction ("5/7") or a glued
                     // number-unit's rate ("60km/h").
-                    if (sb.Length > 0 && (LooksLikeIntegerSurface(sb.ToString()) || TryParseGluedNumberUnit(sb.ToString(), out _, out _, out _))
-                        && !sb.ToString().Contains('/', StringComparison.Ordinal))
+                    string partial = sb.ToString();
+                    if (sb.Length > 0 && (LooksLikeIntegerSurface(partial) || TryParseGluedNumberUnit(partial, out _, out _, out _))
+                        && !partial.Contains('/', StringComparison.Ordinal))
                     {
                         sb.Append(c);
                     }
