@@ -47,5 +47,11 @@ public class QaFrameTests
         Assert.Equal("describe(wolf)", selection.PlanDescribe);
         Assert.Equal(frame.Id, qa.Graph.SelectBest(selection.QType));
         Assert.Equal(frame.Id, selection.AFrameId);
+
+        // Two of the frame's three content slots left empty demote the pair instead of crediting a win.
+        var partial = qa.ApplyAfterAssemble(selection, new[] { "A wolf is a wild canid." }, new English());
+        Assert.Equal(2, partial.Honesty.OmittedContentSlots.Count);
+        Assert.True(partial.Demoted);
+        Assert.False(partial.Won);
     }
 }
