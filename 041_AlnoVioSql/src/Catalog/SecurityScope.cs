@@ -10,7 +10,7 @@ public enum SecurityScope
     Database = 1,
     Schema = 2,
     Object = 3,
-    /// <summary>Every object, for every principal; added after Object so stored scopes keep their numbers.</summary>
+    /// <summary>Every object, whatever the rule's target; added after Object so stored scopes keep their numbers.</summary>
     Public = 4,
     Collection = 5,
 }
