@@ -68,8 +68,8 @@ public static class EmptySlotHonestyGate
         // No signal when every content slot was filled, including a frame with no content slots.
         if (omitted.Count > 0)
         {
-            // Any omitted content slot suggests demotion. All-empty gets its own reason; e.g. 0 filled and 3 omitted gives
-            // "all-content-slots-empty" with count 3.
+            // Any omitted content slot suggests demotion. All-empty gets its own reason; e.g. 0
+            // filled and 3 omitted gives "all-content-slots-empty" with count 3.
             var allEmpty = filled.Count == 0;
             demotion = new EmptySlotDemotionSignal(
                 ReasonCode: allEmpty ? ReasonAllContentSlotsEmpty : ReasonEmptyContentSlotsOmitted,
